@@ -1,0 +1,15 @@
+using System.Numerics;
+using BrileTec.Simulation.Geography;
+using BrileTec.Simulation.Identity;
+
+namespace BrileTec.Simulation.World;
+
+/// <summary>
+/// Waystone is the default value, 0.
+/// </summary>
+public enum TravelTerminalKind : byte
+{
+    Waystone,
+    RegionEntrance,
+    RegionReturn
+}

@@ -1,0 +1,7 @@
+namespace BrileTec.Shared.Distribution;
+/// <summary>One planned copy of a legacy state file.</summary>
+public sealed record ClientStateMigrationStep(
+    string FileName,
+    string SourcePath,
+    string DestinationPath,
+    bool Conflict);

@@ -1,0 +1,10 @@
+using System.Numerics;
+
+using GameAgent.Core.Events;
+
+namespace BrileTec.Shared.Events;
+
+/// <summary>
+/// Equality compares the three Position floats exactly, with no tolerance.
+/// </summary>
+public readonly record struct EnemySpawnedEvent(int EnemyEntityId, Vector3 Position, int WaveNumber, int Tick) : ISimulationEvent;

@@ -1,0 +1,10 @@
+using System.Numerics;
+
+using GameAgent.Core.Events;
+
+namespace BrileTec.Shared.Events;
+
+/// <summary>
+/// Equality compares every field, so hits differing only in Damage or HitPosition are unequal.
+/// </summary>
+public readonly record struct TowerProjectileHitEvent(int TowerEntityId, int ProjectileId, int TargetEntityId, Vector3 HitPosition, float Damage, int Tick) : ISimulationEvent;

@@ -1,0 +1,25 @@
+using System.Text.Json.Serialization;
+
+namespace GameAgent.Abstractions;
+
+/// <summary>
+/// Explicit byte codes; None is zero, so an unset disposition reads as None.
+/// </summary>
+public enum ConversationDisposition : byte
+{
+    None = 0,
+    Queued = 1,
+    Processed = 2,
+    Declined = 3,
+    Unavailable = 4,
+    Applied = 5
+}
+
+public enum ConversationMessageKind : byte
+{
+    Speech = 0,
+    Emote = 1,
+    Receipt = 2,
+    Directory = 3,
+    Administration = 4
+}

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+
+namespace StrideVfxForge.Core;
+
+public sealed class VfxEffectSpec
+{
+    public int SchemaVersion { get; init; } = 1;
+    /// <summary>
+    /// Required: object initializers and System.Text.Json deserialization both fail when Id is
+    /// missing.
+    /// </summary>
+    public required string Id { get; init; }
+    public string Category { get; init; } = "general";
+    public float DurationSeconds { get; init; } = 1.0f;
+    public VfxQualityTier QualityTier { get; init; } = VfxQualityTier.Balanced;
+    public VfxColor PrimaryColor { get; init; } = VfxColor.White;
+    public VfxColor SecondaryColor { get; init; } = VfxColor.Transparent;
+    public float IntensityScale { get; init; } = 1.0f;
+    /// <summary>
+    /// Lists start empty, so a JSON document that omits these arrays still leaves them non-null.
+    /// </summary>
+    public List<VfxParameterDefinition> Parameters { get; init; } = new();
+    public List<VfxLayerSpec> Layers { get; init; } = new();
+    public List<VfxTimedEventSpec> Events { get; init; } = new();
+    public VfxBudgetSpec Budget { get; init; } = VfxBudgetSpec.CombatOneShot;
+    public List<VfxProxyBodySpec> Proxies { get; init; } = new();
+    /// <summary>
+    /// The optional sections below stay null when omitted.
+    /// </summary>
+    public string? PaletteId { get; init; }
+    public VfxEffectIntentSpec? Intent { get; init; }
+    public VfxOptimizationProfile? Optimization { get; init; }
+    public VfxLevelSpec? Levels { get; init; }
+}
