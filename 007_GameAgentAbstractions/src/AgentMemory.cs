@@ -23,3 +23,8 @@ public enum ConversationMessageKind : byte
     Directory = 3,
     Administration = 4
 }
+
+public static class AgentMemoryRetention
+{
+    public const int DefaultDays = 30;
+}

@@ -6,8 +6,8 @@ public sealed record ConversationMetadata
     public string ReplyTo { get; init; } = "";
     public string AgentKey { get; init; } = "";
     public string RecipientName { get; init; } = "";
-    public ConversationMessageKind Kind { get; init; } = ConversationMessageKind.Normal;
-    public ConversationDisposition Disposition { get; init; } = ConversationDisposition.Normal;
+    public ConversationMessageKind Kind { get; init; } = ConversationMessageKind.Speech;
+    public ConversationDisposition Disposition { get; init; } = ConversationDisposition.None;
     /// <summary>
     /// Defaults to -1 rather than 0, so an unset count differs from zero remaining.
     /// </summary>
