@@ -12,7 +12,11 @@ public enum ConversationDisposition : byte
     Processed = 2,
     Declined = 3,
     Unavailable = 4,
-    Applied = 5
+    Applied = 5,
+    Completed = 6,
+    Acknowledged = 7,
+    AcceptedAsPlan = 8,
+    Refused = 9
 }
 
 public enum ConversationMessageKind : byte
@@ -21,7 +25,11 @@ public enum ConversationMessageKind : byte
     Emote = 1,
     Receipt = 2,
     Directory = 3,
-    Administration = 4
+    Administration = 4,
+    Notice = 5,
+    CommanderOrder = 6,
+    Response = 7,
+    SystemCode = 8
 }
 
 public static class AgentMemoryRetention

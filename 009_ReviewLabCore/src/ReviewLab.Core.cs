@@ -57,7 +57,7 @@ public sealed class LabSession
     {
         EnsureIdle();
         if (Error != null) throw new InvalidOperationException("Resolve the failed action before recording feedback.");
-        if (decision is not ("accept" or "needs-changes") || notes!.Length > 2000) throw new ArgumentException("Invalid feedback.");
+        if (decision is not ("accept" or "needs-changes") || notes?.Length > 2000) throw new ArgumentException("Invalid feedback.");
         return new(SessionId, Definition.Id, Definition.BuildSha256, Selected.Id, Selected.Revision!, Selected.ContentSha256!, decision, notes, DateTimeOffset.UtcNow);
     }
 
