@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CombatCore.Attacks;
 using CombatCore.Skills;
-using CombatCore.Stats;
 using CombatCore.Status;
 using BrileTec.Shared.Combat;
 using BrileTec.Shared.Diplomacy;

@@ -2,7 +2,6 @@ using System;
 using System.Numerics;
 using CombatCore.Attacks;
 using CombatCore.Damage;
-using CombatCore.Stats;
 using CombatCore.Status;
 using BrileTec.Shared.AI;
 using BrileTec.Shared.GameData;

@@ -2,7 +2,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using CombatCore.Attacks;
 using CombatCore.Damage;
-using CombatCore.Stats;
 using CombatCore.Status;
 using BrileTec.Shared.AI;
 using BrileTec.Shared.Combat;

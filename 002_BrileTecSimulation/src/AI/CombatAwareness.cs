@@ -12,6 +12,8 @@ public enum CombatAwareness
     Unaware,
     Alerted,
     Engaged,
+    Searching,
+    Disengaged,
 }
 
 /// <summary>

@@ -2,7 +2,6 @@ using System.Numerics;
 using System.IO;
 using BrileTec.Shared.AI;
 using BrileTec.Shared.Commands;
-using BrileTec.Shared.Net;
 using BrileTec.Simulation.Core;
 
 namespace BrileTec.Simulation.AI;

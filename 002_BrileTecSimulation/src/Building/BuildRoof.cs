@@ -428,13 +428,3 @@ public static class BuiltWallMerger
         }
     }
 }
-
-public readonly record struct CastleGatePlan(
-    int OwnerPlayerId,
-    int ArenaIndex,
-    int TemplateId,
-    int Rotation,
-    int GridX,
-    int GridZ,
-    Vector3 Position,
-    IReadOnlyList<(int X, int Z)> Cells);

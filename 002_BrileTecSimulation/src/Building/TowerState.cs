@@ -1,11 +1,8 @@
 using System.Numerics;
-using BrileTec.Simulation.Core.PathCore;
 using GameAgent.Abstractions;
-using BrileTec.Simulation.Status;
 using BrileTec.Simulation.Core;
 using CombatCore.Status;
 using BrileTec.Simulation.Combat;
-using CombatCore.Stats;
 using CombatCore.Animation;
 using BrileTec.Shared.GameData;
 

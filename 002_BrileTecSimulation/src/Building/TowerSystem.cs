@@ -9,10 +9,8 @@ using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Logging;
-using BrileTec.Simulation.Navigation;
 using BrileTec.Simulation.World;
 using CombatCore.Animation;
-using CombatCore.Stats;
 using CombatCore.Determinism;
 
 namespace BrileTec.Simulation.Building

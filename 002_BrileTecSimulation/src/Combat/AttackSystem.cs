@@ -763,7 +763,7 @@ namespace BrileTec.Simulation.Combat
                     impactProfile,
                     sourceOutputMultiplier,
                     sourceSkillId)
-                { SourceKind = Shared.Combat.DamageSourceKind.Player });
+                { SourceKind = DamageSourceKind.Player });
             }
         }
 
@@ -817,7 +817,7 @@ namespace BrileTec.Simulation.Combat
                 baseDamage * damageScale,
                 player.TeamId,
                 currentTick);
-            projectile.SourceKind = Shared.Combat.DamageSourceKind.Player;
+            projectile.SourceKind = DamageSourceKind.Player;
             // A locked melee target wins. The player's selected target is used only when no lock
             // is held.
             projectile.DeclaredTargetEntityId = phase.LockedTargetId > 0
@@ -923,7 +923,7 @@ namespace BrileTec.Simulation.Combat
                 ApplyModifiers: true,
                 allowReactiveCombatEffects: allowReactiveCombatEffects,
                 canTriggerAction: allowReactiveCombatEffects,
-                ImpactProfile: impactProfile) { SourceKind = Shared.Combat.DamageSourceKind.Player };
+                ImpactProfile: impactProfile) { SourceKind = DamageSourceKind.Player };
 
         /// <summary>
         /// Evaluates one normal melee hit for display at a validated weapon target.

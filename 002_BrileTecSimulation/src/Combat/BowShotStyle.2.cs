@@ -1,4 +1,3 @@
-using CombatCore.Types;
 
 namespace BrileTec.Simulation.Combat;
 

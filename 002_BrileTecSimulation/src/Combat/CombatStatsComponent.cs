@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using BrileTec.Shared.Combat;
-using BrileTec.Shared.Deterministic;
+using CombatCore.Determinism;
+using CombatCore.Damage;
 
 namespace BrileTec.Simulation.Combat;
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.IO;
-using CombatCore.Registry;
 using BrileTec.Shared.Simulation;
 using BrileTec.Simulation.AI;
 namespace BrileTec.Simulation.Combat;

@@ -6,8 +6,8 @@ namespace BrileTec.Simulation.Combat;
 
 public readonly record struct DamageEvaluationInputs(
     DamageRequest Request,
-    CombatCore.Stats.CombatStatsComponent SourceStats,
-    CombatCore.Stats.CombatStatsComponent TargetStats,
+    BrileTec.Simulation.Combat.CombatStatsComponent SourceStats,
+    BrileTec.Simulation.Combat.CombatStatsComponent TargetStats,
     float ArmorHalfReductionConstant,
     float SourceStatusMultiplier = 1f,
     float TargetStatusMultiplier = 1f,

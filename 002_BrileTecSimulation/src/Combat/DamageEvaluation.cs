@@ -1,10 +1,7 @@
 using BrileTec.Shared.Simulation;
-using BrileTec.Simulation.Attacks;
 using BrileTec.Simulation.World;
 using CombatCore.Damage;
 using CombatCore.Determinism;
-using CombatCore.Effects;
-using CombatCore.Extensions.Stats;
 
 namespace BrileTec.Simulation.Combat;
 

@@ -1,4 +1,3 @@
-using CombatCore.Stats;
 
 namespace BrileTec.Simulation.Combat;
 

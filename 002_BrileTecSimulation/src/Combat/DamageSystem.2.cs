@@ -1,6 +1,5 @@
 using CombatCore.Damage;
 using CombatCore.Determinism;
-using CombatCore.Stats;
 using System;
 using System.Linq;
 using BrileTec.Shared.Settlement;

@@ -1,6 +1,5 @@
 using CombatCore.Damage;
 using CombatCore.Determinism;
-using CombatCore.Stats;
 using CombatCore.Status;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.AI;

@@ -2,7 +2,6 @@ using System;
 
 namespace BrileTec.Simulation.Combat;
 
-using BrileTec.Shared.Models;
 using BrileTec.Simulation.Core;
 
 /// <summary>

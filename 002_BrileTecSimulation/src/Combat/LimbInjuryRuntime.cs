@@ -1,4 +1,3 @@
-using CombatCore.Stats;
 using BrileTec.Shared.Combat;
 using BrileTec.Shared.Items;
 using BrileTec.Shared.UI;

@@ -5,7 +5,6 @@ using BrileTec.Simulation.Core;
 using CombatCore.Attacks;
 using CombatCore.Geometry;
 using BrileTec.Shared.Physics;
-using CombatCore.Weapons;
 
 namespace BrileTec.Simulation.Combat;
 

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using BrileTec.Shared.Combat;
-using BrileTec.Shared.Deterministic;
+using CombatCore.Determinism;
+using CombatCore.Status;
 
 namespace BrileTec.Simulation.Combat;
 

@@ -1,6 +1,6 @@
 using Stride.Core;
 using System.Runtime.CompilerServices;
-using BrileTec.Shared.Deterministic;
+using CombatCore.Determinism;
 using Stride.Engine;
 
 namespace BrileTec.Simulation.Combat;

@@ -1,4 +1,4 @@
-using CombatCore.Stats;
+using BrileTec.Simulation.Combat;
 
 namespace BrileTec.Simulation.Core
 {

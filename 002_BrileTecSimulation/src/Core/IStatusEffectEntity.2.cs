@@ -1,4 +1,5 @@
 using CombatCore.Status;
+using BrileTec.Simulation.Combat;
 
 namespace BrileTec.Simulation.Core;
 

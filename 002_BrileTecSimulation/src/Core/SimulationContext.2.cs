@@ -387,7 +387,7 @@ namespace BrileTec.Simulation.Core;
             {
                 var p = players[i];
                 int respawnTicks = 0;
-                int lockedTargetId = p.AttackPhase.CurrentPhase == CombatCore.Animation.AttackPhase.Idle
+                int lockedTargetId = p.AttackPhase.CurrentPhase == BrileTec.Simulation.Combat.AttackPhase.Idle
                     ? 0
                     : p.AttackPhase.LockedTargetId;
                 CombatAnimationPreset presetId = ResolveSnapshotAttackPreset(p.AttackPhase, isTower: false, isAgent: false);
@@ -970,7 +970,7 @@ namespace BrileTec.Simulation.Core;
             for (int i = 0; i < towers.Count; i++)
             {
                 var t = towers[i];
-                int lockedTargetId = t.AttackPhase.CurrentPhase == CombatCore.Animation.AttackPhase.Idle
+                int lockedTargetId = t.AttackPhase.CurrentPhase == BrileTec.Simulation.Combat.AttackPhase.Idle
                     ? 0
                     : t.AttackPhase.LockedTargetId;
                 CombatAnimationPreset presetId = ResolveSnapshotAttackPreset(t.AttackPhase, isTower: true, isAgent: false);
@@ -1259,7 +1259,7 @@ namespace BrileTec.Simulation.Core;
             for (int i = 0; i < agents.Count; i++)
             {
                 var a = agents[i];
-                int lockedTargetId = a.AttackPhase.CurrentPhase == CombatCore.Animation.AttackPhase.Idle
+                int lockedTargetId = a.AttackPhase.CurrentPhase == BrileTec.Simulation.Combat.AttackPhase.Idle
                     ? 0
                     : a.AttackPhase.LockedTargetId;
                 CombatAnimationPreset presetId = ResolveSnapshotAttackPreset(a.AttackPhase, isTower: false, isAgent: true);
@@ -1427,7 +1427,7 @@ namespace BrileTec.Simulation.Core;
             bool isTower,
             bool isAgent)
         {
-            if (attackPhase.CurrentPhase != CombatCore.Animation.AttackPhase.Idle)
+            if (attackPhase.CurrentPhase != BrileTec.Simulation.Combat.AttackPhase.Idle)
             {
                 return attackPhase.ActiveAttackPreset;
             }

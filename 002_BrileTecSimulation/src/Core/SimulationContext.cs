@@ -2830,7 +2830,7 @@ namespace BrileTec.Simulation.Core
             }
             // MaxHealth is kept from the stat recalculation; only current health comes from the
             // approved vitals.
-            actor.Vitals = new CombatCore.Stats.VitalsComponent(
+            actor.Vitals = new BrileTec.Simulation.Combat.VitalsComponent(
                 actor.Vitals.MaxHealth, vitals.Health);
             actor.Resources.Energy = vitals.Energy;
             actor.Resources.Mana = vitals.Mana;

@@ -1,7 +1,6 @@
 using BrileTec.Simulation.Combat;
 using BrileTec.Shared.Hashing;
 using BrileTec.Simulation.Snapshot;
-using BrileTec.Simulation.Time;
 
 namespace BrileTec.Simulation.Core;
 

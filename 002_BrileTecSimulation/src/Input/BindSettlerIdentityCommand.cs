@@ -2,7 +2,6 @@ namespace BrileTec.Simulation.Input;
 
 using System.Text.Json.Serialization;
 using BrileTec.Shared.Commands;
-using BrileTec.Shared.Serialization;
 
 /// <summary>
 /// Declares which settler key backs a player on this server, so structures are

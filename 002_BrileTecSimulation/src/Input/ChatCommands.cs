@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using BrileTec.Shared.Commands;
-using BrileTec.Shared.Config;
 using BrileTec.Shared.Diplomacy;
 using BrileTec.Shared.Events;
 using BrileTec.Shared.AI;

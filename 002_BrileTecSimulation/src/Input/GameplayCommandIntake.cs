@@ -4,12 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using BrileTec.Shared.Authority;
 using BrileTec.Shared.Commands;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Core;
-using BrileTec.Simulation.Events;
 using BrileTec.Simulation.Systems;
 
 namespace BrileTec.Simulation.Input;

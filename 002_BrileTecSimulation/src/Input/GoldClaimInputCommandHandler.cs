@@ -4,17 +4,11 @@ using BrileTec.Shared;
 using BrileTec.Shared.AI;
 using BrileTec.Shared.Combat;
 using BrileTec.Shared.Commands;
-using BrileTec.Shared.Config;
 using BrileTec.Shared.Diplomacy;
 using BrileTec.Shared.Events;
-using BrileTec.Shared.Party;
-using BrileTec.Shared.Translocation;
 using BrileTec.Simulation.AI;
-using BrileTec.Simulation.Classes;
 using BrileTec.Simulation.Combat;
-using BrileTec.Simulation.Stats;
 using BrileTec.Simulation.Systems;
-using BrileTec.Simulation.Talents;
 using BrileTec.Simulation.World;
 using BrileTec.Simulation.WorldState;
 

@@ -34,7 +34,6 @@ using BrileTec.Shared.Diplomacy;
 using CombatCore.Animation;
 using CombatCore.Attacks;
 using CombatCore.Skills;
-using CombatCore.Stats;
 using BrileTec.Shared.Extensibility;
 
 namespace BrileTec.Simulation.Input;

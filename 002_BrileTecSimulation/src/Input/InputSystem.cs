@@ -5,7 +5,6 @@ using System.Numerics;
 using System.Text.Json;
 using CombatCore.Animation;
 using CombatCore.Attacks;
-using CombatCore.Stats;
 using BrileTec.Shared.AI;
 using BrileTec.Shared.Building;
 using BrileTec.Shared.Commands;
@@ -289,7 +288,7 @@ public class InputSystem
                     BuildPieceKind = draft.Piece.Kind,
                     GridX = draft.Placement.GridX,
                     GridZ = draft.Placement.GridZ,
-                    Vitals = CombatCore.Stats.VitalsComponent.Create(Math.Max(1f, draft.Piece.MaxHealth)),
+                    Vitals = BrileTec.Simulation.Combat.VitalsComponent.Create(Math.Max(1f, draft.Piece.MaxHealth)),
                 };
                 draftPiece.BlockedCells.AddRange(draft.Placement.FootprintCells.Select(c => (c.GridX, c.GridZ)));
                 roofSources.Add(draftPiece);

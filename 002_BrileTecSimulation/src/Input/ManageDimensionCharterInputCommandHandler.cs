@@ -1,6 +1,5 @@
 namespace BrileTec.Simulation.Input;
 
-using BrileTec.Simulation.Events;
 using BrileTec.Simulation.Settlement;
 using BrileTec.Shared.Settlement;
 using BrileTec.Simulation.Systems;

@@ -1,5 +1,4 @@
 using BrileTec.Shared.Events;
-using BrileTec.Shared.Events.Models;
 using BrileTec.Shared.GameData;
 using BrileTec.Simulation.Logging;
 using BrileTec.Simulation.Quests;

@@ -238,7 +238,7 @@ internal sealed class SettlementFoundInputCommandHandler : ISimulationCommandHan
         }
 
         /* The claimant must own walls or gates that actually enclose ground. */
-        BuildEnvironmentSnapshot environment = context.Context.GetBuildEnvironmentSnapshot();
+        BuildEnvironmentSnapshot environment = context.Context.RefreshBuildEnvironment();
         var enclosureTowerIds = new HashSet<int>();
         foreach (BuildStructureEnvironmentSnapshot structure in environment.Structures)
         {

@@ -1,4 +1,3 @@
-using BrileTec.Shared.Protocol;
 using BrileTec.Simulation.Settlement;
 
 namespace BrileTec.Simulation.Input;

@@ -1,7 +1,6 @@
 namespace BrileTec.Simulation.Input;
 
 using BrileTec.Simulation.Components;
-using BrileTec.Simulation.Events;
 using BrileTec.Simulation.Settlement;
 using BrileTec.Simulation.Systems;
 using BrileTec.Shared.Events;

@@ -3,7 +3,6 @@ namespace BrileTec.Simulation.Input;
 using BrileTec.Simulation.Building;
 using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Components;
-using BrileTec.Simulation.Events;
 using BrileTec.Simulation.Logging;
 using BrileTec.Simulation.Settlement;
 using BrileTec.Simulation.Systems;

@@ -1,7 +1,6 @@
 namespace BrileTec.Simulation.Input;
 
 using BrileTec.Shared.Commands;
-using BrileTec.Shared.Serialization;
 using BrileTec.Shared.Settlement;
 
 /// <summary>Found a settlement with the given name.</summary>

@@ -1,5 +1,4 @@
 using System;
-using BrileTec.Simulation.Commands;
 
 namespace BrileTec.Simulation.Input;
 

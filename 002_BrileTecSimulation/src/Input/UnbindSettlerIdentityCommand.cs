@@ -1,7 +1,6 @@
 namespace BrileTec.Simulation.Input;
 
 using BrileTec.Shared.Commands;
-using BrileTec.Shared.Serialization;
 
 public sealed class UnbindSettlerIdentityCommand : IOrderedCommand, ICommand
 {

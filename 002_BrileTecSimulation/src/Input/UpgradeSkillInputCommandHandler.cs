@@ -1,5 +1,4 @@
 using BrileTec.Shared.Events;
-using BrileTec.Simulation.Entities;
 using BrileTec.Simulation.Logging;
 using BrileTec.Simulation.Skills;
 using System.Numerics;

@@ -78,8 +78,8 @@ internal sealed class WorldPropertyRestoreCommandHandler : ISimulationCommandHan
             {
                 // The maximum health comes from the template with a floor of 1, and the saved
                 // health is then clamped into 0 to that maximum.
-                tower.Vitals = CombatCore.Stats.VitalsComponent.Create(Math.Max(1f, piece.MaxHealth));
-                tower.Vitals = new CombatCore.Stats.VitalsComponent(
+                tower.Vitals = BrileTec.Simulation.Combat.VitalsComponent.Create(Math.Max(1f, piece.MaxHealth));
+                tower.Vitals = new BrileTec.Simulation.Combat.VitalsComponent(
                     tower.Vitals.MaxHealth,
                     Math.Clamp(record.Health, 0f, tower.Vitals.MaxHealth));
                 var config = tower.Config;
@@ -109,7 +109,7 @@ internal sealed class WorldPropertyRestoreCommandHandler : ISimulationCommandHan
             }
             else
             {
-                tower.Vitals = new CombatCore.Stats.VitalsComponent(
+                tower.Vitals = new BrileTec.Simulation.Combat.VitalsComponent(
                     tower.Vitals.MaxHealth,
                     Math.Clamp(record.Health, 0f, tower.Vitals.MaxHealth));
             }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using CombatCore.Animation;
-using CombatCore.Stats;
 using BrileTec.Shared.Building;
 using BrileTec.Shared.GameData;
 using BrileTec.Shared.Navigation;

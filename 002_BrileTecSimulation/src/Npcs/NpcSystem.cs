@@ -3,7 +3,6 @@ using BrileTec.Shared;
 using BrileTec.Shared.Events;
 using BrileTec.Shared.GameData;
 using BrileTec.Shared.Networking;
-using BrileTec.Shared.State;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Logging;
 

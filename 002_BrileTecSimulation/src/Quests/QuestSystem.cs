@@ -4,7 +4,7 @@ using System.Linq;
 using BrileTec.Shared.Events;
 using BrileTec.Shared.GameData;
 using BrileTec.Shared.Networking;
-using Player = BrileTec.Simulation.Core.PlayerState;
+using Player = BrileTec.Simulation.PlayerState;
 using BrileTec.Simulation.Components;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Progression;

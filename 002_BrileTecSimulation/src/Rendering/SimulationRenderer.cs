@@ -6,7 +6,6 @@ using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Building;
 using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Core;
-using BrileTec.Simulation.Entity;
 using BrileTec.Simulation.Logging;
 using Stride.Core.Mathematics;
 using Stride.Engine;
@@ -16,6 +15,7 @@ using Stride.Graphics.GeometricPrimitives;
 using Stride.Rendering;
 using Stride.Rendering.Materials;
 using Stride.Rendering.Materials.ComputeColors;
+using CombatCore.Animation;
 using Vector3 = Stride.Core.Mathematics.Vector3;
 
 namespace BrileTec.Simulation.Rendering;

@@ -1,6 +1,5 @@
 using BrileTec.Shared.Events;
 using BrileTec.Shared.GameData.Scenario;
-using BrileTec.Shared.GameData.Items;
 using BrileTec.Shared.Networking;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Combat;

@@ -161,7 +161,7 @@ public static class SettlementAreaCatalog
             worldX,
             worldZ,
             grid,
-            context.GetBuildEnvironmentSnapshot().EnclosedAreaOcclusions,
+            context.RefreshBuildEnvironment().EnclosedAreaOcclusions,
             context.Settlements.GetChartersOrdered());
     }
 

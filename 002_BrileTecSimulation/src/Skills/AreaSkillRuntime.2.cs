@@ -1,4 +1,3 @@
-using CombatCore.Core;
 using CombatCore.Status;
 using BrileTec.Shared.GameData;
 using BrileTec.Shared.Networking;

@@ -3,7 +3,6 @@ using CombatCore;
 using CombatCore.Animation;
 using CombatCore.Attacks;
 using CombatCore.Damage;
-using CombatCore.Stats;
 using CombatCore.Status;
 using BrileTec.Shared.AI;
 using BrileTec.Shared.Combat;

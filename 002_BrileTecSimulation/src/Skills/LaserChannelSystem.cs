@@ -98,7 +98,7 @@ internal sealed class LaserChannelSystem
         }
 
         channel.EndTick = tick;
-        if (player.SkillLoadout.SkillStates.TryGetValue(channel.Skill.Id, out CombatCore.Skills.SkillRuntimeState? activeState))
+        if (player.SkillLoadout.SkillStates.TryGetValue(channel.Skill.Id, out BrileTec.Simulation.Skills.SkillRuntimeState? activeState))
         {
             // E.g. 4.5 s of cooldown at 50 ticks per second gives 225 ticks.
             activeState.CooldownUntilTick = tick + (int)MathF.Ceiling(channel.Tuning.CooldownSeconds * Tps);

@@ -40,7 +40,7 @@ internal static class SkillBookLearning
             error = "This manual references an unknown skill.";
             return false;
         }
-        int currentMastery = player.SkillLoadout.SkillStates.TryGetValue(book.SkillId, out CombatCore.Skills.SkillRuntimeState state)
+        int currentMastery = player.SkillLoadout.SkillStates.TryGetValue(book.SkillId, out BrileTec.Simulation.Skills.SkillRuntimeState state)
             ? state.MasteryPoints
             : 0;
         // Mastery is capped at 100, and the award is clamped to the remaining room.

@@ -152,7 +152,7 @@ public sealed partial class SkillSystem
                     player.LastBowFrame = BowReleaseResolver.SkillPresentation(
                         _context,
                         player.PlayerId,
-                        DamageSourceKind.Skill,
+                        DamageSourceKind.Player,
                         new Vector2(player.X, player.Y),
                         new Vector2(cast.LockedDirX, cast.LockedDirY),
                         ProjectileLaunchMath.ResolveHumanoidLaunchHeight(player.PlayerId, 0, player.JumpHeight, player.IsCrouching, false, ActorPresentationScale.Player(player.PlayerId, player.Appearance), player.CrouchRampFactor),
@@ -727,7 +727,7 @@ public sealed partial class SkillSystem
     private static SkillBlockers ResolveSkillBlockers(
         PlayerState player,
         SkillDefinition skill,
-        CombatCore.Skills.SkillRuntimeState state,
+        BrileTec.Simulation.Skills.SkillRuntimeState state,
         float cost,
         int tick,
         bool continuation)
@@ -1383,7 +1383,7 @@ public sealed partial class SkillSystem
 
     private readonly record struct PreparedSkillCast(
         SkillDefinition Skill,
-        CombatCore.Skills.SkillRuntimeState State,
+        BrileTec.Simulation.Skills.SkillRuntimeState State,
         ResolvedSkillCastTuning Tuning,
         ResolvedSkillCastTuning ContinuationTuning,
         float Cost,

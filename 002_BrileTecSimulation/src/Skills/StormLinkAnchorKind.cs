@@ -1,11 +1,5 @@
 using System.Numerics;
-using BrileTec.Shared.Models;
-using BrileTec.Shared.Talents;
-using BrileTec.Shared.Spells;
 using BrileTec.Simulation.Combat;
-using BrileTec.Simulation.Encounters;
-using BrileTec.Simulation.Enemies;
-using BrileTec.Simulation.Faction;
 
 namespace BrileTec.Simulation.Skills;
 

@@ -6,25 +6,13 @@ using System.Linq;
 using System.Numerics;
 using System.Text.Json;
 using System.Security.Cryptography;
-using BrileTec.Shared.Authentication;
-using BrileTec.Shared.Chat;
-using BrileTec.Shared.Indicators;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
-using BrileTec.Simulation.Combat.Devices;
-using BrileTec.Simulation.Combat.Events;
-using BrileTec.Simulation.Environment;
 using BrileTec.Simulation.World;
 using BrileTec.Simulation.Movement;
-using Packet = BrileTec.Shared.Networking.Packet;
 using Networking = BrileTec.Shared.Networking;
-using BrileTec.Shared.Definitions;
-using Weapon = BrileTec.Shared.Definitions.Weapon;
 using BrileTec.Shared.Items;
 using BrileTec.Shared.Identity;
-using BrileTec.Shared.Party;
-using BrileTec.Shared.Skills;
-using BrileTec.Simulation.Inventory;
 
 namespace BrileTec.Simulation.Snapshot;
 

@@ -102,12 +102,12 @@ public static partial class WorldStateSnapshotSerializer
 
     public static WorldStateSnapshot FromBytes(
         ReadOnlySpan<byte> data,
-        out ObjectPlanReceipt receipt) =>
+        out ObjectPlanReceipt? receipt) =>
         FromBytes(data, out receipt, out _);
 
     public static WorldStateSnapshot FromBytes(
         ReadOnlySpan<byte> data,
-        out ObjectPlanReceipt receipt,
-        out ObjectPlanStateReference stateReference) =>
+        out ObjectPlanReceipt? receipt,
+        out ObjectPlanStateReference? stateReference) =>
         FromBytes(data, out receipt, out stateReference, out _);
 }

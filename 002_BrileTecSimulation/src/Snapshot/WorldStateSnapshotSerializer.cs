@@ -400,7 +400,7 @@ public static partial class WorldStateSnapshotSerializer
     /// </summary>
     public static byte[] ToBytes(WorldStateSnapshot snapshot)
     {
-        return SerializeCore(snapshot, pooled: false, out _, ObjectPlanTransportMode.LegacyWhole, null);
+        return SerializeCore(snapshot, usePool: false, out _, ObjectPlanTransportMode.LegacyWhole, null);
     }
 
     public static byte[] ToBytes(
@@ -410,7 +410,7 @@ public static partial class WorldStateSnapshotSerializer
         ObjectPlanStateReference? stateReference = null,
         ObjectPlanReceipt? layoutReceipt = null)
     {
-        return SerializeCore(snapshot, pooled: false, out _, mode, receipt, stateReference, layoutReceipt);
+        return SerializeCore(snapshot, usePool: false, out _, mode, receipt, stateReference, layoutReceipt);
     }
 
     /// <summary>
@@ -418,7 +418,7 @@ public static partial class WorldStateSnapshotSerializer
     /// </summary>
     public static byte[] ToPooledBytes(WorldStateSnapshot snapshot, out int length)
     {
-        return SerializeCore(snapshot, pooled: true, out length, ObjectPlanTransportMode.LegacyWhole, null);
+        return SerializeCore(snapshot, usePool: true, out length, ObjectPlanTransportMode.LegacyWhole, null);
     }
 
     public static byte[] ToPooledBytes(
@@ -429,6 +429,6 @@ public static partial class WorldStateSnapshotSerializer
         ObjectPlanStateReference? stateReference = null,
         ObjectPlanReceipt? layoutReceipt = null)
     {
-        return SerializeCore(snapshot, pooled: true, out length, mode, receipt, stateReference, layoutReceipt);
+        return SerializeCore(snapshot, usePool: true, out length, mode, receipt, stateReference, layoutReceipt);
     }
 }

@@ -1,6 +1,5 @@
 using CombatCore.Attacks;
 using CombatCore.Status;
-using CombatCore.Stats;
 using BrileTec.Shared.UI;
 using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Components;

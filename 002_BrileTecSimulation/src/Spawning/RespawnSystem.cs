@@ -156,7 +156,7 @@ namespace BrileTec.Simulation.Spawning
             player.LastBowFrame = null;
             player.StrengthStunImmuneUntilTick = 0;
             // Rebuilt at full MaxHealth.
-            player.Vitals = new CombatCore.Stats.VitalsComponent(
+            player.Vitals = new BrileTec.Simulation.Combat.VitalsComponent(
                 player.Vitals.MaxHealth, player.Vitals.MaxHealth);
             if (_context.LastCartScene?.OwnsPlayer(player.PlayerId) == true)
             {
@@ -167,7 +167,7 @@ namespace BrileTec.Simulation.Spawning
                 player.Resources = resources;
             }
             DeviceChargePolicy.Refill(player);
-            player.StatusEffects = CombatCore.Status.StatusEffectComponent.Create();
+            player.StatusEffects = BrileTec.Simulation.Combat.StatusEffectComponent.Create();
             player.StatusTiers = default;
             player.AttackPhase = BrileTec.Simulation.Combat.AttackStateComponent.Default;
             player.WeaponSwapReadyTick = 0;

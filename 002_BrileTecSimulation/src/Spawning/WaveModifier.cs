@@ -1,8 +1,5 @@
 using System.Security.Cryptography;
-using BrileTec.Shared.Abstractions;
-using BrileTec.Shared.Deterministic;
 using BrileTec.Simulation.Core;
-using BrileTec.Simulation.Data;
 
 namespace BrileTec.Simulation.Spawning;
 

@@ -1,11 +1,9 @@
 using System.Runtime.CompilerServices;
 using BrileTec.Shared.AI;
-using BrileTec.Shared.Core;
 using BrileTec.Shared.Events;
 using BrileTec.Shared.Items;
 using BrileTec.Shared.Networking;
 using BrileTec.Shared.UI;
-using BrileTec.Shared.Protocol;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Core;

@@ -405,7 +405,7 @@ public sealed class CompanionSpawnSystem
         NavigationGrid? navGrid = context.GetGridForArena(anchor.ArenaIndex) ?? context.GetGridForPosition(anchor.X, anchor.Y);
         // Seeded from tick, arena, player and ordinal, so the same inputs give the same positions
         // on every replay.
-        CombatCore.Determinism.DeterministicRandomStream rng = context.AuthoritativeRng.CreateScopedStream(
+        BrileTec.Simulation.Core.DeterministicRandomStream rng = context.AuthoritativeRng.CreateScopedStream(
             unchecked((uint)0x524F414D) /* "ROAM" */,
             context.CurrentTick,
             anchor.ArenaIndex,

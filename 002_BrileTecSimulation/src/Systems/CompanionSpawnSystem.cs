@@ -1,11 +1,9 @@
 using CombatCore.Attacks;
 using CombatCore.Determinism;
-using CombatCore.Stats;
 using BrileTec.Shared.GameData;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Logging;
-using BrileTec.Simulation.Maps;
 using BrileTec.Simulation.World;
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,4 @@
 using CombatCore;
-using BrileTec.Shared.Game;
-using BrileTec.Shared.Net;
-using BrileTec.Shared.Net.Messages;
-using BrileTec.Shared.Persistence;
 using BrileTec.Simulation;
 using BrileTec.Simulation.Systems;
 using Stride.Core.Mathematics;

@@ -9,7 +9,6 @@ using BrileTec.Simulation.Spawning;
 using BrileTec.Simulation.World;
 using BrileTec.Shared.AI;
 using BrileTec.Shared.GameData;
-using BrileTec.Shared.Packets;
 using BrileTec.Shared.Physics;
 using Stride.Core.Mathematics;
 

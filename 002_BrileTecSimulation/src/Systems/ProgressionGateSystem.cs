@@ -10,7 +10,6 @@ using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Logging;
 using BrileTec.Simulation.Spawning;
 using BrileTec.Simulation.World;
-using CombatCore.Stats;
 using CombatCore.Status;
 using Stride.Core.Mathematics;
 

@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-using CombatCore.Stats;
+using BrileTec.Simulation.Combat;
 
 namespace BrileTec.Simulation.Systems
 {

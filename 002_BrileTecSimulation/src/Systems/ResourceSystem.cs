@@ -9,7 +9,7 @@ using BrileTec.Shared.Events;
 using BrileTec.Shared.Networking;
 using BrileTec.Shared.UI;
 using BrileTec.Simulation.Components;
-using CombatStats = CombatCore.Stats;
+using CombatStats = BrileTec.Simulation.Combat;
 
 namespace BrileTec.Simulation.Systems;
 

@@ -1,4 +1,3 @@
-using BrileTec.Simulation.Input.Commands;
 using BrileTec.Simulation.Quests;
 using BrileTec.Simulation.Scenario;
 using BrileTec.Simulation.Territory;

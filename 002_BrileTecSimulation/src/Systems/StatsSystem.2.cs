@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CombatCore.Animation;
-using CombatCore.Stats;
 using BrileTec.Shared.GameData;
 using BrileTec.Shared.Items;
 using BrileTec.Simulation.Combat;

@@ -1,4 +1,3 @@
-using CombatCore.Stats;
 using CombatCore.Animation;
 using System.Collections.Generic;
 using System;

@@ -18,7 +18,6 @@ using BrileTec.Shared.GameData.Scenario;
 using BrileTec.Shared.Networking;
 using BrileTec.Shared.Testing;
 using CombatCore.Damage;
-using CombatCore.Stats;
 namespace BrileTec.Simulation.Testing;
 public sealed class PlayerWorkloadFixture : IDisposable
 {
@@ -148,7 +147,7 @@ public sealed class PlayerWorkloadFixture : IDisposable
             tower.Config = new TowerComponent { AttackCooldownTicks = 60, TeamId = player.TeamId };
             // The second vitals argument is half of MaxHealth. The repair check needs tower health
             // to rise above the InitialTargetHealth captured below.
-            tower.IsSpawned = true; tower.Vitals = new CombatCore.Stats.VitalsComponent(piece.MaxHealth, piece.MaxHealth * .5f);
+            tower.IsSpawned = true; tower.Vitals = new BrileTec.Simulation.Combat.VitalsComponent(piece.MaxHealth, piece.MaxHealth * .5f);
             tower.LastDamageTick = -1;
             // Exactly the piece's materials are granted. The repair check needs the total
             // inventory quantity to fall below its starting value.

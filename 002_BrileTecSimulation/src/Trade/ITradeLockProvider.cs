@@ -1,6 +1,5 @@
 using BrileTec.Shared.GameData;
 using BrileTec.Simulation.Economy;
-using BrileTec.Simulation.Input.Commands;
 using BrileTec.Simulation.Progression;
 using BrileTec.Simulation.Quests;
 using BrileTec.Simulation.Scenario;

@@ -1210,7 +1210,7 @@ public partial class ArenaGenerator
             multiArena.AllSpawnPoints.AddRange(arena.SpawnPoints);
 
             // Create this arena's teleport pads.
-            var pads = MultiArenaLayout.CreateTeleportPads(center, worldArenaSize, i, 6f);
+            var pads = MultiArenaLayout.CreateTeleportPads(center, worldArenaSize, i);
             multiArena.TeleportPads.AddRange(pads);
 
             // Clear walls, cover props, and pillars near all teleport pads so teleportation is clear

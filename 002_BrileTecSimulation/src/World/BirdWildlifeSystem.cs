@@ -1,5 +1,5 @@
 using System.Numerics;
-using CombatCore.Stats;
+using BrileTec.Simulation.Combat;
 using BrileTec.Shared.Contracts.Snapshot;
 using BrileTec.Shared.Procedural;
 using BrileTec.Simulation.Core;

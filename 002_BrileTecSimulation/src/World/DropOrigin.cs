@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using CombatCore;
-using CombatCore.Entities;
 using BrileTec.Shared.GameData;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;

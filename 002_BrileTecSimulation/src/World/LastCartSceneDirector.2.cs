@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CombatCore.Attacks;
 using CombatCore.Determinism;
-using CombatCore.Formulas;
-using CombatCore.Stats;
 using CombatCore.Status;
 using BrileTec.Shared.Data;
 using BrileTec.Shared.Events;

@@ -1,6 +1,5 @@
 using System.Numerics;
 using CombatCore.Attacks;
-using CombatCore.Stats;
 using CombatCore.Status;
 using BrileTec.Shared.Events;
 using BrileTec.Shared.Navigation;

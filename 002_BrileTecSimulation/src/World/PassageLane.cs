@@ -1,8 +1,4 @@
 using System.Numerics;
-using BrileTec.Shared.Debug;
-using BrileTec.Simulation.Geography;
-using BrileTec.Simulation.Identity;
-using ProceduralGridOptions = BrileTec.Simulation.Exploration.ProceduralGridOptions;
 
 namespace BrileTec.Simulation.World;
 

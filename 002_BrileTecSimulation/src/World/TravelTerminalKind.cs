@@ -1,6 +1,4 @@
 using System.Numerics;
-using BrileTec.Simulation.Geography;
-using BrileTec.Simulation.Identity;
 
 namespace BrileTec.Simulation.World;
 

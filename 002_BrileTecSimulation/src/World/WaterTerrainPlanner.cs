@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Stride.Core.Mathematics;
-using WaterZone = BrileTec.Shared.Bundles.WaterZone;
 
 namespace BrileTec.Simulation.World;
 
@@ -39,7 +38,7 @@ public static partial class WaterTerrainPlanner
             }
         }
 
-        return lakes ?? EmptyZones;
+        return lakes ?? (IReadOnlyList<WaterZone>)EmptyZones;
     }
 
     public static bool TryResolveForestLake(MultiArenaLayout? multiArena, out WaterZone zone) =>

@@ -120,6 +120,25 @@ public static class WorldPassageCatalog
     }
 
     /// <summary>
+    /// Returns the passage out of this arena whose point lies nearest to (x, z) within radius, or
+    /// null. With the default radius of 7.5 a point must be within 56.25 squared units.
+    /// </summary>
+    public static WorldPassage? At(MultiArenaLayout world, int arena, float x, float z, float radius = 7.5f)
+    {
+        // The unsigned cast rejects negative arenas as well as those at 9 or above, before
+        // ArenaCenters is indexed.
+        if ((uint)arena >= 9u) return null;
+        WorldPassage? found = null; float best = radius * radius;
+        foreach (var passage in All) if (passage.Source == arena)
+        {
+            var p = passage.SeamPoint(world.ArenaCenters[arena]); float dx = x - p.X, dz = z - p.Z, d = dx * dx + dz * dz;
+            // Using <= lets a later passage at exactly the same distance replace the earlier one.
+            if (d <= best) { found = passage; best = d; }
+        }
+        return found;
+    }
+
+    /// <summary>
     /// Arena 2 is always closed, whatever the special region catalog says.
     /// </summary>
     public static bool IsClosedRegion(int arena) => arena == 2 || SpecialRegionCatalog.IsSpecialRegion(arena);

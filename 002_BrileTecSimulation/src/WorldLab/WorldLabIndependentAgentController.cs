@@ -1,10 +1,6 @@
-using BrileTec.Shared.WorldLab;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Diagnostics;
 using BrileTec.Simulation.Economy;
-using BrileTec.Simulation.Faction;
-using BrileTec.Simulation.Identity;
-using BrileTec.Simulation.Security;
 
 namespace BrileTec.Simulation.WorldLab;
 

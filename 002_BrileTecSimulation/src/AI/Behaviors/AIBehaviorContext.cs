@@ -1533,7 +1533,7 @@ namespace BrileTec.Simulation.AI.Behaviors
                 if (!DiplomacyResolver.CanAgentDamagePlayer(Simulation, agent, player)) continue;
 
                 // Slam queues its damage directly with a heavy impact profile.
-                DamageSystem.QueueDamage(entityId, agent.EntityId, damage, slamType, DamageSourceKind.CreatureAi, false, CombatCore.Damage.DamageImpactProfile.Heavy);
+                DamageSystem.QueueDamage(entityId, agent.EntityId, damage, slamType, DamageSourceKind.Creature, false, CombatCore.Damage.DamageImpactProfile.Heavy);
 
                 Vector3 awayDir = new Vector3(player.X - agent.X, 0, player.Y - agent.Z);
                 KnockbackUtility.ApplyToEntity(

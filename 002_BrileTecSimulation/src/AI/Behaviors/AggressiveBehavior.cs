@@ -675,7 +675,7 @@ public sealed class AggressiveBehavior : IAIBehavior
             agent.EntityId,
             agent.Agent.AttackDamage,
             context.ResolveDamageType(agent),
-            DamageSourceKind.AiMelee,
+            DamageSourceKind.Creature,
             applyKnockback: true,
             AIMeleeAnimationResolver.ResolveImpactProfile(phase.ActiveAttackPreset));
 

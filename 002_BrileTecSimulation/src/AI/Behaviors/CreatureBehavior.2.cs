@@ -321,7 +321,7 @@ public sealed class CreatureBehavior : IAIBehavior
             int legIndex = _patrolLegCounter.TryGetValue(agent.EntityId, out int leg) ? leg : 0;
             // This seed constant differs from the one used for waypoint picking, so the pause and
             // the waypoint draws come from separate streams even for the same leg.
-            CombatCore.Determinism.DeterministicRandomStream rng = context.Simulation.AuthoritativeRng.CreateScopedStream(
+            BrileTec.Simulation.Core.DeterministicRandomStream rng = context.Simulation.AuthoritativeRng.CreateScopedStream(
                 1587150850u,
                 currentTick,
                 agent.ArenaIndex,
@@ -363,7 +363,7 @@ public sealed class CreatureBehavior : IAIBehavior
             return agent.AuthoredPatrol[index];
         }
 
-        CombatCore.Determinism.DeterministicRandomStream rng = context.Simulation.AuthoritativeRng.CreateScopedStream(
+        BrileTec.Simulation.Core.DeterministicRandomStream rng = context.Simulation.AuthoritativeRng.CreateScopedStream(
             1587150849u,
             currentTick,
             agent.ArenaIndex,

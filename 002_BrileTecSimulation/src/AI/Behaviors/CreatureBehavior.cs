@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using CombatCore.Determinism;
+using BrileTec.Simulation.Core;
 using CombatCore.Status;
 using BrileTec.Shared.AI;
 using BrileTec.Shared.Combat;
@@ -716,7 +717,7 @@ public sealed class CreatureBehavior : IAIBehavior
             agent.EntityId,
             agent.Agent.AttackDamage,
             context.ResolveDamageType(agent),
-            DamageSourceKind.Enemy,
+            DamageSourceKind.Creature,
             true,
             impactProfile: AIMeleeAnimationResolver.ResolveImpactProfile(state.ActiveAttackPreset));
 

@@ -6,7 +6,6 @@ using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Logging;
 using CombatCore.Animation;
-using CombatCore.Stats;
 using BrileTec.Simulation.World;
 
 namespace BrileTec.Simulation.Core.Stores;

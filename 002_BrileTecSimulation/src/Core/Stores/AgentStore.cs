@@ -1,9 +1,7 @@
 using CombatCore.Animation;
-using CombatCore.Stats;
 using System.Numerics;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
-using BrileTec.Simulation.ECS;
 using BrileTec.Simulation.Input;
 using BrileTec.Simulation.Logging;
 using BrileTec.Simulation.World;

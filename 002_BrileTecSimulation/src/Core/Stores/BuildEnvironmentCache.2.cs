@@ -12,7 +12,6 @@ using BrileTec.Simulation.Logging;
 using BrileTec.Simulation.World;
 using Stride.Core.Mathematics;
 using CombatCore.Animation;
-using CombatCore.Stats;
 using Vector2 = System.Numerics.Vector2;
 using Vector3 = System.Numerics.Vector3;
 

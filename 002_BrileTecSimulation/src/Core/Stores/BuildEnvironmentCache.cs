@@ -501,7 +501,7 @@ internal sealed class BuildEnvironmentCache
             GridX = desired.GridX,
             GridZ = desired.GridZ,
             ArenaIndex = desired.ArenaIndex,
-            Vitals = CombatCore.Stats.VitalsComponent.Create(Math.Max(1f, piece.MaxHealth)),
+            Vitals = BrileTec.Simulation.Combat.VitalsComponent.Create(Math.Max(1f, piece.MaxHealth)),
         };
         // The broadphase radius is never smaller than the gate's own radius.
         gate.BroadphaseRadius = MathF.Max(

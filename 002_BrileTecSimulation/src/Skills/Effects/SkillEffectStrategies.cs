@@ -1,8 +1,6 @@
 using System;
 using System.Numerics;
 using CombatCore.Animation;
-using CombatCore.CrowdControl;
-using CombatCore.Spatial;
 using CombatCore.Status;
 using BrileTec.Shared.GameData;
 using BrileTec.Shared.Networking;
