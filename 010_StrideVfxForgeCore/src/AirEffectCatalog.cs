@@ -20,7 +20,7 @@ public static class AirEffectCatalog
         Id = heat ? HeatId : PressureId,
         Category = "environment",
         DurationSeconds = heat ? 2f : 0.55f,
-        Budget = new VfxBudgetSpec(16, 0, 1, 48f, NearOnly: true),
+        Budget = new VfxBudgetSpec(16, 0, 1, 48f, RespectVisibility: true),
         Parameters =
         [
             new VfxParameterDefinition { Name = "radius", DefaultValue = VfxParameterValue.Float(heat ? 0.9f : 3f), Min = .25f, Max = 12f },
@@ -38,7 +38,7 @@ public static class AirEffectCatalog
                 Fullscreen = new FullscreenLayerSpec
                 {
                     RequiresDepth = true,
-                    DistortionKind = heat ? VfxDistortionKind.Heat : VfxDistortionKind.Refraction,
+                    DistortionKind = heat ? VfxDistortionKind.Heat : VfxDistortionKind.Pressure,
                     DistortionStrength = heat ? .0018f : .006f,
                     DistortionBlur = heat ? .08f : .35f,
                     FallbackOpacityScale = 0f,

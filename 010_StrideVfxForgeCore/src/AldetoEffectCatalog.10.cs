@@ -10,8 +10,7 @@ public static partial class AldetoEffectCatalog {
     /// control is attached.
     /// </summary>
     private static VfxEffectSpec SkillAuraLoop() {
-        VfxEffectSpec effect = new();
-        effect.Id = "aldeto.skill.aura-loop";
+        VfxEffectSpec effect = new() { Id = "aldeto.skill.aura-loop" };
         effect.Category = "skill.aura";
         // The 600 s duration gives a toggled aura an effectively open-ended life; the sigil and
         // light timelines run to 599 s so they finish just inside it.
@@ -40,7 +39,7 @@ public static partial class AldetoEffectCatalog {
         // Glowing rune floor sigil — the ritual anchor of the cast.
         effect.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
                 "aloop.sigil",
-                VfxMeshKind.PlaneXz,
+                VfxMeshKind.Plane,
                 new VfxTimeline(0.05f, 599f, 0.5f, 0.6f),
                 new VfxColor(1f, 0.94f, 0.6f, 0.7f),
                 new VfxColor(0.6f, 0.45f, 0.12f, 0.12f),
@@ -57,10 +56,10 @@ public static partial class AldetoEffectCatalog {
                     ("runeAmount", 12f),
                     ("noiseAmount", 0.22f)),
                 new VfxVec3(0f, 0.05f, 0f),
-                localScale: new VfxVec3(0.9f, 0.04f, 0.9f),
+                scale: new VfxVec3(0.9f, 0.04f, 0.9f),
                 quality: VfxQualityTier.Performance,
                 fadeStyle: VfxMeshFadeStyle.Alpha,
-                looping: true) with {
+                groundConform: true) with {
                 ThemeSlot = VfxThemeSlot.Primary
             },
             VfxCatalogBuilders.Control("intensity", VfxControlTarget.ScaleXz, 0.7f, 0.6f, 1.6f)));

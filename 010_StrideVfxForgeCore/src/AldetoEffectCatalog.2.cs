@@ -270,7 +270,7 @@ public static partial class AldetoEffectCatalog
         {
             VfxCatalogBuilders.MeshLayer("hit.contact", VfxMeshKind.ConePatch, new VfxTimeline(0, 0.18f, 0.012f, 0.12f),
                 new VfxColor(1f, 0.95f, 0.72f, 0.95f), VfxColor.Transparent, VfxBlendMode.AlphaPremultiplied,
-                size: new VfxVec3(0.34f, 0.34f, 0.34f)) with
+                scale: new VfxVec3(0.34f, 0.34f, 0.34f)) with
             { Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Core },
             VfxCatalogBuilders.ParticleLayer("hit.sparks", ParticleEmitterPresets.Spark("hit.sparks", 20) with
             {

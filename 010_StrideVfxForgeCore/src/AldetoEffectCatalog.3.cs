@@ -61,7 +61,7 @@ public static partial class AldetoEffectCatalog
         {
             VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
                 "slam.warning",
-                VfxMeshKind.GroundDecal,
+                VfxMeshKind.Disc,
                 new VfxTimeline(0.0f, 0.32f, 0.04f, 0.12f),
                 new VfxColor(0.45f, 0.12f, 0.025f, 0.28f),
                 VfxColor.Transparent,
@@ -75,7 +75,7 @@ public static partial class AldetoEffectCatalog
             }, VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.5f, 8.0f)),
             VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
                 "slam.contact",
-                VfxMeshKind.GroundDecal,
+                VfxMeshKind.Disc,
                 new VfxTimeline(0.30f, 0.44f, 0.015f, 0.28f),
                 new VfxColor(1.0f, 0.68f, 0.24f, 0.72f),
                 VfxColor.Transparent,
@@ -130,7 +130,7 @@ public static partial class AldetoEffectCatalog
                 VfxCatalogBuilders.Control("radius", VfxControlTarget.ParticleVelocity | VfxControlTarget.ParticleJitter, 0.8f, 0.5f, 5f)),
             VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
                 "slam.scorch",
-                VfxMeshKind.GroundDecal,
+                VfxMeshKind.Disc,
                 new VfxTimeline(0.40f, 1.30f, 0.10f, 0.60f),
                 new VfxColor(0.12f, 0.08f, 0.05f, 0.24f),
                 new VfxColor(0.4f, 0.2f, 0.08f, 0.08f),

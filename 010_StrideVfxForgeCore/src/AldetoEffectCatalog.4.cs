@@ -75,11 +75,11 @@ public static partial class AldetoEffectCatalog
                 "nova.flash", VfxMeshKind.Sphere,
                 new VfxTimeline(0f, 0.32f, 0.012f, 0.18f),
                 new VfxColor(1f, 0.95f, 0.8f, 0.92f), VfxColor.Transparent, VfxBlendMode.Additive,
-                localOffset: new VfxVec3(0f, 0.4f, 0f),
-                baseRadiusScale: new VfxVec3(0.6f, 0.6f, 0.6f),
-                maxOrderTier: VfxQualityTier.Performance,
-                expandEase: VfxGrowthEase.EaseOutExpo,
-                expandToTime: 0.035f,
+                position: new VfxVec3(0f, 0.4f, 0f),
+                scale: new VfxVec3(0.6f, 0.6f, 0.6f),
+                quality: VfxQualityTier.Performance,
+                easing: VfxGrowthEase.EaseOutExpo,
+                growthSeconds: 0.035f,
                 fadeStyle: VfxMeshFadeStyle.Scale) with
             {
                 Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Core, ThemeSlot = VfxThemeSlot.Primary,
@@ -88,7 +88,7 @@ public static partial class AldetoEffectCatalog
 
         // Ground footprint with scorch cracks.
         spec.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
-                "nova.footprint", VfxMeshKind.GroundFootprint,
+                "nova.footprint", VfxMeshKind.Disc,
                 new VfxTimeline(0f, 1.7f, 0.06f, 0.9f),
                 new VfxColor(0.16f, 0.10f, 0.06f, 0.26f), new VfxColor(0.42f, 0.22f, 0.10f, 0.08f),
                 VfxBlendMode.AlphaPremultiplied,
@@ -96,11 +96,11 @@ public static partial class AldetoEffectCatalog
                     VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl",
                         ("shape", "scorchBranches")),
                     ("radius", 0.86f), ("edgeWidth", 0.06f), ("crackAmount", 0.85f), ("noiseAmount", 0.30f)),
-                localOffset: new VfxVec3(0f, 0.05f, 0f),
-                baseRadiusScale: new VfxVec3(1f, 0.04f, 1f),
-                maxOrderTier: VfxQualityTier.Performance,
+                position: new VfxVec3(0f, 0.05f, 0f),
+                scale: new VfxVec3(1f, 0.04f, 1f),
+                quality: VfxQualityTier.Performance,
                 fadeStyle: VfxMeshFadeStyle.Alpha,
-                isSecondary: true),
+                groundConform: true),
             VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.3f, 9f)));
 
         // Boundary rim ring on the contact beat.
@@ -108,9 +108,9 @@ public static partial class AldetoEffectCatalog
                 "nova.boundary.rim", VfxMeshKind.Ring,
                 new VfxTimeline(0.02f, 0.7f, 0.025f, 0.46f),
                 new VfxColor(0.90f, 0.76f, 1f, 0.72f), VfxColor.Transparent, VfxBlendMode.Additive,
-                localOffset: new VfxVec3(0f, 0.07f, 0f),
-                baseRadiusScale: new VfxVec3(1f, 0.025f, 1f),
-                maxOrderTier: VfxQualityTier.Performance,
+                position: new VfxVec3(0f, 0.07f, 0f),
+                scale: new VfxVec3(1f, 0.025f, 1f),
+                quality: VfxQualityTier.Performance,
                 fadeStyle: VfxMeshFadeStyle.Scale) with
             {
                 Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Important, ThemeSlot = VfxThemeSlot.Primary,
@@ -137,7 +137,7 @@ public static partial class AldetoEffectCatalog
                     },
                     SizeCurve = new List<VfxFloatKey> { new(0f, 0.8f), new(0.25f, 1f), new(1f, 0.3f) },
                 },
-                priority: VfxLayerPriority.Core, maxOrderTier: VfxQualityTier.Performance) with
+                priority: VfxLayerPriority.Core, quality: VfxQualityTier.Performance) with
             {
                 Beat = VfxBeatKind.Contact, ThemeSlot = VfxThemeSlot.Primary,
             },
@@ -162,7 +162,7 @@ public static partial class AldetoEffectCatalog
                     },
                     SizeCurve = new List<VfxFloatKey> { new(0f, 0.6f), new(0.4f, 1f), new(1f, 1.25f) },
                 },
-                priority: VfxLayerPriority.Important, maxOrderTier: VfxQualityTier.Performance) with
+                priority: VfxLayerPriority.Important, quality: VfxQualityTier.Performance) with
             {
                 Beat = VfxBeatKind.EnvironmentResponse,
             },
@@ -187,10 +187,10 @@ public static partial class AldetoEffectCatalog
                 "nova.dome", VfxMeshKind.Sphere,
                 new VfxTimeline(0.02f, 0.62f, 0.04f, 0.44f),
                 new VfxColor(0.80f, 0.60f, 1.00f, 0.30f), VfxColor.Transparent, VfxBlendMode.Additive,
-                localOffset: new VfxVec3(0f, 0.10f, 0f),
-                baseRadiusScale: new VfxVec3(0.8f, 0.45f, 0.8f),
-                maxOrderTier: VfxQualityTier.Performance,
-                expandEase: VfxGrowthEase.EaseOutCubic,
+                position: new VfxVec3(0f, 0.10f, 0f),
+                scale: new VfxVec3(0.8f, 0.45f, 0.8f),
+                quality: VfxQualityTier.Performance,
+                easing: VfxGrowthEase.EaseOutCubic,
                 fadeStyle: VfxMeshFadeStyle.Scale) with
             {
                 Beat = VfxBeatKind.Contact, ThemeSlot = VfxThemeSlot.Primary,
@@ -214,7 +214,7 @@ public static partial class AldetoEffectCatalog
                         new(1f, new VfxColor(0.50f, 0.20f, 0.7f, 0f)),
                     },
                 },
-                priority: VfxLayerPriority.Important, maxOrderTier: VfxQualityTier.Performance) with
+                priority: VfxLayerPriority.Important, quality: VfxQualityTier.Performance) with
             {
                 Beat = VfxBeatKind.DirectionalBurst, ThemeSlot = VfxThemeSlot.Primary, MinLevel = 2,
             },
@@ -229,7 +229,7 @@ public static partial class AldetoEffectCatalog
                     LifetimeMinSeconds = 0.35f, LifetimeMaxSeconds = 0.7f,
                     SpawnOffset = new VfxVec3(0f, 0.12f, 0f), EmitRadius = 0.6f, GravityY = -2.0f,
                 },
-                priority: VfxLayerPriority.Accent, maxOrderTier: VfxQualityTier.Performance) with
+                priority: VfxLayerPriority.Accent, quality: VfxQualityTier.Performance) with
             {
                 Beat = VfxBeatKind.DirectionalBurst, ThemeSlot = VfxThemeSlot.Secondary, MinLevel = 3,
             },
@@ -253,7 +253,7 @@ public static partial class AldetoEffectCatalog
                         new(1f, VfxColor.Transparent),
                     },
                 },
-                priority: VfxLayerPriority.Accent, maxOrderTier: VfxQualityTier.Balanced) with
+                priority: VfxLayerPriority.Accent, quality: VfxQualityTier.Balanced) with
             {
                 Beat = VfxBeatKind.Residue, MinLevel = 3,
             },
@@ -261,7 +261,7 @@ public static partial class AldetoEffectCatalog
 
         // Lingering scorch ground field, linear growth, alpha fade, level 4+ only.
         spec.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
-                "nova.scorch.linger", VfxMeshKind.GroundFootprint,
+                "nova.scorch.linger", VfxMeshKind.Disc,
                 new VfxTimeline(0.45f, 1.3f, 0.15f, 0.6f),
                 new VfxColor(0.10f, 0.06f, 0.04f, 0.22f), new VfxColor(0.35f, 0.16f, 0.07f, 0.08f),
                 VfxBlendMode.AlphaPremultiplied,
@@ -269,12 +269,12 @@ public static partial class AldetoEffectCatalog
                     VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl",
                         ("shape", "scorchBranches")),
                     ("radius", 0.82f), ("edgeWidth", 0.05f), ("crackAmount", 1.0f), ("noiseAmount", 0.35f)),
-                localOffset: new VfxVec3(0f, 0.04f, 0f),
-                baseRadiusScale: new VfxVec3(0.9f, 0.03f, 0.9f),
-                maxOrderTier: VfxQualityTier.Performance,
-                expandEase: VfxGrowthEase.Linear,
+                position: new VfxVec3(0f, 0.04f, 0f),
+                scale: new VfxVec3(0.9f, 0.03f, 0.9f),
+                quality: VfxQualityTier.Performance,
+                easing: VfxGrowthEase.Linear,
                 fadeStyle: VfxMeshFadeStyle.Alpha,
-                isSecondary: true) with
+                groundConform: true) with
             {
                 Beat = VfxBeatKind.Residue, MinLevel = 4,
             },
@@ -363,7 +363,7 @@ public static partial class AldetoEffectCatalog
                     },
                     SizeCurve = new List<VfxFloatKey> { new(0f, 0.6f), new(0.8f, 1f), new(1f, 1.5f) },
                 },
-                priority: VfxLayerPriority.Core, maxOrderTier: VfxQualityTier.Performance) with
+                priority: VfxLayerPriority.Core, quality: VfxQualityTier.Performance) with
             {
                 Beat = VfxBeatKind.Anticipation, ThemeSlot = VfxThemeSlot.Primary,
             },
@@ -390,7 +390,7 @@ public static partial class AldetoEffectCatalog
                         new(1f, VfxColor.Transparent),
                     },
                 },
-                priority: VfxLayerPriority.Important, maxOrderTier: VfxQualityTier.Balanced) with
+                priority: VfxLayerPriority.Important, quality: VfxQualityTier.Balanced) with
             {
                 Beat = VfxBeatKind.Anticipation, ThemeSlot = VfxThemeSlot.Primary,
             },
@@ -398,7 +398,7 @@ public static partial class AldetoEffectCatalog
 
         // Rune sigil (ForgeGroundSigilSdfShader runeCircle) ground footprint, rotating about Y.
         spec.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
-                "charge.sigil", VfxMeshKind.GroundFootprint,
+                "charge.sigil", VfxMeshKind.Disc,
                 new VfxTimeline(0f, 0.68f, 0.22f, 0.1f),
                 new VfxColor(0.55f, 0.40f, 0.92f, 0.62f), new VfxColor(0.88f, 0.78f, 1f, 0.45f),
                 VfxBlendMode.Additive,
@@ -407,13 +407,13 @@ public static partial class AldetoEffectCatalog
                         ("shape", "runeCircle")),
                     ("radius", 0.7f), ("innerRadius", 0.44f), ("edgeWidth", 0.05f),
                     ("runeAmount", BlinkMaxLength), ("noiseAmount", 0.1f), ("crackAmount", 0f), ("pulse", 0.9f)),
-                localOffset: new VfxVec3(0f, 0.05f, 0f),
-                baseRadiusScale: new VfxVec3(0.8f, 0.03f, 0.8f),
-                maxOrderTier: VfxQualityTier.Performance,
-                expandEase: VfxGrowthEase.EaseOutCubic,
-                expandToTime: 0.25f,
+                position: new VfxVec3(0f, 0.05f, 0f),
+                scale: new VfxVec3(0.8f, 0.03f, 0.8f),
+                quality: VfxQualityTier.Performance,
+                easing: VfxGrowthEase.EaseOutCubic,
+                growthSeconds: 0.25f,
                 fadeStyle: VfxMeshFadeStyle.Alpha,
-                isSecondary: true) with
+                groundConform: true) with
             {
                 Beat = VfxBeatKind.Anticipation, ThemeSlot = VfxThemeSlot.Primary, AngularVelocityDegrees = new VfxVec3(0, 45, 0),
             },

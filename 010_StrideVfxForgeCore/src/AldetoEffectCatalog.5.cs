@@ -2,6 +2,12 @@ namespace StrideVfxForge.Core;
 
 public static partial class AldetoEffectCatalog
 {
+    /// <summary>
+    /// Shared by the area skills, like the explicit profiles in the other skill recipes: counts at
+    /// 45/70/100/130 percent per tier and distance scaling from BlinkMaxLength (12) out to 45.
+    /// </summary>
+    private static VfxOptimizationProfile SkillOptimization() => new(0.45f, 0.7f, 1f, 1.3f, BlinkMaxLength, 45f, 0.35f);
+
     private static VfxEffectSpec SkillBlast() => new()
     {
         Id = "aldeto.skill.blast",
@@ -30,7 +36,7 @@ public static partial class AldetoEffectCatalog
             VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("blast.crack", VfxMeshKind.Ring, new(0f, 0.14f, 0.006f, 0.075f), new(1.5f, 1.55f, 1.7f, 0.96f), VfxColor.Transparent, VfxBlendMode.Additive, null, new VfxVec3(0f, 0.4f, 0f), null, new VfxVec3(0.52f, 0.52f, 0.52f), VfxQualityTier.Performance, VfxGrowthEase.EaseOutExpo, 0, VfxMeshFadeStyle.Scale, false) with { Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Core, ThemeSlot = VfxThemeSlot.Primary }, new VfxLayerControlSpec[] {
                 VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz, 0.40f, 0.5f, 1.8f)
             }),
-            VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("blast.footprint", VfxMeshKind.SigilDisc, new(0f, 0.62f, 0.03f, 0.38f), new(0.62f, 0.68f, 0.92f, 0.16f), VfxColor.Transparent, VfxBlendMode.Additive, VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "wardArcs")), ("radius", 0.88f), ("edgeWidth", 0.05f), ("crackAmount", 0.35f), ("noiseAmount", 0.22f)), new VfxVec3(0f, 0.05f, 0f), null, new VfxVec3(1f, 0.04f, 1f), VfxQualityTier.Performance, VfxGrowthEase.EaseOutExpo, 0, VfxMeshFadeStyle.Alpha, true), new VfxLayerControlSpec[] {
+            VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("blast.footprint", VfxMeshKind.Disc, new(0f, 0.62f, 0.03f, 0.38f), new(0.62f, 0.68f, 0.92f, 0.16f), VfxColor.Transparent, VfxBlendMode.Additive, VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "wardArcs")), ("radius", 0.88f), ("edgeWidth", 0.05f), ("crackAmount", 0.35f), ("noiseAmount", 0.22f)), new VfxVec3(0f, 0.05f, 0f), null, new VfxVec3(1f, 0.04f, 1f), VfxQualityTier.Performance, VfxGrowthEase.EaseOutExpo, 0, VfxMeshFadeStyle.Alpha, true), new VfxLayerControlSpec[] {
                 VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.3f, 9f)
             }),
             VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("blast.boundary.rim", VfxMeshKind.Ring, new(0f, 0.44f, 0.012f, 0.30f), new(0.88f, 0.92f, 1f, 0.86f), VfxColor.Transparent, VfxBlendMode.Additive, null, new VfxVec3(0f, 0.07f, 0f), null, new VfxVec3(1f, 0.022f, 1f), VfxQualityTier.Performance, VfxGrowthEase.EaseOutExpo, 0, VfxMeshFadeStyle.Scale, false) with { Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Important, ThemeSlot = VfxThemeSlot.Primary }, new VfxLayerControlSpec[] {
@@ -59,7 +65,7 @@ public static partial class AldetoEffectCatalog
             VfxCatalogBuilders.WithControls(VfxCatalogBuilders.ParticleLayer("blast.grit", ParticleEmitterPresets.Spark("blast.grit", 12) with { MotionPattern = ParticleMotionPattern.ShockwaveVector, DelaySeconds = 0.05f, LifetimeMinSeconds = 0.2f, LifetimeMaxSeconds = 0.42f, SpawnOffset = new(0f, 0.1f, 0f), EmitRadius = 0.55f, GravityY = -4.5f }, VfxLayerPriority.Accent, VfxQualityTier.Performance) with { Beat = VfxBeatKind.DirectionalBurst, ThemeSlot = VfxThemeSlot.Secondary, MinLevel = 3 }, new VfxLayerControlSpec[] {
                 VfxCatalogBuilders.Control("radius", VfxControlTarget.ParticleVelocity | VfxControlTarget.ParticleJitter, 0.8f, 0.5f, 6f)
             }),
-            VfxCatalogBuilders.WithControls(VfxCatalogBuilders.FullscreenLayer("blast.distortion", VfxCatalogBuilders.Shader("ForgeExplosiveImpulseShader", "distortion", "Assets/Shaders/ForgeExplosiveImpulseShader.sdsl", ("recipe", "aldeto-nova")), relativeToWorldPosition: true, new VfxTimeline(0f, 0.3f, 0.012f, 0.2f), VfxQualityTier.Quality, VfxMeshKind.Sphere, VfxBlendMode.Additive, 0.05f) with { Beat = VfxBeatKind.Contact, MinLevel = 4 }, new VfxLayerControlSpec[] {
+            VfxCatalogBuilders.WithControls(VfxCatalogBuilders.FullscreenLayer("blast.distortion", VfxCatalogBuilders.Shader("ForgeExplosiveImpulseShader", "distortion", "Assets/Shaders/ForgeExplosiveImpulseShader.sdsl", ("recipe", "aldeto-nova")), requiresDepth: true, new VfxTimeline(0f, 0.3f, 0.012f, 0.2f), VfxQualityTier.Quality, VfxMeshKind.Sphere, VfxBlendMode.Additive, 0.05f) with { Beat = VfxBeatKind.Contact, MinLevel = 4 }, new VfxLayerControlSpec[] {
                 VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 0.40f, 0.5f, 2.2f)
             })
         },

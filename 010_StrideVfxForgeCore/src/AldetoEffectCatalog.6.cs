@@ -85,27 +85,27 @@ public static partial class AldetoEffectCatalog
                         "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl",
                         ("shape", "scorchBranches"), ("palette", "scorch")),
                     ("radius", 0.9f), ("edgeWidth", 0.07f), ("crackAmount", 1.0f), ("noiseAmount", 0.38f)),
-                localOffset: new VfxVec3(0, 0.05f, 0), scale: new VfxVec3(1f, 0.04f, 1f),
-                minLevel: VfxQualityTier.Performance, growthEase: VfxGrowthEase.EaseOutExpo),
+                position: new VfxVec3(0, 0.05f, 0), scale: new VfxVec3(1f, 0.04f, 1f),
+                quality: VfxQualityTier.Performance, easing: VfxGrowthEase.EaseOutExpo),
             new VfxLayerControlSpec
             {
-                ParameterName = "radius", Target = VfxControlTarget.ScaleXz,
-                Weight = 1f, MinValue = 0.3f, MaxValue = 9f
+                ParameterName = "radius", Targets = VfxControlTarget.ScaleXz,
+                Weight = 1f, MinMultiplier = 0.3f, MaxMultiplier = 9f
             }));
 
         // R2 — detonation rim: one thin, assertive ring. Planar, climbing,
         // gone; never a persistent disc.
         e.Layers.Add(VfxCatalogBuilders.WithControls(
             VfxCatalogBuilders.MeshLayer(
-                "inferno.boundary.rim", VfxMeshKind.Torus, new VfxTimeline(0f, 1.05f, 0.04f, 0.7f),
+                "inferno.boundary.rim", VfxMeshKind.Ring, new VfxTimeline(0f, 1.05f, 0.04f, 0.7f),
                 new VfxColor(1f, 0.66f, 0.26f, 0.78f), VfxColor.Transparent, VfxBlendMode.Additive,
-                null, localOffset: new VfxVec3(0, 0.07f, 0), scale: new VfxVec3(1f, 0.028f, 1f),
-                minLevel: VfxQualityTier.Performance, growthEase: VfxGrowthEase.EaseOutCubic) with
+                null, position: new VfxVec3(0, 0.07f, 0), scale: new VfxVec3(1f, 0.028f, 1f),
+                quality: VfxQualityTier.Performance, easing: VfxGrowthEase.EaseOutCubic) with
             { Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Important, ThemeSlot = VfxThemeSlot.Primary },
             new VfxLayerControlSpec
             {
-                ParameterName = "radius", Target = VfxControlTarget.ScaleXz,
-                Weight = 1f, MinValue = 0.3f, MaxValue = 9f
+                ParameterName = "radius", Targets = VfxControlTarget.ScaleXz,
+                Weight = 1f, MinMultiplier = 0.3f, MaxMultiplier = 9f
             }));
 
         // R3 — fire column: bottom-anchored capsule (explicit size stock, no
@@ -114,12 +114,12 @@ public static partial class AldetoEffectCatalog
             VfxCatalogBuilders.MeshLayer(
                 "inferno.column", VfxMeshKind.Capsule, new VfxTimeline(0f, 0.95f, 0.02f, 0.62f),
                 new VfxColor(1.3f, 0.78f, 0.26f, 0.88f), new VfxColor(0.62f, 0.12f, 0.02f, 0.10f),
-                VfxBlendMode.Additive, null, localOffset: new VfxVec3(0, 1.6f, 0),
-                scale: new VfxVec3(1.15f, 3.2f, 1.15f), minLevel: VfxQualityTier.Performance,
-                growthEase: VfxGrowthEase.EaseOutExpo, fadeAfter: 0.16f) with
+                VfxBlendMode.Additive, null, position: new VfxVec3(0, 1.6f, 0),
+                scale: new VfxVec3(1.15f, 3.2f, 1.15f), quality: VfxQualityTier.Performance,
+                easing: VfxGrowthEase.EaseOutExpo, growthSeconds: 0.16f) with
             { Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Core, ThemeSlot = VfxThemeSlot.Primary },
-            new VfxLayerControlSpec { ParameterName = "radius", Target = VfxControlTarget.ScaleXz, Weight = 0.34f, MinValue = 0.5f, MaxValue = 2.6f },
-            new VfxLayerControlSpec { ParameterName = "power", Target = VfxControlTarget.ScaleY, Weight = 0.3f, MinValue = 0.7f, MaxValue = 1.6f }));
+            new VfxLayerControlSpec { ParameterName = "radius", Targets = VfxControlTarget.ScaleXz, Weight = 0.34f, MinMultiplier = 0.5f, MaxMultiplier = 2.6f },
+            new VfxLayerControlSpec { ParameterName = "power", Targets = VfxControlTarget.ScaleY, Weight = 0.3f, MinMultiplier = 0.7f, MaxMultiplier = 1.6f }));
 
         // R4/R5 — sweep + collapse over a seeded spread: the flame tongues that
         // storm the burst (trajectory frames condensing to peaks) and the ember
@@ -150,12 +150,12 @@ public static partial class AldetoEffectCatalog
                 SizeCurve = { new VfxFloatKey(0f, 0.7f), new VfxFloatKey(0.3f, 1f), new VfxFloatKey(1f, 0.45f) }
             }, VfxLayerPriority.Core, VfxQualityTier.Performance) with
         { Beat = VfxBeatKind.Contact, ThemeSlot = VfxThemeSlot.Primary },
-            new VfxLayerControlSpec { ParameterName = "radius", Target = VfxControlTarget.ParticleJitter, Weight = 0.75f, MinValue = 0.5f, MaxValue = 4f },
+            new VfxLayerControlSpec { ParameterName = "radius", Targets = VfxControlTarget.ParticleJitter, Weight = 0.75f, MinMultiplier = 0.5f, MaxMultiplier = 4f },
             new VfxLayerControlSpec
             {
                 ParameterName = "power",
-                Target = VfxControlTarget.ParticleCount | VfxControlTarget.ParticleSize | VfxControlTarget.ParticleEmissionGain,
-                Weight = 0.7f, MinValue = 0.35f, MaxValue = 2.4f
+                Targets = VfxControlTarget.ParticleCount | VfxControlTarget.ParticleSize | VfxControlTarget.ParticleEmissionGain,
+                Weight = 0.7f, MinMultiplier = 0.35f, MaxMultiplier = 2.4f
             }));
 
         // R4 cinders — soot cells the direction trajectory flung (sub-pixel
@@ -183,12 +183,12 @@ public static partial class AldetoEffectCatalog
                     new VfxColorStop(1f, VfxColor.Transparent)
                 }
             }, VfxLayerPriority.Important, VfxQualityTier.Performance),
-            new VfxLayerControlSpec { ParameterName = "radius", Target = VfxControlTarget.ParticleJitter, Weight = 0.7f, MinValue = 0.5f, MaxValue = 3.5f },
+            new VfxLayerControlSpec { ParameterName = "radius", Targets = VfxControlTarget.ParticleJitter, Weight = 0.7f, MinMultiplier = 0.5f, MaxMultiplier = 3.5f },
             new VfxLayerControlSpec
             {
                 ParameterName = "power",
-                Target = VfxControlTarget.ParticleCount | VfxControlTarget.ParticleSize,
-                Weight = 0.6f, MinValue = 0.35f, MaxValue = 2f
+                Targets = VfxControlTarget.ParticleCount | VfxControlTarget.ParticleSize,
+                Weight = 0.6f, MinMultiplier = 0.35f, MaxMultiplier = 2f
             }));
 
         // Heart trajectory — the embers the direction flung (melted, bloom-colored),
@@ -215,7 +215,7 @@ public static partial class AldetoEffectCatalog
                 }
             }, VfxLayerPriority.Core, VfxQualityTier.Performance) with
         { Beat = VfxBeatKind.DirectionalBurst, ThemeSlot = VfxThemeSlot.Primary },
-            new VfxLayerControlSpec { ParameterName = "radius", Target = VfxControlTarget.ParticleVelocity | VfxControlTarget.ParticleJitter, Weight = 0.85f, MinValue = 0.5f, MaxValue = 6f }));
+            new VfxLayerControlSpec { ParameterName = "radius", Targets = VfxControlTarget.ParticleVelocity | VfxControlTarget.ParticleJitter, Weight = 0.85f, MinMultiplier = 0.5f, MaxMultiplier = 6f }));
 
         // Collapse light — the detonation self-illuminates and dies out as the
         // heat settles (the mark lifecycle: collapse + FadeOut).
@@ -230,7 +230,7 @@ public static partial class AldetoEffectCatalog
                 IntensityCurve = { new VfxFloatKey(0f, 1.5f), new VfxFloatKey(0.18f, 1.1f), new VfxFloatKey(0.55f, 0.5f), new VfxFloatKey(1f, 0f) },
                 FlickerAmount = 0.18f, EndColor = new VfxColor(0.85f, 0.22f, 0.05f, 1f)
             }
-        }, new VfxLayerControlSpec { ParameterName = "power", Target = VfxControlTarget.LightIntensity, Weight = 0.7f, MinValue = 0.4f, MaxValue = 2.2f }));
+        }, new VfxLayerControlSpec { ParameterName = "power", Targets = VfxControlTarget.LightIntensity, Weight = 0.7f, MinMultiplier = 0.4f, MaxMultiplier = 2.2f }));
 
         // R6 — ground fire that grows to its own ~0.13 s rise and persists ~1 s.
         e.Layers.Add(VfxCatalogBuilders.WithControls(
@@ -253,7 +253,7 @@ public static partial class AldetoEffectCatalog
                 }
             }, VfxLayerPriority.Important, VfxQualityTier.Performance) with
         { Beat = VfxBeatKind.Residue, ThemeSlot = VfxThemeSlot.Primary, MinLevel = 2 },
-            new VfxLayerControlSpec { ParameterName = "radius", Target = VfxControlTarget.ParticleJitter, Weight = 1f, MinValue = 0.5f, MaxValue = 7f }));
+            new VfxLayerControlSpec { ParameterName = "radius", Targets = VfxControlTarget.ParticleJitter, Weight = 1f, MinMultiplier = 0.5f, MaxMultiplier = 7f }));
 
         // R7 — aftermath plume: calm dark smoke settling over the scorch; the
         // billow-after-collapse tail. Gated to the settled tier (frame hierarchy):
@@ -273,7 +273,7 @@ public static partial class AldetoEffectCatalog
                 SizeCurve = { new VfxFloatKey(0f, 0.6f), new VfxFloatKey(1f, 1.6f) }
             }, VfxLayerPriority.Accent, VfxQualityTier.Balanced) with
         { Beat = VfxBeatKind.Residue, MinLevel = 3 },
-            new VfxLayerControlSpec { ParameterName = "radius", Target = VfxControlTarget.ParticleJitter, Weight = 0.7f, MinValue = 0.5f, MaxValue = 4f }));
+            new VfxLayerControlSpec { ParameterName = "radius", Targets = VfxControlTarget.ParticleJitter, Weight = 0.7f, MinMultiplier = 0.5f, MaxMultiplier = 4f }));
 
         // R7 — scorch linger: the burnt stamp remains after 2 s, its glow fading first.
         e.Layers.Add(VfxCatalogBuilders.WithControls(
@@ -286,13 +286,13 @@ public static partial class AldetoEffectCatalog
                         "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl",
                         ("shape", "scorchBranches"), ("palette", "scorch")),
                     ("radius", 0.84f), ("edgeWidth", 0.05f), ("crackAmount", 1.0f), ("noiseAmount", 0.40f)),
-                localOffset: new VfxVec3(0, 0.04f, 0), scale: new VfxVec3(0.94f, 0.03f, 0.94f),
-                minLevel: VfxQualityTier.Performance) with
+                position: new VfxVec3(0, 0.04f, 0), scale: new VfxVec3(0.94f, 0.03f, 0.94f),
+                quality: VfxQualityTier.Performance) with
         { Beat = VfxBeatKind.Residue, MinLevel = 4 },
             new VfxLayerControlSpec
             {
-                ParameterName = "radius", Target = VfxControlTarget.ScaleXz,
-                Weight = 1f, MinValue = 0.3f, MaxValue = 9f
+                ParameterName = "radius", Targets = VfxControlTarget.ScaleXz,
+                Weight = 1f, MinMultiplier = 0.3f, MaxMultiplier = 9f
             }));
 
         // Hot distortion lens at the core riding the radius.
@@ -300,10 +300,10 @@ public static partial class AldetoEffectCatalog
             VfxCatalogBuilders.FullscreenLayer("inferno.distortion",
                 VfxCatalogBuilders.Shader("ForgeExplosiveImpulseShader", "distortion",
                     "Assets/Shaders/ForgeExplosiveImpulseShader.sdsl", ("recipe", "aldeto-nova")),
-                requiresDistortion: true, new VfxTimeline(0.02f, 0.55f, 0.02f, 0.34f),
+                requiresDepth: true, new VfxTimeline(0.02f, 0.55f, 0.02f, 0.34f),
                 VfxQualityTier.Quality, VfxMeshKind.Sphere, VfxBlendMode.Additive, 0.05f) with
         { Beat = VfxBeatKind.Contact, MinLevel = 4 },
-            new VfxLayerControlSpec { ParameterName = "radius", Target = VfxControlTarget.ScaleXz, Weight = 0.4f, MinValue = 0.5f, MaxValue = 2.2f }));
+            new VfxLayerControlSpec { ParameterName = "radius", Targets = VfxControlTarget.ScaleXz, Weight = 0.4f, MinMultiplier = 0.5f, MaxMultiplier = 2.2f }));
 
         // The shake fires at normalized time 0.015, which is about 0.054 s into the 3.6 s
         // duration, so it lands on the contact beat just ahead of the 0.18 s peak. It is gated to

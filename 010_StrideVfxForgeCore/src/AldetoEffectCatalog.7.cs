@@ -6,14 +6,6 @@ namespace StrideVfxForge.Core;
 /// </summary>
 public static partial class AldetoEffectCatalog
 {
-    /// <summary>The longest the Beam skill normally is.</summary>
-    public const float BeamMaxLength = 24f;
-    /// <summary>
-    /// Also the default value of the beam's length parameter, so changing it changes where a
-    /// freshly placed beam ends, not only the blink skill.
-    /// </summary>
-    public const float BlinkMaxLength = 12f;
-
     /// <summary>
     /// Builds one beam recipe. The jagged flag swaps the palette, purpose text, core shader role,
     /// core timeline, streak and side arc masks and streak count; every other layer is shared by
@@ -75,9 +67,9 @@ public static partial class AldetoEffectCatalog
                 shader: VfxCatalogBuilders.WithForwarded(
                     VfxCatalogBuilders.Shader("ForgeBeamCoreShader", "beam", "Assets/Shaders/ForgeBeamCoreShader.sdsl", ("role", jagged ? "aldeto-arc-core" : "aldeto-core")),
                     "coreColor", "intensity", "hotMix"),
-                localPosition: new VfxVec3(0f, 1.1f, 0.5f),
-                localRotationDegrees: new VfxVec3(90f, 0, 0),
-                localScale: new VfxVec3(0.26f, 1f, 0.26f)) with
+                position: new VfxVec3(0f, 1.1f, 0.5f),
+                rotation: new VfxVec3(90f, 0, 0),
+                scale: new VfxVec3(0.26f, 1f, 0.26f)) with
             {
                 Beat = VfxBeatKind.Contact,
                 Priority = VfxLayerPriority.Core,
@@ -96,9 +88,9 @@ public static partial class AldetoEffectCatalog
                 new VfxColor(0.2f, 0.48f, 1f, 0.27f), VfxColor.Transparent,
                 VfxBlendMode.Additive,
                 shader: null,
-                localPosition: new VfxVec3(0f, 1.1f, 0.5f),
-                localRotationDegrees: new VfxVec3(90f, 0, 0),
-                localScale: new VfxVec3(0.46f, 1f, 0.46f)) with
+                position: new VfxVec3(0f, 1.1f, 0.5f),
+                rotation: new VfxVec3(90f, 0, 0),
+                scale: new VfxVec3(0.46f, 1f, 0.46f)) with
             {
                 ThemeSlot = VfxThemeSlot.Primary,
             },
@@ -206,13 +198,13 @@ public static partial class AldetoEffectCatalog
             new VfxTimeline(0.04f, 0.5f, 0.05f, 0.3f),
             new VfxColor(0.32f, 0.22f, 0.16f, 0.55f),
             new VfxColor(0.7f, 0.62f, 0.55f, 0.15f),
-            VfxBlendMode.Alpha,
+            VfxBlendMode.AlphaStraight,
             shader: VfxCatalogBuilders.WithParams(
                 VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "stormArcs"), ("palette", "scorch")),
                 ("radius", 0.7f), ("edgeWidth", 0.2f), ("crackAmount", 0.8f), ("noiseAmount", 0.45f)),
-            localPosition: new VfxVec3(0f, 0.02f, 1f),
-            localScale: new VfxVec3(0.5f, 0.03f, 0.5f),
-            depthOcclusion: true),
+            position: new VfxVec3(0f, 0.02f, 1f),
+            scale: new VfxVec3(0.5f, 0.03f, 0.5f),
+            groundConform: true),
             VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 0.5f, BeamMaxLength),
             VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz, 0.35f, 0.7f, 1.6f)));
 
@@ -225,8 +217,8 @@ public static partial class AldetoEffectCatalog
                 new ParticleEmitterSpec
                 {
                     Id = "beam.streaks",
-                    MaskShape = jagged ? VfxParticleMaskShape.SpikeBolt : VfxParticleMaskShape.LineStreak,
-                    Shader = ParticleShaderPresets.ForMask(jagged ? VfxParticleMaskShape.SpikeBolt : VfxParticleMaskShape.LineStreak),
+                    MaskShape = jagged ? VfxParticleMaskShape.SpikeBolt : VfxParticleMaskShape.Streak,
+                    Shader = ParticleShaderPresets.ForMask(jagged ? VfxParticleMaskShape.SpikeBolt : VfxParticleMaskShape.Streak),
                     BlendMode = VfxBlendMode.Additive,
                     AlphaAdditive = 0.9f,
                     Count = jagged ? 14 : 10,
@@ -313,10 +305,10 @@ public static partial class AldetoEffectCatalog
             shader: VfxCatalogBuilders.WithForwarded(
                 VfxCatalogBuilders.Shader("ForgeBeamCoreShader", "beam", "Assets/Shaders/ForgeBeamCoreShader.sdsl", ("role", "aldeto-afterglow")),
                 "coreColor", "intensity", "hotMix"),
-            localPosition: new VfxVec3(0f, 1.1f, 0.5f),
-            localRotationDegrees: new VfxVec3(90f, 0, 0),
-            localScale: new VfxVec3(0.12f, 1f, 0.12f),
-            depthOcclusion: false) with
+            position: new VfxVec3(0f, 1.1f, 0.5f),
+            rotation: new VfxVec3(90f, 0, 0),
+            scale: new VfxVec3(0.12f, 1f, 0.12f),
+            groundConform: false) with
         {
             ThemeSlot = VfxThemeSlot.Primary,
             MinLevel = 3,
@@ -330,8 +322,8 @@ public static partial class AldetoEffectCatalog
             new ParticleEmitterSpec
             {
                 Id = "beam.sidearcs",
-                MaskShape = jagged ? VfxParticleMaskShape.ForkSpark : VfxParticleMaskShape.ShockRing,
-                Shader = ParticleShaderPresets.ForMask(jagged ? VfxParticleMaskShape.ForkSpark : VfxParticleMaskShape.ShockRing),
+                MaskShape = jagged ? VfxParticleMaskShape.ForkSpark : VfxParticleMaskShape.Ring,
+                Shader = ParticleShaderPresets.ForMask(jagged ? VfxParticleMaskShape.ForkSpark : VfxParticleMaskShape.Ring),
                 BlendMode = VfxBlendMode.Additive,
                 Count = 8,
                 LifetimeMinSeconds = 0.15f,

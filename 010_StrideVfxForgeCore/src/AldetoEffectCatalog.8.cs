@@ -32,7 +32,7 @@ public static partial class AldetoEffectCatalog
             Levels = new VfxLevelSpec(), Optimization = new VfxOptimizationProfile(0.4f, 0.7f, 1f, 1.3f, 14f, 44f, 0.35f),
             Layers =
             {
-                VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("mark.impact", VfxMeshKind.HollowBurst, new VfxTimeline(0f, 0.26f, 0.01f, 0.17f),
+                VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("mark.impact", VfxMeshKind.Sphere, new VfxTimeline(0f, 0.26f, 0.01f, 0.17f),
                     new VfxColor(0.85f, 0.98f, 1f, 0.9f), VfxColor.Transparent, VfxBlendMode.Additive, null,
                     new VfxVec3(0f, 1.05f, 0f), null, new VfxVec3(0.42f, 0.42f, 0.42f), VfxQualityTier.Performance, VfxGrowthEase.EaseOutExpo,
                     fadeStyle: VfxMeshFadeStyle.Scale) with { Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Core, ThemeSlot = VfxThemeSlot.Primary },
@@ -103,7 +103,7 @@ public static partial class AldetoEffectCatalog
             Layers =
             {
                 // Source vanishing: dark shell implodes on the caster, existing motes scatter upward, a small light blooms.
-                VfxCatalogBuilders.MeshLayer("blink.source-shell", VfxMeshKind.HollowBurst, new VfxTimeline(0f, 0.2f, 0.008f, 0.16f),
+                VfxCatalogBuilders.MeshLayer("blink.source-shell", VfxMeshKind.Sphere, new VfxTimeline(0f, 0.2f, 0.008f, 0.16f),
                     new VfxColor(0.58f, 0.22f, 0.92f, 0.44f), VfxColor.Transparent, VfxBlendMode.Additive, null,
                     new VfxVec3(0f, 0.95f, 0f), null, new VfxVec3(0.22f, 0.38f, 0.22f), VfxQualityTier.Performance,
                     VfxGrowthEase.EaseOutExpo, 0.025f, VfxMeshFadeStyle.Scale) with
@@ -148,7 +148,7 @@ public static partial class AldetoEffectCatalog
                     VfxCatalogBuilders.Control("length", VfxControlTarget.ParticleJitter, 1f, 1f, length),
                     VfxCatalogBuilders.Control("power", VfxControlTarget.ParticleCount | VfxControlTarget.ParticleEmissionGain, 0.45f, 0.6f, 1.8f)),
                 // Destination materialization on the final path anchor.
-                VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("blink.arrival-shell", VfxMeshKind.HollowBurst, new VfxTimeline(0f, 0.3f, 0.008f, 0.24f),
+                VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("blink.arrival-shell", VfxMeshKind.Sphere, new VfxTimeline(0f, 0.3f, 0.008f, 0.24f),
                     new VfxColor(0.62f, 0.28f, 0.96f, 0.48f), VfxColor.Transparent, VfxBlendMode.Additive, null,
                     new VfxVec3(0f, 0.9f, 1f), null, new VfxVec3(0.18f, 0.28f, 0.18f), VfxQualityTier.Performance,
                     VfxGrowthEase.EaseOutExpo, 0.045f) with

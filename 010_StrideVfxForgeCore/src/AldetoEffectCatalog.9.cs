@@ -63,7 +63,7 @@ public static partial class AldetoEffectCatalog
             VfxCatalogBuilders.MeshLayer("warcry.thump",
                 VfxMeshKind.Sphere, new VfxTimeline(0f, 0.22f, 0.01f, 0.14f),
                 new VfxColor(0.7f, 0.5f, 0.9f, 0.8f), VfxColor.Transparent,
-                VfxBlendMode.Additive, null, offset: new VfxVec3(0f, 1f, 0f), null,
+                VfxBlendMode.Additive, null, position: new VfxVec3(0f, 1f, 0f), null,
                 scale: new VfxVec3(0.5f, 0.5f, 0.5f), VfxQualityTier.Performance,
                 VfxGrowthEase.EaseOutExpo, 0f, VfxMeshFadeStyle.Scale, false) with
             {
@@ -140,7 +140,7 @@ public static partial class AldetoEffectCatalog
                     ("edgeWidth", 0.06f),
                     ("crackAmount", 0.9f),
                     ("noiseAmount", 0.28f)),
-                offset: new VfxVec3(0, 0.04f, 0), null, scale: new VfxVec3(2f, 0.03f, 2f),
+                position: new VfxVec3(0, 0.04f, 0), null, scale: new VfxVec3(2f, 0.03f, 2f),
                 VfxQualityTier.Performance, VfxGrowthEase.Linear, 0f, VfxMeshFadeStyle.Alpha, true) with
             {
                 Beat = VfxBeatKind.Residue,
@@ -232,7 +232,7 @@ public static partial class AldetoEffectCatalog
             VfxCatalogBuilders.MeshLayer("warcry.dome",
                 VfxMeshKind.Sphere, new VfxTimeline(0.02f, 0.5f, 0.05f, 0.3f),
                 new VfxColor(0.6f, 0.4f, 0.9f, 0.2f), VfxColor.Transparent,
-                VfxBlendMode.Additive, null, offset: new VfxVec3(0, 0.1f, 0), null, scale: new VfxVec3(1f, 0.5f, 1f),
+                VfxBlendMode.Additive, null, position: new VfxVec3(0, 0.1f, 0), null, scale: new VfxVec3(1f, 0.5f, 1f),
                 VfxQualityTier.Performance, VfxGrowthEase.EaseOutCubic, 0f, VfxMeshFadeStyle.Scale, false) with
             {
                 ThemeSlot = VfxThemeSlot.Primary,

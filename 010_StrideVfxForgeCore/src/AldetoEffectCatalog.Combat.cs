@@ -400,7 +400,7 @@ public static partial class AldetoEffectCatalog
             VfxCatalogBuilders.WithControls(
                 VfxCatalogBuilders.MeshLayer(
                     "dive.kickoff",
-                    VfxMeshKind.Cylinder,
+                    VfxMeshKind.Beam,
                     new VfxTimeline(0f, 0.24f, 0.010f, 0.16f),
                     new VfxColor(0.66f, 0.56f, 0.92f, 0.5f),
                     VfxColor.Transparent,

@@ -23,15 +23,15 @@ internal static class BeamSurfaceContactCatalog
         Budget = VfxBudgetSpec.CombatFeedback,
         Layers =
         [
-            VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("contact.scorch", VfxMeshKind.Ellipse,
+            VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("contact.scorch", VfxMeshKind.Disc,
             new VfxTimeline(0, 1.8f, .02f, 1.3f), new VfxColor(.16f, .045f, .015f, .35f), VfxColor.Transparent,
             VfxBlendMode.AlphaPremultiplied,
             VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil",
                     "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl",
                     ("shape", "stormArcs"), ("palette", "scorch")),
                 ("radius", .70f), ("edgeWidth", .2f), ("crackAmount", .8f), ("noiseAmount", .45f)),
-            Rotation: new VfxVec3(90, 0, 0), Scale: new VfxVec3(1, .006f, 1),
-            QualityTier: VfxQualityTier.Performance),
+            rotation: new VfxVec3(90, 0, 0), scale: new VfxVec3(1, .006f, 1),
+            quality: VfxQualityTier.Performance),
             VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, .05f, .6f)),
             VfxCatalogBuilders.ParticleLayer("contact.sparks",
                 ParticleEmitterPresets.Spark("contact.sparks", 8) with

@@ -25,10 +25,10 @@ internal static class BotanicalEffectAuthoring
             {
                 Overrides =
                 [
-                    new VfxLevelMultipliers(0.8f, 0.85f, 0.9f, 0.8f),
-                    new VfxLevelMultipliers(1f, 1f, 1f, 1f),
-                    new VfxLevelMultipliers(1f, 1.15f, 1f, 1f),
-                    new VfxLevelMultipliers(1f, 1.3f, 1f, 1f)
+                    new VfxLevelMultipliers(0.8f, 0.85f, 0.9f, 0.8f, 1f),
+                    new VfxLevelMultipliers(1f, 1f, 1f, 1f, 1f),
+                    new VfxLevelMultipliers(1f, 1.15f, 1f, 1f, 1f),
+                    new VfxLevelMultipliers(1f, 1.3f, 1f, 1f, 1f)
                 ]
             },
             Optimization = new VfxOptimizationProfile(0.70f, 0.85f, 1.00f, 1.30f, 12f, 40f, 0.4f),
@@ -53,10 +53,10 @@ internal static class BotanicalEffectAuthoring
                 Foliage("heal.blossom", VfxParticleMaskShape.Petal, blush, sustained, 3, 0.6f, 0.9f, 1.05f, 0.28f),
                 Foliage("heal.crown", VfxParticleMaskShape.Petal, new VfxColor(0.98f, 0.86f, 0.64f, 0.82f), sustained, 4, 0.95f, 1.2f, 1.35f, -0.25f),
                 VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
-                    "heal.roots", VfxMeshKind.GroundDisc, new VfxTimeline(0.05f, duration - 0.15f, 0.35f, 0.7f),
+                    "heal.roots", VfxMeshKind.Disc, new VfxTimeline(0.05f, duration - 0.15f, 0.35f, 0.7f),
                     new VfxColor(0.18f, 0.55f, 0.15f, 0.48f), VfxColor.Transparent, VfxBlendMode.AlphaPremultiplied,
                     VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "roots")),
-                    new VfxVec3(0f, 0.035f, 0f), null, new VfxVec3(0.9f, 0.02f, 0.9f), scaleXzWithSize: true) with
+                    new VfxVec3(0f, 0.035f, 0f), null, new VfxVec3(0.9f, 0.02f, 0.9f), groundConform: true) with
                     {
                         Priority = VfxLayerPriority.Core
                     },

@@ -80,10 +80,10 @@ public static partial class BuiltInEffectCatalog
                     "pulse", "dissolve", "fillColor", "edgeColor"),
                 ("radius", 0.84f), ("edgeWidth", 0.10f), ("crackAmount", 0.45f), ("noiseAmount", 0.20f)),
             new VfxVec3(0, 0.055f, 0),
-            Scale: new VfxVec3(2.5f, 0.04f, 2.5f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true));
+            scale: new VfxVec3(2.5f, 0.04f, 2.5f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true));
 
         // The material layer and the shell below share the same timeline, so the tinted target and
         // its sphere shell appear and fade together. Changing one timeline without the other
@@ -111,7 +111,7 @@ public static partial class BuiltInEffectCatalog
                 "variantKind", "phase", "threshold", "edgeWidth", "rimColor", "innerTint", "crackIntensity",
                 "glintStrength", "fillOpacity", "noiseScale", "crackScale", "fresnelPower"),
             new VfxVec3(0, 1.0f, 0),
-            Scale: new VfxVec3(1.02f, 1.02f, 1.02f)));
+            scale: new VfxVec3(1.02f, 1.02f, 1.02f)));
 
         // A short warning ring (0.08–0.62 s) overlaps the glyph at a slightly higher Y (0.07 vs
         // 0.055) so the two coplanar decals do not fight. Only overrides are passed, so nothing is
@@ -125,10 +125,10 @@ public static partial class BuiltInEffectCatalog
             VfxBlendMode.Additive,
             VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "crackDisc")), ("radius", 0.84f), ("edgeWidth", 0.10f), ("crackAmount", 0.78f), ("noiseAmount", 0.32f)),
             new VfxVec3(0, 0.07f, 0),
-            Scale: new VfxVec3(2.2f, 0.04f, 2.2f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true));
+            scale: new VfxVec3(2.2f, 0.04f, 2.2f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true));
 
         // Swirling motes gather before the impact. They are Important priority and Performance
         // tier so the anticipation cue survives budget cuts.
@@ -269,10 +269,10 @@ public static partial class BuiltInEffectCatalog
                     "pulse", "dissolve", "fillColor", "edgeColor"),
                 ("radius", 0.82f), ("edgeWidth", 0.09f), ("runeAmount", 0.70f), ("noiseAmount", 0.16f)),
             new VfxVec3(0, 0.055f, 0),
-            Scale: new VfxVec3(1.85f, 0.04f, 1.85f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true));
+            scale: new VfxVec3(1.85f, 0.04f, 1.85f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true));
 
         // Starts at 0 with a 0.20 fade-in, unlike frost, so the prison is visible from the first
         // frame.
@@ -299,7 +299,7 @@ public static partial class BuiltInEffectCatalog
                 "variantKind", "phase", "threshold", "edgeWidth", "rimColor", "innerTint", "crackIntensity",
                 "glintStrength", "fillOpacity", "noiseScale", "crackScale", "fresnelPower"),
             new VfxVec3(0, 1.0f, 0),
-            Scale: new VfxVec3(1.00f, 1.00f, 1.00f)));
+            scale: new VfxVec3(1.00f, 1.00f, 1.00f)));
 
         // A brief flash shell (0.22–0.45) at a larger scale of 1.12 sits over the sustain shell
         // during crack formation. A different variant string keeps it visually distinct.
@@ -315,7 +315,7 @@ public static partial class BuiltInEffectCatalog
                 "variantKind", "phase", "threshold", "edgeWidth", "rimColor", "innerTint", "crackIntensity",
                 "glintStrength", "fillOpacity", "noiseScale", "crackScale", "fresnelPower"),
             new VfxVec3(0, 1.0f, 0),
-            Scale: new VfxVec3(1.12f, 1.12f, 1.12f)));
+            scale: new VfxVec3(1.12f, 1.12f, 1.12f)));
 
         // Looping orbiting facets keep respawning at 6/s for the hold. Count 18 limits how many
         // exist at once.
@@ -455,10 +455,10 @@ public static partial class BuiltInEffectCatalog
                     "pulse", "dissolve", "fillColor", "edgeColor"),
                 ("radius", 0.84f), ("edgeWidth", 0.10f), ("runeAmount", 0.75f), ("noiseAmount", 0.14f)),
             new VfxVec3(0, 0.055f, 0),
-            Scale: new VfxVec3(2.1f, 0.04f, 2.1f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true));
+            scale: new VfxVec3(2.1f, 0.04f, 2.1f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true));
 
         // Same timeline as the shell below so the blessing tint and shell fade together.
         effect.Layers.Add(VfxCatalogBuilders.MaterialLayer(
@@ -482,7 +482,7 @@ public static partial class BuiltInEffectCatalog
                 "variantKind", "phase", "threshold", "edgeWidth", "rimColor", "innerTint", "crackIntensity",
                 "glintStrength", "fillOpacity", "noiseScale", "crackScale", "fresnelPower"),
             new VfxVec3(0, 0.95f, 0),
-            Scale: new VfxVec3(0.90f, 0.90f, 0.90f)));
+            scale: new VfxVec3(0.90f, 0.90f, 0.90f)));
 
         // Looping rising motes. Upward velocity 0.85 with bend creates a drifting column around
         // the pillar.
@@ -517,10 +517,10 @@ public static partial class BuiltInEffectCatalog
                 VfxCatalogBuilders.Shader("ForgeBeamCoreShader", "beam", "Assets/Shaders/ForgeBeamCoreShader.sdsl", ("role", "radiant-thread")),
                 "coreColor", "intensity"),
             new VfxVec3(0, 2.4f, 0),
-            Scale: new VfxVec3(0.09f, 3.4f, 0.09f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Scale,
-            ZWrite: false));
+            scale: new VfxVec3(0.09f, 3.4f, 0.09f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Scale,
+            groundConform: false));
 
         // A cube with no shader acts as a plain additive core behind the beam. The Scale fade
         // grows it in rather than fading alpha.
@@ -531,11 +531,11 @@ public static partial class BuiltInEffectCatalog
             new VfxColor(1f, 0.92f, 0.58f, 0.72f),
             VfxColor.Transparent,
             VfxBlendMode.Additive,
-            Position: new VfxVec3(0, 1.65f, 0),
-            Scale: new VfxVec3(0.42f, 3.2f, 0.42f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Scale,
-            ZWrite: false));
+            position: new VfxVec3(0, 1.65f, 0),
+            scale: new VfxVec3(0.42f, 3.2f, 0.42f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Scale,
+            groundConform: false));
 
         // Main column, wider (0.34) than the thread (0.09). It forwards coreColor and intensity
         // like the thread.
@@ -550,10 +550,10 @@ public static partial class BuiltInEffectCatalog
                 VfxCatalogBuilders.Shader("ForgeBeamCoreShader", "beam", "Assets/Shaders/ForgeBeamCoreShader.sdsl", ("role", "radiant-main")),
                 "coreColor", "intensity"),
             new VfxVec3(0, 2.4f, 0),
-            Scale: new VfxVec3(0.34f, 3.5f, 0.34f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Scale,
-            ZWrite: false));
+            scale: new VfxVec3(0.34f, 3.5f, 0.34f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Scale,
+            groundConform: false));
 
         // Second ground ring at Y 0.07, above the glyph at 0.055, to avoid z-fighting between the
         // coplanar decals.
@@ -570,10 +570,10 @@ public static partial class BuiltInEffectCatalog
                     "pulse", "dissolve", "fillColor", "edgeColor"),
                 ("radius", 0.86f), ("edgeWidth", 0.12f), ("runeAmount", 0.60f), ("noiseAmount", 0.12f)),
             new VfxVec3(0, 0.07f, 0),
-            Scale: new VfxVec3(2.35f, 0.04f, 2.35f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true));
+            scale: new VfxVec3(2.35f, 0.04f, 2.35f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true));
 
         // The curve peaks at 0.16, just after the 0.11 burst spawn, then decays toward EndColor.
         effect.Layers.Add(VfxCatalogBuilders.LightLayer("radiant.light", new VfxTimeline(0f, 2.8f, 0.08f, 0.90f), new VfxColor(1f, 0.84f, 0.44f, 1f), 5f, 16f, new VfxVec3(0, 1.35f, 0.25f)) with
@@ -632,9 +632,9 @@ public static partial class BuiltInEffectCatalog
             new VfxColor(0.70f, 0.55f, 1.00f, 0.50f),
             new VfxColor(0.30f, 0.15f, 0.70f, 0.05f),
             VfxBlendMode.Additive,
-            Position: new VfxVec3(0, 1.5f, 0),
-            Scale: new VfxVec3(0.09f, 3.0f, 0.09f),
-            Quality: VfxQualityTier.Performance) with
+            position: new VfxVec3(0, 1.5f, 0),
+            scale: new VfxVec3(0.09f, 3.0f, 0.09f),
+            quality: VfxQualityTier.Performance) with
         {
             AngularVelocityDegrees = new VfxVec3(0, 288, 0)
         });
@@ -980,10 +980,10 @@ public static partial class BuiltInEffectCatalog
             VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "ring")),
                 ("radius", 0.80f), ("innerRadius", 0.52f), ("edgeWidth", 0.16f), ("noiseAmount", 0.22f)),
             new VfxVec3(0, 0.06f, 0),
-            Scale: new VfxVec3(0.92f, 0.04f, 0.92f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: false), VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz | VfxControlTarget.ScaleY, 0.55f, 0.35f, 2.2f), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 0.9f, 0.35f, 2.8f), VfxCatalogBuilders.Control("shockwaveStrength", VfxControlTarget.ScaleXz, 0.75f, 0.25f, 2.4f)));
+            scale: new VfxVec3(0.92f, 0.04f, 0.92f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: false), VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz | VfxControlTarget.ScaleY, 0.55f, 0.35f, 2.2f), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 0.9f, 0.35f, 2.8f), VfxCatalogBuilders.Control("shockwaveStrength", VfxControlTarget.ScaleXz, 0.75f, 0.25f, 2.4f)));
 
         // Multiply blend darkens the floor like a pressure scorch. ZWrite is on, unlike the
         // additive rim above it.
@@ -997,17 +997,17 @@ public static partial class BuiltInEffectCatalog
             VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "crackDisc"), ("palette", "scorch")),
                 ("radius", 0.86f), ("edgeWidth", 0.10f), ("crackAmount", 0.85f), ("noiseAmount", 0.34f)),
             new VfxVec3(0, 0.035f, 0),
-            Scale: new VfxVec3(1.8f, 0.03f, 1.8f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.35f, 2.8f), VfxCatalogBuilders.Control("shockwaveStrength", VfxControlTarget.ScaleXz, 0.35f, 0.7f, 1.8f)));
+            scale: new VfxVec3(1.8f, 0.03f, 1.8f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.35f, 2.8f), VfxCatalogBuilders.Control("shockwaveStrength", VfxControlTarget.ScaleXz, 0.35f, 0.7f, 1.8f)));
 
         // The fullscreen distortion lasts only 0.34 s. Controls scale it with shockwave strength
         // and radius.
         effect.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.FullscreenLayer(
             "blast.impulse.blur",
             VfxCatalogBuilders.Shader("ForgeExplosiveImpulseShader", "distortion", "Assets/Shaders/ForgeExplosiveImpulseShader.sdsl", ("recipe", "fire-blast")),
-            enableDistortion: true,
+            requiresDepth: true,
             new VfxTimeline(0f, 0.34f, 0.012f, 0.23f),
             VfxQualityTier.Quality,
             VfxMeshKind.Sphere,
@@ -1112,11 +1112,11 @@ public static partial class BuiltInEffectCatalog
             new VfxColor(1.6f, 1.45f, 1.05f, 0.95f),
             new VfxColor(1f, 0.55f, 0.15f, 0.05f),
             VfxBlendMode.Additive,
-            Position: new VfxVec3(0, 0.55f, 0),
-            Scale: new VfxVec3(1.5f, 1.5f, 1.5f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Scale,
-            ZWrite: false), VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz | VfxControlTarget.ScaleY, 0.55f, 0.35f, 2.2f), VfxCatalogBuilders.Control("heat", VfxControlTarget.ScaleY, 0.35f, 0.6f, 1.8f)));
+            position: new VfxVec3(0, 0.55f, 0),
+            scale: new VfxVec3(1.5f, 1.5f, 1.5f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Scale,
+            groundConform: false), VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz | VfxControlTarget.ScaleY, 0.55f, 0.35f, 2.2f), VfxCatalogBuilders.Control("heat", VfxControlTarget.ScaleY, 0.35f, 0.6f, 1.8f)));
 
         // The scorch lingers from 0.1 to 2.6 s, almost the full 2.8 s duration, as the lasting
         // ground mark.
@@ -1130,10 +1130,10 @@ public static partial class BuiltInEffectCatalog
             VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "crackDisc"), ("palette", "scorch")),
                 ("radius", 0.86f), ("edgeWidth", 0.10f), ("crackAmount", 0.85f), ("noiseAmount", 0.34f)),
             new VfxVec3(0, 0.02f, 0),
-            Scale: new VfxVec3(2.1f, 0.03f, 2.1f),
-            Quality: VfxQualityTier.Balanced,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.35f, 3f), VfxCatalogBuilders.Control("smoke", VfxControlTarget.ScaleXz, 0.25f, 0.85f, 1.6f)));
+            scale: new VfxVec3(2.1f, 0.03f, 2.1f),
+            quality: VfxQualityTier.Balanced,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.35f, 3f), VfxCatalogBuilders.Control("smoke", VfxControlTarget.ScaleXz, 0.25f, 0.85f, 1.6f)));
 
         // The curve starts at 1.6 and falls, so the light is brightest at spawn. Power, radius and
         // heat controls scale it further.
@@ -1198,10 +1198,10 @@ public static partial class BuiltInEffectCatalog
             VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "crackDisc"), ("palette", "scorch")),
                 ("radius", 0.70f), ("edgeWidth", 0.20f), ("crackAmount", 0.80f), ("noiseAmount", 0.45f)),
             new VfxVec3(0, 0.02f, 0),
-            Scale: new VfxVec3(0.55f, 0.03f, 0.55f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.3f, 3f)));
+            scale: new VfxVec3(0.55f, 0.03f, 0.55f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.3f, 3f)));
         effect.Layers.Add(VfxCatalogBuilders.LightLayer("beamscorch.glow", new VfxTimeline(0f, 0.9f, 0.05f, 0.6f), new VfxColor(1f, 0.44f, 0.12f, 1f), 0.9f, 2.4f, new VfxVec3(0, 0.2f, 0)) with
         {
             Light = new LightLayerSpec { Color = new VfxColor(1f, 0.44f, 0.12f, 1f), PeakIntensity = 0.9f, Radius = 2.4f, IntensityCurve = { new VfxFloatKey(0f, 1f), new VfxFloatKey(0.4f, 0.45f), new VfxFloatKey(1f, 0f) }, FlickerAmount = 0.25f, EndColor = new VfxColor(0.6f, 0.16f, 0.03f, 1f) }
@@ -1280,10 +1280,10 @@ public static partial class BuiltInEffectCatalog
             VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil", "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "crackDisc"), ("palette", "scorch")),
                 ("radius", 0.86f), ("edgeWidth", 0.12f), ("crackAmount", 0.8f), ("noiseAmount", 0.4f)),
             new VfxVec3(0, 0.02f, 0),
-            Scale: new VfxVec3(1.4f, 0.03f, 1.4f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.35f, 3f)));
+            scale: new VfxVec3(1.4f, 0.03f, 1.4f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.35f, 3f)));
         effect.Layers.Add(VfxCatalogBuilders.LightLayer("smolder.glow", new VfxTimeline(0f, 3.5f, 0.3f, 1.8f), new VfxColor(1f, 0.42f, 0.1f, 1f), 1.6f, 5f, new VfxVec3(0, 0.3f, 0)) with
         {
             Light = new LightLayerSpec { Color = new VfxColor(1f, 0.42f, 0.1f, 1f), PeakIntensity = 1.6f, Radius = 5f, IntensityCurve = { new VfxFloatKey(0f, 1f), new VfxFloatKey(0.5f, 0.5f), new VfxFloatKey(1f, 0f) }, FlickerAmount = 0.3f, EndColor = new VfxColor(0.6f, 0.15f, 0.03f, 1f) }
@@ -1398,7 +1398,7 @@ public static partial class BuiltInEffectCatalog
             IntensityScale = 1.45f
         };
 
-        effect.Layers.Add(VfxCatalogBuilders.MeshLayer("frost-impact.flash", VfxMeshKind.Sphere, new VfxTimeline(0f, 0.24f, 0.015f, 0.16f), new VfxColor(0.92f, 0.98f, 1f, 0.95f), new VfxColor(0.25f, 0.55f, 1f, 0.03f), VfxBlendMode.Additive, Position: new VfxVec3(0, 0.55f, 0), Scale: new VfxVec3(1.25f, 1.25f, 1.25f), Quality: VfxQualityTier.Performance, Fade: VfxMeshFadeStyle.Scale, ZWrite: false));
+        effect.Layers.Add(VfxCatalogBuilders.MeshLayer("frost-impact.flash", VfxMeshKind.Sphere, new VfxTimeline(0f, 0.24f, 0.015f, 0.16f), new VfxColor(0.92f, 0.98f, 1f, 0.95f), new VfxColor(0.25f, 0.55f, 1f, 0.03f), VfxBlendMode.Additive, position: new VfxVec3(0, 0.55f, 0), scale: new VfxVec3(1.25f, 1.25f, 1.25f), quality: VfxQualityTier.Performance, fadeStyle: VfxMeshFadeStyle.Scale, groundConform: false));
 
         effect.Layers.Add(VfxCatalogBuilders.ParticleLayer("frost-impact.ring", new ParticleEmitterSpec
         {
@@ -1476,7 +1476,7 @@ public static partial class BuiltInEffectCatalog
             IntensityScale = 1.35f
         };
 
-        effect.Layers.Add(VfxCatalogBuilders.MeshLayer("glass-shatter.flash", VfxMeshKind.Sphere, new VfxTimeline(0f, 0.25f, 0.015f, 0.16f), new VfxColor(0.95f, 1.00f, 1.00f, 0.82f), VfxColor.Transparent, VfxBlendMode.Additive, Scale: new VfxVec3(1.25f, 1.25f, 1.25f), Quality: VfxQualityTier.Performance, Fade: VfxMeshFadeStyle.Scale, ZWrite: false));
+        effect.Layers.Add(VfxCatalogBuilders.MeshLayer("glass-shatter.flash", VfxMeshKind.Sphere, new VfxTimeline(0f, 0.25f, 0.015f, 0.16f), new VfxColor(0.95f, 1.00f, 1.00f, 0.82f), VfxColor.Transparent, VfxBlendMode.Additive, scale: new VfxVec3(1.25f, 1.25f, 1.25f), quality: VfxQualityTier.Performance, fadeStyle: VfxMeshFadeStyle.Scale, groundConform: false));
         effect.Layers.Add(VfxCatalogBuilders.ParticleLayer("glass-shatter.shards", ParticleEmitterPresets.Shard("glass-shatter.shards", 30) with
         {
             LifetimeMinSeconds = 0.38f,
@@ -1525,7 +1525,7 @@ public static partial class BuiltInEffectCatalog
             IntensityScale = 1.30f
         };
 
-        effect.Layers.Add(VfxCatalogBuilders.MeshLayer("radiant-burst.flash", VfxMeshKind.Sphere, new VfxTimeline(0f, 0.28f, 0.015f, 0.18f), new VfxColor(1f, 0.96f, 0.70f, 0.82f), new VfxColor(1f, 0.55f, 0.12f, 0.03f), VfxBlendMode.Additive, Position: new VfxVec3(0, 0.35f, 0), Scale: new VfxVec3(1f, 1f, 1f), Quality: VfxQualityTier.Performance, Fade: VfxMeshFadeStyle.Scale, ZWrite: false));
+        effect.Layers.Add(VfxCatalogBuilders.MeshLayer("radiant-burst.flash", VfxMeshKind.Sphere, new VfxTimeline(0f, 0.28f, 0.015f, 0.18f), new VfxColor(1f, 0.96f, 0.70f, 0.82f), new VfxColor(1f, 0.55f, 0.12f, 0.03f), VfxBlendMode.Additive, position: new VfxVec3(0, 0.35f, 0), scale: new VfxVec3(1f, 1f, 1f), quality: VfxQualityTier.Performance, fadeStyle: VfxMeshFadeStyle.Scale, groundConform: false));
         effect.Layers.Add(VfxCatalogBuilders.ParticleLayer("radiant-burst.ring", new ParticleEmitterSpec
         {
             Id = "radiant-burst.ring",

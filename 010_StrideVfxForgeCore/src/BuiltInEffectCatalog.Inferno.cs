@@ -332,10 +332,10 @@ public static partial class BuiltInEffectCatalog
             new VfxColor(1f, 0.5f, 0.12f, 0.74f),
             new VfxColor(1f, 0.22f, 0.05f, 0.1f),
             VfxBlendMode.Additive,
-            Scale: new VfxVec3(1.25f, 0.04f, 1.25f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Scale,
-            ZWrite: false));
+            scale: new VfxVec3(1.25f, 0.04f, 1.25f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Scale,
+            groundConform: false));
 
         effect.Layers.Add(VfxCatalogBuilders.ParticleLayer("supernova.mid.shockfront", new ParticleEmitterSpec
         {
@@ -369,11 +369,11 @@ public static partial class BuiltInEffectCatalog
             new VfxColor(1f, 0.62f, 0.22f, 0.62f),
             new VfxColor(0.45f, 0.18f, 1f, 0.12f),
             VfxBlendMode.Additive,
-            Position: new VfxVec3(0f, 0.36f, 0f),
-            Scale: new VfxVec3(1.25f, 1.25f, 1.25f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Scale,
-            ZWrite: false));
+            position: new VfxVec3(0f, 0.36f, 0f),
+            scale: new VfxVec3(1.25f, 1.25f, 1.25f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Scale,
+            groundConform: false));
 
         // The implosion starts at 0.92 s, after the mid bloom at 0.38 s, as a second phase.
         effect.Layers.Add(VfxCatalogBuilders.MeshLayer(
@@ -383,11 +383,11 @@ public static partial class BuiltInEffectCatalog
             new VfxColor(0.65f, 0.4f, 1f, 0.72f),
             new VfxColor(1f, 0.24f, 0.08f, 0.08f),
             VfxBlendMode.Additive,
-            Position: new VfxVec3(0f, 0.55f, 0f),
-            Scale: new VfxVec3(1.75f, 1.75f, 1.75f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Scale,
-            ZWrite: false));
+            position: new VfxVec3(0f, 0.55f, 0f),
+            scale: new VfxVec3(1.75f, 1.75f, 1.75f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Scale,
+            groundConform: false));
 
         effect.Layers.Add(VfxCatalogBuilders.ParticleLayer(
             "supernova.shader.plasmaCore",
@@ -416,7 +416,7 @@ public static partial class BuiltInEffectCatalog
         effect.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.FullscreenLayer(
             "supernova.distortion.composite",
             VfxCatalogBuilders.Shader("ForgeExplosiveImpulseShader", "distortion", "Assets/Shaders/ForgeExplosiveImpulseShader.sdsl", ("recipe", "hero-supernova")),
-            enableDistortion: true,
+            requiresDepth: true,
             new VfxTimeline(0.04f, 2.0f, 0.03f, 0.62f),
             VfxQualityTier.Quality,
             VfxMeshKind.Sphere,
@@ -521,10 +521,10 @@ public static partial class BuiltInEffectCatalog
                 ("edgeWidth", 0.10f),
                 ("crackAmount", 0.80f),
                 ("noiseAmount", 0.34f)),
-            Scale: new VfxVec3(1.9f, 0.05f, 1.9f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.35f, 2.8f), VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz, 0.25f, 0.7f, 1.6f)));
+            scale: new VfxVec3(1.9f, 0.05f, 1.9f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true), VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.35f, 2.8f), VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz, 0.25f, 0.7f, 1.6f)));
         effect.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
             "inferno.compression.core",
         VfxMeshKind.Sphere,
@@ -532,17 +532,17 @@ public static partial class BuiltInEffectCatalog
             new VfxColor(1f, 0.7f, 0.26f, 0.5f),
             new VfxColor(0.55f, 0.08f, 0.01f, 0.04f),
             VfxBlendMode.Additive,
-            Position: new VfxVec3(0, 0.58f, 0),
-            Scale: new VfxVec3(0.58f, 0.58f, 0.58f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Scale,
-            ZWrite: false), VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz | VfxControlTarget.ScaleY, 0.55f, 0.4f, 2f), VfxCatalogBuilders.Control("heat", VfxControlTarget.ScaleY, 0.25f, 0.8f, 1.5f)));
+            position: new VfxVec3(0, 0.58f, 0),
+            scale: new VfxVec3(0.58f, 0.58f, 0.58f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Scale,
+            groundConform: false), VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz | VfxControlTarget.ScaleY, 0.55f, 0.4f, 2f), VfxCatalogBuilders.Control("heat", VfxControlTarget.ScaleY, 0.25f, 0.8f, 1.5f)));
 
         // The timeline starts at 0.26 and lasts 0.16, about the same time the blast child flashes.
         effect.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.FullscreenLayer(
             "inferno.impulse.blur",
             VfxCatalogBuilders.Shader("ForgeExplosiveImpulseShader", "distortion", "Assets/Shaders/ForgeExplosiveImpulseShader.sdsl", ("recipe", "inferno-detonation")),
-            enableDistortion: true,
+            requiresDepth: true,
             new VfxTimeline(0.26f, 0.16f, 0.012f, 0.10f),
             VfxQualityTier.Quality,
             VfxMeshKind.Sphere,
@@ -850,10 +850,10 @@ public static partial class BuiltInEffectCatalog
                 ("edgeWidth", 0.14f),
                 ("noiseAmount", 0.18f)),
             new VfxVec3(0, 0.055f, 2.7f),
-            Scale: new VfxVec3(1.2f, 0.05f, 4.6f),
-            Quality: VfxQualityTier.Quality,
-            Fade: VfxMeshFadeStyle.Alpha,
-            ZWrite: true));
+            scale: new VfxVec3(1.2f, 0.05f, 4.6f),
+            quality: VfxQualityTier.Quality,
+            fadeStyle: VfxMeshFadeStyle.Alpha,
+            groundConform: true));
 
         e.Layers.Add(VfxCatalogBuilders.LightLayer("lance.light.muzzle", new VfxTimeline(0.1f, 2.4f, 0.35f, 0.5f), new VfxColor(0.55f, 0.85f, 1f, 1f), 4.5f, 12f, new VfxVec3(0, 1.1f, 0.30f)) with
         {
@@ -970,12 +970,12 @@ public static partial class BuiltInEffectCatalog
             new VfxColor(0.62f, 0.30f, 1f, 0.85f),
             new VfxColor(0.2f, 0.05f, 0.5f, 0.1f),
             VfxBlendMode.Additive,
-            Position: new VfxVec3(0, 1.5f, 0),
-            Rotation: new VfxVec3(90, 0, 0),
-            Scale: new VfxVec3(2f, 0.05f, 2f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Scale,
-            ZWrite: false));
+            position: new VfxVec3(0, 1.5f, 0),
+            rotation: new VfxVec3(90, 0, 0),
+            scale: new VfxVec3(2f, 0.05f, 2f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Scale,
+            groundConform: false));
 
         effect.Layers.Add(VfxCatalogBuilders.MeshLayer(
             "void.collapse.flash",
@@ -984,11 +984,11 @@ public static partial class BuiltInEffectCatalog
             new VfxColor(0.8f, 0.45f, 1f, 0.72f),
             new VfxColor(0.02f, 0f, 0.05f, 0.02f),
             VfxBlendMode.Additive,
-            Position: new VfxVec3(0, 1.5f, 0),
-            Scale: new VfxVec3(1.25f, 1.25f, 1.25f),
-            Quality: VfxQualityTier.Performance,
-            Fade: VfxMeshFadeStyle.Scale,
-            ZWrite: false));
+            position: new VfxVec3(0, 1.5f, 0),
+            scale: new VfxVec3(1.25f, 1.25f, 1.25f),
+            quality: VfxQualityTier.Performance,
+            fadeStyle: VfxMeshFadeStyle.Scale,
+            groundConform: false));
 
         effect.Layers.Add(VfxCatalogBuilders.ParticleLayer("void.orbit.plasma", new ParticleEmitterSpec
         {

@@ -40,9 +40,9 @@ public static partial class BuiltInEffectCatalog
                 "rimColor",
                 "impactStrength"),
             new VfxVec3(0, 1.05f, 0),
-            Scale: new VfxVec3(2.3f, 2.3f, 2.3f),
-            Quality: VfxQualityTier.Performance,
-            Easing: VfxGrowthEase.EaseOutExpo));
+            scale: new VfxVec3(2.3f, 2.3f, 2.3f),
+            quality: VfxQualityTier.Performance,
+            easing: VfxGrowthEase.EaseOutExpo));
 
         effect.Layers.Add(VfxCatalogBuilders.ParticleLayer("aegis.activation.ring", new ParticleEmitterSpec
         {

@@ -20,8 +20,8 @@ public sealed record ParticleEmitterSpec
     public required string Id { get; init; }
     public ShaderEffectSpec Shader { get; init; }
 
-    public ParticleMotionPattern MotionPattern { get; init; } = ParticleMotionPattern.Burst;
-    public VfxParticleMaskShape MaskShape { get; init; } = VfxParticleMaskShape.Soft;
+    public ParticleMotionPattern MotionPattern { get; init; } = ParticleMotionPattern.RadialBurst;
+    public VfxParticleMaskShape MaskShape { get; init; } = VfxParticleMaskShape.SoftCircle;
     public VfxBlendMode BlendMode { get; init; } = VfxBlendMode.Additive;
 
     /// <summary>
@@ -58,7 +58,7 @@ public sealed record ParticleEmitterSpec
     /// stops are unequal unless they share one list instance. A `with` copy also shares the same
     /// list, so mutating it changes both specs.
     /// </summary>
-    public List<VfxColorStop> ColorStops { get; init; } = new();
+    public List<VfxColorStop> ColorStops { get; set; } = new();
 
     public VfxParticleEmitShape EmitShape { get; init; } = VfxParticleEmitShape.Sphere;
     public VfxEmitPlacement EmitPlacement { get; init; } = VfxEmitPlacement.Volume;
@@ -125,7 +125,7 @@ public sealed record ParticleEmitterSpec
     public float NoiseScale { get; init; } = 1.0f;
     public float EmissionGain { get; init; } = 1.0f;
     public VfxAnchorSpace AnchorSpace { get; init; } = VfxAnchorSpace.EffectRoot;
-    public VfxParticleShapeKind ShapeKind { get; init; } = VfxParticleShapeKind.Sprite;
+    public VfxParticleShapeKind ShapeKind { get; init; } = VfxParticleShapeKind.Billboard;
     public float RibbonUvFactor { get; init; } = 1.0f;
     public float AttractorStrength { get; init; }
     public VfxVec3 AttractorCenter { get; init; } = VfxVec3.Zero;

@@ -138,9 +138,9 @@ public static class SampleEffectCatalog
                 VfxBlendMode.Additive,
                 VfxCatalogBuilders.Shader("ForgeShieldHexShader", "shield",
                     "Assets/Shaders/ForgeShieldHexShader.sdsl", ("role", "frost-sigil")),
-                new VfxVec3(0f, 1f, 0f), Scale: new VfxVec3(1.4f, 1.4f, 1.4f),
-                Growth: VfxGrowthEase.EaseOutExpo, PeakScale: 0f, Fade: VfxMeshFadeStyle.Scale,
-                ScrollUv: false),
+                new VfxVec3(0f, 1f, 0f), scale: new VfxVec3(1.4f, 1.4f, 1.4f),
+                easing: VfxGrowthEase.EaseOutExpo, growthSeconds: 0f, fadeStyle: VfxMeshFadeStyle.Scale,
+                groundConform: false),
             VfxCatalogBuilders.MeshLayer("frost.ring", VfxMeshKind.Disc,
                 new VfxTimeline(0.15f, 5f, 0.5f, 0.8f),
                 new VfxColor(0.45f, 0.72f, 0.9f, 0.35f),
@@ -150,8 +150,8 @@ public static class SampleEffectCatalog
                     VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil",
                         "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "crackDisc")),
                     ("radius", 0.84f), ("edgeWidth", 0.1f), ("crackAmount", 0.78f), ("noiseAmount", 0.32f)),
-                new VfxVec3(0f, 0.06f, 0f), Scale: new VfxVec3(1.7f, 0.03f, 1.7f),
-                Growth: VfxGrowthEase.Linear, PeakScale: 0f, Fade: VfxMeshFadeStyle.Alpha, ScrollUv: true),
+                new VfxVec3(0f, 0.06f, 0f), scale: new VfxVec3(1.7f, 0.03f, 1.7f),
+                easing: VfxGrowthEase.Linear, growthSeconds: 0f, fadeStyle: VfxMeshFadeStyle.Alpha, groundConform: true),
             VfxCatalogBuilders.ParticleLayer("frost.motes",
                 ParticleEmitterPresets.Shard("frost.motes", 8) with
                 {
@@ -203,8 +203,8 @@ public static class SampleEffectCatalog
                     VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil",
                         "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "crackDisc")),
                     ("radius", 0.82f), ("edgeWidth", 0.2f), ("crackAmount", 0.65f), ("noiseAmount", 0.5f)),
-                new VfxVec3(0f, 0.03f, 0f), Scale: new VfxVec3(2f, 0.04f, 2f),
-                Growth: VfxGrowthEase.Linear, PeakScale: 0f, Fade: VfxMeshFadeStyle.Alpha, ScrollUv: true),
+                new VfxVec3(0f, 0.03f, 0f), scale: new VfxVec3(2f, 0.04f, 2f),
+                easing: VfxGrowthEase.Linear, growthSeconds: 0f, fadeStyle: VfxMeshFadeStyle.Alpha, groundConform: true),
             // Gas: billowing UP + bending — NOT linear straight-line drift.
             VfxCatalogBuilders.ParticleLayer("venom.gas",
                 ParticleEmitterPresets.Smoke("venom.gas", 14) with
@@ -292,7 +292,7 @@ public static class SampleEffectCatalog
         Parameters = { VfxCatalogBuilders.FloatParam("impactStrength", 0f, 0f, 1f) },
         Layers =
         {
-            VfxCatalogBuilders.MeshLayer("barrier.wall", VfxMeshKind.Cylinder,
+            VfxCatalogBuilders.MeshLayer("barrier.wall", VfxMeshKind.Beam,
                 new VfxTimeline(0.05f, 4.7f, 0.8f, 0.7f),
                 new VfxColor(0.55f, 0.82f, 1f, 0.55f),
                 new VfxColor(0.2f, 0.45f, 0.95f, 0.12f),
@@ -301,9 +301,9 @@ public static class SampleEffectCatalog
                     VfxCatalogBuilders.Shader("ForgeShieldHexShader", "shield",
                         "Assets/Shaders/ForgeShieldHexShader.sdsl", ("role", "barrier")),
                     "impactStrength"),
-                new VfxVec3(0f, 1.1f, 0f), Scale: new VfxVec3(3.2f, 2f, 0.14f),
-                Growth: VfxGrowthEase.EaseOutExpo, PeakScale: 0f, Fade: VfxMeshFadeStyle.Scale,
-                ScrollUv: false),
+                new VfxVec3(0f, 1.1f, 0f), scale: new VfxVec3(3.2f, 2f, 0.14f),
+                easing: VfxGrowthEase.EaseOutExpo, growthSeconds: 0f, fadeStyle: VfxMeshFadeStyle.Scale,
+                groundConform: false),
             VfxCatalogBuilders.MeshLayer("barrier.freeze-ring", VfxMeshKind.Disc,
                 new VfxTimeline(0.05f, 1.2f, 0.05f, 0.5f),
                 new VfxColor(0.5f, 0.78f, 0.95f, 0.4f),
@@ -313,8 +313,8 @@ public static class SampleEffectCatalog
                     VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader", "ground-sigil",
                         "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "crackDisc")),
                     ("radius", 0.84f), ("edgeWidth", 0.1f), ("crackAmount", 0.78f), ("noiseAmount", 0.32f)),
-                new VfxVec3(0f, 0.05f, 0f), Scale: new VfxVec3(2.6f, 0.04f, 2.6f),
-                Growth: VfxGrowthEase.Linear, PeakScale: 0f, Fade: VfxMeshFadeStyle.Alpha, ScrollUv: true),
+                new VfxVec3(0f, 0.05f, 0f), scale: new VfxVec3(2.6f, 0.04f, 2.6f),
+                easing: VfxGrowthEase.Linear, growthSeconds: 0f, fadeStyle: VfxMeshFadeStyle.Alpha, groundConform: true),
             VfxCatalogBuilders.ParticleLayer("barrier.shards",
                 ParticleEmitterPresets.Shard("barrier.shards", 22) with
                 {
@@ -461,10 +461,10 @@ public static class SampleEffectCatalog
                     VfxBlendMode.Additive,
                     VfxCatalogBuilders.Shader("ForgeBeamCoreShader", "beam",
                         "Assets/Shaders/ForgeBeamCoreShader.sdsl", ("role", "meteor-trail")),
-                    new VfxVec3(-0.7f, 2.6f, 0f), Rotation: new VfxVec3(0f, 0f, 28f),
-                    Scale: new VfxVec3(0.14f, 4.6f, 0.14f),
-                    Growth: VfxGrowthEase.Linear, PeakScale: 0f,
-                    Fade: VfxMeshFadeStyle.Scale, ScrollUv: false),
+                    new VfxVec3(-0.7f, 2.6f, 0f), rotation: new VfxVec3(0f, 0f, 28f),
+                    scale: new VfxVec3(0.14f, 4.6f, 0.14f),
+                    easing: VfxGrowthEase.Linear, growthSeconds: 0f,
+                    fadeStyle: VfxMeshFadeStyle.Scale, groundConform: false),
                 new[]
                 {
                     VfxCatalogBuilders.Control("power",
@@ -484,8 +484,8 @@ public static class SampleEffectCatalog
                         ("radius", 0.86f), ("edgeWidth", 0.1f), ("crackAmount", 0.85f), ("noiseAmount", 0.34f)),
                     new VfxVec3(0f, 0.02f, 0f), null, new VfxVec3(2.4f, 0.03f, 2.4f),
                     VfxQualityTier.Balanced,
-                    Growth: VfxGrowthEase.Linear, PeakScale: 0f,
-                    Fade: VfxMeshFadeStyle.Alpha, ScrollUv: true),
+                    easing: VfxGrowthEase.Linear, growthSeconds: 0f,
+                    fadeStyle: VfxMeshFadeStyle.Alpha, groundConform: true),
                 new[]
                 {
                     VfxCatalogBuilders.Control("radius",
@@ -590,8 +590,8 @@ public static class SampleEffectCatalog
                         "Assets/Shaders/ForgeGroundSigilSdfShader.sdsl", ("shape", "crackDisc")),
                     ("radius", 0.78f), ("edgeWidth", 0.24f), ("crackAmount", 0.6f), ("noiseAmount", 0.55f)),
                 new VfxVec3(0f, 1.3f, 0f), new VfxVec3(90f, 0f, 0f), new VfxVec3(1.7f, 0.05f, 1.7f),
-                Growth: VfxGrowthEase.Linear, PeakScale: 0f, Fade: VfxMeshFadeStyle.Alpha,
-                ScrollUv: false),
+                easing: VfxGrowthEase.Linear, growthSeconds: 0f, fadeStyle: VfxMeshFadeStyle.Alpha,
+                groundConform: false),
             // Gather: tight swirling inflow.
             VfxCatalogBuilders.ParticleLayer("nova.charge-plasma",
                 new ParticleEmitterSpec
@@ -785,9 +785,9 @@ public static class SampleEffectCatalog
                 new VfxTimeline(0f, 0.5f, 0.02f, 0.3f),
                 new VfxColor(0.9f, 0.8f, 1f, 0.9f), new VfxColor(0.5f, 0.2f, 1f, 0.05f),
                 VfxBlendMode.Additive,
-                Scale: new VfxVec3(1.5f, 1.5f, 1.5f),
-                Growth: VfxGrowthEase.Linear, PeakScale: 0f, Fade: VfxMeshFadeStyle.Scale,
-                ScrollUv: false),
+                scale: new VfxVec3(1.5f, 1.5f, 1.5f),
+                easing: VfxGrowthEase.Linear, growthSeconds: 0f, fadeStyle: VfxMeshFadeStyle.Scale,
+                groundConform: false),
             VfxCatalogBuilders.LightLayer("burst.light",
                 new VfxTimeline(0f, 1.2f, 0.02f, 0.7f),
                 new VfxColor(0.7f, 0.5f, 1f, 1f), 8f, 22f, VfxVec3.Zero) with

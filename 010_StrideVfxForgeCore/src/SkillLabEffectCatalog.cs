@@ -220,7 +220,7 @@ public static class SkillLabEffectCatalog
             // offset-to-height ratio holds at every length.
             spec.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
                     $"channel.filament{index}",
-                    VfxMeshKind.Cylinder,
+                    VfxMeshKind.Beam,
                     new VfxTimeline(0, 3600, 0.12f, 0.22f),
                     accent with { A = index == 0 ? 0.85f : accent.A },
                     VfxColor.Transparent,
@@ -228,9 +228,9 @@ public static class SkillLabEffectCatalog
                     wire
                         ? VfxCatalogBuilders.Shader("ForgeElectricFilamentShader", "beam", "Assets/Shaders/ForgeElectricFilamentShader.sdsl")
                         : VfxCatalogBuilders.Shader("ForgeBeamCoreShader", "beam", "Assets/Shaders/ForgeBeamCoreShader.sdsl"),
-                    growth: 0.08f,
+                    growthSeconds: 0.08f,
                     position: new VfxVec3(0, 0, 0.5f),
-                    angles: new VfxVec3(90, 0, 0),
+                    rotation: new VfxVec3(90, 0, 0),
                     scale: new VfxVec3(filamentRadius, 1, filamentRadius)) with { MinLevel = index + 1, Priority = VfxLayerPriority.Core, Beat = VfxBeatKind.Sustain },
                 VfxCatalogBuilders.Control("length", VfxControlTarget.ScaleY | VfxControlTarget.PositionZ, 1, 0.001f, LiveSegmentMaxLength),
                 VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz, 1, 0.5f, 2)));
@@ -239,14 +239,14 @@ public static class SkillLabEffectCatalog
         // filaments thicken with power.
         spec.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
                 "channel.sheath",
-                VfxMeshKind.Cylinder,
+                VfxMeshKind.Beam,
                 new VfxTimeline(0, 3600, 0.1f, 0.3f),
                 accent with { A = wire ? 0.07f : 0.14f },
                 VfxColor.Transparent,
                 VfxBlendMode.Additive,
-                growth: 0.12f,
+                growthSeconds: 0.12f,
                 position: new VfxVec3(0, 0, 0.5f),
-                angles: new VfxVec3(90, 0, 0),
+                rotation: new VfxVec3(90, 0, 0),
                 scale: new VfxVec3(0.28f, 1, 0.28f)) with { Priority = VfxLayerPriority.Important },
             VfxCatalogBuilders.Control("length", VfxControlTarget.ScaleY | VfxControlTarget.PositionZ, 1, 0.001f, LiveSegmentMaxLength)));
         // Placed at z 1 and driven by length on PositionZ only, so the contact sparks follow the
@@ -312,7 +312,7 @@ public static class SkillLabEffectCatalog
         {
             // The 1.8 boost can push channels past 1. For example, the laser's blue of 1 becomes
             // 1.8, which brightens the additive ring.
-            spec.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer($"channel.focus{index}", VfxMeshKind.Ring, new VfxTimeline(0, 3600, 0.06f, 0.3f), new VfxColor(accent.R * 1.8f, accent.G * 1.8f, accent.B * 1.8f, 0.5f), VfxColor.Transparent, VfxBlendMode.Additive, growth: 0.08f, position: new VfxVec3(0, 0, index), angles: new VfxVec3(90, 0, 0), scale: new VfxVec3(0.24f, 0.03f, 0.24f)) with { AngularVelocityDegrees = new VfxVec3(0, 0, 70), Priority = VfxLayerPriority.Important },
+            spec.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer($"channel.focus{index}", VfxMeshKind.Ring, new VfxTimeline(0, 3600, 0.06f, 0.3f), new VfxColor(accent.R * 1.8f, accent.G * 1.8f, accent.B * 1.8f, 0.5f), VfxColor.Transparent, VfxBlendMode.Additive, growthSeconds: 0.08f, position: new VfxVec3(0, 0, index), rotation: new VfxVec3(90, 0, 0), scale: new VfxVec3(0.24f, 0.03f, 0.24f)) with { AngularVelocityDegrees = new VfxVec3(0, 0, 70), Priority = VfxLayerPriority.Important },
                 VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1, 0.001f, LiveSegmentMaxLength),
                 VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz, 1, 0.5f, 2)));
         }
@@ -373,7 +373,7 @@ public static class SkillLabEffectCatalog
             SizeMin = 0.02f, SizeMax = 0.04f, ColorStops = [new VfxColorStop(0, new VfxColor(0.3f, 0.6f, 0.08f, 0.55f)), new VfxColorStop(1, VfxColor.Transparent)],
         }, VfxLayerPriority.Accent, VfxQualityTier.Performance) with { MinLevel = 2 });
         // A flat, low-alpha disc just above the ground at 1.2 scale. It appears only at level 4.
-        spec.Layers.Add(VfxCatalogBuilders.MeshLayer("poison.touch-halo", VfxMeshKind.Plane, new VfxTimeline(0, 3600, 0.2f, 0.3f), new VfxColor(0.26f, 0.7f, 0.1f, 0.12f), VfxColor.Transparent, VfxBlendMode.Additive, position: new VfxVec3(0, 0.06f, 0), scale: new VfxVec3(1.2f, 0.02f, 1.2f), growth: 0.2f) with { MinLevel = 4 });
+        spec.Layers.Add(VfxCatalogBuilders.MeshLayer("poison.touch-halo", VfxMeshKind.Plane, new VfxTimeline(0, 3600, 0.2f, 0.3f), new VfxColor(0.26f, 0.7f, 0.1f, 0.12f), VfxColor.Transparent, VfxBlendMode.Additive, position: new VfxVec3(0, 0.06f, 0), scale: new VfxVec3(1.2f, 0.02f, 1.2f), growthSeconds: 0.2f) with { MinLevel = 4 });
         return spec;
     }
 
@@ -398,7 +398,7 @@ public static class SkillLabEffectCatalog
         // fainter: alpha 0.65, 0.55, 0.45, 0.35. Levels 1 to 4 each add one layer.
         for (var index = 0; index < 4; index++)
         {
-            spec.Layers.Add(VfxCatalogBuilders.MeshLayer($"cleave.sweep{index}", VfxMeshKind.Rectangle,
+            spec.Layers.Add(VfxCatalogBuilders.MeshLayer($"cleave.sweep{index}", VfxMeshKind.Plane,
                 new VfxTimeline(index * 0.025f, 0.28f, 0.035f, 0.18f),
                 new VfxColor(0.95f, 0.7f, 0.25f, 0.65f - (index * 0.1f)),
                 VfxColor.Transparent,
@@ -433,11 +433,11 @@ public static class SkillLabEffectCatalog
         }, VfxLayerPriority.Accent, VfxQualityTier.Performance) with { MinLevel = 3 });
         // Starts at 0.05 s and lasts longer than the sweeps, so a ground mark stays after the arc
         // fades. Alpha blending makes it darken rather than glow.
-        spec.Layers.Add(VfxCatalogBuilders.MeshLayer("cleave.scuff", VfxMeshKind.Rectangle,
+        spec.Layers.Add(VfxCatalogBuilders.MeshLayer("cleave.scuff", VfxMeshKind.Plane,
             new VfxTimeline(0.05f, 0.5f, 0.03f, 0.3f),
             new VfxColor(0.18f, 0.12f, 0.06f, 0.24f),
             VfxColor.Transparent,
-            VfxBlendMode.Alpha,
+            VfxBlendMode.AlphaStraight,
             VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeOrchestratedArcShader", "arc", "Assets/Shaders/ForgeOrchestratedArcShader.sdsl"),
                 ("shape", 6)),
             position: new VfxVec3(0, 0.04f, 1.5f),

@@ -102,7 +102,7 @@ internal static class SkillVisualAuthoring
             // Ranks are staggered by 65 degrees so stacked arcs do not overlap.
             float rotation = (rank - 2) * 65f;
             string id = $"identity.{family.ToString().ToLowerInvariant()}.L{rank}";
-            var meshKind = family == SkillVisualFamily.Mind ? VfxMeshKind.UnitSphere : VfxMeshKind.TesseractHull;
+            var meshKind = family == SkillVisualFamily.Mind ? VfxMeshKind.Sphere : VfxMeshKind.TesseractHull;
             VfxLayerSpec layer = VfxCatalogBuilders.MeshLayer(
                 id, meshKind,
                 new(delay, duration, Math.Min(0.09f, duration * 0.2f), Math.Min(0.35f, duration * 0.5f)),
@@ -118,7 +118,7 @@ internal static class SkillVisualAuthoring
                 new(family == SkillVisualFamily.Mind ? 0 : 90, rotation, 0f),
                 family == SkillVisualFamily.Mind ? new(0.55f + rank * 0.08f, scale, 0.55f + rank * 0.08f) : new(scale, 1f, scale),
                 growthSeconds: Math.Min(0.2f, duration * 0.3f),
-                spatialBlend: false) with
+                groundConform: false) with
             {
                 MinLevel = rank,
                 Priority = VfxLayerPriority.Core,

@@ -5,14 +5,15 @@ namespace StrideVfxForge.Core;
 
 public static class VfxJson
 {
-    public static JsonSerializerOptions CreateOptions(bool writeIndented = true)
+    public static JsonSerializerOptions CreateOptions(bool writeIndented = true, bool strict = false)
     {
         // Web defaults give camelCase names; enums are written as camelCase strings and read back
-        // case-insensitively.
+        // case-insensitively. Strict reading refuses members the type does not have.
         var options = new JsonSerializerOptions(JsonSerializerDefaults.Web)
         {
             WriteIndented = writeIndented,
             PropertyNameCaseInsensitive = true,
+            UnmappedMemberHandling = strict ? JsonUnmappedMemberHandling.Disallow : JsonUnmappedMemberHandling.Skip,
             Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) }
         };
         return options;

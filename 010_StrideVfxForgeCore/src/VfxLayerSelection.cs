@@ -16,7 +16,7 @@ public static class VfxLayerSelection
         return SelectEligible(effect, qualityTier)
             .Where(layer => layer.Kind switch
             {
-                VfxLayerKind.Particles => ++particles <= effect.Budget.MaxParticleLayers,
+                VfxLayerKind.Particle => ++particles <= effect.Budget.MaxParticleLayers,
                 VfxLayerKind.Mesh or VfxLayerKind.Ribbon or VfxLayerKind.Decal => ++meshes <= effect.Budget.MaxMeshLayers,
                 _ => true
             })

@@ -34,7 +34,7 @@ public sealed record VfxLayerSpec
     public VfxMotionCurveSpec Motion { get; init; }
     public VfxVec3 AngularVelocityDegrees { get; init; } = VfxVec3.Zero;
     public ParticleEmitterSpec? Particle { get; init; }
-    public MeshLayerSpec? Mesh { get; init; }
+    public MeshLayerSpec? Mesh { get; set; }
     public MaterialLayerSpec? Material { get; init; }
     public FullscreenLayerSpec? Fullscreen { get; init; }
     public LightLayerSpec? Light { get; init; }
@@ -43,7 +43,7 @@ public sealed record VfxLayerSpec
     /// Like ScaleCurve, Controls counts in equality by reference, and a copy made with "with"
     /// shares one list, so editing it changes both specs.
     /// </summary>
-    public List<VfxLayerControlSpec> Controls { get; init; } = [];
+    public List<VfxLayerControlSpec> Controls { get; set; } = [];
 }
 
 public sealed record VfxLayerControlSpec

@@ -22,13 +22,13 @@ public static class VfxMotionCurveEvaluator
             position = position + VfxParametricMath.Evaluate(
                 kind,
                 ageSeconds,
-                localHeight: 0f,
+                particlePhase: 0f,
                 basis: in basis,
-                amplitudeAlong: motion.Amplitude,
-                amplitudeSide: motion.Amplitude,
-                amplitudeVertical: motion.Amplitude,
+                amplitudeU: motion.Amplitude,
+                amplitudeV: motion.Amplitude,
+                amplitudeW: motion.Amplitude,
                 frequencyHz: motion.FrequencyHz,
-                lissajousAspect: LissajousAspect,
+                frequencyRatio: LissajousAspect,
                 phase: motion.Phase,
                 radialGrowth: motion.RadialGrowth,
                 axialRise: motion.AxialRise);

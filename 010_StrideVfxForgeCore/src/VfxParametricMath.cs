@@ -54,6 +54,14 @@ public static class VfxParametricMath
                 float radius = amplitudeU * MathF.Cos(frequencyRatio * omega);
                 return basis.U * (radius * MathF.Cos(omega)) + basis.V * (radius * MathF.Sin(omega));
             }
+            case VfxParametricKind.Torus:
+            {
+                // Winds around a torus: the main circle has radius amplitudeU, the tube radius
+                // amplitudeV, and the tube turns frequencyRatio times per main turn.
+                float tube = frequencyRatio * omega;
+                float radius = amplitudeU + amplitudeV * MathF.Cos(tube);
+                return basis.U * (radius * MathF.Cos(omega)) + basis.V * (radius * MathF.Sin(omega)) + basis.W * (amplitudeV * MathF.Sin(tube));
+            }
             default:
                 // Other kinds trace a circle of radius amplitudeU in the U-V plane.
                 return basis.U * (amplitudeU * MathF.Cos(omega)) + basis.V * (amplitudeU * MathF.Sin(omega));

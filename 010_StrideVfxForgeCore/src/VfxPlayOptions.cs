@@ -42,7 +42,7 @@ public sealed record VfxPlayOptions
 
     public IVfxVisibilityPolicy? VisibilityPolicy { get; init; }
 
-    public VfxVisibilityHideMode VisibilityHideMode { get; init; } = VfxVisibilityHideMode.Instant;
+    public VfxVisibilityHideMode VisibilityHideMode { get; init; } = VfxVisibilityHideMode.Hide;
 
     /// <summary>
     /// Uses the record's own QualityTier, which is Balanced unless the caller set it.

@@ -68,9 +68,9 @@ public static class VfxSequenceScorer
         {
             // An empty clip reports zeros everywhere except coherence, which takes the same strobe
             // floor as a clip with no travel.
-            return new VfxSequenceScore(FrameCount: 0, PeakMeanLuminance: 0, FlashPlacement: 0, EntranceRampMetric: 0,
-                PersistenceFraction: 0, ReversalCount: 0, ReversalsOnMultipleAxes: false,
-                TerminalFadeFraction: 0, MotionCoherence: StrobeThreshold);
+            return new VfxSequenceScore(FrameCount: 0, PeakEnergy: 0, PeakAtNormalized: 0, BuildSlope: 0,
+                DecayMonotonicity: 0, FlickerIndex: 0, StrobeSuspected: false,
+                SettleRatio: 0, MotionCoherence: StrobeThreshold);
         }
 
         // Sorting by time makes every later step independent of input order; frames sharing a time
@@ -138,13 +138,13 @@ public static class VfxSequenceScorer
 
         return new VfxSequenceScore(
             FrameCount: count,
-            PeakMeanLuminance: peakEnergy,
-            FlashPlacement: System.Math.Clamp(flashPlacement, 0.0, 1.0),
-            EntranceRampMetric: entranceRampMetric,
-            PersistenceFraction: persistenceFraction,
-            ReversalCount: reversalCount,
-            ReversalsOnMultipleAxes: multiAxis,
-            TerminalFadeFraction: System.Math.Clamp(terminalFade, 0.0, 1.0),
+            PeakEnergy: peakEnergy,
+            PeakAtNormalized: System.Math.Clamp(flashPlacement, 0.0, 1.0),
+            BuildSlope: entranceRampMetric,
+            DecayMonotonicity: persistenceFraction,
+            FlickerIndex: reversalCount,
+            StrobeSuspected: multiAxis,
+            SettleRatio: System.Math.Clamp(terminalFade, 0.0, 1.0),
             MotionCoherence: coherence
         );
     }

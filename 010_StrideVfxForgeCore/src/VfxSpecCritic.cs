@@ -297,8 +297,8 @@ public static class VfxSpecCritic
             // Only X and Z jitter counts as lateral. Vertical jitter is ignored.
             double lateral = Math.Abs(particle.PositionJitter.X) + Math.Abs(particle.PositionJitter.Z);
             double score = VfxScoreMath.ScoreRampDown(lateral, 0.3, 2.5) / 100.0;
-            if (particle.MotionPattern is ParticleMotionPattern.GroundPlanePush
-                or ParticleMotionPattern.CenterSwirl
+            if (particle.MotionPattern is ParticleMotionPattern.ShockwaveVector
+                or ParticleMotionPattern.OrbitalCore
                 or ParticleMotionPattern.FlameColumn)
             {
                 // These motion patterns and shapes earn small bonuses capped at 1.0.

@@ -12,21 +12,21 @@ public static class VfxVersion
 
 public enum VfxImportanceTier { Ambient, NormalHit, CriticalHit, Skill, EliteSkill, Ultimate }
 public enum VfxQualityTier { Performance, Balanced, Quality, Cinematic }
-public enum VfxLayerKind { Particle, Mesh, Material, Fullscreen, Light, ChildEffect }
+public enum VfxLayerKind { Particle, Mesh, Material, Fullscreen, Light, ChildEffect, Ribbon, Decal }
 public enum VfxLayerPriority { Core, Important, Accent }
 public enum VfxScoreCategory { Readability, Color, ValueContrast, TimingImpact, Motion, Cleanliness }
-public enum VfxBeatKind { Anticipation, Contact, DirectionalBurst, EnvironmentResponse, Sustain, Residue }
+public enum VfxBeatKind { Anticipation, Contact, DirectionalBurst, EnvironmentResponse, Sustain, Residue, Orchestrated }
 public enum VfxParameterType { Float, Int, Bool, Vector2, Vector3, Color, String }
 public enum VfxSpawnDistribution { Uniform, Gaussian, InverseGaussian }
 public enum VfxStopMode { Immediate, FadeOut, LetFinish }
-public enum VfxBlendMode { AlphaPremultiplied, Additive, Screen, Multiply, DistortionVector }
-public enum VfxMeshKind { Cube, Sphere, Disc, Plane, Ring, Ribbon, Beam }
+public enum VfxBlendMode { AlphaPremultiplied, Additive, Screen, Multiply, DistortionVector, AlphaStraight, Opaque }
+public enum VfxMeshKind { Cube, Sphere, Disc, Plane, Ring, Ribbon, Beam, Capsule, ConePatch, TesseractHull, LightningStrip, SoftGlowDisc }
 public enum VfxMeshFadeStyle { Scale, Alpha }
 public enum VfxGrowthEase { Linear, EaseOutCubic, EaseOutExpo }
 
 public enum VfxEmitPlacement { Volume, Surface, Shell }
-public enum VfxAnchorSpace { WorldTrail, LocalStick }
-public enum VfxParametricKind { Orbit, Spiral, Helix, Lissajous, SineWave, Rose }
+public enum VfxAnchorSpace { WorldTrail, LocalStick, EffectRoot }
+public enum VfxParametricKind { Orbit, Spiral, Helix, Lissajous, SineWave, Rose, Torus }
 
 /// <summary>
 /// Mask shapes are stored by name or index, so adding a new one at the end keeps existing assets as
@@ -51,12 +51,15 @@ public enum VfxParticleMaskShape {
     AerialHaze,
     Leaf,
     Petal,
+    Droplet,
+    SpikeBolt,
+    ForkSpark,
 }
 
-internal enum SkillVisualFamily { Nova, Beam, Earth, Fire, Movement, Ward }
+internal enum SkillVisualFamily { Nova, Beam, Earth, Fire, Movement, Ward, Mind }
 public enum VfxParticleShapeKind { Billboard, Ribbon, Trail, VelocityAligned }
-public enum ParticleMotionPattern { RadialBurst, OrbitalCore, RisingSmoke, DirectionalStreak, ShockwaveVector, FlameColumn }
-public enum VfxParticleEmitShape { Box, Sphere, Disc, Cone, Ring, Line, Torus }
+public enum ParticleMotionPattern { RadialBurst, OrbitalCore, RisingSmoke, DirectionalStreak, ShockwaveVector, FlameColumn, AscendingSpiral }
+public enum VfxParticleEmitShape { Box, Sphere, Disc, Cone, Ring, Line, Torus, Point }
 public enum VfxThemeSlot { None, Primary, Secondary }
 public enum VfxLightKind { Point, Spot }
 public enum VfxLightPulse { None, Sine, Square, Triangle }

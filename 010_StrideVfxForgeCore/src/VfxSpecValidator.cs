@@ -165,7 +165,7 @@ public static class VfxSpecValidator
         // is far smaller than the strike burst and is absent on escalated variants
         // whose peak timeline differs. Advisory warning, never load-blocking:
         // ultimates have no round flash by design; the corpus is the backstop.
-        if (spec.Intent.Importance >= VfxIntentImportance.Strike &&
+        if (spec.Intent.Importance >= VfxImportanceTier.NormalHit &&
             !spec.Layers.Any(static layer => layer.Beat == VfxBeatKind.Contact))
         {
             result.Add(VfxValidationSeverity.Warning, "effect.intent.contact.missing", "Combat effects should include an explicit contact beat.", "layers");
@@ -378,7 +378,7 @@ public static class VfxSpecValidator
             }
 
             // Targets is compared with None as a whole value, so any single target set is enough.
-            if (control.Targets == VfxLayerControlTarget.None)
+            if (control.Targets == VfxControlTarget.None)
             {
                 result.Add(VfxValidationSeverity.Error, "layer.control.target.missing", "Layer control requires at least one target.", itemPath + ".targets");
             }
@@ -651,7 +651,7 @@ public static class VfxSpecValidator
         }
 
         // A Steady light ignores PulseDepth and PulseFrequencyHz entirely.
-        if (light.PulseShape != VfxPulseShape.Steady &&
+        if (light.PulseShape != VfxLightPulse.None &&
             (light.PulseDepth is < 0f or > 1f || light.PulseFrequencyHz <= 0f))
         {
             result.Add(VfxValidationSeverity.Error, "light.pulse.invalid", "Light pulse needs PulseDepth in [0, 1] and PulseFrequencyHz > 0.", path + ".pulse");

@@ -74,14 +74,14 @@ public static class VfxThemeRecolor
     /// <summary>
     /// Re-colors <paramref name="effect"/> and every themed <see cref="VfxLayerSpec"/> within it onto
     /// <paramref name="theme"/>'s ramp per that layer's <see cref="VfxLayerSpec.ThemeSlot"/>. Returns
-    /// the same reference unchanged for <see cref="VfxTheme.Unthemed"/> so a caller can call this
+    /// the same reference unchanged for <see cref="VfxTheme.Neutral"/> so a caller can call this
     /// unconditionally.
     /// </summary>
     public static VfxEffectSpec Apply(VfxEffectSpec effect, VfxTheme theme)
     {
         ArgumentNullException.ThrowIfNull(effect);
         // Unthemed short-circuits before any allocation, keeping the input reference intact.
-        if (theme == VfxTheme.Unthemed) return effect;
+        if (theme == VfxTheme.Neutral) return effect;
 
         var ramp = VfxThemePalette.For(theme);
         var themedLayers = new List<VfxLayerSpec>(effect.Layers.Count);

@@ -51,7 +51,7 @@ public sealed class GuidedMotionPlayer : IMotionPlayback, IDisposable
         _mode = recipe.Mode;
         // A FreeFlightAtSeconds of zero starts in free flight. A negative value never releases on
         // time, because the release check in AdvanceGuide requires it to be zero or more.
-        _stage = recipe.FreeFlightAtSeconds == 0 ? MotionStage.FreeFlight : MotionStage.Approach;
+        _stage = recipe.FreeFlightAtSeconds == 0 ? MotionStage.FreeFlight : MotionStage.Guided;
         _guide = new(initialState.Position, initialState.LinearVelocity, initialState.Rotation, initialState.AngularVelocity);
         // Without an anchor requirement the guide may advance at once. Otherwise it stays frozen
         // until the first valid anchor arrives.
@@ -180,7 +180,7 @@ public sealed class GuidedMotionPlayer : IMotionPlayback, IDisposable
             RefreshAnchor();
             if (!_hasAnchor) return default;
             AdvanceGuide(step, true);
-            if (_stage != MotionStage.Approach || _simulationAge < _recipe.StartDelay) return default;
+            if (_stage != MotionStage.Guided || _simulationAge < _recipe.StartDelay) return default;
             // This is a spring-damper toward the guide. Gravity compensation is subtracted before
             // the acceleration limit, so the limit also bounds the compensation.
             var force = _recipe.Spring * (_guide.Position - body.Position) + _recipe.Damping * (_guide.Velocity - body.LinearVelocity);
@@ -291,9 +291,9 @@ public sealed class GuidedMotionPlayer : IMotionPlayback, IDisposable
         // old age of 0.9 and a step of 0.2, the active step is 0.1.
         var activeStep = MathF.Max(0, _simulationAge - _recipe.StartDelay) - MathF.Max(0, oldAge - _recipe.StartDelay);
         if (activeStep == 0) return;
-        // Contact recovery counts down in active time. It returns to Approach only if resuming is
+        // Contact recovery counts down in active time. It returns to Guided only if resuming is
         // allowed and the body has not been released.
-        if (_recoveryRemaining > 0) { _recoveryRemaining = MathF.Max(0, _recoveryRemaining - activeStep); if (_recoveryRemaining == 0) _stage = _recipe.ResumeGuidanceAfterContact && !_released ? MotionStage.Approach : MotionStage.FreeFlight; }
+        if (_recoveryRemaining > 0) { _recoveryRemaining = MathF.Max(0, _recoveryRemaining - activeStep); if (_recoveryRemaining == 0) _stage = _recipe.ResumeGuidanceAfterContact && !_released ? MotionStage.Guided : MotionStage.FreeFlight; }
         if (!_released && _recipe.FreeFlightAtSeconds >= 0 && _guideTime >= _recipe.FreeFlightAtSeconds) { _released = true; _stage = MotionStage.FreeFlight; }
         var current = Sample(_guideTime);
         var distance = Vector3.Distance(_state.Position, current.Position);
