@@ -1,7 +1,5 @@
 using System;
 using Hexa.NET.ImGui;
-using BrileTec.Shared.GameRules;
-using BrileTec.Shared.Gameplay;
 using System.Numerics;
 
 #pragma warning disable CS9113

@@ -1,6 +1,5 @@
 using System.Numerics;
 using Hexa.NET.ImGui;
-using BrileTec.Shared.Assets;
 
 namespace BrileTec.Shared.UI
 {

@@ -15,7 +15,7 @@ public static class StanceSymbols
     /// Rage/Suspicious are local threat overlays, independent of diplomacy, so not produced here.</summary>
     public static RelationStance FromDiplomacyRelation(DiplomacyRelation relation) => relation switch
     {
-        DiplomacyRelation.Ally => RelationStance.Ally,
+        DiplomacyRelation.Allied => RelationStance.Ally,
         DiplomacyRelation.Hostile => RelationStance.Hostile,
         _ => RelationStance.Neutral,
     };

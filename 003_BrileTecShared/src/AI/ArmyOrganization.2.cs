@@ -69,7 +69,7 @@ public static class SquadRoleClassifier
 {
     public static SquadCombatRole Classify(CreatureDefinition creature,System.Collections.Generic.IReadOnlyDictionary<int,SkillDefinition> skills,CombatCore.Attacks.WeaponType weapon)
     {
-        bool ranged=weapon==CombatCore.Attacks.WeaponType.Ranged;
+        bool ranged=weapon==CombatCore.Attacks.WeaponType.Bow;
         // With no creature, only the weapon type decides between Ranged and Melee.
         if(creature is not null) foreach(CreatureSkillSlot slot in creature.Skills)
         {

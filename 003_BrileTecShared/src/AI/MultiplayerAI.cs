@@ -45,16 +45,4 @@ namespace BrileTec.Shared.AI
         bool PlayerOrderPending,
         CommanderActivity Activity = CommanderActivity.Patrol,
         int LastDecisionTick = 0);
-
-    public readonly record struct SquadGroupView(
-        int Id,
-        bool Manual,
-        CreatureClass Family,
-        SquadCombatRole Role)
-    {
-        /// <summary>
-        /// Null when the group has no automation state to show.
-        /// </summary>
-        public SquadAutomationView? Automation { get; init; }
-    }
 }

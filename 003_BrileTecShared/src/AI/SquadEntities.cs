@@ -28,7 +28,11 @@ public readonly record struct SquadUnitView(
     TacticalOrderKind? Order,
     TacticalOrderStatus Status,
     float HomeX = 0,
-    float HomeZ = 0);
+    float HomeZ = 0)
+{
+    public SquadActivity Activity { get; init; }
+    public SquadFormation Formation { get; init; }
+}
 
 /// <summary>
 /// Count is paired with the Revision this receipt refers to.
@@ -51,4 +55,6 @@ public sealed record PlayerSquadView(
     /// record is immutable, reusing it is enough.
     /// </summary>
     public static PlayerSquadView Empty { get; } = new(0, 0, 0, [], [], []);
+
+    public ArmyCommandView? Army { get; init; }
 }

@@ -134,7 +134,7 @@ public sealed class SnapshotBuildPlacementGrid : IBuildPlacementGrid
     public (int X, int Z) WorldToGrid(float worldX, float worldZ)
         => _snapshot.WorldToGrid(worldX, worldZ);
 
-    public (float WorldX, float WorldZ) GridToWorld(int gridX, int gridZ)
+    public (float X, float Z) GridToWorld(int gridX, int gridZ)
         => _snapshot.GridToWorld(gridX, gridZ);
 
     public IReadOnlyList<(int X, int Z)> GetCellsOverlappingBox(

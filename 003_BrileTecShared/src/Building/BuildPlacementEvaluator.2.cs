@@ -72,9 +72,9 @@ public static class BuildPlacementEvaluator
                 request.HasExplicitGridCell ? BuildPlacementFailureReason.InvalidGridCell : BuildPlacementFailureReason.OutOfBounds,
                 snappedWorldX: request.WorldX,
                 snappedWorldZ: request.WorldZ,
-                resolvedGridX: gridX,
-                resolvedGridZ: gridZ,
-                normalizedRotationDegrees: normalizedRotationDegrees);
+                gridX: gridX,
+                gridZ: gridZ,
+                rotationDegrees: normalizedRotationDegrees);
         }
 
         (float snappedWorldX, float snappedWorldZ) = grid.GridToWorld(gridX, gridZ);
@@ -104,9 +104,9 @@ public static class BuildPlacementEvaluator
                     BuildPlacementFailureReason.OutOfRange,
                     snappedWorldX: snappedWorldX,
                     snappedWorldZ: snappedWorldZ,
-                    resolvedGridX: gridX,
-                    resolvedGridZ: gridZ,
-                    normalizedRotationDegrees: normalizedRotationDegrees,
+                    gridX: gridX,
+                    gridZ: gridZ,
+                    rotationDegrees: normalizedRotationDegrees,
                     footprintWidthCells: footprintWidthCells,
                     footprintDepthCells: footprintDepthCells,
                     footprintWidthWorld: widthWorld,
@@ -121,9 +121,9 @@ public static class BuildPlacementEvaluator
                 BuildPlacementFailureReason.OutOfBounds,
                 snappedWorldX: snappedWorldX,
                 snappedWorldZ: snappedWorldZ,
-                resolvedGridX: gridX,
-                resolvedGridZ: gridZ,
-                normalizedRotationDegrees: normalizedRotationDegrees,
+                gridX: gridX,
+                gridZ: gridZ,
+                rotationDegrees: normalizedRotationDegrees,
                 footprintWidthCells: footprintWidthCells,
                 footprintDepthCells: footprintDepthCells,
                 footprintWidthWorld: widthWorld,
@@ -139,9 +139,9 @@ public static class BuildPlacementEvaluator
                 BuildPlacementFailureReason.OutOfBounds,
                 snappedWorldX: snappedWorldX,
                 snappedWorldZ: snappedWorldZ,
-                resolvedGridX: gridX,
-                resolvedGridZ: gridZ,
-                normalizedRotationDegrees: normalizedRotationDegrees,
+                gridX: gridX,
+                gridZ: gridZ,
+                rotationDegrees: normalizedRotationDegrees,
                 footprintWidthCells: footprintWidthCells,
                 footprintDepthCells: footprintDepthCells,
                 footprintWidthWorld: widthWorld,
@@ -158,14 +158,14 @@ public static class BuildPlacementEvaluator
                 BuildPlacementFailureReason.OutOfBounds,
                 snappedWorldX: snappedWorldX,
                 snappedWorldZ: snappedWorldZ,
-                resolvedGridX: gridX,
-                resolvedGridZ: gridZ,
-                normalizedRotationDegrees: normalizedRotationDegrees,
+                gridX: gridX,
+                gridZ: gridZ,
+                rotationDegrees: normalizedRotationDegrees,
                 footprintWidthCells: footprintWidthCells,
                 footprintDepthCells: footprintDepthCells,
                 footprintWidthWorld: widthWorld,
                 footprintDepthWorld: depthWorld,
-                coveredCells: cells);
+                footprintCells: cells);
         }
 
         // 5. Every cell must be level ground (pads allowed) and empty.
@@ -181,32 +181,32 @@ public static class BuildPlacementEvaluator
                     BuildPlacementFailureReason.SteepSlope,
                     snappedWorldX: snappedWorldX,
                     snappedWorldZ: snappedWorldZ,
-                    resolvedGridX: gridX,
-                    resolvedGridZ: gridZ,
-                    normalizedRotationDegrees: normalizedRotationDegrees,
+                    gridX: gridX,
+                    gridZ: gridZ,
+                    rotationDegrees: normalizedRotationDegrees,
                     footprintWidthCells: footprintWidthCells,
                     footprintDepthCells: footprintDepthCells,
                     footprintWidthWorld: widthWorld,
                     footprintDepthWorld: depthWorld,
-                    coveredCells: cells);
+                    footprintCells: cells);
             }
 
             CellState state = grid.GetCell(cell.GridX, cell.GridZ);
-            // Any state other than Walkable blocks the placement.
-            if (state != CellState.Walkable)
+            // Any state other than Open blocks the placement.
+            if (state != CellState.Open)
             {
                 return BuildPlacementResult.Failure(
                     BuildPlacementFailureReason.BlockedFootprint,
                     snappedWorldX: snappedWorldX,
                     snappedWorldZ: snappedWorldZ,
-                    resolvedGridX: gridX,
-                    resolvedGridZ: gridZ,
-                    normalizedRotationDegrees: normalizedRotationDegrees,
+                    gridX: gridX,
+                    gridZ: gridZ,
+                    rotationDegrees: normalizedRotationDegrees,
                     footprintWidthCells: footprintWidthCells,
                     footprintDepthCells: footprintDepthCells,
                     footprintWidthWorld: widthWorld,
                     footprintDepthWorld: depthWorld,
-                    coveredCells: cells);
+                    footprintCells: cells);
             }
         }
 
@@ -232,14 +232,14 @@ public static class BuildPlacementEvaluator
                         BuildPlacementFailureReason.TooCloseToTower,
                         snappedWorldX: snappedWorldX,
                         snappedWorldZ: snappedWorldZ,
-                        resolvedGridX: gridX,
-                        resolvedGridZ: gridZ,
-                        normalizedRotationDegrees: normalizedRotationDegrees,
+                        gridX: gridX,
+                        gridZ: gridZ,
+                        rotationDegrees: normalizedRotationDegrees,
                         footprintWidthCells: footprintWidthCells,
                         footprintDepthCells: footprintDepthCells,
                         footprintWidthWorld: widthWorld,
                         footprintDepthWorld: depthWorld,
-                        coveredCells: cells);
+                        footprintCells: cells);
                 }
             }
         }
@@ -249,12 +249,12 @@ public static class BuildPlacementEvaluator
             snappedWorldZ: snappedWorldZ,
             gridX: gridX,
             gridZ: gridZ,
-            normalizedRotationDegrees: normalizedRotationDegrees,
+            rotationDegrees: normalizedRotationDegrees,
             footprintWidthCells: footprintWidthCells,
             footprintDepthCells: footprintDepthCells,
             footprintWidthWorld: widthWorld,
             footprintDepthWorld: depthWorld,
-            coveredCells: cells);
+            footprintCells: cells);
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using CombatCore.Animation;
 
 namespace BrileTec.Shared.Combat;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using CombatCore.Animation;
 
 namespace BrileTec.Shared.Combat;
 

@@ -1,4 +1,3 @@
-using CombatCore.Commands;
 using CombatCore.Determinism;
 using GameAgent.Abstractions;
 

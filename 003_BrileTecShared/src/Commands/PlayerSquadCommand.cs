@@ -70,12 +70,12 @@ namespace BrileTec.Shared.Commands {
                            UnitIds == null || UnitIds.Length > 50;
             // This runs only when invalid is false, so UnitIds is non-null here. An empty
             // selection is allowed only when a nonzero GroupId is given and the action falls in
-            // the Assemble–Combine or Steady–RulesOfEngagement range. Those ranges depend on the
+            // the Permanent–EmpowerCommander or AttachToArmy–MemoryPage range. Those ranges depend on the
             // enum's declaration order.
             bool scope = invalid ||
                          (UnitIds.Length == 0 && (GroupId == 0 ||
-                          ((Action < PlayerSquadAction.Assemble || Action > PlayerSquadAction.Combine) &&
-                           (Action < PlayerSquadAction.Steady || Action > PlayerSquadAction.RulesOfEngagement))));
+                          ((Action < PlayerSquadAction.Permanent || Action > PlayerSquadAction.EmpowerCommander) &&
+                           (Action < PlayerSquadAction.AttachToArmy || Action > PlayerSquadAction.MemoryPage))));
             if (scope) {
                 throw new ArgumentException("Invalid squad command.");
             }

@@ -154,6 +154,14 @@ public sealed class DecisionEffect
     public int TimerSeconds { get; set; }
 }
 
+public sealed class DecisionOption
+{
+    public int Id { get; set; }
+    public bool Enabled { get; set; } = true;
+    public bool IsApproval { get; set; }
+    public List<DecisionEffect> Effects { get; set; } = new();
+}
+
 public sealed class DecisionInstance
 {
     public long Id { get; set; }

@@ -36,7 +36,7 @@ public static class DiplomacyRelations
     /// </summary>
     public static DiplomacyRelation Relate(DiplomacyTeam a, DiplomacyTeam b)
     {
-        // Monster is checked first so that Monster against None is Hostile rather than Neutral.
+        // Monster is checked first so that Monster against Neutral is Hostile rather than Neutral.
         if (a == DiplomacyTeam.Monster || b == DiplomacyTeam.Monster)
         {
             // Monsters are allied only with each other.
@@ -45,9 +45,9 @@ public static class DiplomacyRelations
                 : DiplomacyRelation.Hostile;
         }
 
-        // Reached only when neither side is Monster, so a None on either side makes the pair
+        // Reached only when neither side is Monster, so a Neutral team on either side makes the pair
         // Neutral.
-        if (a == DiplomacyTeam.None || b == DiplomacyTeam.None)
+        if (a == DiplomacyTeam.Neutral || b == DiplomacyTeam.Neutral)
         {
             return DiplomacyRelation.Neutral;
         }
@@ -64,7 +64,7 @@ public static class DiplomacyRelations
     /// </summary>
     public static bool ShareCoalition(DiplomacyTeam a, DiplomacyTeam b)
     {
-        // The IsTeamed checks stop Monster and None from matching through their shared coalition
+        // The IsTeamed checks stop Monster and Neutral from matching through their shared coalition
         // id: Relate treats Monster with Monster as Allied, but this returns false.
         return IsTeamed(a) && IsTeamed(b) && CoalitionOf(a) == CoalitionOf(b);
     }

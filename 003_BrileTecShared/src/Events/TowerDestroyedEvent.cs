@@ -1,5 +1,3 @@
-using GameAgent.Core.Events;
-
 namespace BrileTec.Shared.Events;
 
 /// <summary>

@@ -1,7 +1,5 @@
 using System.Numerics;
 
-using GameAgent.Core.Events;
-
 namespace BrileTec.Shared.Events;
 
 /// <summary>

@@ -48,7 +48,7 @@ public sealed class ContentEnumJsonConverterFactory : JsonConverterFactory
                     }
 
                     GameLogger.Warn(
-                        LogCategory.Content,
+                        LogCategory.System,
                         $"ContentEnumJsonConverter: unknown {typeof(TEnum).Name} '{text}' in content JSON; " +
                         $"defaulting to {default(TEnum)}. Update this build to recognize the new value.");
                     return default;
@@ -62,14 +62,14 @@ public sealed class ContentEnumJsonConverterFactory : JsonConverterFactory
                     }
 
                     GameLogger.Warn(
-                        LogCategory.Content,
+                        LogCategory.System,
                         $"ContentEnumJsonConverter: numeric token could not be parsed as int64 for {typeof(TEnum).Name}; defaulting to {default(TEnum)}.");
                     return default;
 
                 // Null, booleans, arrays and objects all fall back to the zero member.
                 default:
                     GameLogger.Warn(
-                        LogCategory.Content,
+                        LogCategory.System,
                         $"ContentEnumJsonConverter: unexpected JSON token '{reader.TokenType}' for {typeof(TEnum).Name}; defaulting to {default(TEnum)}.");
                     return default;
             }

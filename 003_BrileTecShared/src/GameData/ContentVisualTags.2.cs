@@ -17,7 +17,7 @@ public static class ContentVisualTags
     /// </summary>
     public static SkillVisualTheme ResolveSkillTheme(
         SkillVisualTheme authored,
-        CombatCore.Damage.DamageType damageType) => authored != SkillVisualTheme.None
+        CombatCore.Damage.DamageType damageType) => authored != SkillVisualTheme.Neutral
             ? authored
             : damageType switch
             {

@@ -12,24 +12,30 @@ public static class EnemySkillCapabilities {
     public const float RecoverySeconds = 0.3f;
 
     /// <summary>
-    /// The `with` copy gives each stored entry its own EntryHash without changing
-    /// CapabilityData.Entries.
+    /// The published vocabulary (manifest v4): exactly the effect/target pairs and statuses that
+    /// IsSupported accepts, so keep the two in step. Enemy skills are paid from creature mana.
     /// </summary>
-    static EnemySkillCapabilities() {
-        var hashed = new List<EnemySkillCapabilityManifestEntry>();
-        foreach (var entry in CapabilityData.Entries) {
-            hashed.Add(entry with { EntryHash = EnemySkillCapabilityManifest.CalculateEntryHash(entry) });
-        }
-        Manifest = new(hashed) {
-            SchemaVersion = CapabilityData.SchemaVersion,
-            TotalSkillDefinitions = CapabilityData.TotalSkillDefinitions,
-            ClientAxisCrossProducts = CapabilityData.ClientAxisCrossProducts,
-            ServerSkillRecordMinimum = CapabilityData.ServerSkillRecordMinimum,
-            ServerAxisCrossProductFloor = CapabilityData.ServerAxisCrossProductFloor
-        };
-    }
-
-    public static EnemySkillCapabilityManifest Manifest { get; }
+    public static EnemySkillCapabilityManifest Manifest { get; } = new(
+        4, MaximumSlots, MaximumRank, "mana", RecoverySeconds,
+        new EnemySkillEffectCapability[]
+        {
+            new(SkillEffectType.Arrow, SkillTargetMode.Direction),
+            new(SkillEffectType.Charge, SkillTargetMode.Direction),
+            new(SkillEffectType.Explosion, SkillTargetMode.Point),
+            new(SkillEffectType.Blink, SkillTargetMode.Point),
+            new(SkillEffectType.WebArea, SkillTargetMode.Point),
+            new(SkillEffectType.Speed, SkillTargetMode.Self),
+            new(SkillEffectType.HealingArea, SkillTargetMode.Self),
+            new(SkillEffectType.ProtectiveArea, SkillTargetMode.Self),
+            new(SkillEffectType.Guard, SkillTargetMode.Self),
+            new(SkillEffectType.RepulsionAura, SkillTargetMode.Self),
+            new(SkillEffectType.Remedy, SkillTargetMode.Self),
+        },
+        new[]
+        {
+            StatusEffectType.None, StatusEffectType.Raid, StatusEffectType.Strength,
+            StatusEffectType.Shield, StatusEffectType.Speed, StatusEffectType.Stop,
+        });
 
     // Enemies have no actual character job, class tree or acquired skill state.
     // Keep that boundary explicit here instead of accidentally reusing the

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CombatCore.CombatArea;
 using CombatCore.Status;
 
 namespace BrileTec.Shared.GameData;

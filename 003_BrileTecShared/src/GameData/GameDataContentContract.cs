@@ -153,6 +153,13 @@ public static class GameDataContentContract
         new GameDataTableContract("agentPromptPacks", "agents/agentPromptPacks.json", "id", "agentPromptPackCount"),
         new GameDataTableContract("agentSkillPacks", "agents/agentSkillPacks.json", "id", "agentSkillPackCount"),
         new GameDataTableContract("agentReminderPacks", "agents/agentReminderPacks.json", "id", "agentReminderPackCount"),
-        new GameDataTableContract("agentUtilityTuning", "agents/agentUtilityTuning.json", "id", "agentUtilityTuningCount")
+        new GameDataTableContract("agentUtilityTuning", "agents/agentUtilityTuning.json", "id", "agentUtilityTuningCount"),
+        // World-object, scene and world-start tables held by the catalog and described by the
+        // editor schema.
+        new GameDataTableContract("worldObjects", "worldObjects.json", "id", "worldObjectCount"),
+        new GameDataTableContract("npcObjects", "npcObjects.json", "id", "npcObjectCount"),
+        new GameDataTableContract("scenePlacements", "scenePlacements.json", "id", "scenePlacementCount"),
+        new GameDataTableContract("arenaScenes", "arenaScenes.json", "id", "arenaSceneCount"),
+        new GameDataTableContract("scenarios", "scenarios.json", "id", "scenarioCount")
     ];
 }

@@ -97,7 +97,6 @@ public static class GameDataManifestValidator
                     case WeaponFamily.Unarmed:
                     case WeaponFamily.Mace:
                     case WeaponFamily.Staff:
-                    case WeaponFamily.Wand:
                         errors.Add($"Item {item.TemplateId} has an ineligible cutting weapon family.");
                         break;
                 }
@@ -108,7 +107,7 @@ public static class GameDataManifestValidator
                 if (!SupportedItemStatKeys.Contains(stat.Key))
                     errors.Add($"Item {item.TemplateId} '{item.Name}' uses unsupported stat '{stat.Key}' with no authoritative runtime consumer.");
             }
-            if (item.IsEquippable && item.EquipSlots == ItemEquipSlot.None)
+            if (item.IsEquippable && item.EquipSlots == EquipmentSlotMask.None)
                 errors.Add($"Item {item.TemplateId} '{item.Name}' is equippable but has no supported slot.");
             // The enum's default value means the item is not a weapon, so only real weapons need a
             // visual.
@@ -134,7 +133,7 @@ public static class GameDataManifestValidator
     }
 
     private static bool IsSupportedPassiveEffect(PassiveEffectType effect) => effect is
-        PassiveEffectType.BlockChance or PassiveEffectType.ManaRegen or PassiveEffectType.HealthRegen;
+        PassiveEffectType.BulwarkReprisal or PassiveEffectType.ArcaneEcho or PassiveEffectType.ShadowAmbush;
 
     private static void ValidateQuests(GameDataCatalog data, ItemTemplateDatabase itemTemplates, List<string> errors, List<GameDataValidationFinding> findings)
     {
@@ -352,7 +351,7 @@ public static class GameDataManifestValidator
                 var loot = creature.LootTable[lootIndex];
                 // Enum.IsDefined rejects numeric values cast into the enum that have no named
                 // member. EquippedModel is also refused for table loot.
-                if (!Enum.IsDefined(loot.DropPresentation) || loot.DropPresentation == WorldDropPresentation.EquippedModel)
+                if (!Enum.IsDefined(loot.DropPresentation ?? WorldDropPresentation.Auto) || loot.DropPresentation == WorldDropPresentation.EquippedModel)
                     AddFieldError(errors, findings, "creatures", creature.Id,
                         $"/lootTable/{lootIndex}/dropPresentation", "creature.loot.dropPresentation.supported",
                         $"Creature {creature.Id}: table loot must be Auto, SmallItem or CarriedBag; equipped models come from its hand slot.");
@@ -374,10 +373,10 @@ public static class GameDataManifestValidator
                 !float.IsFinite(skill.RecoverySeconds) || skill.RecoverySeconds < 0f || skill.RecoverySeconds > 10f ||
                 skill.MaximumTargets < 1 || skill.MaximumTargets > 16)
                 errors.Add($"Skill {skill.Id} has invalid area or recovery tuning.");
-            // Because `is` binds tighter than `&&`, this reads as (TargetArea or ConeBleed or
-            // CircleAoe) and a bad area. Duration only has to be finite here, so zero or negative
+            // Because `is` binds tighter than `&&`, this reads as (HealingArea or ProtectiveArea or
+            // WebArea) and a bad area. Duration only has to be finite here, so zero or negative
             // durations pass for these three types.
-            if (skill.EffectType is SkillEffectType.TargetArea or SkillEffectType.ConeBleed or SkillEffectType.CircleAoe &&
+            if (skill.EffectType is SkillEffectType.HealingArea or SkillEffectType.ProtectiveArea or SkillEffectType.WebArea &&
                 (!float.IsFinite(skill.Radius) || skill.Radius <= 0f || !float.IsFinite(skill.DurationSeconds)))
                 errors.Add($"Skill {skill.Id} must define a finite positive area.");
             // Duration from 3 to 8 seconds, inclusive.

@@ -134,7 +134,7 @@ public static class GameGuideCatalog
             [
                 new GuideRuleFact("incomingKnockback", CreatureTraitRules.IncomingKnockback(tier), "multiplier"),
                 // A unit hit; the damage ratio is affine, not linear in percentage form.
-                new GuideRuleFact("protectedDamage", CreatureTraitRules.DefenceDamageMultiplier(tier, 100f, 100f, shielded: false), "multiplier"),
+                new GuideRuleFact("protectedDamage", CreatureTraitRules.DefenceDamageMultiplier(tier, 100f, 100f, injured: false), "multiplier"),
             ],
             "agility" =>
             [

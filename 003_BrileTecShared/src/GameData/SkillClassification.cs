@@ -33,11 +33,11 @@ public static class SkillClassification
                 SkillCategory.Projectile,
             SkillEffectType.Laser when skill.TargetMode == SkillTargetMode.Direction =>
                 SkillCategory.Beam,
-            SkillEffectType.Speed when skill.TargetMode == SkillTargetMode.SelfOnly =>
+            SkillEffectType.Speed when skill.TargetMode == SkillTargetMode.Self =>
                 SkillCategory.Mobility,
-            SkillEffectType.Aura when skill.TargetMode == SkillTargetMode.SelfOnly
+            SkillEffectType.Aura when skill.TargetMode == SkillTargetMode.Self
                                       && skill.IsToggle => SkillCategory.ToggleAura,
-            SkillEffectType.Aura when skill.TargetMode == SkillTargetMode.SelfOnly =>
+            SkillEffectType.Aura when skill.TargetMode == SkillTargetMode.Self =>
                 SkillCategory.Utility,
             SkillEffectType.WeaponSwap => SkillCategory.Utility,
             SkillEffectType.Taunt => SkillCategory.Utility,
@@ -52,7 +52,7 @@ public static class SkillClassification
             SkillEffectType.TalonDive => SkillCategory.Mobility,
             SkillEffectType.MeteorRain when skill.TargetMode == SkillTargetMode.Point =>
                 SkillCategory.Area,
-            SkillEffectType.Supershock when skill.TargetMode == SkillTargetMode.SelfOnly =>
+            SkillEffectType.Supershock when skill.TargetMode == SkillTargetMode.Self =>
                 SkillCategory.Area,
             // A summon lands where the tool points, so it keeps a ground reticle.
             SkillEffectType.SummonUndead when skill.TargetMode == SkillTargetMode.Point =>

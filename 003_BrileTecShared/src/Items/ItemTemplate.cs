@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CombatCore.Attacks;
 
 namespace BrileTec.Shared.Items;
 
@@ -61,7 +62,7 @@ public sealed class ItemTemplate
         // Clamped non-negative.
         BaseValue = Math.Max(0, baseValue);
         // A missing visual falls back to the default spec.
-        Visual = visual ?? default;
+        Visual = visual ?? new ItemVisualSpec();
         SkillBook = skillBook;
         // 0 and negatives are normalized to null.
         PassiveSkillId = passiveSkillId is > 0 ? passiveSkillId : null;

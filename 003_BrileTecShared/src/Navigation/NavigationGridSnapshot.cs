@@ -145,3 +145,130 @@ public static class ArenaGridSnapshotSerializer
         return result;
     }
 }
+
+/// <summary>
+/// Immutable copy of a navigation grid as sent on the wire: transform, size and the cell states
+/// run-length encoded as (count 1..255, CellState) byte pairs, x fastest, then z.
+///
+/// Layout (Little-Endian):
+/// [Single cellSize][Single originX][Single originZ][Int32 width][Int32 height]
+/// [Int32 encodedLength][encodedLength bytes of runs]
+/// </summary>
+public sealed class NavigationGridSnapshot
+{
+    private const int HeaderSize = 24;
+
+    public NavigationGridSnapshot(int width, int height, float cellSize, float originX, float originZ, byte[] encodedCells)
+    {
+        Width = width;
+        Height = height;
+        CellSize = cellSize;
+        OriginX = originX;
+        OriginZ = originZ;
+        EncodedCells = encodedCells ?? throw new ArgumentNullException(nameof(encodedCells));
+    }
+
+    public int Width { get; }
+    public int Height { get; }
+    public float CellSize { get; }
+    public float OriginX { get; }
+    public float OriginZ { get; }
+    public byte[] EncodedCells { get; }
+
+    /// <summary>Encodes a [x, z] cell array into runs.</summary>
+    public static NavigationGridSnapshot FromCells(CellState[,] cells, float cellSize, float originX, float originZ)
+    {
+        ArgumentNullException.ThrowIfNull(cells);
+        int width = cells.GetLength(0), height = cells.GetLength(1);
+        var runs = new List<byte>();
+        int run = 0;
+        CellState current = default;
+        for (int z = 0; z < height; z++)
+        {
+            for (int x = 0; x < width; x++)
+            {
+                CellState state = cells[x, z];
+                if (run > 0 && (state != current || run == byte.MaxValue))
+                {
+                    runs.Add((byte)run);
+                    runs.Add((byte)current);
+                    run = 0;
+                }
+                current = state;
+                run++;
+            }
+        }
+        if (run > 0)
+        {
+            runs.Add((byte)run);
+            runs.Add((byte)current);
+        }
+        return new NavigationGridSnapshot(width, height, cellSize, originX, originZ, runs.ToArray());
+    }
+
+    public CellState[,] DecodeCells()
+    {
+        var cells = new CellState[Width, Height];
+        int index = 0, total = Width * Height;
+        for (int i = 0; i + 1 < EncodedCells.Length; i += 2)
+        {
+            int count = EncodedCells[i];
+            var state = (CellState)EncodedCells[i + 1];
+            for (int c = 0; c < count && index < total; c++, index++)
+                cells[index % Width, index / Width] = state;
+        }
+        return cells;
+    }
+
+    public byte[] ToBytes()
+    {
+        byte[] bytes = new byte[HeaderSize + EncodedCells.Length];
+        Span<byte> span = bytes;
+        BinaryPrimitives.WriteSingleLittleEndian(span, CellSize);
+        BinaryPrimitives.WriteSingleLittleEndian(span[4..], OriginX);
+        BinaryPrimitives.WriteSingleLittleEndian(span[8..], OriginZ);
+        BinaryPrimitives.WriteInt32LittleEndian(span[12..], Width);
+        BinaryPrimitives.WriteInt32LittleEndian(span[16..], Height);
+        BinaryPrimitives.WriteInt32LittleEndian(span[20..], EncodedCells.Length);
+        EncodedCells.CopyTo(span[HeaderSize..]);
+        return bytes;
+    }
+
+    public static NavigationGridSnapshot FromBytes(ReadOnlySpan<byte> data)
+    {
+        if (data.Length < HeaderSize)
+            throw new ArgumentException("Navigation grid payload too short.");
+        int width = BinaryPrimitives.ReadInt32LittleEndian(data[12..]);
+        int height = BinaryPrimitives.ReadInt32LittleEndian(data[16..]);
+        int length = BinaryPrimitives.ReadInt32LittleEndian(data[20..]);
+        if (width < 0 || height < 0 || length < 0 || length > data.Length - HeaderSize)
+            throw new ArgumentException("Navigation grid payload has invalid dimensions or length.");
+        return new NavigationGridSnapshot(width, height,
+            BinaryPrimitives.ReadSingleLittleEndian(data),
+            BinaryPrimitives.ReadSingleLittleEndian(data[4..]),
+            BinaryPrimitives.ReadSingleLittleEndian(data[8..]),
+            data.Slice(HeaderSize, length).ToArray());
+    }
+
+    public (int X, int Z) WorldToGrid(float worldX, float worldZ)
+        => ((int)MathF.Floor((worldX - OriginX) / CellSize), (int)MathF.Floor((worldZ - OriginZ) / CellSize));
+
+    /// <summary>Centre of the cell in world units.</summary>
+    public (float X, float Z) GridToWorld(int gridX, int gridZ)
+        => (OriginX + (gridX + 0.5f) * CellSize, OriginZ + (gridZ + 0.5f) * CellSize);
+
+    /// <summary>In-grid cells that the box (grown by padding on every side) overlaps; touching an edge does not count.</summary>
+    public IReadOnlyList<(int X, int Z)> GetCellsOverlappingBox(float centerX, float centerZ, float sizeX, float sizeZ, float padding = 0f)
+    {
+        float halfX = sizeX * 0.5f + padding, halfZ = sizeZ * 0.5f + padding;
+        int minX = Math.Max(0, (int)MathF.Floor((centerX - halfX - OriginX) / CellSize));
+        int minZ = Math.Max(0, (int)MathF.Floor((centerZ - halfZ - OriginZ) / CellSize));
+        int maxX = Math.Min(Width - 1, (int)MathF.Ceiling((centerX + halfX - OriginX) / CellSize) - 1);
+        int maxZ = Math.Min(Height - 1, (int)MathF.Ceiling((centerZ + halfZ - OriginZ) / CellSize) - 1);
+        var cells = new List<(int X, int Z)>();
+        for (int z = minZ; z <= maxZ; z++)
+            for (int x = minX; x <= maxX; x++)
+                cells.Add((x, z));
+        return cells;
+    }
+}

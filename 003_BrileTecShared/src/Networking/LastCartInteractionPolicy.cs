@@ -11,7 +11,7 @@ public static class LastCartInteractionPolicy
         // With zero endpoints placed only 990008 qualifies here, with one only 990009, and with
         // two or more neither.
         var stockpileRecovery = scene is null
-            || (scene.DefensePhase != Last_Cart_Defense_Objective.LastCartDefensePhase.PeaceWalk && scene.EndpointsPlaced < 2 &&
+            || (scene.DefensePhase != LastCartDefensePhase.None && scene.EndpointsPlaced < 2 &&
                 npcId == (scene.EndpointsPlaced == 0 ? 990008 : 990009));
         // A null scene returns true before the switch. Target kinds not listed allow no NPC.
         return stockpileRecovery || scene?.TargetKind switch

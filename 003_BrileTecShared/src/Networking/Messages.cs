@@ -4,7 +4,6 @@ using System.IO;
 using System.Numerics;
 using System.Threading;
 using System.Threading.Tasks;
-using BrileTec.Shared.Packets;
 using BrileTec.Shared.Hashing;
 using BrileTec.Shared.Logging;
 

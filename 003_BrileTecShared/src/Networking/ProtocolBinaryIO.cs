@@ -7,6 +7,9 @@ namespace BrileTec.Shared.Networking;
 
 internal static class ProtocolBinaryIO
 {
+    /// <summary>UTF-8 without a BOM that throws on invalid bytes instead of substituting them.</summary>
+    public static readonly UTF8Encoding StrictUtf8 = new(false, true);
+
     public static void WriteString(Stream stream, string? value)
     {
         // Null is sent as an empty string, so readers never see null from this field.

@@ -20,6 +20,19 @@ public sealed partial class ReusableDeadline : IDisposable
         /// replaces that source.
         /// </summary>
         public CancellationToken Token => _owner._source.Token;
+
+        /// <summary>
+        /// Ends this deadline: unlinks the external token and stops the timer, so the reused
+        /// source is not cancelled after the scope has closed.
+        /// </summary>
+        public void Dispose()
+        {
+            _registration.Dispose();
+            if (!_owner._disposed)
+            {
+                _owner._source.CancelAfter(Timeout.InfiniteTimeSpan);
+            }
+        }
     }
 
     private CancellationTokenSource _source = new();

@@ -4,19 +4,6 @@ using System.Text.Json.Serialization;
 namespace BrileTec.Shared.Networking;
 
 /// <summary>
-/// Defaults describe an entry with no ids, a Query action, empty class and revision zero.
-/// </summary>
-public sealed record RoadIntroEntryState(
-    RoadIntroEntryPhase Phase,
-    Guid EntryId = default,
-    Guid LastRequestId = default,
-    RoadIntroBootstrapAction LastAction = RoadIntroBootstrapAction.Query,
-    string ClassId = "",
-    int CapturedTick = 0,
-    long CommittedRevision = 0,
-    int Version = 1);
-
-/// <summary>
 /// JsonConstructor on the primary constructor lets System.Text.Json bind RequestId, Action and
 /// EntryId through it; the init-only identifiers are set afterwards.
 /// </summary>

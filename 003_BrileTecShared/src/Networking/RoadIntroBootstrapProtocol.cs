@@ -286,6 +286,56 @@ public static partial class RoadIntroBootstrapProtocol
         return entry;
     }
 
+    /// <summary>
+    /// A reply answers a request (non-empty id) with a defined action and status in version 1 or
+    /// 2; world and transition ids belong to version 2 only, the scope and class ids are at most
+    /// 64 characters, a captured tick is never negative and an entry must itself be valid.
+    /// </summary>
+    public static bool IsValidReply(RoadIntroBootstrapReply reply)
+    {
+        if (reply is null || reply.RequestId == Guid.Empty || !Enum.IsDefined(reply.Action) ||
+            !Enum.IsDefined(reply.Status) || reply.ProtocolVersion is not (1 or 2))
+        {
+            return false;
+        }
+        if (reply.ProtocolVersion == 1 && (reply.WorldId != Guid.Empty || reply.TransitionId != Guid.Empty))
+        {
+            return false;
+        }
+        if (reply.CharacterScopeId is null || reply.CharacterScopeId.Length > 64 ||
+            reply.ClassId is null || reply.ClassId.Length > 64 || reply.CapturedTick < 0)
+        {
+            return false;
+        }
+        return reply.Entry is null || IsValidEntry(reply.Entry);
+    }
+
+    /// <summary>
+    /// Oversized, malformed, unknown-member or invalid payloads all give false, never an exception.
+    /// </summary>
+    private static bool TryRead<T>(ReadOnlySpan<byte> payload, Func<T, bool> isValid, out T value)
+    {
+        value = default!;
+        if (payload.IsEmpty || payload.Length > MaximumPayloadBytes)
+        {
+            return false;
+        }
+        try
+        {
+            T? parsed = JsonSerializer.Deserialize<T>(payload, JsonOptions);
+            if (parsed is null || !isValid(parsed))
+            {
+                return false;
+            }
+            value = parsed;
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
+
     private static byte[] Write<T>(T value, bool valid)
     {
         if (!valid)

@@ -39,7 +39,7 @@ public sealed record SettlementStateView(
         new(viewerPlayerId,
             SettlementId: 0,
             Name: string.Empty,
-            ViewerRole: (byte)SettlementRole.NonMember,
+            ViewerRole: (byte)SettlementRole.None,
             TreasuryBalance: 0,
             UpkeepState: (byte)SettlementUpkeepState.Funded,
             UpkeepDebtPeriods: 0,
@@ -285,16 +285,16 @@ public static class SettlementStateSectionSerializer
         ValidateString(view.Name, MaxSettlementNameUtf8Bytes, 24,
             allowEmpty: view.SettlementId == 0, "settlement name");
         // A nearby-only view must carry no own-settlement fields. A view with its own settlement
-        // must give the viewer a defined role other than NonMember.
+        // must give the viewer a defined role other than None.
         if (view.SettlementId == 0)
         {
             // A nearby-only view carries no controller data of its own.
-            if (view.Name.Length != 0 || view.ViewerRole != (byte)SettlementRole.NonMember
+            if (view.Name.Length != 0 || view.ViewerRole != (byte)SettlementRole.None
                 || view.TreasuryBalance != 0 || view.UpkeepState != (byte)SettlementUpkeepState.Funded
                 || view.UpkeepDebtPeriods != 0 || view.Members.Count != 0 || view.Gates.Count != 0)
                 throw new InvalidDataException("SettlementState nearby-only view has invalid own-charter fields.");
         }
-        else if (!Enum.IsDefined((SettlementRole)view.ViewerRole) || view.ViewerRole == (byte)SettlementRole.NonMember)
+        else if (!Enum.IsDefined((SettlementRole)view.ViewerRole) || view.ViewerRole == (byte)SettlementRole.None)
         {
             throw new InvalidDataException("SettlementState has an invalid viewer role.");
         }
@@ -304,7 +304,7 @@ public static class SettlementStateSectionSerializer
         {
             ValidateString(member.MemberKey, MaxSettlerKeyUtf8Bytes,
                 64, allowEmpty: false, "member key");
-            if (!Enum.IsDefined((SettlementRole)member.Role) || member.Role == (byte)SettlementRole.NonMember)
+            if (!Enum.IsDefined((SettlementRole)member.Role) || member.Role == (byte)SettlementRole.None)
                 throw new InvalidDataException("SettlementState has an invalid member role.");
             if (!members.Add(member.MemberKey))
                 throw new InvalidDataException("SettlementState has a duplicate member key.");
@@ -333,7 +333,7 @@ public static class SettlementStateSectionSerializer
     private static void ValidateEmpty(SettlementStateView view)
     {
         if (view.ViewerPlayerId < 0 || view.SettlementId != 0 || view.Name is not { Length: 0 }
-            || view.ViewerRole != (byte)SettlementRole.NonMember
+            || view.ViewerRole != (byte)SettlementRole.None
             || view.TreasuryBalance != 0 || view.UpkeepState != (byte)SettlementUpkeepState.Funded
             || view.UpkeepDebtPeriods != 0 || view.Members is not { Count: 0 } || view.Gates is not { Count: 0 }
             || view.NearbySettlements is not { Count: 0 })

@@ -1,7 +1,6 @@
 using System;
 using System.Buffers.Binary;
 using CombatCore.Animation;
-using CombatCore.Combat;
 using CombatCore.Damage;
 
 namespace BrileTec.Shared.Networking;

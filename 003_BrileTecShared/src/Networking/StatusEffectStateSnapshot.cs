@@ -22,7 +22,7 @@ public readonly struct ActiveEffectSummary
     /// Casts without checking, so a byte outside the defined enum values yields an unnamed
     /// StatusEffectType.
     /// </summary>
-    public Combat.StatusEffectType EffectType => (Combat.StatusEffectType)Type;
+    public CombatCore.Status.StatusEffectType EffectType => (CombatCore.Status.StatusEffectType)Type;
 
     public float Magnitude => MagnitudeCenti / 100.0f;
 

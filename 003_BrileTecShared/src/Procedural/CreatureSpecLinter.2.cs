@@ -1,38 +1,5 @@
 namespace BrileTec.Shared.Procedural;
 
-public sealed class CreatureSpecLintOptions
-{
-    public static readonly IReadOnlySet<string> DefaultKnownBones = new HashSet<string>(CreatureSpecLimits.BuiltInRigBones, StringComparer.Ordinal);
-
-    public static CreatureSpecLintOptions Default { get; } = new();
-
-    public IReadOnlySet<string> KnownBones { get; init; } = DefaultKnownBones;
-    public int MaxParts { get; init; } = CreatureSpecLimits.MaxParts;
-
-}
-
-public sealed class CreatureSpecLintReport
-{
-    public CreatureSpecLintReport(
-        IReadOnlyList<CreatureSpecLintError> errors,
-        IReadOnlyList<CreatureSpecLintError> warnings)
-    {
-        Errors = errors;
-        Warnings = warnings;
-    }
-
-    public IReadOnlyList<CreatureSpecLintError> Errors { get; }
-    public IReadOnlyList<CreatureSpecLintError> Warnings { get; }
-    public bool Ok => Errors.Count == 0;
-
-    public static CreatureSpecLintReport SingleError(string code, string path, string message)
-    {
-        return new CreatureSpecLintReport(
-            new[] { new CreatureSpecLintError(code, path, message) },
-            Array.Empty<CreatureSpecLintError>());
-    }
-}
-
 public static class CreatureSpecLinter
 {
     public static CreatureSpecLintReport Validate(CreatureSpecJson dto, CreatureSpecLintOptions? options = null)

@@ -33,7 +33,7 @@ public static class StructureDemolishAffordance
         // active settlement.
         if (!Enum.IsDefined(upkeep))
             return Denied(StructureDemolishDenialReason.AuthorityUnavailable, "Cannot demolish: settlement authority is unavailable.");
-        if (upkeep is SettlementUpkeepState.Abandoned or SettlementUpkeepState.Dissolved)
+        if (upkeep is SettlementUpkeepState.Abandoned or SettlementUpkeepState.Released)
             return Denied(StructureDemolishDenialReason.OperationsLocked, $"{viewerSettlement.Name} is abandoned — settle its upkeep before demolishing.");
         // An undefined role value maps to None in DefaultGrants, so it is always refused.
         var role = (SettlementRole)viewerSettlement.ViewerRole;

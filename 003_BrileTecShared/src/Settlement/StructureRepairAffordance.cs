@@ -46,7 +46,7 @@ public static class StructureRepairAffordance
             if (!Enum.IsDefined(upkeepState))
                 return Denied(StructureRepairDenialReason.AuthorityUnavailable,
                     "Settlement repair authority is unavailable.");
-            if (upkeepState is SettlementUpkeepState.Abandoned or SettlementUpkeepState.Dissolved)
+            if (upkeepState is SettlementUpkeepState.Abandoned or SettlementUpkeepState.Released)
                 return Denied(StructureRepairDenialReason.OperationsLocked,
                     $"{viewerSettlement.Name} is abandoned — settle its upkeep before repairing.");
 

@@ -30,23 +30,6 @@ namespace BrileTec.Shared.Testing
     }
 
     /// <summary>
-    /// Runs a single step; the observation token ties the dispatch to the observation window the
-    /// runner is waiting on.
-    /// </summary>
-    public interface IRuntimeCommandExecutor
-    {
-        RuntimeCommandDispatchResult Execute(RuntimeTestStep step, RuntimeObservationToken observationToken);
-    }
-
-    /// <summary>
-    /// Produces a world snapshot labelled with the given run identifier.
-    /// </summary>
-    public interface IWorldStateProvider
-    {
-        RuntimeWorldSnapshot Capture(string runId);
-    }
-
-    /// <summary>
     /// Byte values identify server-authority operations; Unknown (0) is the default for an unset
     /// operation. Append new members to keep existing numbers stable.
     /// </summary>

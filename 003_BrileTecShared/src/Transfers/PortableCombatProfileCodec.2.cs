@@ -85,6 +85,29 @@ public static class PortableCombatProfileCodec
         return stream.ToArray();
     }
 
+    /// <summary>
+    /// Reads a body written by Encode. The body must fit the limit, match the bound SHA-256 digest,
+    /// be strict UTF-8 JSON with no unknown members, and pass the same validation as Encode;
+    /// anything else throws InvalidDataException.
+    /// </summary>
+    public static PortableCombatProfile Decode(ReadOnlySpan<byte> body, string expectedSha256)
+    {
+        if (body.Length is 0 or > MaximumBodyBytes) throw new InvalidDataException("Portable avatar body size is invalid.");
+        if (!string.Equals(ComputeSha256(body), expectedSha256, StringComparison.Ordinal))
+            throw new InvalidDataException("Portable avatar body does not match its digest.");
+        PortableCombatProfile? profile;
+        try
+        {
+            profile = JsonSerializer.Deserialize<PortableCombatProfile>(Utf8.GetString(body), Options);
+        }
+        catch (Exception exception) when (exception is JsonException or DecoderFallbackException)
+        {
+            throw new InvalidDataException("Portable avatar body is not valid JSON.", exception);
+        }
+        Validate(profile!);
+        return profile!;
+    }
+
     public static string ComputeSha256(ReadOnlySpan<byte> body) => Convert.ToHexStringLower(SHA256.HashData(body));
     /// <summary>
     /// A line is rejected if it is empty, longer than 16384 characters, or holds a carriage return

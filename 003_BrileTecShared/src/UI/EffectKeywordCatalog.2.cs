@@ -1,5 +1,4 @@
 using System.Globalization;
-using CombatCore.Stats;
 using CombatCore.Status;
 
 namespace BrileTec.Shared.UI;

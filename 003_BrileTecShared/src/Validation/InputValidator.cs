@@ -9,7 +9,7 @@ public static class InputValidator
 
     /// <summary>
     /// Returns false only for NaN or infinite values or for an out-of-bounds placement. A true
-    /// result can still carry a warning when the vector was rescaled. Types other than Move, Aim
+    /// result can still carry a warning when the vector was rescaled. Types other than Move, SkillChannelAim
     /// and PlaceTower pass unchanged.
     /// </summary>
     public static bool TrySanitize(InputCommandPayload input, float boundsX, float boundsY, out float x, out float y, out string? warning)
@@ -27,7 +27,7 @@ public static class InputValidator
         switch (input.Type)
         {
             case InputCommandType.Move:
-            case InputCommandType.Aim:
+            case InputCommandType.SkillChannelAim:
                 if (NormalizeIfNeeded(ref x, ref y, MaxInputMagnitude))
                 {
                     warning = "normalized input vector";

@@ -85,35 +85,6 @@ public sealed class ArenaConfigApprovalSnapshot
 }
 
 /// <summary>
-/// Player-visible names and multipliers for <see cref="DifficultyTier"/>.
-/// </summary>
-public static class DifficultyTierMeta
-{
-    public static string GetLabel(DifficultyTier tier) => tier switch
-    {
-        DifficultyTier.Starter => "Starter",
-        DifficultyTier.Standard => "Standard",
-        DifficultyTier.Hard => "Hard",
-        DifficultyTier.Brutal => "Brutal",
-        DifficultyTier.Extreme => "Extreme",
-        _ => "?",
-    };
-
-    /// <summary>
-    /// Tiers outside the listed ones scale by 1, the same as Starter.
-    /// </summary>
-    public static float GetMultiplier(DifficultyTier tier) => tier switch
-    {
-        DifficultyTier.Starter => 1.00f,
-        DifficultyTier.Standard => 1.15f,
-        DifficultyTier.Hard => 1.35f,
-        DifficultyTier.Brutal => 1.60f,
-        DifficultyTier.Extreme => 2.00f,
-        _ => 1f,
-    };
-}
-
-/// <summary>
 /// Pure wave-design data: per-wave mini-boss markers and enemy modifiers.
 /// No state — every method is a pure function of the wave number.
 /// </summary>

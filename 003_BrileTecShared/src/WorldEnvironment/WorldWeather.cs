@@ -68,7 +68,7 @@ public static class WeatherChatCommand
     /// key or a non-text message kind are ignored.
     /// </summary>
     public static bool TryParseTypedLine(
-        in BrileTec.Shared.Commands.ChatMessageCommand payload,
+        in BrileTec.Shared.Networking.ChatMessagePayload payload,
         out WeatherChatRequest request)
     {
         request = default;
@@ -76,7 +76,7 @@ public static class WeatherChatCommand
         // A null metadata counts as a plain typed line and is parsed.
         if (metadata is not null &&
             (metadata.AgentKey.Length > 0 ||
-             metadata.Kind != GameAgent.Abstractions.ConversationMessageKind.Text))
+             metadata.Kind != GameAgent.Abstractions.ConversationMessageKind.Speech))
         {
             return false;
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using GameAgent.Abstractions.Maps;
 
 namespace BrileTec.Shared.WorldObjects;
 

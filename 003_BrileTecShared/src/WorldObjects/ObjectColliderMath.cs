@@ -1087,7 +1087,7 @@ public static class ObjectColliderMath
         RequireFinite(collider.Position, nameof(collider.Position));
         RequireRotation(collider.Rotation);
         RequireSize(collider.Size);
-        if (collider.Shape is not (ObjectColliderShape.Box or ObjectColliderShape.Ellipse))
+        if (collider.Shape is not (ObjectColliderShape.Box or ObjectColliderShape.Cylinder))
         {
             throw new ArgumentException("Unknown collider shape.");
         }

@@ -1,6 +1,6 @@
 using System;
 
-namespace BrileTec.Shared.Combat;
+namespace CombatCore.Animation;
 
 /// <summary>
 /// Authoritative combat speed shaping for slower movement and readable attack cycles.

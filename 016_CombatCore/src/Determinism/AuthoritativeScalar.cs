@@ -1,4 +1,4 @@
-namespace BrileTec.Shared.Deterministic;
+namespace CombatCore.Determinism;
 
 /// <summary>
 /// Record equality compares the integer Units, so it matches exactly on every machine.

@@ -1,6 +1,6 @@
 using System;
 
-namespace BrileTec.Shared.Deterministic;
+namespace CombatCore.Determinism;
 
 /// <summary>
 /// 解定論世界状態與緩衝區之間的確定性二進位序列化契約。

@@ -1,4 +1,4 @@
-namespace BrileTec.Shared.Combat;
+namespace CombatCore.Status;
 
 public static class StatusEffectTypeExtensions
 {

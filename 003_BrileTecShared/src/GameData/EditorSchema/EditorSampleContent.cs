@@ -265,7 +265,7 @@ public static class EditorSampleContent
             {
                 WeaponTint = "#8B9DC3",
                 BladeTint = "#D8DEE9",
-                ShapeKind = WeaponShapeKind.Straight
+                ShapeKind = WeaponShapeKind.Sword
             }
         },
         new Items.ItemTemplateDatabase.ItemTemplateJson
@@ -323,13 +323,13 @@ public static class EditorSampleContent
                 BladeTint = "#AEB8C8",
                 BladeLengthScale = 1f,
                 BladeWidthScale = 1f,
-                ShapeKind = WeaponShapeKind.Straight,
-                GuardStyle = GuardStyle.HILT,
-                PommelStyle = PommelStyle.RING,
+                ShapeKind = WeaponShapeKind.Sword,
+                GuardStyle = GuardStyle.Crossguard,
+                PommelStyle = PommelStyle.Round,
                 GripLengthScale = 1f,
                 GuardTint = "#5C6678",
                 IconAsset = "",
-                ArmorStyle = ArmorStyle.Breastplate,
+                ArmorStyle = ArmorStyle.Plate,
                 TrimTint = "#C9A227",
                 IconGlyph = "shield",
                 PrimaryTint = "#7A8699",
@@ -348,7 +348,7 @@ public static class EditorSampleContent
             Stats = new(StringComparer.OrdinalIgnoreCase) { ["Defense"] = 8 },
             EquipSlots = EquipmentSlotMask.Helmet,
             BaseValue = 210,
-            Visual = new() { ArmorStyle = ArmorStyle.Helm, PrimaryTint = "#6E7B8F", IconGlyph = "helm" }
+            Visual = new() { ArmorStyle = ArmorStyle.Scale, PrimaryTint = "#6E7B8F", IconGlyph = "helm" }
         },
         new Items.ItemTemplateDatabase.ItemTemplateJson
         {
@@ -362,7 +362,7 @@ public static class EditorSampleContent
             Stats = new(StringComparer.OrdinalIgnoreCase) { ["MoveSpeed"] = 1 },
             EquipSlots = EquipmentSlotMask.Boots,
             BaseValue = 150,
-            Visual = new() { ArmorStyle = ArmorStyle.Boots, PrimaryTint = "#6B4F3A", IconGlyph = "boots" }
+            Visual = new() { ArmorStyle = ArmorStyle.Leather, PrimaryTint = "#6B4F3A", IconGlyph = "boots" }
         },
         new Items.ItemTemplateDatabase.ItemTemplateJson
         {
@@ -379,7 +379,7 @@ public static class EditorSampleContent
             PassiveSkillId = 900331,
             Visual = new()
             {
-                ArmorStyle = ArmorStyle.Charm,
+                ArmorStyle = ArmorStyle.Crystal,
                 PrimaryTint = "#7FB4D9",
                 IconGlyph = "charm"
             }
@@ -784,8 +784,8 @@ Kind = SkillKind.Active,
             Trigger = new ScenarioTrigger { Kind = ScenarioTriggerKind.NpcInteract, NpcId = 900510 },
             Conditions = new ScenarioAllCondition(new[]
             {
-                new ScenarioFactCondition("questState:900400", ScenarioConditionOp.Equal, 3),
-                new ScenarioFactCondition("questState:900410", ScenarioConditionOp.Equal, 0)
+                new ScenarioFactCondition("questState:900400", ScenarioConditionOp.Eq, 3),
+                new ScenarioFactCondition("questState:900410", ScenarioConditionOp.Eq, 0)
             }),
             Dialog = new ScenarioDialog
             {
@@ -859,7 +859,7 @@ Kind = SkillKind.Active,
                     Order = 1,
                     UnlockWhen = new ScenarioFactCondition(
                         "flag:sample_camp_known",
-                        ScenarioConditionOp.Equal,
+                        ScenarioConditionOp.Eq,
                         1)
                 }
             }

@@ -202,12 +202,12 @@ public static class EditorSchemaBuilder
             {
                 // The listed names replace the full enum member list for this field, and only
                 // these two are accepted.
-                field.Values = [nameof(ArenaRouteSurface.TroddenPath), nameof(ArenaRouteSurface.CobbledRoad)];
+                field.Values = ["TroddenPath", "CobbledRoad"];
                 field.Lenient = false;
             }
             if (dtoType == typeof(ArenaRouteDefinition) && property.Name == nameof(ArenaRouteDefinition.RoadClass))
             {
-                field.Values = [nameof(ArenaRouteRoadClass.Main), nameof(ArenaRouteRoadClass.Trail)];
+                field.Values = ["Main", "Trail"];
                 field.Lenient = false;
             }
 
@@ -531,8 +531,8 @@ public static class EditorSchemaBuilder
         rigId.Values = CreatureRigCapabilities.All.Select(rig => rig.Id).ToArray();
         rigId.Lenient = false;
         var motionStyle = FindField(creatureSpecs.Fields, "motionStyle");
-        motionStyle.Values = [ProceduralCreatureMotionStyle.Humanoid.ToString(),
-            ProceduralCreatureMotionStyle.Creature.ToString()];
+        motionStyle.Values = [CreatureMotionStyle.Humanoid.ToString(),
+            CreatureMotionStyle.Creature.ToString()];
         motionStyle.Lenient = false;
 
         FindField(creatureSpecs.Fields, "parts").MaxItems = 16;

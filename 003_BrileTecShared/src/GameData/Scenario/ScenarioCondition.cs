@@ -1,6 +1,18 @@
 using System.Collections.Generic;
 
+using System.Text.Json.Serialization;
+
 namespace BrileTec.Shared.GameData.Scenario;
+
+/// <summary>
+/// Base of the condition tree; JSON carries the concrete kind in "kind".
+/// </summary>
+[JsonPolymorphic(TypeDiscriminatorPropertyName = "kind")]
+[JsonDerivedType(typeof(ScenarioFactCondition), "fact")]
+[JsonDerivedType(typeof(ScenarioAllCondition), "all")]
+[JsonDerivedType(typeof(ScenarioAnyCondition), "any")]
+[JsonDerivedType(typeof(ScenarioNotCondition), "not")]
+public abstract record ScenarioCondition;
 
 public sealed record ScenarioFactCondition(string Fact, ScenarioConditionOp Op, double Value) : ScenarioCondition;
 

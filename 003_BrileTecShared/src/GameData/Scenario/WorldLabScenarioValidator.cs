@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using BrileTec.Shared.Entities;
 using BrileTec.Shared.Items;
 
 namespace BrileTec.Shared.GameData.Scenario;
@@ -28,6 +27,35 @@ public sealed class WorldStartScenarioDefinition
     /// </summary>
     [JsonIgnore]
     public string Revision => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(this)));
+
+    /// <summary>
+    /// Checks the references the scenario makes into other tables (see GameDataForeignKeys,
+    /// "scenarios") and its tuning bounds; each problem is one message.
+    /// </summary>
+    public IEnumerable<string> Validate(GameDataCatalog data, ItemTemplateDatabase itemTemplates)
+    {
+        var errors = new List<string>();
+        if (!Tuning.IsValid)
+            errors.Add($"Scenario {Id} has invalid world-lab tuning.");
+        var clanIds = new HashSet<int>(Clans.Select(c => c.Id));
+        foreach (var city in Cities)
+        {
+            if (!clanIds.Contains(city.ClanId))
+                errors.Add($"Scenario {Id} city {city.Id} references missing clan {city.ClanId}.");
+            if (!data.BuildPieces.ContainsKey(city.ShelterTemplateId))
+                errors.Add($"Scenario {Id} city {city.Id} references missing shelter build piece {city.ShelterTemplateId}.");
+            foreach (var stock in city.InitialStock)
+                if (!itemTemplates.TryGet(stock.ItemTemplateId, out _))
+                    errors.Add($"Scenario {Id} city {city.Id} stocks missing item {stock.ItemTemplateId}.");
+            foreach (var pickupId in city.ResourcePickupIds)
+                if (!data.MaterialPickups.ContainsKey(pickupId))
+                    errors.Add($"Scenario {Id} city {city.Id} references missing material pickup {pickupId}.");
+            foreach (var resident in city.Residents)
+                if (!data.Classes.ContainsKey(resident.ClassId))
+                    errors.Add($"Scenario {Id} resident {resident.Id} references missing class '{resident.ClassId}'.");
+        }
+        return errors;
+    }
 }
 
 /// <summary>

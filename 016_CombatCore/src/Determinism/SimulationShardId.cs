@@ -1,0 +1,3 @@
+namespace CombatCore.Determinism;
+
+public readonly record struct SimulationShardId(int Value);
