@@ -26,6 +26,16 @@ public sealed class ForgeDistortionCompositor : IPostProcessingEffects
     private readonly ImageEffectShader _effect;
     private readonly List<ForgeDistortionLease> _leases = [];
 
+    /// <summary>Wraps <paramref name="child"/>, the post effects it runs first, and projects leases through <paramref name="camera"/>.</summary>
+    public ForgeDistortionCompositor(IPostProcessingEffects child, CameraComponent camera)
+    {
+        _child = child ?? throw new ArgumentNullException(nameof(child));
+        _camera = camera ?? throw new ArgumentNullException(nameof(camera));
+        // The shader sources must be mounted before the effect can name its shader.
+        ForgeShaderSourceMount.EnsureMounted();
+        _effect = new ImageEffectShader("ForgeDistortionCompositeShader");
+    }
+
     public string Name { get; set; } = "StrideVfxForge";
     public Guid Id { get; set; } = new("3f65de44-6f5a-42fa-8c02-3a3114fe731c");
     public bool RequiresVelocityBuffer => _child.RequiresVelocityBuffer;

@@ -15,7 +15,7 @@ public sealed class ForgeDistributedPositionInitializer : ParticleInitializer
     public Vector3 Center { get; set; }
     public Vector3 Extents { get; set; } = new(.1f);
     public uint SeedOffset { get; set; }
-    public VfxSpawnDistribution Distribution { get; set; } = VfxSpawnDistribution.Box;
+    public VfxSpawnDistribution Distribution { get; set; } = VfxSpawnDistribution.Gaussian;
 
     public ForgeDistributedPositionInitializer()
     {
@@ -23,6 +23,28 @@ public sealed class ForgeDistributedPositionInitializer : ParticleInitializer
         RequiredFields.Add(ParticleFields.Position);
         RequiredFields.Add(ParticleFields.RandomSeed);
         DisplayParticleRotation = DisplayParticleScaleUniform = true;
+    }
+
+    /// <summary>Places each new particle in the box Center ± Extents, each axis drawn by <see cref="Axis"/>.</summary>
+    public override void Initialize(ParticlePool pool, int startIdx, int endIdx, int maxCapacity)
+    {
+        var positionField = pool.GetField(ParticleFields.Position);
+        var seedField = pool.GetField(ParticleFields.RandomSeed);
+        if (!positionField.IsValid() || !seedField.IsValid())
+        {
+            return;
+        }
+
+        for (var index = startIdx; index != endIdx; index = (index + 1) % maxCapacity)
+        {
+            var particle = pool.FromIndex(index);
+            var seed = particle.Get(seedField);
+            // Axis keys are 4 apart so the axes never share draws.
+            particle.Set(positionField, Center + new Vector3(
+                Extents.X * Axis(seed, SeedOffset + 31),
+                Extents.Y * Axis(seed, SeedOffset + 35),
+                Extents.Z * Axis(seed, SeedOffset + 39)));
+        }
     }
 
     /// <summary>
@@ -33,12 +55,12 @@ public sealed class ForgeDistributedPositionInitializer : ParticleInitializer
     {
         switch (Distribution)
         {
-            case VfxSpawnDistribution.BoxUniform:
+            case VfxSpawnDistribution.InverseGaussian:
                 // The mean of three draws peaks at 0; 1 - |u| moves that peak to ±1 with a random
                 // sign, so u = 0.1 gives ±0.9.
                 var uniform = (seed.GetFloat(key) + seed.GetFloat(key + 1) + seed.GetFloat(key + 2)) / 3f * 2f - 1f;
                 return (seed.GetFloat(key + 3) < .5f ? -1f : 1f) * (1f - Math.Abs(uniform));
-            case VfxSpawnDistribution.Box:
+            case VfxSpawnDistribution.Gaussian:
                 // The mean of three draws clusters values toward the center.
                 return (seed.GetFloat(key) + seed.GetFloat(key + 1) + seed.GetFloat(key + 2)) / 3f * 2f - 1f;
             default: return seed.GetFloat(key) * 2f - 1f;

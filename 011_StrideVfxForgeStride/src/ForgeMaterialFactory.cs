@@ -193,9 +193,8 @@ public sealed class ForgeMaterialFactory
         switch (blendMode)
         {
             case VfxBlendMode.Additive:
-            case VfxBlendMode.Fire:
                 return BlendStates.Additive;
-            case VfxBlendMode.SoftAdditive:
+            case VfxBlendMode.Screen:
             {
                 var blend = BlendStateDescription.Default;
                 blend.RenderTarget0.BlendEnable = true;
@@ -209,7 +208,7 @@ public sealed class ForgeMaterialFactory
                 blend.RenderTarget0.AlphaBlendFunction = BlendFunction.Add;
                 return blend;
             }
-            case VfxBlendMode.AlphaBlend:
+            case VfxBlendMode.Multiply:
             {
                 var blend = BlendStateDescription.Default;
                 blend.RenderTarget0.BlendEnable = true;

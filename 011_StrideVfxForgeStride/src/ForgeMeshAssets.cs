@@ -28,10 +28,10 @@ public sealed class ForgeMeshAssets
         // Any kind not listed, including future enum values, falls back to a default cube.
         var draw = kind switch
         {
-            VfxMeshKind.Quad => GeometricPrimitive.Plane.New(_device, 1f, 1f, 1, 1, 1f, 1f, false, false, NormalDirection.UpY).ToMeshDraw(),
-            VfxMeshKind.FlatDisk => GeometricPrimitive.Cylinder.New(_device, 1f, 0.5f, 14).ToMeshDraw(),
+            VfxMeshKind.Plane => GeometricPrimitive.Plane.New(_device, 1f, 1f, 1, 1, 1f, 1f, false, false, NormalDirection.UpY).ToMeshDraw(),
+            VfxMeshKind.Disc => GeometricPrimitive.Cylinder.New(_device, 1f, 0.5f, 14).ToMeshDraw(),
             VfxMeshKind.Sphere => GeometricPrimitive.Sphere.New(_device, 1f, 24).ToMeshDraw(),
-            VfxMeshKind.Cylinder => GeometricPrimitive.Cylinder.New(_device, 1f, 1f, 64).ToMeshDraw(),
+            VfxMeshKind.Beam => GeometricPrimitive.Cylinder.New(_device, 1f, 1f, 64).ToMeshDraw(),
             VfxMeshKind.Ring => GeometricPrimitive.Torus.New(_device, 1f, 0.05f, 96).ToMeshDraw(),
             VfxMeshKind.SoftGlowDisc => GeometricPrimitive.Plane.New(_device, 1f, 1f, 1, 1, 1f, 1f, false, false, NormalDirection.UpY).ToMeshDraw(),
             _ => GeometricPrimitive.Cube.New(_device).ToMeshDraw(),

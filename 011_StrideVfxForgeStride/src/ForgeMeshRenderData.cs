@@ -97,7 +97,7 @@ public sealed partial class ForgeLightningStripFactory(GraphicsDevice device) : 
     public static (VertexPositionNormalTexture[] Vertices, int[] Indices) BuildStaticMesh()
     {
         VertexPositionNormalTexture[] vertices = new VertexPositionNormalTexture[VertexCount];
-        FillVertices(vertices, new(), VfxQualityTier.Mid, 1337, 0, new(0.02f, 1, 0.02f), 4);
+        FillVertices(vertices, new(), VfxQualityTier.Balanced, 1337, 0, new(0.02f, 1, 0.02f), 4);
         // Return a copy so callers can't alter the shared index table.
         return (vertices, (int[])Indices.Clone());
     }

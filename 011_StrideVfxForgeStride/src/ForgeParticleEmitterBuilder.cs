@@ -29,13 +29,13 @@ namespace StrideVfxForge.Stride
             // The capacity also becomes the burst count for non-looping emitters in CreateSpawner.
             var capacity = VfxSpecValidator.ResolveParticleCapacity(spec);
             var hasSpawnShape = spec.ShapeKind is VfxParticleShapeKind.Ribbon or VfxParticleShapeKind.Trail;
-            var hasDirectionInitializer = spec.ShapeKind == VfxParticleShapeKind.OrientedQuad;
+            var hasDirectionInitializer = spec.ShapeKind == VfxParticleShapeKind.VelocityAligned;
             var emitter = new ParticleEmitter
             {
                 EmitterName = spec.Id,
                 ParticleLifetime = new Vector2(spec.LifetimeMinSeconds, spec.LifetimeMaxSeconds),
                 MaxParticlesOverride = capacity,
-                SimulationSpace = spec.AnchorSpace == VfxAnchorSpace.EntityLocal
+                SimulationSpace = spec.AnchorSpace == VfxAnchorSpace.LocalStick
                     ? EmitterSimulationSpace.Local
                     : EmitterSimulationSpace.World,
                 ShapeBuilder = CreateShapeBuilder(spec),
@@ -381,7 +381,7 @@ namespace StrideVfxForge.Stride
                     TextureCoordinatePolicy = TextureCoordinatePolicy.Stretched,
                     TexCoordsFactor = MathF.Max(0.05f, spec.RibbonUvFactor),
                 },
-                VfxParticleShapeKind.OrientedQuad => new ShapeBuilderOrientedQuad
+                VfxParticleShapeKind.VelocityAligned => new ShapeBuilderOrientedQuad
                 {
                     ScaleLength = true,
                     LengthFactor = MathF.Max(0.05f, spec.VelocityStretchFactor),
@@ -423,12 +423,12 @@ namespace StrideVfxForge.Stride
             // The order of these checks sets the priority, and AddPositionInitializer follows this
             // result exactly. An emit shape wins over a ring motion pattern even when both are
             // set.
-            if (spec.EmitShape != VfxParticleEmitShape.None)
+            if (spec.EmitShape != VfxParticleEmitShape.Point)
             {
                 return ForgePositionInitializerKind.Shape;
             }
 
-            if (spec.MotionPattern is ParticleMotionPattern.OrbitalRing or
+            if (spec.MotionPattern is ParticleMotionPattern.OrbitalCore or
                 ParticleMotionPattern.AscendingSpiral)
             {
                 return ForgePositionInitializerKind.Ring;

@@ -65,6 +65,48 @@ public sealed class ForgeShapePositionInitializer : ParticleInitializer
 
     /// <summary>Extra variation folded into the random seed.</summary>
     public uint SeedOffset { get; set; }
+
+    /// <summary>Places each new particle at a seeded point of the shape, plus the seeded jitter.</summary>
+    public override void Initialize(ParticlePool pool, int startIdx, int endIdx, int maxCapacity)
+    {
+        var positionField = pool.GetField(ParticleFields.Position);
+        var seedField = pool.GetField(ParticleFields.RandomSeed);
+        if (!positionField.IsValid() || !seedField.IsValid())
+        {
+            return;
+        }
+
+        var basis = VfxShapeSampling.BasisFromAxis(Axis.ToVfx());
+        var coneRadians = MathUtil.DegreesToRadians(ConeAngleDegrees);
+        for (var index = startIdx; index != endIdx; index = (index + 1) % maxCapacity)
+        {
+            var particle = pool.FromIndex(index);
+            var seed = particle.Get(seedField);
+            // The radial fraction draws three uniforms so the distribution can bias it.
+            var t = VfxShapeSampling.ShapeRadial01(
+                seed.GetFloat(SeedOffset + 11),
+                seed.GetFloat(SeedOffset + 12),
+                seed.GetFloat(SeedOffset + 13),
+                Distribution);
+            var point = VfxShapeSampling.SamplePoint(
+                Shape,
+                Placement,
+                basis,
+                Radius,
+                InnerRadius,
+                ShellThickness,
+                coneRadians,
+                Height,
+                t,
+                seed.GetFloat(SeedOffset + 14),
+                seed.GetFloat(SeedOffset + 15));
+            var jitter = new Vector3(
+                PositionJitter.X * (seed.GetFloat(SeedOffset + 16) * 2f - 1f),
+                PositionJitter.Y * (seed.GetFloat(SeedOffset + 17) * 2f - 1f),
+                PositionJitter.Z * (seed.GetFloat(SeedOffset + 18) * 2f - 1f));
+            particle.Set(positionField, Center + point.ToStride() + jitter);
+        }
+    }
 }
 
 /// <summary>
@@ -87,4 +129,23 @@ public sealed class ForgeSpeedScaledVelocityInitializer : ParticleInitializer
 
     /// <summary>Extra variation folded into the random seed.</summary>
     public uint SeedOffset { get; set; }
+
+    /// <summary>Scales each new particle's velocity by 1 - Variance * u, u being its seeded uniform.</summary>
+    public override void Initialize(ParticlePool pool, int startIdx, int endIdx, int maxCapacity)
+    {
+        var velocityField = pool.GetField(ParticleFields.Velocity);
+        var seedField = pool.GetField(ParticleFields.RandomSeed);
+        if (!velocityField.IsValid() || !seedField.IsValid())
+        {
+            return;
+        }
+
+        var variance = Math.Clamp(Variance, 0f, 1f);
+        for (var index = startIdx; index != endIdx; index = (index + 1) % maxCapacity)
+        {
+            var particle = pool.FromIndex(index);
+            var scale = 1f - variance * particle.Get(seedField).GetFloat(SeedOffset + 21);
+            particle.Set(velocityField, particle.Get(velocityField) * scale);
+        }
+    }
 }

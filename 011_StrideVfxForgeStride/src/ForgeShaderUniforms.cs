@@ -103,10 +103,10 @@ public static partial class ForgeShaderUniforms
                     case VfxParameterType.Float:
                         pass.Parameters.Set(new ValueParameterKey<float>(key), value.FloatValue);
                         break;
-                    case VfxParameterType.Integer:
+                    case VfxParameterType.Int:
                         pass.Parameters.Set(new ValueParameterKey<int>(key), value.IntValue);
                         break;
-                    case VfxParameterType.Boolean:
+                    case VfxParameterType.Bool:
                         pass.Parameters.Set(new ValueParameterKey<bool>(key), value.BoolValue);
                         break;
                     case VfxParameterType.Vector2:

@@ -150,10 +150,10 @@ public sealed class ForgeTorchRig
     private static ParticleEmitterSpec TorchInnerFlameSpec() => new()
     {
         Id = "torch.flame.inner",
-        MotionPattern = ParticleMotionPattern.MotionStretch,
-        MaskShape = VfxParticleMaskShape.Flame,
-        Shader = ParticleShaderPresets.ForMask(VfxParticleMaskShape.Flame),
-        BlendMode = VfxBlendMode.AlphaBlend,
+        MotionPattern = ParticleMotionPattern.FlameColumn,
+        MaskShape = VfxParticleMaskShape.FlameTongue,
+        Shader = ParticleShaderPresets.ForMask(VfxParticleMaskShape.FlameTongue),
+        BlendMode = VfxBlendMode.AlphaPremultiplied,
         AlphaAdditive = 0.1f,
         Looping = true,
         SpawnRate = 34f,
@@ -188,12 +188,12 @@ public sealed class ForgeTorchRig
     private static ParticleEmitterSpec TorchOuterFlameSpec() => new()
     {
         Id = "torch.flame.outer",
-        MotionPattern = ParticleMotionPattern.MotionStretch,
+        MotionPattern = ParticleMotionPattern.FlameColumn,
         BendStrength = 0.5f,
         BendFrequency = 0.8f,
-        MaskShape = VfxParticleMaskShape.FlameOuter,
-        Shader = ParticleShaderPresets.ForMask(VfxParticleMaskShape.FlameOuter),
-        BlendMode = VfxBlendMode.AlphaBlend,
+        MaskShape = VfxParticleMaskShape.FlameLick,
+        Shader = ParticleShaderPresets.ForMask(VfxParticleMaskShape.FlameLick),
+        BlendMode = VfxBlendMode.AlphaPremultiplied,
         AlphaAdditive = 0.07f,
         Looping = true,
         SpawnRate = 21f,
@@ -228,7 +228,7 @@ public sealed class ForgeTorchRig
     private static ParticleEmitterSpec TorchSparkSpec() => new()
     {
         Id = "torch.flame.sparks",
-        MotionPattern = ParticleMotionPattern.Velocity,
+        MotionPattern = ParticleMotionPattern.RadialBurst,
         MaskShape = VfxParticleMaskShape.SoftCircle,
         Shader = ParticleShaderPresets.ForMask(VfxParticleMaskShape.SoftCircle),
         BlendMode = VfxBlendMode.Additive,

@@ -18,6 +18,26 @@ public sealed class StrideDelegateAnchor(Func<TransformComponent?> resolve, Vect
     private VfxVec3 _lastForward = new(0f, 0f, 1f);
 
     public VfxVec3 Forward => _lastForward;
+
+    /// <summary>
+    /// False while the callback finds no transform. Otherwise the offset is taken through the
+    /// transform's world matrix, and the transform's forward becomes <see cref="Forward"/>.
+    /// </summary>
+    public bool TryGetWorldPosition(out VfxVec3 worldPosition)
+    {
+        if (_resolve() is not { } transform)
+        {
+            worldPosition = default;
+            return false;
+        }
+
+        var world = transform.WorldMatrix;
+        var forward = world.Forward;
+        forward.Normalize();
+        _lastForward = forward.ToVfx();
+        worldPosition = Vector3.TransformCoordinate(_localOffset, world).ToVfx();
+        return true;
+    }
 }
 
 /// <summary>
@@ -49,5 +69,12 @@ public sealed class StrideEntityAnchor : IVfxAnchor
             f.Normalize();
             return f.ToVfx();
         }
+    }
+
+    /// <summary>The local offset taken through the transform's world matrix; always available.</summary>
+    public bool TryGetWorldPosition(out VfxVec3 worldPosition)
+    {
+        worldPosition = Vector3.TransformCoordinate(_localOffset, _transform.WorldMatrix).ToVfx();
+        return true;
     }
 }

@@ -321,6 +321,213 @@ public sealed class StrideVfxRuntimeHost : IVfxBoundEffectHost, IVfxEffectHost, 
         }
     }
 
+    /// <summary>
+    /// Advances one live instance to <paramref name="ageSeconds"/>: the root follows its anchor,
+    /// emitters emit only inside their layer timelines, layers follow their parts and motion, mesh
+    /// layers grow and fade through their material frames, lights run their curves, and surface
+    /// and distortion leases get the layer's age and opacity. Runtime fades (SetFade) scale every
+    /// opacity.
+    /// </summary>
+    public void Tick(string hostHandle, float deltaTimeSeconds, float ageSeconds)
+    {
+        if (!_instances.TryGetValue(hostHandle, out var instance))
+        {
+            return;
+        }
+
+        // A lost anchor leaves the root where the anchor was last seen.
+        if (instance.Anchor is { } anchor)
+        {
+            if (anchor.TryGetWorldPosition(out var anchored))
+            {
+                instance.LastAnchorPosition = StrideVfxConversions.ToStride(anchored);
+            }
+
+            instance.Root.Transform.Position = instance.LastAnchorPosition;
+        }
+
+        foreach (var recipe in instance.EmitterRecipes)
+        {
+            recipe.Emitter.CanEmitParticles = ResolveLayerTimelineSample(recipe.Layer, ageSeconds).IsActive;
+        }
+
+        foreach (var layer in instance.Layers)
+        {
+            var sample = ResolveLayerTimelineSample(layer.Spec, ageSeconds);
+            var opacity = sample.Opacity * instance.ExternalFade;
+            PlaceLayer(instance, layer, sample.NormalizedAge, ageSeconds);
+            if (layer.Light is { } light && layer.Spec.Light is { } lightSpec)
+            {
+                UpdateLightLayer(instance, layer, light, lightSpec, sample, opacity, ageSeconds);
+            }
+            else if (layer.Model is { } model)
+            {
+                UpdateMeshLayer(instance, layer, model, sample, opacity, ageSeconds);
+            }
+        }
+
+        foreach (var entry in instance.SurfaceLeases)
+        {
+            var sample = ResolveLayerTimelineSample(entry.Spec, ageSeconds);
+            entry.Lease.Update(instance.Binding, sample.NormalizedAge, sample.Opacity * instance.ExternalFade);
+        }
+
+        foreach (var (layer, distortion, model) in instance.Distortions)
+        {
+            distortion.Position = model.Entity?.Transform.WorldMatrix.TranslationVector ?? instance.Root.Transform.Position;
+            distortion.Age = ageSeconds;
+            distortion.Opacity = ResolveLayerTimelineSample(layer, ageSeconds).Opacity * instance.ExternalFade;
+        }
+    }
+
+    /// <summary>
+    /// Re-places layers that move after spawn: the authored position (with its PositionZ control),
+    /// plus the anchor part's offset from the root, plus the motion curve; the rotation turns at
+    /// the layer's angular velocity. Draped and static layers keep their build-time transform.
+    /// </summary>
+    private static void PlaceLayer(HostInstance instance, HostLayer layer, float normalizedAge, float ageSeconds)
+    {
+        var spec = layer.Spec;
+        if (layer.GroundDrape is not null
+            || (spec.Motion is null && string.IsNullOrEmpty(spec.AnchorKey) && spec.AngularVelocityDegrees == VfxVec3.Zero))
+        {
+            return;
+        }
+
+        var position = ResolvePositionZControlled(StrideVfxConversions.ToStride(spec.Transform.Position), spec, instance);
+        if (!string.IsNullOrEmpty(spec.AnchorKey)
+            && instance.LastPartPositions is { } lastParts
+            && instance.Anchors is { } parts
+            && parts.TryGetValue(spec.AnchorKey, out var part))
+        {
+            // A part that is lost this frame keeps its last seen position.
+            if (part.TryGetWorldPosition(out var partPosition))
+            {
+                lastParts[spec.AnchorKey] = StrideVfxConversions.ToStride(partPosition);
+            }
+
+            if (lastParts.TryGetValue(spec.AnchorKey, out var partWorld))
+            {
+                var root = instance.Root.Transform;
+                position += Vector3.Transform(partWorld - root.Position, Quaternion.Invert(root.Rotation));
+            }
+        }
+
+        if (spec.Motion is { } motion)
+        {
+            position += StrideVfxConversions.ToStride(VfxMotionCurveEvaluator.Evaluate(motion, normalizedAge, ageSeconds));
+        }
+
+        layer.Entity.Transform.Position = position;
+        if (spec.AngularVelocityDegrees != VfxVec3.Zero)
+        {
+            var degrees = spec.Transform.RotationDegrees + spec.AngularVelocityDegrees * ageSeconds;
+            layer.Entity.Transform.Rotation = Quaternion.RotationYawPitchRoll(
+                MathUtil.DegreesToRadians(degrees.Y),
+                MathUtil.DegreesToRadians(degrees.X),
+                MathUtil.DegreesToRadians(degrees.Z));
+        }
+    }
+
+    /// <summary>
+    /// Swaps in the material frame for the layer's age and opacity and drives the shader's
+    /// dissolve, age and drape radius. The build-time scale takes the ScaleXz/ScaleY controls;
+    /// mesh layers also grow over GrowthSeconds, and a Scale-fade mesh shrinks with its opacity.
+    /// A draped layer keeps unit scale and grows through its shader radius instead.
+    /// </summary>
+    private void UpdateMeshLayer(HostInstance instance, HostLayer layer, ModelComponent model, VfxTimelineSample sample, float opacity, float ageSeconds)
+    {
+        var mesh = layer.Spec.Mesh;
+        var growth = mesh is { GrowthSeconds: > 0f }
+            ? ApplyGrowthEase(mesh.GrowthEase, Math.Clamp((ageSeconds - MathF.Max(0f, layer.Spec.Timeline.DelaySeconds)) / mesh.GrowthSeconds, 0f, 1f))
+            : 1f;
+        var frame = layer.MaterialFrames.Count > 0
+            ? ResolveMaterialFrame(layer.MaterialFrames, sample.NormalizedAge, opacity)
+            : null;
+        if (frame is not null && model.Model is { Materials.Count: > 0 } drawn)
+        {
+            drawn.Materials[0] = frame;
+        }
+
+        var shader = layer.Spec.Material?.Shader ?? mesh?.Shader;
+        foreach (var pass in frame?.Passes ?? [])
+        {
+            if (layer.DissolveKey is { } dissolveKey)
+            {
+                pass.Parameters.Set(dissolveKey, 1f - opacity);
+            }
+
+            if (shader?.EffectName == "ForgeDissolveFamilyShader")
+            {
+                pass.Parameters.Set(DissolveAgeKey, ageSeconds);
+            }
+
+            if (layer.DrapeRadiusKey is { } radiusKey)
+            {
+                pass.Parameters.Set(radiusKey, layer.AuthoredDrapeRadius * growth);
+            }
+        }
+
+        if (layer.GroundDrape is not null || layer.BuiltScale is not { } built)
+        {
+            return;
+        }
+
+        var scaleXz = VfxControlEvaluator.ResolveMultiplier(layer.Spec.Controls, VfxControlTarget.ScaleXz, instance.Binding, instance.SpawnIntensity);
+        var scaleY = VfxControlEvaluator.ResolveMultiplier(layer.Spec.Controls, VfxControlTarget.ScaleY, instance.Binding, instance.SpawnIntensity);
+        var fade = mesh?.FadeStyle == VfxMeshFadeStyle.Scale ? opacity : 1f;
+        layer.Entity.Transform.Scale = new Vector3(built.X * scaleXz, built.Y * scaleY, built.Z * scaleXz) * (growth * fade);
+    }
+
+    /// <summary>
+    /// Intensity is PeakIntensity × the intensity curve × flicker × pulse × the LightIntensity
+    /// control × opacity × <see cref="LightIntensityScale"/>; the colour runs to EndColor over the
+    /// layer's timeline, and the LightRadius control scales the range.
+    /// </summary>
+    private void UpdateLightLayer(HostInstance instance, HostLayer layer, LightComponent light, LightLayerSpec spec, VfxTimelineSample sample, float opacity, float ageSeconds)
+    {
+        var intensity = spec.PeakIntensity * VfxMath.SampleCurve(spec.IntensityCurve, sample.NormalizedAge, spec.IntensityCurveEase);
+        if (spec.FlickerAmount > 0f)
+        {
+            intensity *= VfxMath.Flicker(layer.FlickerPhase, ageSeconds, spec.FlickerAmount);
+        }
+
+        intensity *= ResolvePulse(spec, ageSeconds)
+            * VfxControlEvaluator.ResolveMultiplier(layer.Spec.Controls, VfxControlTarget.LightIntensity, instance.Binding, instance.SpawnIntensity);
+        light.Intensity = MathF.Max(0f, intensity * opacity * LightIntensityScale);
+        if (spec.EndColor is { } end)
+        {
+            var color = VfxMath.Lerp(spec.Color, end, sample.NormalizedAge);
+            light.SetColor(new global::Stride.Core.Mathematics.Color3(color.R, color.G, color.B));
+        }
+
+        var radius = MathF.Max(0.1f, spec.Radius * VfxControlEvaluator.ResolveMultiplier(layer.Spec.Controls, VfxControlTarget.LightRadius, instance.Binding, instance.SpawnIntensity));
+        switch (light.Type)
+        {
+            case LightPoint point:
+                point.Radius = radius;
+                break;
+            case LightSpot spot:
+                spot.Range = radius;
+                break;
+        }
+    }
+
+    /// <summary>1 without a pulse; otherwise dips by up to PulseDepth over each cycle of the wave.</summary>
+    internal static float ResolvePulse(LightLayerSpec light, float ageSeconds)
+    {
+        var cycle = ageSeconds * light.PulseFrequencyHz;
+        var position = cycle - MathF.Floor(cycle);
+        var wave = light.PulseShape switch
+        {
+            VfxLightPulse.Sine => 0.5f + 0.5f * MathF.Sin(position * MathF.PI * 2f),
+            VfxLightPulse.Square => position < 0.5f ? 1f : 0f,
+            VfxLightPulse.Triangle => 1f - MathF.Abs(2f * position - 1f),
+            _ => 1f,
+        };
+        return 1f - light.PulseDepth * (1f - wave);
+    }
+
     private void Recycle(HostInstance instance)
     {
         // Emitters are detached from their particle systems before they are pooled or disposed, so
@@ -544,7 +751,7 @@ public sealed class StrideVfxRuntimeHost : IVfxBoundEffectHost, IVfxEffectHost, 
             var emitter = PoolingEnabled
                 ? _emitterPool.Rent(adjusted, instance.Seed, _particleBuilder.Build)
                 : _particleBuilder.Build(adjusted, instance.Seed);
-            instance.EmitterRecipes.Add((adjusted, emitter, layer.Id));
+            instance.EmitterRecipes.Add((adjusted, emitter, layer.Id, layer));
 
             foreach (var spawner in emitter.Spawners)
             {
@@ -820,7 +1027,7 @@ public sealed class StrideVfxRuntimeHost : IVfxBoundEffectHost, IVfxEffectHost, 
 
         // A dissolve key exists only with a shader, and only for traversal-dissolve meshes or
         // draped layers.
-        var dissolveKey = (layer.Mesh?.FadeStyle == VfxMeshFadeStyle.TraversalDissolve || drape is not null) && shader is not null
+        var dissolveKey = (layer.Mesh?.FadeStyle == VfxMeshFadeStyle.Alpha || drape is not null) && shader is not null
             ? new ValueParameterKey<float>($"{shader.EffectName}.Dissolve")
             : null;
         var authoredDrapeRadius = 0f;
@@ -831,7 +1038,7 @@ public sealed class StrideVfxRuntimeHost : IVfxBoundEffectHost, IVfxEffectHost, 
         var drapeRadiusKey = drape is not null && hasAuthoredRadius
             ? new ValueParameterKey<float>($"{shader!.EffectName}.Radius")
             : null;
-        instance.Layers.Add(new HostLayer(entity, layer, component, Light: null, materialFrames, DissolveKey: dissolveKey, GroundDrape: drape, DrapeRadiusKey: drapeRadiusKey, AuthoredDrapeRadius: authoredDrapeRadius));
+        instance.Layers.Add(new HostLayer(entity, layer, component, Light: null, materialFrames, DissolveKey: dissolveKey, GroundDrape: drape, DrapeRadiusKey: drapeRadiusKey, AuthoredDrapeRadius: authoredDrapeRadius, BuiltScale: entity.Transform.Scale));
     }
 
     /// <summary>
@@ -858,7 +1065,7 @@ public sealed class StrideVfxRuntimeHost : IVfxBoundEffectHost, IVfxEffectHost, 
 
         var multiplier = VfxControlEvaluator.ResolveMultiplier(
             layer.Controls,
-            VfxControlTarget.Scale,
+            VfxControlTarget.ScaleXz,
             instance.Binding,
             instance.SpawnIntensity);
         radius = ResolveGroundHalfExtent(meshKind, transform.Scale) * multiplier;
@@ -873,11 +1080,11 @@ public sealed class StrideVfxRuntimeHost : IVfxBoundEffectHost, IVfxEffectHost, 
     /// <summary>The world-space XZ half-extent the SDF shape is driven with: its authored footprint × the layer scale.</summary>
     internal static Vector2 ResolveGroundHalfExtent(VfxMeshKind meshKind, VfxVec3 authoredScale)
     {
-        // Cube and plane meshes span −0.5..0.5, so their half-extent is half the authored scale.
-        var unit = meshKind is VfxMeshKind.Cube or VfxMeshKind.Plane
+        // Disc and plane meshes span −0.5..0.5, so their half-extent is half the authored scale.
+        var unit = meshKind is VfxMeshKind.Disc or VfxMeshKind.Plane
             ? 0.5f
             : 1f;
-        // Uses X and Z only. Authored height (Y) does not affect the footprint. Example: a Cube
+        // Uses X and Z only. Authored height (Y) does not affect the footprint. Example: a Disc
         // with scale (4, 1, 2) gives a half-extent of (2, 1).
         return new Vector2(authoredScale.X * unit, authoredScale.Z * unit);
     }
@@ -900,7 +1107,7 @@ public sealed class StrideVfxRuntimeHost : IVfxBoundEffectHost, IVfxEffectHost, 
             return false;
         }
 
-        if (meshKind is not (VfxMeshKind.Quad or VfxMeshKind.Cube))
+        if (meshKind is not (VfxMeshKind.Plane or VfxMeshKind.Disc))
         {
             return false;
         }
@@ -918,7 +1125,7 @@ public sealed class StrideVfxRuntimeHost : IVfxBoundEffectHost, IVfxEffectHost, 
     /// <summary>Near-flat mesh close to the ground with a shader — looks like a ground decal.</summary>
     internal static bool LooksLikeGroundDecal(MeshLayerSpec mesh, VfxMeshKind meshKind, VfxTransformSpec transform)
     {
-        if (meshKind is not (VfxMeshKind.Quad or VfxMeshKind.Cube) || mesh.Shader is null)
+        if (meshKind is not (VfxMeshKind.Plane or VfxMeshKind.Disc) || mesh.Shader is null)
         {
             return false;
         }
@@ -1445,7 +1652,8 @@ public sealed class StrideVfxRuntimeHost : IVfxBoundEffectHost, IVfxEffectHost, 
         ValueParameterKey<float>? DissolveKey = null,
         MeshDraw? GroundDrape = null,
         ValueParameterKey<float>? DrapeRadiusKey = null,
-        float AuthoredDrapeRadius = DefaultSdfRadius);
+        float AuthoredDrapeRadius = DefaultSdfRadius,
+        Vector3? BuiltScale = null);
 
     private sealed record SurfaceLeaseEntry(VfxLayerSpec Spec, IStrideVfxSurfaceLease Lease);
 
@@ -1464,7 +1672,7 @@ public sealed class StrideVfxRuntimeHost : IVfxBoundEffectHost, IVfxEffectHost, 
         public ParticleSystemComponent? Particles { get; set; }
 
         /// <summary>Emitter recipes retained for recycling and diagnostics.</summary>
-        public List<(ParticleEmitterSpec Spec, ParticleEmitter Emitter, string LayerId)> EmitterRecipes { get; } = new();
+        public List<(ParticleEmitterSpec Spec, ParticleEmitter Emitter, string LayerId, VfxLayerSpec Layer)> EmitterRecipes { get; } = new();
 
         /// <summary>(Spawner, authored SpawnCount) for every per-second spawner in this host's
         /// particle system; emission scaling re-drives Spawner.SpawnCount from the authored base.</summary>

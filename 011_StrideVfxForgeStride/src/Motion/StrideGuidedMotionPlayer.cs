@@ -128,7 +128,7 @@ public sealed class StrideGuidedMotionPlayer : IMotionPlayback, IDisposable
                 _pendingSeconds = 0;
                 _needsPoseSeed = mode == MotionMode.Physical;
             }
-            if (mode == MotionMode.TimedFallback)
+            if (mode == MotionMode.Timed)
             {
                 // In timed mode the body is disabled and unhooked so that physics cannot move it.
                 _body.Enabled = false;

@@ -31,6 +31,12 @@ public static class ParticleFields
     public static readonly ParticleFieldDescription<Vector3> Position = new("Position");
     public static readonly ParticleFieldDescription<Vector3> Velocity = new("Velocity");
     public static readonly ParticleFieldDescription<RandomSeed> RandomSeed = new("RandomSeed");
+
+    /// <summary>Remaining life, normalized: 1 at birth, 0 at death.</summary>
+    public static readonly ParticleFieldDescription<float> Life = new("Life");
+
+    /// <summary>Rotation in radians.</summary>
+    public static readonly ParticleFieldDescription<float> Angle = new("Angle");
 }
 
 /// <summary>Reads and writes one field of the particles of a pool. Invalid when the pool lacks the field.</summary>

@@ -1,5 +1,6 @@
 // Stands in for Stride (Stride.Rendering.Materials.ComputeColors): the colour and scalar nodes of a material.
 using Stride.Core.Mathematics;
+using Stride.Graphics;
 using Stride.Shaders;
 
 namespace Stride.Rendering.Materials.ComputeColors;
@@ -31,6 +32,17 @@ public class ComputeColor : IComputeColor
     /// <summary>No shader compiler runs here, so a constant colour has no source to give.</summary>
     public virtual ShaderSource GenerateShaderSource(ShaderGeneratorContext context, MaterialComputeColorKeys baseKeys)
         => throw new NotSupportedException("The Stride stand-in compiles no shaders.");
+}
+
+/// <summary>A colour sampled from a texture.</summary>
+public sealed class ComputeTextureColor : IComputeColor
+{
+    public ComputeTextureColor(Texture texture)
+    {
+        Texture = texture;
+    }
+
+    public Texture Texture { get; set; }
 }
 
 public sealed class ComputeFloat : IComputeScalar
