@@ -24,7 +24,7 @@ public static class ActorLocomotionPolicy
     }
 
     public static float WalkSpeed(PlayerState player) =>
-        CombatCore.Animation.CombatTempoTuning.ScaleMovementSpeed(player.MoveSpeed * StatusSpeedClamp.Player(player.StatusEffects.GetSpeedMultiplier()), running: false);
+        CombatCore.Animation.CombatTempoTuning.ScaleMovementSpeed(player.MoveSpeed * StatusSpeedClamp.Player(player.StatusEffects.GetSpeedMultiplier()), applyAttackSlow: false);
 
     public static float WalkSpeed(AIAgentState agent)
     {
@@ -33,7 +33,7 @@ public static class ActorLocomotionPolicy
     }
 
     public static float RawWalkSpeed(AIAgentState agent) =>
-        CombatCore.Animation.CombatTempoTuning.ScaleMovementSpeed(agent.Agent.MoveSpeed, running: false) * 0.6375f;
+        CombatCore.Animation.CombatTempoTuning.ScaleMovementSpeed(agent.Agent.MoveSpeed, applyAttackSlow: false) * 0.6375f;
 
     /// <summary>
     /// Any run ramp above 0.01 blocks; after braking, only speed over 1.025x walk keeps blocking.

@@ -15,7 +15,7 @@ public static class GodModeBypass
     /// </summary>
     public static bool IsEntitled(PlayerState player)
     {
-        return player is not null && (player.StaffRole >= AuthoritativeAccountRole.Mod || player.IsHostOperator);
+        return player is not null && (player.StaffRole >= (byte)BrileTec.Shared.Identity.StaffRole.Moderator || player.IsHostOperator);
     }
 
     /// <summary>

@@ -145,7 +145,7 @@ namespace BrileTec.Simulation
         /// <summary>
         /// Server-owned stance scalar. Defaults to <see cref="EngagementStance.Passive"/>.
         /// </summary>
-        public EngagementStance Stance { get; set; } = EngagementStance.Passive;
+        public EngagementStance Stance { get; set; } = EngagementStance.Defensive;
 
         /// <summary>Records a provocation from <paramref name="provokerId"/> and prunes expired ones.</summary>
         public void RecordProvoker(int provokerId, int currentTick)

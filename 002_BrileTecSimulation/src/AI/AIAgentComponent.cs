@@ -56,7 +56,7 @@ public struct AIAgentComponent : IDeterministicSerializable
             SearchDurationTicks = 0,
             FleeHealthRatio = 0f,
             LeashRange = 0f,
-            Goal = AIGoal.Attack,
+            Goal = AIGoal.Kill,
             AttackRange = attackRange,
             MoveSpeed = moveSpeed * 2f,   // Fast-paced combat
             AttackCooldownTicks = 30,     // 1 attack per second
@@ -87,7 +87,7 @@ public struct AIAgentComponent : IDeterministicSerializable
             SearchDurationTicks = 0,
             FleeHealthRatio = 0f,
             LeashRange = 0f,
-            Goal = AIGoal.Idle,
+            Goal = AIGoal.None,
             AttackRange = 0f,             // No attack (peaceful)
             MoveSpeed = moveSpeed * 2f,   // Scale into combat units
             AttackCooldownTicks = 0,       // No attack
@@ -119,7 +119,7 @@ public struct AIAgentComponent : IDeterministicSerializable
             SearchDurationTicks = 0,
             FleeHealthRatio = 0f,
             LeashRange = 0f,
-            Goal = AIGoal.Attack,
+            Goal = AIGoal.Kill,
             AttackRange = attackRange,
             MoveSpeed = 7f,
             AttackCooldownTicks = 25,     // ~0.83s between swings
@@ -147,7 +147,7 @@ public struct AIAgentComponent : IDeterministicSerializable
             SearchDurationTicks = 0,
             FleeHealthRatio = 0f,
             LeashRange = 0f,
-            Goal = AIGoal.Idle,
+            Goal = AIGoal.None,
             AttackRange = 0f,
             MoveSpeed = 0f,
             AttackCooldownTicks = 0,

@@ -87,7 +87,7 @@ public readonly struct AIAgentSnapshot : IEntitySnapshot
         int teamId, float health, float maxHealth, bool isAlive)
         : this(entityId, displayName, x, z, currentState, facingDirection,
                targetEntityId, teamId, health, maxHealth, isAlive,
-               AttackPhase.None, 0, 0f, 0f, AttackStateComponent.Default.WindupTicks, AttackStateComponent.Default.StrikeTicks, AttackStateComponent.Default.RecoveryTicks) { }
+               AttackPhase.Steady, 0, 0f, 0f, AttackStateComponent.Default.WindupTicks, AttackStateComponent.Default.StrikeTicks, AttackStateComponent.Default.RecoveryTicks) { }
 
     /// <summary>
     /// Constructor with attack phase data.
@@ -165,8 +165,28 @@ public readonly struct AIAgentSnapshot : IEntitySnapshot
         SummonLifetimeTicks = summonLifetimeTicks;
     }
 
+    /// <summary>
+    /// Copy carrying the fields the follow-up snapshot sections replicate (behaviour, pending
+    /// ability, purse tier, summon timing); every other field, the init-only ones included, is
+    /// kept.
+    /// </summary>
+    internal AIAgentSnapshot WithReplicatedTraits(AIBehaviorType behaviorType, SpecialAbilityId pendingAbility,
+        byte goldPurseTier, int summonExpiryTick, int summonLifetimeTicks)
+        => new(EntityId, DisplayName, X, Z, CurrentState, FacingDirection, TargetEntityId, TeamId, Health, MaxHealth,
+            IsAlive, CurrentAttackPhase, AttackPhaseStartTick, AttackDirX, AttackDirZ, AttackWindupTicks,
+            AttackStrikeTicks, AttackRecoveryTicks, LastAttackCommitTick, LockedTargetEntityId, ActiveAttackPreset,
+            EquippedWeaponType, ArchetypeId, CreatureTemplateId, OwnerPlayerId, IsCompanion, behaviorType,
+            pendingAbility, goldPurseTier, summonExpiryTick, summonLifetimeTicks)
+        {
+            BowFrame = BowFrame,
+            Combat = Combat,
+            IsRunning = IsRunning,
+            CarriedWeaponTemplateId = CarriedWeaponTemplateId,
+            HasLootBag = HasLootBag,
+        };
+
     /// <summary>True when the entity is in any active attack phase (not None).</summary>
-    public bool IsAttacking => CurrentAttackPhase != AttackPhase.None;
+    public bool IsAttacking => CurrentAttackPhase != AttackPhase.Steady;
 
     // IEntitySnapshot — map long-standing Stride accessor names (X → WorldX, Z → WorldZ)
     // and the attack direction fields to their interface names.

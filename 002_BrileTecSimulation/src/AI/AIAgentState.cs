@@ -317,7 +317,7 @@ public sealed class AIAgentState : IKnockbackable, IStatusEffectEntity, IPositio
     public SquadPositioningState Positioning { get; } = new();
 
     /// <summary>Authored standing-order machine.</summary>
-    public TacticalOrderStatus StandingOrderStatus { get; set; } = TacticalOrderStatus.ReturnHome;
+    public TacticalOrderStatus StandingOrderStatus { get; set; } = TacticalOrderStatus.Holding;
 
     /// <summary>
     /// Get-only and created with the agent, so the perception object is never replaced and its

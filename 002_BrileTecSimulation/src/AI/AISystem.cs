@@ -410,12 +410,12 @@ public sealed class AISystem
                     // is not executing.
                     bool isIdle = agent.VelocityX == 0f && agent.VelocityZ == 0f;
                     bool orderAllowsSkills = agent.TacticalOrder is null
-                        || agent.TacticalOrder.Order.Kind is TacticalOrderKind.HoldPosition or TacticalOrderKind.Guard;
+                        || agent.TacticalOrder.Order.Kind is TacticalOrderKind.Stop or TacticalOrderKind.Hold;
                     if (isIdle && orderAllowsSkills
-                        && (agent.TacticalOrder is null || agent.TacticalOrder.Status != TacticalOrderStatus.Executing))
+                        && (agent.TacticalOrder is null || agent.TacticalOrder.Status != TacticalOrderStatus.Engaging))
                     {
-                        // Only skill slot 0 is attempted here.
-                        _behaviorContext.EnemySkills?.TryBegin(agent, _behaviorContext, skillIndex: 0, currentTick);
+                        // No preferred target (0): the runtime picks the skill's target itself.
+                        _behaviorContext.EnemySkills?.TryBegin(agent, _behaviorContext, targetId: 0, currentTick);
                     }
                     // Counted even when the escort or approach path handled the agent.
                     decisions++;

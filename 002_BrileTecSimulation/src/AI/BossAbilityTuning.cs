@@ -26,6 +26,9 @@ public static class BossAbilityTuning
     /// <summary>Movement-speed bonus magnitude during the enrage haste.</summary>
     public const float EnrageHasteMagnitude = 0.25f;
 
+    /// <summary>Status applied to the caster when the enrage phase begins.</summary>
+    public const CombatCore.Status.StatusEffectType EnrageStatusType = CombatCore.Status.StatusEffectType.Haste;
+
     /// <summary>Tick window of the enrage haste; at 60Hz this is 1.25 s.</summary>
     public static readonly int EnrageHasteTicks = 75;
 

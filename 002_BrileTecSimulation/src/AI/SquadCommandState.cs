@@ -34,7 +34,7 @@ public sealed class SquadCommandState
         minion.SquadPositionMode = PositionMode;
         // In roaming mode HomeX/HomeZ are ignored and each member's home becomes its own current
         // position, so members roam from where they stand.
-        if (PositionMode == SquadPositionMode.Roaming)
+        if (PositionMode == SquadPositionMode.Free)
         {
             minion.SquadHomeX = minion.X;
             minion.SquadHomeZ = minion.Z;

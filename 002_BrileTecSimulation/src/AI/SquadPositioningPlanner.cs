@@ -37,7 +37,7 @@ internal sealed class SquadPositioningPlanner
                 // planned as Individual.
                 if (fallback is null)
                 {
-                    actor.Positioning.Formation = SquadFormation.Individual;
+                    actor.Positioning.Formation = SquadFormation.None;
                     continue;
                 }
                 // The key uses the negated fallback id, so fallback squad N and player squad N
@@ -91,9 +91,9 @@ internal sealed class SquadPositioningPlanner
         });
         var first = members[0];
         var heading = move; var headingBlend = false;
-        Vector2? targetCenter = first.TacticalOrder is { Order: { Kind: TacticalOrderKind.MoveTo or TacticalOrderKind.Attack or TacticalOrderKind.Secure } order }
+        Vector2? targetCenter = first.TacticalOrder is { Order: { Kind: TacticalOrderKind.Move or TacticalOrderKind.AttackMove } order }
             ? new Vector2(order.DestinationX, order.DestinationZ)
-            : first.SquadPositionMode == SquadPositionMode.Follow &&
+            : first.SquadPositionMode == SquadPositionMode.FollowOwner &&
               context.Simulation.TryGetLiveEntityPosition(first.OwnerPlayerId, out var ownerPosition, first.ArenaIndex)
                 ? new Vector2(ownerPosition.X, ownerPosition.Z)
                 : null;
@@ -136,8 +136,8 @@ internal sealed class SquadPositioningPlanner
             // The narrow Horizontal formation is held 25 ticks after the last blocked probe, so it
             // does not switch back at once.
             if (blocked) positioning.NarrowUntilTick = tick + 25;
-            positioning.Formation = blocked || tick < positioning.NarrowUntilTick ? SquadFormation.Horizontal
-                : moving ? SquadFormation.Vertical : SquadFormation.Cluster;
+            positioning.Formation = blocked || tick < positioning.NarrowUntilTick ? SquadFormation.Column
+                : moving ? SquadFormation.March : SquadFormation.Surround;
             positioning.Center = sum;
             positioning.Heading = normal;
             positioning.Count = members.Count;

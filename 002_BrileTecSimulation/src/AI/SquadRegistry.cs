@@ -5,8 +5,6 @@ using BrileTec.Shared.AI;
 using BrileTec.Shared.GameData;
 using Stride.Core.Mathematics;
 using BrileTec.Simulation.Core;
-using BrileTec.Simulation.Data;
-using BrileTec.Simulation.Pathfinding;
 
 namespace BrileTec.Simulation.AI;
 
@@ -44,7 +42,7 @@ public sealed class SquadRegistry
         => actor.IsAlive
             && actor.IsSpawned
             && actor.Agent.IsActive
-            && actor.Agent.BehaviorType == AIBehaviorType.Directed
+            && actor.Agent.BehaviorType == AIBehaviorType.Aggressive
             && !actor.IsCompanion
             && !actor.IsSummonedUnit
             && actor.OwnerPlayerId <= 0
@@ -151,7 +149,7 @@ public sealed class SquadRegistry
             // This counts every living directed soldier, not only squad-eligible ones, so it can
             // exceed the number of squaded agents.
             if (agent.ArenaIndex == arenaIndex && agent.IsAlive && agent.IsSpawned &&
-                agent.Agent.BehaviorType == AIBehaviorType.Directed)
+                agent.Agent.BehaviorType == AIBehaviorType.Aggressive)
                 soldierCount++;
         }
 

@@ -156,7 +156,7 @@ public sealed class TacticalObservation
         for(int i=0;i<_members.Count;++i){int root=_parents[i];var m=_members[i];_geometry[_offsets[root]+_written[root]++]=new(m.Position,m.Power);}
         // The root's battle, side, owner and friendliness stand for the group, since links only
         // join members that share them.
-        for(int root=0;root<_members.Count;++root){int count=_counts[root];if(count==0||!WeightedGroupGeometry.TrySummarize(_geometry.AsSpan(_offsets[root],count),ref summary))continue;var m=_members[root];view.Groups.Add(new(m.Battle,m.Side,m.Owner,summary.Center.X,summary.Center.Y,summary.Spread,summary.TotalPower,count,_ranged[root],_support[root],m.Friendly));}
+        for(int root=0;root<_members.Count;++root){int count=_counts[root];if(count==0||!WeightedGroupGeometry.TrySummarize(_geometry.AsSpan(_offsets[root],count),out summary))continue;var m=_members[root];view.Groups.Add(new(m.Battle,m.Side,m.Owner,summary.Center.X,summary.Center.Y,summary.Spread,summary.TotalPower,count,_ranged[root],_support[root],m.Friendly));}
         // Strongest first; ties fall to center X then Z, so the order is stable.
         view.Groups.Sort((a,b)=>{int c=b.Power.CompareTo(a.Power);if(c!=0)return c;int d=a.CenterX.CompareTo(b.CenterX);return d==0?a.CenterZ.CompareTo(b.CenterZ):d;});
         return view.Groups;

@@ -385,13 +385,13 @@ public static class CastleGateReconciler
 
         for (int i = 0; i < tower.BlockedCells.Count; i++)
         {
-            var cell = tower.BlockedCells[i];
-            yield return (cell.X, cell.Z);
+            var (cellX, cellZ) = tower.BlockedCells[i];
+            yield return (cellX, cellZ);
         }
     }
 
     private static bool IsBuildStructure(TowerState tower)
-        => tower.BuildPieceKind is BuildPieceKind.Wall or BuildPieceKind.Fence;
+        => tower.BuildPieceKind is BuildPieceKind.Wall;
 
     private static bool IsInsideGrid(NavigationGrid grid, int x, int z)
         => x >= 0 && z >= 0 && x < grid.Width && z < grid.Height;

@@ -139,8 +139,7 @@ public static class BuildRoofTopology
         foreach (var tower in completedTowers)
         {
             if (!tower.IsAlive || tower.ArenaIndex != arena ||
-                tower.BuildPieceKind is not
-                    (BuildPieceKind.Wall or BuildPieceKind.OpenWall))
+                tower.BuildPieceKind is not BuildPieceKind.Wall)
             {
                 continue;
             }
@@ -166,7 +165,7 @@ public static class BuildRoofTopology
             {
                 // Walls with a role other than Ordinary never support a roof.
                 if (roles is not null && i < roles.Count &&
-                    roles[i] != ArenaWallRole.Ordinary)
+                    roles[i] != ArenaWallRole.Structural)
                 {
                     continue;
                 }

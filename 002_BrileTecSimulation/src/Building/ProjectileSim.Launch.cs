@@ -1,5 +1,6 @@
 using System;
 using System.Numerics;
+using BrileTec.Shared.Physics;
 
 namespace BrileTec.Simulation.Building;
 
@@ -27,6 +28,26 @@ public static class ProjectileLaunchMath
         float launchHeight = 3.05f + MathF.Max(0f, jumpHeight);
         if (isCrouching) launchHeight -= 0.35f;
         // Floor of 0.2 keeps the launch height above the ground.
+        return MathF.Max(0.2f, launchHeight);
+    }
+
+    /// <summary>
+    /// Muzzle height of a humanoid shooter: the standing launch height, lowered as far as the
+    /// crouch has ramped (fully when crouching and no ramp is given), scaled by the body (the
+    /// presentation scale when given, else the entity's hashed scale times its archetype's body
+    /// scale), plus the jump lift.
+    /// </summary>
+    public static float ResolveHumanoidLaunchHeight(
+        int entityId,
+        byte archetypeId,
+        float jumpHeight,
+        bool isCrouching,
+        float? presentationScale = null,
+        float? crouchRampFactor = null)
+    {
+        float scale = presentationScale ?? ActorPresentationScale.Humanoid(entityId, archetypeId);
+        float crouch = Math.Clamp(crouchRampFactor ?? (isCrouching ? 1f : 0f), 0f, 1f);
+        float launchHeight = (3.05f - 0.35f * crouch) * scale + MathF.Max(0f, jumpHeight);
         return MathF.Max(0.2f, launchHeight);
     }
 

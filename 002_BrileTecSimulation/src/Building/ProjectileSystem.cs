@@ -81,12 +81,11 @@ namespace BrileTec.Simulation.Building
                 casts.Add(new BrileTec.Shared.Networking.SkillCastStateEntrySnapshot(
                     -p.ProjectileId, p.SourceEntityId, p.TeamId,
                     p.BasicDevice != null ? p.SourceSkillId : 0,
-                    BrileTec.Shared.GameData.SkillVisualTheme.NatureGrowth,
-                    BrileTec.Shared.GameData.SkillTargetMode.GroundAtPoint,
-                    BrileTec.Shared.Networking.SkillCastVisualState.Ready,
-                    BrileTec.Shared.Networking.SkillCastVisualFlags.BallisticEndpoint
-                    | (p.BasicDevice != null
-                        ? BrileTec.Shared.Networking.SkillCastVisualFlags.BasicDevice
+                    BrileTec.Shared.GameData.SkillVisualTheme.Nature,
+                    BrileTec.Shared.GameData.SkillTargetMode.Point,
+                    BrileTec.Shared.Networking.SkillCastVisualState.Casting,
+                    (p.BasicDevice != null
+                        ? BrileTec.Shared.Networking.SkillCastVisualFlags.BasicForm
                         : BrileTec.Shared.Networking.SkillCastVisualFlags.None),
                     p.PredictedImpact.X, p.PredictedImpact.Y, 0f, 1f,
                     p.BasicDevice != null ? p.BasicDevice.Tuning.Radius : 0.6f,
@@ -560,15 +559,11 @@ namespace BrileTec.Simulation.Building
                 projectile.Damage,
                 projectile.DamageType,
                 projectile.DamageScalingMode,
-                countTowardPlayerDps: true,
-                triggerWhite3Feedback: true,
-                requestAttackFlinch: true,
-                sourceSequence: 0L,
-                sourceAttackSequence: 0L,
-                impactProfile: DamageImpactProfile.Combat,
-                sourceOutputMultiplier: 1f,
-                sourceSkillId: 0)
+                ImpactProfile: DamageImpactProfile.Combat,
+                SourceOutputMultiplier: 1f,
+                SourceSkillId: 0)
             {
+                SourceAttackSequence = 0,
                 SourceKind = projectile.SourceKind,
                 ResponsiblePlayerSession = playerResolver,
                 OriginalTargetOwnerSession = original,
@@ -1177,7 +1172,7 @@ namespace BrileTec.Simulation.Building
                 if (sourcePlayer != null)
                 {
                     return DiplomacyResolver.CanPlayerDamage(
-                        _context, sourcePlayer, player.PlayerId, player.Team, allowInstanceOverride: true);
+                        _context, sourcePlayer, player.PlayerId, player.Team);
                 }
             }
 
@@ -1209,7 +1204,7 @@ namespace BrileTec.Simulation.Building
                 if (sourcePlayer != null)
                 {
                     return DiplomacyResolver.CanPlayerDamageAgent(
-                        _context, sourcePlayer, agent, allowInstanceOverride: true);
+                        _context, sourcePlayer, agent);
                 }
             }
 
@@ -1252,7 +1247,7 @@ namespace BrileTec.Simulation.Building
             int towerSourceId = projectile.SourceKind == DamageSourceKind.Tower
                 ? SimulationEntityId.EncodeTower(projectile.SourceEntityId)
                 : projectile.SourceEntityId;
-            if (!isTowerTarget || WeaponFamilyCatalog.StructureDamageMultiplier(WeaponFamily.Longbow) > 0f)
+            if (!isTowerTarget || WeaponFamilyCatalog.StructureDamageMultiplier(WeaponFamily.Bow) > 0f)
             {
                 // The positional flags are, in order: not counted toward player DPS, and feedback
                 // and flinch only for non-structure targets. Both sequence numbers are 0. The

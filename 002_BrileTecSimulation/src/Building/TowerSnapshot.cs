@@ -59,7 +59,7 @@ public readonly struct TowerSnapshot : IEntitySnapshot
 		int lockedTargetEntityId = 0,
 		CombatCore.Animation.CombatAnimationPreset activeAttackPreset = CombatCore.Animation.CombatAnimationPreset.TowerAutoShot,
 		int buildTemplateId = 3001,
-		BuildPieceKind buildPieceKind = BuildPieceKind.DefendTower,
+		BuildPieceKind buildPieceKind = BuildPieceKind.DefensiveTower,
 		int rotation = 0,
 		int buildStartedTick = -1,
 		int buildCompleteTick = -1,
@@ -115,7 +115,7 @@ public readonly struct TowerSnapshot : IEntitySnapshot
 		: this(towerId, ownerPlayerId, position, turretDirection, currentTargetId, teamId, health, maxHealth,
 			attackRange, isAlive, currentAttackPhase, attackPhaseStartTick, attackDirX, attackDirZ,
 			attackWindupTicks, attackStrikeTicks, attackRecoveryTicks, -1, 0,
-			CombatCore.Animation.CombatAnimationPreset.TowerAutoShot, 3001, BuildPieceKind.DefendTower, 0, -1, -1, 1f, false, 0L, 0, false)
+			CombatCore.Animation.CombatAnimationPreset.TowerAutoShot, 3001, BuildPieceKind.DefensiveTower, 0, -1, -1, 1f, false, 0L, 0, false)
 	{
 	}
 

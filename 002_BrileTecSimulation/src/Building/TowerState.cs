@@ -3,6 +3,7 @@ using GameAgent.Abstractions;
 using BrileTec.Simulation.Core;
 using CombatCore.Status;
 using BrileTec.Simulation.Combat;
+using BrileTec.Simulation.Components;
 using CombatCore.Animation;
 using BrileTec.Shared.GameData;
 
@@ -29,7 +30,7 @@ public class TowerState : IStatusEffectEntity, IPositionedEntity, ICombatEntity
 	public bool MaterialsWaived { get; set; }
 	public int Rotation { get; set; }
 	public int BuildTemplateId { get; set; } = 3001;
-	public BuildPieceKind BuildPieceKind { get; set; } = BuildPieceKind.DefendTower;
+	public BuildPieceKind BuildPieceKind { get; set; } = BuildPieceKind.DefensiveTower;
 	public int BuildStartedTick { get; set; } = -1;
 	public int BuildCompleteTick { get; set; } = -1;
 	public int BuildDurationTicks { get; set; }
@@ -53,7 +54,7 @@ public class TowerState : IStatusEffectEntity, IPositionedEntity, ICombatEntity
 
 	public bool IsAlive => !Vitals.IsDead && IsSpawned;
 	public int TeamId => Config.TeamId;
-	public bool IsDefensiveTower => BuildPieceKind == BuildPieceKind.DefendTower;
+	public bool IsDefensiveTower => BuildPieceKind == BuildPieceKind.DefensiveTower;
 	public List<(int Cx, int Cz)> BlockedCells { get; } = new();
 	public int LastDamageTick { get; set; } = -1;
 	public int LastAttackCommitTick { get; set; } = -1;

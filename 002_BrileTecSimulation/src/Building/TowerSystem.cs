@@ -7,6 +7,7 @@ using BrileTec.Shared.Networking;
 using BrileTec.Shared.Navigation;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
+using BrileTec.Simulation.Components;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Logging;
 using BrileTec.Simulation.World;
@@ -58,6 +59,12 @@ namespace BrileTec.Simulation.Building
         /// Queued tower destruction events for server broadcast.
         /// </summary>
         public Queue<TowerDestroyedEvent> DestroyedEvents { get; } = new();
+
+        public TowerSystem(DamageSystem damageSystem, ProjectileSystem projectileSystem)
+        {
+            _damageSystem = damageSystem;
+            _projectileSystem = projectileSystem;
+        }
 
         /// <summary>
         /// Sets the damage system for projectile damage handling.
@@ -167,7 +174,7 @@ namespace BrileTec.Simulation.Building
                 UpdateTargeting(context, tower.TowerId, ref config, ref targeting, towerPosition, tower.ArenaIndex);
                 
                 // Attack cooldown + fire
-                if (attackPhase.CurrentPhase == AttackPhase.Idle)
+                if (attackPhase.CurrentPhase == AttackPhase.Steady)
                 {
                     // Idle towers may start an attack this tick, while towers mid-attack only
                     // advance phases; a tower therefore never both begins and fires on the same
@@ -263,7 +270,7 @@ namespace BrileTec.Simulation.Building
             for (int index = 0; index < tower.BlockedCells.Count; index++)
             {
                 var (cellX, cellZ) = tower.BlockedCells[index];
-                if (navGrid.GetCell(cellX, cellZ) == CellState.PendingBlock)
+                if (navGrid.GetCell(cellX, cellZ) == CellState.ConstructionReserved)
                 {
                     navGrid.SetCell(cellX, cellZ, CellState.DynamicBlock);
                 }
@@ -412,7 +419,7 @@ namespace BrileTec.Simulation.Building
                 return;
             
             // Check if attack cooldown is ready
-            if (attackPhase.CurrentPhase != AttackPhase.Idle)
+            if (attackPhase.CurrentPhase != AttackPhase.Steady)
                 return; // Already attacking
             
             // Verify target is still valid
@@ -557,12 +564,12 @@ namespace BrileTec.Simulation.Building
             if (_projectileSystem != null)
             {
                 var projectile = _projectileSystem.SpawnProjectile(
-                    towerSourceId: towerId,
+                    sourceTowerId: towerId,
                     targetEntityId: targetId,
                     spawnPosition: projectileSpawnPos,
                     direction: projectileDirection,
                     speed: config.ProjectileSpeed,
-                    damageBase: config.AttackDamage,
+                    damage: config.AttackDamage,
                     teamId: config.TeamId);
 
                 serverProjectileId = projectile.ProjectileId;
@@ -576,12 +583,11 @@ namespace BrileTec.Simulation.Building
                 if (_damageSystem != null)
                 {
                     _damageSystem.QueueDamage(
-                        targetEntityId: targetId,
-                        sourceEntityId: SimulationEntityId.EncodeTower(towerId),
-                        amount: config.AttackDamage,
+                        targetId: targetId,
+                        sourceId: SimulationEntityId.EncodeTower(towerId),
+                        baseDamage: config.AttackDamage,
                         damageType: config.DamageType,
                         sourceKind: DamageSourceKind.Tower,
-                        useArmor: true,
                         impactProfile: CombatCore.Damage.DamageImpactProfile.TowerProjectile);
                 }
                 else
@@ -615,7 +621,7 @@ namespace BrileTec.Simulation.Building
         {
             // Idle has no phase time left, so CooldownRemaining reads 0 whenever the tower is
             // ready to start.
-            if (attackPhase.CurrentPhase == AttackPhase.Idle)
+            if (attackPhase.CurrentPhase == AttackPhase.Steady)
                 return 0;
             
             var phaseDuration = attackPhase.CurrentPhase switch
@@ -646,9 +652,9 @@ namespace BrileTec.Simulation.Building
             var parts = new (TowerDebrisPartKind Kind, Vector3 Offset, Vector3 Scale)[]
             {
                 (TowerDebrisPartKind.Base, new Vector3(0f, 0.35f, 0f), new Vector3(1.35f, 0.5f, 1.35f)),
-                (TowerDebrisPartKind.Lower, new Vector3(0f, 1f, 0f), new Vector3(0.55f, 1.65f, 0.55f)),
-                (TowerDebrisPartKind.Upper, new Vector3(0f, 2f, 0f), new Vector3(1.1f, 0.95f, 1.1f)),
-                (TowerDebrisPartKind.Arm, new Vector3(0.35f, 2.15f, 0.2f), new Vector3(0.95f, 0.35f, 0.35f))
+                (TowerDebrisPartKind.Stem, new Vector3(0f, 1f, 0f), new Vector3(0.55f, 1.65f, 0.55f)),
+                (TowerDebrisPartKind.Head, new Vector3(0f, 2f, 0f), new Vector3(1.1f, 0.95f, 1.1f)),
+                (TowerDebrisPartKind.Weapon, new Vector3(0.35f, 2.15f, 0.2f), new Vector3(0.95f, 0.35f, 0.35f))
             };
 
             for (int i = 0; i < parts.Length; i++)

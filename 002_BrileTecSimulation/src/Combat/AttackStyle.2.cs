@@ -34,11 +34,11 @@ public static class AttackStyleCatalog
     public static AttackStyle Slash { get; } = new(
         AttackStyleId.Slash, "Slash",
         MeleeShapeKind.Capsule,
-        range: 0.55f, halfThicknessM: 2.0f,
-        originForwardM: -0.03f,
-        staminaMult: 0.65f, visualLength: 1.15f,
-        damageMult: 1.0f,
-        shapeTag: null);
+        LengthMultiplier: 0.55f, WidthMultiplier: 2.0f,
+        OffsetBias: -0.03f,
+        ImpulseForwardScale: 0.65f, ImpulseLateralScale: 1.15f,
+        DamageScale: 1.0f,
+        TelegraphHint: null);
 
     /// <summary>
     /// All multipliers are 1 and the origin offset is 0, so this is the unscaled baseline.
@@ -46,29 +46,29 @@ public static class AttackStyleCatalog
     public static AttackStyle Standard { get; } = new(
         AttackStyleId.Standard, "Standard",
         MeleeShapeKind.Capsule,
-        range: 1.05f, halfThicknessM: 1.0f,
-        originForwardM: 0f,
-        staminaMult: 1f, visualLength: 1f,
-        damageMult: 1f,
-        shapeTag: null);
+        LengthMultiplier: 1.05f, WidthMultiplier: 1.0f,
+        OffsetBias: 0f,
+        ImpulseForwardScale: 1f, ImpulseLateralScale: 1f,
+        DamageScale: 1f,
+        TelegraphHint: null);
 
     public static AttackStyle Thrust { get; } = new(
         AttackStyleId.Thrust, "Thrust",
         MeleeShapeKind.Capsule,
-        range: 1.55f, halfThicknessM: 0.55f,
-        originForwardM: 0.2f,
-        staminaMult: 1.35f, visualLength: 0.4f,
-        damageMult: 1.25f,
-        shapeTag: "thin-long");
+        LengthMultiplier: 1.55f, WidthMultiplier: 0.55f,
+        OffsetBias: 0.2f,
+        ImpulseForwardScale: 1.35f, ImpulseLateralScale: 0.4f,
+        DamageScale: 1.25f,
+        TelegraphHint: "thin-long");
 
     public static AttackStyle Cleave { get; } = new(
         AttackStyleId.Cleave, "Cleave",
         MeleeShapeKind.Trapezoid,
-        range: 1.02f, halfThicknessM: 1.45f,
-        originForwardM: 0.05f,
-        staminaMult: 1.05f, visualLength: 1.05f,
-        damageMult: 1.4f,
-        shapeTag: "wide-arc");
+        LengthMultiplier: 1.02f, WidthMultiplier: 1.45f,
+        OffsetBias: 0.05f,
+        ImpulseForwardScale: 1.05f, ImpulseLateralScale: 1.05f,
+        DamageScale: 1.4f,
+        TelegraphHint: "wide-arc");
 
     /// <summary>
     /// Sweep has the lowest stamina multiplier in the catalogue (0.45).
@@ -76,29 +76,29 @@ public static class AttackStyleCatalog
     public static AttackStyle Sweep { get; } = new(
         AttackStyleId.Sweep, "Sweep",
         MeleeShapeKind.Capsule,
-        range: 0.85f, halfThicknessM: 1.4f,
-        originForwardM: 0f,
-        staminaMult: 0.45f, visualLength: 1.3f,
-        damageMult: 0.8f,
-        shapeTag: "wide-arc");
+        LengthMultiplier: 0.85f, WidthMultiplier: 1.4f,
+        OffsetBias: 0f,
+        ImpulseForwardScale: 0.45f, ImpulseLateralScale: 1.3f,
+        DamageScale: 0.8f,
+        TelegraphHint: "wide-arc");
 
     public static AttackStyle Spin { get; } = new(
         AttackStyleId.Spin, "Spin",
         MeleeShapeKind.Capsule,
-        range: 0.7f, halfThicknessM: 1.5f,
-        originForwardM: -0.05f,
-        staminaMult: 0.8f, visualLength: 1.4f,
-        damageMult: 0.9f,
-        shapeTag: "ring");
+        LengthMultiplier: 0.7f, WidthMultiplier: 1.5f,
+        OffsetBias: -0.05f,
+        ImpulseForwardScale: 0.8f, ImpulseLateralScale: 1.4f,
+        DamageScale: 0.9f,
+        TelegraphHint: "ring");
 
     public static AttackStyle Pommel { get; } = new(
         AttackStyleId.Pommel, "Pommel Bash",
         MeleeShapeKind.Capsule,
-        range: 0.72f, halfThicknessM: 1.15f,
-        originForwardM: -0.05f,
-        staminaMult: 1.1f, visualLength: 0.3f,
-        damageMult: 0.6f,
-        shapeTag: null);
+        LengthMultiplier: 0.72f, WidthMultiplier: 1.15f,
+        OffsetBias: -0.05f,
+        ImpulseForwardScale: 1.1f, ImpulseLateralScale: 0.3f,
+        DamageScale: 0.6f,
+        TelegraphHint: null);
 
     /// <summary>
     /// The "thin-long" styles pair the narrowest half thickness (0.5–0.55) with the longest ranges
@@ -107,20 +107,20 @@ public static class AttackStyleCatalog
     public static AttackStyle Lunge { get; } = new(
         AttackStyleId.Lunge, "Lunge",
         MeleeShapeKind.Capsule,
-        range: 1.65f, halfThicknessM: 0.55f,
-        originForwardM: 0.26f,
-        staminaMult: 1.55f, visualLength: 0.25f,
-        damageMult: 1.3f,
-        shapeTag: "thin-long");
+        LengthMultiplier: 1.65f, WidthMultiplier: 0.55f,
+        OffsetBias: 0.26f,
+        ImpulseForwardScale: 1.55f, ImpulseLateralScale: 0.25f,
+        DamageScale: 1.3f,
+        TelegraphHint: "thin-long");
 
     public static AttackStyle Skewer { get; } = new(
         AttackStyleId.Skewer, "Overhead Skewer",
         MeleeShapeKind.Capsule,
-        range: 1.45f, halfThicknessM: 0.5f,
-        originForwardM: 0.18f,
-        staminaMult: 1.45f, visualLength: 0.2f,
-        damageMult: 1.5f,
-        shapeTag: "thin-long");
+        LengthMultiplier: 1.45f, WidthMultiplier: 0.5f,
+        OffsetBias: 0.18f,
+        ImpulseForwardScale: 1.45f, ImpulseLateralScale: 0.2f,
+        DamageScale: 1.5f,
+        TelegraphHint: "thin-long");
 
     /// <summary>
     /// Plunge is the only Radial style and Cleave the only Trapezoid; every other style uses
@@ -129,11 +129,11 @@ public static class AttackStyleCatalog
     public static AttackStyle Plunge { get; } = new(
         AttackStyleId.Plunge, "Plunge",
         MeleeShapeKind.Radial,
-        range: 0.55f, halfThicknessM: 1.3f,
-        originForwardM: 0f,
-        staminaMult: 1.3f, visualLength: 1.5f,
-        damageMult: 1.4f,
-        shapeTag: "plunge");
+        LengthMultiplier: 0.55f, WidthMultiplier: 1.3f,
+        OffsetBias: 0f,
+        ImpulseForwardScale: 1.3f, ImpulseLateralScale: 1.5f,
+        DamageScale: 1.4f,
+        TelegraphHint: "plunge");
 }
 
 /// <summary>

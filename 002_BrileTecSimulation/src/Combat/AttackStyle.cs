@@ -10,7 +10,7 @@ public static class AttackTelegraphProfileExtensions
     /// Ids without a case, such as an integer cast to AttackStyleId, resolve to the Slash profile
     /// instead of throwing.
     /// </summary>
-    public static AttackTelegraphProfile Resolve(AttackStyleId id) => id switch
+    public static AttackTelegraphProfile Resolve(this AttackStyleId id) => id switch
     {
         AttackStyleId.Slash => AttackTelegraphProfile.LateralSweep,
         AttackStyleId.Thrust => AttackTelegraphProfile.ForwardStab,

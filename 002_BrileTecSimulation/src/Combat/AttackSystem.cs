@@ -14,7 +14,6 @@ using BrileTec.Simulation.Logging;
 using BrileTec.Simulation.World;
 using BrileTec.Simulation.Movement;
 using BrileTec.Simulation.Systems;
-using BrileTec.Simulation.Time;
 using System.Numerics;
 
 namespace BrileTec.Simulation.Combat
@@ -315,7 +314,7 @@ namespace BrileTec.Simulation.Combat
                     player.AttackPhase = preStrikePhase;
                 }
 
-                if (player.AttackPhase.CurrentPhase == AttackPhase.None) continue;
+                if (player.AttackPhase.CurrentPhase == AttackPhase.Steady) continue;
 
                 ProcessPlayerAttackPhase(player, currentTick);
             }
@@ -415,7 +414,7 @@ namespace BrileTec.Simulation.Combat
 
             // ActiveModifier is cleared only here. A modifier set for this attack lasts the whole
             // cycle, including the time spent on sub-strikes.
-            if (phase.CurrentPhase == AttackPhase.None)
+            if (phase.CurrentPhase == AttackPhase.Steady)
             {
                 // Attack complete: record the finish tick
                 player.LastAttackTick = currentTick;
@@ -584,7 +583,7 @@ namespace BrileTec.Simulation.Combat
             foreach (var agent in _agentReadBuffer)
             {
                 if (!agent.IsAlive || agent.ArenaIndex != attacker.ArenaIndex) continue;
-                if (!DiplomacyResolver.CanPlayerDamageAgent(_context, attacker, agent, allowSelf: false, allowAlly: slowAoe)) continue;
+                if (!DiplomacyResolver.CanPlayerDamageAgent(_context, attacker, agent)) continue;
 
                 var targetPos = new Vector2(agent.X, agent.Z);
 
@@ -606,7 +605,7 @@ namespace BrileTec.Simulation.Combat
             {
                 if (target.PlayerId == attacker.PlayerId) continue; // Skip self
                 if (!target.IsAlive) continue;
-                if (!DiplomacyResolver.CanPlayerDamage(_context, attacker, target.PlayerId, target.Team, allowSelf: false, allowAlly: slowAoe)) continue;
+                if (!DiplomacyResolver.CanPlayerDamage(_context, attacker, target.PlayerId, target.Team)) continue;
 
                 // V1: ensure player target is in the same arena
                 if (target.ArenaIndex != attacker.ArenaIndex) continue;
@@ -704,7 +703,7 @@ namespace BrileTec.Simulation.Combat
                             strikeEnd,
                             shape.Width * 0.5f,
                             3f,
-                            ref structureHit)) continue;
+                            out structureHit)) continue;
                         // A wall between the impact center and the contact point blocks the hit.
                         if (WallCollisionHelper.TryIntersectAnyWall(
                                 layout, impactCenter.X, impactCenter.Y,
@@ -920,9 +919,6 @@ namespace BrileTec.Simulation.Combat
                 damage,
                 DamageType.Physical,
                 DamageScalingMode.PhysicalArmor,
-                ApplyModifiers: true,
-                allowReactiveCombatEffects: allowReactiveCombatEffects,
-                canTriggerAction: allowReactiveCombatEffects,
                 ImpactProfile: impactProfile) { SourceKind = DamageSourceKind.Player };
 
         /// <summary>
@@ -946,7 +942,7 @@ namespace BrileTec.Simulation.Combat
             // mode and skill multipliers.
             if (player.WeaponStance == WeaponStance.Knockback
                 || (activeTemplate is not null
-                    && activeTemplate.Visual.ShapeKind == WeaponShapeKind.Barehanded))
+                    && activeTemplate.WeaponType == WeaponType.None))
                 return false;
             var weaponType = activeTemplate?.WeaponType ?? WeaponType.None;
             var styleId = MeleeWeaponShapes.StyleAtIndex(weaponType, 0);
@@ -959,8 +955,8 @@ namespace BrileTec.Simulation.Combat
             var request = CreateBasicMeleeDamageRequest(player.PlayerId, targetId, baseAmount);
             if (!_damageSystem.TryCaptureDamageInputs(request, out var inputs))
                 return false;
-            normal = DamageEvaluation.EvaluateDamage(in inputs, isCritical: false);
-            critical = DamageEvaluation.EvaluateDamage(in inputs, isCritical: true);
+            normal = DamageEvaluation.EvaluateDamage(in inputs, criticalOutcome: false);
+            critical = DamageEvaluation.EvaluateDamage(in inputs, criticalOutcome: true);
             return true;
         }
 
@@ -983,7 +979,7 @@ namespace BrileTec.Simulation.Combat
             // With no template at all the bonus applies, matching AllowsCrouchDamageBonus.
             if (PlayerMeleeLoadout.TryResolveActiveWeapon(attacker, _itemDb, out var activeTemplate, out _)
                 && activeTemplate is not null
-                && activeTemplate.Visual.ShapeKind == WeaponShapeKind.Barehanded)
+                && activeTemplate.WeaponType == WeaponType.None)
                 return 1f;
             return 1f + PlayerCrouchTuning.DamageBonus;
         }
@@ -1059,7 +1055,7 @@ namespace BrileTec.Simulation.Combat
         private static bool AllowsCrouchDamageBonus(ItemTemplate? template)
         {
             return template is null
-                || template.Visual.ShapeKind != WeaponShapeKind.Barehanded;
+                || template.WeaponType != WeaponType.None;
         }
 
         private static BowShotStyle ResolveRangedProfile(in AttackStateComponent phase)
@@ -1078,7 +1074,7 @@ namespace BrileTec.Simulation.Combat
             return skillId > 0
                 && _context.GameData.TryGetSkill(skillId, out var definition)
                 && definition.EffectType
-                    == Shared.GameData.SkillEffectType.PrecisionDive;
+                    == Shared.GameData.SkillEffectType.TalonDive;
         }
 
         /// <summary>
@@ -1146,11 +1142,19 @@ namespace BrileTec.Simulation.Combat
 
         private static bool IsPlayerMeleePreset(CombatAnimationPreset preset)
         {
+            // The last six are the presets WeaponAttackArchetypes gives weapon and unarmed swings;
+            // a bow draw starts with None and never counts.
             return preset is CombatAnimationPreset.Overhead
                 or CombatAnimationPreset.Slash
                 or CombatAnimationPreset.LungeStab
                 or CombatAnimationPreset.TripleThrust
-                or CombatAnimationPreset.Plunge;
+                or CombatAnimationPreset.Plunge
+                or CombatAnimationPreset.Hit1
+                or CombatAnimationPreset.Hit2
+                or CombatAnimationPreset.Hit3
+                or CombatAnimationPreset.Hit4
+                or CombatAnimationPreset.Blast
+                or CombatAnimationPreset.Thrust;
         }
 
         /// <summary>Resolves the neutral simulation profile. An explicit heavy pressure choice wins;
@@ -1160,7 +1164,7 @@ namespace BrileTec.Simulation.Combat
             // Heavy wins over a thrust's Pierce.
             if (modifier == AttackModifierId.SlowAOE || style == AttackStyleId.Plunge)
                 return DamageImpactProfile.Heavy;
-            return style == AttackStyleId.Thrust || style is AttackStyleId.DeepThrust or AttackStyleId.HardThrust
+            return style == AttackStyleId.Thrust || style is AttackStyleId.Lunge or AttackStyleId.Skewer
                 ? DamageImpactProfile.Pierce
                 : DamageImpactProfile.Standard;
         }
@@ -1226,7 +1230,7 @@ namespace BrileTec.Simulation.Combat
             foreach (var agent in _agentReadBuffer)
             {
                 if (!agent.IsAlive || agent.ArenaIndex != attacker.ArenaIndex) continue;
-                if (!DiplomacyResolver.CanPlayerDamageAgent(_context, attacker, agent, allowSelf: false)) continue;
+                if (!DiplomacyResolver.CanPlayerDamageAgent(_context, attacker, agent)) continue;
 
                 var targetPos = new Vector2(agent.X, agent.Z);
                 if (!MeleeGeometry.IsTargetInSlashCapsule(

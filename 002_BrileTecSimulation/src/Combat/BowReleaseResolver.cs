@@ -61,9 +61,11 @@ public static class BowReleaseResolver
         // returned direction already had tremor applied inside ResolveDirect.
         if (StatusEffectSystem.ShakesAim(agent.StatusEffects, agent.StatusTiers))
             aim = AimTremor.Apply(aim, agent.EntityId, tick, 6f);
-        frame.Center = ProjectileLaunchMath.ComputeSpawnPosition(
-            agent.X, agent.Z, aim, height + BallisticFlight.Ground(context, agent.X, agent.Z));
-        return frame;
+        return frame with
+        {
+            Center = ProjectileLaunchMath.ComputeSpawnPosition(
+                agent.X, agent.Z, aim, height + BallisticFlight.Ground(context, agent.X, agent.Z)),
+        };
     }
 
     public static int ReleaseTick(in AttackStateComponent phase)
@@ -367,7 +369,7 @@ public static class BowReleaseResolver
         return ResolveDirect(
             context, player.PlayerId, DamageSourceKind.Player, new Vector2(player.X, player.Y), aim,
             ProjectileLaunchMath.ResolveHumanoidLaunchHeight(
-                player.PlayerId, 0, player.JumpHeight, player.IsCrouching, false,
+                player.PlayerId, 0, player.JumpHeight, player.IsCrouching,
                 ActorPresentationScale.Player(player.PlayerId, player.Appearance),
                 player.CrouchRampFactor),
             tick, PlayerLaunchSpeed(in phase, draw), phase.LockedTargetId > 0 ? phase.LockedTargetId : player.SelectedTargetId,
@@ -389,7 +391,7 @@ public static class BowReleaseResolver
         // A pending projectile skill drives the visual draw from its own cast timing instead of
         // the attack phase.
         var cast = agent.EnemySkills?.Pending;
-        if (cast is not null && cast.EffectType == SkillEffectType.Projectile)
+        if (cast is not null && cast.EffectType == SkillEffectType.Arrow)
             actual = Math.Clamp((currentTick - cast.StartTick) / (float)Math.Max(1, cast.HitTick - cast.StartTick), 0f, 1f);
         return ResolveCreature(context, agent, ReleaseTick(in phase), actual);
     }
@@ -410,13 +412,12 @@ public static class BowReleaseResolver
         SimulationContext context, AIAgentState agent, int tick, float draw)
     {
         var pending = agent.EnemySkills?.Pending;
-        if (pending is not null && pending.EffectType == SkillEffectType.Projectile)
+        if (pending is not null && pending.EffectType == SkillEffectType.Arrow)
         {
             return ResolveDirect(context, agent.EntityId, DamageSourceKind.Creature,
                 new Vector2(agent.X, agent.Z), pending.Direction,
                 ProjectileLaunchMath.ResolveHumanoidLaunchHeight(
-                    agent.EntityId, agent.ArchetypeId, requestedLift: 0f, crouching: false,
-                    attacking: true),
+                    agent.EntityId, agent.ArchetypeId, 0f, false),
                 pending.HitTick, SkillArrowLaunchSpeed, pending.TargetId,
                 pending.Tuning.Range, 0.3f * (1f - draw));
         }
@@ -440,8 +441,7 @@ public static class BowReleaseResolver
                 agent.AttackPhase.AttackDirection.X,
                 agent.AttackPhase.AttackDirection.Z),
             ProjectileLaunchMath.ResolveHumanoidLaunchHeight(
-                agent.EntityId, agent.ArchetypeId, requestedLift: 0f, crouching: false,
-                attacking: true),
+                agent.EntityId, agent.ArchetypeId, 0f, false),
             tick, CreatureLaunchSpeed(agent.AttackPhase.ActiveStyle),
             agent.AttackPhase.LockedTargetId,
             agent.Agent.AttackRange,
@@ -457,7 +457,7 @@ public static class BowReleaseResolver
         if (cached?.CachedBowErrorTick == tick) return cached.CachedBowErrorDegrees;
         // The stream is keyed by tick and agent, so the value can be recomputed deterministically
         // even when there is no cache.
-        var random = context.AuthoritativeRng.CreateScopedStream(0xB0A7F001U, tick, id, (int)AttackDomain.Bow, 0);
+        var random = context.AuthoritativeRng.CreateScopedStream(0xB0A7F001U, tick, id, (int)CombatCore.Attacks.WeaponType.Bow, 0);
         float value = BowReleaseFrame.ResolveAimErrorDegrees(random.NextFloat());
         if (cached is not null)
         {

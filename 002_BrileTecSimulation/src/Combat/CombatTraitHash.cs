@@ -59,7 +59,7 @@ static class CombatTraitHash
         if (cast is null) return;
         writer.Write(cast.CastId);
         // Only the low byte of these enum values reaches the hash.
-        writer.Write((byte)cast.SpellId);
+        writer.Write((byte)cast.SkillId);
         writer.Write((byte)cast.WeaponRequirement);
         writer.Write(cast.ManaSpent);
         writer.Write(cast.SteeringDegrees);

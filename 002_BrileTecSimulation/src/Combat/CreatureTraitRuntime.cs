@@ -18,8 +18,8 @@ static class CreatureTraitRuntime
         if (agent.StatusEffects.IsMovementBlocked()) { t.DodgeUntilTick = 0; return false; }
         // The stored velocity is reapplied every tick until the dodge ends.
         if (tick < t.DodgeUntilTick) { agent.VelocityX = t.DodgeVelocity.X; agent.VelocityZ = t.DodgeVelocity.Y; return true; }
-        if (agent.Traits.Defence < CombatCore.Extensions.Stats.CreatureStatLevel.Moderate || tick < t.DodgeReadyTick ||
-            agent.AttackPhase.CurrentPhase != AttackPhase.Ready || agent.EnemySkills?.Pending is not null || agent.PendingAbility != AiAbility.None) return false;
+        if (agent.Traits.Defence < TraitTier.II || tick < t.DodgeReadyTick ||
+            agent.AttackPhase.CurrentPhase != AttackPhase.Steady || agent.EnemySkills?.Pending is not null || agent.PendingAbility != SpecialAbilityId.None) return false;
         int targetId = agent.State.TargetEntityId;
         if (!context.Simulation.TryGetLiveEntityPosition(targetId, out var target, agent.ArenaIndex) ||
             Vector3.DistanceSquared(agent.Position, target) > 16) return false;
@@ -45,7 +45,7 @@ static class CreatureTraitRuntime
             // This is perpendicular to the target-to-agent line, so the dodge is sideways rather
             // than backwards.
             var normal = new Vector2(-toAgent.Y, toAgent.X) * (side == 0 ? dir : -dir);
-            var old = new Vector2(agent.X, agent.Z), destination = old + normal * .75f;
+            Vector2 old = new Vector2(agent.X, agent.Z), destination = old + normal * .75f;
             // Reject dodges that would leave the intended lateral arena, never
             // collapse onto the shared center through generic boundary wrapping.
             if (context.Simulation.MultiArena is { } activeMasterRealm)
@@ -53,8 +53,8 @@ static class CreatureTraitRuntime
                 var clampedDestination = activeMasterRealm.ClampToPlayableArea(
                     destination.X, destination.Y, agent.ArenaIndex);
                 // The Vector2's Y holds world Z, which is why it is compared with the clamped Z.
-                if (MathF.Abs(destination.X - clampedDestination.X) +
-                    MathF.Abs(destination.Y - clampedDestination.Z) > .001f)
+                if (MathF.Abs(destination.X - clampedDestination.x) +
+                    MathF.Abs(destination.Y - clampedDestination.z) > .001f)
                     continue;
             }
             if (arena is null || !WallCollisionHelper.TryIntersectAnyWall(
@@ -99,8 +99,8 @@ static class CreatureTraitRuntime
         var phase = agent.AttackPhase;
         // Tracking runs at most once per tick.
         if (agent.TraitState.LastTrackingTick == tick ||
-            agent.EnemySkills?.Pending is not null || agent.PendingAbility != AiAbility.None ||
-            phase.CurrentPhase is not (AttackPhase.Windup or AttackPhase.Strike)) return;
+            agent.EnemySkills?.Pending is not null || agent.PendingAbility != SpecialAbilityId.None ||
+            phase.CurrentPhase is not (AttackPhase.Preparing or AttackPhase.Strike)) return;
         agent.TraitState.LastTrackingTick = tick;
         var tracking = CreatureTraitRules.Tracking(CreatureTraitRules.EffectiveAgility(
             agent.Traits, agent.ArchetypeId));

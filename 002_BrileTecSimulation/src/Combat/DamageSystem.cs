@@ -144,7 +144,7 @@ public class DamageSystem
             damageType,
             DamageEvaluation.ResolveDefaultScalingMode(damageType),
             canCrit,
-            impactProfile: impactProfile));
+            ImpactProfile: impactProfile));
 
     internal void QueueDamage(int targetId, int sourceId, float baseDamage, DamageType damageType, DamageSourceKind sourceKind, bool canCrit = true, DamageImpactProfile impactProfile = DamageImpactProfile.Normal)
         => QueueDamage(new DamageRequest(
@@ -154,7 +154,7 @@ public class DamageSystem
             damageType,
             DamageEvaluation.ResolveDefaultScalingMode(damageType),
             canCrit,
-            impactProfile: impactProfile)
+            ImpactProfile: impactProfile)
         { SourceKind = sourceKind });
 
     public void QueueDamage(DamageRequest request)
@@ -459,7 +459,7 @@ public class DamageSystem
                     string? principalKey = request.ResponsiblePrincipalKey;
                     if (attacker is not null && principalKey is not null
                         && _context.Settlements.TryGetCharter(tower.SettlementId, out SettlementCharter? charter)
-                        && charter.ResolveRole(principalKey) == SettlementRole.Outsider)
+                        && charter.ResolveRole(principalKey) == SettlementRole.None)
                         if (_context.Settlements.RecordHostileHit(tower.SettlementId, principalKey,
                                 _context.Settlements.WorldAgeTicks(_context.CurrentTick), _context.CurrentTick,
                                 out bool firstAttacker, attacker.DisplayName)
@@ -487,7 +487,7 @@ public class DamageSystem
             // Perception is recorded only when the source has a live position in the victim's
             // arena.
             if (_context.TryGetLiveEntityPosition(request.SourceId, out var sourcePosition, hitAgent.ArenaIndex))
-                hitAgent.Perception.Record(request.SourceId, sourcePosition, _context.CurrentTick);
+                hitAgent.Perception.Record(request.SourceId, sourcePosition, _context.CurrentTick, seen: false);
             RecordImpactAttribution(hitAgent, request);
         }
         AIAgentState? sourceAi = ResolveDamageSourceEntity(request) as AIAgentState;
@@ -736,10 +736,10 @@ public class DamageSystem
             damage,
             (DamageType)99,
             DamageScalingMode.Mixed,
-            canCrit: false,
-            canLifeSteal: false,
-            canRetaliate: false,
-            originEventId: request.OriginEventId > 0
+            CanCrit: false,
+            CanReflect: false,
+            CanLifeSteal: false,
+            OriginEventId: request.OriginEventId > 0
                 ? request.OriginEventId : request.EventId)
         {
             SourceKind = target switch
@@ -920,7 +920,7 @@ public class DamageSystem
         if (sourceLimbs is null || targetLimbs is null)
             return;
         CuttingProfile cutting;
-        var tier = TraitTier.Low;
+        var tier = TraitTier.I;
         // The timed cutting bonus counts only while its end tick is in the future.
         float chanceBonus = sourceLimbs.CuttingBonusUntilTick > _context.CurrentTick
             ? sourceLimbs.CuttingBonus : 0f;
@@ -932,7 +932,7 @@ public class DamageSystem
                 return;
             cutting = weapon.Cutting;
             sequence = player.AttackPhase.AttackSequence;
-            // Equipment adds to the timed bonus; players always roll at TraitTier.Low.
+            // Equipment adds to the timed bonus; players always roll at TraitTier.I.
             chanceBonus += ResolveEquipmentCuttingBonus(player, _context.ItemTemplates);
         }
         else if (source is AIAgentState creature)
@@ -1044,7 +1044,7 @@ public class DamageSystem
         if (damage <= 0 || request.ImpactProfile == DamageImpactProfile.Detonation || request.OriginEventId != 0)
             return;
         int tick = _context.CurrentTick;
-        if (target is AIAgentState defender && defender.Traits.Defence == TraitTier.High && !defender.Vitals.IsDead)
+        if (target is AIAgentState defender && defender.Traits.Defence == TraitTier.III && !defender.Vitals.IsDead)
         {
             var recent = defender.TraitState.RecentDamageTicks;
             // Keeps only hits from the last two seconds.
@@ -1058,7 +1058,7 @@ public class DamageSystem
                 defender.TraitState.DefensiveReactionPending = true;
         }
         if (_traitStatuses is null || target.Vitals.IsDead || ResolveDamageSourceEntity(request)
-            is not AIAgentState strong || strong.Traits.Strength < TraitTier.Medium)
+            is not AIAgentState strong || strong.Traits.Strength < TraitTier.II)
             return;
         var state = strong.TraitState;
         // Cast ids are bitwise-complemented so they stay apart from attack sequences; cast 5

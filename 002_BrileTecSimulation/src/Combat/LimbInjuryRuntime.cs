@@ -16,7 +16,7 @@ public static class LimbInjuryRuntime
         var controller = entity as BrileTec.Simulation.AI.AIAgentState;
         var traits = controller?.Traits;
         var agility = controller is null
-            ? TraitTier.Normal
+            ? TraitTier.I
             : Shared.Combat.CreatureTraitRules.EffectiveAgility(controller.Traits, controller.ArchetypeId);
         var mana = controller?.TraitState.Mana ?? 0F;
         var maximumMana = controller?.TraitState.MaximumMana ?? 0F;

@@ -4,7 +4,7 @@ using CombatCore.Attacks;
 
 namespace BrileTec.Simulation.Combat
 {
-    public readonly record struct MeleeWeaponShape(
+    public record struct MeleeWeaponShape(
         float Length,
         float Width,
         float Offset,

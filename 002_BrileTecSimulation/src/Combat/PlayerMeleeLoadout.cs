@@ -22,6 +22,16 @@ internal static class PlayerMeleeLoadout
         => !TryResolveActiveWeapon(player, itemDb, out _, out _);
 
     /// <summary>
+    /// Structure damage multiplier of the active weapon's family (unarmed when none resolves):
+    /// an axe hits buildings hardest, a bow does nothing to them.
+    /// </summary>
+    public static float ResolveStructureDamageScale(PlayerState player, IItemTemplateProvider? itemDb)
+    {
+        TryResolveActiveWeapon(player, itemDb, out var template, out _);
+        return WeaponFamilyCatalog.StructureDamageMultiplier(template);
+    }
+
+    /// <summary>
     /// Returns the item template in the player's currently-active weapon slot when one exists.
     /// Falls back to the primary, then the secondary weapon slot when the active slot has no weapon.
     /// Returns false when no weapon is equipped (unarmed).
@@ -35,7 +45,7 @@ internal static class PlayerMeleeLoadout
         // The out values are set before any early return, so callers always see a defined slot,
         // Primary when none resolves.
         template = null;
-        slot = EquipmentSlot.Primary;
+        slot = EquipmentSlot.Weapon;
         if (player == null) return false;
 
         // A null provider falls back to the shared database.
@@ -60,13 +70,13 @@ internal static class PlayerMeleeLoadout
         IItemTemplateProvider itemDb)
     {
         if (HasWeaponInSlot(equipment, preferredSlot, itemDb)) return preferredSlot;
-        if (preferredSlot != EquipmentSlot.Primary && HasWeaponInSlot(equipment, EquipmentSlot.Primary, itemDb))
-            return EquipmentSlot.Primary;
-        if (preferredSlot != EquipmentSlot.Secondary && HasWeaponInSlot(equipment, EquipmentSlot.Secondary, itemDb))
-            return EquipmentSlot.Secondary;
+        if (preferredSlot != EquipmentSlot.Weapon && HasWeaponInSlot(equipment, EquipmentSlot.Weapon, itemDb))
+            return EquipmentSlot.Weapon;
+        if (preferredSlot != EquipmentSlot.Offhand && HasWeaponInSlot(equipment, EquipmentSlot.Offhand, itemDb))
+            return EquipmentSlot.Offhand;
         // With no weapon anywhere, Primary is returned and the empty or non-weapon check in the
         // caller reports unarmed.
-        return EquipmentSlot.Primary;
+        return EquipmentSlot.Weapon;
     }
 
     private static bool HasWeaponInSlot(

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using BrileTec.Shared.Combat;
+using CombatCore.Damage;
 using CombatCore.Determinism;
 using CombatCore.Status;
 
@@ -31,6 +32,29 @@ public struct StatusEffectInstance
     public float Magnitude;
 
     /// <summary>
+    /// Skill that applied the effect (0 for none), and how its periodic damage scales.
+    /// </summary>
+    public int SourceSkillId;
+    public DamageScalingMode ScalingMode;
+
+    /// <summary>
+    /// The applier's output multiplier at application, carried into every pulse.
+    /// </summary>
+    public float SourceOutputMultiplier;
+
+    /// <summary>
+    /// Pulses still to come on the effect's own countdown; negative means it pulses on the shared
+    /// damage-over-time cadence for as long as it lasts.
+    /// </summary>
+    public int PeriodicPulsesRemaining;
+    public int PeriodicPulseCountdownTicks;
+
+    /// <summary>
+    /// Applications stacked into this instance (Stackable mode); periodic output scales with it.
+    /// </summary>
+    public int StackCount;
+
+    /// <summary>
     /// Check if this effect is active.
     /// </summary>
     public bool IsActive => Type != StatusEffectType.None && RemainingTicks > 0;
@@ -45,8 +69,27 @@ public struct StatusEffectInstance
             Type = type,
             SourceEntityId = sourceId,
             RemainingTicks = durationTicks,
-            Magnitude = magnitude
+            Magnitude = magnitude,
+            SourceOutputMultiplier = 1f,
+            PeriodicPulsesRemaining = -1,
+            StackCount = 1
         };
+    }
+
+    /// <summary>
+    /// Create an effect that remembers its source skill and output, with its own pulse schedule.
+    /// </summary>
+    public static StatusEffectInstance Create(StatusEffectType type, int sourceId, int durationTicks, float magnitude,
+        int sourceSkillId, DamageScalingMode scalingMode, float sourceOutputMultiplier,
+        int periodicPulseCount, int periodicPulseCountdownTicks)
+    {
+        var effect = Create(type, sourceId, durationTicks, magnitude);
+        effect.SourceSkillId = sourceSkillId;
+        effect.ScalingMode = scalingMode;
+        effect.SourceOutputMultiplier = sourceOutputMultiplier;
+        effect.PeriodicPulsesRemaining = periodicPulseCount;
+        effect.PeriodicPulseCountdownTicks = periodicPulseCountdownTicks;
+        return effect;
     }
 
     /// <summary>
@@ -239,6 +282,57 @@ public struct StatusEffectComponent : IDeterministicSerializable
         // The floor of 0.1 keeps stacked or zero-magnitude slows from freezing the entity
         // completely. For example, two 0.25 slows give 0.0625, which is raised to 0.1.
         return Math.Max(0.1f, multiplier);
+    }
+
+    /// <summary>
+    /// Factor on damage dealt: a damage boost adds its magnitude, an attack-down effect takes its
+    /// magnitude away. Factors multiply and never fall below 0.
+    /// </summary>
+    public float GetDamageDealtMultiplier()
+    {
+        float multiplier = 1.0f;
+        for (int i = 0; i < MaxEffects; i++)
+        {
+            var effect = GetEffect(i);
+            if (!effect.IsActive)
+                continue;
+            switch (effect.Type)
+            {
+                case StatusEffectType.DamageBoost:
+                    multiplier *= 1.0f + effect.Magnitude;
+                    break;
+                case StatusEffectType.EnemyAttackDown:
+                    multiplier *= 1.0f - effect.Magnitude;
+                    break;
+            }
+        }
+        return Math.Max(0f, multiplier);
+    }
+
+    /// <summary>
+    /// Factor on damage taken: vulnerability and defense-down add their magnitude, damage
+    /// reduction takes its magnitude away. Factors multiply and never fall below 0.
+    /// </summary>
+    public float GetDamageTakenMultiplier()
+    {
+        float multiplier = 1.0f;
+        for (int i = 0; i < MaxEffects; i++)
+        {
+            var effect = GetEffect(i);
+            if (!effect.IsActive)
+                continue;
+            switch (effect.Type)
+            {
+                case StatusEffectType.Vulnerable:
+                case StatusEffectType.EnemyDefenseDown:
+                    multiplier *= 1.0f + effect.Magnitude;
+                    break;
+                case StatusEffectType.DamageReduction:
+                    multiplier *= 1.0f - effect.Magnitude;
+                    break;
+            }
+        }
+        return Math.Max(0f, multiplier);
     }
 
     /// <summary>

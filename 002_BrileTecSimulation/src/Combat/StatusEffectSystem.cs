@@ -501,10 +501,10 @@ public sealed class StatusEffectSystem
     }
 
     public static bool BlocksRunAndJump(in StatusEffectComponent effects, in StatusTierSlots tiers) =>
-        CarriesFamilyRule(in effects, in tiers, StatusFamily.Frost);
+        CarriesFamilyRule(in effects, in tiers, StatusFamily.Poison);
 
     public static bool ShakesAim(in StatusEffectComponent effects, in StatusTierSlots tiers) =>
-        CarriesFamilyRule(in effects, in tiers, StatusFamily.Shock);
+        CarriesFamilyRule(in effects, in tiers, StatusFamily.Burn);
 
     private static bool CarriesFamilyRule(
         in StatusEffectComponent effects,
@@ -517,9 +517,9 @@ public sealed class StatusEffectSystem
             StatusEffectInstance instance = effects.GetEffect(slot);
             if (!instance.IsActive || instance.Type != type) continue;
             int rank = tiers.Get(slot);
-            // Frost is tested with the run-and-jump rule; every other family is tested with the
+            // Poison is tested with the run-and-jump rule; every other family is tested with the
             // aim-shake rule.
-            if (family == StatusFamily.Frost
+            if (family == StatusFamily.Poison
                 ? StatusFamilyCatalog.BlocksRunAndJump(family, rank)
                 : StatusFamilyCatalog.ShakesAim(family, rank))
                 return true;
@@ -633,9 +633,9 @@ public sealed class StatusEffectSystem
         {
             return candidate switch
             {
-                AIAgentState agent => DiplomacyResolver.CanPlayerDamageAgent(_context, sourcePlayer, agent, allowGhostTarget: true),
+                AIAgentState agent => DiplomacyResolver.CanPlayerDamageAgent(_context, sourcePlayer, agent),
                 PlayerState player => player.PlayerId != sourcePlayer.PlayerId &&
-                    DiplomacyResolver.CanPlayerDamage(_context, sourcePlayer, player.PlayerId, player.Team, allowGhostTarget: true),
+                    DiplomacyResolver.CanPlayerDamage(_context, sourcePlayer, player.PlayerId, player.Team),
                 _ => false
             };
         }
@@ -736,9 +736,9 @@ public sealed class StatusEffectSystem
         {
             PlayerState player when target is PlayerState ally =>
                 player.PlayerId != ally.PlayerId && DiplomacyResolver.CanPlayerDamage(
-                    _context, player, ally.PlayerId, ally.Team, allowGhostTarget: true),
+                    _context, player, ally.PlayerId, ally.Team),
             PlayerState player when target is AIAgentState agent =>
-                DiplomacyResolver.CanPlayerDamageAgent(_context, player, agent, allowGhostTarget: true),
+                DiplomacyResolver.CanPlayerDamageAgent(_context, player, agent),
             AIAgentState agent when target is PlayerState player =>
                 DiplomacyResolver.CanAgentDamagePlayer(_context, agent, player),
             AIAgentState agent when target is AIAgentState otherAgent =>

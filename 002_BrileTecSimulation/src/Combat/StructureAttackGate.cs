@@ -1,6 +1,8 @@
 using System;
 using BrileTec.Simulation.Building;
 using BrileTec.Shared.Networking;
+using BrileTec.Shared.Settlement;
+using BrileTec.Simulation.Core;
 
 namespace BrileTec.Simulation.Combat;
 
@@ -16,6 +18,31 @@ internal static class StructureAttackGate
         if (!tower.IsAlive || !tower.IsSpawned) return false;
         if (tower.StructureId <= 0 || tower.IsUnderConstruction(currentTick)) return false;
         return tower.ArenaIndex == attackerArenaIndex;
+    }
+
+    /// <summary>
+    /// True when the attacker may not damage the tower, with the reason. A settlement structure
+    /// is refused to every settler holding a role in that settlement: OwnStructure for its Owner
+    /// or CoOwner, SettlementMember for the other roles. A structure outside any settlement is
+    /// never refused here (its owner may knock down what they placed).
+    /// </summary>
+    public static bool TryResolveRejection(
+        SimulationContext context,
+        PlayerState attacker,
+        TowerState tower,
+        out StructureAttackRejectReason reason)
+    {
+        reason = StructureAttackRejectReason.None;
+        if (tower.SettlementId <= 0
+            || !context.Settlements.TryResolveSettlerKey(attacker.PlayerId, out string? settlerKey)
+            || !context.Settlements.TryGetCharter(tower.SettlementId, out var charter))
+            return false;
+        SettlementRole role = charter.ResolveRole(settlerKey);
+        if (role == SettlementRole.None) return false;
+        reason = role is SettlementRole.Owner or SettlementRole.CoOwner
+            ? StructureAttackRejectReason.OwnStructure
+            : StructureAttackRejectReason.SettlementMember;
+        return true;
     }
 
     public static void EmitRejection(DamageSystem damageSystem, int attackerPlayerId, int towerId, StructureAttackRejectReason reason)

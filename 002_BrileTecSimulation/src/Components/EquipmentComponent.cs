@@ -22,7 +22,7 @@ public struct EquipmentComponent : IDeterministicSerializable
         return new EquipmentComponent
         {
             Slots = new ItemInstance[slotCount],
-            ActiveWeaponSlot = EquipmentSlot.MainHand,
+            ActiveWeaponSlot = EquipmentSlot.Weapon,
             LastMutatedTick = 0
         };
     }

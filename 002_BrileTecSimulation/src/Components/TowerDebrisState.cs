@@ -1,5 +1,6 @@
 using System;
 using System.Numerics;
+using BrileTec.Simulation.Building;
 
 namespace BrileTec.Simulation.Components;
 

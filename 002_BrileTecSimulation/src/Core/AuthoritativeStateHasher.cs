@@ -288,12 +288,12 @@ public sealed class AuthoritativeStateHasher
             }
         }
 
-        // Status effects: only tiered effects with time remaining contribute bytes.
+        // Status effects: only stacked (tiered) effects with time remaining contribute bytes.
         var activeEffectEntries = (snapshot.StatusEffectState ?? StatusEffectStateSnapshot.Empty)
             .Entries.SelectMany(entry => entry.Effects.Where(effect =>
-                    effect.Tier > 0 && effect.RemainingTicks > 0)
+                    effect.StackCount > 0 && effect.RemainingTicks > 0)
                 .Select(effect => (entry.EntityId, effect)))
-            .OrderBy(entry => entry.EntityId).ThenBy(entry => entry.effect.Type).ThenBy(entry => entry.effect.Tier)
+            .OrderBy(entry => entry.EntityId).ThenBy(entry => entry.effect.Type).ThenBy(entry => entry.effect.StackCount)
             .ToArray();
         if (activeEffectEntries.Length > 0)
         {
@@ -302,7 +302,7 @@ public sealed class AuthoritativeStateHasher
             {
                 hash.AddInt32(entityId);
                 hash.AddByte(effect.Type);
-                hash.AddByte(effect.Tier);
+                hash.AddByte(effect.StackCount);
             }
         }
 
@@ -463,7 +463,7 @@ public sealed class AuthoritativeStateHasher
                 hash.AddInt32(pending.OriginalRecoveryTicks);
                 // No extra discriminator byte is needed here because EffectType is already hashed
                 // above. Only projectile skills carry these fields.
-                if (pending.EffectType == SkillEffectType.SimulatedRangedProjectile)
+                if (pending.EffectType == SkillEffectType.Arrow)
                 {
                     hash.AddSingle(pending.Origin.X);
                     hash.AddSingle(pending.Origin.Y);

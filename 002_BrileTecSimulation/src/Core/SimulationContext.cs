@@ -228,8 +228,8 @@ namespace BrileTec.Simulation.Core
             // The event bus reads CurrentTick through this closure at dispatch time, not at
             // construction.
             EventBus = new EventBus(EventDispatchPolicy, () => CurrentTick);
-            RegionContext = new RegionSimulationContext(new SimulationRegionId(0), new SimulationShardId(0), seed);
-            AuthoritativeRng = new AuthoritativeRngService(RegionContext.Seed);
+            RegionContext = new RegionSimulationContext(new SimulationRegionId(0), new SimulationShardId(0), 1, 0, 180000, seed);
+            AuthoritativeRng = new AuthoritativeRngService(RegionContext);
             // Settlements, RecordedClans and the other field-initialized services already exist
             // here, because field initializers run before the constructor body. These callbacks
             // can therefore use them safely.
@@ -710,7 +710,7 @@ namespace BrileTec.Simulation.Core
                         _respawnSystem.GetRespawnTimeRemaining(p.PlayerId) * _respawnSystem.TicksPerSecond);
                 }
 
-                int lockedTargetId = p.AttackPhase.CurrentPhase == AttackPhase.Idle
+                int lockedTargetId = p.AttackPhase.CurrentPhase == AttackPhase.Steady
                     ? 0
                     : p.AttackPhase.LockedTargetId;
 
@@ -757,31 +757,31 @@ namespace BrileTec.Simulation.Core
                     p.IsAirborne,
                     p.JumpHeight,
                     p.GodModeActive,
-                    ResolveVisualEquipTemplateId(p, EquipmentSlot.Head),
-                    ResolveVisualEquipTemplateId(p, EquipmentSlot.Body),
-                    ResolveVisualEquipTemplateId(p, EquipmentSlot.Legs),
-                    ResolveVisualEquipTemplateId(p, EquipmentSlot.Feet),
+                    ResolveVisualEquipTemplateId(p, EquipmentSlot.Helmet),
+                    ResolveVisualEquipTemplateId(p, EquipmentSlot.Armor),
+                    ResolveVisualEquipTemplateId(p, EquipmentSlot.Armor),
+                    ResolveVisualEquipTemplateId(p, EquipmentSlot.Boots),
                     p.IsCrouching,
-                    ResolveVisualEquipTemplateId(p, EquipmentSlot.Shield))
+                    ResolveVisualEquipTemplateId(p, EquipmentSlot.Offhand))
                 {
                     DeviceCharge = p.DeviceCharge,
                     DeviceRecoveryRemainingSeconds = p.DeviceRecoveryRemainingSeconds,
-                    Combat = LimbInjuryRuntime.Capture(p)
+                    Combat = LimbInjuryRuntime.Capture(p),
+                    // A live bow frame is computed only during windup or the damage window of a
+                    // ranged shot. Recovery, or a suppressed melee strike, keeps showing the last
+                    // frame; any other phase sends none.
+                    BowFrame = p.AttackPhase.RangedShot
+                            && p.AttackPhase.CurrentPhase is AttackPhase.Preparing
+                                or AttackPhase.Strike
+                        ? BowReleaseResolver.PlayerPresentation(
+                            this,
+                            p,
+                            CurrentTick)
+                        : p.AttackPhase.CurrentPhase == AttackPhase.Recovery
+                                || p.AttackPhase.SuppressMeleeStrike
+                            ? p.LastBowFrame
+                            : null
                 };
-                // A live bow frame is computed only during windup or the damage window of a ranged
-                // shot. Recovery, or a suppressed melee strike, keeps showing the last frame; any
-                // other phase sends none.
-                results[i].BowFrame = p.AttackPhase.RangedShot
-                        && p.AttackPhase.CurrentPhase is AttackPhase.Windup
-                            or AttackPhase.DamageWindow
-                    ? BowReleaseResolver.PlayerPresentation(
-                        this,
-                        p,
-                        CurrentTick)
-                    : p.AttackPhase.CurrentPhase == AttackPhase.Recovery
-                            || p.AttackPhase.SuppressMeleeStrike
-                        ? p.LastBowFrame
-                        : null;
             }
 
             return results;
@@ -902,7 +902,7 @@ namespace BrileTec.Simulation.Core
             if (closed && index < 0)
             {
                 nextArena.Walls.Add(wall);
-                nextArena.WallRoles.Add(ArenaWallRole.Perimeter);
+                nextArena.WallRoles.Add(ArenaWallRole.OuterBoundary);
             }
             else if (!closed && index >= 0)
             {
@@ -1419,7 +1419,7 @@ namespace BrileTec.Simulation.Core
             for (int i = 0; i < entities.Count; i++)
             {
                 var t = entities[i];
-                int lockedTargetId = t.AttackPhase.CurrentPhase == AttackPhase.Idle
+                int lockedTargetId = t.AttackPhase.CurrentPhase == AttackPhase.Steady
                     ? 0
                     : t.AttackPhase.LockedTargetId;
 
@@ -1754,7 +1754,7 @@ namespace BrileTec.Simulation.Core
             for (int i = 0; i < entities.Count; i++)
             {
                 var a = entities[i];
-                int lockedTargetId = a.AttackPhase.CurrentPhase == AttackPhase.Idle
+                int lockedTargetId = a.AttackPhase.CurrentPhase == AttackPhase.Steady
                     ? 0
                     : a.AttackPhase.LockedTargetId;
 
@@ -1803,17 +1803,17 @@ namespace BrileTec.Simulation.Core
                 {
                     IsRunning = a.IsRunning,
                     CarriedWeaponTemplateId = a.CarriedWeaponTemplateId,
-                    Combat = LimbInjuryRuntime.Capture(a)
+                    Combat = LimbInjuryRuntime.Capture(a),
+                    BowFrame = weaponType == CombatCore.Attacks.WeaponType.Bow
+                            && a.AttackPhase.CurrentPhase is AttackPhase.Preparing
+                                or AttackPhase.Strike
+                        ? BowReleaseResolver.CreaturePresentation(this, a, CurrentTick)
+                        : a.AttackPhase.CurrentPhase == AttackPhase.Recovery
+                            ? a.LastBowFrame
+                            : null,
+                    HasLootBag = a.PlannedLoot.Any(
+                        drop => drop.Style == WorldDropPresentation.CarriedBag)
                 };
-                results[i].BowFrame = weaponType == CombatCore.Attacks.WeaponType.Bow
-                        && a.AttackPhase.CurrentPhase is AttackPhase.Windup
-                            or AttackPhase.DamageWindow
-                    ? BowReleaseResolver.CreaturePresentation(this, a, CurrentTick)
-                    : a.AttackPhase.CurrentPhase == AttackPhase.Recovery
-                        ? a.LastBowFrame
-                        : null;
-                results[i].HasLootBag = a.PlannedLoot.Any(
-                    drop => drop.Style == WorldDropPresentation.CreatureLootBag);
             }
 
             return results;
@@ -1934,7 +1934,7 @@ namespace BrileTec.Simulation.Core
         {
             return attackPhase.CurrentPhase switch
             {
-                AttackPhase.Idle => CombatAnimationRegistry.ResolveDefaultPreset(isTower, isAgent),
+                AttackPhase.Steady => CombatAnimationRegistry.ResolveDefaultPreset(isTower, isAgent),
                 _ => attackPhase.ActiveAttackPreset
             };
         }
@@ -2073,7 +2073,7 @@ namespace BrileTec.Simulation.Core
                     for (var y = 0; y < oldComposite.Height; y++)
                     {
                         var state = oldCells[x, y];
-                        if (state is not (CellState.Reserved or CellState.ProvisionalOccupied)) continue;
+                        if (state is not (CellState.ConstructionReserved or CellState.Occupied)) continue;
                         var p = oldComposite.GridToWorld(x, y);
                         foreach (var target in rebuilt.GetCellsOverlappingBox(p.Item1, p.Item2, oldComposite.CellSize, oldComposite.CellSize))
                             rebuilt.SetCell(target.Item1, target.Item2, oldCells[x, y]);
@@ -2109,7 +2109,7 @@ namespace BrileTec.Simulation.Core
             }
 
             var source = ArenaLayout.ObjectPlacements[index];
-            if (!source.Breakable || source.State == ObjectIntactState.Destroyed)
+            if (!source.Breakable || source.State == ObjectIntactState.Broken)
             {
                 return;
             }
@@ -2118,7 +2118,7 @@ namespace BrileTec.Simulation.Core
             var broken = source with
             {
                 Health = 0,
-                State = ObjectIntactState.Destroyed,
+                State = ObjectIntactState.Broken,
                 Components = source.Components.Select(row => row with
                 {
                     Solid = false,
@@ -2957,7 +2957,13 @@ namespace BrileTec.Simulation.Core
             var receipt = new ObjectPlanReceipt(-1, checked(WorldObjectBaseRevision + 1), arena.ObjectPlanHash);
             var grids = arenaGrids == null
                 ? new[] { ArenaGridSnapshot.FromNavigationGrid(0, 1, navigation.CreateSnapshot()) }
-                : arenaGrids.Select((grid, index) => ArenaGridSnapshot.FromNavigationGrid(index, 1, grid.CreateSnapshot())).ToArray();
+                : arenaGrids
+                    .Select((grid, index) => (grid, index))
+                    // An arena the generator left out has no grid; the static layout lists grids by
+                    // arena id, so an absent one is simply not written.
+                    .Where(entry => entry.grid != null)
+                    .Select(entry => ArenaGridSnapshot.FromNavigationGrid(entry.index, 1, entry.grid.CreateSnapshot()))
+                    .ToArray();
             // Exercises the exact transport encoder and contributes any view
             // budget/static metadata failure before this generation is sealed.
             WorldObjectStaticLayoutSerializer.Serialize(arena, world, receipt, navigation.CreateSnapshot(), grids);
@@ -2984,10 +2990,14 @@ namespace BrileTec.Simulation.Core
                     arena.ObjectPlacements,
                     revision));
             // Grid versions are floored at 1, matching what snapshots publish for these grids.
-            var grids = arenaGrids.Select((grid, index) => ArenaGridSnapshot.FromNavigationGrid(
-                index,
-                Math.Max(1, ArenaGridVersions?[index] ?? 1),
-                grid.CreateSnapshot())).ToArray();
+            var grids = arenaGrids
+                .Select((grid, index) => (grid, index))
+                .Where(entry => entry.grid != null)
+                .Select(entry => ArenaGridSnapshot.FromNavigationGrid(
+                    entry.index,
+                    Math.Max(1, ArenaGridVersions?[entry.index] ?? 1),
+                    entry.grid.CreateSnapshot()))
+                .ToArray();
             WorldObjectStaticLayoutSerializer.Serialize(arena, world, receipt, navigation.CreateSnapshot(), grids);
         }
 
@@ -3019,6 +3029,92 @@ namespace BrileTec.Simulation.Core
 
             return world;
         }
+
+        /// <summary>
+        /// Adds the arena scenes and scene placements authored in game data to the generated
+        /// world, in id order. Scene positions are authored relative to their arena's centre. The
+        /// world's aggregate wall and spawn lists are rebuilt in arena order afterwards, so they
+        /// stay index-parallel with each arena's lists. An asset or arena that does not exist
+        /// throws rather than being skipped.
+        /// </summary>
+        private void ApplyAuthoredWorldScenes(MultiArenaLayout world)
+        {
+            var placements = GameData.ScenePlacements.Values.ToList();
+            bool changed = false;
+            foreach (var scene in GameData.ArenaScenes.Values.OrderBy(s => s.Id, StringComparer.Ordinal))
+            {
+                var arena = AuthoredSceneArena(world, scene.ArenaIndex);
+                var center = world.ArenaCenters[scene.ArenaIndex];
+                foreach (var wall in scene.Walls)
+                {
+                    arena.Walls.Add(new WallSegment(
+                        new Stride.Core.Mathematics.Vector3(wall.Position.X + center.X, wall.Position.Y + center.Y, wall.Position.Z + center.Z),
+                        new Stride.Core.Mathematics.Vector3(wall.Size.X, wall.Size.Y, wall.Size.Z)));
+                    arena.WallRoles.Add((ArenaWallRole)wall.Role);
+                    changed = true;
+                }
+                foreach (var spawn in scene.SpawnPoints)
+                {
+                    arena.SpawnPoints.Add(new Stride.Core.Mathematics.Vector3(spawn.X + center.X, spawn.Y + center.Y, spawn.Z + center.Z));
+                    changed = true;
+                }
+                placements.AddRange(scene.Placements.Select(p => p with { ArenaIndex = scene.ArenaIndex }));
+            }
+
+            foreach (var placement in placements.OrderBy(p => p.Id))
+            {
+                var arena = AuthoredSceneArena(world, placement.ArenaIndex);
+                if (!GameData.WorldObjects.TryGetValue(placement.AssetId, out var definition))
+                {
+                    throw new InvalidOperationException($"Scene placement {placement.Id} names unknown asset '{placement.AssetId}'.");
+                }
+                var center = world.ArenaCenters[placement.ArenaIndex];
+                arena.ObjectPlacements.Add(ObjectColliderMath.Resolve(
+                    definition,
+                    placement with { Position = placement.Position + new Vector3(center.X, center.Y, center.Z) },
+                    ObjectIntactState.Intact));
+            }
+
+            if (!changed)
+            {
+                return;
+            }
+            world.AllWalls.Clear();
+            world.AllWallRoles.Clear();
+            world.AllSpawnPoints.Clear();
+            foreach (var arena in world.Arenas)
+            {
+                if (arena == null) continue;
+                arena.BuildWallIndex(10f);
+                world.AllWalls.AddRange(arena.Walls);
+                world.AllWallRoles.AddRange(arena.WallRoles);
+                world.AllSpawnPoints.AddRange(arena.SpawnPoints);
+            }
+        }
+
+        private static ArenaLayout AuthoredSceneArena(MultiArenaLayout world, int arenaIndex)
+            => (uint)arenaIndex < (uint)world.Arenas.Length && world.Arenas[arenaIndex] is { } arena
+                ? arena
+                : throw new InvalidOperationException($"Authored scene names arena {arenaIndex}, which does not exist.");
+
+        /// <summary>
+        /// A reservation stays current while its token is not cancelled, its authority still
+        /// vouches for the binding and, once applied, its actor still stands where it was placed.
+        /// </summary>
+        private bool ReservationCurrent(PortableReservation pending)
+            => !pending.Cancellation.IsCancellationRequested
+                && pending.Authority.IsCurrent(pending.Binding)
+                && (pending.Actor == null || ReservedPlacementCurrent(pending));
+
+        /// <summary>
+        /// An import stays current while its token is not cancelled, its authority still vouches
+        /// for the binding, its actor is still the live player and its reservation is current.
+        /// </summary>
+        private bool Current(PortableImport pending)
+            => !pending.Cancellation.IsCancellationRequested
+                && pending.Authority.IsCurrent(pending.Binding)
+                && ReferenceEquals(GetPlayerIfExists(pending.Actor.PlayerId), pending.Actor)
+                && ReservationCurrent(pending.Reservation);
 
         private static void RequireNavigationDimensions(ArenaLayout arena, float cellSize)
         {
@@ -3071,7 +3167,7 @@ namespace BrileTec.Simulation.Core
                 return false;
             }
             var source = ArenaLayout.ObjectPlacements[index];
-            if (!source.Breakable || source.State == ObjectIntactState.Destroyed)
+            if (!source.Breakable || source.State == ObjectIntactState.Broken)
             {
                 return false;
             }
@@ -3081,7 +3177,7 @@ namespace BrileTec.Simulation.Core
             var updated = source with
             {
                 Health = health,
-                State = health == 0 ? ObjectIntactState.Destroyed : ObjectIntactState.Damaged,
+                State = health == 0 ? ObjectIntactState.Broken : ObjectIntactState.Intact,
                 Components = health == 0 ? source.Components.Select(component => component with
                 {
                     Solid = false,
@@ -3154,9 +3250,9 @@ namespace BrileTec.Simulation.Core
             for (int y = 0; y < previous.Height; y++)
             {
                 var state = previous.GetCell(x, y);
-                if (state is CellState.ProvisionalOccupied
-                    or CellState.Reserved
-                    or CellState.WorldObject)
+                if (state is CellState.Occupied
+                    or CellState.ConstructionReserved
+                    or CellState.DynamicBlock)
                 {
                     current.SetCell(x, y, state);
                 }
@@ -3187,8 +3283,8 @@ namespace BrileTec.Simulation.Core
             for (int y = 0; y < previous.Height; y++)
             {
                 var state = previous.GetCell(x, y);
-                if (state is CellState.ProvisionalOccupied or CellState.Reserved
-                    or CellState.WorldObject)
+                if (state is CellState.Occupied or CellState.ConstructionReserved
+                    or CellState.DynamicBlock)
                 {
                     current.SetCell(x, y, state);
                 }

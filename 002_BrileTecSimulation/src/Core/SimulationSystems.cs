@@ -371,7 +371,7 @@ public static class SimulationSystemsFactory
 
         // A single wallet instance is passed to loot, settlement, trade, market, shop, quests,
         // waves, progression, decision points and input.
-        var wallet = new WalletService(coins: 256, shards: 16384, settlementProvider: context.Settlements);
+        var wallet = new WalletService(ledgerCapacity: 256, outboxCapacity: 16384, accountResolver: context.Settlements);
         // Created first because most systems take it. Its AI reference is wired later at
         // SetAISystem, since the AI system itself needs the damage system.
         var damageSystem = new DamageSystem(context);
@@ -434,9 +434,9 @@ public static class SimulationSystemsFactory
         var groupTravelSystem = new GroupTravelSystem(context, teleportSystem);
         damageSystem.SetAISystem(aiSystem);
         context.SetRespawnSystem(respawnSystem);
-        // The context gets a delegate rather than the projectile system, and this path calls
-        // ClearAll with clearCartProjectiles false.
-        context.ClearLastCartProjectiles = () => projectileSystem.ClearAll(clearCartProjectiles: false);
+        // The context gets a delegate rather than the projectile system, and this path clears
+        // without resetting projectile ids.
+        context.ClearLastCartProjectiles = () => projectileSystem.ClearAll(resetIdentity: false);
         neutralSpawnSystem.Announce = waveSystem.SendGameMessage;
 
         var chapterOneSystem = new ChapterOneSystem(context, questSystem, teleportSystem, snapshotSystem)

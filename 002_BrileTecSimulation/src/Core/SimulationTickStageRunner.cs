@@ -111,6 +111,9 @@ internal sealed class SimulationTickStageRunner
 
     public void RunWave(SimulationGameTime simTime)
     {
+        // The authored Last Cart scene, when one is running, advances under every profile; it
+        // drives its own encounter spawns the way the wave system drives waves.
+        _context.LastCartScene?.Update(_context.CurrentTick);
         // Without autonomous world activity, only waves (if built in) and admin-bound items run.
         // Admin-bound items run last in both branches.
         if (!_profile.AutonomousWorldActivity)

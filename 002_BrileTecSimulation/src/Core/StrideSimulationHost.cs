@@ -17,17 +17,21 @@ using Stride.Rendering.Lights;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Building;
 using BrileTec.Simulation.Combat;
+using BrileTec.Simulation.Economy;
 using BrileTec.Simulation.Input;
 using BrileTec.Simulation.Logging;
 using BrileTec.Simulation.Movement;
 using BrileTec.Simulation.Npcs;
 using BrileTec.Simulation.Progression;
 using BrileTec.Simulation.Quests;
+using BrileTec.Simulation.Settlement;
 using BrileTec.Simulation.Skills;
 using BrileTec.Simulation.Snapshot;
 using BrileTec.Simulation.Spawning;
 using BrileTec.Simulation.Systems;
+using BrileTec.Simulation.Trade;
 using BrileTec.Shared.GameData;
+using BrileTec.Simulation.GameData;
 using BrileTec.Shared.UI;
 using BrileTec.Simulation.Rendering;
 using BrileTec.Simulation.UI;
@@ -95,6 +99,8 @@ public class StrideSimulationHost : Game, IDisposable
     private bool _diagnosticsEnabled = true;
 
     // Simulation systems
+    private readonly IPhysicsBodyDriver? _physicsDriver;
+    private SimulationSystems? _systems;
     private InputSystem? _inputSystem;
     private AttackSystem? _attackSystem;
     private AISystem? _aiSystem;
@@ -117,6 +123,9 @@ public class StrideSimulationHost : Game, IDisposable
     private MaterialPickupSystem? _materialPickupSystem;
     private NeutralSpawnSystem? _neutralSpawnSystem;
     private TeleportSystem? _teleportSystem;
+    private SettlementSystem? _settlementSystem;
+    private TradeSystem? _tradeSystem;
+    private MarketSystem? _marketSystem;
 
     private readonly InventorySystem _inventorySystem = new(null);
 
@@ -154,9 +163,14 @@ public class StrideSimulationHost : Game, IDisposable
     public MaterialPickupSystem MaterialPickupSystem => _materialPickupSystem!;
     public NeutralSpawnSystem NeutralSpawnSystem => _neutralSpawnSystem!;
     public TeleportSystem TeleportSystem => _teleportSystem!;
+    public SettlementSystem SettlementSystem => _settlementSystem!;
+    public TradeSystem TradeSystem => _tradeSystem!;
+    public MarketSystem MarketSystem => _marketSystem!;
 
-    public StrideSimulationHost(int ticksPerSecond = 50, bool render = true)
+    /// <param name="physicsDriver">The Stride/Bullet body driver; without one movement stays kinematic.</param>
+    public StrideSimulationHost(int ticksPerSecond = 50, bool render = true, IPhysicsBodyDriver? physicsDriver = null)
     {
+        _physicsDriver = physicsDriver;
         _tickRate = ticksPerSecond;
         _renderEnabled = render;
         _enableServerImGui = !string.Equals(Environment.GetEnvironmentVariable("ALDETO_SERVER_IMGUI"), "0", StringComparison.OrdinalIgnoreCase);
@@ -265,7 +279,7 @@ public class StrideSimulationHost : Game, IDisposable
             // The spatial grids are invalidated after the clears above, so queries do not return
             // removed entities.
             _context.InvalidateSpatialGrids();
-            _waveSystem?.SendGameMessage(Shared.Events.GameMessageEvent.Info("Server content update applied.", ttlSeconds: 3f, tickCreated: _context.CurrentTick));
+            _waveSystem?.SendGameMessage(Shared.Events.GameMessageEvent.Info("Server content update applied.", duration: 3f, tick: _context.CurrentTick));
 
             SimLogger.Info($"Content reload applied at tick {_context.CurrentTick}: {sourcePath}");
             return BuildContentReloadResult(success: true, sourcePath, dataDirectory);
@@ -371,6 +385,76 @@ public class StrideSimulationHost : Game, IDisposable
             _totalCommandsProcessed,
             tickCount,
             uptime);
+    }
+
+    /// <summary>
+    /// Creates the simulation systems through the same factory as the headless core, before LoadContent.
+    /// </summary>
+    protected override void Initialize()
+    {
+        base.Initialize();
+        _systems = SimulationSystemsFactory.Create(_context, _physicsDriver!, _tickRate, BuildServerStatsSnapshot, _inventorySystem);
+        _inputSystem = _systems.Input;
+        _attackSystem = _systems.Attack;
+        _aiSystem = _systems.Ai;
+        _physicsMovementSystem = _systems.PhysicsMovement;
+        _towerSystem = _systems.Tower;
+        _projectileSystem = _systems.Projectile;
+        _skillSystem = _systems.Skill;
+        _respawnSystem = _systems.Respawn;
+        _statusEffectSystem = _systems.StatusEffect;
+        _damageSystem = _systems.Damage;
+        _waveSystem = _systems.Wave;
+        _statsSystem = _systems.Stats;
+        _resourceSystem = _systems.Resource;
+        _equipmentSystem = _systems.Equipment;
+        _progressionSystem = _systems.Progression;
+        _npcSystem = _systems.Npc;
+        _questSystem = _systems.Quest;
+        _shopSystem = _systems.Shop;
+        _craftingSystem = _systems.Crafting;
+        _materialPickupSystem = _systems.MaterialPickup;
+        _neutralSpawnSystem = _systems.NeutralSpawn;
+        _teleportSystem = _systems.Teleport;
+        _settlementSystem = _systems.Settlement;
+        _tradeSystem = _systems.Trade;
+        _marketSystem = _systems.Market;
+        _snapshotSystem = _systems.Snapshot;
+        _snapshotSystem.SnapshotGenerated += OnSnapshotGenerated;
+        SystemsInitialized?.Invoke();
+    }
+
+    /// <summary>
+    /// One authoritative tick per fixed step: the tick advances, the stages run (the Physics stage steps the Stride
+    /// scene), a requested arena reset follows, then the timing, render and camera bookkeeping.
+    /// </summary>
+    protected override void Update(GameTime gameTime)
+    {
+        Interlocked.Exchange(ref _lastUpdateHeartbeatMs, Environment.TickCount64);
+        _tickStopwatch.Restart();
+        _context.CurrentTick++;
+        _totalElapsedTime += _targetTickSpan;
+        RunAuthoritativeTickStages(gameTime, new SimulationGameTime(_targetTickSpan, _totalElapsedTime));
+        if (_inputSystem!.ConsumePendingArenaReset())
+        {
+            _systems!.PerformArenaReset();
+        }
+
+        var tickMs = _tickStopwatch.Elapsed.TotalMilliseconds;
+        _totalTickCount++;
+        _recentTickMsSum += tickMs;
+        _maxTickMs = Math.Max(_maxTickMs, tickMs);
+        if (tickMs > _targetTickSpan.TotalMilliseconds)
+        {
+            _slowTickCount++;
+        }
+
+        if (_renderEnabled)
+        {
+            if (_context.CurrentTick % _rendererUpdateStrideTicks == 0) _renderer?.Update();
+            if (_context.CurrentTick % _cameraUpdateStrideTicks == 0) _serverCameraController?.Update((float)_targetTickSpan.TotalSeconds * _cameraUpdateStrideTicks);
+            CheckRenderHeartbeat();
+        }
     }
 
     protected override Task LoadContent()
@@ -489,11 +573,10 @@ public class StrideSimulationHost : Game, IDisposable
             }
         }
 
-        // Authoritative physics (Bullet rigid bodies) requires a physics processor to do anything.
-        // If no physics processor exists in the scene, fall back to kinematic authoritative position.
-        var physicsAvailable = physicsProcessor is not null;
-        // This runs in LoadContent, before the systems may exist. In that case only
-        // _physicsEnabled records the result.
+        // Authoritative physics (Bullet rigid bodies) requires a physics processor and a body driver.
+        // Without either, fall back to kinematic authoritative position.
+        var physicsAvailable = physicsProcessor is not null && _physicsDriver is not null;
+        // Initialize created the systems, so the movement system takes the result here.
         _physicsMovementSystem?.SetPhysicsEnabled(physicsAvailable);
         _physicsEnabled = physicsAvailable;
         SimLogger.Info($"Authoritative physics movement: {(physicsAvailable ? "ENABLED" : "DISABLED (kinematic fallback)")}");
@@ -933,7 +1016,7 @@ public class StrideSimulationHost : Game, IDisposable
                 return;
             }
 
-            var snapshot = _snapshotSystem.BuildSnapshot(includeInactiveAgents: true, forceFullRefresh: true);
+            var snapshot = _snapshotSystem.BuildSnapshot(includeArenaLayout: true, includeGridSnapshot: true);
             var data = WorldStateSnapshotSerializer.ToBytes(snapshot);
             var baseDir = AppContext.BaseDirectory;
             var snapshotDir = Path.Combine(baseDir, "snapshots");
@@ -1039,6 +1122,7 @@ public class StrideSimulationHost : Game, IDisposable
 
         _runToken = linkedCts.Token;
 
+        _startTime = DateTime.UtcNow;
         SimLogger.Info($"StrideSimulationHost.RunAsync called - isRunning={_isRunning}");
 
         cancellationToken.ThrowIfCancellationRequested();
@@ -1064,6 +1148,8 @@ public class StrideSimulationHost : Game, IDisposable
 
         EventHandler<EventArgs>? exitingHandler = OnWindowClose;
         Exiting += exitingHandler;
+        // Stop() and the caller's token end the render thread's game loop.
+        using var exitOnCancel = _runToken.Register(Exit);
 
         Task renderTask;
 
@@ -1263,6 +1349,9 @@ public class StrideSimulationHost : Game, IDisposable
                     {
                         h._waveSystem?.Update(t);
                         h._neutralSpawnSystem?.Update(t, h._context);
+                        h._settlementSystem?.Update(h._context);
+                        h._tradeSystem?.Update(h._context);
+                        h._marketSystem?.Update(h._context);
                     });
                     break;
                 case SimulationTickStage.EventBus:
@@ -1530,8 +1619,8 @@ public class StrideSimulationHost : Game, IDisposable
                     player.PlayerId,
                     templateId,
                     count,
-                    broadcastOnChange: false,
-                    tickCreated: _context.CurrentTick);
+                    allowPartial: false,
+                    currentTick: _context.CurrentTick);
 
                 // A partial add stops the rest of the loadout. The message still goes out if any
                 // earlier item was granted.
@@ -1554,8 +1643,8 @@ public class StrideSimulationHost : Game, IDisposable
         {
             _waveSystem?.SendGameMessage(Shared.Events.GameMessageEvent.Info(
                 "New weapons unlocked. Right-click a weapon in the Inventory (I) to pick attack styles. Hold [Q] while attacking to use your secondary style.",
-                ttlSeconds: 6.5f,
-                tickCreated: _context.CurrentTick));
+                duration: 6.5f,
+                tick: _context.CurrentTick));
         }
     }
 
@@ -1579,13 +1668,13 @@ public class StrideSimulationHost : Game, IDisposable
             {
                 var spawn = grid.GetSpawnPositionForPlayer(playerId);
 
-                float x = spawn.x;
-                float y = spawn.y;
+                float x = spawn.X;
+                float y = spawn.Z;
 
                 // Clamp to playable region first
                 var clamped = layout.ClampToPlayableArea(x, y, arenaIndex);
                 x = clamped.x;
-                y = clamped.y;
+                y = clamped.z;
 
                 // Ensure the suggested spawn is not on a hazard/blocked cell — move
                 // to the nearest valid cell within the playable area if needed.
@@ -1593,14 +1682,14 @@ public class StrideSimulationHost : Game, IDisposable
                 {
                     // The search covers up to 36 cells. The nearest valid cell is clamped again,
                     // since it may lie outside the playable area.
-                    var nearest = grid.FindNearestValidCell(x, y, maxRadiusCells: 36);
+                    var nearest = grid.FindNearestValidCell(x, y, maxSearchRadius: 36);
                     if (nearest.HasValue)
                     {
-                        x = nearest.Value.x;
-                        y = nearest.Value.y;
+                        x = nearest.Value.X;
+                        y = nearest.Value.Z;
                         var nearestClamped = layout.ClampToPlayableArea(x, y, arenaIndex);
                         x = nearestClamped.x;
-                        y = nearestClamped.y;
+                        y = nearestClamped.z;
                     }
                     else
                     {
@@ -1625,8 +1714,8 @@ public class StrideSimulationHost : Game, IDisposable
         if (navGrid != null)
         {
             var spawn = navGrid.GetSpawnPositionForPlayer(playerId);
-            float x = spawn.x;
-            float y = spawn.y;
+            float x = spawn.X;
+            float y = spawn.Z;
 
             if (_context.ArenaLayout is not null)
             {

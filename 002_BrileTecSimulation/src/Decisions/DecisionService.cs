@@ -53,9 +53,9 @@ public sealed class DecisionService
         decision.Id = _nextId++;
         decision.CreatedTick = currentTick;
         // Any incoming status is overwritten, so a reused instance always re-enters as Pending.
-        decision.Status = DecisionStatus.Pending;
+        decision.Status = DecisionStatus.Active;
 
-        if (decision.Kind == DecisionKind.Vote)
+        if (decision.Kind == DecisionKind.MultiPartyVote)
         {
             decision.Vote ??= new DecisionVoteState();
             // Only a value below 1 is recomputed; a carrier-supplied positive threshold is kept
@@ -87,7 +87,7 @@ public sealed class DecisionService
         if (decision is null) { error = "decision not found or already resolved"; return false; }
         // Vote decisions are routed to RegisterVote, so a vote can never be forced through without
         // reaching its majority.
-        if (decision.Kind == DecisionKind.Vote) return RegisterVote(decisionId, playerId, optionId, currentTick, out error);
+        if (decision.Kind == DecisionKind.MultiPartyVote) return RegisterVote(decisionId, playerId, optionId, currentTick, out error);
 
         if (!CanResolve(decision, playerId)) { error = "player not eligible to resolve this decision"; return false; }
 
@@ -107,7 +107,7 @@ public sealed class DecisionService
     {
         error = null;
         var decision = FindActive(decisionId);
-        if (decision is null || decision.Kind != DecisionKind.Vote || decision.Vote is null)
+        if (decision is null || decision.Kind != DecisionKind.MultiPartyVote || decision.Vote is null)
         { error = "vote not found or already resolved"; return false; }
 
         if (!decision.Vote.EligibleVoterIds.Contains(playerId))
@@ -156,7 +156,7 @@ public sealed class DecisionService
             bool shouldHide =
                 (d.Lifecycle == DecisionLifecycleKind.Timed && d.ExpiresTick > 0 && currentTick >= d.ExpiresTick)
                 || (d.ExpiresTick > 0 && currentTick >= d.ExpiresTick)
-                || (d.Lifecycle == DecisionLifecycleKind.Conditional && _conditions is not null && !_conditions.StillValid(d, currentTick));
+                || (d.Lifecycle == DecisionLifecycleKind.ConditionCheck && _conditions is not null && !_conditions.StillValid(d, currentTick));
 
             if (shouldHide)
             {
@@ -183,7 +183,7 @@ public sealed class DecisionService
         {
             var d = _active[i];
             // Event keys match case-sensitively.
-            if (d.Lifecycle != DecisionLifecycleKind.DomainEvent || !string.Equals(d.EventKey, eventKey, StringComparison.Ordinal))
+            if (d.Lifecycle != DecisionLifecycleKind.EventSubscription || !string.Equals(d.EventKey, eventKey, StringComparison.Ordinal))
                 continue;
 
             Retire(d, i, DecisionStatus.Expired, decidedBy: 0, chosenOption: 0, currentTick);
@@ -232,7 +232,7 @@ public sealed class DecisionService
             DecisionScope.Global => true,
             DecisionScope.Team => d.ScopeId == viewerTeamId,
             DecisionScope.Arena => d.ScopeId == viewerArenaIndex,
-            DecisionScope.Personal => d.ScopeId == viewerPlayerId
+            DecisionScope.Player => d.ScopeId == viewerPlayerId
                                       || d.TargetPlayerId == viewerPlayerId
                                       || d.RequesterPlayerId == viewerPlayerId,
             _ => false,
@@ -250,8 +250,8 @@ public sealed class DecisionService
         // PlayerRequest resolves only by its target.
         return d.Kind switch
         {
-            DecisionKind.PlayerRequest => d.TargetPlayerId == playerId,
-            _ when d.ScopeId == playerId || d.TargetPlayerId == playerId || d.Scope != DecisionScope.Personal => true,
+            DecisionKind.DirectedRequest => d.TargetPlayerId == playerId,
+            _ when d.ScopeId == playerId || d.TargetPlayerId == playerId || d.Scope != DecisionScope.Player => true,
             _ => false,
         };
     }
@@ -266,7 +266,7 @@ public sealed class DecisionService
         }
 
         // Approval options collapse to Approved; everything else Resolved.
-        var newStatus = option.IsApproval ? DecisionStatus.Approved : DecisionStatus.Resolved;
+        var newStatus = option.IsApproval ? DecisionStatus.Approved : DecisionStatus.Rejected;
         // Looked up by reference because the caller only holds the instance, not its index.
         int activeIdx = _active.IndexOf(decision);
         Retire(decision, activeIdx, newStatus, decidedBy: playerId, chosenOption: option.Id, currentTick);

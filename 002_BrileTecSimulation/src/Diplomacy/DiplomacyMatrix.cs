@@ -87,6 +87,26 @@ namespace BrileTec.Simulation.Diplomacy
             LastAppliedTick = -1;
         }
 
+        /// <summary>
+        /// Reads a pair's authored override. Stored values are the relation plus one, so 0 means
+        /// no override; non-overridable pairs never have one.
+        /// </summary>
+        private bool TryGetOverride(DiplomacyTeam a, DiplomacyTeam b, out DiplomacyRelation relation)
+        {
+            relation = default;
+            if (!IsOverridable(a, b))
+            {
+                return false;
+            }
+            byte stored = _overrides[Index(a, b)];
+            if (stored == 0)
+            {
+                return false;
+            }
+            relation = (DiplomacyRelation)(stored - 1);
+            return true;
+        }
+
         private void WriteSymmetric(DiplomacyTeam a, DiplomacyTeam b, byte stored)
         {
             int i = Index(a, b);
@@ -123,11 +143,11 @@ namespace BrileTec.Simulation.Diplomacy
         {
             switch (team)
             {
-                case DiplomacyTeam.Friendly: return 0;
-                case DiplomacyTeam.Enemy: return 1;
-                case DiplomacyTeam.Wildlife: return 2;
-                case DiplomacyTeam.Pets: return 3;
-                case DiplomacyTeam.PvP: return 4;
+                case DiplomacyTeam.Neutral: return 0;
+                case DiplomacyTeam.Red: return 1;
+                case DiplomacyTeam.Yellow: return 2;
+                case DiplomacyTeam.Blue: return 3;
+                case DiplomacyTeam.Green: return 4;
                 case DiplomacyTeam.Monster: return MonsterOrdinal;
                 // Unknown teams map to ordinal 0, the Friendly row.
                 default: return 0;

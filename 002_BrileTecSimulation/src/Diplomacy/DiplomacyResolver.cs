@@ -27,14 +27,14 @@ namespace BrileTec.Simulation.Diplomacy
         /// lifts the selection / provocation gate for one hit.
         /// </summary>
         public static bool CanPlayerDamage(SimulationContext context, PlayerState attacker,
-            int targetEntityId, DiplomacyTeam targetTeam, bool isIndirect, bool forceEngage = false)
+            int targetEntityId, DiplomacyTeam targetTeam, bool isIndirect = false, bool forceEngage = false)
         {
             return CanPlayerDamageCore(context, attacker, targetEntityId, 0, targetTeam,
                 isIndirect, forceEngage);
         }
 
         internal static bool CanPlayerDamageAgent(SimulationContext context, PlayerState attacker,
-            AIAgentState agent, bool isIndirect, bool forceEngage = false)
+            AIAgentState agent, bool isIndirect = false, bool forceEngage = false)
         {
             // Own minions and hard friends' minions are excluded before the wave engagement
             // lookup, so no engagement record can make them targets.
@@ -149,7 +149,7 @@ namespace BrileTec.Simulation.Diplomacy
                 return false;
             }
             // Applied only after AreAgentsOpposed, so this rule can only narrow hostility.
-            if (a.IsCompanion && b.TeamId == (int)DiplomacyTeam.Friendly)
+            if (a.IsCompanion && b.TeamId == (int)DiplomacyTeam.Neutral)
             {
                 return false; // Epic 24 — companions do not chase fellow Friendlies
             }
@@ -357,7 +357,7 @@ namespace BrileTec.Simulation.Diplomacy
             }
             // Friendly attackers need a selected target, the selected owner of a minion, or a
             // recent provocation.
-            if (attacker.Team == DiplomacyTeam.Friendly)
+            if (attacker.Team == DiplomacyTeam.Neutral)
             {
                 if (IsSelected(attacker, targetEntityId) || IsSelected(attacker, ownerEntityId))
                 {

@@ -2,6 +2,7 @@ namespace BrileTec.Simulation.Headless;
 
 using System;
 using BrileTec.Shared.Combat;
+using BrileTec.Shared.GameData.Scenario;
 using BrileTec.Shared.Items;
 using BrileTec.Shared.Physics;
 using BrileTec.Simulation.Core;
@@ -10,6 +11,7 @@ using BrileTec.Simulation.Spawning;
 using BrileTec.Simulation.Replay;
 using BrileTec.Simulation.Snapshot;
 using BrileTec.Simulation.Systems;
+using BrileTec.Simulation.WorldLab;
 
 /// <summary>
 /// Drives a SimulationContext one fixed tick at a time, with no rendering and no wall clock. When a
@@ -172,11 +174,22 @@ public sealed class HeadlessSimulationCore : IDisposable
         var spawned = _systems.EnsurePlayer(
             playerId,
             username,
-            startingGold: 0,
-            spawnImmediately: false);
+            staffRole: 0,
+            isHostOperator: false);
         if (spawned)
             _requiredRecorder?.RecordPlayerJoin(CurrentTick, playerId, username);
         return spawned;
+    }
+
+    /// <summary>
+    /// Starts a world-start scenario (the world laboratory) on this fresh world, seeded with the
+    /// core's seed. Its setup commands go through <see cref="EnqueueInput"/> for the first tick.
+    /// </summary>
+    public WorldLabWorld StartWorldScenario(WorldStartScenarioDefinition definition)
+    {
+        ArgumentNullException.ThrowIfNull(definition);
+        RequireRecordingBoundary();
+        return WorldLabWorld.Start(_context, _systems, definition, _context.RegionContext.Seed, EnqueueInput);
     }
 
     public void StartRequiredRecording(string path, CommandLogIdentity identity)

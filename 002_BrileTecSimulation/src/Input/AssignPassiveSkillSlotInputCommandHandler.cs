@@ -18,7 +18,7 @@ internal sealed class AssignPassiveSkillSlotInputCommandHandler : ISimulationCom
         // than dropped silently.
         if (_skillSystem == null)
         {
-            context.NotifyRejected(command.PlayerId, CommandRejectionReason.SkillUnavailable, "Skills unavailable right now.", GameMessageType.Error);
+            context.NotifyRejected(command.PlayerId, CommandRejectionReason.SkillUnavailable, "Skills unavailable right now.", GameMessageType.Fail);
             return;
         }
 

@@ -18,7 +18,7 @@ internal sealed class AssignSkillSlotInputCommandHandler : ISimulationCommandHan
         {
             // With no skill system present, the request is rejected with an Error message rather
             // than ignored.
-            context.NotifyRejected(command.PlayerId, CommandRejectionReason.SkillUnavailable, "Skills unavailable right now.", GameMessageType.Error);
+            context.NotifyRejected(command.PlayerId, CommandRejectionReason.SkillUnavailable, "Skills unavailable right now.", GameMessageType.Fail);
             return;
         }
 

@@ -85,6 +85,15 @@ public sealed class PartyKickInputCommand : PlayerOrderedInputCommand
     public int TargetPlayerId { get; }
 }
 
+/// <summary>The player leaves the party they are in; it carries no party id.</summary>
+public sealed class PartyLeaveInputCommand : PlayerOrderedInputCommand
+{
+    public PartyLeaveInputCommand(int tick, int playerId, int commandId = 0)
+        : base(tick, playerId, commandId)
+    {
+    }
+}
+
 /// <summary>
 /// Claim is tied to a specific NPC, so the same quest id can be checked against who is asked.
 /// </summary>
@@ -153,17 +162,21 @@ public sealed class SelectTargetInputCommand : PlayerOrderedInputCommand
 
 public sealed class ChatMessageInputCommand : PlayerOrderedInputCommand
 {
-    public ChatMessageInputCommand(int tick, int playerId, ChatChannel channel, string message, int commandId = 0)
+    public ChatMessageInputCommand(int tick, int playerId, ChatChannel channel, string message, int commandId = 0, bool interpretCommands = true)
         : base(tick, playerId, commandId)
     {
         Channel = channel;
         // Null message becomes empty; length and content are not limited here.
         Message = message ?? string.Empty;
+        InterpretCommands = interpretCommands;
     }
 
     public ChatChannel Channel { get; }
 
     public string Message { get; }
+
+    /// <summary>True (the default for typed chat) lets slash commands such as /party act instead of being sent.</summary>
+    public bool InterpretCommands { get; }
 }
 
 public sealed class CompanionControlInputCommand : PlayerOrderedInputCommand
@@ -187,6 +200,24 @@ public sealed class CompanionControlInputCommand : PlayerOrderedInputCommand
     public float DestZ { get; }
     public int TargetEntityId { get; }
     public int DurationTicks { get; }
+}
+
+/// <summary>The player summons their companion; the server picks its type and position.</summary>
+public sealed class CompanionSpawnInputCommand : PlayerOrderedInputCommand
+{
+    public CompanionSpawnInputCommand(int tick, int playerId, int commandId = 0)
+        : base(tick, playerId, commandId)
+    {
+    }
+}
+
+/// <summary>The player dismisses their current companion.</summary>
+public sealed class CompanionDespawnInputCommand : PlayerOrderedInputCommand
+{
+    public CompanionDespawnInputCommand(int tick, int playerId, int commandId = 0)
+        : base(tick, playerId, commandId)
+    {
+    }
 }
 
 public sealed class SquadOrderInputCommand : PlayerOrderedInputCommand

@@ -66,7 +66,7 @@ public sealed record CommanderDecisionInputCommand(
         // acknowledge this message.
         commander.LastConversationReceipt = MessageId;
         chat?.EmitServerPayload(new ChatMessagePayload(
-            0, "", "", BrileTec.Shared.Commands.ChatChannel.Info,
+            0, "", "", BrileTec.Shared.Commands.ChatChannel.System,
             commander.ArenaIndex,
             new GameAgent.Abstractions.ConversationMetadata
             {

@@ -32,14 +32,14 @@ internal sealed class DialogChoiceInputCommandHandler : ISimulationCommandHandle
         {
             // An instance mismatch, a stale dialog or not talking to the NPC count as soft
             // failures and are shown as Info. All other failures use the Combat message type.
-            var soft = failure is DialogCommandFailure.DialogInstanceMismatch
-                or DialogCommandFailure.StaleDialog
-                or DialogCommandFailure.NotTalkingToNpc;
+            var soft = failure is DialogCommandFailure.StaleDialogInstance
+                or DialogCommandFailure.ContentChanged
+                or DialogCommandFailure.NoActiveDialog;
             context.NotifyRejected(
                 command.PlayerId,
                 CommandRejectionReason.NpcInteractRejected,
                 reason ?? "Choice rejected.",
-                soft ? GameMessageType.Info : GameMessageType.Combat);
+                soft ? GameMessageType.Info : GameMessageType.Warning);
         }
     }
 }

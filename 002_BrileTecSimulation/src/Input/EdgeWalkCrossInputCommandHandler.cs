@@ -22,6 +22,6 @@ internal sealed class EdgeWalkCrossInputCommandHandler : ISimulationCommandHandl
         if (!_teleportSystem.RequestEdgeWalkCross(command.PlayerId, out var rejection, out var reason)
             && rejection != CommandRejectionReason.None
             && reason != null)
-            context.NotifyRejected(command.PlayerId, rejection, reason, GameMessageType.Error);
+            context.NotifyRejected(command.PlayerId, rejection, reason, GameMessageType.Fail);
     }
 }

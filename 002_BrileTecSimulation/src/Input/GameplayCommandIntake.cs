@@ -76,9 +76,9 @@ public sealed record ConversationGuardedInputCommand(
         agent.LastConversationReceipt = MessageId;
         chat?.EmitServerPayload(new BrileTec.Shared.Networking.ChatMessagePayload(
             0, "", "",
-            ChatChannel.Local,
-            ArenaIndex: agent.ArenaIndex,
-            Metadata: new()
+            ChatChannel.Arena,
+            arenaIndex: agent.ArenaIndex,
+            metadata: new()
             {
                 MessageId = MessageId,
                 AgentKey = AgentKey,
@@ -217,7 +217,7 @@ internal sealed class GrantAdminBoundSetInputCommandHandler : ISimulationCommand
         var inv = player.InventoryState;
         foreach (int templateId in ids)
         {
-            int leftover = _inventory.AddBagItem(ref inv, command.PlayerId, templateId, 1, bound: false, now);
+            int leftover = _inventory.AddBagItem(ref inv, command.PlayerId, templateId, 1, allowPartial: false, now);
             if (leftover > 0) granted++; else skipped++;
         }
         // The bag state is a value edited through a ref, so it must be written back to the player

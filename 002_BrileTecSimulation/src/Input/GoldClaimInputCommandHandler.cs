@@ -10,7 +10,6 @@ using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Systems;
 using BrileTec.Simulation.World;
-using BrileTec.Simulation.WorldState;
 
 namespace BrileTec.Simulation.Input;
 

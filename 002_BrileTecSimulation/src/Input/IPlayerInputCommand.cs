@@ -458,7 +458,7 @@ namespace BrileTec.Simulation.Input
                     stack.TemplateId,
                     quantity: stack.Quantity,
                     durability: stack.Durability,
-                    isMoney: false,
+                    allowPartial: false,
                     currentTick: currentTick);
                 if (granted <= 0) return false;
             }
@@ -476,7 +476,7 @@ namespace BrileTec.Simulation.Input
                     player.PlayerId,
                     stack.TemplateId,
                     quantity: stack.Quantity,
-                    isMoney: false,
+                    allowPartial: false,
                     currentTick: currentTick);
                 if (granted <= 0)
                 {

@@ -22,6 +22,12 @@ public class InputRouter<T> where T : ICommand
     private readonly SortedDictionary<int, List<ScheduledCommand>> _commandsByTick = new();
     private long _nextIngressSequence;
 
+    /// <summary>
+    /// Raised on the simulation thread with (current tick, commands) each time DequeueDue releases
+    /// a non-empty batch, in the order the commands will be applied.
+    /// </summary>
+    public event Action<int, IReadOnlyList<T>>? CommandsDequeued;
+
     public void Enqueue(int tick, T command)
     {
         ArgumentNullException.ThrowIfNull(command);
@@ -104,6 +110,7 @@ public class InputRouter<T> where T : ICommand
         }
 
         _due.Clear();
+        CommandsDequeued?.Invoke(currentTick, result);
         return result;
     }
 

@@ -120,7 +120,7 @@ public class InputSystem
         public int Height => _source.Height;
 
         public CellState GetCell(int x, int z) =>
-            Reserved.Contains((x, z)) ? CellState.UnderConstruction : _source.GetCell(x, z);
+            Reserved.Contains((x, z)) ? CellState.ConstructionReserved : _source.GetCell(x, z);
 
         public (int, int) WorldToGrid(float x, float z) => _source.WorldToGrid(x, z);
 
@@ -152,7 +152,7 @@ public class InputSystem
                 _planReceipts.Remove(staleSource);
             _planReceipts[command.SourceEntityId] = receipts = new PlanReceipts(player);
         }
-        var itemCopy = command.Items.Select(i => { i.RequestId = 0; return i; }).ToArray();
+        var itemCopy = command.Items.Select(i => i with { RequestId = 0 }).ToArray();
         if (!command.PreviewOnly && receipts.Entries.TryGetValue(command.PlanId, out var cached))
         {
             BuildPlanEvaluated?.Invoke(command.SourceEntityId,
@@ -205,8 +205,8 @@ public class InputSystem
                 return false;
             }
             if (!_context.GameData.TryGetBuildPiece(item.TemplateId, out var piece) || !piece.BuildMenuVisible || BuildPieceTemplateIds.IsGeneratedCastleGate(piece.Id) ||
-                (piece.Kind is not (BuildPieceKind.Structure or BuildPieceKind.Defense) && piece.Id != SettlementGateTemplateId) ||
-                (item.IsLine && piece.Kind != BuildPieceKind.Structure))
+                (piece.Kind is not (BuildPieceKind.Floor or BuildPieceKind.Wall or BuildPieceKind.DefensiveTower) && piece.Id != SettlementGateTemplateId) ||
+                (item.IsLine && piece.Kind != BuildPieceKind.Wall))
                 { Fail("This piece cannot be placed manually."); continue; }
             var cells = new List<BuildLineCell>();
             if (item.IsLine)
@@ -256,8 +256,8 @@ public class InputSystem
                     lineSettlement = settlement;
                 }
                 if (gate && !ignoreQuota &&
-                    sameArenaTowers.Count(t => t.SettlementId == settlement && t.BuildPieceKind == BuildPieceKind.Gate) +
-                    prepared.Count(p => p.SettlementId == settlement && p.Piece.Kind == BuildPieceKind.Gate) >= MaximumSettlementGates)
+                    sameArenaTowers.Count(t => t.SettlementId == settlement && t.BuildPieceKind == BuildPieceKind.Door) +
+                    prepared.Count(p => p.SettlementId == settlement && p.Piece.Kind == BuildPieceKind.Door) >= MaximumSettlementGates)
                 { Fail(SettlementTuning.GateLimitReachedMessage); continue; }
                 prepared.Add(new PreparedPiece(piece, placement, settlement));
                 foreach (var position in placement.FootprintCells) draftGrid.Reserved.Add((position.GridX, position.GridZ));
@@ -296,7 +296,7 @@ public class InputSystem
             var map = _context.MultiArena is null ? _context.ArenaLayout : _context.MultiArena.Arenas[arena];
             var roofs = BuildRoofTopology.Analyze(arena, grid, roofSources, map?.Walls, map?.HasWallRoles==true ? map.WallRoles : null, map?.Doors, _context.MultiArena is not null, _context.ArenaLayout?.WallHeight ?? 5.5f);
             var spans = new List<BuildInteriorSpan>();
-            foreach (var run in roofs.Where(r => r.Supports.Any(s => s.Kind == RoofSupportKind.BuildPiece && s.Id < 0)).SelectMany(r => r.Cells).Distinct()
+            foreach (var run in roofs.Where(r => r.Supports.Any(s => s.Kind == RoofSupportKind.BuiltWall && s.Id < 0)).SelectMany(r => r.Cells).Distinct()
                 .GroupBy(c => c.Z).OrderBy(g => g.Key))
             {
                 int start = -1, end = -1;
@@ -606,16 +606,16 @@ public class InputSystem
         _waveSystem.SendGameMessage(new GameMessageEvent(
             messageType,
             message,
-            durationSeconds: 2.6f,
-            tick: _context.CurrentTick,
-            targetPlayerId: playerId));
+            DurationSeconds: 2.6f,
+            Tick: _context.CurrentTick,
+            TargetPlayerId: playerId));
     }
 
     private void NotifyCommandRejected(
         int playerId,
         CommandRejectionReason reason,
         string message,
-        GameMessageType messageType = GameMessageType.Error)
+        GameMessageType messageType = GameMessageType.Fail)
     {
         _batchRejection = message;
         _context.WorldLab?.RecordCommandFailure(playerId, message);
@@ -637,9 +637,9 @@ public class InputSystem
         _waveSystem.SendGameMessage(new GameMessageEvent(
             messageType,
             message,
-            durationSeconds: 2.6f,
-            tick: tick,
-            targetPlayerId: playerId));
+            DurationSeconds: 2.6f,
+            Tick: tick,
+            TargetPlayerId: playerId));
     }
 
     private void ValidateInteractionContexts()
@@ -761,7 +761,7 @@ public class InputSystem
                    targetPlayer.IsAlive &&
                    targetPlayer.ArenaIndex == player.ArenaIndex &&
                    !HardFriendRules.ArePlayers(_context, player.PlayerId, targetPlayer.PlayerId) &&
-                   _context.Diplomacy.Relate(player.Team, targetPlayer.Team) != DiplomacyRelation.Friendly;
+                   _context.Diplomacy.Relate(player.Team, targetPlayer.Team) != DiplomacyRelation.Allied;
         }
 
         var targetAgent = _context.GetAgentIfExists(targetId);
@@ -844,9 +844,9 @@ public class InputSystem
         var registry = player.PlayerSquads;
         var c = command.Payload;
         void Reject(SquadCommandResult reason) => registry.Receipt(c.Revision, reason, 0);
-        try { c.Validate(); } catch (ArgumentException) { Reject(SquadCommandResult.Invalid); return; }
-        if (c.PlayerId != command.PlayerId || !player.IsAlive || !player.IsSpawned) { Reject(SquadCommandResult.PlayerUnavailable); return; }
-        if (c.Revision <= registry.Revision) { Reject(SquadCommandResult.StaleRevision); return; }
+        try { c.Validate(); } catch (ArgumentException) { Reject(SquadCommandResult.InvalidSelection); return; }
+        if (c.PlayerId != command.PlayerId || !player.IsAlive || !player.IsSpawned) { Reject(SquadCommandResult.Unavailable); return; }
+        if (c.Revision <= registry.Revision) { Reject(SquadCommandResult.Stale); return; }
         registry.Maintain(_context, player, _context.GetAllAgents());
         var units = new List<AIAgentState>(c.UnitIds.Length);
         foreach (int id in c.UnitIds)
@@ -854,92 +854,92 @@ public class InputSystem
             AIAgentState? unit = _context.GetAgentIfExists(id);
             if (unit is not { IsAlive: true, IsSpawned: true } || unit.OwnerPlayerId != player.PlayerId ||
                 unit.ArenaIndex != player.ArenaIndex || unit.BattleId != c.BattleId ||
-                (!unit.IsSummonedUnit && !unit.IsCompanion && !unit.IsBattleUnit)) { Reject(SquadCommandResult.InvalidMembership); return; }
+                (!unit.IsSummonedUnit && !unit.IsCompanion && !unit.IsBattleUnit)) { Reject(SquadCommandResult.Ownership); return; }
             if (unit.ControlOverride is { } lease && lease.ExpiresAtTick > _context.CurrentTick &&
-                lease.OwnerSessionId != PlayerLeaseOwner(player.PlayerId)) { Reject(SquadCommandResult.LeaseUnavailable); return; }
-            if (c.Revision <= unit.TacticalOrderRevision) { Reject(SquadCommandResult.StaleRevision); return; }
+                lease.OwnerSessionId != PlayerLeaseOwner(player.PlayerId)) { Reject(SquadCommandResult.Possessed); return; }
+            if (c.Revision <= unit.TacticalOrderRevision) { Reject(SquadCommandResult.Stale); return; }
             units.Add(unit);
         }
         if (PlayerSquadRegistry.IsCommanderAction(c.Action))
         {
             SquadCommandResult result = registry.ControlCommander(_context, player, c);
-            registry.Receipt(c.Revision, result, result == SquadCommandResult.Applied ? units.Count : 0);
+            registry.Receipt(c.Revision, result, result == SquadCommandResult.Accepted ? units.Count : 0);
             return;
         }
         bool validAction = c.Action switch
         {
-            PlayerSquadAction.SetStance or PlayerSquadAction.SetTemporaryStance => Enum.IsDefined(typeof(SquadStance), (SquadStance)c.Param),
-            PlayerSquadAction.SetPosition => Enum.IsDefined(typeof(SquadPositionMode), (SquadPositionMode)c.Param),
-            PlayerSquadAction.SetTactical => Enum.IsDefined(typeof(TacticalOrderKind), (TacticalOrderKind)c.Param),
-            PlayerSquadAction.ExtendTemporaryIntent => c.Param <= 1,
-            PlayerSquadAction.ClearTemporaryIntent => c.Param <= 2,
+            PlayerSquadAction.Stance or PlayerSquadAction.TemporaryStance => Enum.IsDefined(typeof(SquadStance), (SquadStance)c.Param),
+            PlayerSquadAction.Position => Enum.IsDefined(typeof(SquadPositionMode), (SquadPositionMode)c.Param),
+            PlayerSquadAction.Tactical => Enum.IsDefined(typeof(TacticalOrderKind), (TacticalOrderKind)c.Param),
+            PlayerSquadAction.Extend => c.Param <= 1,
+            PlayerSquadAction.CancelTemporary => c.Param <= 2,
             _ => true
         };
-        if (!validAction) { Reject(SquadCommandResult.Invalid); return; }
-        bool selfProtect = c.Action == PlayerSquadAction.SetPosition && c.Param == (byte)SquadPositionMode.Protect ||
-                           c.Action == PlayerSquadAction.SetTactical && c.Param == (byte)TacticalOrderKind.Escort;
-        bool focus = c.Action == PlayerSquadAction.SetTactical && c.Param == (byte)TacticalOrderKind.FocusTarget;
+        if (!validAction) { Reject(SquadCommandResult.InvalidSelection); return; }
+        bool selfProtect = c.Action == PlayerSquadAction.Position && c.Param == (byte)SquadPositionMode.ProtectAlly ||
+                           c.Action == PlayerSquadAction.Tactical && c.Param == (byte)TacticalOrderKind.Protect;
+        bool focus = c.Action == PlayerSquadAction.Tactical && c.Param == (byte)TacticalOrderKind.Focus;
         if (selfProtect || focus)
         {
             if (c.TargetId == 0 || !_context.TryGetLiveEntityPosition(c.TargetId, out Vector3 anchor, player.ArenaIndex) ||
                 units.Any(a => DiplomacyResolver.CanAgentDamageEntity(_context, a, c.TargetId) != focus))
-            { Reject(SquadCommandResult.InvalidTarget); return; }
+            { Reject(SquadCommandResult.Target); return; }
             var targetUnit = _context.GetAgentIfExists(c.TargetId);
             if (targetUnit is not null && targetUnit.BattleId != c.BattleId ||
                 Vector2.DistanceSquared(new Vector2(player.X, player.Y), new Vector2(anchor.X, anchor.Z)) > 116f * 116f ||
                 _context.ArenaLayout is { } layout && !VisibilityOcclusionPolicy.IsFootprintVisible(layout, _context.MultiArena, player.X, player.Y, anchor.X, anchor.Z, 0.55f))
-            { Reject(SquadCommandResult.InvalidTarget); return; }
+            { Reject(SquadCommandResult.Target); return; }
         }
-        bool persistentTactical = c.Action == PlayerSquadAction.SetTactical &&
-            (TacticalOrderKind)c.Param is TacticalOrderKind.MoveTo or TacticalOrderKind.SearchArea or TacticalOrderKind.Patrol;
-        if (c.Action == PlayerSquadAction.SetPosition && c.Param == (byte)SquadPositionMode.HoldPosition || persistentTactical)
+        bool persistentTactical = c.Action == PlayerSquadAction.Tactical &&
+            (TacticalOrderKind)c.Param is TacticalOrderKind.Move or TacticalOrderKind.AttackMove;
+        if (c.Action == PlayerSquadAction.Position && c.Param == (byte)SquadPositionMode.Hold || persistentTactical)
         {
             var grid = _context.MultiArena is null ? _context.NavigationGrid : _context.GetGridForArena(player.ArenaIndex);
             if (_context.MultiArena is { } multiArena && multiArena.GetArenaIndex(c.X, c.Z) != player.ArenaIndex ||
-                grid is not null && !grid.IsWalkable(c.X, c.Z)) { Reject(SquadCommandResult.InvalidDestination); return; }
+                grid is not null && !grid.IsWalkable(c.X, c.Z)) { Reject(SquadCommandResult.Destination); return; }
         }
         // A temporary stance is a tactical state rather than a durable formation change, so short
         // combat pauses cannot erase the player's real standing instruction.
-        int expiry = c.Action is PlayerSquadAction.SetTemporaryStance or PlayerSquadAction.SetRegroup or PlayerSquadAction.ExtendTemporaryIntent
+        int expiry = c.Action is PlayerSquadAction.TemporaryStance or PlayerSquadAction.Regroup or PlayerSquadAction.Extend
             ? _context.CurrentTick + Math.Clamp(c.DurationTicks, 250, 6000)
-            : c.Action == PlayerSquadAction.ClearTemporaryIntent ? _context.CurrentTick
+            : c.Action == PlayerSquadAction.CancelTemporary ? _context.CurrentTick
             : persistentTactical ? -1 : 0;
         registry.NotePlayerOrder(units, expiry);
-        if (c.Action == PlayerSquadAction.CreateGroup) registry.Register(c.GroupId, units, c.Param == 1);
-        else if (c.Action == PlayerSquadAction.ReleaseToIndividual) registry.Release(units);
+        if (c.Action == PlayerSquadAction.Register) registry.Register(c.GroupId, units, c.Param == 1);
+        else if (c.Action == PlayerSquadAction.ReleaseGroup) registry.Release(units);
         else foreach (AIAgentState unit in units)
         {
             int duration = Math.Clamp(c.DurationTicks, 250, 6000), now = _context.CurrentTick;
             switch (c.Action)
             {
-                case PlayerSquadAction.SetStance: unit.SquadStance = (SquadStance)c.Param; break;
-                case PlayerSquadAction.SetPosition:
+                case PlayerSquadAction.Stance: unit.SquadStance = (SquadStance)c.Param; break;
+                case PlayerSquadAction.Position:
                     CancelRegroup(unit);
                     unit.TacticalOrder = null;
                     unit.ControlOverride = null;
                     unit.SquadPositionMode = (SquadPositionMode)c.Param;
                     unit.SquadProtectTargetId = selfProtect ? c.TargetId : 0;
-                    unit.SquadHomeX = unit.SquadPositionMode == SquadPositionMode.FollowPlayer ? unit.X : c.X;
-                    unit.SquadHomeZ = unit.SquadPositionMode == SquadPositionMode.FollowPlayer ? unit.Z : c.Z;
+                    unit.SquadHomeX = unit.SquadPositionMode == SquadPositionMode.FollowOwner ? unit.X : c.X;
+                    unit.SquadHomeZ = unit.SquadPositionMode == SquadPositionMode.FollowOwner ? unit.Z : c.Z;
                     break;
-                case PlayerSquadAction.SetTemporaryStance:
+                case PlayerSquadAction.TemporaryStance:
                     unit.TempSquadStance = (SquadStance)c.Param;
                     unit.TempSquadStanceExpiryTick = now + duration;
                     break;
-                case PlayerSquadAction.SetRegroup:
+                case PlayerSquadAction.Regroup:
                     if (unit.SquadRegroupExpiryTick <= now) unit.SuspendedSquadOrder = unit.TacticalOrder;
                     unit.SquadRegroupExpiryTick = now + duration;
-                    unit.TacticalOrder = new TacticalOrderState(new TacticalOrder(unit.BattleId, c.Revision, TacticalOrderKind.MoveTo, player.X, player.Y), player.PlayerId, new Vector2(player.X, player.Y));
+                    unit.TacticalOrder = new TacticalOrderState(new TacticalOrder(unit.BattleId, c.Revision, TacticalOrderKind.Move, player.X, player.Y, 0), player.PlayerId, new Vector2(player.X, player.Y));
                     break;
-                case PlayerSquadAction.ExtendTemporaryIntent:
+                case PlayerSquadAction.Extend:
                     if (c.Param == 0 && unit.TempSquadStanceExpiryTick > now) unit.TempSquadStanceExpiryTick = (int)Math.Min(now + 6000L, unit.TempSquadStanceExpiryTick + (long)duration);
                     if (c.Param == 1 && unit.SquadRegroupExpiryTick > now) unit.SquadRegroupExpiryTick = (int)Math.Min(now + 6000L, unit.SquadRegroupExpiryTick + (long)duration);
                     break;
-                case PlayerSquadAction.ClearTemporaryIntent:
+                case PlayerSquadAction.CancelTemporary:
                     if (c.Param is 0 or 2) unit.TempSquadStanceExpiryTick = 0;
                     if (c.Param is 1 or 2) CancelRegroup(unit);
                     break;
-                case PlayerSquadAction.SetTactical:
+                case PlayerSquadAction.Tactical:
                     CancelRegroup(unit);
                     // Route through the player's validated per-unit order path, not a second host path.
                     ProcessSelectedUnitOrder(new SelectedUnitOrderInputCommand(
@@ -951,10 +951,10 @@ public class InputSystem
             }
             unit.TacticalOrderRevision = c.Revision;
         }
-        if (c.Action is PlayerSquadAction.SetStance or PlayerSquadAction.SetPosition or PlayerSquadAction.SetTemporaryStance
-            or PlayerSquadAction.ExtendTemporaryIntent or PlayerSquadAction.ClearTemporaryIntent) registry.RememberStanding(units);
+        if (c.Action is PlayerSquadAction.Stance or PlayerSquadAction.Position or PlayerSquadAction.TemporaryStance
+            or PlayerSquadAction.Extend or PlayerSquadAction.CancelTemporary) registry.RememberStanding(units);
         registry.Maintain(_context, player, _context.GetAllAgents());
-        registry.Receipt(c.Revision, SquadCommandResult.Applied, units.Count);
+        registry.Receipt(c.Revision, SquadCommandResult.Accepted, units.Count);
     }
 
     private static void CancelRegroup(AIAgentState unit)
@@ -983,11 +983,11 @@ public class InputSystem
                 lease.OwnerSessionId != PlayerLeaseOwner(player.PlayerId)) return;
         }
         player.PlayerSquads.NotePlayerOrder(command.UnitIds.Select(id => _context.GetAgentIfExists(id)),
-            order.Kind is TacticalOrderKind.MoveTo or TacticalOrderKind.SearchArea or TacticalOrderKind.Patrol ? -1 : 0);
+            order.Kind is TacticalOrderKind.Move or TacticalOrderKind.AttackMove ? -1 : 0);
         foreach (int id in command.UnitIds)
         {
             AIAgentState? unit = _context.GetAgentIfExists(id);
-            Vector2 destination = order.Kind is TacticalOrderKind.HoldGround or TacticalOrderKind.BattlePing
+            Vector2 destination = order.Kind is TacticalOrderKind.Hold or TacticalOrderKind.Stop
                 ? new Vector2(unit!.X, unit.Z) : order.Destination;
             unit!.TacticalOrder = new TacticalOrderState(order, command.PlayerId, destination);
             unit.SuspendedSquadOrder = null;
@@ -1142,7 +1142,7 @@ public class InputSystem
 
     private void ProcessFleetBotChatCommand(FleetBotChatInputCommand command)
     {
-        _chatSystem?.TrySendAgentChat(command.BotEntityId, ChatChannel.Local, command.Message, _context.CurrentTick, out _);
+        _chatSystem?.TrySendAgentChat(command.BotEntityId, ChatChannel.Arena, command.Message, _context.CurrentTick, out _);
     }
 
     private void ProcessCompanionDespawnCommand(CompanionDespawnInputCommand command)
@@ -1207,21 +1207,21 @@ public class InputSystem
             case SquadOrderKind.SetPosition:
                 SquadPositionMode mode = ClampSquadPositionMode(command.Param);
                 orders.PositionMode = mode;
-                if (mode == SquadPositionMode.HoldPosition)
+                if (mode == SquadPositionMode.Hold)
                 {
                     orders.HomeX = command.DestX;
                     orders.HomeZ = command.DestZ;
                 }
                 break;
-            case SquadOrderKind.TemporaryStance:
+            case SquadOrderKind.TempStance:
                 orders.TempStance = ClampSquadStance(command.Param);
                 orders.TempStanceExpiryTick = _context.CurrentTick + Math.Clamp(command.DurationTicks, 1, 6000);
                 break;
-            case SquadOrderKind.Reset:
+            case SquadOrderKind.FreeMode:
                 orders.TempStanceExpiryTick = 0;
-                orders.PositionMode = SquadPositionMode.Default;
+                orders.PositionMode = SquadPositionMode.Free;
                 break;
-            case SquadOrderKind.ClearTemporaryStance:
+            case SquadOrderKind.ClearTemporary:
                 orders.TempStanceExpiryTick = 0;
                 break;
         }
@@ -1246,12 +1246,12 @@ public class InputSystem
             case SquadOrderKind.SetPosition:
                 SquadPositionMode mode = ClampSquadPositionMode(command.Param);
                 agent.SquadPositionMode = mode;
-                if (mode == SquadPositionMode.HoldPosition)
+                if (mode == SquadPositionMode.Hold)
                 {
                     agent.SquadHomeX = command.DestX;
                     agent.SquadHomeZ = command.DestZ;
                 }
-                else if (mode == SquadPositionMode.FollowPlayer)
+                else if (mode == SquadPositionMode.FollowOwner)
                 {
                     agent.SquadHomeX = agent.X;
                     agent.SquadHomeZ = agent.Z;
@@ -1259,7 +1259,7 @@ public class InputSystem
 
                 ClearOwnControlOverride(agent, command.PlayerId);
                 break;
-            case SquadOrderKind.MoveTo:
+            case SquadOrderKind.ComeHere:
                 TryApplyAgentControl(new AgentControlCommand(
                     command.Tick,
                     agent.EntityId,
@@ -1272,16 +1272,16 @@ public class InputSystem
                         _context.CurrentTick + Math.Clamp(command.DurationTicks, 1, 300)),
                     command.CommandId));
                 break;
-            case SquadOrderKind.TemporaryStance:
+            case SquadOrderKind.TempStance:
                 agent.TempSquadStance = ClampSquadStance(command.Param);
                 agent.TempSquadStanceExpiryTick = _context.CurrentTick + Math.Clamp(command.DurationTicks, 1, 6000);
                 break;
-            case SquadOrderKind.Reset:
+            case SquadOrderKind.FreeMode:
                 agent.TempSquadStanceExpiryTick = 0;
-                agent.SquadPositionMode = SquadPositionMode.Default;
+                agent.SquadPositionMode = SquadPositionMode.Free;
                 ClearOwnControlOverride(agent, command.PlayerId);
                 break;
-            case SquadOrderKind.ClearTemporaryStance:
+            case SquadOrderKind.ClearTemporary:
                 agent.TempSquadStanceExpiryTick = 0;
                 ClearOwnControlOverride(agent, command.PlayerId);
                 break;
@@ -1305,10 +1305,10 @@ public class InputSystem
     }
 
     private static SquadStance ClampSquadStance(byte value) =>
-        value > 2 ? SquadStance.Default : (SquadStance)value;
+        value > 2 ? SquadStance.Balanced : (SquadStance)value;
 
     private static SquadPositionMode ClampSquadPositionMode(byte value) =>
-        value > 3 ? SquadPositionMode.Default : (SquadPositionMode)value;
+        value > 3 ? SquadPositionMode.Free : (SquadPositionMode)value;
 
     private void ProcessAgentChatCommand(AgentChatInputCommand command)
     {
@@ -1401,7 +1401,7 @@ public class InputSystem
     {
         if (_respawnSystem is null)
         {
-            NotifyCommandRejected(respawn.PlayerId, CommandRejectionReason.RespawnUnavailable, "Respawn unavailable.", GameMessageType.Error);
+            NotifyCommandRejected(respawn.PlayerId, CommandRejectionReason.RespawnUnavailable, "Respawn unavailable.", GameMessageType.Fail);
             return;
         }
 
@@ -1476,7 +1476,7 @@ public class InputSystem
         if (player is null || !player.IsAlive)
         {
             NotifyCommandRejected(place.PlayerId, CommandRejectionReason.BuildPlacementPlayerUnavailable,
-                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.PlayerUnavailable), GameMessageType.Error);
+                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.PlayerUnavailable), GameMessageType.Fail);
             return;
         }
 
@@ -1484,15 +1484,15 @@ public class InputSystem
             !piece.BuildMenuVisible || BuildPieceTemplateIds.IsGeneratedCastleGate(piece.Id))
         {
             NotifyCommandRejected(place.PlayerId, CommandRejectionReason.BuildPlacementInvalidTemplate,
-                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.InvalidTemplate), GameMessageType.Error);
+                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.InvalidTemplate), GameMessageType.Fail);
             return;
         }
 
         bool gate = piece.Id == SettlementGateTemplateId;
-        if (piece.Kind is not (BuildPieceKind.Structure or BuildPieceKind.Defense) && !gate)
+        if (piece.Kind is not (BuildPieceKind.Floor or BuildPieceKind.Wall or BuildPieceKind.DefensiveTower) && !gate)
         {
             NotifyCommandRejected(place.PlayerId, CommandRejectionReason.BuildPlacementInvalidTemplate,
-                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.InvalidTemplate), GameMessageType.Error);
+                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.InvalidTemplate), GameMessageType.Fail);
             return;
         }
 
@@ -1512,7 +1512,7 @@ public class InputSystem
             if (owned >= piece.MaxPerPlayer)
             {
                 NotifyCommandRejected(place.PlayerId, CommandRejectionReason.BuildPlacementCapReached,
-                    $"Build limit reached: {piece.MaxPerPlayer} {piece.Name}.", GameMessageType.Error);
+                    $"Build limit reached: {piece.MaxPerPlayer} {piece.Name}.", GameMessageType.Fail);
                 return;
             }
         }
@@ -1525,7 +1525,7 @@ public class InputSystem
                 arenaIndex != player.ArenaIndex)
             {
                 NotifyCommandRejected(place.PlayerId, CommandRejectionReason.BuildPlacementArenaUnavailable,
-                    BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.ArenaUnavailable), GameMessageType.Error);
+                    BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.ArenaUnavailable), GameMessageType.Fail);
                 return;
             }
         }
@@ -1535,7 +1535,7 @@ public class InputSystem
             if (grid is null)
             {
                 NotifyCommandRejected(place.PlayerId, CommandRejectionReason.BuildPlacementGridUnavailable,
-                    BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.GridUnavailable), GameMessageType.Error);
+                    BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.GridUnavailable), GameMessageType.Fail);
                 return;
             }
         }
@@ -1555,21 +1555,21 @@ public class InputSystem
         BuildPlacementResult placement = BuildPlacementEvaluator.Evaluate(ref request, placementGrid, placementTowers, ResolveLevelGroundProbe());
         if (!placement.IsValid)
         {
-            NotifyCommandRejected(place.PlayerId, MapBuildPlacementFailureReason(placement.FailureReason), placement.FailureMessage, GameMessageType.Error);
+            NotifyCommandRejected(place.PlayerId, MapBuildPlacementFailureReason(placement.FailureReason), placement.FailureMessage, GameMessageType.Fail);
             return;
         }
 
         if (SettlementAreaCatalog.TryGetPlacementFailure(arenaIndex, placement.FootprintCells, out BuildPlacementFailureReason areaFailure))
         {
             NotifyCommandRejected(place.PlayerId, MapBuildPlacementFailureReason(areaFailure),
-                BuildPlacementEvaluator.DescribeFailure(areaFailure), GameMessageType.Error);
+                BuildPlacementEvaluator.DescribeFailure(areaFailure), GameMessageType.Fail);
             return;
         }
 
         if (!TryResolvePlacementHome(place.PlayerId, gate, out string settlerKey, out SettlementCharter? home, out string? homeReason))
         {
             NotifyCommandRejected(place.PlayerId, CommandRejectionReason.SettlementActionRejected,
-                homeReason ?? "Settlement construction is not allowed here.", GameMessageType.Error);
+                homeReason ?? "Settlement construction is not allowed here.", GameMessageType.Fail);
             return;
         }
 
@@ -1577,21 +1577,21 @@ public class InputSystem
                 BuildPlacementPrivilegePolicy.CanIgnoreQuota(player.StaffRole, player.IsHostOperator)))
         {
             NotifyCommandRejected(place.PlayerId, CommandRejectionReason.SettlementActionRejected,
-                affiliationReason ?? "Settlement construction is not allowed here.", GameMessageType.Error);
+                affiliationReason ?? "Settlement construction is not allowed here.", GameMessageType.Fail);
             return;
         }
 
         if (!TryPrepareBuildMaterials(player, piece, _context.CurrentTick, 1, out InventoryComponent preparedInventory))
         {
             NotifyCommandRejected(place.PlayerId, CommandRejectionReason.BuildPlacementMissingMaterials,
-                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.MissingMaterials), GameMessageType.Error);
+                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.MissingMaterials), GameMessageType.Fail);
             return;
         }
 
         if (!_context.Settlements.TryReserveStructureIds(1, out long structureId))
         {
             NotifyCommandRejected(place.PlayerId, CommandRejectionReason.SettlementActionRejected,
-                "World structure identity space is exhausted.", GameMessageType.Error);
+                "World structure identity space is exhausted.", GameMessageType.Fail);
             return;
         }
 
@@ -1617,7 +1617,7 @@ public class InputSystem
 
         TowerComponent config = tower.Config;
         config.TeamId = player.TeamId;
-        if (piece.Kind == BuildPieceKind.Defense)
+        if (piece.Kind == BuildPieceKind.DefensiveTower)
         {
             config.IsActive = buildTicks <= 0;
             config.AttackRange = piece.AttackRange > 0f ? piece.AttackRange : 10f;
@@ -1637,7 +1637,7 @@ public class InputSystem
             CombatTempoTuning.ScaleAttackCycleTicks(Math.Max(3, config.AttackCooldownTicks)), 0.22f, 0.12f);
 
         tower.BlockedCells.Clear();
-        CellState cellState = buildTicks > 0 ? CellState.UnderConstruction : CellState.Structure;
+        CellState cellState = buildTicks > 0 ? CellState.ConstructionReserved : CellState.DynamicBlock;
         for (int i = 0; i < placement.FootprintCells.Count; i++)
         {
             BuildPlacementFootprintCell cell = placement.FootprintCells[i];
@@ -1655,15 +1655,15 @@ public class InputSystem
         if (player is null || !player.IsAlive)
         {
             NotifyCommandRejected(line.PlayerId, CommandRejectionReason.BuildPlacementPlayerUnavailable,
-                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.PlayerUnavailable), GameMessageType.Error);
+                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.PlayerUnavailable), GameMessageType.Fail);
             return;
         }
 
         if (!_context.GameData.TryGetBuildPiece(line.TemplateId, out BuildPieceDefinition piece) || !piece.BuildMenuVisible ||
-            BuildPieceTemplateIds.IsGeneratedCastleGate(piece.Id) || piece.Kind != BuildPieceKind.Structure)
+            BuildPieceTemplateIds.IsGeneratedCastleGate(piece.Id) || piece.Kind != BuildPieceKind.Wall)
         {
             NotifyCommandRejected(line.PlayerId, CommandRejectionReason.BuildPlacementInvalidTemplate,
-                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.InvalidTemplate), GameMessageType.Error);
+                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.InvalidTemplate), GameMessageType.Fail);
             return;
         }
 
@@ -1675,7 +1675,7 @@ public class InputSystem
                 arenaIndex != player.ArenaIndex)
             {
                 NotifyCommandRejected(line.PlayerId, CommandRejectionReason.BuildPlacementArenaUnavailable,
-                    BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.ArenaUnavailable), GameMessageType.Error);
+                    BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.ArenaUnavailable), GameMessageType.Fail);
                 return;
             }
         }
@@ -1685,7 +1685,7 @@ public class InputSystem
             if (grid is null)
             {
                 NotifyCommandRejected(line.PlayerId, CommandRejectionReason.BuildPlacementGridUnavailable,
-                    BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.GridUnavailable), GameMessageType.Error);
+                    BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.GridUnavailable), GameMessageType.Fail);
                 return;
             }
         }
@@ -1694,7 +1694,7 @@ public class InputSystem
         if (!BuildLinePlanner.TryPlanCells(line.StartGridX, line.StartGridZ, line.EndGridX, line.EndGridZ, _buildLineCellBuffer))
         {
             NotifyCommandRejected(line.PlayerId, CommandRejectionReason.BuildLineTooLong,
-                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.LineTooLong), GameMessageType.Error);
+                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.LineTooLong), GameMessageType.Fail);
             return;
         }
 
@@ -1716,7 +1716,7 @@ public class InputSystem
         if (piece.MaxPerPlayer > 0 && !ignoreQuota && owned + pieceCount > piece.MaxPerPlayer)
         {
             NotifyCommandRejected(line.PlayerId, CommandRejectionReason.BuildPlacementCapReached,
-                $"Build limit reached: {piece.MaxPerPlayer} {piece.Name}.", GameMessageType.Error);
+                $"Build limit reached: {piece.MaxPerPlayer} {piece.Name}.", GameMessageType.Fail);
             return;
         }
 
@@ -1733,7 +1733,7 @@ public class InputSystem
             ResolveLevelGroundProbe());
         if (!lineResult.IsValid)
         {
-            NotifyCommandRejected(line.PlayerId, MapBuildPlacementFailureReason(lineResult.FailureReason), lineResult.FailureMessage, GameMessageType.Error);
+            NotifyCommandRejected(line.PlayerId, MapBuildPlacementFailureReason(lineResult.FailureReason), lineResult.FailureMessage, GameMessageType.Fail);
             return;
         }
 
@@ -1742,7 +1742,7 @@ public class InputSystem
             if (SettlementAreaCatalog.TryGetPlacementFailure(arenaIndex, lineResult.Segments[i].FootprintCells, out BuildPlacementFailureReason areaFailure))
             {
                 NotifyCommandRejected(line.PlayerId, MapBuildPlacementFailureReason(areaFailure),
-                    BuildPlacementEvaluator.DescribeFailure(areaFailure), GameMessageType.Error);
+                    BuildPlacementEvaluator.DescribeFailure(areaFailure), GameMessageType.Fail);
                 return;
             }
         }
@@ -1750,7 +1750,7 @@ public class InputSystem
         if (!TryResolvePlacementHome(line.PlayerId, false, out string settlerKey, out SettlementCharter? home, out string? homeReason))
         {
             NotifyCommandRejected(line.PlayerId, CommandRejectionReason.SettlementActionRejected,
-                homeReason ?? "Settlement construction is not allowed here.", GameMessageType.Error);
+                homeReason ?? "Settlement construction is not allowed here.", GameMessageType.Fail);
             return;
         }
 
@@ -1761,7 +1761,7 @@ public class InputSystem
             if (!TryResolvePlacementAffiliation(settlerKey, home, false, grid, arenaIndex, in segment, out int segmentSettlement, out string? affiliationReason, ignoreQuota))
             {
                 NotifyCommandRejected(line.PlayerId, CommandRejectionReason.SettlementActionRejected,
-                    affiliationReason ?? "Settlement construction is not allowed here.", GameMessageType.Error);
+                    affiliationReason ?? "Settlement construction is not allowed here.", GameMessageType.Fail);
                 return;
             }
 
@@ -1772,7 +1772,7 @@ public class InputSystem
             else if (segmentSettlement != settlementId)
             {
                 NotifyCommandRejected(line.PlayerId, CommandRejectionReason.SettlementActionRejected,
-                    "A wall line cannot cross your Home settlement boundary.", GameMessageType.Error);
+                    "A wall line cannot cross your Home settlement boundary.", GameMessageType.Fail);
                 return;
             }
         }
@@ -1780,14 +1780,14 @@ public class InputSystem
         if (!TryPrepareBuildMaterials(player, piece, _context.CurrentTick, pieceCount, out InventoryComponent preparedInventory))
         {
             NotifyCommandRejected(line.PlayerId, CommandRejectionReason.BuildPlacementMissingMaterials,
-                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.MissingMaterials), GameMessageType.Error);
+                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.MissingMaterials), GameMessageType.Fail);
             return;
         }
 
         if (!_context.Settlements.TryReserveStructureIds(pieceCount, out long firstStructureId))
         {
             NotifyCommandRejected(line.PlayerId, CommandRejectionReason.SettlementActionRejected,
-                "World structure identity space is exhausted.", GameMessageType.Error);
+                "World structure identity space is exhausted.", GameMessageType.Fail);
             return;
         }
 
@@ -1891,7 +1891,7 @@ public class InputSystem
             return false;
         }
 
-        if (isSettlementGate && !SettlementRoleGrants.Grants(role, SettlementPermissions.ManageGates))
+        if (isSettlementGate && !SettlementRoleGrants.Grants(role, SettlementPermissions.Gates))
         {
             rejection = $"Your {role} role cannot place settlement gates for {home.Name}.";
             return false;
@@ -1914,7 +1914,7 @@ public class InputSystem
         for (int i = 0; i < _towerReadBuffer.Count; i++)
         {
             TowerState tower = _towerReadBuffer[i];
-            if (tower.IsSpawned && tower.IsAlive && tower.SettlementId == settlementId && tower.BuildPieceKind == BuildPieceKind.Gate &&
+            if (tower.IsSpawned && tower.IsAlive && tower.SettlementId == settlementId && tower.BuildPieceKind == BuildPieceKind.Door &&
                 ++gates >= MaximumSettlementGates)
             {
                 return true;
@@ -1979,7 +1979,7 @@ public class InputSystem
         if (player is null || !player.IsAlive)
         {
             NotifyCommandRejected(demolish.PlayerId, CommandRejectionReason.BuildPlacementPlayerUnavailable,
-                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.PlayerUnavailable), GameMessageType.Error);
+                BuildPlacementEvaluator.DescribeFailure(BuildPlacementFailureReason.PlayerUnavailable), GameMessageType.Fail);
             return;
         }
 
@@ -1987,7 +1987,7 @@ public class InputSystem
         if (tower is null || !tower.IsAlive || tower.OwnerPlayerId != demolish.PlayerId)
         {
             NotifyCommandRejected(demolish.PlayerId, CommandRejectionReason.DemolishRejected,
-                tower is null || !tower.IsAlive ? "Structure unavailable." : "Cannot demolish: not your structure.", GameMessageType.Error);
+                tower is null || !tower.IsAlive ? "Structure unavailable." : "Cannot demolish: not your structure.", GameMessageType.Fail);
             return;
         }
 
@@ -1998,14 +1998,14 @@ public class InputSystem
                 !_context.Settlements.TryGetCharter(tower.SettlementId, out SettlementCharter charter))
             {
                 NotifyCommandRejected(demolish.PlayerId, CommandRejectionReason.SettlementActionRejected,
-                    "Cannot demolish: settlement authority is unavailable.", GameMessageType.Error);
+                    "Cannot demolish: settlement authority is unavailable.", GameMessageType.Fail);
                 return;
             }
 
             if (charter.OperationsLocked)
             {
                 NotifyCommandRejected(demolish.PlayerId, CommandRejectionReason.SettlementActionRejected,
-                    charter.Name + " is abandoned — settle its upkeep before demolishing.", GameMessageType.Error);
+                    charter.Name + " is abandoned — settle its upkeep before demolishing.", GameMessageType.Fail);
                 return;
             }
 
@@ -2013,7 +2013,7 @@ public class InputSystem
             if (!SettlementRoleGrants.Grants(role, SettlementPermissions.Demolish))
             {
                 NotifyCommandRejected(demolish.PlayerId, CommandRejectionReason.SettlementActionRejected,
-                    $"Your {role} role cannot demolish structures for {charter.Name}.", GameMessageType.Error);
+                    $"Your {role} role cannot demolish structures for {charter.Name}.", GameMessageType.Fail);
                 return;
             }
         }
@@ -2496,7 +2496,7 @@ public class InputSystem
     {
         if (_skillSystem is null)
         {
-            NotifyCommandRejected(command.PlayerId, CommandRejectionReason.SkillUnavailable, "Skills unavailable right now.", GameMessageType.Error);
+            NotifyCommandRejected(command.PlayerId, CommandRejectionReason.SkillUnavailable, "Skills unavailable right now.", GameMessageType.Fail);
             return;
         }
 

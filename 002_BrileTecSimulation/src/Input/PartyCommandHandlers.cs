@@ -65,7 +65,7 @@ internal sealed class PartyInviteInputCommandHandler : ISimulationCommandHandler
     {
         if (!PartyCommandFeedback.IssuerReady(context, command.PlayerId, out string? readinessError))
         {
-            context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, readinessError, GameMessageType.PartyResult);
+            context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, readinessError, GameMessageType.Social);
             return;
         }
 
@@ -74,7 +74,7 @@ internal sealed class PartyInviteInputCommandHandler : ISimulationCommandHandler
         PlayerState? target = context.Context.GetPlayerIfExists(command.TargetPlayerId);
         if (target is null || !target.IsSpawned)
         {
-            context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, "That player is not available.", GameMessageType.PartyResult);
+            context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, "That player is not available.", GameMessageType.Social);
             return;
         }
 
@@ -89,7 +89,7 @@ internal sealed class PartyInviteInputCommandHandler : ISimulationCommandHandler
             return;
         }
 
-        context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, error ?? "Invite failed.", GameMessageType.PartyResult);
+        context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, error ?? "Invite failed.", GameMessageType.Social);
     }
 }
 
@@ -106,7 +106,7 @@ internal sealed class PartyAcceptInputCommandHandler : ISimulationCommandHandler
     {
         if (!PartyCommandFeedback.IssuerReady(context, command.PlayerId, out string? readinessError))
         {
-            context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, readinessError, GameMessageType.PartyResult);
+            context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, readinessError, GameMessageType.Social);
             return;
         }
 
@@ -128,7 +128,7 @@ internal sealed class PartyAcceptInputCommandHandler : ISimulationCommandHandler
             return;
         }
 
-        context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, error ?? "Accept failed.", GameMessageType.PartyResult);
+        context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, error ?? "Accept failed.", GameMessageType.Social);
     }
 }
 
@@ -145,7 +145,7 @@ internal sealed class PartyDeclineInputCommandHandler : ISimulationCommandHandle
 
         if (!declined)
         {
-            context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, "No pending invite.", GameMessageType.PartyResult);
+            context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, "No pending invite.", GameMessageType.Social);
         }
     }
 }
@@ -173,7 +173,7 @@ internal sealed class PartyLeaveInputCommandHandler : ISimulationCommandHandler<
             return;
         }
 
-        context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, "You are not in a party.", GameMessageType.PartyResult);
+        context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, "You are not in a party.", GameMessageType.Social);
     }
 }
 
@@ -199,6 +199,6 @@ internal sealed class PartyKickInputCommandHandler : ISimulationCommandHandler<P
         }
 
         // This text is sent for every kick failure, whatever PartyService's reason was.
-        context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, "Kick failed (only the leader can kick a party member).", GameMessageType.PartyResult);
+        context.NotifyRejected(command.PlayerId, CommandRejectionReason.PartyActionRejected, "Kick failed (only the leader can kick a party member).", GameMessageType.Social);
     }
 }

@@ -41,7 +41,7 @@ internal sealed class QuestClaimInputCommandHandler : ISimulationCommandHandler<
             SimLogger.Event($"Quest claim DENIED: player={command.PlayerId} npc={command.NpcId} quest={command.QuestId} reason={failure}");
             // The failure is mapped with claim set to true, so the same failure can map to a
             // different reason than on accept.
-            context.NotifyRejected(command.PlayerId, QuestCommandSupport.MapQuestFailureToReason(failure, claim: true), message ?? "Quest claim denied.", GameMessageType.Info);
+            context.NotifyRejected(command.PlayerId, QuestCommandSupport.MapQuestFailureToReason(failure, isClaim: true), message ?? "Quest claim denied.", GameMessageType.Info);
             return;
         }
 
@@ -78,7 +78,7 @@ internal sealed class QuestAcceptInputCommandHandler : ISimulationCommandHandler
         if (!_questSystem.TryAccept(player, command.NpcId, command.QuestId, context.CurrentTick, out QuestCommandFailure failure, out string? message))
         {
             SimLogger.Event($"Quest accept DENIED: player={command.PlayerId} npc={command.NpcId} quest={command.QuestId} reason={failure}");
-            context.NotifyRejected(command.PlayerId, QuestCommandSupport.MapQuestFailureToReason(failure, claim: false), message ?? "Quest accept denied.", GameMessageType.Info);
+            context.NotifyRejected(command.PlayerId, QuestCommandSupport.MapQuestFailureToReason(failure, isClaim: false), message ?? "Quest accept denied.", GameMessageType.Info);
             return;
         }
 

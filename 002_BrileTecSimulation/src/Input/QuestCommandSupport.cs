@@ -15,7 +15,7 @@ internal static class QuestCommandSupport
         {
             QuestCommandFailure.PlayerNotReady => CommandRejectionReason.QuestContextInvalid,
             QuestCommandFailure.NpcContextInvalid => CommandRejectionReason.QuestContextInvalid,
-            _ => isClaim ? CommandRejectionReason.QuestRewardClaimFailed : CommandRejectionReason.QuestAcceptFailed
+            _ => isClaim ? CommandRejectionReason.QuestClaimRejected : CommandRejectionReason.QuestAcceptRejected
         };
     }
 }

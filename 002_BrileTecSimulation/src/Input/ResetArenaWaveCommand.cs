@@ -38,14 +38,14 @@ internal sealed class ResetArenaWaveCommandHandler : ISimulationCommandHandler<R
         // A handler built without a wave system rejects every request rather than throwing.
         if (_waveSystem == null)
         {
-            context.NotifyRejected(command.PlayerId, CommandRejectionReason.ArenaResetUnavailable, "Wave reset unavailable.", GameMessageType.Combat);
+            context.NotifyRejected(command.PlayerId, CommandRejectionReason.ArenaResetUnavailable, "Wave reset unavailable.", GameMessageType.Warning);
             return;
         }
 
         var player = context.Context.GetPlayerIfExists(command.PlayerId);
         if (player == null || !player.IsSpawned)
         {
-            context.NotifyRejected(command.PlayerId, CommandRejectionReason.ArenaResetRejected, "Wave reset denied: player not ready.", GameMessageType.Combat);
+            context.NotifyRejected(command.PlayerId, CommandRejectionReason.ArenaResetRejected, "Wave reset denied: player not ready.", GameMessageType.Warning);
             return;
         }
 

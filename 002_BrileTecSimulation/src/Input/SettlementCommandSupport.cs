@@ -117,16 +117,16 @@ internal static class SettlementCommandSupport
         {
             foreach ((int X, int Z) in gate.BlockedCells)
             {
-                if (grid.GetCell(X, Z) == CellState.InvalidBlocked)
-                    grid.SetCell(X, Z, CellState.Walkable);
+                if (grid.GetCell(X, Z) == CellState.Blocked)
+                    grid.SetCell(X, Z, CellState.Open);
             }
         }
         else
         {
             foreach ((int X, int Z) in gate.BlockedCells)
             {
-                if (grid.GetCell(X, Z) == CellState.Walkable)
-                    grid.SetCell(X, Z, CellState.InvalidBlocked);
+                if (grid.GetCell(X, Z) == CellState.Open)
+                    grid.SetCell(X, Z, CellState.Blocked);
             }
         }
 
@@ -242,7 +242,7 @@ internal sealed class SettlementFoundInputCommandHandler : ISimulationCommandHan
         var enclosureTowerIds = new HashSet<int>();
         foreach (BuildStructureEnvironmentSnapshot structure in environment.Structures)
         {
-            if (structure.Kind is BuildStructureEnvironmentKind.Wall or BuildStructureEnvironmentKind.Gate)
+            if (structure.Kind is BuildStructureEnvironmentKind.ClosedEnclosure)
                 enclosureTowerIds.Add(structure.TowerId);
         }
 
@@ -259,7 +259,7 @@ internal sealed class SettlementFoundInputCommandHandler : ISimulationCommandHan
         // Gate pieces are capped per player.
         int existingGates = nearby.Count(t => t.OwnerPlayerId == command.PlayerId
             && t.SettlementId == 0
-            && t.BuildPieceKind == BuildPieceKind.Gate);
+            && t.BuildPieceKind == BuildPieceKind.Door);
         if (existingGates > 1024)
         {
             SettlementCommandSupport.Reject(context, command.PlayerId, SettlementTuning.GateLimitReachedMessage);
@@ -322,7 +322,7 @@ internal sealed class SettlementFoundInputCommandHandler : ISimulationCommandHan
         SettlementCommandSupport.RaiseAudit(
             context,
             settlementId,
-            SettlementAuditAction.Founded,
+            SettlementAuditAction.Found,
             settlerKey,
             targetKey: null,
             $"'{name}' arena {arenaIndex}");
@@ -347,7 +347,7 @@ internal sealed class SettlementSetRoleInputCommandHandler : ISimulationCommandH
 
         SettlementRole actorRole = charter.ResolveRole(settlerKey);
         // Permission is resolved from the actor's role on this charter, not from global state.
-        if (!SettlementRoleGrants.Grants(actorRole, SettlementPermissions.ManageMembers))
+        if (!SettlementRoleGrants.Grants(actorRole, SettlementPermissions.ManageRoles))
         {
             SettlementCommandSupport.Reject(context, command.PlayerId, "Your charter role cannot manage members.");
             return;
@@ -369,13 +369,13 @@ internal sealed class SettlementSetRoleInputCommandHandler : ISimulationCommandH
 
         var grantRole = (SettlementRole)command.Role;
         // Raw role values from the client must name a defined role other than Founder.
-        if (grantRole == SettlementRole.Founder || !Enum.IsDefined(grantRole))
+        if (grantRole == SettlementRole.Owner || !Enum.IsDefined(grantRole))
         {
             SettlementCommandSupport.Reject(context, command.PlayerId, "That role cannot be granted.");
             return;
         }
 
-        if (grantRole == SettlementRole.CoOwner && actorRole != SettlementRole.Founder)
+        if (grantRole == SettlementRole.CoOwner && actorRole != SettlementRole.Owner)
         {
             SettlementCommandSupport.Reject(context, command.PlayerId, "Only the owner can grant co-ownership.");
             return;
@@ -406,7 +406,7 @@ internal sealed class SettlementSetRoleInputCommandHandler : ISimulationCommandH
         }
 
         // Setting Visitor removes the membership entry instead of storing a Visitor role.
-        if (grantRole == SettlementRole.Visitor)
+        if (grantRole == SettlementRole.None)
         {
             charter.RemoveMember(target);
         }
@@ -418,7 +418,7 @@ internal sealed class SettlementSetRoleInputCommandHandler : ISimulationCommandH
         SettlementCommandSupport.RaiseAudit(
             context,
             charter.SettlementId,
-            SettlementAuditAction.RoleChanged,
+            SettlementAuditAction.RoleSet,
             settlerKey,
             target,
             grantRole.ToString());
@@ -443,7 +443,7 @@ internal sealed class SettlementMembershipInputCommandHandler : ISimulationComma
                 && command.EntryRole is SettlementRole.Resident or SettlementRole.Guest,
             Shared.Commands.SettlementMembershipAction.Accept
                 or Shared.Commands.SettlementMembershipAction.Decline => command.TargetPlayerId == 0
-                && command.EntryRole == SettlementRole.Visitor,
+                && command.EntryRole == SettlementRole.None,
             _ => false
         };
         if (!invalidPayload)
@@ -506,7 +506,7 @@ internal sealed class SettlementMembershipInputCommandHandler : ISimulationComma
                 SettlementCommandSupport.RaiseAudit(
                     context,
                     command.SettlementId,
-                    SettlementAuditAction.RoleChanged,
+                    SettlementAuditAction.RoleSet,
                     persistentSettlerKey,
                     settlerKey,
                     $"accepted {acceptedRole} invitation");
@@ -554,7 +554,7 @@ internal sealed class SettlementGateSetOpenInputCommandHandler : ISimulationComm
             }
         }
 
-        if (gate == null || gate.BuildPieceKind != BuildPieceKind.Gate || gate.SettlementId == 0)
+        if (gate == null || gate.BuildPieceKind != BuildPieceKind.Door || gate.SettlementId == 0)
         {
             SettlementCommandSupport.Reject(context, command.PlayerId, "That is not a settlement gate.");
             return;
@@ -574,7 +574,7 @@ internal sealed class SettlementGateSetOpenInputCommandHandler : ISimulationComm
         }
 
         SettlementRole role = charter.ResolveRole(settlerKey);
-        if (!SettlementRoleGrants.Grants(role, SettlementPermissions.OperateGates))
+        if (!SettlementRoleGrants.Grants(role, SettlementPermissions.Gates))
         {
             SettlementCommandSupport.Reject(context, command.PlayerId, $"Your charter role cannot operate the gates of {charter.Name}.");
             return;

@@ -103,7 +103,7 @@ internal sealed class SettlementRestoreCommandHandler : ISimulationCommandHandle
                 UpkeepState = Enum.IsDefined(typeof(BrileTec.Shared.Settlement.SettlementUpkeepState),
                     (int)record.UpkeepState)
                         ? (BrileTec.Shared.Settlement.SettlementUpkeepState)record.UpkeepState
-                        : BrileTec.Shared.Settlement.SettlementUpkeepState.Paid,
+                        : BrileTec.Shared.Settlement.SettlementUpkeepState.Funded,
                 UpkeepDebtPeriods = Math.Max(0, record.UpkeepDebtPeriods),
                 UpkeepPaidThroughWorldTick = record.UpkeepPaidThroughWorldTick
             };
@@ -123,7 +123,7 @@ internal sealed class SettlementRestoreCommandHandler : ISimulationCommandHandle
                 // Unknown role bytes become None and are dropped. Founder is never granted to a
                 // second member.
                 if (role is BrileTec.Shared.Settlement.SettlementRole.None
-                    or BrileTec.Shared.Settlement.SettlementRole.Founder)
+                    or BrileTec.Shared.Settlement.SettlementRole.Owner)
                     continue;
 
                 charter.SetMember(member.MemberKey, role, member.DisplayName);

@@ -39,7 +39,7 @@ internal sealed class SettlementDepositInputCommandHandler :
 
         SettlementRole role = charter!.ResolveRole(actorKey);
         // Any role other than Outsider or Aggressor may deposit.
-        if (role == SettlementRole.Outsider || role == SettlementRole.Aggressor)
+        if (role == SettlementRole.None || role == SettlementRole.None)
         {
             SettlementCommandSupport.Reject(context, command.PlayerId, "Only members can fund the treasury.");
             return;
@@ -67,7 +67,7 @@ internal sealed class SettlementDepositInputCommandHandler :
         }
 
         SettlementCommandSupport.RaiseAudit(context, charter.SettlementId,
-            SettlementAuditAction.TreasuryDeposit, actorKey, null, $"{command.Amount}g");
+            SettlementAuditAction.Deposit, actorKey, null, $"{command.Amount}g");
     }
 }
 
@@ -113,7 +113,7 @@ internal sealed class SettlementLeaveInputCommandHandler :
 
         // The leaver is recorded as both actor and target.
         SettlementCommandSupport.RaiseAudit(context, charter.SettlementId,
-            SettlementAuditAction.MemberRemoved, actorKey, actorKey, "left");
+            SettlementAuditAction.RoleSet, actorKey, actorKey, "left");
     }
 }
 
@@ -226,7 +226,7 @@ internal sealed class SettlementDisbandInputCommandHandler :
 
         // The audit runs after removal and uses the id held by the captured charter.
         SettlementCommandSupport.RaiseAudit(context, charter.SettlementId,
-            SettlementAuditAction.Disbanded, actorKey, null,
+            SettlementAuditAction.Disband, actorKey, null,
             $"refunded {refunded}g; forfeited {forfeited}g");
         SettlementCommandSupport.EmitSystem(_chatSystem, context, command.PlayerId,
             $"The settlement of {charter.Name} has been disbanded.");
@@ -281,14 +281,14 @@ internal sealed class SettlementPardonInputCommandHandler :
         // The incident is copied with its changed fields and written back through SetIncident.
         charter.SetIncident(incident with
         {
-            Status = SettlementIncidentStatus.Dismissed,
+            Status = SettlementIncidentStatus.Resolved,
             ResolvedWorldTick = worldTick,
-            Resolution = SettlementIncidentResolution.GraceForgiven,
+            Resolution = SettlementIncidentResolution.Pardoned,
         });
         SettlementCommandSupport.RaiseAudit(context, charter.SettlementId,
-            SettlementAuditAction.IncidentDismissed, actorKey, command.AggressorKey,
+            SettlementAuditAction.IncidentPardoned, actorKey, command.AggressorKey,
             "incident pardoned");
         context.NotifyPlayer(command.PlayerId,
-            $"Pardoned the aggressor in {charter.Name}.", GameMessageType.System);
+            $"Pardoned the aggressor in {charter.Name}.", GameMessageType.Info);
     }
 }

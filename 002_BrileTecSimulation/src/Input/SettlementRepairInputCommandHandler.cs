@@ -91,7 +91,7 @@ internal sealed class SettlementRepairInputCommandHandler :
             // the role alone, rejects that case, so an empty key never grants.
             bool resolved = context.Context.Settlements.TryResolveSettlerKey(command.PlayerId, out actorKey);
             SettlementRole role = charter.ResolveRole(actorKey);
-            if (!resolved || !SettlementRoleGrants.Grants(role, SettlementPermissions.BuildStructures))
+            if (!resolved || !SettlementRoleGrants.Grants(role, SettlementPermissions.Build))
             {
                 Reject(context, command.PlayerId,
                     $"Your charter role cannot repair the structures of {charter.Name}.");
@@ -146,15 +146,15 @@ internal sealed class SettlementRepairInputCommandHandler :
         foreach ((int TemplateId, int Quantity) in bill)
             context.Context.WorldLab?.RecordItemFlow(TemplateId, -Quantity, "structure repair");
 
-        // The whole missing hp is queued in one step, not applied here. consumeAttribution is
-        // false, so this healing does not use up any pending damage attribution.
+        // The whole missing hp is queued in one step, not applied here, as ordinary (not automatic
+        // area) support healing.
         damage.QueueHealing(
             SimulationEntityId.EncodeTower(target.TowerId),
             command.PlayerId,
             missingHp,
-            attributionWindowSeconds: 1f,
-            kind: DamageSourceKind.Unspecified,
-            consumeAttribution: false);
+            sourceOutputMultiplier: 1f,
+            sourceKind: DamageSourceKind.Unspecified,
+            automaticAreaSupport: false);
 
         string costText = DescribeBill(bill, context.Context.ItemTemplates);
         SimLogger.Event($"Structure {target.StructureId} (tower {target.TowerId}) repaired by Player {command.PlayerId}: +{missingHp:0.#} hp for {costText}");
@@ -162,11 +162,11 @@ internal sealed class SettlementRepairInputCommandHandler :
         // queued healing should reach.
         context.NotifyPlayer(command.PlayerId,
             $"Repaired for {costText}: {target.Vitals.MaxHealth:0}/{target.Vitals.MaxHealth:0}.",
-            GameMessageType.System);
+            GameMessageType.Info);
         // Only settlement structures are audited; lone repairs have no charter and an empty
         // actorKey.
         if (charter is not null)
-            SettlementCommandSupport.RaiseAudit(context, charter.SettlementId, SettlementAuditAction.StructureRepaired,
+            SettlementCommandSupport.RaiseAudit(context, charter.SettlementId, SettlementAuditAction.Repair,
                 actorKey, null, $"structure {target.StructureId}: +{missingHp:0.#} hp for {costText}");
     }
 

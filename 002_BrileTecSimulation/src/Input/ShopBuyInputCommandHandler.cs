@@ -22,7 +22,7 @@ namespace BrileTec.Simulation.Input
                     command.PlayerId,
                     CommandRejectionReason.ShopUnavailable,
                     "Shop unavailable right now.",
-                    GameMessageType.ShopFeedback);
+                    GameMessageType.Info);
                 return;
             }
 
@@ -35,7 +35,7 @@ namespace BrileTec.Simulation.Input
                     command.PlayerId,
                     CommandRejectionReason.ShopContextInvalid,
                     "Shop denied: player not ready.",
-                    GameMessageType.ShopFeedback);
+                    GameMessageType.Info);
                 return;
             }
 
@@ -54,7 +54,7 @@ namespace BrileTec.Simulation.Input
                     command.PlayerId,
                     ShopCommandSupport.MapShopFailureToReason(failure, isBuy: true),
                     detail ?? "Purchase denied.",
-                    GameMessageType.ShopFeedback);
+                    GameMessageType.Info);
             }
         }
     }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BrileTec.Shared.Combat;
-using BrileTec.Simulation.Commands;
 
 namespace BrileTec.Simulation.Input;
 

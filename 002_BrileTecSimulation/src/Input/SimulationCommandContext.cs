@@ -34,7 +34,7 @@ internal readonly struct SimulationCommandContext
         int playerId,
         CommandRejectionReason reason,
         string message,
-        GameMessageType messageType = GameMessageType.Gameplay)
+        GameMessageType messageType = GameMessageType.Info)
     {
         _notifyRejected(playerId, reason, message, messageType);
     }

@@ -71,7 +71,7 @@ public static class SimulationCommandDiagnostics
             var privateHandle = command.GetType() == typeof(ImportPortableCombatProfileCommand)
                 || command.GetType() == typeof(ReservePortableCombatActorCommand);
             var disposition = privateHandle
-                ? SimulationCommandDiagnosticDisposition.RedactedPrivate
+                ? SimulationCommandDiagnosticDisposition.PrivatePortable
                 : SimulationCommandDiagnosticDisposition.Ordinary;
             return new SimulationCommandDiagnosticProjection(
                 ApiVersion,

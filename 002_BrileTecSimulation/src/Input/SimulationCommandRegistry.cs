@@ -23,6 +23,24 @@ internal sealed class SimulationCommandRegistry
     }
 
     /// <summary>
+    /// Registers a plain handler (an InputSystem Process* method or a lambda) that needs no command
+    /// context.
+    /// </summary>
+    public void Register<TCommand>(Action<TCommand> handler)
+        where TCommand : ICommand
+    {
+        if (handler == null)
+        {
+            throw new ArgumentNullException(nameof(handler));
+        }
+
+        _handlers[typeof(TCommand)] = new ActionInvoker<TCommand>(handler);
+    }
+
+    /// <summary>True when a handler is registered for exactly this command type.</summary>
+    public bool Handles(Type commandType) => commandType != null && _handlers.ContainsKey(commandType);
+
+    /// <summary>
     /// Returns false for a null command or an unregistered type, so the caller decides what to do
     /// with unhandled commands.
     /// </summary>
@@ -44,6 +62,22 @@ internal sealed class SimulationCommandRegistry
     private interface ICommandInvoker
     {
         void Apply(ICommand command, SimulationCommandContext context);
+    }
+
+    private sealed class ActionInvoker<TCommand> : ICommandInvoker
+        where TCommand : ICommand
+    {
+        private readonly Action<TCommand> _handler;
+
+        public ActionInvoker(Action<TCommand> handler)
+        {
+            _handler = handler;
+        }
+
+        public void Apply(ICommand command, SimulationCommandContext context)
+        {
+            _handler((TCommand)command);
+        }
     }
 
     /// <summary>

@@ -47,10 +47,10 @@ internal sealed class SwitchWeaponInputCommandHandler : ISimulationCommandHandle
         }
         // Only the two weapon slots are valid targets; any other equipment slot is refused with a
         // message.
-        if (command.PreferredSlot is not (EquipmentSlot.WeaponPrimary or EquipmentSlot.WeaponSecondary))
+        if (command.PreferredSlot is not (EquipmentSlot.Weapon or EquipmentSlot.Offhand))
         {
             context.NotifyRejected(command.PlayerId, CommandRejectionReason.SkillRejected,
-                "Choose a weapon equipment slot.", GameMessageType.Combat);
+                "Choose a weapon equipment slot.", GameMessageType.Warning);
             return;
         }
         if (player.EquipmentState.ActiveWeaponSlot == command.PreferredSlot)
@@ -62,14 +62,14 @@ internal sealed class SwitchWeaponInputCommandHandler : ISimulationCommandHandle
         // swap is refused.
         if (!WeaponSwapLoadoutRules.TryResolveTargetSlot(
                 context.Context.ItemTemplates,
-                player.EquipmentState.GetSlot(EquipmentSlot.WeaponPrimary).TemplateId,
-                player.EquipmentState.GetSlot(EquipmentSlot.WeaponSecondary).TemplateId,
+                player.EquipmentState.GetSlot(EquipmentSlot.Weapon).TemplateId,
+                player.EquipmentState.GetSlot(EquipmentSlot.Offhand).TemplateId,
                 player.WeaponStance,
                 out var target)
             || target != command.PreferredSlot)
         {
             context.NotifyRejected(command.PlayerId, CommandRejectionReason.SkillRejected,
-                "Requires an Offhand Bow", GameMessageType.Combat);
+                "Requires an Offhand Bow", GameMessageType.Warning);
             return;
         }
         // Cast the first hotbar slot that holds the weapon-swap skill.
@@ -89,7 +89,7 @@ internal sealed class SwitchWeaponInputCommandHandler : ISimulationCommandHandle
         }
         // No weapon-swap skill is assigned to the hotbar.
         context.NotifyRejected(command.PlayerId, CommandRejectionReason.SkillRejected,
-            "Assign Weapon Swap to the hotbar first.", GameMessageType.Combat);
+            "Assign Weapon Swap to the hotbar first.", GameMessageType.Warning);
     }
 }
 
@@ -142,17 +142,17 @@ internal sealed class TravelInputCommandHandler : ISimulationCommandHandler<Trav
         // message.
         if (player is null || !player.IsSpawned)
         {
-            Reject(context, command.PlayerId, TravelDenyReason.UnknownDestination);
+            Reject(context, command.PlayerId, TravelDenyReason.Unknown);
             return;
         }
 
-        if (command.Action == TravelAction.TeleportToWaystone)
+        if (command.Action == TravelAction.Solo)
         {
             // When a travel system is not configured, the request is denied as an unknown
             // destination rather than throwing.
             if (_teleport is null)
             {
-                Reject(context, command.PlayerId, TravelDenyReason.UnknownDestination);
+                Reject(context, command.PlayerId, TravelDenyReason.Unknown);
                 return;
             }
             if (!_teleport.TryTeleport(command.PlayerId, command.TargetArena, out var error))
@@ -166,7 +166,7 @@ internal sealed class TravelInputCommandHandler : ISimulationCommandHandler<Trav
 
         if (_groupTravel is null)
         {
-            Reject(context, command.PlayerId, TravelDenyReason.UnknownDestination);
+            Reject(context, command.PlayerId, TravelDenyReason.Unknown);
             return;
         }
 
@@ -176,14 +176,14 @@ internal sealed class TravelInputCommandHandler : ISimulationCommandHandler<Trav
         // an action not listed acts on nothing and is denied as an unknown destination.
         var reason = command.Action switch
         {
-            TravelAction.ProposeGroupTravel => _groupTravel.Propose(player, command.TargetArena, command.Invitees),
-            TravelAction.SetGroupTravelReady => service.SetReady(command.PlayerId, command.SubjectPlayerId, command.Flag),
-            TravelAction.DeclineGroupTravel => service.Decline(command.PlayerId, command.SubjectPlayerId),
-            TravelAction.CancelGroupTravel => service.Cancel(command.PlayerId)
+            TravelAction.Propose => _groupTravel.Propose(player, command.TargetArena, command.Invitees),
+            TravelAction.SetReady => service.SetReady(command.PlayerId, command.SubjectPlayerId, command.Flag),
+            TravelAction.Decline => service.Decline(command.PlayerId, command.SubjectPlayerId),
+            TravelAction.Cancel => service.Cancel(command.PlayerId)
                 ? TravelDenyReason.None
                 : TravelDenyReason.Expired,
-            TravelAction.FollowGroupTravel => _groupTravel.Depart(player),
-            _ => TravelDenyReason.UnknownDestination,
+            TravelAction.Depart => _groupTravel.Depart(player),
+            _ => TravelDenyReason.Unknown,
         };
         // A result of None means the request succeeded, and no message is sent.
         if (reason != TravelDenyReason.None)
@@ -199,15 +199,15 @@ internal sealed class TravelInputCommandHandler : ISimulationCommandHandler<Trav
     /// <summary>Plain-language remedy for every server-derived denial.</summary>
     internal static string DescribeDenial(TravelDenyReason reason) => reason switch
     {
-        TravelDenyReason.NotInTravelSpot => "Travel denied: stand at a waystone or portal.",
+        TravelDenyReason.NotAtTerminal => "Travel denied: stand at a waystone or portal.",
         TravelDenyReason.AlreadyHere => "Travel denied: you are already there.",
-        TravelDenyReason.DestinationClosed => "Travel denied: a sealed gate bars every road there. Slay its captain to open it.",
-        TravelDenyReason.NotAdmitted => "Travel denied: that place does not admit you yet.",
-        TravelDenyReason.ThreatNearby => "Travel denied: enemies are targeting or attacking you.",
-        TravelDenyReason.GroupTooLarge => "Travel denied: the group is larger than that place admits.",
-        TravelDenyReason.NotLeader => "Travel denied: only your party leader can lead a group.",
-        TravelDenyReason.MemberInOtherParty => "Travel denied: that player travels with another party.",
-        TravelDenyReason.AlreadyTraveling => "Travel denied: cancel your own group travel first.",
+        TravelDenyReason.Sealed => "Travel denied: a sealed gate bars every road there. Slay its captain to open it.",
+        TravelDenyReason.Admission => "Travel denied: that place does not admit you yet.",
+        TravelDenyReason.InDanger => "Travel denied: enemies are targeting or attacking you.",
+        TravelDenyReason.PartyTooLarge => "Travel denied: the group is larger than that place admits.",
+        TravelDenyReason.NotPartyLeader => "Travel denied: only your party leader can lead a group.",
+        TravelDenyReason.InOtherParty => "Travel denied: that player travels with another party.",
+        TravelDenyReason.AlreadyLeading => "Travel denied: cancel your own group travel first.",
         TravelDenyReason.Expired => "That travel invitation has expired.",
         _ => "Travel is unavailable right now.",
     };

@@ -115,7 +115,7 @@ public static class AuthoredCreatureSpawner
         // All combat stats come from the authored asset — no hardcoded enemy presets.
         var ai = AIAgentComponent.CreateWaveEnemy(
             attackRange: System.MathF.Max(0.25f, creature.AttackRange),
-            baseAttackDamageMinimum: creature.AttackDamage,
+            attackDamage: creature.AttackDamage,
             moveSpeed: creature.MoveSpeed);
 
         ai.TeamId = command.TeamId;
@@ -130,10 +130,10 @@ public static class AuthoredCreatureSpawner
             position,
             ai,
             creature.Name,
-            teamArenaIndex: arenaIndex,
+            arenaIndex: arenaIndex,
             creatureTemplateId: creature.Id,
             level: level,
-            maxHealthOverride: creature.MaxHealth);
+            initialHealth: creature.MaxHealth);
 
         if (agent == null)
         {

@@ -42,7 +42,7 @@ internal sealed class StartWaveCommandHandler : ISimulationCommandHandler<StartW
                 command.PlayerId,
                 CommandRejectionReason.StartWaveUnavailable,
                 "Start wave unavailable.",
-                GameMessageType.Gameplay);
+                GameMessageType.Info);
             return;
         }
 
@@ -54,7 +54,7 @@ internal sealed class StartWaveCommandHandler : ISimulationCommandHandler<StartW
                 command.PlayerId,
                 CommandRejectionReason.StartWaveRejected,
                 "Start wave denied: player is not alive.",
-                GameMessageType.Gameplay);
+                GameMessageType.Info);
             return;
         }
 

@@ -46,7 +46,7 @@ internal sealed class TeleportCommandHandler : ISimulationCommandHandler<Telepor
                 command.PlayerId,
                 CommandRejectionReason.TeleportSystemUnavailable,
                 "Teleport unavailable right now.",
-                GameMessageType.Gameplay);
+                GameMessageType.Info);
             return;
         }
 
@@ -60,7 +60,7 @@ internal sealed class TeleportCommandHandler : ISimulationCommandHandler<Telepor
                 command.PlayerId,
                 reason,
                 BuildTeleportDeniedMessage(reason, command.TargetArenaIndex),
-                GameMessageType.Gameplay);
+                GameMessageType.Info);
         }
     }
 

@@ -38,11 +38,11 @@ internal sealed class WaveParticipationInputCommandHandler(WaveSystem? waves)
             // matches the arena's current encounter; any other pairing is rejected.
             accepted = command.Action switch
             {
-                WaveParticipationAction.StartWaveVote when command.EncounterId == 0 =>
+                WaveParticipationAction.Start when command.EncounterId == 0 =>
                     _waves.RequestStartWaveVote(arena, command.PlayerId),
-                WaveParticipationAction.JoinWave =>
+                WaveParticipationAction.Join =>
                     _waves.RequestJoinWave(arena, command.PlayerId, command.EncounterId),
-                WaveParticipationAction.ArenaResetVote when
+                WaveParticipationAction.Cancel when
                     _waves.MatchesEncounter(arena, command.EncounterId) =>
                     _waves.RequestArenaResetVote(arena, command.PlayerId),
                 _ => false

@@ -38,11 +38,10 @@ internal sealed class SetWeatherInputCommandHandler(ChatSystem? chatSystem)
         var change = context.Context.WorldEnvironment.Apply(in request, worldAgeTicks);
         var player = context.Context.GetPlayerIfExists(command.PlayerId);
         _chatSystem?.EmitServerPayload(new ChatMessagePayload(
-            Id: 0,
-            Sender: "World",
-            Text: change.Message,
-            Channel: ChatChannel.Server,
-            ArenaIndex: player?.ArenaIndex ?? 0,
-            SenderPlayerId: command.PlayerId));
+            senderEntityId: 0,
+            senderName: "World",
+            message: change.Message,
+            channel: ChatChannel.System,
+            arenaIndex: player?.ArenaIndex ?? 0));
     }
 }

@@ -93,7 +93,7 @@ internal sealed class WorldPickupClaimInputCommandHandler : ISimulationCommandHa
             pickup.ItemTemplateId,
             pickup.Quantity,
             pickup.Durability,
-            isTemporary: false,
+            allowPartial: false,
             context.CurrentTick);
         // By this point the pickup is already gone, so a failed grant loses the item and is only
         // logged.

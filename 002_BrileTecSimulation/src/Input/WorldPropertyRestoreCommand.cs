@@ -8,6 +8,7 @@ using BrileTec.Shared.GameData;
 using BrileTec.Shared.Navigation;
 using BrileTec.Simulation.Building;
 using BrileTec.Simulation.Combat;
+using BrileTec.Simulation.Components;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Settlement;
 using BrileTec.Simulation.World;
@@ -156,7 +157,7 @@ internal sealed class WorldPropertyRestoreCommandHandler : ISimulationCommandHan
                     Math.Clamp(record.Health, 0f, tower.Vitals.MaxHealth));
                 TowerComponent config = tower.Config;
                 config.TeamId = 0;
-                if (piece.Kind == BuildPieceKind.Tower)
+                if (piece.Kind == BuildPieceKind.DefensiveTower)
                 {
                     // A tower still under construction is restored inactive.
                     config.IsActive = record.ConstructionRemainingTicks == 0;
@@ -242,7 +243,7 @@ internal sealed class WorldPropertyRestoreCommandHandler : ISimulationCommandHan
         bool clear = footprint.Length > 0;
         for (int i = 0; i < footprint.Length; i++)
         {
-            if (grid.GetCell(footprint[i].GridX, footprint[i].GridZ) != CellState.EmptyWalkable)
+            if (grid.GetCell(footprint[i].GridX, footprint[i].GridZ) != CellState.Open)
             {
                 clear = false;
                 break;
@@ -260,12 +261,12 @@ internal sealed class WorldPropertyRestoreCommandHandler : ISimulationCommandHan
             BuildPlacementFootprintCell cell = footprint[i];
             tower.BlockedCells.Add((cell.GridX, cell.GridZ));
             // Open gates still record their cells but leave the grid walkable.
-            if (tower.BuildPieceKind != BuildPieceKind.Gate || !tower.GateOpen)
+            if (tower.BuildPieceKind != BuildPieceKind.Door || !tower.GateOpen)
             {
                 // Cells under construction are reserved rather than fully built.
                 grid.SetCell(cell.GridX, cell.GridZ, record.ConstructionRemainingTicks > 0
-                    ? CellState.ReservedBlockade
-                    : CellState.BlockedBuilding);
+                    ? CellState.ConstructionReserved
+                    : CellState.DynamicBlock);
             }
         }
     }

@@ -103,18 +103,18 @@ public static class SimLogger
     // ==================== TOWERS ====================
     
     [Conditional("SIM_LOG_DEBUG")] 
-    public static void Tower(string message) => Logger.Debug(LogCategory.Towers, message);
+    public static void Tower(string message) => Logger.Debug(LogCategory.Tower, message);
     
     [Conditional("SIM_LOG_INFO")] 
-    public static void TowerInfo(string message) => Logger.Info(LogCategory.Towers, message);
+    public static void TowerInfo(string message) => Logger.Info(LogCategory.Tower, message);
 
     // ==================== PLAYERS ====================
     
     [Conditional("SIM_LOG_DEBUG")] 
-    public static void Player(string message) => Logger.Debug(LogCategory.Players, message);
+    public static void Player(string message) => Logger.Debug(LogCategory.Player, message);
     
     [Conditional("SIM_LOG_INFO")] 
-    public static void PlayerInfo(string message) => Logger.Info(LogCategory.Players, message);
+    public static void PlayerInfo(string message) => Logger.Info(LogCategory.Player, message);
 
     // ==================== WORLD ====================
     

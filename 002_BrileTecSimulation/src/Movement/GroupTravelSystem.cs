@@ -61,12 +61,12 @@ public sealed class GroupTravelSystem
         // pass.
         if ((uint)destination >= 10u)
         {
-            return TravelDenyReason.TargetInvalid;
+            return TravelDenyReason.Unavailable;
         }
 
         if (destination == leader.ArenaIndex)
         {
-            return TravelDenyReason.AlreadyAtDestination;
+            return TravelDenyReason.AlreadyHere;
         }
 
         // A player with no party counts as their own leader; only a member of someone else's party
@@ -82,7 +82,7 @@ public sealed class GroupTravelSystem
         // filtered out; with a cap of 8, seven invitees pass and eight do not.
         if (1 + invitees.Count > GroupCapFor(destination))
         {
-            return TravelDenyReason.GroupTooLarge;
+            return TravelDenyReason.PartyTooLarge;
         }
 
         // Invitees must be real and spawned to be included at all; anyone else is
@@ -101,7 +101,7 @@ public sealed class GroupTravelSystem
         // members.
         if (eligible.Count == 0)
         {
-            return TravelDenyReason.TargetInvalid;
+            return TravelDenyReason.Unavailable;
         }
 
         Service.Propose(leader.PlayerId, destination, eligible, _context.CurrentTick);
@@ -115,7 +115,7 @@ public sealed class GroupTravelSystem
 
         if (!Service.TryGetProposal(leader.PlayerId, out GroupTravelService.Proposal proposal))
         {
-            return TravelDenyReason.NoProposal;
+            return TravelDenyReason.Expired;
         }
 
         int destination = proposal.Destination;
@@ -134,7 +134,7 @@ public sealed class GroupTravelSystem
         _travellers.Clear();
         foreach (KeyValuePair<int, GroupTravelService.Member> entry in proposal.Members)
         {
-            if (entry.Value.State != GroupTravelMemberState.Accepted)
+            if (entry.Value.State != GroupTravelMemberState.Ready)
             {
                 continue;
             }
@@ -143,7 +143,7 @@ public sealed class GroupTravelSystem
             PlayerState? member = _context.GetPlayerIfExists(memberId);
             if (member is null || !member.IsSpawned || !member.IsAlive)
             {
-                Service.Drop(leader.PlayerId, memberId, TravelDenyReason.TargetInvalid);
+                Service.Drop(leader.PlayerId, memberId, TravelDenyReason.Unavailable);
                 continue;
             }
 
@@ -152,7 +152,7 @@ public sealed class GroupTravelSystem
             // the ids compare equal.
             if (otherParty.HasValue && otherParty.Value != leaderParty)
             {
-                Service.Drop(leader.PlayerId, memberId, TravelDenyReason.AlreadyInAnotherParty);
+                Service.Drop(leader.PlayerId, memberId, TravelDenyReason.InOtherParty);
                 continue;
             }
 
@@ -176,13 +176,13 @@ public sealed class GroupTravelSystem
         // returning here changes no positions.
         if (1 + _travellers.Count > GroupCapFor(destination))
         {
-            return TravelDenyReason.GroupTooLarge;
+            return TravelDenyReason.PartyTooLarge;
         }
 
         int tick = _context.CurrentTick;
 
         // Transfer-time authority says yes for the leader and for every traveller: commit.
-        if (!_teleport.TryTravel(leader.PlayerId, destination, TravelOrigin.Terminal, seatOffset: 0,
+        if (!_teleport.TryTravel(leader.PlayerId, destination, TravelOrigin.Terminal, landingSlot: 0,
                 out CommandRejectionReason leaderRejection))
         {
             return TeleportSystem.ToDenyReason(leaderRejection);
@@ -200,7 +200,7 @@ public sealed class GroupTravelSystem
             // With no party id the adoption step is skipped and the traveller still moves.
             if (groupParty.HasValue && !_context.PartyService.TryAddMemberDirect(groupParty.Value, travellerId, tick))
             {
-                Service.Drop(leader.PlayerId, travellerId, TravelDenyReason.PartyFull);
+                Service.Drop(leader.PlayerId, travellerId, TravelDenyReason.PartyTooLarge);
                 continue;
             }
 

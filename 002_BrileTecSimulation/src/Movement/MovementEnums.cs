@@ -29,5 +29,7 @@ namespace BrileTec.Simulation.Movement
         Terminal = 0,
         Summoned = 1,
         Scripted = 2,
+        /// <summary>A party member carried along by its leader's terminal travel.</summary>
+        Group = 3,
     }
 }

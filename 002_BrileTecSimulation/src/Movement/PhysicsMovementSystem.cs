@@ -609,7 +609,7 @@ public sealed class PhysicsMovementSystem
             {
                 // depenetration is declared before the iteration loop, so it is not reset between
                 // colliders or iterations.
-                if (!ObjectColliderMath.TryDepenetrateMovement(collider, probe, paddedRadius, actorHeight, ref depenetration))
+                if (!ObjectColliderMath.TryDepenetrateMovement(collider, probe, paddedRadius, actorHeight, out depenetration))
                 {
                     continue;
                 }
@@ -978,8 +978,8 @@ public sealed class PhysicsMovementSystem
             // gameplay, resolves entity contacts, and re-seats anything physics pushed
             // into a wall.
             _driver!.SyncFromPhysics();
-            _context.ReadPlayers(into: _playerReadBuffer);
-            _context.ReadAgents(into: _agentReadBuffer);
+            _context.ReadPlayers(buffer: _playerReadBuffer);
+            _context.ReadAgents(buffer: _agentReadBuffer);
             var players = _playerReadBuffer;
             var agents = _agentReadBuffer;
             // Order matters here. Entity shoves come first, then a passage clamp, then towers only
@@ -1041,7 +1041,7 @@ public sealed class PhysicsMovementSystem
     /// </summary>
     private void AdvancePlayerJumps()
     {
-        _context.ReadPlayers(into: _playerReadBuffer);
+        _context.ReadPlayers(buffer: _playerReadBuffer);
         foreach (var player in _playerReadBuffer)
         {
             // A grounded player has its height and plunge flag cleared every tick.
@@ -1247,8 +1247,8 @@ public sealed class PhysicsMovementSystem
         }
 
         var arena = _context.ArenaLayout;
-        _context.ReadPlayers(into: _playerReadBuffer);
-        _context.ReadAgents(into: _agentReadBuffer);
+        _context.ReadPlayers(buffer: _playerReadBuffer);
+        _context.ReadAgents(buffer: _agentReadBuffer);
         var players = _playerReadBuffer;
         var agents = _agentReadBuffer;
 
@@ -1911,7 +1911,7 @@ public sealed class PhysicsMovementSystem
     internal static bool ShouldHaveTowerBody(TowerState tower, int currentTick)
         => tower.IsAlive
            && !tower.IsUnderConstruction(currentTick)
-           && !(tower.BuildPieceKind == BuildPieceKind.Gate && tower.GateOpen);
+           && !(tower.BuildPieceKind == BuildPieceKind.Door && tower.GateOpen);
 
     /// <summary>
     /// Only wall and gate pieces with a known template get a box body. Other towers stay round.
@@ -1920,7 +1920,7 @@ public sealed class PhysicsMovementSystem
     {
         size = default;
         centerY = 0f;
-        if (tower.BuildPieceKind is not (BuildPieceKind.Wall or BuildPieceKind.Gate))
+        if (tower.BuildPieceKind is not (BuildPieceKind.Wall or BuildPieceKind.Door))
         {
             return false;
         }
@@ -1960,7 +1960,7 @@ public sealed class PhysicsMovementSystem
         var size = MathF.Max(0.25f, cellSize);
         var heightMeters = MathF.Max(
             1f,
-            piece.Kind == BuildPieceKind.Gate ? 2.25f : 2.15f);
+            piece.Kind == BuildPieceKind.Door ? 2.25f : 2.15f);
         // Width is at least half a cell and depth at least a quarter cell, so even a zero
         // footprint stays above MinBoxExtent and is never skipped as degenerate.
         return new Vector3(

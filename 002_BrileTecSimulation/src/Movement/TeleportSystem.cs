@@ -35,7 +35,7 @@ namespace BrileTec.Simulation.Movement
             PlayerState player = _context.GetPlayerIfExists(playerId);
             if (player == null || !player.IsAlive || !player.IsSpawned
                 || (!player.IsHostOperator
-                    && player.StaffRole < BrileTec.Shared.Players.AccountRole.Staff))
+                    && player.StaffRole < (byte)BrileTec.Shared.Identity.StaffRole.Moderator))
             {
                 return "agentTravel.denied";
             }
@@ -390,8 +390,8 @@ namespace BrileTec.Simulation.Movement
                     rejectionMessage = "Travel denied: no clear ground on the far side.";
                     return false;
                 }
-                dstX = spawnAlt.Value.x;
-                dstZ = spawnAlt.Value.z;
+                dstX = spawnAlt.Value.X;
+                dstZ = spawnAlt.Value.Z;
                 (dstX, dstZ) = multi.ClampToPlayableArea(dstX, dstZ, targetArena);
             }
 
@@ -669,17 +669,17 @@ namespace BrileTec.Simulation.Movement
                 case CommandRejectionReason.None:
                     return Shared.Travel.TravelDenyReason.None;
                 case CommandRejectionReason.TeleportNotOnPad:
-                    return Shared.Travel.TravelDenyReason.NotOnTerminal;
+                    return Shared.Travel.TravelDenyReason.NotAtTerminal;
                 case CommandRejectionReason.TeleportAlreadyInTargetArena:
                     return Shared.Travel.TravelDenyReason.AlreadyHere;
                 case CommandRejectionReason.TeleportBlockedBySealedGate:
-                    return Shared.Travel.TravelDenyReason.SealedGate;
+                    return Shared.Travel.TravelDenyReason.Sealed;
                 case CommandRejectionReason.TravelAdmissionDenied:
-                    return Shared.Travel.TravelDenyReason.NotAdmitted;
+                    return Shared.Travel.TravelDenyReason.Admission;
                 case CommandRejectionReason.TeleportBlockedByEnemies:
                     return Shared.Travel.TravelDenyReason.InDanger;
                 default:
-                    return Shared.Travel.TravelDenyReason.NotReachable;
+                    return Shared.Travel.TravelDenyReason.Unavailable;
             }
         }
 
@@ -833,7 +833,7 @@ namespace BrileTec.Simulation.Movement
                     return false;
                 }
 
-                (dstX, dstZ) = multi.ClampToPlayableArea(spawnAlt.Value.x, spawnAlt.Value.z, targetArena);
+                (dstX, dstZ) = multi.ClampToPlayableArea(spawnAlt.Value.X, spawnAlt.Value.Z, targetArena);
             }
 
             CommitTeleport(playerId, player, dstX, dstZ, player.ArenaIndex, targetArena);

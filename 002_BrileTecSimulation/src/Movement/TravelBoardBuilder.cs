@@ -71,7 +71,7 @@ public static class TravelBoardBuilder
         bool blocked = teleport.IsTeleportBlocked(viewer.PlayerId);
         if (blocked)
         {
-            flags |= TravelViewerFlags.TravelBlocked;
+            flags |= TravelViewerFlags.InDanger;
         }
 
         long partyId = 0L;
@@ -81,7 +81,7 @@ public static class TravelBoardBuilder
             partyId = party.Id.Value;
             if (party.LeaderPlayerId == viewer.PlayerId)
             {
-                flags |= TravelViewerFlags.IsPartyLeader;
+                flags |= TravelViewerFlags.PartyLeader;
             }
         }
 
@@ -93,7 +93,7 @@ public static class TravelBoardBuilder
             TravelDestinationFlags rowFlags = TravelDestinationFlags.None;
             if (arena == viewer.ArenaIndex)
             {
-                rowFlags |= TravelDestinationFlags.Current;
+                rowFlags |= TravelDestinationFlags.Here;
             }
 
             if (SpecialRegionCatalog.IsSpecialRegion(arena))
@@ -122,14 +122,14 @@ public static class TravelBoardBuilder
                 WaveSnapshot snapshot = waves.GetSnapshotForArena(arena);
                 waveState = snapshot.State;
                 waveNumber = snapshot.WaveNumber;
-                if (waveState is WaveState.Spawning or WaveState.InProgress)
+                if (waveState is WaveState.Spawning or WaveState.Active)
                 {
-                    rowFlags |= TravelDestinationFlags.LiveBattle;
+                    rowFlags |= TravelDestinationFlags.WaveRunning;
                 }
             }
 
             TravelDenyReason decision = TeleportSystem.ToDenyReason(
-                teleport.EvaluateTravel(viewer, arena, TravelOrigin.Group, reachMaskOverride: reachMask));
+                teleport.EvaluateTravel(viewer, arena, TravelOrigin.Group, reachableMask: reachMask));
 
             rows.Add(new TravelDestinationRow(
                 arena, rowFlags, decision, (byte)waveState, waveNumber,

@@ -124,21 +124,21 @@ public sealed class NpcSystem
 
         if (npc.CraftingStationId > 0)
         {
-            return NpcInteractionKind.CraftingMaster;
+            return NpcInteractionKind.Crafting;
         }
 
         if (npc.ShopId > 0)
         {
-            return NpcInteractionKind.Merchant;
+            return NpcInteractionKind.Shop;
         }
 
         if (npc.QuestIds is not null && npc.QuestIds.Length > 0)
         {
-            return NpcInteractionKind.QuestGiver;
+            return NpcInteractionKind.Quest;
         }
 
         // An NPC with no trainer flag, station, shop or quests still gets a Service interaction
         // rather than a rejection.
-        return NpcInteractionKind.Service;
+        return NpcInteractionKind.Dialogue;
     }
 }

@@ -26,11 +26,11 @@ public sealed class GuideProgressComponent
         // and is rejected.
         var increment = action switch
         {
-            GuideProgressAction.Read => GuideProgressFlags.Read,
-            GuideProgressAction.Practice => GuideProgressFlags.Read | GuideProgressFlags.PracticedReferences,
-            GuideProgressAction.PracticedTencho => GuideProgressFlags.Read | GuideProgressFlags.PracticedTencho,
+            GuideProgressAction.View => GuideProgressFlags.Viewed,
+            GuideProgressAction.Discover => GuideProgressFlags.Viewed | GuideProgressFlags.Discovered,
+            GuideProgressAction.AcknowledgeInvitation => GuideProgressFlags.Viewed | GuideProgressFlags.InvitationAcknowledged,
             GuideProgressAction.Answer when lesson.CorrectAnswer >= 0 && lesson.CorrectAnswer == answer =>
-                GuideProgressFlags.Read | GuideProgressFlags.QuizPassed | GuideProgressFlags.Completed,
+                GuideProgressFlags.Viewed | GuideProgressFlags.ChallengeCompleted,
             _ => GuideProgressFlags.None,
         };
         if (increment == GuideProgressFlags.None)

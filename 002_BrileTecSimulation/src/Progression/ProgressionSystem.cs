@@ -247,7 +247,7 @@ public sealed class ProgressionSystem
                 continue;
 
             var added = _inventorySystem.AddBagItem(ref inventory, player.PlayerId,
-                templateId, quantity: 1, bindOnPickup: true, currentTick);
+                templateId, quantity: 1, allowPartial: true, currentTick);
             // Stops at the first item that could not be added; the items before it are kept.
             if (added <= 0)
                 break;
@@ -300,7 +300,7 @@ public sealed class ProgressionSystem
         if (!changed) return;
 
         // Enforce the main hand as the active wield loadout.
-        equipment.ActiveWeaponSlot = EquipmentSlot.MainHand;
+        equipment.ActiveWeaponSlot = EquipmentSlot.Weapon;
         equipment.LastMutatedTick = currentTick;
         player.EquipmentState = equipment;
         player.ProjectEquipmentToUiSlots();
@@ -318,7 +318,7 @@ public sealed class ProgressionSystem
         if (player.Scenario.Flags.Contains(StarterLoomFlag))
             return StarterLoomOutcome.AlreadyIssued;
         if (!_itemDb.TryGet(StarterLoomTemplateId, out var template) ||
-            !template.CanEquip(EquipmentSlot.Artifact0))
+            !template.CanEquip(EquipmentSlot.Device))
             return StarterLoomOutcome.MissingTemplate;
         // Any item that fits Artifact0, whether equipped or in the bag, counts as already owned.
         // The flag is set here so the scan does not run again.
@@ -331,7 +331,7 @@ public sealed class ProgressionSystem
         var equipment = player.EquipmentState;
         // A slot array too short to hold Artifact0 is grown to 9 slots, keeping the existing slots
         // and the active weapon slot.
-        if (equipment.Slots == null || equipment.Slots.Length <= (int)EquipmentSlot.Artifact0)
+        if (equipment.Slots == null || equipment.Slots.Length <= (int)EquipmentSlot.Device)
         {
             var expanded = EquipmentComponent.Create(9);
             if (equipment.Slots != null)
@@ -342,7 +342,7 @@ public sealed class ProgressionSystem
             equipment = expanded;
         }
 
-        equipment.SetSlot(EquipmentSlot.Artifact0, new ItemInstance
+        equipment.SetSlot(EquipmentSlot.Device, new ItemInstance
         {
             TemplateId = StarterLoomTemplateId,
             Quantity = 1,
@@ -363,7 +363,7 @@ public sealed class ProgressionSystem
         foreach (var item in slots)
         {
             if (item.IsEmpty || !_itemDb.TryGet(item.TemplateId, out var template)) continue;
-            if (template.CanEquip(EquipmentSlot.Artifact0)) return true;
+            if (template.CanEquip(EquipmentSlot.Device)) return true;
         }
         return false;
     }

@@ -16,7 +16,7 @@ public sealed class QuestProgressComponent
 [SuppressMessage("Style", "IDE1006")]
 public sealed class QuestProgressState
 {
-    public QuestProgressState(int questId, int objectiveCount, QuestLifecycleState state = QuestLifecycleState.Accepted)
+    public QuestProgressState(int questId, int objectiveCount, QuestLifecycleState state = QuestLifecycleState.Active)
     {
         QuestId = questId;
         // One counter per objective, all starting at zero; a negative count makes the array

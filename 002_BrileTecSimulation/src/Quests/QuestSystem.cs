@@ -204,7 +204,7 @@ public sealed class QuestSystem
         InitializeObjectiveProgress(player, quest, state, currentTick);
         if (IsQuestComplete(quest, state))
         {
-            state.State = QuestLifecycleState.ReadyToComplete;
+            state.State = QuestLifecycleState.Claimable;
         }
 
         // The state is stored only after every check passes, so a failed accept leaves nothing
@@ -282,7 +282,7 @@ public sealed class QuestSystem
         InitializeObjectiveProgress(player, quest, state, currentTick);
         if (IsQuestComplete(quest, state))
         {
-            state.State = QuestLifecycleState.ReadyToComplete;
+            state.State = QuestLifecycleState.Claimable;
         }
 
         player.Quests.Active[questId] = state;
@@ -337,7 +337,7 @@ public sealed class QuestSystem
             return false;
         }
 
-        if (state.State != QuestLifecycleState.ReadyToComplete)
+        if (state.State != QuestLifecycleState.Claimable)
         {
             failure = QuestCommandFailure.QuestNotClaimable;
             error = "Quest is not claimable yet.";
@@ -363,7 +363,7 @@ public sealed class QuestSystem
                 return false;
             }
 
-            var added = _inventorySystem.AddBagItem(ref workingInventory, player.PlayerId, reward.ItemTemplateId, qty, currentTick: currentTick);
+            var added = _inventorySystem.AddBagItem(ref workingInventory, player.PlayerId, reward.ItemTemplateId, qty, allowPartial: false, currentTick: currentTick);
             // A partial add is treated as a full failure.
             if (added != qty)
             {
@@ -416,7 +416,7 @@ public sealed class QuestSystem
     public void ReconcileLegacyProgress(Player player)
     {
         if (!player.Quests.Active.TryGetValue(24, out var q24)
-            || q24.State == QuestLifecycleState.ReadyToComplete)
+            || q24.State == QuestLifecycleState.Claimable)
             return;
 
         // Add runs before the length test, so the flag is set even when the progress array is too
@@ -641,7 +641,7 @@ public sealed class QuestSystem
             for (var i = 0; i < quest.Objectives.Count; i++)
             {
                 var objective = quest.Objectives[i];
-                if (objective.Type != QuestObjectiveType.RaiseLevel)
+                if (objective.Type != QuestObjectiveType.ReachLevel)
                 {
                     continue;
                 }
@@ -684,7 +684,7 @@ public sealed class QuestSystem
             {
                 if (!IsFirstWatchObjectiveReady(quest, state, i)) continue;
                 var objective = quest.Objectives[i];
-                if (objective.Type != QuestObjectiveType.TalkToNpc)
+                if (objective.Type != QuestObjectiveType.InteractNpc)
                 {
                     continue;
                 }
@@ -797,7 +797,7 @@ public sealed class QuestSystem
             for (var i = 0; i < quest.Objectives.Count; i++)
             {
                 var objective = quest.Objectives[i];
-                if (objective.Type != QuestObjectiveType.CompleteDecisionPoint) continue;
+                if (objective.Type != QuestObjectiveType.DecisionPoint) continue;
                 var required = Math.Max(1, objective.Count);
                 if (objective.TargetId <= 0 || objective.TargetId == evt.DecisionPointId)
                     changed |= IncreaseObjectiveProgress(state, i, 1, required);
@@ -936,7 +936,7 @@ public sealed class QuestSystem
         {
             if (!_data.TryGetQuest(state.QuestId, out var q)) continue;
             for (var i = 0; i < q.Objectives.Count; i++)
-                if (q.Objectives[i].Type == QuestObjectiveType.DiscoverSite && q.Objectives[i].TargetId == encounterId)
+                if (q.Objectives[i].Type == QuestObjectiveType.CompleteEncounter && q.Objectives[i].TargetId == encounterId)
                     IncreaseObjectiveProgress(state, i, 1, Math.Max(1, q.Objectives[i].Count));
             // Runs for every active quest, even when no objective matched.
             state.LastUpdatedTick = tick; UpdateQuestCompletionState(q, state);
@@ -994,14 +994,14 @@ public sealed class QuestSystem
     /// </summary>
     private static void UpdateQuestCompletionState(QuestDefinition quest, QuestProgressState state)
     {
-        if (state.State == QuestLifecycleState.ReadyToComplete)
+        if (state.State == QuestLifecycleState.Claimable)
         {
             return;
         }
 
         if (IsQuestComplete(quest, state))
         {
-            state.State = QuestLifecycleState.ReadyToComplete;
+            state.State = QuestLifecycleState.Claimable;
         }
     }
 
@@ -1030,7 +1030,7 @@ public sealed class QuestSystem
             var objective = quest.Objectives[i];
             var required = Math.Max(1, objective.Count);
 
-            if (objective.Type == QuestObjectiveType.RaiseLevel)
+            if (objective.Type == QuestObjectiveType.ReachLevel)
             {
                 var requiredLevel = Math.Max(1, objective.TargetId);
                 if (player.Progression.Level >= requiredLevel)
@@ -1041,7 +1041,7 @@ public sealed class QuestSystem
                 continue;
             }
 
-            if (objective.Type == QuestObjectiveType.DiscoverSite && player.Scenario.Flags.Contains(EncounterFlag(objective.TargetId)))
+            if (objective.Type == QuestObjectiveType.CompleteEncounter && player.Scenario.Flags.Contains(EncounterFlag(objective.TargetId)))
             {
                 state.ObjectiveProgress[i] = required;
                 continue;

@@ -296,9 +296,9 @@ public sealed class SimulationRenderer
     {
         return phase switch
         {
-            AttackPhase.Preparing => AttackTelegraphStage.WindupTelegraph,
-            AttackPhase.Strike => AttackTelegraphStage.ActiveStrike,
-            AttackPhase.Recovery => AttackTelegraphStage.CommittedRecovery,
+            AttackPhase.Preparing => AttackTelegraphStage.Windup,
+            AttackPhase.Strike => AttackTelegraphStage.Strike,
+            AttackPhase.Recovery => AttackTelegraphStage.Recovery,
             _ => AttackTelegraphStage.Idle
         };
     }
@@ -572,16 +572,12 @@ public sealed class SimulationRenderer
     /// </summary>
     private void UpdateAttackConeIndicator(Dictionary<int, Entity> coneIndicators, int entityId, AttackStateComponent phase, int currentTick, Vector3 indicatorPos, CombatAnimationPreset attackPreset)
     {
-        var telegraphStage = ResolveTelegraphStage(phase.Phase);
+        var telegraphStage = ResolveTelegraphStage(phase.CurrentPhase);
         // Idle entities stay in the scene but are disabled, so they can be reused without
         // recreating them.
         var isVisible = telegraphStage != AttackTelegraphStage.Idle;
-        var profile = CombatAnimationProfile.ResolveTimed(
-            attackPreset,
-            phase.WindupTicks,
-            phase.StrikeTicks,
-            phase.RecoveryTicks);
-        var cycleProgress = ComputeCycleProgress(phase, phase.Phase, phase.PhaseProgress);
+        var stageProgress = phase.GetPhaseProgress(currentTick);
+        var cycleProgress = ComputeCycleProgress(phase, phase.CurrentPhase, stageProgress);
         
         // Create or get indicator entity.
         if (!coneIndicators.TryGetValue(entityId, out var indicatorEntity))
@@ -599,7 +595,7 @@ public sealed class SimulationRenderer
         {
             indicatorEntity.Transform.Position = indicatorPos;
             
-            var finalTelegraphDirection = phase.IndicatorDirectionF;
+            var finalTelegraphDirection = phase.AttackDirection;
             
             // Set rotation for any preset that provides a non-zero indicator direction.
             if (finalTelegraphDirection.LengthSquared() > 0.001f)
@@ -612,23 +608,20 @@ public sealed class SimulationRenderer
                 indicatorEntity.Transform.Rotation = FlatCapsuleRotation * Quaternion.RotationY(yaw);  // Lie flat then rotate.
             }
 
-            // When the profile has no model rotation offset, a fixed length of 2 is used.
-            var telegraphLength = profile.ModelRotationOffsetDegrees > float.Epsilon
-                ? profile.ResolvePoseModelRotationOffset(cycleProgress) <= float.Epsilon
-                    ? profile.DefenseBlendedLength
-                    : profile.DefenseBlendedLength
-                : 2.0f;
-            var telegraphWidth = profile.ModelRotationOffsetDegrees > float.Epsilon
-                ? profile.DefenseBlendedHeight * 0.5f
-                : profile.DefenseBlendedRadius;
+            // The preset's animation clip scales a 2-unit long, 0.5-unit wide telegraph for the
+            // current stage.
+            var frame = CombatAnimationRegistry.Resolve(attackPreset)
+                .Evaluate(telegraphStage, stageProgress, cycleProgress, stageProgress);
+            var telegraphLength = 2.0f * frame.LengthScale;
+            var telegraphWidth = 0.5f * frame.WidthScale;
             indicatorEntity.Transform.Scale = BuildTelegraphScale(telegraphWidth, telegraphLength);
             
             // Update material color based on attack phase.
             var color = telegraphStage switch
             {
-                AttackTelegraphStage.WindupTelegraph => ConeWindupColor,    // Deep blue translucent.
-                AttackTelegraphStage.ActiveStrike => ConeStrikeColor,       // Orange translucent.
-                AttackTelegraphStage.CommittedRecovery => ConeRecoveryColor, // Light blue translucent.
+                AttackTelegraphStage.Windup => ConeWindupColor,    // Deep blue translucent.
+                AttackTelegraphStage.Strike => ConeStrikeColor,       // Orange translucent.
+                AttackTelegraphStage.Recovery => ConeRecoveryColor, // Light blue translucent.
                 _ => ConeWindupColor,
             };
             

@@ -312,6 +312,10 @@ public sealed partial record CommandLogIdentity(string BuildDigest, string Conte
             || string.IsNullOrWhiteSpace(RuntimeIdentity) || HashIntervalTicks <= 0)
             throw new InvalidDataException("Invalid required replay identity.");
     }
+
+    /// <summary>A digest is a lowercase hexadecimal SHA-256 (64 characters).</summary>
+    private static bool Digest(string? value)
+        => value is { Length: 64 } && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
 }
 public sealed record CommandLogAccepted(int AcceptedTick, long Sequence, ICommand Command);
 public sealed record CommandLogDispatched(int DispatchTick, long Sequence);

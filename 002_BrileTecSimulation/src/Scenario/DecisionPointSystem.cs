@@ -155,7 +155,7 @@ public sealed class DecisionPointSystem
         {
             // Only Npc-kind points react here. MatchesPolledTrigger returns false for Npc, so the
             // two paths never open the same kind.
-            if (point.Trigger.Kind != ScenarioTriggerKind.Npc ||
+            if (point.Trigger.Kind != ScenarioTriggerKind.NpcInteract ||
                 point.Trigger.NpcId != evt.NpcId ||
                 !PassesFireGates(point, player, tick))
             {
@@ -190,10 +190,10 @@ public sealed class DecisionPointSystem
     private bool MatchesPolledTrigger(DecisionPointDefinition point, PlayerState player) =>
         point.Trigger.Kind switch
         {
-            ScenarioTriggerKind.Wave => (_waveSystem?.GetSnapshotForArena(player.ArenaIndex).WaveNumber ?? 0) >= point.Trigger.MinWave,
-            ScenarioTriggerKind.PlayerHp => player.Vitals.MaxHealth > 0f &&
+            ScenarioTriggerKind.WaveStarted => (_waveSystem?.GetSnapshotForArena(player.ArenaIndex).WaveNumber ?? 0) >= point.Trigger.MinWave,
+            ScenarioTriggerKind.HealthBelowPct => player.Vitals.MaxHealth > 0f &&
                 player.Vitals.Health * 100.0 / player.Vitals.MaxHealth < point.Trigger.ThresholdPct,
-            ScenarioTriggerKind.Arena => player.ArenaIndex == point.Trigger.ArenaIndex,
+            ScenarioTriggerKind.EnterArena => player.ArenaIndex == point.Trigger.ArenaIndex,
             _ => false
         };
 
@@ -380,13 +380,13 @@ public sealed class DecisionPointSystem
         // re-prompt (nextDialogId) within the same fixed tick.
         foreach (var effect in option.Effects)
         {
-            if (effect.Type is ScenarioEffectType.Message)
+            if (effect.Type is ScenarioEffectType.SendMessage)
                 SendTargetedMessage(player, effect.Text!, tick);
         }
 
         _context.EventBus.Publish(new DecisionChosenEvent(player.PlayerId, decisionPointId, optionId, tick));
         SimLogger.Event($"[scenario] Player {player.PlayerId} chose option {optionId} on {point.Id} ('{point.Name}')");
-        EmitChoiceResolved(player, decisionPointId, dialogInstanceId, optionId, DialogChoiceOutcome.Selected);
+        EmitChoiceResolved(player, decisionPointId, dialogInstanceId, optionId, DialogChoiceOutcome.Applied);
 
         // The chained prompt opens without the fire gates. Its conditions were already checked
         // against the prepared clone.
@@ -462,7 +462,7 @@ public sealed class DecisionPointSystem
                     error = null;
 
                     break;
-                case ScenarioEffectType.GrantItem:
+                case ScenarioEffectType.GiveItem:
                     var inventoryState = clone.InventoryState;
                     // A partial stack counts as failure. Quantity must be positive, and the
                     // partial add only ever touched the clone.
@@ -477,7 +477,7 @@ public sealed class DecisionPointSystem
                     clone.InventoryState = inventoryState;
 
                     break;
-                case ScenarioEffectType.GrantMoney:
+                case ScenarioEffectType.GiveGold:
                     // The sum is taken in long to catch overflow, e.g. int.MaxValue - 10 plus 20
                     // is refused rather than wrapping negative.
                     if (effect.Amount <= 0 || (long)clone.Money + effect.Amount > int.MaxValue)
@@ -499,7 +499,7 @@ public sealed class DecisionPointSystem
                     break;
                 case ScenarioEffectType.None:
                     break;
-                case ScenarioEffectType.Message:
+                case ScenarioEffectType.SendMessage:
                     // Delivered by the caller after commit only. Failed preparation never sends it.
                     break;
                 default:
@@ -582,9 +582,9 @@ public sealed class DecisionPointSystem
     {
         // With no wave system, Message effects send nothing.
         _waveSystem?.SendGameMessage(new GameMessageEvent(
-            GameMessageType.General,
+            GameMessageType.Info,
             text,
-            MessageSeconds: 5f,
+            DurationSeconds: 5f,
             Tick: tick,
             TargetPlayerId: player.PlayerId));
     }
@@ -611,7 +611,7 @@ public sealed class DecisionPointSystem
             var enabled = _evaluator.Evaluate(option.Requires, player);
             // An option counts as having a real effect only if it does more than None or Message.
             var hasRealEffect = option.Effects.Any(e =>
-                e.Type is not (ScenarioEffectType.None or ScenarioEffectType.Message));
+                e.Type is not (ScenarioEffectType.None or ScenarioEffectType.SendMessage));
             options.Add(new DialogOptionEntry(
                 option.Id,
                 option.Label,

@@ -86,7 +86,7 @@ public sealed class ScenarioConditionEvaluator
                 objectiveIndex >= quest.Objectives.Count || player.Quests.Completed.Contains(objectiveQuest) ||
                 !player.Quests.Active.TryGetValue(objectiveQuest, out var progress) ||
                 (progress.State != Shared.Networking.QuestLifecycleState.Active &&
-                 progress.State != Shared.Networking.QuestLifecycleState.ReadyToComplete) ||
+                 progress.State != Shared.Networking.QuestLifecycleState.Claimable) ||
                 objectiveIndex >= progress.ObjectiveProgress.Length)
                 return false;
             value = progress.ObjectiveProgress[objectiveIndex];
@@ -101,7 +101,7 @@ public sealed class ScenarioConditionEvaluator
         // 1 active, 2 ready, 3 completed.
         if (player.Quests.Completed.Contains(questId)) return 3;
         if (player.Quests.Active.TryGetValue(questId, out var progress))
-            return progress.State == Shared.Networking.QuestLifecycleState.ReadyToComplete ? 2 : 1;
+            return progress.State == Shared.Networking.QuestLifecycleState.Claimable ? 2 : 1;
         return 0;
     }
 
@@ -110,12 +110,12 @@ public sealed class ScenarioConditionEvaluator
         switch (op)
         {
             // Tolerance of 0.0001: 33.333333 and 33.3333 count as equal.
-            case ScenarioConditionOp.Equal: return Math.Abs(left - right) < Epsilon;
-            case ScenarioConditionOp.NotEqual: return Math.Abs(left - right) >= Epsilon;
-            case ScenarioConditionOp.Less: return left < right;
-            case ScenarioConditionOp.LessOrEqual: return left <= right;
-            case ScenarioConditionOp.Greater: return left > right;
-            case ScenarioConditionOp.GreaterOrEqual: return left >= right;
+            case ScenarioConditionOp.Eq: return Math.Abs(left - right) < Epsilon;
+            case ScenarioConditionOp.Ne: return Math.Abs(left - right) >= Epsilon;
+            case ScenarioConditionOp.Lt: return left < right;
+            case ScenarioConditionOp.Le: return left <= right;
+            case ScenarioConditionOp.Gt: return left > right;
+            case ScenarioConditionOp.Ge: return left >= right;
             default: return false;
         }
     }

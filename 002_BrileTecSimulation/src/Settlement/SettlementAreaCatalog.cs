@@ -10,8 +10,9 @@ public static class SettlementAreaCatalog
         new()
         {
             Id = "homestead_vale",
-            ArenaIndex = UnifiedArenaLayout.SettlementArenaIndex,
-            Zone = SettlementZone.Permit,
+            // Arena 4 (Green Bastion), the same claim GameDataDefaults.BuildSettlementAreas authors.
+            ArenaIndex = 4,
+            Zone = SettlementZone.BuildableClaim,
             MinGridX = int.MinValue,
             MinGridZ = int.MinValue,
             MaxGridX = int.MaxValue,
@@ -60,7 +61,7 @@ public static class SettlementAreaCatalog
         out SettlementAreaDefinition area)
     {
         if (TryResolveZone(arenaIndex, gridX, gridZ, out area) &&
-            area.Zone == SettlementZone.Permit)
+            area.Zone == SettlementZone.BuildableClaim)
         {
             return true;
         }
@@ -118,9 +119,9 @@ public static class SettlementAreaCatalog
 
             reason = area.Zone switch
             {
-                SettlementZone.Wilderness => BuildPlacementFailureReason.WildernessZone,
-                SettlementZone.Public => BuildPlacementFailureReason.PublicZone,
-                SettlementZone.Sanctuary => BuildPlacementFailureReason.SanctuaryZone,
+                SettlementZone.RequiredRoute => BuildPlacementFailureReason.RequiredRoute,
+                SettlementZone.PublicCombat => BuildPlacementFailureReason.PublicCombatZone,
+                SettlementZone.CivicProtected => BuildPlacementFailureReason.CivicProtected,
                 _ => BuildPlacementFailureReason.None,
             };
             // Zones mapped to None, such as Permit, do not block placement.
@@ -146,7 +147,7 @@ public static class SettlementAreaCatalog
         {
             var (gridX, gridZ) = grid.WorldToGrid(worldX, worldZ);
             if (TryResolveZone(arenaIndex, gridX, gridZ, out SettlementAreaDefinition area) &&
-                area.Zone == SettlementZone.Sanctuary)
+                area.Zone == SettlementZone.CivicProtected)
             {
                 return false;
             }

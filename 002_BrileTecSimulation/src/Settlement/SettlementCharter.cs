@@ -178,5 +178,5 @@ public sealed class SettlementCharter
     public bool GatesLatchedOpenByAbandonment { get; set; }
 
     public bool OperationsLocked =>
-        UpkeepState is SettlementUpkeepState.TermDebt or SettlementUpkeepState.Forfeiture;
+        UpkeepState is SettlementUpkeepState.Abandoned or SettlementUpkeepState.Released;
 }

@@ -81,6 +81,10 @@ public sealed class SettlementSystem
             .SettlementFoundingCostGold);
     }
 
+    /// <summary>The upkeep bill of a settlement with this many structures, per upkeep period.</summary>
+    public static SettlementUpkeepQuote QuoteUpkeep(int structureCount)
+        => new(s_upkeepBaseCostGold + (Math.Max(0, structureCount) * s_upkeepCostPerStructureGold), s_upkeepPeriodTicks);
+
     public void Update(SimulationContext context)
     {
         var tick = context.CurrentTick;
@@ -192,8 +196,9 @@ public sealed class SettlementSystem
                 worldAge,
                 charter.FounderKey,
                 state == SettlementUpkeepState.Released
-                    ? SettlementAuditAction.CharterReleased
+                    ? SettlementAuditAction.Release
                     : SettlementAuditAction.UpkeepTransition,
+                TargetKey: null,
                 Detail: $"{previous} -> {state} ({missedPeriods} unpaid)"));
             if (state == SettlementUpkeepState.Abandoned)
             {
@@ -268,7 +273,7 @@ public sealed class SettlementSystem
                     charter.SettlementId,
                     worldAge,
                     key,
-                    SettlementAuditAction.CombatIncidentResolved,
+                    SettlementAuditAction.IncidentExpired,
                     key,
                     "aggression memory expired"));
             }
@@ -322,14 +327,14 @@ public sealed class SettlementSystem
                 {
                     Status = SettlementIncidentStatus.Resolved,
                     ResolvedWorldTick = worldAge,
-                    Resolution = SettlementIncidentResolution.SettlerDefeated
+                    Resolution = SettlementIncidentResolution.Defeated
                 });
             _context.Settlements.RaiseAudit(
                 new SettlementAuditEvent(
                     charter.SettlementId,
                     worldAge,
                     aggressorKey,
-                    SettlementAuditAction.HostileAggressorDefeated,
+                    SettlementAuditAction.IncidentDefeated,
                     deadSettlerKey,
                     bounty > 0
                         ? $"aggressor defeated; bounty {bounty}g"
@@ -399,7 +404,7 @@ public sealed class SettlementSystem
                 attacker.PlayerId,
                 out var attackerSettlerKey)
             || !_context.Settlements.TryGetCharter(tower.SettlementId, out var charter)
-            || charter.ResolveRole(attackerSettlerKey) != SettlementRole.Founder
+            || charter.ResolveRole(attackerSettlerKey) != SettlementRole.Owner
             || !_context.GameData.TryGetBuildPiece(tower.BuildTemplateId, out var piece))
         {
             return;
@@ -417,13 +422,13 @@ public sealed class SettlementSystem
             var stored = _inventory.AddLootItem(
                 ref inventory,
                 attacker.PlayerId,
-                material.ItemId,
+                material.TemplateId,
                 material.Quantity,
-                creator: true,
+                allowPartial: true,
                 _context.CurrentTick);
             if (stored > 0)
             {
-                awarded.Add((material.ItemId, stored));
+                awarded.Add((material.TemplateId, stored));
             }
         }
 
@@ -443,7 +448,7 @@ public sealed class SettlementSystem
                 charter.SettlementId,
                 _context.Settlements.WorldAgeTicks(_context.CurrentTick),
                 attackerSettlerKey,
-                SettlementAuditAction.FounderStructureSalvaged,
+                SettlementAuditAction.StructureSalvaged,
                 tower.OwnerSettlerKey,
                 $"structure {tower.StructureId}: {salvageDetail}"));
     }
@@ -457,7 +462,7 @@ public sealed class SettlementSystem
             : missedPeriods >= 168
                 ? SettlementUpkeepState.Abandoned
                 : missedPeriods >= 24
-                    ? SettlementUpkeepState.Distressed
+                    ? SettlementUpkeepState.InDebt
                     : SettlementUpkeepState.Funded;
     }
 
@@ -469,7 +474,7 @@ public sealed class SettlementSystem
         foreach (var tower in context.GetAllTowers())
         {
             if (tower.SettlementId != settlementId
-                || tower.BuildPieceKind != BuildPieceKind.Gate
+                || tower.BuildPieceKind != BuildPieceKind.Door
                 || tower.GateOpen)
             {
                 continue;
@@ -494,7 +499,7 @@ public sealed class SettlementSystem
                 // untouched.
                 if (grid.GetCell(cellX, cellZ) == CellState.Blocked)
                 {
-                    grid.SetCell(cellX, cellZ, CellState.Walkable);
+                    grid.SetCell(cellX, cellZ, CellState.Open);
                 }
             }
         }

@@ -24,7 +24,7 @@ public sealed class AreaSkillRuntime
     internal void Start(ICombatEntity source, SkillDefinition skill, ResolvedSkillCastTuning tuning, float x, float z, int tick, int sourceCastId = 0)
     {   var sourceId = source.EntityId; if (!TryPosition(source, out var arena, out _, out _)) return;
         var area = new Area(_allocateId(), source, skill.Id, skill.EffectType, tuning, arena, x, z, tick, tick + Math.Max(1, _effects.SecondsToTicks(tuning.DurationSeconds)), ContentVisualTags.ResolveSkillTheme(skill.VisualTheme, skill.DamageType), sourceCastId, skill.DamageType);
-        if (skill.EffectType == SkillEffectType.AreaHeal) {
+        if (skill.EffectType == SkillEffectType.HealingArea) {
             Collect(area, true);
             // The caster is always healed first, even outside the radius. Up to MaximumTargets - 1
             // others follow, most missing health first, with ties broken by lower EntityId. With
@@ -45,11 +45,11 @@ public sealed class AreaSkillRuntime
     {   if (area.LastPulseTick == tick) return; area.LastPulseTick = tick;
         // Repulsion zones follow the caster. `with` makes a local copy, so the stored cast point
         // is unchanged.
-        if (area.Type == SkillEffectType.AreaRepulsion && TryPosition(area.Caster, out _, out var casterX, out var casterZ)) area = area with { X = casterX, Z = casterZ };
+        if (area.Type == SkillEffectType.RepulsionAura && TryPosition(area.Caster, out _, out var casterX, out var casterZ)) area = area with { X = casterX, Z = casterZ };
         // Safety gathers allies. Slow and repulsion gather everyone not friendly to the caster.
-        bool friendly = area.Type == SkillEffectType.AreaSafety; Collect(area, friendly);
+        bool friendly = area.Type == SkillEffectType.ProtectiveArea; Collect(area, friendly);
         foreach (var target in _targets)
-        {   if (area.Type == SkillEffectType.AreaRepulsion) PulseRepulsion(area, target, tick);
+        {   if (area.Type == SkillEffectType.RepulsionAura) PulseRepulsion(area, target, tick);
             else if (friendly) _effects.DamageSystem.GrantAreaProtection(target, area.Caster as PlayerState, tick + 2, area.Tuning.EffectMagnitude);
             else _effects.StatusEffectSystem.ApplyEffect(target.EntityId, area.Caster.EntityId, CombatCore.Status.StatusEffectType.Slow, 2, Math.Clamp(area.Tuning.EffectMagnitude, .6f, 1), tick, default(CombatCore.Status.StatusEffectStackMode), 1, area.SkillId, CombatCore.Damage.DamageScalingMode.Fixed, 1f, -1, 0, DamageSourceKind.Unspecified, null);
         }
@@ -102,7 +102,7 @@ public sealed class AreaSkillRuntime
     }
     internal bool Visible(float ax, float az, float bx, float bz) => _effects.Simulation.ArenaLayout is not { } layout || VisibilityOcclusionPolicy.IsCenterVisible(layout, _effects.Simulation.MultiArena, ax, az, bx, bz);
     internal static bool IsFriendly(SimulationContext context, ICombatEntity source, ICombatEntity target)
-    { if (source == target) return true; if (source is PlayerState a) return target is PlayerState b ? !DiplomacyResolver.CanPlayerDamage(context, a, b.EntityId, b.Team, allowImplicitNeutralExtraction: false, diagnoseOutcome: true) && !DiplomacyResolver.CanPlayerDamage(context, b, a.EntityId, a.Team, allowImplicitNeutralExtraction: false, diagnoseOutcome: true) : target is AIAgentState agent && !DiplomacyResolver.CanPlayerDamageAgent(context, a, agent, allowImplicitNeutralExtraction: false, diagnoseOutcome: true) && !DiplomacyResolver.CanAgentDamagePlayer(context, agent, a);
+    { if (source == target) return true; if (source is PlayerState a) return target is PlayerState b ? !DiplomacyResolver.CanPlayerDamage(context, a, b.EntityId, b.Team) && !DiplomacyResolver.CanPlayerDamage(context, b, a.EntityId, a.Team) : target is AIAgentState agent && !DiplomacyResolver.CanPlayerDamageAgent(context, a, agent) && !DiplomacyResolver.CanAgentDamagePlayer(context, agent, a);
         // Sources that are neither players nor agents are never friendly except to themselves.
         if (source is AIAgentState agentSource){ if (target is PlayerState player) return !DiplomacyResolver.CanAgentDamagePlayer(context, agentSource, player); return target is AIAgentState b && !DiplomacyResolver.AreAgentsOpposed(context, agentSource, b); } return false;
     }
@@ -111,7 +111,7 @@ public sealed class AreaSkillRuntime
     /// Repulsion zones are shown at the caster's current position, falling back to the stored
     /// point.
     /// </summary>
-    public void AppendSnapshots(List<SkillCastStateEntrySnapshot> snapshots) { foreach (var area in _areas) snapshots.Add(new SkillCastStateEntrySnapshot(area.Id, area.Caster.EntityId, area.Caster.TeamId, area.SkillId, area.Theme, SkillTargetMode.AreaGround, SkillCastVisualState.Charging, SkillCastVisualFlags.Active | (area.Tuning.ExecutionForm == SkillExecutionForm.Bullet ? SkillCastVisualFlags.PreviewOwnedByClient : SkillCastVisualFlags.None), area.Type == SkillEffectType.AreaRepulsion && TryPosition(area.Caster, out _, out var ax, out _) ? ax : area.X, area.Type == SkillEffectType.AreaRepulsion && TryPosition(area.Caster, out _, out _, out var az) ? az : area.Z, 0, 1, area.Tuning.Radius, area.Tuning.Range, area.Start, area.Start, area.End, (byte)area.Tuning.EffectiveRank)); }
+    public void AppendSnapshots(List<SkillCastStateEntrySnapshot> snapshots) { foreach (var area in _areas) snapshots.Add(new SkillCastStateEntrySnapshot(area.Id, area.Caster.EntityId, area.Caster.TeamId, area.SkillId, area.Theme, SkillTargetMode.Point, SkillCastVisualState.Casting, SkillCastVisualFlags.Area | (area.Tuning.ExecutionForm == SkillExecutionForm.Basic ? SkillCastVisualFlags.BasicForm : SkillCastVisualFlags.None), area.Type == SkillEffectType.RepulsionAura && TryPosition(area.Caster, out _, out var ax, out _) ? ax : area.X, area.Type == SkillEffectType.RepulsionAura && TryPosition(area.Caster, out _, out _, out var az) ? az : area.Z, 0, 1, area.Tuning.Radius, area.Tuning.Range, area.Start, area.Start, area.End, (byte)area.Tuning.EffectiveRank)); }
     public void Clear() => _areas.Clear();
     /// <summary>
     /// Count first, then zones in Id order. The field order is the layout.

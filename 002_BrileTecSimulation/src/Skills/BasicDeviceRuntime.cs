@@ -69,8 +69,8 @@ internal sealed class BasicDeviceRuntime
         // The impact marker lasts 15 ticks from the hit.
         _impacts.Add(new SkillCastStateEntrySnapshot(-hit.ProjectileId, hit.SourceEntityId,
             payload.Caster.TeamId, payload.Skill.Id, payload.Skill.VisualTheme,
-            SkillTargetMode.GroundTarget, SkillCastVisualState.Resolved,
-            SkillCastVisualFlags.RequiresCasterPresence | SkillCastVisualFlags.StructuredVisual,
+            SkillTargetMode.Point, SkillCastVisualState.Impact,
+            SkillCastVisualFlags.BasicForm,
             center.X, center.Z, 0f, 1f, payload.Tuning.Radius, payload.Tuning.Range,
             hit.Tick, hit.Tick, hit.Tick + 15, 1));
     }

@@ -33,9 +33,8 @@ public static class DeviceChargePolicy
     {
         // && binds tighter than ||. A usable loom charge, god mode, or any basic form allows the
         // skill.
-        if (player.GodModeActive || HasLoom(player) && player.DeviceCharge > 0 ||
-            skill.BasicForm is not null) return true;
-        return skill.EffectType == SkillEffectType.ManaRegeneration;
+        return player.GodModeActive || HasLoom(player) && player.DeviceCharge > 0 ||
+            skill.BasicForm is not null;
     }
 
     public static SkillExecutionForm ExecutionForm(PlayerState player)
@@ -44,9 +43,9 @@ public static class DeviceChargePolicy
     public static SkillExecutionForm ExecutionForm(int charge, bool hasLoom,
         bool godMode = false)
     {
-        if (godMode) return SkillExecutionForm.Full;
+        if (godMode) return SkillExecutionForm.Woven;
         return hasLoom && NormalizeCharge(charge) > 0
-            ? SkillExecutionForm.Full : SkillExecutionForm.Basic;
+            ? SkillExecutionForm.Woven : SkillExecutionForm.Basic;
     }
 
     /// <summary>
@@ -92,8 +91,7 @@ public static class DeviceChargePolicy
     }
 
     public static bool ShouldSpend(SkillDefinition skill, in SkillRuntimeState state)
-        => !(skill.EffectType == SkillEffectType.ManaRegeneration ||
-             skill.IsToggle && state.IsToggled);
+        => !(skill.IsToggle && state.IsToggled);
 
     public static void Refill(PlayerState player)
     {

@@ -35,7 +35,7 @@ public sealed class EnemySkillRuntime
     {
         if (ActorLocomotionPolicy.BlocksAttack(agent)) return false;
         if (!agent.IsAlive || !agent.IsSpawned || agent.Vitals.IsDead || agent.EnemySkills?.Pending is not null ||
-            agent.AttackPhase.CurrentPhase != AttackPhase.None || agent.State.AttackCooldownRemaining > 0 ||
+            agent.AttackPhase.CurrentPhase != AttackPhase.Steady || agent.State.AttackCooldownRemaining > 0 ||
             agent.StatusEffects.IsAttackBlocked() ||
             !_context.GameData.Creatures.TryGetValue(agent.CreatureTemplateId, out CreatureDefinition? creature) ||
             creature.Skills is null || creature.Skills.Count > 4)
@@ -52,7 +52,7 @@ public sealed class EnemySkillRuntime
         // Charges travel to the target but never beyond the tuned range.
         float travel = skill.EffectType == SkillEffectType.Charge ? MathF.Min(selected.Tuning.Range, MathF.Sqrt(targetDistanceSquared)) : 0f;
         int mt = travel > 0f ? Math.Max(1, _effects.SecondsToTicks(travel / ChargeTravelSpeed)) : 0;
-        CombatAnimationPreset preset = skill.AnimationPreset ?? (skill.EffectType == SkillEffectType.Volley ? CombatAnimationPreset.Bow : CombatAnimationPreset.Punch);
+        CombatAnimationPreset preset = skill.AnimationPreset ?? (skill.EffectType == SkillEffectType.Arrow ? CombatAnimationPreset.Bow : CombatAnimationPreset.Punch);
         AttackStateComponent phase = agent.AttackPhase;
         EnemySkillCast c = new(_allocateCastId(), skill.Id, skill.EffectType,
             ContentVisualTags.ResolveSkillTheme(skill.VisualTheme, skill.DamageType), agent.TeamId, agent.ArenaIndex, targetId, new Vector2(tp.X, tp.Z), dd,
@@ -66,11 +66,11 @@ public sealed class EnemySkillRuntime
         if (agent.TraitState.Mana < c.ManaSpent) return false; agent.TraitState.Mana -= c.ManaSpent;
         // Refunds are tracked only for creatures with at least training-tier magic. Duration 2 s
         // and range 10 keep the record 4 seconds past EndTick.
-        if (c.ManaSpent > 0f && agent.Traits.Magic >= TraitTier.Training)
+        if (c.ManaSpent > 0f && agent.Traits.Magic >= TraitTier.II)
             skills.Refunds[c.CastId] = new CreatureManaRefund { Spent = c.ManaSpent, ExpiryTick = c.EndTick + _effects.SecondsToTicks(c.Tuning.DurationSeconds + c.Tuning.Range / 10f + 1f) };
         // Using a guard or parry consumes the pending reaction, so TrySelectTrait does not pick
         // another one for it.
-        if (skill.EffectType is SkillEffectType.Guard or SkillEffectType.Parry) agent.TraitState.DefensiveReactionPending = false;
+        if (skill.EffectType is SkillEffectType.Guard) agent.TraitState.DefensiveReactionPending = false;
         agent.LastBowFrame = null;
         skills.Pending = c; agent.TraitState.StrengthRolls.Retain(~c.CastId, c.EndTick, currentTick);
         // The cooldown starts when the cast begins, not when it ends.
@@ -80,7 +80,7 @@ public sealed class EnemySkillRuntime
         // Stops the normal melee strike from firing at the end of windup; the skill's effect comes
         // from Update instead.
         phase.SuppressMeleeStrike = true; agent.AttackPhase = phase; behavior.UpdateFacingDirection(agent, tp);
-        behavior.TransitionState(agent, AIState.Attacking, currentTick); behavior.ClearMovement(agent); return true;
+        behavior.TransitionState(agent, AIState.Attack, currentTick); behavior.ClearMovement(agent); return true;
     }
 
     public void Update(int currentTick)
@@ -105,15 +105,12 @@ public sealed class EnemySkillRuntime
                 // A charge returns false until it arrives or is blocked; continuing here skips
                 // both the Executed flag and the EndTick check while it is still travelling.
                 if (cast.EffectType == SkillEffectType.Charge && !AdvanceCharge(agent, ref cast, currentTick)) continue;
-                else if (cast.EffectType is SkillEffectType.Blink or SkillEffectType.Parry or SkillEffectType.Cure) ExecuteTrait(agent, cast, currentTick);
-                else if (cast.EffectType == SkillEffectType.Bow) FireArrow(agent, cast, currentTick);
-                else if (cast.EffectType == SkillEffectType.SelfBlind) _status.ApplyEffect(agent.EntityId, agent.EntityId, StatusEffectType.SelfBlind,
-                    cast.StatusDurationTicks, cast.Tuning.EffectMagnitude, currentTick, StatusEffectStackMode.Replace, 1, cast.SkillId,
-                    DamageScalingMode.Custom, 1f, -1, 0, DamageSourceKind.Unspecified);
-                else if (cast.EffectType is SkillEffectType.Heal or SkillEffectType.Guard or SkillEffectType.Meteor or SkillEffectType.Shout)
+                else if (cast.EffectType is SkillEffectType.Blink or SkillEffectType.Guard or SkillEffectType.Remedy) ExecuteTrait(agent, cast, currentTick);
+                else if (cast.EffectType == SkillEffectType.Arrow) FireArrow(agent, cast, currentTick);
+                else if (cast.EffectType is SkillEffectType.HealingArea or SkillEffectType.Guard or SkillEffectType.WebArea or SkillEffectType.RepulsionAura)
                     _effects.Areas.Start(agent, new SkillDefinition { Id = cast.SkillId, EffectType = cast.EffectType, VisualTheme = cast.Theme,
                         DamageType = cast.DamageType, MaximumTargets = cast.MaximumTargets, HealingMagicCoefficient = cast.HealingMagicCoefficient }, cast.Tuning,
-                        cast.EffectType == SkillEffectType.Meteor ? cast.Target.X : agent.X, cast.EffectType == SkillEffectType.Meteor ? cast.Target.Y : agent.Z,
+                        cast.EffectType == SkillEffectType.WebArea ? cast.Target.X : agent.X, cast.EffectType == SkillEffectType.WebArea ? cast.Target.Y : agent.Z,
                         currentTick, cast.CastId);
                 else Explode(agent, cast, currentTick);
                 // The cast is a record copy, so the Executed flag has to be written back to stay
@@ -134,10 +131,10 @@ public sealed class EnemySkillRuntime
         {
             if (!agent.IsAlive || !agent.IsSpawned || agent.EnemySkills?.Pending is not { } cast) continue;
             // Bow and charge casts are sent as directional so clients can predict their path.
-            bool predicted = cast.EffectType is SkillEffectType.Bow or SkillEffectType.Charge;
+            bool predicted = cast.EffectType is SkillEffectType.Arrow or SkillEffectType.Charge;
             snapshots.Add(new SkillCastStateEntrySnapshot(cast.CastId, agent.EntityId, cast.TeamId, cast.SkillId, cast.Theme,
-                predicted ? SkillTargetMode.Directional : SkillTargetMode.Point, cast.Executed ? SkillCastVisualState.Executing : SkillCastVisualState.Casting,
-                SkillCastVisualFlags.DirectionalPrediction | (cast.EffectType == SkillEffectType.Volley ? SkillCastVisualFlags.ProjectileSpawn : 0),
+                predicted ? SkillTargetMode.Direction : SkillTargetMode.Point, cast.Executed ? SkillCastVisualState.Impact : SkillCastVisualState.Casting,
+                SkillCastVisualFlags.None,
                 cast.Target.X, cast.Target.Y, cast.Direction.X, cast.Direction.Y, cast.Tuning.Radius, cast.Tuning.Range, cast.StartTick, cast.HitTick, cast.EndTick, (byte)cast.Tuning.EffectiveRank));
         }
     }
@@ -169,7 +166,7 @@ public sealed class EnemySkillRuntime
         {
             // Caps this tick's turn rate at the remaining steering budget, so the total never
             // passes 60 degrees: with 50 degrees already used, at most 10 more this tick.
-            tracking.DegreesPerSecond = MathF.Min(tracking.DegreesPerSecond, (60f - cast.SteeringDegrees) * _effects.TicksPerSecond);
+            tracking = tracking with { DegreesPerSecond = MathF.Min(tracking.DegreesPerSecond, (60f - cast.SteeringDegrees) * _effects.TicksPerSecond) };
             Vector2 turned = CreatureTraitRules.TurnTowards(cast.Direction, new Vector2(pursuit.X - agent.X, pursuit.Z - agent.Z), tracking, 1f / _effects.TicksPerSecond);
             float delta = MathF.Abs(MathF.Atan2(cast.Direction.X * turned.Y - cast.Direction.Y * turned.X, Vector2.Dot(cast.Direction, turned))) * 180f / MathF.PI;
             cast = cast with { Direction = turned, SteeringDegrees = MathF.Min(60f, cast.SteeringDegrees + delta) }; var state = agent.State; state.FacingDirection = new Vector3(turned.X, 0f, turned.Y); agent.State = state;
@@ -253,7 +250,7 @@ public sealed class EnemySkillRuntime
     private void FireArrow(AIAgentState agent, EnemySkillCast cast, int currentTick)
     {
         float release = agent.EquippedWeaponType == WeaponType.Bow
-            ? ProjectileLaunchMath.ResolveHumanoidLaunchHeight(agent.EntityId, agent.ArchetypeId, 0f, false, true) : 1.1f;
+            ? ProjectileLaunchMath.ResolveHumanoidLaunchHeight(agent.EntityId, agent.ArchetypeId, 0f, false) : 1.1f;
         BowReleaseFrame frame = BowReleaseResolver.Resolve(_context, agent.EntityId, DamageSourceKind.Creature,
             new Vector2(agent.X, agent.Z), cast.Direction, release, currentTick, cast.TargetId, cast.Tuning.Range);
         // Arrow speed and gravity are fixed here; they are not taken from the skill tuning.
@@ -311,16 +308,16 @@ public sealed class EnemySkillRuntime
         selected = default;
         // A master defender with a pending defensive reaction tries a guard or parry from its own
         // profile first, then the fixed fallback skill.
-        if (agent.Traits.Defence == TraitTier.Master && agent.TraitState.DefensiveReactionPending)
+        if (agent.Traits.Defence == TraitTier.III && agent.TraitState.DefensiveReactionPending)
         {
             foreach (CreatureSkillSlot slot in creature.Skills)
-                if (_context.GameData.Skills.TryGetValue(slot.SkillId, out SkillDefinition? guard) && guard.EffectType is SkillEffectType.Guard or SkillEffectType.Parry &&
+                if (_context.GameData.Skills.TryGetValue(slot.SkillId, out SkillDefinition? guard) && guard.EffectType is SkillEffectType.Guard &&
                     TryTraitCandidate(agent, guard.Id, slot.Level, tick, agent.Position, agent.EntityId, out selected)) return true;
             if (TryTraitCandidate(agent, 2901, 1, tick, agent.Position, agent.EntityId, out selected)) return true;
         }
         // The rest applies only to a master of magic whose hostile target is within 4 units (16 is
         // 4 squared) and in sight.
-        if (agent.Traits.Magic != TraitTier.Master || !TryGetHostilePosition(agent, targetId, out Vector3 threat) ||
+        if (agent.Traits.Magic != TraitTier.III || !TryGetHostilePosition(agent, targetId, out Vector3 threat) ||
             Vector3.DistanceSquared(agent.Position, threat) > 16f || !_effects.Areas.Visible(agent.X, agent.Z, threat.X, threat.Z)) return false;
         if (TryTraitCandidate(agent, 2903, 1, tick, agent.Position, agent.EntityId, out selected)) return true;
         if (!_context.GameData.Skills.TryGetValue(2902, out SkillDefinition? shout)) return false;
@@ -361,8 +358,8 @@ public sealed class EnemySkillRuntime
     }
     private void ExecuteTrait(AIAgentState agent, EnemySkillCast cast, int tick)
     {
-        if (cast.EffectType == SkillEffectType.Parry) { agent.TraitState.GuardUntilTick = tick + _effects.SecondsToTicks(cast.Tuning.DurationSeconds); agent.TraitState.GuardReduction = Math.Clamp(cast.Tuning.EffectMagnitude, 0f, .75f); return; }
-        if (cast.EffectType == SkillEffectType.Cure) { agent.Injuries.Clear(tick); return; }
+        if (cast.EffectType == SkillEffectType.Guard) { agent.TraitState.GuardUntilTick = tick + _effects.SecondsToTicks(cast.Tuning.DurationSeconds); agent.TraitState.GuardReduction = Math.Clamp(cast.Tuning.EffectMagnitude, 0f, .75f); return; }
+        if (cast.EffectType == SkillEffectType.Remedy) { agent.Injuries.Clear(tick); return; }
         // The landing is recomputed at execution because the world may have changed since
         // selection; if it is now too short, the blink does nothing.
         if (cast.EffectType == SkillEffectType.Blink && TryDisplace(agent, cast.Target, out Vector2 landing)) { agent.X = landing.X; agent.Z = landing.Y; agent.VelocityX = agent.VelocityZ = 0f; _context.InvalidateDynamicSpatialGrids(); }
@@ -397,26 +394,26 @@ public sealed class EnemySkillRuntime
             if ((agent.EnemySkills?.CooldownUntilTicks.TryGetValue(slot.SkillId, out int until) ?? false) && tick < until) continue;
             ResolvedSkillCastTuning tuning = ResolvedSkillCastTuning.Resolve(skill, slot.Level, false);
             if (!CanRepresentTiming(skill, tuning, tick) || agent.TraitState.Mana < ManaCost(agent, skill)) continue;
-            if (skill.EffectType == SkillEffectType.Cure && !agent.Injuries.Any) continue;
+            if (skill.EffectType == SkillEffectType.Remedy && !agent.Injuries.Any) continue;
             // Target mode is the selection domain, not merely where the already-selected hit happens to land.
             bool targetedDomain = skill.TargetMode == SkillTargetMode.Self; Vector3 domain = targetedDomain ? agent.Position : target;
             float domainDistanceSquared = Vector3.DistanceSquared(agent.Position, domain); if (!float.IsFinite(domainDistanceSquared) || domainDistanceSquared > tuning.Range * tuning.Range) continue;
             float potency;
-            if (skill.EffectType == SkillEffectType.Cure) potency = agent.Injuries.Any ? 100 : 0;
-            else if (skill.EffectType == SkillEffectType.Parry) potency = agent.TraitState.DefensiveReactionPending ? 80 : 0;
-            else if (skill.EffectType == SkillEffectType.Heal) { potency = HealingUtility(agent, skill, tuning); if (potency <= 0) continue; }
-            else if (skill.EffectType is SkillEffectType.Guard or SkillEffectType.Shout)
+            if (skill.EffectType == SkillEffectType.Remedy) potency = agent.Injuries.Any ? 100 : 0;
+            else if (skill.EffectType == SkillEffectType.Guard) potency = agent.TraitState.DefensiveReactionPending ? 80 : 0;
+            else if (skill.EffectType == SkillEffectType.HealingArea) { potency = HealingUtility(agent, skill, tuning); if (potency <= 0) continue; }
+            else if (skill.EffectType is SkillEffectType.Guard or SkillEffectType.RepulsionAura)
             { potency = AreaUtility(agent, agent.Position, tuning.Radius, false) * 8; if (potency <= 0) continue; }
             else
             {
                 if (!targetHostile || !_effects.Areas.Visible(agent.X, agent.Z, target.X, target.Z)) continue;
-                if (skill.EffectType == SkillEffectType.Bow && !CreatureRangedAttack.HasClearArrowPath(agent, behavior, target)) continue;
+                if (skill.EffectType == SkillEffectType.Arrow && !CreatureRangedAttack.HasClearArrowPath(agent, behavior, target)) continue;
                 // Attack value before scaling: power is capped at 40, so the result lies between 4
                 // and 16; power 20 gives 10.
-                potency = skill.EffectType == SkillEffectType.SelfBlind ? 6f : (MathF.Min(40f, tuning.Power) * .3f + 4);
+                potency = MathF.Min(40f, tuning.Power) * .3f + 4;
                 // Area damage counts every non-friendly entity near the target, clamped to 1..6,
                 // so an empty area never zeroes the value.
-                if (skill.EffectType is SkillEffectType.Volley or SkillEffectType.Meteor)
+                if (skill.EffectType is SkillEffectType.Arrow or SkillEffectType.WebArea)
                     potency *= Math.Clamp(AreaUtility(agent, target, tuning.Radius, false), 1, 6);
                 if (skill.StatusEffect == StatusEffectType.Blind)
                     { AIAgentState? victim = _context.GetAgentIfExists(targetId); if (victim?.AttackPhase.CurrentPhase == AttackPhase.Preparing) potency += 10f; }

@@ -98,7 +98,7 @@ internal sealed class LaserChannelSystem
         }
 
         channel.EndTick = tick;
-        if (player.SkillLoadout.SkillStates.TryGetValue(channel.Skill.Id, out BrileTec.Simulation.Skills.SkillRuntimeState? activeState))
+        if (player.SkillLoadout.SkillStates.TryGetValue(channel.Skill.Id, out BrileTec.Simulation.Skills.SkillRuntimeState activeState))
         {
             // E.g. 4.5 s of cooldown at 50 ticks per second gives 225 ticks.
             activeState.CooldownUntilTick = tick + (int)MathF.Ceiling(channel.Tuning.CooldownSeconds * Tps);
@@ -208,7 +208,7 @@ internal sealed class LaserChannelSystem
             bool tower = SimulationEntityId.TryDecodeTower(trace, out _);
             _effects.DamageSystem.QueueDamage(new DamageRequest(
                 trace, player.PlayerId, channel.Tuning.Power, channel.Skill.DamageType, DamageScalingMode.IntervalWeapon,
-                CanCrit: true, CanTriggerLifesteal: !tower, AppliesOnHit: !tower, 0, 0,
+                CanCrit: true, !tower, !tower, 0, 0,
                 DamageImpactProfile.Chronostorm, channel.Tuning.DamageOutputMultiplier * interval / Tps, channel.Skill.Id) { SourceKind = DamageSourceKind.Player });
         }
     }
@@ -258,8 +258,8 @@ internal sealed class LaserChannelSystem
                 ? start + direction * target.ProjectedDistance
                 : wallHit ? wall.Point : unlimitedEnd;
             BeamContactKind contact = targetFirst
-                ? BeamContactKind.Target
-                : wallHit ? BeamContactKind.Wall : BeamContactKind.Miss;
+                ? BeamContactKind.Entity
+                : wallHit ? BeamContactKind.Wall : BeamContactKind.RangeEnd;
             channel.Path.Add(new BeamPathSegmentSnapshot(start, end, contact,
                 wallHit && !targetFirst ? wall.Normal : Vector2.Zero,
                 targetFirst ? target.EntityId : 0, wallHit && !targetFirst ? wall.WallId : -1));
@@ -343,8 +343,8 @@ internal sealed class LaserChannelSystem
                 channel.CastId, player.PlayerId, player.TeamId, channel.Skill.Id,
                 ContentVisualTags.ResolveSkillTheme(channel.Skill.VisualTheme, channel.Skill.DamageType),
                 channel.Skill.TargetMode,
-                channel.IsActive ? SkillCastVisualState.Casting : SkillCastVisualState.Finished,
-                SkillCastVisualFlags.Channeled, channel.Target.X, channel.Target.Y, direction.X, direction.Y,
+                channel.IsActive ? SkillCastVisualState.Casting : SkillCastVisualState.Impact,
+                SkillCastVisualFlags.Channel, channel.Target.X, channel.Target.Y, direction.X, direction.Y,
                 channel.Skill.Channel.BeamWidthByRank[channel.Tuning.EffectiveRank - 1], channel.Length,
                 channel.StartTick, channel.StartTick, channel.IsActive ? tick + FadeTicks : channel.EndTick + FadeTicks,
                 (byte)channel.Tuning.EffectiveRank));

@@ -17,7 +17,7 @@ public readonly record struct ResolvedSkillCastTuning(
     float EffectOutputMultiplier,
     int StatusTier = 0,
     BrileTec.Shared.GameData.SkillExecutionForm ExecutionForm =
-        BrileTec.Shared.GameData.SkillExecutionForm.Active)
+        BrileTec.Shared.GameData.SkillExecutionForm.Woven)
 {
     public const float MatchingClassOutputMultiplier = 1.10f;
     public const float MatchingClassDurationMultiplier = 1.10f;
@@ -59,7 +59,7 @@ public readonly record struct ResolvedSkillCastTuning(
         float godModeBoost = godModeActive ? 1.3f : 1f;
         // The discipline's enum name is compared with the class id, ignoring case; Universal
         // skills and a blank class id never match.
-        bool matchedClass = skill.Discipline != BrileTec.Shared.GameData.SkillDiscipline.Universal &&
+        bool matchedClass = skill.Discipline != BrileTec.Shared.GameData.SkillDiscipline.Fundamental &&
             !string.IsNullOrWhiteSpace(characterClassId) &&
             string.Equals(
                 skill.Discipline.ToString(),
@@ -78,7 +78,7 @@ public readonly record struct ResolvedSkillCastTuning(
             staffCooldownActive ? SkillTuning.StaffCooldownSpeedMultiplier : 1.0f);
         if (cooldownSpeed > 1.0f && cooldown > 0f) cooldown /= cooldownSpeed;
 
-        bool selfTarget = skill.EffectType == BrileTec.Shared.GameData.SkillEffectType.Sin;
+        bool selfTarget = skill.EffectType == BrileTec.Shared.GameData.SkillEffectType.Guard;
         bool defensiveStatus = selfTarget ||
             skill.StatusEffect is CombatCore.Status.StatusEffectType.Shield or
                 CombatCore.Status.StatusEffectType.DefenseUp;
@@ -155,7 +155,7 @@ public readonly record struct ResolvedSkillCastTuning(
             matchedOutput,
             matchedOutput,
             tier,
-            BrileTec.Shared.GameData.SkillExecutionForm.Active);
+            BrileTec.Shared.GameData.SkillExecutionForm.Woven);
     }
 }
 

@@ -130,7 +130,7 @@ internal sealed class SkillPassiveRuntime
         int currentTick)
     {
         if (skill.Kind != SkillKind.Active ||
-            skill.Discipline != SkillDiscipline.Archer ||
+            skill.Discipline != SkillDiscipline.Assassin ||
             skill.Damage <= 0f ||
             !TryResolvePassive(player, PassiveEffectType.ShadowAmbush, out var passive, out var rank))
         {
@@ -274,7 +274,7 @@ internal sealed class SkillPassiveRuntime
         foreach (var agent in _agents)
         {
             if (!agent.IsAlive || agent.ArenaIndex != source.ArenaIndex ||
-                !DiplomacyResolver.CanPlayerDamageAgent(_context, source, agent, includeExactTarget: true) ||
+                !DiplomacyResolver.CanPlayerDamageAgent(_context, source, agent) ||
                 Vector2.DistanceSquared(center, new Vector2(agent.X, agent.Z)) > radiusSquared)
             {
                 continue;
@@ -293,8 +293,7 @@ internal sealed class SkillPassiveRuntime
                     _context,
                     source,
                     target.PlayerId,
-                    target.Team,
-                    includeExactTarget: true) ||
+                    target.Team) ||
                 Vector2.DistanceSquared(center, new Vector2(target.X, target.Y)) > radiusSquared)
             {
                 continue;
@@ -311,14 +310,14 @@ internal sealed class SkillPassiveRuntime
                 damage,
                 damageType,
                 DamageScalingMode.None,
-                offHand: false,
-                applyEffects: false,
-                dealsKnockback: false,
-                originLocationBits: 0L,
-                targetLocationBits: 0L,
-                impactProfile: DamageImpactProfile.AreaOfEffect,
-                sourceOutputMultiplier: outputMultiplier,
-                sourceSkillId: sourceSkillId)
+                false,
+                false,
+                false,
+                0L,
+                0L,
+                ImpactProfile: DamageImpactProfile.AreaOfEffect,
+                SourceOutputMultiplier: outputMultiplier,
+                SourceSkillId: sourceSkillId)
             {
                 SourceKind = DamageSourceKind.Player
             });

@@ -1,8 +1,16 @@
+using CombatCore.Skills;
+
 namespace BrileTec.Simulation.Skills;
 
 public struct SkillRuntimeState
 {
-    public int Level;
+    /// <summary>
+    /// Training progress, 0 to 100. The rank follows from it: each quarter is one rank.
+    /// </summary>
+    public int MasteryPoints;
+
+    public readonly int Level => Math.Clamp(MasteryPoints, 0, SkillProgressionCurve.MaximumMastery)
+        * SkillProgressionCurve.MaximumRank / SkillProgressionCurve.MaximumMastery;
     /// <summary>
     /// A tick number, not a duration.
     /// </summary>

@@ -12,7 +12,6 @@ using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Building;
 using BrileTec.Simulation.Components;
 using BrileTec.Simulation.Core;
-using BrileTec.Simulation.Rules;
 using BrileTec.Simulation.Skills.Effects;
 using BrileTec.Simulation.Systems;
 
@@ -82,17 +81,17 @@ public sealed partial class SkillSystem
         _effectContext.Areas = new AreaSkillRuntime(_effectContext, AllocateCastId);
         _effectContext.Devices = new BasicDeviceRuntime(_effectContext);
 
-        _effects[SkillEffectType.ArmorBoost] = new AreaSupportEffect();
-        _effects[SkillEffectType.Nova] = new AreaSupportEffect();
+        _effects[SkillEffectType.ProtectiveArea] = new AreaSupportEffect();
+        _effects[SkillEffectType.HealingArea] = new AreaSupportEffect();
         _effects[SkillEffectType.Explosion] = new ExplosionEffect();
         _effects[SkillEffectType.Arrow] = new ArrowEffect();
         _effects[SkillEffectType.Laser] = new LaserEffect();
-        _effects[SkillEffectType.WalkalongSpeed] = new SpeedEffect();
-        _effects[SkillEffectType.Visage] = new AuraEffect();
-        _effects[SkillEffectType.HilifterSwap] = new WeaponSwapEffect();
-        _effects[SkillEffectType.TauntStrike] = new TauntEffect();
-        _effects[SkillEffectType.WideCleave] = new WideCleaveEffect();
-        _effects[SkillEffectType.Plunge] = new NextPlungeEmpowerEffect();
+        _effects[SkillEffectType.Speed] = new SpeedEffect();
+        _effects[SkillEffectType.Aura] = new AuraEffect();
+        _effects[SkillEffectType.WeaponSwap] = new WeaponSwapEffect();
+        _effects[SkillEffectType.Taunt] = new TauntEffect();
+        _effects[SkillEffectType.MeleeStrike] = new WideCleaveEffect();
+        _effects[SkillEffectType.NextPlungeEmpower] = new NextPlungeEmpowerEffect();
         _effects[SkillEffectType.StormLink] = new StormLinkEffect(_stormLinkSystem);
         _effects[SkillEffectType.Blink] = new BlinkEffect();
         _effects[SkillEffectType.Remedy] = new RemedyEffect();
@@ -155,7 +154,7 @@ public sealed partial class SkillSystem
                         DamageSourceKind.Player,
                         new Vector2(player.X, player.Y),
                         new Vector2(cast.LockedDirX, cast.LockedDirY),
-                        ProjectileLaunchMath.ResolveHumanoidLaunchHeight(player.PlayerId, 0, player.JumpHeight, player.IsCrouching, false, ActorPresentationScale.Player(player.PlayerId, player.Appearance), player.CrouchRampFactor),
+                        ProjectileLaunchMath.ResolveHumanoidLaunchHeight(player.PlayerId, 0, player.JumpHeight, player.IsCrouching, ActorPresentationScale.Player(player.PlayerId, player.Appearance), player.CrouchRampFactor),
                         cast.ExecuteTick,
                         cast.StartTick,
                         tick,
@@ -172,11 +171,11 @@ public sealed partial class SkillSystem
                         // Equipment can change during the wind-up, so the swap loadout is checked
                         // again at the moment of execution. A failure sends both a rejection and a
                         // cancellation.
-                        if (skill.EffectType == SkillEffectType.HilifterSwap &&
+                        if (skill.EffectType == SkillEffectType.WeaponSwap &&
                             !CanExecuteWeaponSwap(player, cast.TargetWeaponSlot))
                         {
                             RestoreAttackPhaseTimings(player, cast);
-                            EmitCastRejected(cast.PlayerId, SkillCastRejectReason.InvalidPayload);
+                            EmitCastRejected(cast.PlayerId, SkillCastRejectReason.MissingSecondaryWeapon);
                             EmitCastCancelled(cast.PlayerId);
                             _pendingRemoval.Add(kvp.Key);
                             continue;
@@ -193,7 +192,7 @@ public sealed partial class SkillSystem
             {
                 // Once the attack phase returns to None, the borrowed timings are put back and the
                 // cast is dropped.
-                if (player.AttackPhase.CurrentPhase == AttackPhaseType.None)
+                if (player.AttackPhase.CurrentPhase == AttackPhase.Steady)
                 {
                     RestoreAttackPhaseTimings(player, cast);
                     _pendingRemoval.Add(kvp.Key);
@@ -290,9 +289,9 @@ public sealed partial class SkillSystem
             && Array.IndexOf(classSkills, cast.SkillId) >= 0
             && _data.TryGetSkill(cast.SkillId, out var skill)
             && skill.Discipline is
-                SkillDiscipline.Chivalry or
-                SkillDiscipline.Mysticism or
-                SkillDiscipline.ArcanDefense;
+                SkillDiscipline.Warrior or
+                SkillDiscipline.Mage or
+                SkillDiscipline.Necromancer;
     }
 
     public SkillCastStateSnapshot BuildSkillCastStateSnapshot(int currentTick)
@@ -309,8 +308,8 @@ public sealed partial class SkillSystem
             // Before ExecuteTick a cast shows as wind-up. From ExecuteTick to EndTick it shows as
             // active.
             var visualState = currentTick < cast.ExecuteTick
-                ? SkillCastVisualState.Windup
-                : SkillCastVisualState.Active;
+                ? SkillCastVisualState.Casting
+                : SkillCastVisualState.Impact;
             snapshotEntries.Add(new SkillCastStateEntrySnapshot(
                 cast.CastId,
                 cast.PlayerId,
@@ -378,7 +377,7 @@ public sealed partial class SkillSystem
             error = "Unknown skill.";
             return false;
         }
-        if (skill.Kind == SkillKind.Path)
+        if (skill.Kind == SkillKind.Specialization)
         {
             error = "Supershock paths cannot occupy hotbar slots.";
             return false;
@@ -437,7 +436,7 @@ public sealed partial class SkillSystem
             error = "Unknown skill.";
             return false;
         }
-        if (skill.Kind == SkillKind.Path)
+        if (skill.Kind == SkillKind.Specialization)
         {
             error = "Supershock paths cannot occupy passive slots.";
             return false;
@@ -513,7 +512,7 @@ public sealed partial class SkillSystem
             return false;
         }
 
-        if (skill.Kind == SkillKind.Path)
+        if (skill.Kind == SkillKind.Specialization)
         {
             // A path with no stored state starts from a default state at rank 0.
             var existed = player.SkillLoadout.SkillStates.TryGetValue(
@@ -649,7 +648,8 @@ public sealed partial class SkillSystem
         {
             return new SkillActionReadout(
                 currentTick, hotbarSlot, skillId,
-                ActionReadiness.Blocked, reason);
+                ActionReadiness.Blocked, reason,
+                null, null, null, null, null, null, null);
         }
         // A non-channel release is a Supershock release. Its readiness is checked again against
         // the charge itself.
@@ -663,8 +663,8 @@ public sealed partial class SkillSystem
             DeviceChargePolicy.EffectiveRank(player, state.Level),
             player.GodModeActive,
             player.Progression.ClassId,
-            player.StaffRole >= StaffRole.ContentDesigner,
-            form == SkillExecutionForm.Device
+            player.StaffRole >= (byte)BrileTec.Shared.Identity.StaffRole.Admin,
+            form == SkillExecutionForm.Basic
                 ? 0
                 : _statsSystem.ResolveStatusTierBonus(
                     player, StatusFamilyCatalog.Resolve(skill.StatusEffect)))
@@ -701,7 +701,7 @@ public sealed partial class SkillSystem
             hotbarSlot,
             skillId,
             !ready ? ActionReadiness.Blocked :
-                targetPending ? ActionReadiness.NeedsTarget : ActionReadiness.Ready,
+                targetPending ? ActionReadiness.TargetRequired : ActionReadiness.Ready,
             targetPending
                 ? "A target point or direction is required."
                 : reason,
@@ -713,15 +713,7 @@ public sealed partial class SkillSystem
                 ? 0
                 : _effectContext.SecondsToTicks(continuationTuning.CooldownSeconds),
             continuationTuning.Range,
-            skill.TargetMode)
-        {
-            EffectiveRank = continuationTuning.EffectiveRank,
-            ExecutionForm = continuationTuning.ExecutionForm,
-            Blockers = ResolveSkillBlockers(
-                player, skill, state, cost,
-                currentTick,
-                isRelease || isStormContinuation)
-        };
+            skill.TargetMode);
     }
 
     private static SkillBlockers ResolveSkillBlockers(
@@ -739,16 +731,16 @@ public sealed partial class SkillSystem
         var blockers = SkillBlockers.None;
         if (!DeviceChargePolicy.CanUse(skill, player))
             blockers |= DeviceChargePolicy.HasLoom(player)
-                ? SkillBlockers.DeviceCharges
-                : SkillBlockers.NoLoom;
+                ? SkillBlockers.Thread
+                : SkillBlockers.Loom;
         if (state.CooldownUntilTick > tick)
             blockers |= SkillBlockers.Cooldown;
         if (player.Resources.Energy < cost)
-            blockers |= SkillBlockers.Energy;
+            blockers |= SkillBlockers.Resource;
         if (DeviceChargePolicy.ExecutionForm(player) == SkillExecutionForm.Basic &&
             skill.EnergyCost <= 0f && skill.ManaCost > 0f &&
             player.Resources.ManaBlockSeconds > 0f)
-            blockers |= SkillBlockers.MagicSense;
+            blockers |= SkillBlockers.ManaLock;
         return blockers;
     }
 
@@ -933,12 +925,12 @@ public sealed partial class SkillSystem
         // is 6 ticks, or the recovery if that is longer.
         var endTick = executeTick +
                       Math.Max(_effectContext.SecondsToTicks(0.30f), recoveryTicks);
-        // ResolveVisualFlags adds Tactical for tactical skills and Singular for single-target
-        // effect types. The device flag is added on top of those.
+        // ResolveVisualFlags adds Area for area skills (the wire flags are one byte, all used).
+        // The device flag is added on top.
         var category = SkillClassification.Classify(skill);
         var visualFlags = ResolveVisualFlags(skill, category);
-        if (tuning.ExecutionForm == SkillExecutionForm.Device)
-            visualFlags |= SkillCastVisualFlags.DeviceExecution;
+        if (tuning.ExecutionForm == SkillExecutionForm.Basic)
+            visualFlags |= SkillCastVisualFlags.BasicForm;
         // Keyed by player id, so each player has at most one pending cast and a new cast replaces
         // the previous entry.
         _pendingCasts[player.PlayerId] = new PendingSkillCast
@@ -1017,10 +1009,10 @@ public sealed partial class SkillSystem
             skill, cast.Tuning.ExecutionForm);
         effect.Execute(player, skill, castInfo, currentTick, _effectContext);
         // Only non-device, damaging, active Wayfaring skills feed the passive runtime.
-        if (cast.Tuning.ExecutionForm != SkillExecutionForm.Device &&
+        if (cast.Tuning.ExecutionForm != SkillExecutionForm.Basic &&
             !skill.EnemyOnly &&
             skill.Kind == SkillKind.Active &&
-            skill.Discipline == SkillDiscipline.Wayfaring &&
+            skill.Discipline == SkillDiscipline.Assassin &&
             skill.Damage > 0f)
         {
             var impact = ResolvePassiveImpactPoint(player, skill, cast);
@@ -1121,11 +1113,8 @@ public sealed partial class SkillSystem
         SkillCategory category)
     {
         var flags = SkillCastVisualFlags.None;
-        if (category == SkillCategory.Tactical)
-            flags |= SkillCastVisualFlags.Tactical;
-        if (skill.EffectType is SkillEffectType.Explosion or SkillEffectType.Arrow or
-            SkillEffectType.Laser or SkillEffectType.StormLink)
-            flags |= SkillCastVisualFlags.Singular;
+        if (category == SkillCategory.Area)
+            flags |= SkillCastVisualFlags.Area;
         return flags;
     }
 
@@ -1148,7 +1137,7 @@ public sealed partial class SkillSystem
             if (!_data.TryGetSkill(player.ActiveAuraSkillId, out var skill))
                 continue;
 
-            if (skill.EffectType != SkillEffectType.Visage)
+            if (skill.EffectType != SkillEffectType.Aura)
                 continue;
 
             if (!DeviceChargePolicy.CanUse(skill, player))
@@ -1180,10 +1169,10 @@ public sealed partial class SkillSystem
         // Sword means any real weapon other than a bow, held outside ranged stance.
         return requirement switch
         {
-            SkillWeaponRequirement.Sword =>
+            SkillWeaponRequirement.Melee =>
                 player.WeaponStance != WeaponStance.Ranged &&
                 template.WeaponType is not (WeaponType.None or WeaponType.Bow),
-            SkillWeaponRequirement.Bow =>
+            SkillWeaponRequirement.Ranged =>
                 player.WeaponStance == WeaponStance.Ranged &&
                 template.WeaponType == WeaponType.Bow,
             _ => false
@@ -1195,7 +1184,7 @@ public sealed partial class SkillSystem
         SkillDefinition skill,
         PendingSkillCast cast)
     {
-        if (skill.TargetMode == SkillTargetMode.SelectedDirection)
+        if (skill.TargetMode == SkillTargetMode.Direction)
         {
             var rangeDistance = MathF.Max(0f, cast.SnapshotRange);
             return new Vector2(
@@ -1211,16 +1200,16 @@ public sealed partial class SkillSystem
     {
         var equipment = player.EquipmentState;
         var mainHandTemplateId =
-            equipment.GetSlot(EquipmentSlot.MainHand).TemplateId;
+            equipment.GetSlot(EquipmentSlot.Weapon).TemplateId;
         var offHandTemplateId =
-            equipment.GetSlot(EquipmentSlot.OffHand).TemplateId;
+            equipment.GetSlot(EquipmentSlot.Offhand).TemplateId;
         if (!WeaponSwapLoadoutRules.HasRequiredLoadout(
                 _context.ItemTemplates,
                 mainHandTemplateId,
                 offHandTemplateId))
             return false;
         // A swap into the off hand also needs that item to be a valid secondary.
-        return targetWeaponSlot != EquipmentSlot.OffHand ||
+        return targetWeaponSlot != EquipmentSlot.Offhand ||
                WeaponSwapLoadoutRules.IsValidSecondary(
                    _context.ItemTemplates, offHandTemplateId);
     }
@@ -1305,10 +1294,10 @@ public sealed partial class SkillSystem
             SkillEffectType.Explosion => CombatAnimationPreset.Cast,
             SkillEffectType.Arrow => CombatAnimationPreset.BowDraw,
             SkillEffectType.Laser => CombatAnimationPreset.Channel,
-            SkillEffectType.WalkalongSpeed => CombatAnimationPreset.BowDraw,
-            SkillEffectType.Visage => CombatAnimationPreset.Channel,
-            SkillEffectType.HilifterSwap => CombatAnimationPreset.BowDraw,
-            SkillEffectType.TauntStrike => CombatAnimationPreset.Channel,
+            SkillEffectType.Speed => CombatAnimationPreset.BowDraw,
+            SkillEffectType.Aura => CombatAnimationPreset.Channel,
+            SkillEffectType.WeaponSwap => CombatAnimationPreset.BowDraw,
+            SkillEffectType.Taunt => CombatAnimationPreset.Channel,
             _ => CombatAnimationPreset.Attack,
         };
     }
@@ -1321,7 +1310,7 @@ public sealed partial class SkillSystem
         if (player is null || player.WeaponStance != WeaponStance.Ranged)
             return false;
         // No item catalog is passed here, unlike MeetsWeaponRequirement.
-        if (!PlayerMeleeLoadout.TryResolveActiveWeapon(player, data: null, out var template, out _))
+        if (!PlayerMeleeLoadout.TryResolveActiveWeapon(player, itemDb: null, out var template, out _))
             return false;
         return template is not null && template.WeaponType == WeaponType.Bow;
     }

@@ -507,7 +507,7 @@ internal sealed class StormLinkSystem
         var point = new Vector2(resolution.ImpactPosition.X, resolution.ImpactPosition.Z);
         // Only a hit on a target that is still hostile becomes an entity anchor; a miss or a
         // non-hostile hit anchors at the impact point, projected onto X and Z.
-        if (resolution.Kind == SkillProjectileResolutionKind.Hit
+        if (resolution.Kind == SkillProjectileResolutionKind.EntityHit
             && TryGetHostilePosition(
                 caster,
                 resolution.TargetEntityId,
@@ -652,7 +652,7 @@ internal sealed class StormLinkSystem
                 // Only a non-scene link in a form other than projectile searches the wire with
                 // JumpRadius; scene links and projectile form use the cast Radius.
                 var searchRadius = !state.SceneConsumable
-                    && state.Tuning.ExecutionForm != SkillExecutionForm.Projectile
+                    && state.Tuning.ExecutionForm != SkillExecutionForm.Basic
                     ? state.JumpRadius
                     : state.Tuning.Radius;
                 var maximumDistanceSquared = hasPrevious
@@ -700,7 +700,7 @@ internal sealed class StormLinkSystem
             // In projectile form hasPrevious stays false, so every jump is measured from the wire
             // and a pulse takes the nearest JumpsPerPulse targets along it instead of hopping from
             // target to target.
-            hasPrevious = state.Tuning.ExecutionForm != SkillExecutionForm.Projectile;
+            hasPrevious = state.Tuning.ExecutionForm != SkillExecutionForm.Basic;
         }
 
         state.JumpEntityIds = _jumpOrder.ToArray();

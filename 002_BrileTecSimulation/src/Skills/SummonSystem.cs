@@ -284,7 +284,7 @@ namespace BrileTec.Simulation.Skills
                     if (!expired) continue;
                     _removalScratch.Add(entityId);
                     _emit?.Invoke(new SimulationEventPayload(
-                        SimulationEventType.SummonUnitExpired,
+                        SimulationEventType.SummonExpired,
                         band.CasterPlayerId,
                         entityId,
                         0f,
@@ -345,7 +345,7 @@ namespace BrileTec.Simulation.Skills
                 position = new Vector3(x, 0f, z);
                 return true;
             }
-            (float nx, float nz)? nearest = grid.FindNearestValidCell(x, z, searchRadius: 4);
+            (float nx, float nz)? nearest = grid.FindNearestValidCell(x, z, maxSearchRadius: 4);
             if (nearest != null)
             {
                 position = new Vector3(nearest.Value.nx, 0f, nearest.Value.nz);

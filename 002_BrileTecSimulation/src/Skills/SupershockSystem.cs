@@ -265,8 +265,7 @@ internal sealed class SupershockSystem
         {
             if (!agent.IsAlive || agent.ArenaIndex != player.ArenaIndex)
                 continue;
-            if (!DiplomacyResolver.CanPlayerDamageAgent(_context, player, agent,
-                    allowImplicitTeams: true, allowPassiveImplicitTarget: false))
+            if (!DiplomacyResolver.CanPlayerDamageAgent(_context, player, agent))
             {
                 continue;
             }
@@ -294,8 +293,7 @@ internal sealed class SupershockSystem
                 continue;
             }
             if (!DiplomacyResolver.CanPlayerDamage(_context, player, target.PlayerId,
-                    target.Team, allowImplicitTeams: true,
-                    allowPassiveImplicitTarget: false))
+                    target.Team))
             {
                 continue;
             }
@@ -323,7 +321,7 @@ internal sealed class SupershockSystem
             player.TeamId,
             charge.SkillId,
             ResolveTheme(tuning.DominantPath),
-            SkillTargetMode.None,
+            SkillTargetMode.Self,
             SkillCastVisualState.Casting,
             ResolveFlags(tuning),
             player.X,
@@ -344,7 +342,7 @@ internal sealed class SupershockSystem
         ResolvedSupershockTuning tuning, int stunTicks, int currentTick)
     {
         _statusEffectSystem.ApplyEffect(targetId, sourceId, StatusEffectType.Stun,
-            stunTicks, 1f, currentTick, skillId: skillId);
+            stunTicks, 1f, currentTick, sourceSkillId: skillId);
         // Burn needs both a power rank and a positive fraction.
         if (tuning.RadiatPowerRank <= 0 || tuning.BurnDamageFraction <= 0f)
             return;
@@ -355,11 +353,10 @@ internal sealed class SupershockSystem
         float totalBurn = rawDamage * tuning.BurnDamageFraction;
         _statusEffectSystem.ApplyEffect(targetId, sourceId, StatusEffectType.Burn,
             burnTicks, totalBurn / 2f, currentTick,
-            damageSourceKind: DamageSourceKind.Player,
+            sourceSkillId: skillId,
             scalingMode: CombatCore.Damage.DamageScalingMode.Magic,
-            damageTypeIndex: 2,
-            statusScalingCoefficient: 1f,
-            skillId: skillId);
+            sourceOutputMultiplier: 1f,
+            sourceKind: DamageSourceKind.Player);
     }
 
     private void QueueExplosionDamage(PlayerState player, int targetId, int skillId, float rawDamage)
@@ -370,14 +367,14 @@ internal sealed class SupershockSystem
             rawDamage,
             DamageType.Explosion,
             CombatCore.Damage.DamageScalingMode.Magic,
-            canCrit: false,
-            allowLethal: true,
-            ownerBypass: true,
-            execRen: 0,
-            execRef: 0,
-            impactProfile: DamageImpactProfile.Strong,
-            impactMagnitude: 1f,
-            skillId: skillId)
+            CanCrit: false,
+            true,
+            true,
+            0,
+            0,
+            ImpactProfile: DamageImpactProfile.Strong,
+            1f,
+            skillId)
         {
             SourceKind = DamageSourceKind.Player
         });
@@ -459,9 +456,9 @@ internal sealed class SupershockSystem
             player.TeamId,
             charge.SkillId,
             ResolveTheme(charge.Tuning.DominantPath),
-            SkillTargetMode.None,
-            SkillCastVisualState.Channeling,
-            ResolveFlags(charge.Tuning) | SkillCastVisualFlags.IsPrimaryPerformer,
+            SkillTargetMode.Self,
+            SkillCastVisualState.Casting,
+            ResolveFlags(charge.Tuning),
             player.X,
             player.Y,
             0f,
@@ -479,22 +476,22 @@ internal sealed class SupershockSystem
     /// </summary>
     private static SkillCastVisualFlags ResolveFlags(ResolvedSupershockTuning tuning)
     {
-        var flags = SkillCastVisualFlags.AreaCast | SkillCastVisualFlags.Preview;
+        var flags = SkillCastVisualFlags.Area;
         if (tuning.GrayBangRank > 0)
             flags |= SkillCastVisualFlags.Special;
         if (tuning.RadiatPowerRank > 0)
-            flags |= SkillCastVisualFlags.ArenaWide;
+            flags |= SkillCastVisualFlags.RadiatPower;
         if (tuning.WamperRank > 0)
-            flags |= SkillCastVisualFlags.Beneficial;
+            flags |= SkillCastVisualFlags.Wamper;
         return flags;
     }
 
     private static SkillVisualTheme ResolveTheme(SupershockPath path) => path switch
     {
-        SupershockPath.GrayBang => SkillVisualTheme.SpecializationBang,
-        SupershockPath.RadiatPower => SkillVisualTheme.SpecializationPower,
-        SupershockPath.Wamper => SkillVisualTheme.SpecializationWamper,
-        _ => SkillVisualTheme.SpecializationSupershock,
+        SupershockPath.GrayBang => SkillVisualTheme.SupershockGray,
+        SupershockPath.RadiatPower => SkillVisualTheme.SupershockRadiat,
+        SupershockPath.Wamper => SkillVisualTheme.SupershockWamper,
+        _ => SkillVisualTheme.SupershockGray,
     };
 
     /// <summary>

@@ -26,7 +26,11 @@ public sealed class ActorWorldReadoutBuilder
 
     public ActorWorldReadoutBuilder(SimulationContext context) => _context = context;
 
-    public IReadOnlyDictionary<int, ActorWorldReadout> Capture(WorldStateSnapshot snapshot, bool dutyOnly = false)
+    /// <summary>
+    /// In duty-only mode an actor still gets its full readout when fullActorRequested says so.
+    /// </summary>
+    public IReadOnlyDictionary<int, ActorWorldReadout> Capture(WorldStateSnapshot snapshot, bool dutyOnly = false,
+        Func<int, bool>? fullActorRequested = null)
     {
         // Stale or empty input yields one shared empty map, so callers never get null; a snapshot
         // taken on a different tick than the context is rejected outright.
@@ -34,16 +38,18 @@ public sealed class ActorWorldReadoutBuilder
             snapshot.CombatReadouts is not { Count: > 0 })
             return EmptyReadouts;
         var readouts = new Dictionary<int, ActorWorldReadout>();
-        // Duty-only mode skips the player and agent lists entirely, so the loops below see
-        // whatever the buffers held from the last full capture and must not run in that mode.
-        if (!dutyOnly)
+        // Duty-only mode with no full-readout requests skips the player and agent lists entirely,
+        // so the loops below see whatever the buffers held from the last full capture and must
+        // not run in that mode.
+        bool anyFull = !dutyOnly || fullActorRequested is not null;
+        if (anyFull)
         {
             _context.ReadPlayers(_players);
             _context.ReadAgents(_agents);
         }
         // Pickups are keyed by id once per capture so per-actor collectibility checks are lookups;
         // ToDictionary throws if two live pickups share an id.
-        var pickupsById = dutyOnly
+        var pickupsById = !anyFull
             ? null
             : _context.GetAllWorldPickups().ToDictionary(p => p.PickupId);
         foreach (var (id, combat) in snapshot.CombatReadouts)
@@ -67,7 +73,7 @@ public sealed class ActorWorldReadoutBuilder
             if (!float.IsFinite(origin_x) || !float.IsFinite(origin_z)) continue;
             // Duty-only readouts carry empty lists flagged as truncated, so consumers read them as
             // incomplete rather than as nothing nearby.
-            if (dutyOnly)
+            if (dutyOnly && fullActorRequested?.Invoke(combat.ActorId) != true)
             {
                 readouts.Add(combat.ActorId, new ActorWorldReadout(combat.ActorId, snapshot.Tick,
                     combat.SceneEpoch, arenaIndex, Array.Empty<CombatTargetReadout>(), true,

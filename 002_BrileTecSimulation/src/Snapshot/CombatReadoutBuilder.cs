@@ -58,10 +58,10 @@ public sealed class CombatReadoutBuilder
             // The checks run in order and the first match gives the reason. A dead player reports
             // "Player not ready." even if also stunned.
             var blocked = !player.IsAlive ? "Player not ready." : player.StatusEffects.IsAttackBlocked() ? "Stunned." : player.SupershockCharge.IsBasicAttackBlocked(_context.CurrentTick) ? "Channel blocks basic attacks." : _context.CurrentTick < player.WeaponSwapReadyTick ? "Weapon swap in progress." : ActorLocomotionPolicy.BlocksAttack(player) ? "Slow to a walk before attacking." : !player.AttackPhase.CanAttack ? "Attack in progress." : null;
-            var readiness = blocked is not null ? ActionReadiness.StateBlocked : player.IsAirborne ? ActionReadiness.RequiresInput : ActionReadiness.Ready;
+            var readiness = blocked is not null ? ActionReadiness.Blocked : player.IsAirborne ? ActionReadiness.Blocked : ActionReadiness.Ready;
             // Airborne players are never reported Ready. Their reason text replaces the null from
             // the checks above.
-            if (readiness == ActionReadiness.RequiresInput) blocked = "Airborne attack routing requires live input.";
+            if (blocked is null && player.IsAirborne) blocked = "Airborne attack routing requires live input.";
             var forecast = new ConditionalDamageReadout(null, null, null, "No eligible visible target.");
             if (player.IsAlive && targets.Count > 0)
             {
@@ -74,13 +74,13 @@ public sealed class CombatReadoutBuilder
             }
             // The second phase readout describes a fresh attack: it is Idle, starts now and uses
             // the resolved timings, not the phase in progress.
-            result.Add(player.PlayerId, new ActorCombatReadout(player.PlayerId, _context.CurrentTick, _tickRate, _context.CombatContentHash, _context.CombatRuleRevision, resolved.MoveSpeed, Phase(player.AttackPhase), new CombatPhaseReadout((byte)AttackPhase.Idle, _context.CurrentTick, resolved.WindupTicks, resolved.StrikeTicks, resolved.RecoveryTicks), readiness, blocked, skills, targets.Select(t => new CombatTargetReadout(t.EntityId, t.Distance, t.HealthRatio)).ToArray(), targetsTruncated, forecast, player.Resources.Energy, player.Resources.MaxEnergy, _context.CombatSceneEpoch, targets.ToDictionary(t => t.EntityId), skillEffects) { IsRunning = player.RunGaitActive, HasMovementInput = player.InputX != 0f || player.InputY != 0f });
+            result.Add(player.PlayerId, new ActorCombatReadout(player.PlayerId, _context.CurrentTick, _tickRate, _context.CombatContentHash, _context.CombatRuleRevision, resolved.MoveSpeed, Phase(player.AttackPhase), new CombatPhaseReadout((byte)AttackPhase.Steady, _context.CurrentTick, resolved.WindupTicks, resolved.StrikeTicks, resolved.RecoveryTicks), readiness, blocked, skills, targets.Select(t => new CombatTargetReadout(t.EntityId, t.Distance, t.HealthRatio)).ToArray(), targetsTruncated, forecast, player.Resources.Energy, player.Resources.MaxEnergy, _context.CombatSceneEpoch, targets.ToDictionary(t => t.EntityId), skillEffects) { IsRunning = player.RunGaitActive, HasMovementInput = player.InputX != 0f || player.InputY != 0f });
         }
         if (observedActors is not null) foreach (var agent in _agents) if (agent.IsSpawned && observedActors.Contains(agent.EntityId))
         {
             var targets = CaptureTargets(null, agent, out var agentTargetsTruncated);
             // Agents are never Ready and carry no skills, energy or damage forecast.
-            result.Add(agent.EntityId, new ActorCombatReadout(agent.EntityId, _context.CurrentTick, _tickRate, _context.CombatContentHash, _context.CombatRuleRevision, agent.Agent.MoveSpeed, Phase(agent.AttackPhase), Phase(agent.AttackPhase), ActorLocomotionPolicy.BlocksAttack(agent) ? ActionReadiness.StateBlocked : ActionReadiness.RequiresInput, ActorLocomotionPolicy.BlocksAttack(agent) ? "Slow to a walk before attacking." : "Observe-only actor.", Array.Empty<SkillActionReadout>(), TargetSummaries(targets), agentTargetsTruncated, new ConditionalDamageReadout(null, null, null, "Native-agent damage forecast unavailable."), null, null, _context.CombatSceneEpoch, targets.ToDictionary(t => t.EntityId), null) { IsRunning = agent.IsRunning });
+            result.Add(agent.EntityId, new ActorCombatReadout(agent.EntityId, _context.CurrentTick, _tickRate, _context.CombatContentHash, _context.CombatRuleRevision, agent.Agent.MoveSpeed, Phase(agent.AttackPhase), Phase(agent.AttackPhase), ActionReadiness.Blocked, ActorLocomotionPolicy.BlocksAttack(agent) ? "Slow to a walk before attacking." : "Observe-only actor.", Array.Empty<SkillActionReadout>(), TargetSummaries(targets), agentTargetsTruncated, new ConditionalDamageReadout(null, null, null, "Native-agent damage forecast unavailable."), null, null, _context.CombatSceneEpoch, targets.ToDictionary(t => t.EntityId), null) { IsRunning = agent.IsRunning });
         }
         return new ReadOnlyDictionary<int, ActorCombatReadout>(result);
     }
@@ -108,10 +108,10 @@ public sealed class CombatReadoutBuilder
             if (_targetCandidates.Count == maxTargets) { omitted = true; if (insertAt == maxTargets) return; _targetCandidates.RemoveAt(maxTargets - 1); }
             // A non-positive max health gives a ratio of 0. For example, 30 health of 120 gives
             // 0.25.
-            _targetCandidates.Insert(insertAt, (distSq, new CombatTargetGeometryReadout(id, MathF.Sqrt(distSq), maxHealth > 0f ? health / maxHealth : 0f, targetX, targetZ, attacking) { MaxHealth = maxHealth, IsStunned = stunned }));
+            _targetCandidates.Insert(insertAt, (distSq, new CombatTargetGeometryReadout(id, MathF.Sqrt(distSq), maxHealth > 0f ? health / maxHealth : 0f, targetX, targetZ, attacking)));
         }
-        foreach (var other in _players) if (other.IsSpawned && other.IsAlive && other.ArenaIndex == arena && (player is not null ? other.PlayerId != player.PlayerId && DiplomacyResolver.CanPlayerDamage(_context, player, other.PlayerId, other.Team) : DiplomacyResolver.CanAgentDamagePlayer(_context, agent, other))) Add(other.PlayerId, other.X, other.Y, other.Vitals.Health, other.Vitals.MaxHealth, other.AttackPhase.CurrentPhase is AttackPhase.Windup or AttackPhase.Strike, other.StatusEffects.HasEffect(StatusEffectType.Stun));
-        foreach (var other in _agents) if (other.IsSpawned && other.IsAlive && other.ArenaIndex == arena && (player is not null ? DiplomacyResolver.CanPlayerDamageAgent(_context, player, other) : DiplomacyResolver.IsAgentHostileToAgent(_context, agent, other, _armyMode))) Add(other.EntityId, other.X, other.Z, other.Vitals.Health, other.Vitals.MaxHealth, other.AttackPhase.CurrentPhase is AttackPhase.Windup or AttackPhase.Strike, other.StatusEffects.HasEffect(StatusEffectType.Stun));
+        foreach (var other in _players) if (other.IsSpawned && other.IsAlive && other.ArenaIndex == arena && (player is not null ? other.PlayerId != player.PlayerId && DiplomacyResolver.CanPlayerDamage(_context, player, other.PlayerId, other.Team) : DiplomacyResolver.CanAgentDamagePlayer(_context, agent, other))) Add(other.PlayerId, other.X, other.Y, other.Vitals.Health, other.Vitals.MaxHealth, other.AttackPhase.CurrentPhase is AttackPhase.Preparing or AttackPhase.Strike, other.StatusEffects.HasEffect(StatusEffectType.Stun));
+        foreach (var other in _agents) if (other.IsSpawned && other.IsAlive && other.ArenaIndex == arena && (player is not null ? DiplomacyResolver.CanPlayerDamageAgent(_context, player, other) : DiplomacyResolver.IsAgentHostileToAgent(_context, agent, other, _armyMode))) Add(other.EntityId, other.X, other.Z, other.Vitals.Health, other.Vitals.MaxHealth, other.AttackPhase.CurrentPhase is AttackPhase.Preparing or AttackPhase.Strike, other.StatusEffects.HasEffect(StatusEffectType.Stun));
         truncated = omitted;
         var targets = new List<CombatTargetGeometryReadout>(_targetCandidates.Count);
         foreach (var target in _targetCandidates) targets.Add(target.Target);
@@ -129,8 +129,8 @@ public sealed class CombatReadoutBuilder
         // Area damage needs both a positive radius and positive damage, so area heals and
         // single-target hits get no tag.
         if (skill.Radius > 0f && skill.Damage > 0f) tags.Add("area_damage");
-        if (skill.EffectType == SkillEffectType.Heal) tags.Add("heal");
-        if (skill.EffectType is SkillEffectType.Dash or SkillEffectType.Displacement) tags.Add("escape");
+        if (skill.EffectType == SkillEffectType.HealingArea) tags.Add("heal");
+        if (skill.EffectType is SkillEffectType.Blink) tags.Add("escape");
         return tags.ToArray();
     }
 

@@ -127,11 +127,11 @@ public readonly struct PlayerSnapshot : IEntitySnapshot
         int playerId, string username, float x, float y, float velX, float velY, bool isAlive,
         float health, float maxHealth, int teamId, int lastAttackTick, float attackDirX, float attackDirY,
         int lastAttackCommitTick = -1, bool isRunning = false, byte staffRole = 0,
-        DiplomacyTeam team = DiplomacyTeam.None, EngagementStance stance = EngagementStance.Neutral,
+        DiplomacyTeam team = DiplomacyTeam.Neutral, EngagementStance stance = EngagementStance.Defensive,
         bool isInDanger = false, byte partyColorSlot = 0, bool hasIncomingAttackWarning = false,
         bool isAirborne = false, float jumpHeight = 0f, bool godModeActive = false, bool isCrouching = false)
         : this(playerId, username, x, y, velX, velY, isAlive, health, maxHealth, teamId, lastAttackTick, attackDirX, attackDirY,
-            AttackPhase.Idle, 0, 0f, 0f,
+            AttackPhase.Steady, 0, 0f, 0f,
             AttackStateComponent.Default.WindupTicks,
             AttackStateComponent.Default.StrikeTicks,
             AttackStateComponent.Default.RecoveryTicks,
@@ -178,7 +178,7 @@ public readonly struct PlayerSnapshot : IEntitySnapshot
         CombatAnimationPreset activeAttackPreset = CombatAnimationPreset.Default,
         int equippedWeaponTemplateId = 0, bool isRunning = false,
         byte activeModifier = 0, byte activeStyle = 0, byte staffRole = 0,
-        DiplomacyTeam team = DiplomacyTeam.None, EngagementStance stance = EngagementStance.Neutral,
+        DiplomacyTeam team = DiplomacyTeam.Neutral, EngagementStance stance = EngagementStance.Defensive,
         bool isInDanger = false, byte partyColorSlot = 0, bool hasIncomingAttackWarning = false,
         WeaponStance weaponStance = WeaponStance.Default,
         bool isAirborne = false, float jumpHeight = 0f, bool godModeActive = false,
@@ -255,7 +255,7 @@ public readonly struct PlayerSnapshot : IEntitySnapshot
     /// True in every non-Idle phase, not only during the strike.
     /// </summary>
     public bool IsAttacking
-        => CurrentAttackPhase != AttackPhase.Idle;
+        => CurrentAttackPhase != AttackPhase.Steady;
 
     int IEntitySnapshot.EntityId => PlayerId;
     float IEntitySnapshot.WorldX => X;

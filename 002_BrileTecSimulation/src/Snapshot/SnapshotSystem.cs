@@ -3,6 +3,7 @@ using System.Numerics;
 using BrileTec.Shared.Diagnostics;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Building;
+using BrileTec.Simulation.Components;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Logging;
 using BrileTec.Simulation.Skills;
@@ -18,7 +19,6 @@ using BrileTec.Shared.Events;
 using BrileTec.Shared.Networking;
 using BrileTec.Shared.Social;
 using BrileTec.Shared.GameData;
-using BrileTec.Shared.Map;
 using BrileTec.Shared.Navigation;
 using BrileTec.Shared.Settlement;
 using BrileTec.Shared.UI;
@@ -241,7 +241,7 @@ public class SnapshotSystem
             lootContainerSnapshots,
             build,
             waveArenaConfigSnapshot,
-            SupportsCraftLocomotion: true,
+            hasBuildEnvironmentPayload: true,
             skillCastStateSnapshot,
             projectileImpactSnapshots,
             dialogSnapshot,
@@ -365,14 +365,14 @@ public class SnapshotSystem
             for (int i = 0; i < party.MemberPlayerIds.Count; i++)
             {
                 int playerId = party.MemberPlayerIds[i];
-                bool known = playersById.TryGetValue(playerId, out PlayerSnapshot? player);
+                bool known = playersById.TryGetValue(playerId, out PlayerSnapshot player);
                 members[i] = new PartyRosterMemberEntry(
                     playerId,
                     ResolveUserName(playersById, playerId),
                     party.LeaderPlayerId == playerId,
-                    known ? player!.PartyColorSlot : (byte)0,
-                    known ? player!.Health : 0f,
-                    known ? player!.MaxHealth : 0f)
+                    known ? player.PartyColorSlot : (byte)0,
+                    known ? player.Health : 0f,
+                    known ? player.MaxHealth : 0f)
                 {
                     ArenaIndex = _context.GetPlayerIfExists(playerId)?.ArenaIndex ?? -1,
                 };
@@ -424,7 +424,7 @@ public class SnapshotSystem
         Dictionary<int, PlayerSnapshot> players,
         int playerId)
     {
-        return players.TryGetValue(playerId, out PlayerSnapshot? player) &&
+        return players.TryGetValue(playerId, out PlayerSnapshot player) &&
             !string.IsNullOrWhiteSpace(player.Username)
             ? player.Username!
             : $"Player {playerId}";
@@ -543,7 +543,7 @@ public class SnapshotSystem
         {
             // Only gate pieces that belong to a settlement (id not 0) are listed. Each settlement
             // keeps its first 1024 gates in tower-snapshot order; any beyond that are dropped.
-            if (tower.SettlementId == 0 || tower.BuildPieceKind != BuildPieceKind.Gate)
+            if (tower.SettlementId == 0 || tower.BuildPieceKind != BuildPieceKind.Door)
                 continue;
             gatesBySettlement ??= new Dictionary<int, List<SettlementGateEntry>>();
             if (!gatesBySettlement.TryGetValue(tower.SettlementId, out List<SettlementGateEntry>? gates))
@@ -630,7 +630,7 @@ public class SnapshotSystem
             if (!SameIncidentAuthority(charter.Incidents, presentation.IncidentAuthority))
             {
                 SettlementIncident[] sourceIncidents = charter.Incidents.Values
-                    .Where(incident => incident.Status == SettlementIncidentStatus.Open)
+                    .Where(incident => incident.Status == SettlementIncidentStatus.Active)
                     .OrderByDescending(incident => incident.LastHostileWorldTick)
                     .ThenBy(incident => incident.AggressorKey, StringComparer.Ordinal)
                     .Take(64)
@@ -723,7 +723,7 @@ public class SnapshotSystem
                 home != null &&
                     SettlementRoleGrants.Grants(
                         homeRole,
-                        SettlementPermissions.Invite) &&
+                        SettlementPermissions.ManageRoles) &&
                     outgoingBySettlement?.TryGetValue(home.SettlementId, out List<SettlementOutgoingInvitationEntry>? sent) == true
                         ? sent
                         : Array.Empty<SettlementOutgoingInvitationEntry>();
@@ -734,7 +734,7 @@ public class SnapshotSystem
             // and shared by all inviting viewers in this build.
             if (home != null && viewerToken != null && SettlementRoleGrants.Grants(
                     homeRole,
-                    SettlementPermissions.Invite))
+                    SettlementPermissions.ManageRoles))
             {
                 var candidates = new List<SettlementInvitationCreationEntry>(
                     Math.Min(playerSnapshots.Count, 64));
@@ -760,7 +760,7 @@ public class SnapshotSystem
                             player.PlayerId,
                             otherToken,
                             other.PlayerId,
-                            SettlementRole.Officer,
+                            SettlementRole.Steward,
                             _context.CurrentTick)));
                 }
                 creationCandidates = candidates;

@@ -91,7 +91,7 @@ public static class WorldObjectStaticLayoutSerializer
         WorldLayoutReceiptSerializer.Validate(baseReceipt);
         int total = GetEncodedSize(arena, multiArena, grid, arenaGrids);
         var state = WorldStateSnapshot.CreateStaticLayout(arena, multiArena);
-        byte[] body = WorldStateSnapshotSerializer.ToBytes(state, ObjectPlanTransportMode.BaselineOnly,
+        byte[] body = WorldStateSnapshotSerializer.ToBytes(state, ObjectPlanTransportMode.ReceiptOnly,
             baseReceipt, new ObjectPlanStateReference(baseReceipt.Revision, baseReceipt.PlanHash));
         // The body is built by a separate codec, so a size mismatch here means the estimator and
         // that codec have drifted apart.

@@ -27,7 +27,7 @@ public readonly record struct WorldPickupSnapshot(
     /// matching flags.
     /// </summary>
     public WorldPickupPresentationFlags PresentationFlags =>
-        (AnnounceOnSpawn ? WorldPickupPresentationFlags.Announce : WorldPickupPresentationFlags.None) |
+        (AnnounceOnSpawn ? WorldPickupPresentationFlags.AnnounceOnSpawn : WorldPickupPresentationFlags.None) |
         (IsCreatureLoot ? WorldPickupPresentationFlags.CreatureLoot : WorldPickupPresentationFlags.None) |
         (IsHealthOrb ? WorldPickupPresentationFlags.HealthOrb : WorldPickupPresentationFlags.None);
 }

@@ -1,6 +1,7 @@
 using System.Numerics;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Building;
+using BrileTec.Simulation.Components;
 using BrileTec.Simulation.Spawning;
 using BrileTec.Simulation.World;
 using BrileTec.Shared.AI;

@@ -47,10 +47,10 @@ public static partial class WorldStateSnapshotSerializer
             throw new ArgumentException("Unknown object plan transport mode.");
         }
 
-        bool transport = mode != ObjectPlanTransportMode.Immediate;
+        bool transport = mode != ObjectPlanTransportMode.Embedded;
         if (!transport)
         {
-            // Immediate mode is the self-contained form, so any receipt or state reference is
+            // Embedded mode is the self-contained form, so any receipt or state reference is
             // rejected rather than silently dropped.
             if (receipt is not null || stateReference is not null || layoutReceipt is not null)
             {

@@ -274,7 +274,7 @@ public static partial class WorldStateSnapshotSerializer
             if (id <= 0 || source <= 0 || collectible < 0 || expire <= collectible ||
                 !seenDropIdentities.Add((kind, id)) ||
                 kind > 1 ||
-                style is < WorldDropPresentation.Standard or > WorldDropPresentation.SafeContainer ||
+                style is < WorldDropPresentation.Auto or > WorldDropPresentation.CarriedBag ||
                 !float.IsFinite(x) || !float.IsFinite(y) || !float.IsFinite(z) || ownerCount == 0 ||
                 ownerCount > 64 || ownerCount > (data.Length - offset) / 4)
                 throw new ArgumentException("Invalid drop metadata.");
@@ -502,9 +502,9 @@ public static partial class WorldStateSnapshotSerializer
             !float.IsFinite(scene.CartYaw) ||
             !float.IsFinite(scene.TravelDistance) || scene.TravelDistance < 0 ||
             !ValidPoint(scene.CartPosition) || !ValidPoint(scene.Target) ||
-            (scene.TargetKind == Networking.LastCartTargetKind.Hold && scene.Moving) ||
+            (scene.TargetKind == Networking.LastCartTargetKind.Look && scene.Moving) ||
             (scene.CompletionReady && (scene.Step != 10 || scene.CheckpointMask != 511 ||
-                                       scene.TargetKind != Networking.LastCartTargetKind.JinlinTower)))
+                                       scene.TargetKind != Networking.LastCartTargetKind.Complete)))
         {
             throw new InvalidDataException("Invalid private road state.");
         }

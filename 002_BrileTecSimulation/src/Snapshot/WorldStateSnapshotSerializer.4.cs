@@ -85,9 +85,12 @@ public static partial class WorldStateSnapshotSerializer
             {
                 if (agents[j].EntityId == entityId)
                 {
-                    agents[j].IsRunning = running;
-                    agents[j].CarriedWeaponTemplateId = templateId;
-                    agents[j].HasLootBag = hasLootBag;
+                    agents[j] = agents[j] with
+                    {
+                        IsRunning = running,
+                        CarriedWeaponTemplateId = templateId,
+                        HasLootBag = hasLootBag,
+                    };
                     break;
                 }
             }

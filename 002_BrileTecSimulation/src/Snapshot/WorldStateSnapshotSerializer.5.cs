@@ -18,6 +18,7 @@ using BrileTec.Shared.Wave;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Building;
 using BrileTec.Simulation.Combat;
+using BrileTec.Simulation.Components;
 using BrileTec.Simulation.Spawning;
 using BrileTec.Simulation.World;
 
@@ -318,11 +319,11 @@ public static partial class WorldStateSnapshotSerializer
                 offset += 4;
                 // Behavior type, special ability and the last three values are fixed here. The
                 // agent behavior, reward and summon sections read later receive this array.
-                agents[i] = new AIAgentSnapshot(agentId, agentName, agentHealth, agentMaxHealth, agentState, new Vector3(posX, posY, posZ), agentTargetPlayerId, agentSpawnerRefId, aYaw, aPitch, aBlocking, aPhase, aAge, aDirX, aDirY, aWindupTicks, aStrikeTicks, aRecoveryTicks, aTimer, aActionTicks, aPreset, aWeaponType, aVariant, aWeaponId, aHandHeldItemId, aSprinting, AIBehaviorType.LegacyWar, SpecialAbilityId.None, 0, 0, 0);
+                agents[i] = new AIAgentSnapshot(agentId, agentName, agentHealth, agentMaxHealth, agentState, new Vector3(posX, posY, posZ), agentTargetPlayerId, agentSpawnerRefId, aYaw, aPitch, aBlocking, aPhase, aAge, aDirX, aDirY, aWindupTicks, aStrikeTicks, aRecoveryTicks, aTimer, aActionTicks, aPreset, aWeaponType, aVariant, aWeaponId, aHandHeldItemId, aSprinting, AIBehaviorType.Aggressive, SpecialAbilityId.None, 0, 0, 0);
             }
             else
             {
-                agents[i] = new AIAgentSnapshot(agentId, agentName, agentHealth, agentMaxHealth, agentState, new Vector3(posX, posY, posZ), agentTargetPlayerId, agentSpawnerRefId, aYaw, aPitch, aBlocking, aPhase, aAge, aDirX, aDirY, AttackStateComponent.Default.WindupTicks, AttackStateComponent.Default.StrikeTicks, AttackStateComponent.Default.RecoveryTicks, aTimer, aActionTicks, aPreset, aWeaponType, aVariant, aWeaponId, aHandHeldItemId, aSprinting, AIBehaviorType.LegacyWar, SpecialAbilityId.None, 0, 0, 0);
+                agents[i] = new AIAgentSnapshot(agentId, agentName, agentHealth, agentMaxHealth, agentState, new Vector3(posX, posY, posZ), agentTargetPlayerId, agentSpawnerRefId, aYaw, aPitch, aBlocking, aPhase, aAge, aDirX, aDirY, AttackStateComponent.Default.WindupTicks, AttackStateComponent.Default.StrikeTicks, AttackStateComponent.Default.RecoveryTicks, aTimer, aActionTicks, aPreset, aWeaponType, aVariant, aWeaponId, aHandHeldItemId, aSprinting, AIBehaviorType.Aggressive, SpecialAbilityId.None, 0, 0, 0);
             }
         }
 

@@ -306,7 +306,7 @@ public static partial class WorldStateSnapshotSerializer
             };
             // All-None tiers decode as null Traits, so ValidateCombat does not apply the trait
             // profile check to them.
-            bool defaultTraits = traits.Strength == TraitTier.None && traits.Defence == TraitTier.None && traits.Agility == TraitTier.None && traits.Magic == TraitTier.None;
+            bool defaultTraits = traits.Strength == default(TraitTier) && traits.Defence == default(TraitTier) && traits.Agility == default(TraitTier) && traits.Magic == default(TraitTier);
             ActorCombatSnapshot combat = new()
             {
                 Traits = defaultTraits ? null : traits,
@@ -355,7 +355,7 @@ public static partial class WorldStateSnapshotSerializer
         // Effective agility must be within Low..High. Mana must be finite and within
         // 0..MaximumMana; checking IsFinite first rejects NaN, which would pass the ordered
         // comparisons. A default Injuries array is rejected.
-        if (c.Traits is { IsValid: false } || c.EffectiveAgility is < TraitTier.Low or > TraitTier.High || !float.IsFinite(c.Mana) || !float.IsFinite(c.MaximumMana) || c.Mana < 0f || c.Mana > c.MaximumMana || c.Injuries.IsDefault || c.Injuries.Length > SettlementTowerDataSize || (c.RestoredMask | c.DeathMissingMask | c.DisabledEquipmentLimbs) >> SettlementTowerDataSize != 0)
+        if (c.Traits is { IsValid: false } || c.EffectiveAgility is < TraitTier.I or > TraitTier.III || !float.IsFinite(c.Mana) || !float.IsFinite(c.MaximumMana) || c.Mana < 0f || c.Mana > c.MaximumMana || c.Injuries.IsDefault || c.Injuries.Length > SettlementTowerDataSize || (c.RestoredMask | c.DeathMissingMask | c.DisabledEquipmentLimbs) >> SettlementTowerDataSize != 0)
         {
             throw new InvalidDataException("Invalid combat state.");
         }
@@ -395,12 +395,12 @@ public static partial class WorldStateSnapshotSerializer
     }
 
     /// <summary>
-    /// This returns an array holding exactly the serialized bytes, using the LegacyWhole
+    /// This returns an array holding exactly the serialized bytes, using the Embedded
     /// object-plan mode.
     /// </summary>
     public static byte[] ToBytes(WorldStateSnapshot snapshot)
     {
-        return SerializeCore(snapshot, usePool: false, out _, ObjectPlanTransportMode.LegacyWhole, null);
+        return SerializeCore(snapshot, usePool: false, out _, ObjectPlanTransportMode.Embedded, null, null, null);
     }
 
     public static byte[] ToBytes(
@@ -418,7 +418,7 @@ public static partial class WorldStateSnapshotSerializer
     /// </summary>
     public static byte[] ToPooledBytes(WorldStateSnapshot snapshot, out int length)
     {
-        return SerializeCore(snapshot, usePool: true, out length, ObjectPlanTransportMode.LegacyWhole, null);
+        return SerializeCore(snapshot, usePool: true, out length, ObjectPlanTransportMode.Embedded, null, null, null);
     }
 
     public static byte[] ToPooledBytes(

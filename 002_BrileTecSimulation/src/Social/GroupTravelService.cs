@@ -85,7 +85,7 @@ public sealed class GroupTravelService
             else if (CountIncoming(invitee, leaderId) >= 4)
             {
                 member.State = GroupTravelMemberState.Dropped;
-                member.DropReason = TravelDenyReason.Denied;
+                member.DropReason = TravelDenyReason.Unavailable;
             }
             next.Members.Add(invitee, member);
         }
@@ -97,14 +97,14 @@ public sealed class GroupTravelService
     {
         if (!_byLeader.TryGetValue(leaderId, out Proposal? proposal) ||
             !proposal.Members.TryGetValue(playerId, out Member? member))
-            return TravelDenyReason.NoGroup;
+            return TravelDenyReason.Expired;
         // Dropped is final for SetReady. A dropped member with no recorded reason is reported as
         // Denied.
         if (member.State == GroupTravelMemberState.Dropped)
-            return member.DropReason == TravelDenyReason.None ? TravelDenyReason.Denied : member.DropReason;
+            return member.DropReason == TravelDenyReason.None ? TravelDenyReason.Unavailable : member.DropReason;
         // A player leading a draft cannot ready up for someone else's.
         if (ready && _byLeader.ContainsKey(playerId))
-            return TravelDenyReason.SelfLocked;
+            return TravelDenyReason.AlreadyLeading;
         // Keeps a player Ready in at most one draft by demoting any other Ready entry to Invited.
         if (ready)
             foreach (Proposal other in _byLeader.Values)
@@ -122,7 +122,7 @@ public sealed class GroupTravelService
     {
         if (!_byLeader.TryGetValue(leaderId, out Proposal? proposal) ||
             !proposal.Members.TryGetValue(playerId, out Member? member))
-            return TravelDenyReason.NoGroup;
+            return TravelDenyReason.Expired;
         // Overwrites any state, including Dropped.
         member.State = GroupTravelMemberState.Declined;
         member.DropReason = TravelDenyReason.None;
@@ -177,7 +177,7 @@ public sealed class GroupTravelService
                 if (member.State != GroupTravelMemberState.Dropped && !isPresent(id))
                 {
                     member.State = GroupTravelMemberState.Dropped;
-                    member.DropReason = TravelDenyReason.Denied;
+                    member.DropReason = TravelDenyReason.Unavailable;
                     Revision++;
                 }
             }

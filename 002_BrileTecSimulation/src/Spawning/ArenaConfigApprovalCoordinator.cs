@@ -310,6 +310,25 @@ internal sealed partial class ArenaConfigApprovalCoordinator
         state.Electorate.Contains(playerId) && !state.DepartedVoters.Contains(playerId);
 
     /// <summary>
+    /// Electorate members who are no longer eligible (they left the arena) are marked departed:
+    /// their votes are withdrawn and they cannot vote again in this ballot, though they still
+    /// count toward the majority.
+    /// </summary>
+    private static void RemoveDepartedVotes(ArenaConfigArenaState state, IReadOnlySet<int> eligiblePlayerIds)
+    {
+        foreach (var playerId in state.Electorate)
+        {
+            if (!eligiblePlayerIds.Contains(playerId))
+                state.DepartedVoters.Add(playerId);
+        }
+
+        if (state.DepartedVoters.Count == 0)
+            return;
+        for (var i = 0; i < state.Proposals.Count; i++)
+            state.Proposals[i].Votes.ExceptWith(state.DepartedVoters);
+    }
+
+    /// <summary>
     /// Each player has one vote, so it is taken off every proposal before it is cast.
     /// </summary>
     private static void SetVote(ArenaConfigArenaState state, ArenaConfigProposal proposal, int playerId)

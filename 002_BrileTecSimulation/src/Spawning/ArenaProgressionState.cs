@@ -18,7 +18,7 @@ public sealed class ArenaProgressionState
     /// <summary>最高阶级通关后的锁定时长；到期后重置回青铜。</summary>
     public static readonly TimeSpan ExtremeLockDuration = TimeSpan.FromHours(24);
 
-    public DifficultyTier CurrentTier { get; private set; } = DifficultyTier.Bronze;
+    public DifficultyTier CurrentTier { get; private set; } = DifficultyTier.Starter;
     public int CurrentLevel { get; private set; } = 1;
     public int HighestClearedLevel { get; private set; }
     public DateTime? LastClearUtc { get; private set; }
@@ -80,7 +80,7 @@ public sealed class ArenaProgressionState
     /// <summary>手动重置回青铜，开始新一轮。</summary>
     public void OnManualReset(DateTime nowUtc)
     {
-        CurrentTier = DifficultyTier.Bronze;
+        CurrentTier = DifficultyTier.Starter;
         CurrentLevel = 1;
         HighestClearedLevel = 0;
         ExtremeLockExpiresUtc = null;
@@ -106,7 +106,7 @@ public sealed class ArenaProgressionState
         if (ExtremeLockExpiresUtc is { } lockExpiry && nowUtc >= lockExpiry)
         {
             ExtremeLockExpiresUtc = null;
-            CurrentTier = DifficultyTier.Bronze;
+            CurrentTier = DifficultyTier.Starter;
             CurrentLevel = 1;
             HighestClearedLevel = 0;
             LastClearUtc = nowUtc;
@@ -117,7 +117,7 @@ public sealed class ArenaProgressionState
         // There is no decay while locked or at Bronze.
         if (LastClearUtc is { } lastClear &&
             ExtremeLockExpiresUtc is null &&
-            CurrentTier > DifficultyTier.Bronze)
+            CurrentTier > DifficultyTier.Starter)
         {
             var decayBoundary = lastClear + RefreshWindow;
             if (nowUtc > decayBoundary)

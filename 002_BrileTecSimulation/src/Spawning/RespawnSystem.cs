@@ -229,7 +229,7 @@ namespace BrileTec.Simulation.Spawning
                     if (valid is not null)
                     {
                         sx = valid.Value.X;
-                        sy = valid.Value.Y;
+                        sy = valid.Value.Z;
                         if (layout != null)
                         {
                             (sx, sy) = layout.ClampToPlayableArea(sx, sy, arenaForNavigation);

@@ -57,7 +57,7 @@ internal static class WaveSpawnStatPlanner
 
         switch (inputs.Modifier)
         {
-            case BrileTec.Shared.Wave.WaveModifier.Armored:
+            case BrileTec.Shared.Wave.WaveModifier.Tanky:
                 health *= MaxSpeedFactor;
                 break;
             case BrileTec.Shared.Wave.WaveModifier.MiniBoss:

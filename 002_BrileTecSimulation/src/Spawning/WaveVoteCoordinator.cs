@@ -22,10 +22,10 @@ internal static class WaveVoteCoordinator
         {
             return new WaveVoteResult(
                 IsEligible: false,
-                IsNewVote: false,
-                CurrentVotes: votes.Count,
-                ConnectedCount: connectedCount,
-                RequiredCount: requiredCount);
+                Added: false,
+                Votes: votes.Count,
+                TotalEligible: connectedCount,
+                RequiredVotes: requiredCount);
         }
 
         // HashSet.Add returns false for a repeat vote, so a player is counted once however often
@@ -33,9 +33,9 @@ internal static class WaveVoteCoordinator
         var isNewVote = votes.Add(playerId);
         return new WaveVoteResult(
             IsEligible: true,
-            IsNewVote: isNewVote,
-            CurrentVotes: votes.Count,
-            ConnectedCount: connectedCount,
-            RequiredCount: requiredCount);
+            Added: isNewVote,
+            Votes: votes.Count,
+            TotalEligible: connectedCount,
+            RequiredVotes: requiredCount);
     }
 }

@@ -27,13 +27,13 @@ public static class AdminBoundSetEquipper
     // visible “set” more consistently than walking MainHand first would.
     private static readonly EquipmentSlot[] SlotOrder =
     {
-        EquipmentSlot.Chest,
-        EquipmentSlot.Legs,
-        EquipmentSlot.Head,
-        EquipmentSlot.Back,
-        EquipmentSlot.Waist,
-        EquipmentSlot.MainHand,
-        EquipmentSlot.OffHand,
+        EquipmentSlot.Armor,
+        EquipmentSlot.Boots,
+        EquipmentSlot.Helmet,
+        EquipmentSlot.Cosmetic,
+        EquipmentSlot.Necklace,
+        EquipmentSlot.Weapon,
+        EquipmentSlot.Offhand,
         EquipmentSlot.Accessory
     };
 

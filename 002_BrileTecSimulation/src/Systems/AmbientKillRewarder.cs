@@ -102,7 +102,7 @@ namespace BrileTec.Simulation.Systems
                 bool elite = archetype >= 4 && archetype <= 6;
 
                 // The reward goes to the last damage source.
-                waveSystem.GrantCreatureKillRewards(agent.LastDamageSourceId, agent, elite, false, currentTick, -1);
+                waveSystem.GrantCreatureKillRewards(agent.LastDamageSourceId, agent, false, elite, currentTick, -1);
             }
         }
     }

@@ -100,7 +100,7 @@ public sealed class ChapterOneSystem
             _infirmary |= player.Scenario.Flags.Contains(QuestSystem.EncounterFlag(Infirmary));
             if (!_shortcutOpen && player.Scenario.Flags.Contains(ReliquaryFlag)) { _shortcutOpen = true; ChangeBarrier(_shortcutWall, false); }
         }
-        if (!_deepOpen && _pump && _infirmary) { _deepOpen = true; ChangeBarrier(_deepWall, false); Announce?.Invoke(new(GameMessageType.System, "story.firstWatch.sluicesOpen", 8, tick)); }
+        if (!_deepOpen && _pump && _infirmary) { _deepOpen = true; ChangeBarrier(_deepWall, false); Announce?.Invoke(new(GameMessageType.Info, "story.firstWatch.sluicesOpen", 8, tick)); }
         // Bits are only ever OR-ed in. Reset clears the local flags but not these, so the next
         // Update reads them back and reopens the barriers.
         _context.ChapterMechanisms |= (_pump ? PumpMechanism : 0) | (_infirmary ? InfirmaryMechanism : 0) | (_shortcutOpen ? ShortcutMechanism : 0);
@@ -130,7 +130,7 @@ public sealed class ChapterOneSystem
         // is 650 and 300. A hit crossing both fires one wave now and the other on the next Update.
         float threshold = _broodWave == 0 ? 0.65f : 0.30f;
         if (_broodWave >= 2 || brood.Vitals.Health > brood.Vitals.MaxHealth * threshold) return;
-        _broodWave++; Announce?.Invoke(new(GameMessageType.Combat, "story.firstWatch.broodguards", 5, tick));
+        _broodWave++; Announce?.Invoke(new(GameMessageType.Warning, "story.firstWatch.broodguards", 5, tick));
         foreach (float sx in new[] { -5f, 5f }) { var g = Spawn(66, PumproomsArena, 57.5f, sx); if (g is not null) _broodAdds.Add(g.EntityId); }
     }
 
@@ -148,7 +148,7 @@ public sealed class ChapterOneSystem
         if (living.Length == 0) { if (_emptySince == 0) _emptySince = tick; if (_phase >= 0 && tick - _emptySince >= 750 && !AnyHelperFighting()) ResetExpedition(tick); return; }
         _emptySince = 0;
         // The first wave arrives 400 ticks after a participant first appears.
-        if (_phase == -1) { _phase = 0; _nextPhaseTick = tick + 400; Announce?.Invoke(new(GameMessageType.Combat, "story.firstWatch.redoubt.start", 8, tick)); }
+        if (_phase == -1) { _phase = 0; _nextPhaseTick = tick + 400; Announce?.Invoke(new(GameMessageType.Warning, "story.firstWatch.redoubt.start", 8, tick)); }
         if (_phase >= 5 || _enemies.Count > 0 || tick < _nextPhaseTick) return;
         AdjustHelpers(living);
         int[][] phases = [[62, 63, 63], [69, 62, 1], [64, 63, 69, 1], [62, 62, 69, 63], [68, 64, 69]];
@@ -177,7 +177,7 @@ public sealed class ChapterOneSystem
         if (_enemies.Count != 0) return;
         _phase++; _nextPhaseTick = evt.Tick + 600;
         string key = _phase == 5 ? "story.firstWatch.redoubt.complete" : _phase == 4 ? "story.firstWatch.redoubt.marshal" : $"story.firstWatch.redoubt.assault.{_phase}";
-        Announce?.Invoke(new(GameMessageType.System, key, 8, evt.Tick));
+        Announce?.Invoke(new(GameMessageType.Info, key, 8, evt.Tick));
         // Phases are zero-based, so the fifth wave is the one recorded as 4.
         if (_phase != 5) return;
         // A liveness check alone would reward anyone standing there at the end.
@@ -225,7 +225,7 @@ public sealed class ChapterOneSystem
         CreatureLootPlanner.Assign(_context, agent);
         // The guard position is the final spawn point, after any fallback cell has been applied.
         var state = agent.State; state.GuardPosition = (System.Numerics.Vector3)pos; agent.State = state;
-        if (owner is not null) { agent.IsExpeditionHelper = true; agent.OwnerPlayerId = owner.PlayerId; agent.TeamId = owner.TeamId; owner.SquadOrders.ApplyTo(agent); if (agent.SquadPositionMode == SquadPositionMode.Off) agent.SquadPositionMode = SquadPositionMode.Auto; }
+        if (owner is not null) { agent.IsExpeditionHelper = true; agent.OwnerPlayerId = owner.PlayerId; agent.TeamId = owner.TeamId; owner.SquadOrders.ApplyTo(agent); if (agent.SquadPositionMode == SquadPositionMode.Free) agent.SquadPositionMode = SquadPositionMode.FollowOwner; }
         return agent;
     }
 
@@ -336,7 +336,7 @@ public sealed class ChapterOneSystem
 
     private static bool HasActiveLoadoutLesson(PlayerState player)
         => player.Quests.Active.TryGetValue(LoadoutQuestId, out var quest)
-           && quest.State == QuestLifecycleState.ActiveModal;
+           && quest.State == QuestLifecycleState.Active;
 
     /// <summary>
     /// The "initial." prefix keeps baseline markers apart from acquisition markers for the same

@@ -94,7 +94,9 @@ public sealed class CompanionSpawnSystem
             component,
             "Companion",
             owner.ArenaIndex,
-            health: 100.0f);
+            creatureTemplateId: 0,
+            level: 1,
+            initialHealth: 100.0f);
         companion.IsCompanion = true;
         companion.OwnerPlayerId = ownerPlayerId;
         companion.TeamId = owner.TeamId;
@@ -139,7 +141,7 @@ public sealed class CompanionSpawnSystem
         var component = AIAgentComponent.CreateWaveEnemy(1.35f, 12f, 3.6f);
         component.TeamId = owner.TeamId;
         component.AttackCooldownTicks = Math.Max(1, _ticksPerSecond);
-        var bot = context.CreateAgent(spawnPosition, component, "Bot", owner.ArenaIndex, health: 100.0f);
+        var bot = context.CreateAgent(spawnPosition, component, "Bot", owner.ArenaIndex, creatureTemplateId: 0, level: 1, initialHealth: 100.0f);
         bot.IsManagedBot = true;
         bot.OwnerPlayerId = adminPlayerId;
         bot.TeamId = owner.TeamId;
@@ -174,7 +176,7 @@ public sealed class CompanionSpawnSystem
         component.TeamId = 1;
         component.AggroRange = 30f;
         component.AttackCooldownTicks = Math.Max(1, _ticksPerSecond);
-        var bot = context.CreateAgent(spawnPosition.Value, component, "Roamer", anchor.ArenaIndex, health: 40.0f);
+        var bot = context.CreateAgent(spawnPosition.Value, component, "Roamer", anchor.ArenaIndex, creatureTemplateId: 0, level: 1, initialHealth: 40.0f);
         bot.IsManagedBot = true;
         var occupiedKeys = context.GetAllAgents()
             .Where(a => a.IsAlive && a.IsSpawned)
@@ -206,7 +208,7 @@ public sealed class CompanionSpawnSystem
         component.TeamId = 0;
         component.AggroRange = 12f;
         component.AttackCooldownTicks = Math.Max(1, _ticksPerSecond);
-        var companion = context.CreateAgent(new Vector3(x, 0f, z), component, name, arenaIndex, health: 120.0f);
+        var companion = context.CreateAgent(new Vector3(x, 0f, z), component, name, arenaIndex, creatureTemplateId: 0, level: 1, initialHealth: 120.0f);
         // Persistent companions count toward MaxManagedBots but are not themselves refused by the
         // cap.
         companion.IsManagedBot = true;

@@ -47,6 +47,19 @@ public sealed class CraftingSystem
         _npcSystem = npcSystem ?? throw new ArgumentNullException(nameof(npcSystem));
     }
 
+    public CraftingSystem(
+        SimulationContext context,
+        GameDataCatalog data,
+        InventorySystem inventorySystem,
+        NpcSystem npcSystem,
+        ITradeLockProvider? tradeLocks,
+        WaveSystem? waveSystem)
+        : this(context, data, inventorySystem, npcSystem)
+    {
+        _tradeLocks = tradeLocks;
+        _waveSystem = waveSystem;
+    }
+
     public void SetTradeLockProvider(ITradeLockProvider provider) => _tradeLocks = provider;
 
     public void SetWaveSystem(WaveSystem waveSystem) => _waveSystem = waveSystem;
@@ -58,9 +71,9 @@ public sealed class CraftingSystem
         _waveSystem?.SendGameMessage(new GameMessageEvent(
             GameMessageType.Info,
             $"{profession} level {level}",
-            durationSeconds: 3.5f,
-            tick,
-            player.PlayerId));
+            DurationSeconds: 3.5f,
+            Tick: tick,
+            TargetPlayerId: player.PlayerId));
     }
 
     public bool TryCraft(

@@ -39,20 +39,20 @@ public static class CreatureLootPlanner
             // Quantities are kept within 1..999 and max is never below min; the upper bound passed
             // is exclusive.
             int min=Math.Clamp(entry.MinQuantity,1,999),max=Math.Clamp(entry.MaxQuantity,min,999),q=min==max?min:rng.NextInt(min,max+1);
-            plan.Add(new(entry.ItemTemplateId,q,ResolveStyle(item,entry.DropPresentation)));
+            plan.Add(new(entry.ItemTemplateId,q,ResolveStyle(item,entry.DropPresentation??WorldDropPresentation.Auto)));
         }
         agent.PlannedLoot=Array.AsReadOnly(plan.ToArray());
     }
     public static int ResolveWeapon(WeaponType type)=>type switch{WeaponType.Sword=>1002,WeaponType.Twinblade=>1040,WeaponType.Hyperdash=>1041,WeaponType.Mattock=>1006,WeaponType.TwinSpears=>1042,_=>0};
     public static WorldDropPresentation ResolveStyle(ItemTemplate item,WorldDropPresentation authored)
     {
-        if(authored==WorldDropPresentation.Bag) return authored;
+        if(authored==WorldDropPresentation.CarriedBag) return authored;
         string category=item.Category;
         // Masking with 0xFFE7 ignores two slot bits, so an item equippable only in those slots, or
         // a ring, amulet or neck item, is treated as non-gear and gets the orb style.
         bool bag=!item.IsEquippable||((int)item.EquipSlots&0xFFE7)==0||category.Contains("Ring",StringComparison.OrdinalIgnoreCase)||category.Contains("Amulet",StringComparison.OrdinalIgnoreCase)||category.Contains("Neck",StringComparison.OrdinalIgnoreCase);
         // The bool names the orb case: gear becomes Bag and everything else Orb.
-        return bag?WorldDropPresentation.Orb:WorldDropPresentation.Bag;
+        return bag?WorldDropPresentation.SmallItem:WorldDropPresentation.CarriedBag;
     }
     public static void Drop(SimulationContext context,AIAgentState agent,int killerId,int tick,int lifetimeTicks,int settleTicks)
     {
@@ -90,13 +90,13 @@ public static class CreatureLootPlanner
             var pickup=context.CreateWorldPickup(template,quantity,Target(),tick,1.2f,true,-1,WorldDropLifecycle.CreatureLoot(killerId,int.MaxValue,expire,collectible)); pickup.Presentation=Presentation(style);
         }
         var bagStacks=new List<LootStack>();
-        if(agent.CarriedWeaponTemplateId>0) Add(agent.CarriedWeaponTemplateId,1,WorldDropPresentation.Weapon);
-        foreach(var drop in agent.PlannedLoot) if(drop.Style==WorldDropPresentation.Bag) bagStacks.Add(new(drop.TemplateId,drop.Quantity,0)); else Add(drop.TemplateId,drop.Quantity,drop.Style);
+        if(agent.CarriedWeaponTemplateId>0) Add(agent.CarriedWeaponTemplateId,1,WorldDropPresentation.EquippedModel);
+        foreach(var drop in agent.PlannedLoot) if(drop.Style==WorldDropPresentation.CarriedBag) bagStacks.Add(new(drop.TemplateId,drop.Quantity,0)); else Add(drop.TemplateId,drop.Quantity,drop.Style);
         if(bagStacks.Count>0)
         {
             var bag=context.CreateLootContainer(Target(),tick,expire,killerId,int.MaxValue,bagStacks);
             foreach(var stack in bagStacks) context.WorldLab?.RecordItemFlow(stack.TemplateId,stack.Quantity,"creature bag loot");
-            bag.Presentation=Presentation(WorldDropPresentation.Bag);
+            bag.Presentation=Presentation(WorldDropPresentation.CarriedBag);
         }
     }
 }

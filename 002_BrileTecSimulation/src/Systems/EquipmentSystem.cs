@@ -141,7 +141,7 @@ public sealed class EquipmentSystem
             }
             else if (player.WeaponStance == WeaponStance.DualWield && WeaponSwapLoadoutRules.IsValidSecondary(template))
             {
-                equipment.ActiveWeaponSlot = EquipmentSlot.OffHand;
+                equipment.ActiveWeaponSlot = EquipmentSlot.Offhand;
             }
         }
 
@@ -309,7 +309,7 @@ public sealed class EquipmentSystem
         // Windup and Active count as committed; any other phase still locks while sub-strikes
         // remain.
         var phase = player.AttackPhase.CurrentPhase;
-        bool committed = phase == AttackPhase.Windup || phase == AttackPhase.Active;
+        bool committed = phase == AttackPhase.Preparing || phase == AttackPhase.Strike;
         bool hasQueuedSubStrike = player.AttackPhase.SubStrikesRemaining > 0;
         if (committed || hasQueuedSubStrike)
         {
@@ -339,7 +339,7 @@ public sealed class EquipmentSystem
         }
 
         int primaryTemplateId = equipment.GetSlot(EquipmentSlot.Weapon).TemplateId;
-        int secondaryTemplateId = equipment.GetSlot(EquipmentSlot.OffHand).TemplateId;
+        int secondaryTemplateId = equipment.GetSlot(EquipmentSlot.Offhand).TemplateId;
         bool hasLoadout = WeaponSwapLoadoutRules.HasRequiredLoadout(_itemDb, primaryTemplateId, secondaryTemplateId);
         bool secondaryEligible = WeaponSwapLoadoutRules.IsValidSecondary(_itemDb, secondaryTemplateId);
         // A ranged main weapon never qualifies for dual wield, even with a valid pair.
@@ -349,10 +349,10 @@ public sealed class EquipmentSystem
         {
             // With a valid pair, the stance alone decides the active slot.
             equipment.ActiveWeaponSlot = player.WeaponStance == WeaponStance.DualWield
-                ? EquipmentSlot.OffHand
+                ? EquipmentSlot.Offhand
                 : EquipmentSlot.Weapon;
         }
-        else if (equipment.ActiveWeaponSlot == EquipmentSlot.OffHand || !secondaryEligible)
+        else if (equipment.ActiveWeaponSlot == EquipmentSlot.Offhand || !secondaryEligible)
         {
             // Without a pair, the off hand never stays active, and an ineligible secondary also
             // forces the main slot.
@@ -452,9 +452,9 @@ public sealed class EquipmentSystem
             return EquipmentSlot.Weapon;
         }
 
-        if (preferredSlot != EquipmentSlot.OffHand && HasWeaponInSlot(equipment, EquipmentSlot.OffHand))
+        if (preferredSlot != EquipmentSlot.Offhand && HasWeaponInSlot(equipment, EquipmentSlot.Offhand))
         {
-            return EquipmentSlot.OffHand;
+            return EquipmentSlot.Offhand;
         }
 
         return EquipmentSlot.Weapon;

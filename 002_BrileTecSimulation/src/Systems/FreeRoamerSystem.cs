@@ -601,7 +601,7 @@ public sealed partial class FreeRoamerSystem
                 // Wounded → flee (or an occasional snap into a fight after a hit):
                 // a wounded cat mostly runs — only a minority turn on the attacker.
                 var rng = _context.AuthoritativeRng.CreateScopedStream(
-                    4092485633u, tick, a.ArenaIndex, a.EntityId, salt: 0);
+                    4092485633u, tick, a.ArenaIndex, a.EntityId, scopeC: 0);
                 // Worked values: courage 1 and fear scale 1 give 1 − 0.5 × 1 = 0.5. Courage 0 is
                 // floored to 0.2, giving 1 − 0.9 = 0.1. With courage 0 and fear scale 2 the result
                 // is 1 − 1.8 = −0.8, so the roamer never retaliates.
@@ -685,7 +685,7 @@ public sealed partial class FreeRoamerSystem
         }
 
         var rng = _context.AuthoritativeRng.CreateScopedStream(
-            4092485634u, tick, agent.ArenaIndex, agent.EntityId, salt: 1);
+            4092485634u, tick, agent.ArenaIndex, agent.EntityId, scopeC: 1);
         float roll = rng.NextFloat();
         bool endBand = Array.IndexOf(EndBandArenas, agent.ArenaIndex) >= 0;
         float aggressChance = endBand ? s_aggressionChance : s_midBandAggressionChance;
@@ -878,6 +878,32 @@ public sealed partial class FreeRoamerSystem
     }
 
     /// <summary>Landing spot inside the pad on the edge the herd arrives from, with a rank fan so group members spread without colliding.</summary>
+    /// <summary>
+    /// Picks one of the arena's linked neighbours at random (deterministically per tick and
+    /// arena). fromEdge is the destination's edge that faces the source, where the roamers
+    /// arrive. False without a multi-arena world or when the arena has no linked neighbour.
+    /// </summary>
+    private bool TryPickMigrationArena(int sourceArena, int tick, out int destArena, out ArenaEdge fromEdge)
+    {
+        destArena = -1;
+        fromEdge = default;
+        if (_context.MultiArena is not { } layout)
+            return false;
+
+        var candidates = new List<(int Arena, ArenaEdge Edge)>();
+        foreach (ArenaEdge edge in MultiArenaLayout.GetActivePadEdges(sourceArena))
+        {
+            if (layout.TryGetEdgeNeighbor(sourceArena, edge, out int neighbor))
+                candidates.Add((neighbor, MultiArenaLayout.Opposite(edge)));
+        }
+
+        if (candidates.Count == 0)
+            return false;
+        var rng = _context.AuthoritativeRng.CreateScopedStream(0x4D494752u, tick, sourceArena);
+        (destArena, fromEdge) = candidates[rng.NextInt(0, candidates.Count)];
+        return true;
+    }
+
     private Vector3 ComputeMigrationLanding(int destArena, ArenaEdge fromEdge, int memberIndex)
     {
         Vector3 center = _context.MultiArena.ArenaCenters[destArena];

@@ -100,8 +100,8 @@ public sealed class MaterialPickupSystem
                         position,
                         tick,
                         Math.Max(0.25f, definition.CollectionRadius),
-                        persistent: false,
-                        ownerPlayerId: -1,
+                        announceOnSpawn: false,
+                        durability: -1,
                         lifecycle: WorldDropLifecycle.Ambient(definitionId));
                     // The list is refreshed so the next candidate keeps its spacing from the
                     // pickup just created.
@@ -160,8 +160,8 @@ public sealed class MaterialPickupSystem
                     position,
                     currentTick,
                     Math.Max(0.25f, definition.CollectionRadius),
-                    persistent: false,
-                    ownerPlayerId: -1,
+                    announceOnSpawn: false,
+                    durability: -1,
                     lifecycle: WorldDropLifecycle.Ambient(definition.Id));
                 activePickups = context.GetAllWorldPickups();
                 spawnedAny = true;
@@ -291,6 +291,7 @@ public sealed class MaterialPickupSystem
                         current.ItemTemplateId,
                         current.Quantity,
                         current.Durability,
+                        allowPartial: false,
                         currentTick: currentTick);
                     return added == current.Quantity;
                 }))
@@ -412,7 +413,7 @@ public sealed class MaterialPickupSystem
                     int gx = centerX + dx;
                     int gz = centerZ + dz;
                     if (gx < 0 || gz < 0 || gx >= grid.Width || gz >= grid.Height ||
-                        grid.GetCell(gx, gz) != BrileTec.Shared.Navigation.CellState.Free)
+                        grid.GetCell(gx, gz) != BrileTec.Shared.Navigation.CellState.Open)
                     {
                         continue;
                     }

@@ -152,7 +152,7 @@ public sealed class NeutralSpawnSystem
                     _reinforcementWarning[areaId] = currentTick;
                     _nextCheckTickByArea[areaId] = currentTick + 15 * _ticksPerSecond;
                     Announce?.Invoke(new GameMessageEvent(
-                        GameMessageType.SystemAnnouncement,
+                        GameMessageType.Info,
                         $"Reinforcements approach {area.Name}. Clear the marked camp; they arrive in 15 seconds.",
                         8f,
                         currentTick));
@@ -281,7 +281,7 @@ public sealed class NeutralSpawnSystem
             return AIAgentComponent.CreateNeutral(creature.MoveSpeed);
         }
 
-        if (area.Behavior == AIBehaviorType.Hostile)
+        if (area.Behavior == AIBehaviorType.Aggressive)
         {
             var wave = AIAgentComponent.CreateWaveEnemy(attackRange, damage, creature.MoveSpeed);
             wave.TeamId = ResolveTeamId(area);
@@ -294,7 +294,7 @@ public sealed class NeutralSpawnSystem
         var ai = creature.Ai ?? new CreatureAiDefinition();
         return new AIAgentComponent
         {
-            BehaviorType = AIBehaviorType.SentryNpcGuardian,
+            BehaviorType = AIBehaviorType.Creature,
             AggroRange = MathF.Max(0f, ai.AlertRange),
             VisionRange = MathF.Max(0f, ai.VisionRange),
             VisionAngleDegrees = MathF.Max(0f, ai.VisionAngleDegrees),

@@ -119,7 +119,7 @@ public sealed class PlayerDangerTracker
         BrileTec.Simulation.Combat.AttackStateComponent attackPhase,
         int sourceEntityId = 0)
     {
-        if (attackPhase.CurrentPhase == DeterministicAttackPhase.Idle || attackPhase.LockedTargetId == 0)
+        if (attackPhase.CurrentPhase == BrileTec.Simulation.Combat.AttackPhase.Steady || attackPhase.LockedTargetId == 0)
         {
             return;
         }

@@ -19,7 +19,7 @@ public readonly record struct ProgressionGateMember(
 /// </summary>
 /// <param name="GateId">Stable nonzero id of the gate.</param>
 /// <param name="Name">Display name of the gate.</param>
-/// <param name="BlockedCrossings">Crossing tiles (as <c>X|Z</c> pairs) the gate blocks.</param>
+/// <param name="BlockedCrossings">Arena crossings (source arena, destination arena) the gate blocks.</param>
 /// <param name="GuardArenaIndex">Arena the gate belongs to.</param>
 /// <param name="GuardPadEdge">Edge of the guard arena hosting the gate members (null when the gate
 /// uses <see cref="LocalAnchorX"/>/<see cref="LocalAnchorZ"/> arena-center offsets instead).</param>
@@ -32,7 +32,7 @@ public readonly record struct ProgressionGateMember(
 public sealed record ProgressionGateDefinition(
     byte GateId,
     string Name,
-    (int X, int Z)[] BlockedCrossings,
+    (int SourceArenaIndex, int DestArenaIndex)[] BlockedCrossings,
     int GuardArenaIndex,
     ArenaEdge? GuardPadEdge,
     float LocalAnchorX,

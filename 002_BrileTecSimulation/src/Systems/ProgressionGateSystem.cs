@@ -3,7 +3,6 @@ using BrileTec.Shared.AI;
 using BrileTec.Shared.Events;
 using BrileTec.Shared.GameData;
 using BrileTec.Shared.Physics;
-using BrileTec.Shared.Spawning;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Core;
@@ -108,6 +107,19 @@ namespace BrileTec.Simulation.Systems
             {
                 _gates[i] = new GateRuntime(definitions[i]);
             }
+        }
+
+        public ProgressionGateSystem(
+            SimulationContext context,
+            int ticksPerSecond,
+            WaveSystem? waveSystem,
+            DamageSystem? damageSystem,
+            StatusEffectSystem? statusEffectSystem)
+            : this(context, ticksPerSecond)
+        {
+            _waveSystem = waveSystem;
+            _damageSystem = damageSystem;
+            _statusEffectSystem = statusEffectSystem;
         }
 
         public void SetWaveSystem(WaveSystem waveSystem)
@@ -315,12 +327,12 @@ namespace BrileTec.Simulation.Systems
                     // tolerance. East or West wins over North or South, and a destination at
                     // exactly the same centre falls to South.
                     var edge = destination.X > source.X + 1f
-                        ? ArenaEdge.East
+                        ? ArenaEdge.PosX
                         : destination.X < source.X - 1f
-                            ? ArenaEdge.West
+                            ? ArenaEdge.NegX
                             : destination.Z > source.Z + 1f
-                                ? ArenaEdge.North
-                                : ArenaEdge.South;
+                                ? ArenaEdge.PosZ
+                                : ArenaEdge.NegZ;
                     var pad = MultiArenaLayout.ComputePadPosition(source, multi.ArenaSizes[crossing.SourceArenaIndex], edge);
                     points[index] = (crossing.SourceArenaIndex, pad.X, pad.Z);
                 }
@@ -728,11 +740,11 @@ namespace BrileTec.Simulation.Systems
             }
 
             _waveSystem?.SendGameMessage(new GameMessageEvent(
-                GameMessageType.Notification,
+                GameMessageType.Gate,
                 definition.OpenedMessage,
-                secondsToDisplay: 6f,
-                sentTick: tick,
-                recipientPlayerId: 0));
+                DurationSeconds: 6f,
+                Tick: tick,
+                TargetPlayerId: 0));
 
             SimLogger.Info($"Gate '{definition.Name}' captain (creature {definition.Captain.CreatureId}) killed by {killerId}{(definition.BlockedCrossings.Length != 0 ? $" — open for {s_openDurationSeconds:F0}s" : string.Empty)}");
         }
@@ -807,9 +819,9 @@ namespace BrileTec.Simulation.Systems
                     _waveSystem.SendGameMessage(new GameMessageEvent(
                         GameMessageType.Warning,
                         "First Watch reinforcements approach in 10 seconds. Leave space around the south passage in Green Bastion.",
-                        secondsToDisplay: 10f,
-                        sentTick: tick,
-                        recipientPlayerId: 0));
+                        DurationSeconds: 10f,
+                        Tick: tick,
+                        TargetPlayerId: 0));
                     return;
                 }
 
@@ -904,7 +916,7 @@ namespace BrileTec.Simulation.Systems
             // cell within 10 cells, and the spawn is abandoned if none is found.
             if (grid != null && !grid.IsValidSpawnPosition(position.X, position.Z))
             {
-                var nearest = grid.FindNearestValidCell(position.X, position.Z, searchRadiusCells: 10);
+                var nearest = grid.FindNearestValidCell(position.X, position.Z, maxSearchRadius: 10);
                 if (!nearest.HasValue)
                 {
                     return 0;
@@ -926,7 +938,7 @@ namespace BrileTec.Simulation.Systems
             agent.Radius = AgentArchetypes.ResolveCollisionRadius(member.ArchetypeId) * creature.CollisionRadiusFactor;
             agent.Height = creature.HitHeightMeters > 0f ? creature.HitHeightMeters : 2.7f;
             agent.IsWorldAnchored = true;
-            if (agent.Ability != CreatureAbilityKind.None)
+            if (agent.Ability != SpecialAbilityId.None)
             {
                 agent.AbilityCooldownEndTick = _context.CurrentTick + BossAbilityTuning.FirstCastDelayTicks;
             }
@@ -1008,7 +1020,7 @@ namespace BrileTec.Simulation.Systems
             var ai = creature.Ai ?? new CreatureAiDefinition();
             return new AIAgentComponent
             {
-                BehaviorType = AIBehaviorType.Guard,
+                BehaviorType = AIBehaviorType.Creature,
                 AggroRange = MathF.Max(0f, ai.AlertRange),
                 VisionRange = MathF.Max(0f, ai.VisionRange),
                 VisionAngleDegrees = MathF.Max(0f, ai.VisionAngleDegrees),
@@ -1088,9 +1100,9 @@ namespace BrileTec.Simulation.Systems
                 _waveSystem?.SendGameMessage(new GameMessageEvent(
                     GameMessageType.Warning,
                     gate.Definition.SealedWarning,
-                    secondsToDisplay: 5f,
-                    sentTick: tick,
-                    recipientPlayerId: 0));
+                    DurationSeconds: 5f,
+                    Tick: tick,
+                    TargetPlayerId: 0));
             }
         }
 

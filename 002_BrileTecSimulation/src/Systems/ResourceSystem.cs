@@ -83,7 +83,7 @@ public sealed class ResourceSystem
                 traitState.Mana + (traitState.ManaRegeneration * deltaSeconds),
                 0f,
                 traitState.MaximumMana);
-            if (agent.Traits.Defence >= CreatureDefence.Hardy)
+            if (agent.Traits.Defence >= BrileTec.Shared.Combat.TraitTier.II)
             {
                 // Hardy or tougher agents heal 0.15% of max health per second. With 1000 max
                 // health at 50 ticks, that is 0.03 per tick.

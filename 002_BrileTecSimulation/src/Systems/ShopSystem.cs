@@ -174,7 +174,7 @@ public sealed class ShopSystem
 
         // The bag can still take fewer than requested. player.InventoryState is reassigned only on
         // full success, after the refund path is ruled out.
-        var added = _inventorySystem.AddBagItem(ref inventory, player.PlayerId, templateId, quantity, soulbound: false, currentTick);
+        var added = _inventorySystem.AddBagItem(ref inventory, player.PlayerId, templateId, quantity, allowPartial: false, currentTick);
         if (added != quantity)
         {
             _walletService.Credit(player, total, WalletTransactionReason.ShopPurchaseRefund, templateId, currentTick);

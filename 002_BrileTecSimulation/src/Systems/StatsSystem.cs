@@ -120,15 +120,15 @@ public sealed class StatsSystem
         // Power times the output multiplier to DamageAmp.
         if (player.AuraActive && player.ActiveAuraSkillId > 0
             && _data.TryGetSkill(player.ActiveAuraSkillId, out var activeAuraSkill)
-            && activeAuraSkill.EffectType == SkillEffectType.StatBoost)
+            && activeAuraSkill.EffectType == SkillEffectType.Aura)
         {
             var auraTuning = ResolvedSkillCastTuning.Resolve(
                 activeAuraSkill,
                 DeviceChargePolicy.EffectiveRank(player, player.SkillLoadout.GetSkillLevel(activeAuraSkill.Id)),
                 player.GodModeActive,
                 player.Progression.ClassId,
-                isEnemy: false,
-                stealthStageIndex: 0);
+                staffCooldownActive: false,
+                statusTierBonus: 0);
             AddStat(totals, "DamageAmp", auraTuning.Power * auraTuning.EffectOutputMultiplier);
         }
 
@@ -269,7 +269,7 @@ public sealed class StatsSystem
         player.Resources = resources;
 
         // 공격 단계 틱은 대기·후딜 중에만 갱신해 진행 중인 사이클의 전이 시점을 바꾸지 않는다.
-        if (player.AttackPhase.CurrentPhase == AttackPhase.Idle
+        if (player.AttackPhase.CurrentPhase == AttackPhase.Steady
             || player.AttackPhase.CurrentPhase == AttackPhase.Recovery)
         {
             var attack = player.AttackPhase;

@@ -321,7 +321,7 @@ public sealed class WalletService : IWalletService
         ArgumentNullException.ThrowIfNull(to);
 
         // These kinds cannot act as the source of a credit.
-        if (source.Kind is EconomyAccountKind.Player or EconomyAccountKind.Sink or EconomyAccountKind.CombatTransient)
+        if (source.Kind is EconomyAccountKind.Player or EconomyAccountKind.Sink or EconomyAccountKind.GaltarexEscrow)
         {
             return false;
         }
@@ -379,7 +379,7 @@ public sealed class WalletService : IWalletService
         long correlationId,
         int currentTick)
     {
-        if (source.Kind is EconomyAccountKind.Player or EconomyAccountKind.Sink or EconomyAccountKind.CombatTransient)
+        if (source.Kind is EconomyAccountKind.Player or EconomyAccountKind.Sink or EconomyAccountKind.GaltarexEscrow)
         {
             return false;
         }

@@ -46,5 +46,6 @@ public enum WalletTransactionReason : byte
     GaltarexEntry = 27,
     GaltarexPayout = 28,
     GaltarexStakeReturn = 29,
-    GaltarexRefund = 30
+    GaltarexRefund = 30,
+    WorldShipmentTrade = 31
 }

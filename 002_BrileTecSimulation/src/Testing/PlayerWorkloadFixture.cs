@@ -68,8 +68,8 @@ public sealed class PlayerWorkloadFixture : IDisposable
         if (_context.WorldLab?.State.Residents.Any(r => r.ActorId == actorId) == true)
             throw new InvalidOperationException("A workload cannot adopt a city resident.");
         var role = PlayerWorkloadDefinition.RoleFor(index);
-        int npcId = role == PlayerWorkloadRole.EconomicRound ? 5
-                  : role == PlayerWorkloadRole.Production ? 4
+        int npcId = role == PlayerWorkloadRole.TravelQuest ? 5
+                  : role == PlayerWorkloadRole.CraftSupply ? 4
                   : 2;
         var npc = _context.GetNpcIfExists(npcId) ?? throw new InvalidDataException("Workload NPC is unavailable.");
         var arena = npc.ArenaIndex;
@@ -78,8 +78,8 @@ public sealed class PlayerWorkloadFixture : IDisposable
         // 12 / 5 = 2, so 5 + 2 * 1.5 = 8, or 6 in the hotspot scenario.
         var spawnJitter = 5f + (index / 5) * (State.Definition.Scenario == "hotspot" ? .5f : 1.5f);
         float x = npc.X + spawnJitter, z = npc.Z - 5 - (int)role * 2;
-        if (role == PlayerWorkloadRole.EnemySmallExchange) { x += 25; z -= 20; }
-        if (role == PlayerWorkloadRole.BuildPieceRepair) { x = npc.X - 20 + (index / 5) * 8; z = npc.Z - 40; }
+        if (role == PlayerWorkloadRole.CombatRespawn) { x += 25; z -= 20; }
+        if (role == PlayerWorkloadRole.PropertyMaintenance) { x = npc.X - 20 + (index / 5) * 8; z = npc.Z - 40; }
         (float X, float Z)? candidate = grid.FindNearestValidCell(x, z, 20);
         if (candidate == null) throw new InvalidDataException("No legal workload starting position.");
         // Nearest arbitrary walkability is not a role specification. Different
@@ -87,9 +87,9 @@ public sealed class PlayerWorkloadFixture : IDisposable
         // equally valid, clear and separated cell within the same bounded search.
         bool Acceptable((float X, float Z) candidate) =>
             !State.Actors.Any(a => MathF.Pow(a.Target.X - candidate.X, 2) + MathF.Pow(a.Target.Z - candidate.Z, 2) <
-                ((role == PlayerWorkloadRole.BuildPieceRepair && a.Target.Role == role) ? 64f : 1.2f * 1.2f)) &&
-            (role != PlayerWorkloadRole.BuildPieceRepair || BuildPlacementEvaluator.ResolveFootprintCells(new SimulationBuildPlacementGrid(grid),
-                _context.GameData.BuildPieces[4002], candidate.X + 2, candidate.Z).All(c =>
+                ((role == PlayerWorkloadRole.PropertyMaintenance && a.Target.Role == role) ? 64f : 1.2f * 1.2f)) &&
+            (role != PlayerWorkloadRole.PropertyMaintenance || BuildPlacementEvaluator.ResolveFootprintCells(new SimulationBuildPlacementGrid(grid),
+                _context.GameData.BuildPieces[4002], candidate.X + 2, candidate.Z, 0).All(c =>
                     grid.IsWalkableCell(c.GridX, c.GridZ) && WorldLabRoadPlanner.CanWalkApproach(_context, arena, c.WorldX, c.WorldZ, c.WorldX, c.WorldZ, player.Radius))) &&
             WorldLabRoadPlanner.CanWalkApproach(_context, arena, candidate.X, candidate.Z, candidate.X, candidate.Z, player.Radius);
         if (!Acceptable(candidate.Value))
@@ -118,23 +118,23 @@ public sealed class PlayerWorkloadFixture : IDisposable
             Index = index, ActorId = actorId, Role = role, ClassId = player.Progression.ClassId!,
             ArenaIndex = arena, X = candidate.Value.X, Z = candidate.Value.Z, ReadyTick = _context.CurrentTick,
             NpcId = npcId, NpcX = npc.X, NpcZ = npc.Z, NpcInteractionRadius = npc.InteractionRadius,
-            QuestId = role == PlayerWorkloadRole.CollectionLoop ? 57 : 0
+            QuestId = role == PlayerWorkloadRole.GatherTrade ? 57 : 0
         };
         // The class loadout is recorded before any fixture grant, so the item-flow log keeps the
         // two sources apart.
         foreach (var item in player.InventoryState.Slots.Concat(player.EquipmentState.Slots))
-            if (!item.IsEmpty) _context.WorldLab?.RecordItemFlow(item.TemplateId, item.Quantity, "workload class starting loadout", persistent: false);
-        if (role == PlayerWorkloadRole.EconomicRound)
+            if (!item.IsEmpty) _context.WorldLab?.RecordItemFlow(item.TemplateId, item.Quantity, "workload class starting loadout", destruction: false);
+        if (role == PlayerWorkloadRole.TravelQuest)
         {
             var pickup = grid.FindNearestValidCell(candidate.Value.X + 7, candidate.Value.Z, 10)
                 ?? throw new InvalidDataException("No legal workload pickup position.");
-            var p = _context.CreateWorldPickup(1132, 1, new(pickup.X, 0, pickup.Z), _context.CurrentTick, lifetimeTicks: 2, persistent: false, ownerId: -1,
+            var p = _context.CreateWorldPickup(1132, 1, new(pickup.X, 0, pickup.Z), _context.CurrentTick, collectionRadius: 2, announceOnSpawn: false, durability: -1,
                 lifecycle: WorldDropLifecycle.PlayerDrop(actorId, int.MaxValue));
-            _context.WorldLab?.RecordItemFlow(1132, 1, "declared workload pickup grant", persistent: false);
+            _context.WorldLab?.RecordItemFlow(1132, 1, "declared workload pickup grant", destruction: false);
             target = target with { PickupId = p.PickupId, ItemTemplateId = 1132 };
         }
-        else if (role == PlayerWorkloadRole.Production) { Grant(player, 1131, 8); target = target with { RecipeId = 6, ItemTemplateId = 1005, IngredientTemplateId = 1131, IngredientQuantity = 8, SupplyNpcId = 4, SupplyItemTemplateId = 1100 }; }
-        else if (role == PlayerWorkloadRole.BuildPieceRepair)
+        else if (role == PlayerWorkloadRole.CraftSupply) { Grant(player, 1131, 8); target = target with { RecipeId = 6, ItemTemplateId = 1005, IngredientTemplateId = 1131, IngredientQuantity = 8, SupplyNpcId = 4, SupplyItemTemplateId = 1100 }; }
+        else if (role == PlayerWorkloadRole.PropertyMaintenance)
         {
             // Authored footprint, grounded geometry, exact ingredients and a
             // genuine runtime target: no isolated helper grants the authority.
@@ -154,21 +154,21 @@ public sealed class PlayerWorkloadFixture : IDisposable
             foreach (var material in piece.Materials) Grant(player, material.ItemTemplateId, material.Quantity);
             target = target with { TowerId = tower.TowerId };
         }
-        else if (role == PlayerWorkloadRole.EnemySmallExchange)
+        else if (role == PlayerWorkloadRole.CombatRespawn)
         {
-            var weakEnemy = AIAgentComponent.CreateWaveEnemy(armor: 1.35f, attackRange: 1.0f, idleDuration: 0);
+            var weakEnemy = AIAgentComponent.CreateWaveEnemy(attackRange: 1.35f, attackDamage: 1.0f, moveSpeed: 0);
             // Stationary professionals: an acting gatherer/crafter must not
             // provoke an enemy outside its finite role or while repairing.
             weakEnemy.AggroRange = 0; weakEnemy.VisionRange = 0;
             // The opponent goes on team 2 when the player is on team 1, and on team 1 otherwise.
             weakEnemy.TeamId = player.TeamId == 1 ? 2 : 1;
-            var enemy = _context.CreateAgent(new(candidate.Value.X + 2, 0, candidate.Value.Z), weakEnemy, "Declared workload opponent", arena);
+            var enemy = _context.CreateAgent(new(candidate.Value.X + 2, 0, candidate.Value.Z), weakEnemy, "Declared workload opponent", arena, creatureTemplateId: 0, level: 1, initialHealth: null);
             target = target with { EnemyId = enemy.EntityId, EnemyX = enemy.X, EnemyZ = enemy.Z };
         }
         // In damage-recovery, opponent actors count their deadline from the disturbance tick if it
         // is later. Example: tick 100, disturbance 300, RecoveryDeadlineTicks 600 gives deadline
         // 900.
-        var actor = new PlayerWorkloadActor { Target = target, GoalStartedTick = _context.CurrentTick, DeadlineTick = (State.Definition.Scenario == "damage-recovery" && role == PlayerWorkloadRole.EnemySmallExchange ? Math.Max(_context.CurrentTick, State.Definition.DisturbanceTick) : _context.CurrentTick) + State.Definition.RecoveryDeadlineTicks,
+        var actor = new PlayerWorkloadActor { Target = target, GoalStartedTick = _context.CurrentTick, DeadlineTick = (State.Definition.Scenario == "damage-recovery" && role == PlayerWorkloadRole.CombatRespawn ? Math.Max(_context.CurrentTick, State.Definition.DisturbanceTick) : _context.CurrentTick) + State.Definition.RecoveryDeadlineTicks,
             InitialMoney = player.Money, InitialItemCount = player.InventoryState.GetQuantity(target.ItemTemplateId), InitialSupplyCount = player.InventoryState.GetQuantity(target.SupplyItemTemplateId), InitialInventoryQuantity = player.InventoryState.Slots.Sum(s => s.Quantity),
             InitialTargetHealth = target.TowerId > 0 ? _context.GetTowerIfExists(target.TowerId)!.Vitals.Health : target.EnemyId > 0 ? _context.GetAgentIfExists(target.EnemyId)!.Vitals.Health : 0,
             InitialX = candidate.Value.X, InitialZ = candidate.Value.Z, LastObservedX = candidate.Value.X, LastObservedZ = candidate.Value.Z, LastProgressTick = _context.CurrentTick };
@@ -181,7 +181,7 @@ public sealed class PlayerWorkloadFixture : IDisposable
         return actor;
     }
     void Grant(PlayerState player, int itemId, int quantity)
-    { var inventory = player.InventoryState; if (_inventory.AddItem(ref inventory, player.PlayerId, itemId, quantity, false, _context.CurrentTick) != quantity) throw new InvalidDataException("Declared workload grant did not fit."); player.InventoryState = inventory; _context.WorldLab?.RecordItemFlow(itemId, quantity, "declared workload fixture grant", persistent: false); }
+    { var inventory = player.InventoryState; if (_inventory.AddItem(ref inventory, player.PlayerId, itemId, quantity, false, _context.CurrentTick) != quantity) throw new InvalidDataException("Declared workload grant did not fit."); player.InventoryState = inventory; _context.WorldLab?.RecordItemFlow(itemId, quantity, "declared workload fixture grant", destruction: false); }
     void OnDamage(int targetId, int sourceId, float amount, bool critical)
     {
         // A pending disturbance matches only positive damage from the recorded source on the exact
@@ -265,24 +265,24 @@ public sealed class PlayerWorkloadFixture : IDisposable
         bool effect = false;
         switch (actor.Target.Role)
         {
-            case PlayerWorkloadRole.CollectionLoop: effect = actor.Moved && quests.BuildSnapshot(player).Quests.Any(q => q.QuestId == actor.Target.QuestId && q.State == QuestLifecycleState.Completed); break;
-            case PlayerWorkloadRole.EconomicRound:
+            case PlayerWorkloadRole.GatherTrade: effect = actor.Moved && quests.BuildSnapshot(player).Quests.Any(q => q.QuestId == actor.Target.QuestId && q.State == QuestLifecycleState.Completed); break;
+            case PlayerWorkloadRole.TravelQuest:
                 var quantity = player.InventoryState.GetQuantity(actor.Target.ItemTemplateId);
                 // Phase 1 means the pickup raised the item count. The role completes when that
                 // count is back at or below the start and money has risen.
                 if (actor.Phase == 0 && quantity > actor.InitialItemCount) { actor.Phase = 1; actor.Observed++; actor.LastProgressTick = _context.CurrentTick; State.Record(_context.CurrentTick, player.PlayerId, "pickup_observed"); }
                 effect = actor.Phase == 1 && quantity <= actor.InitialItemCount && player.Money > actor.InitialMoney; break;
-            case PlayerWorkloadRole.Production:
+            case PlayerWorkloadRole.CraftSupply:
                 // Phase 1 means the crafted item increased and all ingredients are used up. The
                 // role completes when supply stock has risen and money has fallen.
                 if (actor.Phase == 0 && player.InventoryState.GetQuantity(actor.Target.ItemTemplateId) > actor.InitialItemCount && player.InventoryState.GetQuantity(actor.Target.IngredientTemplateId) == 0) { actor.Phase = 1; actor.Observed++; actor.LastProgressTick = _context.CurrentTick; State.Record(_context.CurrentTick, player.PlayerId, "craft_observed"); }
                 effect = actor.Phase == 1 && player.InventoryState.GetQuantity(actor.Target.SupplyItemTemplateId) > actor.InitialSupplyCount && player.Money < actor.InitialMoney; break;
-            case PlayerWorkloadRole.BuildPieceRepair:
+            case PlayerWorkloadRole.PropertyMaintenance:
                 var repairedHealth = _context.GetTowerIfExists(actor.Target.TowerId)?.Vitals.Health; var initialHealth = actor.InitialTargetHealth;
                 // A missing tower gives a null health, so the comparison is false and the repair
                 // role cannot complete.
                 effect = repairedHealth > initialHealth && player.InventoryState.Slots.Sum(s => s.Quantity) < actor.InitialInventoryQuantity; break;
-            case PlayerWorkloadRole.EnemySmallExchange:
+            case PlayerWorkloadRole.CombatRespawn:
                 // In damage-recovery the attributed damage only counts once the order strike,
                 // death, respawn has been seen, each tick no earlier than the one before it.
                 effect = actor.ObservedDamage > 0 && (State.Definition.Scenario != "damage-recovery" || (actor.RecoveryStrikeTick > 0 && actor.DeathObservedTick >= actor.RecoveryStrikeTick && actor.RespawnObservedTick >= actor.DeathObservedTick && actor.RespawnObservedTick > 0)); break;
@@ -313,7 +313,7 @@ public sealed class PlayerWorkloadFixture : IDisposable
                     // and keeps 3; stock 1 loses nothing.
                     var removed = city.Stock[id] * 3 / 4;
                     city.Stock[id] -= removed;
-                    world.RecordItemFlow(id, -removed, "declared scarcity withdrawal", persistent: false);
+                    world.RecordItemFlow(id, -removed, "declared scarcity withdrawal", destruction: false);
                     State.Interventions.Add(new(_context.CurrentTick, State.Interventions.Count, "declared scarcity withdrawal", city.Id, removed));
                 }
         }
@@ -322,7 +322,7 @@ public sealed class PlayerWorkloadFixture : IDisposable
             // The application is the ordinary serialized triad. Each
             // opponent's single strike is delayed one tick. No test view or
             // recovery hook is used.
-            var enemyIds = State.Actors.Where(a => a.Target.Role == PlayerWorkloadRole.EnemySmallExchange).ToArray();
+            var enemyIds = State.Actors.Where(a => a.Target.Role == PlayerWorkloadRole.CombatRespawn).ToArray();
             foreach (var enemyActor in enemyIds)
             {
                 var victimId = enemyActor.Target.ActorId; var victim = _context.GetPlayerIfExists(victimId);
@@ -404,7 +404,7 @@ public sealed class PlayerWorkloadFixture : IDisposable
     /// and either damage dealt for opponent roles or at least 2 units moved for the others.
     /// </summary>
     public bool ActivityObserved(PlayerWorkloadActor actor) => actor.Complete && actor.ActiveSinceTick > 0 && _context.CurrentTick - actor.ActiveSinceTick >= State.Definition.ActiveWindowTicks && actor.LastActiveTick >= _context.CurrentTick - 100 &&
-        (actor.Target.Role == PlayerWorkloadRole.EnemySmallExchange ? actor.ActiveDamage > 0 : actor.ActiveMovement >= 2f);
+        (actor.Target.Role == PlayerWorkloadRole.CombatRespawn ? actor.ActiveDamage > 0 : actor.ActiveMovement >= 2f);
     /// <summary>
     /// Always true outside damage-recovery. Within it, injuries must be scheduled, at least one
     /// resident expected, and every expected resident observed.
@@ -452,7 +452,7 @@ public sealed class PlayerWorkloadFixture : IDisposable
         if (State.Definition.Scenario != "damage-recovery" || State.ResidentInjuryScheduledTick is not null)
             return;
         if (_context.WorldLab is { } world)
-            foreach (var representative in world.State.Residents.Where(r => r.Role == WorldResidentRole.BuildGuard).GroupBy(r => r.CityId).Select(g => g.First().ActorId))
+            foreach (var representative in world.State.Residents.Where(r => r.Role == WorldResidentRole.Guard).GroupBy(r => r.CityId).Select(g => g.First().ActorId))
                 State.ExpectedResidentRecoveryIds.Add(representative);
         // Authored citizens are intentionally simulated as avatars, not as
         // expensive ECS WorldResident records. Include their ordinary player

@@ -662,7 +662,7 @@ public sealed class TradeSystem : ITradeLockProvider
         {
             var item = offer.Items[i];
             var accepted = _inventorySystem.AddBagItemInstance(ref working, ownerEntityId,
-                item.TemplateId, item.Quantity, item.Durability, gpsHalfPenalty: false, tick: tick);
+                item.TemplateId, item.Quantity, item.Durability, allowPartial: false, currentTick: tick);
             // A partial add counts as failure; the clone is thrown away so the partially added
             // quantity never reaches the real inventory.
             if (accepted != item.Quantity)
@@ -702,7 +702,7 @@ public sealed class TradeSystem : ITradeLockProvider
             // freed slot never receives the item.
             workingFrom.Slots![slotIndex].Clear();
             var accepted = _inventorySystem.AddBagItemInstance(ref workingTo, receiverEntityId,
-                templateId, quantity, durability, gpsHalfPenalty: false, tick: tick);
+                templateId, quantity, durability, allowPartial: false, currentTick: tick);
             if (accepted != quantity)
             {
                 error = "The receiver has no bag space for that.";

@@ -172,6 +172,12 @@ public struct WallSegment
         Center = center;
         Size = size;
     }
+
+    /// <summary>Lowest corner of the box.</summary>
+    public readonly Vector3 Min => Center - Size * 0.5f;
+
+    /// <summary>Highest corner of the box.</summary>
+    public readonly Vector3 Max => Center + Size * 0.5f;
 }
 
 public struct CoverProp

@@ -1171,7 +1171,7 @@ public partial class ArenaGenerator
         // this loop does.
         var multiArena = new MultiArenaLayout();
 
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < MultiArenaLayout.ArenaCount; i++)
         {
             var config = MultiArenaMetadata.DefaultArenaConfigs[i];
             var size = config.Size;
@@ -1258,21 +1258,21 @@ public partial class ArenaGenerator
         // Reset and repopulate the global wall cache after the wall clearings above.
         multiArena.AllWalls.Clear();
         multiArena.AllWallRoles.Clear();
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < MultiArenaLayout.ArenaCount; i++)
         {
             multiArena.AllWalls.AddRange(multiArena.Arenas[i].Walls);
             multiArena.AllWallRoles.AddRange(multiArena.Arenas[i].WallRoles);
         }
 
         // Build per-arena wall indices for efficient collision queries
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < MultiArenaLayout.ArenaCount; i++)
         {
             multiArena.Arenas[i].BuildWallIndex(10f);
             SimLogger.WorldInfo($"  Arena {i} wall index: {multiArena.Arenas[i].WallIndex?.WallCount ?? 0} walls, grid {multiArena.Arenas[i].WallIndex?.GridWidth ?? 0}x{multiArena.Arenas[i].WallIndex?.GridHeight ?? 0}");
         }
 
         var overallCoreExtent = 0f;
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < MultiArenaLayout.ArenaCount; i++)
         {
             var halfSize = multiArena.ArenaSizes[i] * 0.5f;
             // The world extent is the farthest arena edge along either axis. Example: a center at
@@ -1291,7 +1291,7 @@ public partial class ArenaGenerator
             SimLogger.WorldInfo($"  TeleportPad arena={pad.ArenaIndex}: pos=({pad.Position.X:F1}, {pad.Position.Z:F1}), radius={pad.Radius:F1}");
         }
 
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < MultiArenaLayout.ArenaCount; i++)
         {
             var arena = multiArena.Arenas[i];
             SimLogger.WorldInfo($"  Arena {i} ({multiArena.ArenaThemes[i]}): center=({multiArena.ArenaCenters[i].X:F0},{multiArena.ArenaCenters[i].Z:F0}), size={multiArena.ArenaSizes[i]:F0}, walls={arena.Walls.Count}, covers={arena.CoverProps.Count}, spawns={arena.SpawnPoints.Count}");
@@ -1320,8 +1320,8 @@ public partial class ArenaGenerator
 
         foreach (var placement in scatter)
         {
-            var isRock = placement.Kind == ScatterKind.LooseRock;
-            var isTree = placement.Kind == ScatterKind.TreeTrunk;
+            var isRock = placement.Kind == ScatterKind.Rock;
+            var isTree = placement.Kind == ScatterKind.Tree;
             // Only loose rocks and tree trunks get collision. Other scatter kinds are visual only
             // here.
             if (!isRock && !isTree)
@@ -1359,18 +1359,8 @@ public partial class ArenaGenerator
             }
 
             var collisionFootprint = isRock
-                ? EnvironmentScatterPlanner.ResolveRockCollisionBox(placement.X, placement.Z, placement.Scale) with
-                {
-                    ReceiptOnly = false,
-                    CollisionActive = true,
-                    CollisionOwner = "temporary-open-manor-scatter",
-                }
-                : EnvironmentScatterPlanner.ResolveTreeTrunkCollisionBox(placement.X, placement.Z, placement.Scale) with
-                {
-                    ReceiptOnly = false,
-                    CollisionActive = true,
-                    CollisionOwner = "temporary-open-manor-scatter",
-                };
+                ? EnvironmentScatterPlanner.ResolveRockCollisionBox(placement.X, placement.Z, placement.Scale)
+                : EnvironmentScatterPlanner.ResolveTreeTrunkCollisionBox(placement.X, placement.Z, placement.Scale);
 
             var collisionSize = new Vector3(collisionFootprint.SizeX, collisionFootprint.SizeY, collisionFootprint.SizeZ);
             var collisionCenter = new Vector3(collisionFootprint.CenterX, collisionFootprint.CenterY, collisionFootprint.CenterZ);
@@ -1443,7 +1433,7 @@ public partial class ArenaGenerator
         }
     }
 
-    private static bool IsRockSuppressedByAnyPad(
+    internal static bool IsRockSuppressedByAnyPad(
         float rockX,
         float rockZ,
         float footprint,
@@ -1461,8 +1451,8 @@ public partial class ArenaGenerator
                 rockZ,
                 footprint,
                 hasPad: false,
-                padCenterX: 0f,
-                padCenterZ: 0f,
+                padX: 0f,
+                padZ: 0f,
                 hasLake,
                 lakeCenterX,
                 lakeCenterZ,
@@ -1495,7 +1485,7 @@ public partial class ArenaGenerator
         return false;
     }
 
-    private static bool IsRockNearAnySpawn(float rockX, float rockZ, float footprint, IReadOnlyList<Vector3> spawnPoints)
+    internal static bool IsRockNearAnySpawn(float rockX, float rockZ, float footprint, IReadOnlyList<Vector3> spawnPoints)
     {
         // The test is square, using the half footprint plus 3.5 on each axis. Example: a footprint
         // of 2 keeps rocks 4.5 away from a spawn along both X and Z.
@@ -1511,6 +1501,34 @@ public partial class ArenaGenerator
         }
 
         return false;
+    }
+
+    /// <summary>
+    /// Moves every piece of a layout generated around the origin onto its arena centre in the
+    /// world.
+    /// </summary>
+    private static void OffsetLayout(ArenaLayout layout, Vector3 center)
+    {
+        for (int i = 0; i < layout.Walls.Count; i++)
+            layout.Walls[i] = new WallSegment(layout.Walls[i].Center + center, layout.Walls[i].Size);
+        for (int i = 0; i < layout.DecorativeWalls.Count; i++)
+            layout.DecorativeWalls[i] = new WallSegment(layout.DecorativeWalls[i].Center + center, layout.DecorativeWalls[i].Size);
+        for (int i = 0; i < layout.CoverProps.Count; i++)
+        {
+            var cover = layout.CoverProps[i];
+            cover.Center += center;
+            layout.CoverProps[i] = cover;
+        }
+        for (int i = 0; i < layout.Pillars.Count; i++)
+        {
+            var pillar = layout.Pillars[i];
+            pillar.Center += center;
+            layout.Pillars[i] = pillar;
+        }
+        for (int i = 0; i < layout.SpawnPoints.Count; i++)
+            layout.SpawnPoints[i] += center;
+        for (int i = 0; i < layout.Doors.Count; i++)
+            layout.Doors[i] = layout.Doors[i] with { Center = layout.Doors[i].Center + center };
     }
 
     private static void ClearLegacyPhase1ContentZones(ArenaLayout layout)

@@ -247,14 +247,14 @@ public sealed class ArenaRouteCoverageField
                     worldX,
                     worldZ,
                     _seed,
-                    WanderFrequency)
+                    WanderFrequency, 1f)
                 * (_braids ? TrailWanderAmplitude : RoadWanderAmplitude)
                 * segment.HalfWidth;
             float width_blend = (EnvironmentNoise.SampleHeight(
                     worldX,
                     worldZ,
                     _seed ^ 0x57494454,
-                    WidthFrequency)
+                    WidthFrequency, 1f)
                 + 1f) * 0.5f;
             float low = _braids ? TrailWidthMin : RoadWidthMin;
             float high = _braids ? TrailWidthMax : RoadWidthMax;
@@ -275,7 +275,7 @@ public sealed class ArenaRouteCoverageField
                         worldX,
                         worldZ,
                         _seed ^ 0x42524149,
-                        BraidFrequency)
+                        BraidFrequency, 1f)
                     + 1f) * 0.5f;
                 if (lane > BraidGate)
                 {
@@ -288,7 +288,7 @@ public sealed class ArenaRouteCoverageField
                             segment.CenterX,
                             segment.CenterZ,
                             _seed ^ 0x53494445,
-                            0.013f)
+                            0.013f, 1f)
                         >= 0f
                             ? 1f
                             : -1f;
@@ -378,7 +378,7 @@ public sealed class ArenaRouteCoverageField
                     worldX,
                     worldZ,
                     _seed ^ 0x50415443,
-                    FringeSpeckleFrequency)
+                    FringeSpeckleFrequency, 1f)
                 + 1f) * 0.5f;
             float contrast = Math.Clamp(
                 (speckle - 0.5f) * FringeSpeckleContrast + 0.5f, 0f, 1f);
@@ -486,19 +486,19 @@ public sealed class ArenaRouteCoverageField
                         x,
                         z,
                         _seed ^ 0x50415433,
-                        0.026f)
+                        0.026f, 1f)
                     * 0.1f
                 + EnvironmentNoise.SampleHeight(
                         x,
                         z,
                         _seed ^ 0x50415431,
-                        0.085f)
+                        0.085f, 1f)
                     * 0.08f
                 + EnvironmentNoise.SampleHeight(
                         x,
                         z,
                         _seed ^ 0x50415432,
-                        0.42f)
+                        0.42f, 1f)
                     * 0.03f,
             0.58f,
             0.95f);
@@ -506,7 +506,7 @@ public sealed class ArenaRouteCoverageField
                 x,
                 z,
                 _seed ^ 0x50415443,
-                1.25f)
+                1.25f, 1f)
             + 1f) * 0.5f;
         float ford_scale = _braids ? 1f : 0.55f;
         // Only spans returned by Candidates are tested. A span it omits contributes nothing at

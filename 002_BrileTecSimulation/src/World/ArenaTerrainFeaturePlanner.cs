@@ -138,11 +138,11 @@ public static partial class ArenaTerrainFeaturePlanner
                 // rotation 0. The span's Y becomes world Z.
                 System.Numerics.Vector2 axis = span.B - span.A;
                 System.Numerics.Vector2 span_center = (span.A + span.B) * 0.5f;
-                // Only the "CobbledRoad" surface becomes SabulousPath; every other surface string
+                // Only the "CobbledRoad" surface becomes CobbledRoad; every other surface string
                 // becomes TroddenPath.
                 features.Add(new ArenaTerrainFeature(route.ArenaIndex,
                     route.Surface == "CobbledRoad"
-                        ? ArenaTerrainFeatureKind.SabulousPath
+                        ? ArenaTerrainFeatureKind.CobbledRoad
                         : ArenaTerrainFeatureKind.TroddenPath,
                     ArenaTerrainFeatureShape.Rectangle,
                     new Vector3(span_center.X, 0f, span_center.Y),
@@ -211,7 +211,7 @@ public static partial class ArenaTerrainFeaturePlanner
                 bool ok = MathF.Abs(x - ctr.X) < lim && MathF.Abs(ez - ctr.Z) < lim
                     && !InLake(lake, arena, x, ez)
                     && !ArenaBlueprintCatalog.IsScatterInsideEnclosedRoom(
-                        arena, ctr.X, ctr.Z, x, ez, spawnClearance: 6f);
+                        arena, ctr.X, ctr.Z, x, ez, footprint: 6f);
                 p[i] = (x, ez, ok);
             }
             // Cut the ring at a refused point so no run of survivors is split
@@ -328,13 +328,27 @@ public static partial class ArenaTerrainFeaturePlanner
 
     public static bool IsPathKind(ArenaTerrainFeatureKind kind) =>
         kind is ArenaTerrainFeatureKind.TroddenPath
-            or ArenaTerrainFeatureKind.SabulousPath;
+            or ArenaTerrainFeatureKind.CobbledRoad;
 
     /// True for the broad ground-zone kinds.
     public static bool IsGroundZoneKind(ArenaTerrainFeatureKind kind) =>
         kind is ArenaTerrainFeatureKind.ForestGrove or ArenaTerrainFeatureKind.GlossyIce or ArenaTerrainFeatureKind.ScorchedGround
             or ArenaTerrainFeatureKind.CastleCourtyard or ArenaTerrainFeatureKind.PackedSnow
             or ArenaTerrainFeatureKind.ObsidianFloor or ArenaTerrainFeatureKind.DampStone;
+
+    /// <summary>
+    /// Adds a feature whose centre is given relative to its arena's centre; arenas the layout does
+    /// not hold get nothing.
+    /// </summary>
+    static void AddFeature(List<ArenaTerrainFeature> features, MultiArenaLayout multiArena, int arenaIndex,
+        ArenaTerrainFeatureKind kind, ArenaTerrainFeatureShape shape, Vector3 localCenter,
+        float radiusX, float radiusZ, float rotationRadians, float strength)
+    {
+        if ((uint)arenaIndex >= (uint)multiArena.Arenas.Length || multiArena.Arenas[arenaIndex] is null)
+            return;
+        features.Add(new ArenaTerrainFeature(arenaIndex, kind, shape,
+            multiArena.ArenaCenters[arenaIndex] + localCenter, radiusX, radiusZ, rotationRadians, strength));
+    }
 
     static Vector3 LocalCell(int x, int z) => new(MultiArenaLayout.CellToLocal(x), 0f, MultiArenaLayout.CellToLocal(z));
 

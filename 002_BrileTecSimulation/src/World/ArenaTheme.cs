@@ -17,5 +17,10 @@ public enum ArenaTheme : int
     FortressIce = 5,
     WaystoneNeutral = 6,
     ForestLava = 7,
-    IceLava = 8
+    IceLava = 8,
+    ForestIce = 9,
+    AldetoHub = 10,
+    ArcaneVillage = 11,
+    MerchantDock = 12,
+    GuildHall = 13
 }

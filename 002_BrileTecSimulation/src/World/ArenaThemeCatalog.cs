@@ -96,21 +96,21 @@ public static class ArenaThemeCatalog
             // The whole entry is replaced and nothing is merged from the default, so a colour the
             // data leaves out parses as magenta.
             next[definition.Id] = new ArenaThemeDescriptor(
-                theme: (ArenaTheme)definition.Id,
-                name: definition.Name,
-                difficultyLabel: definition.DifficultyLabel,
-                ground: Hex(definition.Ground),
-                wall: Hex(definition.Wall),
-                cap: Hex(definition.Cap),
-                pad: Hex(definition.Pad),
-                treeLeaf: Hex(definition.TreeLeaf),
-                treeBark: Hex(definition.TreeBark),
-                bush: Hex(definition.Bush),
-                rock: Hex(definition.Rock),
-                accent: Hex(definition.Accent),
-                modifiers: new ArenaModifiers(m.EnemyHealthMultiplier, m.EnemySpeedMultiplier,
+                (ArenaTheme)definition.Id,
+                definition.Name,
+                definition.DifficultyLabel,
+                Hex(definition.Ground),
+                Hex(definition.Wall),
+                Hex(definition.Cap),
+                Hex(definition.Pad),
+                Hex(definition.TreeLeaf),
+                Hex(definition.TreeBark),
+                Hex(definition.Bush),
+                Hex(definition.Rock),
+                Hex(definition.Accent),
+                new ArenaModifiers(m.EnemyHealthMultiplier, m.EnemySpeedMultiplier,
                     m.TowerRangeMultiplier, m.EnemyDamageMultiplier),
-                lighting: ToLighting(definition.Lighting));
+                ToLighting(definition.Lighting));
         }
         s_descriptors = next;
     }

@@ -249,7 +249,7 @@ public sealed class BirdWildlifeSystem
         bird.Position = bird.From + bird.Velocity * t - Vector3.UnitY * (0.5f * 9.81f * t * t);
         var ground = Ground(_context, bird.ArenaIndex, bird.Position.X, bird.Position.Z) + 0.035f;
         if (bird.Position.Y > ground) return;
-        bird.Position = new(bird.Position.X, ground, bird.Position.Z); bird.Activity = BirdActivity.Fallen; bird.Velocity = Vector3.Zero;
+        bird.Position = new(bird.Position.X, ground, bird.Position.Z); bird.Activity = BirdActivity.RestingBody; bird.Velocity = Vector3.Zero;
     }
 
     public IReadOnlyList<BirdSnapshot> Capture()

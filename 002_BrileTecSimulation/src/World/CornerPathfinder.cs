@@ -290,14 +290,13 @@ public sealed class CornerPathfinder
     }
 
     /// <summary>
-    /// Inflated and Dynamic cells count as walkable here. Any other state blocks every corner that
-    /// touches it.
+    /// Dynamic-block (structure) cells count as walkable here. Any other state blocks every corner
+    /// that touches it.
     /// </summary>
     private static bool IsWalkableState(CellState state) => state switch
     {
-        CellState.Free => true,
-        CellState.Inflated => true,
-        CellState.Dynamic => true,
+        CellState.Open => true,
+        CellState.DynamicBlock => true,
         _ => false,
     };
 

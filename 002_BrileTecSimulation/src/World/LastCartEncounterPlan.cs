@@ -90,7 +90,7 @@ internal static class LastCartEncounterPlan
     /// second gets the 2-unit sideways offset.
     /// </summary>
     internal static bool TryResolvePair(SimulationContext context, PlayerState player,
-        Vector3 firstGoal, Vector3 secondGoal, out Vector3 first, out Vector3 second)
+        Vector3 firstGoal, Vector3 secondGoal, out Vector3? first, out Vector3? second)
     {
         second = first = default;
         var grid = context.NavigationGrid;

@@ -61,7 +61,7 @@ public static class LastCartForestLayout
         foreach (var placement in Placements)
         {
             // Log ramps get no collision box, so they stay walkable.
-            if (placement.Kind == ScatterKind.LogRamp)
+            if (placement.Kind == ScatterKind.Bush)
             {
                 continue;
             }

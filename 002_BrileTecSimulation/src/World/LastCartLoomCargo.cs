@@ -111,5 +111,5 @@ internal sealed class LastCartLoomCargo
     /// </summary>
     private bool IsDevice(in ItemInstance item)
         => !item.IsEmpty && context.ItemTemplates.TryGet(item.TemplateId, out var template)
-           && template.CanEquip(BrileTec.Shared.UI.EquipmentSlot.Ornament1);
+           && template.CanEquip(BrileTec.Shared.UI.EquipmentSlot.Device);
 }

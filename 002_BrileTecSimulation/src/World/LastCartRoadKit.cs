@@ -95,8 +95,9 @@ internal static class LastCartRoadKit
             if (slot.TemplateId == LinkHeadsTemplateId) slot.Clear();
         }
         var loomResult = progression.EnsureStarterLoom(player, context.CurrentTick);
-        // Delivered is treated as failure here, and the bag changes stay unapplied.
-        if (loomResult is ProgressionSystem.StarterLoomOutcome.Delivered
+        // A skipped issue (no class yet) or a missing loom template is a failure here, and the
+        // bag changes stay unapplied.
+        if (loomResult is ProgressionSystem.StarterLoomOutcome.Skipped
             or ProgressionSystem.StarterLoomOutcome.MissingTemplate)
         {
             return false;

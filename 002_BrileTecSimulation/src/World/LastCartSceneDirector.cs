@@ -52,7 +52,7 @@ internal sealed partial class LastCartSceneDirector : IDisposable
     private float _travelDistance;
     private int _routeIndex, _lastConvoyTick;
     private bool _convoyMoving, _beatStarted, _travelReleased;
-    private LastCartWaitReason _waitReason = LastCartWaitReason.Arrive;
+    private LastCartWaitReason _waitReason = LastCartWaitReason.None;
     private LastCartDefensePhase _defensePhase = LastCartDefensePhase.None;
     private Vector2 _endpointA, _endpointB;
     private byte _endpointsPlaced;
@@ -104,7 +104,7 @@ internal sealed partial class LastCartSceneDirector : IDisposable
         // (Following) no longer hold the cart.
         if (EscortsReady) _travelReleased = true;
         // A Fighting or Down escort always blocks travel, even after release.
-        bool escortsClear = _travelReleased && _escorts.TrueForAll(e => e.Phase is LastCartEscortPhase.Stable or LastCartEscortPhase.Following);
+        bool escortsClear = _travelReleased && _escorts.TrueForAll(e => e.Phase is LastCartEscortPhase.Escorting or LastCartEscortPhase.Returning);
         _convoyMoving = escortsClear && _travelDistance < targetDistance && withinStopReach;
         if (_convoyMoving)
         {
@@ -119,7 +119,7 @@ internal sealed partial class LastCartSceneDirector : IDisposable
         if (_routeIndex >= targetRoute) _convoyMoving = false;
         // Priority order: moving, then blocked by escorts, then the player is out of reach before
         // arrival, otherwise Ready.
-        _waitReason = _convoyMoving ? LastCartWaitReason.None : !escortsClear ? LastCartWaitReason.Escort : _travelDistance < targetDistance && !withinStopReach ? LastCartWaitReason.Player : LastCartWaitReason.Ready;
+        _waitReason = _convoyMoving ? LastCartWaitReason.None : !escortsClear ? LastCartWaitReason.Regrouping : _travelDistance < targetDistance && !withinStopReach ? LastCartWaitReason.Player : LastCartWaitReason.Objective;
         PlaceConvoy();
         return _routeIndex >= targetRoute;
     }
@@ -148,43 +148,43 @@ internal sealed partial class LastCartSceneDirector : IDisposable
             // Priority order: recovery, then waiting at the link, then a stop not yet begun past
             // ExtraArms, which points at the cart. Only after these does the per-stop target
             // apply.
-            LastCartTargetKind kind = _awaitingRecoveryMovement ? LastCartTargetKind.RecoveryPath
-                : _defensePhase == LastCartDefensePhase.Waiting ? LastCartTargetKind.BackToWork
-                : !_beatStarted && step > (int)LastCartStop.ExtraArms ? LastCartTargetKind.Convoy
+            LastCartTargetKind kind = _awaitingRecoveryMovement ? LastCartTargetKind.Recover
+                : _defensePhase == LastCartDefensePhase.Preparing ? LastCartTargetKind.PrepareDefense
+                : !_beatStarted && step > (int)LastCartStop.ExtraArms ? LastCartTargetKind.FollowCart
                 : step switch
                 {
-                    (int)LastCartStop.Departure => LastCartTargetKind.Departure,
-                    (int)LastCartStop.ExtraArms => _wedgeHeld ? LastCartTargetKind.StorageRack : LastCartTargetKind.Wedge,
-                    (int)LastCartStop.RoadWrecks => LastCartTargetKind.Ridge,
-                    (int)LastCartStop.FieldSupplies => LastCartTargetKind.Supply,
-                    (int)LastCartStop.HillTraps => LastCartTargetKind.Bend,
-                    (int)LastCartStop.LooseCrates => LastCartTargetKind.CrateApproach,
-                    (int)LastCartStop.FrayTrap => LastCartTargetKind.Crate,
+                    (int)LastCartStop.Departure => LastCartTargetKind.Look,
+                    (int)LastCartStop.ExtraArms => _wedgeHeld ? LastCartTargetKind.ReturnWedge : LastCartTargetKind.FetchWedge,
+                    (int)LastCartStop.RoadWrecks => LastCartTargetKind.Archer,
+                    (int)LastCartStop.FieldSupplies => LastCartTargetKind.Quiver,
+                    (int)LastCartStop.HillTraps => LastCartTargetKind.Cross,
+                    (int)LastCartStop.LooseCrates => LastCartTargetKind.Technique,
+                    (int)LastCartStop.FrayTrap => LastCartTargetKind.Threads,
                     > (int)LastCartStop.FrayTrap and <= (int)LastCartStop.LinkHead => LastCartTargetKind.Junction,
-                    _ => _gateSpoken ? LastCartTargetKind.NoamIsland : LastCartTargetKind.Gate,
+                    _ => _gateSpoken ? LastCartTargetKind.Complete : LastCartTargetKind.Gate,
                 };
             Vector2 targetPoint = kind switch
             {
-                LastCartTargetKind.Convoy => _cartPosition,
-                LastCartTargetKind.BackToWork => _cartPosition + LastCartRoute.Rotate(LastCartRoute.ActorOffset(PellId), _cartYaw),
-                LastCartTargetKind.RecoveryPath => _cartPosition,
-                LastCartTargetKind.Wedge => new(LastCartSceneLayout.Wedge.X, LastCartSceneLayout.Wedge.Z),
-                LastCartTargetKind.StorageRack => _cartPosition + LastCartRoute.Rotate(LastCartRoute.StorageOffset, _cartYaw),
-                LastCartTargetKind.Supply => _cartPosition + LastCartRoute.Rotate(LastCartRoute.SupplyOffset, _cartYaw),
-                LastCartTargetKind.Ridge => new(LastCartSceneLayout.Ridge.X, LastCartSceneLayout.Ridge.Z),
-                LastCartTargetKind.Bend => new(LastCartSceneLayout.Bend.X + 9, LastCartSceneLayout.Bend.Z),
-                LastCartTargetKind.CrateApproach or LastCartTargetKind.Crate => new(LastCartSceneLayout.CrateApproach.X, LastCartSceneLayout.CrateApproach.Z),
+                LastCartTargetKind.FollowCart => _cartPosition,
+                LastCartTargetKind.PrepareDefense => _cartPosition + LastCartRoute.Rotate(LastCartRoute.ActorOffset(PellId), _cartYaw),
+                LastCartTargetKind.Recover => _cartPosition,
+                LastCartTargetKind.FetchWedge => new(LastCartSceneLayout.Wedge.X, LastCartSceneLayout.Wedge.Z),
+                LastCartTargetKind.ReturnWedge => _cartPosition + LastCartRoute.Rotate(LastCartRoute.StorageOffset, _cartYaw),
+                LastCartTargetKind.Quiver => _cartPosition + LastCartRoute.Rotate(LastCartRoute.SupplyOffset, _cartYaw),
+                LastCartTargetKind.Archer => new(LastCartSceneLayout.Ridge.X, LastCartSceneLayout.Ridge.Z),
+                LastCartTargetKind.Cross => new(LastCartSceneLayout.Bend.X + 9, LastCartSceneLayout.Bend.Z),
+                LastCartTargetKind.Technique or LastCartTargetKind.Threads => new(LastCartSceneLayout.CrateApproach.X, LastCartSceneLayout.CrateApproach.Z),
                 LastCartTargetKind.Junction => new(LastCartSceneLayout.Junction.X, LastCartSceneLayout.Junction.Z),
-                LastCartTargetKind.Gate or LastCartTargetKind.NoamIsland => new(LastCartSceneLayout.Gate.X, LastCartSceneLayout.Gate.Z),
+                LastCartTargetKind.Gate or LastCartTargetKind.Complete => new(LastCartSceneLayout.Gate.X, LastCartSceneLayout.Gate.Z),
                 _ => new(LastCartSceneLayout.Cart.X, LastCartSceneLayout.Cart.Z),
             };
             // A live gatekeeper NPC overrides the layout's gate coordinates.
-            if (kind is LastCartTargetKind.Gate or LastCartTargetKind.NoamIsland && _context.GetNpcIfExists(GateId) is { } gateNpc) targetPoint = new(gateNpc.X, gateNpc.Z);
+            if (kind is LastCartTargetKind.Gate or LastCartTargetKind.Complete && _context.GetNpcIfExists(GateId) is { } gateNpc) targetPoint = new(gateNpc.X, gateNpc.Z);
             // Quiver is a physical cart prop, not a persistent map marker.
-            if (kind == LastCartTargetKind.Supply && _context.GetNpcIfExists(QuiverId) is { } supply) targetPoint = new(supply.X, supply.Z);
-            if (kind == LastCartTargetKind.Departure && _context.GetNpcIfExists(PellId) is { } pellStage) targetPoint = new(pellStage.X, pellStage.Z);
+            if (kind == LastCartTargetKind.Quiver && _context.GetNpcIfExists(QuiverId) is { } supply) targetPoint = new(supply.X, supply.Z);
+            if (kind == LastCartTargetKind.Look && _context.GetNpcIfExists(PellId) is { } pellStage) targetPoint = new(pellStage.X, pellStage.Z);
             // An active encounter belongs on its enemies, not on an unlock prop.
-            if (_beatStarted && _defensePhase != LastCartDefensePhase.Waiting && LastCartEncounterPlan.Slots(step).Count > 0)
+            if (_beatStarted && _defensePhase != LastCartDefensePhase.Preparing && LastCartEncounterPlan.Slots(step).Count > 0)
             {
                 // While the encounter runs, the marker follows the living enemy nearest the cart.
                 // With none alive it stays on the cart.
@@ -209,16 +209,16 @@ internal sealed partial class LastCartSceneDirector : IDisposable
             {
                 NimEntityId = _escorts.Find(e => e.Role == NimId)?.Actor.EntityId ?? 0,
                 ElbaEntityId = _escorts.Find(e => e.Role == ElbaId)?.Actor.EntityId ?? 0,
-                NimPhase = _escorts.Find(e => e.Role == NimId)?.Phase ?? LastCartEscortPhase.Stable,
-                ElbaPhase = _escorts.Find(e => e.Role == ElbaId)?.Phase ?? LastCartEscortPhase.Stable,
-                CargoPhase = step > (int)LastCartStop.FieldSupplies || _quiverTaken ? LastCartCargoPhase.Shipped
-                    : step == (int)LastCartStop.FieldSupplies ? LastCartCargoPhase.Released : LastCartCargoPhase.Hidden,
+                NimPhase = _escorts.Find(e => e.Role == NimId)?.Phase ?? LastCartEscortPhase.Escorting,
+                ElbaPhase = _escorts.Find(e => e.Role == ElbaId)?.Phase ?? LastCartEscortPhase.Escorting,
+                CargoPhase = step > (int)LastCartStop.FieldSupplies || _quiverTaken ? LastCartCargoPhase.Issued
+                    : step == (int)LastCartStop.FieldSupplies ? LastCartCargoPhase.Open : LastCartCargoPhase.Closed,
                 DefensePhase = _defensePhase, EndpointA = _endpointA, EndpointB = _endpointB, EndpointsPlaced = _endpointsPlaced,
-                WaitReason = _wasDead || _awaitingRecoveryMovement ? LastCartWaitReason.NeedPlayer
-                    : !complete ? LastCartWaitReason.Route
+                WaitReason = _wasDead || _awaitingRecoveryMovement ? LastCartWaitReason.Recovery
+                    : !complete ? LastCartWaitReason.Saving
                     : _convoyMoving ? LastCartWaitReason.None
-                    : _defensePhase == LastCartDefensePhase.Waiting ? LastCartWaitReason.BackToWork
-                    : _beatStarted && LastCartEncounterPlan.Slots(step).Count > 0 ? AllDefeated() ? LastCartWaitReason.Escort : LastCartWaitReason.Fight
+                    : _defensePhase == LastCartDefensePhase.Preparing ? LastCartWaitReason.Preparation
+                    : _beatStarted && LastCartEncounterPlan.Slots(step).Count > 0 ? AllDefeated() ? LastCartWaitReason.Regrouping : LastCartWaitReason.Combat
                     : _waitReason,
             };
     }
@@ -334,7 +334,7 @@ internal sealed partial class LastCartSceneDirector : IDisposable
         if (!_beatStarted) { _context.RefreshLastCartNavigation(); _beatStarted = true; _startedTick = tick; _nextSpawnTick = tick + 2 * _ticksPerSecond; Announce(step, tick); }
         // The link stop cannot spawn until endpoints are prepared and the player has spoken to
         // Pell, which leaves Waiting.
-        if (step == (int)LastCartStop.LinkHead) { if (!PrepareDefense() || _defensePhase == LastCartDefensePhase.Waiting) return; }
+        if (step == (int)LastCartStop.LinkHead) { if (!PrepareDefense() || _defensePhase == LastCartDefensePhase.Preparing) return; }
         if (_spawnFailed) return;
         // Once a spawn fails, this stop spawns no more until it is rebound.
         if (LastCartEncounterPlan.Slots(step).Count > _spawnedSlots.Count && tick >= _nextSpawnTick) SpawnForStep(step, tick);
@@ -381,7 +381,7 @@ internal sealed partial class LastCartSceneDirector : IDisposable
             return;
         }
         // Pell starts the link fight. Waves begin 2 seconds after this interaction.
-        if (_activeStep == (int)LastCartStop.LinkHead && _defensePhase == LastCartDefensePhase.Waiting && interaction.NpcId == PellId)
+        if (_activeStep == (int)LastCartStop.LinkHead && _defensePhase == LastCartDefensePhase.Preparing && interaction.NpcId == PellId)
         {
             _defensePhase = LastCartDefensePhase.Fighting; _startedTick = interaction.Tick; _nextSpawnTick = _startedTick + 2 * _ticksPerSecond; return;
         }
@@ -410,9 +410,9 @@ internal sealed partial class LastCartSceneDirector : IDisposable
         {
             // Snapshot inventory and equipment so a rejected checkpoint can be rolled back.
             var invSnap = player.InventoryState;
-            invSnap.Slots = (ItemInstance?[])invSnap.Slots.Clone();
+            invSnap.Slots = (ItemInstance[])invSnap.Slots.Clone();
             var eqSnap = player.EquipmentState;
-            eqSnap.Slots = (ItemInstance?[])eqSnap.Slots.Clone();
+            eqSnap.Slots = (ItemInstance[])eqSnap.Slots.Clone();
             // _quiverTaken is set only after _stage accepts the stop, so a rejection leaves the
             // supplies collectable.
             if (_collectQuiver(player))
@@ -721,12 +721,12 @@ internal sealed partial class LastCartSceneDirector : IDisposable
                 _endpointA = a; _endpointB = b;
                 AddNpc(990008, "Electric endpoint", new(a.X, 0, a.Y));
                 AddNpc(990009, "Electric endpoint", new(b.X, 0, b.Y));
-                _defensePhase = LastCartDefensePhase.Waiting;
+                _defensePhase = LastCartDefensePhase.Preparing;
                 return true;
             }
         // If no candidate passes, the phase still becomes Waiting. The endpoints stay equal at
         // default in that case.
-        _defensePhase = LastCartDefensePhase.Waiting;
+        _defensePhase = LastCartDefensePhase.Preparing;
         return true;
     }
     /// <summary>
@@ -872,10 +872,10 @@ internal sealed partial class LastCartSceneDirector : IDisposable
             && LastCartEncounterPlan.Slots(_activeStep).Count > 0 && !AllDefeated();
         foreach (Escort escort in _escorts)
         {
-            if (fighting) { if (escort.Phase != LastCartEscortPhase.Down) escort.Phase = LastCartEscortPhase.Fighting; continue; }
+            if (fighting) { if (escort.Phase != LastCartEscortPhase.Downed) escort.Phase = LastCartEscortPhase.Defending; continue; }
             // After the fight a downed escort is revived in place with full 80 health and cleared
             // state.
-            if (escort.Phase == LastCartEscortPhase.Down)
+            if (escort.Phase == LastCartEscortPhase.Downed)
             {
                 escort.Actor.Vitals = VitalsComponent.Create(80f);
                 escort.Actor.IsAlive = escort.Actor.IsSpawned = true;
@@ -886,7 +886,7 @@ internal sealed partial class LastCartSceneDirector : IDisposable
                 escort.Actor.LastDamageSourceId = 0;
                 _context.InvalidateSpatialGrids();
             }
-            if (escort.Phase == LastCartEscortPhase.Fighting)
+            if (escort.Phase == LastCartEscortPhase.Defending)
             {
                 // Drop the fight and its target so the escort returns to formation.
                 escort.Actor.AttackPhase = AttackStateComponent.Default;
@@ -894,20 +894,20 @@ internal sealed partial class LastCartSceneDirector : IDisposable
             }
             Vector2 point = FormationPoint(escort.Role);
             // Within 1 unit of the formation spot is Stable. Anything farther is Following.
-            escort.Phase = Vector2.DistanceSquared(new(escort.Actor.X, escort.Actor.Z), point) <= 1f ? LastCartEscortPhase.Stable : LastCartEscortPhase.Following;
+            escort.Phase = Vector2.DistanceSquared(new(escort.Actor.X, escort.Actor.Z), point) <= 1f ? LastCartEscortPhase.Escorting : LastCartEscortPhase.Returning;
         }
     }
     /// <summary>
     /// This is also true for an empty list, but UpdateEscortPhases repopulates the list before the
     /// convoy checks it.
     /// </summary>
-    private bool EscortsReady => _escorts.TrueForAll(e => e.Phase == LastCartEscortPhase.Stable);
+    private bool EscortsReady => _escorts.TrueForAll(e => e.Phase == LastCartEscortPhase.Escorting);
     internal bool TryDownEscort(AIAgentState agent)
     {
         Escort? escort = _escorts.Find(e => ReferenceEquals(e.Actor, agent));
         if (escort is null) return false;
         // The escort stays registered and is revived by UpdateEscortPhases, not removed.
-        escort.Phase = LastCartEscortPhase.Down; agent.IsAlive = false;
+        escort.Phase = LastCartEscortPhase.Downed; agent.IsAlive = false;
         agent.VelocityX = agent.VelocityZ = agent.KnockbackVelX = agent.KnockbackVelZ = 0;
         agent.AttackPhase = AttackStateComponent.Default;
         _targetLease.Remove(agent.EntityId);
@@ -935,10 +935,10 @@ internal sealed partial class LastCartSceneDirector : IDisposable
             return TryKeepArcherBehindLeader(agent, context, tick);
         }
         // A fighting escort within 10 units of the cart is left to the default combat AI.
-        bool retreat = escort.Phase == LastCartEscortPhase.Fighting && Vector2.DistanceSquared(new(agent.X, agent.Z), _cartPosition) <= 100f;
+        bool retreat = escort.Phase == LastCartEscortPhase.Defending && Vector2.DistanceSquared(new(agent.X, agent.Z), _cartPosition) <= 100f;
         if (retreat) return false;
         // An attack in progress is allowed to finish.
-        if (agent.AttackPhase.IsAttacking && escort.Phase == LastCartEscortPhase.Fighting) return false;
+        if (agent.AttackPhase.IsAttacking && escort.Phase == LastCartEscortPhase.Defending) return false;
         var escortState = agent.State; escortState.TargetEntityId = 0; agent.State = escortState;
         Vector2 point = FormationPoint(escort.Role);
         // Moves when farther than 0.5 units from the spot. Otherwise it stands still, facing along

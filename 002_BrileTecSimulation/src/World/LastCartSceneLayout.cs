@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using GameData = BrileTec.Shared.GameData.GameDataCatalog;
 using BrileTec.Shared.Navigation;
 using BrileTec.Shared.WorldObjects;
 using Stride.Core.Mathematics;
@@ -80,18 +79,18 @@ namespace BrileTec.Simulation.World
         private static void Cage(Vector3 center, Vector3 size, ref Scene scene)
         {
             scene.Arena.Walls.Add(new(center, size));
-            scene.Arena.WallRoles.Add(ArenaWallRole.PerimeterCage);
+            scene.Arena.WallRoles.Add(ArenaWallRole.OuterBoundary);
         }
 
         private static void Invisible(Vector3 center, Vector3 size, ref Scene scene)
         {
             scene.Arena.Walls.Add(new(center, size));
-            scene.Arena.WallRoles.Add(ArenaWallRole.AwakenedShrubBarrier);
+            scene.Arena.WallRoles.Add(ArenaWallRole.OuterBoundary);
         }
 
         private struct Scene
         {
-            public GameData Data;
+            public BrileTec.Shared.GameData.GameDataCatalog Data;
             public ArenaLayout Arena;
         }
     }

@@ -7,4 +7,11 @@ public readonly record struct ProjectileObstacleHit(
     float EntryT,
     System.Numerics.Vector3 SurfacePosition,
     System.Numerics.Vector3 Normal,
-    int ObjectPlacementId = 0);
+    int ObjectPlacementId = 0)
+{
+    /// <summary>
+    /// Placement id of a terrain contact (the flight met the ground, or high ground seen from
+    /// below). It is negative, so no placed object takes damage from it.
+    /// </summary>
+    public const int RoofFromBelow = -1;
+}

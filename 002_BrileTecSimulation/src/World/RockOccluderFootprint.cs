@@ -27,7 +27,7 @@ public static class RockOccluderFootprint
     internal static int ProfileCountForTesting => ProfileCount;
 
     public static bool IsRockRole(ArenaWallRole role) =>
-        role is ArenaWallRole.Rock or ArenaWallRole.RockCover;
+        role is ArenaWallRole.Boulder or ArenaWallRole.Crag;
 
     // `Cos(15° * i)` / `Sin(15° * i)`.
     private static readonly float[] DirectionX =

@@ -249,4 +249,82 @@ public static class RoundedObstacle
 
         return !insideAtStart && entry <= 1f && exit >= 0f;
     }
+
+    /// <summary>
+    /// Circle sweep in X/Z from (startX, startZ) to (endX, endZ) against the 24 edge planes
+    /// pushed out by <paramref name="radius"/>. Entry is the fraction of the segment; the normal
+    /// is the outward normal of the edge entered last. A sweep that starts inside the expanded
+    /// obstacle reports no contact, so an overlapping body can still move out.
+    /// </summary>
+    public static bool Sweep(
+        Vector3 center,
+        Vector3 size,
+        bool rockWall,
+        float startX,
+        float startZ,
+        float endX,
+        float endZ,
+        float radius,
+        out float entry,
+        out float normalX,
+        out float normalZ)
+    {
+        entry = 0f;
+        normalX = 0f;
+        normalZ = 0f;
+        var exit = 1f;
+        var insideAtStart = true;
+        System.Span<float> footprint = stackalloc float[CoordinateCount];
+        Fill(center, size, rockWall, footprint);
+        for (var offset = 0; offset < footprint.Length; offset += 2)
+        {
+            var next = (offset + 2) % footprint.Length;
+            var axisX = footprint[next + 1] - footprint[offset + 1];
+            var axisZ = footprint[offset] - footprint[next];
+            var length = MathF.Sqrt(axisX * axisX + axisZ * axisZ);
+            // Coincident vertices give no plane.
+            if (length < 1e-12f)
+            {
+                continue;
+            }
+
+            axisX /= length;
+            axisZ /= length;
+            var startDistance = axisX * (startX - footprint[offset])
+                + axisZ * (startZ - footprint[offset + 1]) - radius;
+            insideAtStart &= startDistance <= 0f;
+            var motion = axisX * (endX - startX) + axisZ * (endZ - startZ);
+            if (MathF.Abs(motion) < 1e-8f)
+            {
+                if (startDistance > 0f)
+                {
+                    return false;
+                }
+
+                continue;
+            }
+
+            var time = -startDistance / motion;
+            if (motion < 0f)
+            {
+                if (time >= entry)
+                {
+                    entry = time;
+                    normalX = axisX;
+                    normalZ = axisZ;
+                }
+            }
+            else
+            {
+                exit = MathF.Min(exit, time);
+            }
+
+            if (entry > exit)
+            {
+                return false;
+            }
+        }
+
+        return !insideAtStart && entry <= 1f && exit >= 0f;
+    }
 }

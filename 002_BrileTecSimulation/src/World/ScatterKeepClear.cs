@@ -117,7 +117,7 @@ public sealed class ScatterKeepClear
             Vector3 pad = MultiArenaLayout.ComputePadPosition(center, arenaSize, edge);
             // East and West pads get a horizontal lane, a strip around the pad's Z. North and
             // South pads get a vertical strip around its X.
-            keepClear._lanes.Add((pad.X, pad.Z, edge is ArenaEdge.East or ArenaEdge.West));
+            keepClear._lanes.Add((pad.X, pad.Z, edge is ArenaEdge.PosX or ArenaEdge.NegX));
         }
 
         // The travel terminals placed in this arena.
@@ -143,7 +143,7 @@ public sealed class ScatterKeepClear
     {
         // Only trees and tufts count as detail, so every other kind passes here; props check
         // IsPlayGround directly.
-        bool detail = kind is ScatterKind.Tree or ScatterKind.Tuft;
+        bool detail = kind is ScatterKind.Tree or ScatterKind.Bush;
         if (!detail)
         {
             return false;

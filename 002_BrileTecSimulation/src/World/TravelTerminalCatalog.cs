@@ -49,7 +49,7 @@ public static class TravelTerminalCatalog
         {
             // Id scheme: waystones use 1 + arena, region entrances 100 + region, returns 200 +
             // region, so ids stay unique while arenas stay under 99.
-            all.Add(new TravelTerminal(1 + arena, TravelTerminalKind.OutdoorWaystone,
+            all.Add(new TravelTerminal(1 + arena, TravelTerminalKind.Waystone,
                 arena, x, z, -1, DefaultRadius));
         }
         foreach (SpecialRegionDefinition region in SpecialRegionCatalog.All)
@@ -76,7 +76,7 @@ public static class TravelTerminalCatalog
     public static TravelTerminal? WaystoneOf(int arena)
     {
         foreach (TravelTerminal t in All)
-            if (t.Arena == arena && t.Kind == TravelTerminalKind.OutdoorWaystone) return t;
+            if (t.Arena == arena && t.Kind == TravelTerminalKind.Waystone) return t;
         return null;
     }
 

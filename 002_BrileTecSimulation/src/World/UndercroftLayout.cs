@@ -28,7 +28,7 @@ public static class UndercroftLayout
         // Only outer perimeter walls are re-added, as closed enclosures, and this arena's other
         // static walls leave the list. WallRoles is read by the same index as Walls.
         for (var i = 0; i < layout.Walls.Count; i++)
-            if (layout.WallRoles[i] == ArenaWallRole.OuterPerimeter)
+            if (layout.WallRoles[i] == ArenaWallRole.OuterBoundary)
                 walls.Add(new StaticWallEnvironmentSnapshot(
                     ArenaIndex, i, BuildStructureEnvironmentKind.ClosedEnclosure,
                     false, 1f, BuildEnvironmentLosMode.Wall));
@@ -143,13 +143,13 @@ public static class UndercroftLayout
     /// then drops rock cells surrounded entirely by rock.</summary>
     public static void Excavate(HashSet<(int X, int Z)> walls)
     {
-        // The grid's outermost ring is never filled. Wall cells are stored centered on Half, while
+        // The grid's outermost ring is never filled. Wall cells are stored centered on CenterCell, while
         // IsExcavatedCell takes uncentered cells.
-        for (var x = 1; x < MultiArenaLayout.CellCount - 1; x++)
-        for (var z = 1; z < MultiArenaLayout.CellCount - 1; z++)
-            walls.Add((x - MultiArenaLayout.Half, z - MultiArenaLayout.Half));
+        for (var x = 1; x < MultiArenaLayout.AuthoredGridCells - 1; x++)
+        for (var z = 1; z < MultiArenaLayout.AuthoredGridCells - 1; z++)
+            walls.Add((x - MultiArenaLayout.CenterCell, z - MultiArenaLayout.CenterCell));
         walls.RemoveWhere(cell => IsExcavatedCell(
-            cell.X + MultiArenaLayout.Half, cell.Z + MultiArenaLayout.Half));
+            cell.X + MultiArenaLayout.CenterCell, cell.Z + MultiArenaLayout.CenterCell));
         // Orphans are collected first and removed afterward. A HashSet cannot change while it is
         // enumerated, and each test must see the full rock set.
         var orphans = new List<(int X, int Z)>();

@@ -79,6 +79,26 @@ public static partial class WaterTerrainPlanner
     private static readonly WaterZone[] EmptyZones = Array.Empty<WaterZone>();
 
     /// <summary>
+    /// A spec resolves only when its arena exists and carries the spec's theme; the lake is then
+    /// placed at the arena centre plus the spec offset, with no islands.
+    /// </summary>
+    private static bool TryResolveLake(MultiArenaLayout multiArena, LakeSpec spec, out WaterZone zone)
+    {
+        int index = spec.ArenaIndex;
+        if ((uint)index >= (uint)multiArena.Arenas.Length
+            || multiArena.Arenas[index] is null
+            || multiArena.ArenaThemes[index] != spec.RequiredTheme)
+        {
+            zone = default;
+            return false;
+        }
+
+        zone = new WaterZone(index, multiArena.ArenaCenters[index] + spec.Offset, spec.RadiusX, spec.RadiusZ,
+            ShallowWaterMovementMultiplier, Array.Empty<WaterIsland>());
+        return true;
+    }
+
+    /// <summary>
     /// Each spec applies only when its arena has the required theme; the offset is relative to that
     /// arena and the radii are the ellipse half-axes on X and Z.
     /// </summary>

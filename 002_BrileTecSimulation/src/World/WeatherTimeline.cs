@@ -41,7 +41,7 @@ namespace BrileTec.Simulation.World
                         previous,
                         "Usage: -weather [clear|cloudy|rain|snow|auto]");
                 default:
-                    WeatherKind target = request.Action == WeatherChatAction.Next
+                    WeatherKind target = request.Action == WeatherChatAction.Cycle
                         ? WeatherChatCommand.Next(previous)
                         : request.Weather;
                     // Replaces any active override. It starts now and ends 72000 ticks later,

@@ -19,7 +19,7 @@ public static class WorldObjectGround
     public const float ReliefFrequency = 0.055f;
     public const float ReliefAmplitude = 0.425f;
 
-    private static readonly ulong Seed = DeterministicRng.HashSeed("ground", 0UL);
+    private static readonly ulong Seed = DeterministicRng.HashSeed("ground", 0);
     /// <summary>
     /// One plan per layout, built on first use and released along with the layout.
     /// </summary>

@@ -57,12 +57,12 @@ public static class WorldPassageCatalog
                 ArenaEdge.NegZ => ArenaEdge.PosZ,
                 _ => ArenaEdge.NegZ,
             };
-            // Main lanes always sit at the middle of the edge. Underground lanes use the seam
+            // Main lanes always sit at the middle of the edge. Trail lanes use the seam
             // offset, with the same value in both directions.
             lanes.Add(new(seam.A, seam.B, seam.EdgeA, 0f, PassageLane.Main));
             lanes.Add(new(seam.B, seam.A, opposite, 0f, PassageLane.Main));
-            lanes.Add(new(seam.A, seam.B, seam.EdgeA, seam.Offset, PassageLane.UnderGround));
-            lanes.Add(new(seam.B, seam.A, opposite, seam.Offset, PassageLane.UnderGround));
+            lanes.Add(new(seam.A, seam.B, seam.EdgeA, seam.Offset, PassageLane.Trail));
+            lanes.Add(new(seam.B, seam.A, opposite, seam.Offset, PassageLane.Trail));
         }
         return lanes.ToArray();
     }

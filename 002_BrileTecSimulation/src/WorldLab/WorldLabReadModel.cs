@@ -72,7 +72,7 @@ public static class WorldLabReadModel
             var job = world.State.Jobs.FirstOrDefault(j => j.ActorId == r.ActorId);
             // Only queued or courier shipments count, and the resident matches as either courier
             // or escort.
-            var shipment = world.State.Shipments.FirstOrDefault(s => s.Status is WorldLabShipmentStatus.Queued or WorldLabShipmentStatus.Courier &&
+            var shipment = world.State.Shipments.FirstOrDefault(s => s.Status is WorldLabShipmentStatus.InTransit or WorldLabShipmentStatus.Returning &&
                 (s.CourierId == r.ActorId || s.EscortId == r.ActorId));
             // An active job or shipment times out 3000 ticks after its last progress; a job wins
             // over a shipment. Progress at tick 10000 gives 13000. Otherwise a positive work

@@ -66,9 +66,9 @@ public static class WorldLabRoadPlanner
             var cell = grid.WorldToGrid(
                 fromX + (toX - fromX) * progress,
                 fromZ + (toZ - fromZ) * progress);
-            if (cell.Col < 0 || cell.Col >= grid.Width ||
-                cell.Row < 0 || cell.Row >= grid.Height ||
-                grid.GetCell(cell.Col, cell.Row) == CellState.Blocked)
+            if (cell.X < 0 || cell.X >= grid.Width ||
+                cell.Z < 0 || cell.Z >= grid.Height ||
+                grid.GetCell(cell.X, cell.Z) == CellState.Blocked)
             {
                 return false;
             }
@@ -93,7 +93,7 @@ public static class WorldLabRoadPlanner
                 continue;
             }
             if (tower.BuildPieceKind is
-                    BuildPieceKind.Wall or BuildPieceKind.Gate &&
+                    BuildPieceKind.Wall or BuildPieceKind.Door &&
                 context.GameData.TryGetBuildPiece(
                     tower.BuildTemplateId,
                     out var definition))
@@ -456,7 +456,7 @@ public sealed class WorldLabState
             {
                 resident.RecoveryHealingEffects = checked(resident.RecoveryHealingEffects + 1L);
             }
-            resident.ObservePrerequisite(tick);
+            resident.ObservePrerequisite(tick, null);
         }
         else if (kind is WorldLabTransitionKind.CommandCompleted or
                  WorldLabTransitionKind.CommandInterrupted ||

@@ -14,6 +14,7 @@ using BrileTec.Simulation.Diplomacy;
 using BrileTec.Simulation.Input;
 using BrileTec.Simulation.Npcs;
 using BrileTec.Simulation.Settlement;
+using BrileTec.Simulation.Social;
 using BrileTec.Simulation.Systems;
 using BrileTec.Simulation.World;
 
@@ -211,7 +212,7 @@ public sealed class WorldLabWorld
     public static WorldLabWorld Start(SimulationContext context, SimulationSystems systems,
         WorldStartScenarioDefinition definition, ulong seed, Action<ICommand> enqueue)
     {
-        var validation = definition.Validate(context.GameData, context.ItemTemplates);
+        var validation = definition.Validate(context.GameData, context.ItemTemplates).ToList();
         if (validation.Count > 0)
             throw new ArgumentException(string.Join("; ", validation), nameof(definition));
         WorldLabWorld existing = context.WorldLab;
@@ -261,25 +262,25 @@ public sealed class WorldLabWorld
             var founderKey = ResidentKey(definition.Id, founder.Id);
             var members = residents.Select(r => new RestoredSettlementMemberRecord(
                 ResidentKey(definition.Id, r.Id),
-                (byte)(r.Id == founder.Id ? SettlementRole.Founder : SettlementRole.Member))
+                (byte)(r.Id == founder.Id ? SettlementRole.Owner : SettlementRole.Resident))
             { DisplayName = r.Name }).ToArray();
             settlementRecords.Add(new RestoredSettlementRecord(city.Id, city.Name, founderKey,
-                city.ArenaIndex, center.GridX, center.GridZ, 0, 0, 0, 0, 0, members));
+                city.ArenaIndex, center.X, center.Z, 0, 0, 0, 0, 0, members));
             areas.Add(new SettlementAreaDefinition
             {
                 Id = $"world-{definition.Id}-city-{city.Id}",
                 ArenaIndex = city.ArenaIndex,
-                Zone = SettlementZone.BasePerimeter,
-                MinGridX = center.GridX - 8,
-                MaxGridX = center.GridX + 8,
-                MinGridZ = center.GridZ - 8,
-                MaxGridZ = center.GridZ + 8
+                Zone = SettlementZone.BuildableClaim,
+                MinGridX = center.X - 8,
+                MaxGridX = center.X + 8,
+                MinGridZ = center.Z - 8,
+                MaxGridZ = center.Z + 8
             });
             foreach ((int dx, int dz) in StarterShelterLayout.Cells)
             {
-                var p = grid.GridToWorld(center.GridX + dx, center.GridZ + dz);
+                var p = grid.GridToWorld(center.X + dx, center.Z + dz);
                 structureRecords.Add(new RestoredStructureRecord(nextStructureId++, founderKey, city.Id,
-                    piece.Id, (byte)piece.Kind, p.x, 0, p.z, center.GridX + dx, center.GridZ + dz,
+                    piece.Id, (byte)piece.Kind, p.X, 0, p.Z, center.X + dx, center.Z + dz,
                     0, piece.MaxHealth, city.ArenaIndex, false));
             }
 
@@ -337,12 +338,17 @@ public sealed class WorldLabWorld
             // Start cells are spread along x by actor id modulo 3, in steps of 2 units.
             var start = grid.FindNearestValidCell(city.X + 4 + resident.ActorId % 3 * 2, city.Z + 4, 16) ??
                 throw new InvalidOperationException("Resident startup location is blocked.");
-            player.X = start.x;
-            player.Y = start.z;
+            player.X = start.X;
+            player.Y = start.Z;
             player.ArenaIndex = city.ArenaIndex;
             enqueue(new BindSettlerIdentityCommand(1, resident.ActorId, resident.Key, resident.ActorId, resident.Name));
             enqueue(new SelectClassInputCommand(1, resident.ActorId, resident.ClassId));
         }
+        // The residents' clans are committed with the same tick-1 batch, so the first update finds
+        // the clan projection it checks before paying the endowments.
+        enqueue(new RecordClanMembershipCommand(1, 1, state.Residents.OrderBy(r => r.ActorId)
+            .Select(r => new PrincipalClanMembership(r.Key, state.Cities.Single(c => c.Id == r.CityId).ClanId))
+            .ToArray()));
         // The settlement restore is queued before the structures, with the priorities 100 and 101
         // passed here.
         enqueue(new SettlementRestoreCommand(1, settlementRecords, 100));
@@ -381,14 +387,14 @@ public sealed class WorldLabWorld
             // radii.
             if (Math.Max(Math.Abs(dx), Math.Abs(dz)) != radius)
                 continue;
-            var center = grid.GridToWorld(raw.GridX + dx, raw.GridZ + dz);
-            if (!grid.IsValidSpawnPosition(center.x, center.z))
+            var center = grid.GridToWorld(raw.X + dx, raw.Z + dz);
+            if (!grid.IsValidSpawnPosition(center.X, center.Z))
                 continue;
             bool legal = true;
             foreach ((int fx, int fz) in StarterShelterLayout.Cells)
             {
-                var p = grid.GridToWorld(raw.GridX + dx + fx, raw.GridZ + dz + fz);
-                var request = new BuildPlacementRequest(piece, p.x, p.z, 0);
+                var p = grid.GridToWorld(raw.X + dx + fx, raw.Z + dz + fz);
+                var request = new BuildPlacementRequest(piece, p.X, p.Z, 0);
                 var result = BuildPlacementEvaluator.Evaluate(
                     ref request,
                     day0, Array.Empty<BuildPlacementTower>(), IsBuildable);
@@ -400,7 +406,7 @@ public sealed class WorldLabWorld
                 }
             }
             if (legal)
-                return (center.x, center.z);
+                return (center.X, center.Z);
         }
         throw new InvalidOperationException($"No legal shelter site in {city.Name}.");
     }
@@ -479,7 +485,7 @@ public sealed class WorldLabWorld
             var homeX = driver?.X ?? city.X;
             var homeZ = driver?.Y ?? city.Z;
             int homeArena = driver?.ArenaIndex ?? city.ArenaIndex;
-            if (guard.Brain.Activity != ResidentActivity.Fighting)
+            if (guard.Brain.Activity != ResidentActivity.Fight)
                 guard.FightUntilTick = 0;
             else
             {
@@ -509,7 +515,7 @@ public sealed class WorldLabWorld
                     Distance(p.X, p.Y, player.X, player.Y) <= 25d &&
                     _context.PendingHostileIncidents.HasRecentBetween(_context, p, driver) &&
                     DiplomacyResolver.CanPlayerDamage(_context, player, p.PlayerId, p.Team,
-                        allowMayhemFriendlyFire: false, ignoreHonorableAreaForConsent: true))
+                        isIndirect: false, forceEngage: true))
                 .OrderBy(p => p.PlayerId).FirstOrDefault();
             if (local != null)
                 _enqueue(new SelectTargetInputCommand(_context.CurrentTick + 1, player.PlayerId,
@@ -526,7 +532,7 @@ public sealed class WorldLabWorld
             var resident = State.Residents.Single(r => r.ActorId == job.ActorId);
             var city = State.Cities.Single(c => c.Id == resident.CityId);
             var player = _context.GetPlayerIfExists(job.ActorId);
-            if (resident.Brain.Activity == ResidentActivity.Recovering || resident.RecoveryItemId > 0 ||
+            if (resident.Brain.Activity == ResidentActivity.Recover || resident.RecoveryItemId > 0 ||
                 _context.CurrentTick < resident.DisengageUntilTick)
             {
                 // Suspended work moves the progress mark forward by the same 50-tick cadence. Time
@@ -705,7 +711,7 @@ public sealed class WorldLabWorld
         var player = _context.GetPlayerIfExists(resident.ActorId);
         return player is { IsAlive: true, IsSpawned: true } &&
             player.Vitals.Health >= 0.65f * LimbInjuryRuntime.HealthLimit(player) &&
-            resident.Brain.Activity is not (ResidentActivity.Fighting or ResidentActivity.Recovering) &&
+            resident.Brain.Activity is not (ResidentActivity.Fight or ResidentActivity.Recover) &&
             resident.RecoveryItemId == 0 &&
             _context.CurrentTick >= resident.DisengageUntilTick;
     }
@@ -730,7 +736,7 @@ public sealed class WorldLabWorld
             r.ActorId == j.ActorId && r.CityId == city.Id && r.Role != WorldResidentRole.Steward)))
             return null;
         return State.Residents
-            .Where(r => r.CityId == city.Id && r.Role == WorldResidentRole.Artisan && ArtisanHealthy(r) &&
+            .Where(r => r.CityId == city.Id && r.Role == WorldResidentRole.Gatherer && ArtisanHealthy(r) &&
                 Authorized(r, city) && _context.GetPlayerIfExists(r.ActorId).ArenaIndex == city.ArenaIndex &&
                 !State.Jobs.Any(j => j.ActorId == r.ActorId))
             .OrderBy(r => r.ActorId)
@@ -921,10 +927,10 @@ public sealed class WorldLabWorld
                     // An unwalkable ring point is replaced by a nearby valid cell, but only if
                     // that cell has a clear straight approach to it.
                     if (valid == null || !WorldLabRoadPlanner.CanWalkApproach(
-                            _context, npc.ArenaIndex, valid.Value.x, valid.Value.z, x, z, 0.55f))
+                            _context, npc.ArenaIndex, valid.Value.X, valid.Value.Z, x, z, 0.55f))
                         continue;
-                    approachX = valid.Value.x;
-                    approachZ = valid.Value.z;
+                    approachX = valid.Value.X;
+                    approachZ = valid.Value.Z;
                 }
                 var route = homeCityId > 0
                     ? PlanResidentRoute(homeCityId, fromArena, npc.ArenaIndex, approachX, approachZ)
@@ -998,8 +1004,8 @@ public sealed class WorldLabWorld
             // Only the repair materials the steward is not already carrying are withdrawn from
             // stock.
             var shortages = due.Select(p => (
-                    p.itemId,
-                    quantity: Math.Max(0, p.quantity - player.InventoryState.GetQuantity(p.itemId))))
+                    p.ItemTemplateId,
+                    quantity: Math.Max(0, p.Quantity - player.InventoryState.GetQuantity(p.ItemTemplateId))))
                 .Where(p => p.quantity > 0)
                 .ToArray();
             if (!Withdraw(systems, player, city, shortages))
@@ -1245,7 +1251,7 @@ public sealed class WorldLabWorld
                     Distance(raiderPlayer.X, raiderPlayer.Y, courier.X, courier.Y) > 25 ||
                     !Observed(raiderPlayer, courier.X, courier.Y) ||
                     !DiplomacyResolver.CanPlayerDamage(_context, raiderPlayer, courier.PlayerId,
-                        courier.Team, allowMayhemFriendlyFire: false, ignoreHonorableAreaForConsent: true))
+                        courier.Team, isIndirect: false, forceEngage: true))
                     continue;
                 var escort = _context.GetPlayerIfExists(shipment.EscortId);
                 double defence = escort.IsAlive && escort.ArenaIndex == courier.ArenaIndex &&
@@ -1303,7 +1309,7 @@ public sealed class WorldLabWorld
     static int RecoveryCarryTarget(WorldLabResident resident, PlayerState player)
     {
         // Only a healthy artisan carries no recovery item. Everyone else keeps one.
-        return resident.Role == WorldResidentRole.Artisan &&
+        return resident.Role == WorldResidentRole.Gatherer &&
             player.Vitals.Health >= 0.85f * LimbInjuryRuntime.HealthLimit(player) ? 0 : 1;
     }
 
@@ -1473,8 +1479,8 @@ public sealed class WorldLabWorld
             shipment.X = player.X;
             shipment.Z = player.Y;
             shipment.ArenaIndex = player.ArenaIndex;
-            if (player.IsAlive && (courier.Brain.Activity == ResidentActivity.Recovering ||
-                State.Residents.Single(r => r.ActorId == shipment.EscortId).Brain.Activity == ResidentActivity.Recovering))
+            if (player.IsAlive && (courier.Brain.Activity == ResidentActivity.Recover ||
+                State.Residents.Single(r => r.ActorId == shipment.EscortId).Brain.Activity == ResidentActivity.Recover))
             {
                 // This loop runs every tick, so adding one tick here keeps the stall timer frozen
                 // while the convoy rests. The convoy is not turned back for lack of progress
@@ -1682,7 +1688,7 @@ public sealed class WorldLabWorld
     {
         return _context.Settlements.TryGetCharter(city.Id, out var charter) &&
             State.Residents.Any(r => r.CityId == city.Id && r.Role == WorldResidentRole.Steward &&
-                Authorized(r, city) && charter.ResolveRole(r.Key) is SettlementRole.Founder or SettlementRole.Officer);
+                Authorized(r, city) && charter.ResolveRole(r.Key) is SettlementRole.Owner or SettlementRole.Steward);
     }
 
     void TryStartShipment(WorldLabCity source)
@@ -1905,6 +1911,34 @@ public sealed class WorldLabWorld
                 false, false) { Candidates = brief.Candidates.ToArray() };
     }
 
+    /// <summary>
+    /// Applies a sampled clan priority for the strategy boundary it was sampled at. A directive for
+    /// another boundary, an unknown clan, a priority the clan's brief did not offer, or a second
+    /// decision for the same boundary is ignored.
+    /// </summary>
+    public void ApplyStrategy(WorldLabStrategyInputCommand command)
+    {
+        if (!State.ClanPolicies.TryGetValue(command.ClanId, out var policy)
+            || policy.BoundaryTick != command.BoundaryTick || policy.DecisionRecorded
+            || Array.IndexOf(policy.Candidates, command.Priority) < 0)
+            return;
+        State.ClanPolicies[command.ClanId] = new WorldLabClanPolicy(
+            command.BoundaryTick,
+            command.Priority,
+            string.IsNullOrWhiteSpace(command.Reason) ? policy.Reason : command.Reason,
+            command.ModelAssisted,
+            DecisionRecorded: true)
+        { Candidates = policy.Candidates };
+    }
+
+    /// <summary>A city's recovery stock against its target and its trade reserve (read model).</summary>
+    public object CaptureStockReserves(WorldLabCity city) => new
+    {
+        RecoveryStock = RecoveryStock(city),
+        RecoveryTarget = RecoveryStockTarget(city),
+        TradeReserve = RecoveryTradeReserve(city)
+    };
+
     public WorldLabPriority Priority(int clanId)
         => State.ClanPolicies.GetValueOrDefault(clanId)?.Priority ?? WorldLabPriority.Commerce;
 
@@ -1947,7 +1981,7 @@ public sealed class WorldLabWorld
                 State.Shipments.Any(s => s.Status is WorldLabShipmentStatus.InTransit or WorldLabShipmentStatus.Returning &&
                     (s.CourierId == resident.ActorId || s.EscortId == resident.ActorId)) ||
                 !player.IsAlive ||
-                resident.Brain.Activity is ResidentActivity.Fighting or ResidentActivity.Recovering)
+                resident.Brain.Activity is ResidentActivity.Fight or ResidentActivity.Recover)
                 continue;
             int beforeMaterials = MaterialQuantity(player);
             if (resident.Duty == WorldLabDuty.Loot && resident.TargetContainerId > 0)
@@ -2056,7 +2090,7 @@ public sealed class WorldLabWorld
     {
         return _context.Settlements.TryResolveSettlerKey(resident.ActorId, out string residentKey) &&
             residentKey == resident.Key && _context.Settlements.TryGetCharter(city.Id, out var charter) &&
-            charter.ResolveRole(residentKey) is not (SettlementRole.Visitor or SettlementRole.Exiled);
+            charter.ResolveRole(residentKey) is not SettlementRole.None;
     }
 
     static bool NearCity(PlayerState player, WorldLabCity city)
@@ -2156,7 +2190,7 @@ public sealed class WorldLabWorld
         if (resident.Role == WorldResidentRole.Steward && tick >= city.NextArtisanTick)
             choices.Add(new(WorldLabDuty.Supply, 2.4, city.X, city.Z, 0,
                 "Return for feasible crafting or sale work"));
-        if (resident.Role == WorldResidentRole.Artisan && tick >= city.NextArtisanTick &&
+        if (resident.Role == WorldResidentRole.Gatherer && tick >= city.NextArtisanTick &&
             ReliefArtisan(city)?.ActorId == resident.ActorId)
             choices.Add(new(WorldLabDuty.Supply, 2.4, city.X, city.Z, 0,
                 "Cover essential city work while the steward is unavailable"));
@@ -2181,7 +2215,7 @@ public sealed class WorldLabWorld
                     continue;
                 double distance = Math.Clamp(Distance(player.X, player.Y,
                     pickup.Position.X, pickup.Position.Z) / 100, 0, 1);
-                double personality = resident.Role == WorldResidentRole.Artisan ? 0.35 : 0;
+                double personality = resident.Role == WorldResidentRole.Gatherer ? 0.35 : 0;
                 choices.Add(new(WorldLabDuty.Gather, 0.4 + scarcity + personality - 0.4 * distance,
                     pickup.Position.X, pickup.Position.Z, pickup.PickupId,
                     $"Local stock {stock}/{Definition.Tuning.StockTarget}; collect renewable material"));
@@ -2196,7 +2230,7 @@ public sealed class WorldLabWorld
         if (patrol.HasValue)
             choices.Add(new(WorldLabDuty.Patrol,
                 resident.Role == WorldResidentRole.Guard ? 1.15 : 0.25,
-                patrol.Value.x, patrol.Value.z, 0,
+                patrol.Value.X, patrol.Value.Z, 0,
                 "Maintain a local circuit and respond to observed danger"));
 
         if (choices.Count == 0)

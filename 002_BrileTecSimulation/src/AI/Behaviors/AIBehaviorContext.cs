@@ -288,9 +288,9 @@ namespace BrileTec.Simulation.AI.Behaviors
                         return ControlDirective.Handled;
                     }
 
-                    if (agent.State.CurrentState != AIState.Chasing)
+                    if (agent.State.CurrentState != AIState.Chase)
                     {
-                        TransitionState(agent, AIState.Chasing, currentTick);
+                        TransitionState(agent, AIState.Chase, currentTick);
                     }
                     MoveAlongPath(agent, moveDestination, currentTick);
                     return ControlDirective.Handled;
@@ -309,9 +309,9 @@ namespace BrileTec.Simulation.AI.Behaviors
                     }
 
                     steerDirection = Vector3.Normalize(steerDirection);
-                    if (agent.State.CurrentState != AIState.Chasing)
+                    if (agent.State.CurrentState != AIState.Chase)
                     {
-                        TransitionState(agent, AIState.Chasing, currentTick);
+                        TransitionState(agent, AIState.Chase, currentTick);
                     }
                     ApplySmoothMovement(agent, steerDirection, agent.Agent.MoveSpeed);
                     UpdateFacingDirection(agent, agent.Position + steerDirection * 2f);
@@ -329,9 +329,9 @@ namespace BrileTec.Simulation.AI.Behaviors
                             && Simulation.TryGetEntityPosition(commandedTargetId, out Vector3 nonAttackChasePosition, agent.ArenaIndex)
                             && Vector3.Distance(agent.Position, nonAttackChasePosition) > ControlArrivalThreshold)
                         {
-                            if (agent.State.CurrentState != AIState.Chasing)
+                            if (agent.State.CurrentState != AIState.Chase)
                             {
-                                TransitionState(agent, AIState.Chasing, currentTick);
+                                TransitionState(agent, AIState.Chase, currentTick);
                             }
                             MoveAlongPath(agent, nonAttackChasePosition, currentTick);
                         }
@@ -654,7 +654,7 @@ namespace BrileTec.Simulation.AI.Behaviors
         {
             // Here "player" means the agent is in the Running state, which gets the player run
             // multiplier.
-            bool player = agent.State.CurrentState == AIState.Running;
+            bool player = agent.State.CurrentState == AIState.Flee;
             if (player)
             {
                 targetSpeed *= PlayerRunTuning.RunSpeedMultiplier;
@@ -1337,7 +1337,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             // in this arena.
             if (attack.CurrentPhase != AttackPhase.Preparing ||
                 attack.LockedTargetId == 0 ||
-                agent.PendingAbility != AbilityType.None ||
+                agent.PendingAbility != SpecialAbilityId.None ||
                 Simulation.TryGetLiveEntityPosition(attack.LockedTargetId, out _, agent.ArenaIndex))
             {
                 return false;
@@ -1496,7 +1496,7 @@ namespace BrileTec.Simulation.AI.Behaviors
         {
             // Enrage happens once, because BossPhase must still be 0. It also requires an ability
             // and a live agent with a positive maximum.
-            if (agent.BossPhase != 0 || agent.Ability == AbilityType.None || agent.Vitals.MaxHealth <= 0f || agent.Vitals.Health <= 0f) return false;
+            if (agent.BossPhase != 0 || agent.Ability == SpecialAbilityId.None || agent.Vitals.MaxHealth <= 0f || agent.Vitals.Health <= 0f) return false;
             if (agent.Vitals.Health > agent.Vitals.MaxHealth * 0.5f) return false;
 
             agent.BossPhase = 1;
@@ -1509,7 +1509,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             // sooner.
             agent.AbilityCooldownEndTick = Math.Min(agent.AbilityCooldownEndTick, currentTick + BossAbilityTuning.EnrageFirstSlamDelayTicks);
 
-            StatusEffects?.ApplyEffect(agent.EntityId, agent.EntityId, BossAbilityTuning.EnrageStatusType, BossAbilityTuning.EnrageHasteTicks, 0.25f, currentTick);
+            StatusEffects?.ApplyEffect(agent.EntityId, agent.EntityId, BossAbilityTuning.EnrageStatusType, BossAbilityTuning.EnrageHasteTicks, BossAbilityTuning.EnrageHasteMagnitude, currentTick);
 
             return true;
         }
@@ -1626,8 +1626,8 @@ namespace BrileTec.Simulation.AI.Behaviors
                 && Simulation.CurrentTick < agentControl.ExpiresAtTick;
             if (agent.AlwaysPrecise || agent.IsCompanion || agent.NeverFlee
                 || agent.ArchetypeId is >= 4 and <= 7
-                || agent.Ability != AbilityType.None
-                || agent.PendingAbility != AbilityType.None
+                || agent.Ability != SpecialAbilityId.None
+                || agent.PendingAbility != SpecialAbilityId.None
                 || agent.EnemySkills?.Pending != null
                 || agent.TacticalOrder != null
                 || agent.AttackPhase.IsAttacking
@@ -1659,7 +1659,7 @@ namespace BrileTec.Simulation.AI.Behaviors
 
             // Idle agents without a target far from any hostile decide least often.
             bool canSampleIdlePerimeter = agent.State.TargetEntityId == 0 &&
-                agent.State.CurrentState is AIState.Idle or AIState.Turn or AIState.PostAttackIdle;
+                agent.State.CurrentState is AIState.Idle or AIState.Calm;
             return canSampleIdlePerimeter ? 8 : 4;
         }
 
@@ -1720,7 +1720,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             var slot = agent.Positioning;
             // Example: radius 0.5 in Skirmish gives a spacing of at least 0.5 × 2 + 1.5 = 2.5, or
             // the configured spacing if larger.
-            float personalSpace = slot.Formation == SquadFormation.Skirmish ? 1.5f : 1.2f;
+            float personalSpace = slot.Formation == SquadFormation.Open ? 1.5f : 1.2f;
             float spacing = MathF.Max(agent.SquadFormationSpacing, agent.Radius * 2f + personalSpace);
             var offset = slot.Count > 0
                 ? LooseFormation.OrganizedOffset(slot.Slot, slot.Count, spacing, slot.Heading, slot.Formation == SquadFormation.Column)
@@ -1760,18 +1760,18 @@ namespace BrileTec.Simulation.AI.Behaviors
 
         public bool WithinStandingLeash(AIAgentState agent, int targetId)
         {
-            if (agent.PlayerSquadId == 0 || targetId == 0 || agent.SquadPositionMode == SquadPositionMode.Roam)
+            if (agent.PlayerSquadId == 0 || targetId == 0 || agent.SquadPositionMode == SquadPositionMode.Free)
                 return true;
             var guard = new Vector3(agent.SquadHomeX, agent.Position.Y, agent.SquadHomeZ);
-            int anchorId = agent.SquadPositionMode == SquadPositionMode.Follow ? agent.OwnerPlayerId
-                : agent.SquadPositionMode == SquadPositionMode.Protect ? agent.SquadProtectTargetId : 0;
+            int anchorId = agent.SquadPositionMode == SquadPositionMode.FollowOwner ? agent.OwnerPlayerId
+                : agent.SquadPositionMode == SquadPositionMode.ProtectAlly ? agent.SquadProtectTargetId : 0;
             // If the follow or protect anchor cannot be found, the leash fails closed.
             if (anchorId > 0 && !Simulation.TryGetLiveEntityPosition(anchorId, out guard, agent.ArenaIndex))
                 return false;
             // Example: Guard lets the target be 8 units from the guard point and the agent 10.
             // Hold uses the attack range, at least 2 units.
             float leash = agent.SquadPositionMode == SquadPositionMode.Hold ? MathF.Max(2f, agent.Agent.AttackRange)
-                : agent.SquadPositionMode == SquadPositionMode.Guard ? 8f : 12f;
+                : agent.SquadPositionMode == SquadPositionMode.GuardHome ? 8f : 12f;
             return Simulation.TryGetLiveEntityPosition(targetId, out var target, agent.ArenaIndex) &&
                    Vector3.DistanceSquared(guard, target) <= leash * leash &&
                    Vector3.DistanceSquared(guard, agent.Position) <= (leash + 2f) * (leash + 2f);
@@ -1781,23 +1781,23 @@ namespace BrileTec.Simulation.AI.Behaviors
         {
             agent.StandingOrderStatus = TacticalOrderStatus.Holding;
             Vector3? destination = null;
-            if (agent.SquadPositionMode == SquadPositionMode.Follow && agent.OwnerPlayerId > 0
+            if (agent.SquadPositionMode == SquadPositionMode.FollowOwner && agent.OwnerPlayerId > 0
                 && Simulation.TryGetLiveEntityPosition(agent.OwnerPlayerId, out var owner, agent.ArenaIndex))
                 destination = owner;
-            else if (agent.SquadPositionMode == SquadPositionMode.Protect
+            else if (agent.SquadPositionMode == SquadPositionMode.ProtectAlly
                 && TryProtectedPosition(agent, agent.SquadProtectTargetId, out var protectedPos))
                 destination = protectedPos;
-            else if (agent.SquadPositionMode is SquadPositionMode.Hold or SquadPositionMode.Guard)
+            else if (agent.SquadPositionMode is SquadPositionMode.Hold or SquadPositionMode.GuardHome)
                 destination = new Vector3(agent.SquadHomeX, agent.Position.Y, agent.SquadHomeZ);
             // A Follow or Protect anchor that cannot be resolved is reported as failed. Hold,
             // Guard and Roam are not.
-            if (destination == null && (agent.SquadPositionMode == SquadPositionMode.Follow || agent.SquadPositionMode == SquadPositionMode.Protect))
-                agent.StandingOrderStatus = TacticalOrderStatus.Failed;
+            if (destination == null && (agent.SquadPositionMode == SquadPositionMode.FollowOwner || agent.SquadPositionMode == SquadPositionMode.ProtectAlly))
+                agent.StandingOrderStatus = TacticalOrderStatus.Blocked;
 
             // A roaming squad member without a destination rejoins its nearest
             // squadmate once that one is more than 8 units away.
             if (destination == null && agent.PlayerSquadId > 0
-                && agent.SquadPositionMode == SquadPositionMode.Roam)
+                && agent.SquadPositionMode == SquadPositionMode.Free)
             {
                 _formationNeighbors.Clear();
                 Simulation.QueryAgentsInRadius(agent.Position, 24f, _formationNeighbors, agent.EntityId);
@@ -1826,7 +1826,7 @@ namespace BrileTec.Simulation.AI.Behaviors
                     destination = nearest.Position;
                 }
                 else if (agent.Positioning.Count > 1
-                    && agent.Positioning.Formation == SquadFormation.Skirmish)
+                    && agent.Positioning.Formation == SquadFormation.Open)
                 {
                     destination = new Vector3(
                         agent.Positioning.Center.X,
@@ -1840,7 +1840,7 @@ namespace BrileTec.Simulation.AI.Behaviors
                 if (agent.Positioning.SlotBlocked)
                 {
                     ClearMovement(agent);
-                    agent.StandingOrderStatus = TacticalOrderStatus.Failed;
+                    agent.StandingOrderStatus = TacticalOrderStatus.Blocked;
                     return;
                 }
                 // Hold tolerates 1 unit of drift and other modes 0.65, so the agent settles
@@ -1848,8 +1848,8 @@ namespace BrileTec.Simulation.AI.Behaviors
                 float holdRadius = agent.SquadPositionMode == SquadPositionMode.Hold ? 1f : 0.65f;
                 if (Vector3.DistanceSquared(agent.Position, slot) > holdRadius * holdRadius)
                 {
-                    if (agent.State.CurrentState != AIState.Chasing)
-                        TransitionState(agent, AIState.Chasing, tick);
+                    if (agent.State.CurrentState != AIState.Chase)
+                        TransitionState(agent, AIState.Chase, tick);
                     // A straight line is used within 12 units when the corridor is clear.
                     // Otherwise it falls back to the grid path.
                     if (Vector3.DistanceSquared(agent.Position, slot) <= 12f * 12f
@@ -1860,8 +1860,8 @@ namespace BrileTec.Simulation.AI.Behaviors
                     // Still being motionless after trying to move means the slot could not be
                     // reached this tick.
                     agent.StandingOrderStatus = agent.VelocityX == 0 && agent.VelocityZ == 0
-                        ? TacticalOrderStatus.Failed
-                        : TacticalOrderStatus.Active;
+                        ? TacticalOrderStatus.Blocked
+                        : TacticalOrderStatus.Moving;
                     return;
                 }
             }
@@ -1874,16 +1874,16 @@ namespace BrileTec.Simulation.AI.Behaviors
         {
             // Only a settled, unengaged and unordered agent with no hostile
             // within 12 units drifts into its idle slot and heading.
-            if (agent.AttackPhase.CurrentPhase != AttackPhase.Idle ||
+            if (agent.AttackPhase.CurrentPhase != AttackPhase.Steady ||
                 agent.EnemySkills?.Pending != null ||
                 agent.StatusEffects.IsMovementBlocked() ||
                 agent.State.TargetEntityId != 0 ||
                 NearestHostileDistanceSq(agent) < 12f * 12f ||
-                agent.TacticalOrder?.Order.Kind == TacticalOrderKind.Hold ||
+                agent.TacticalOrder?.Order.Kind == TacticalOrderKind.Stop ||
                 (agent.ControlOverride is AgentControlOverride naturalControl &&
                     tick < naturalControl.ExpiresAtTick) ||
                 (agent.State.CurrentState != AIState.Idle &&
-                    agent.State.CurrentState != AIState.PostAttackIdle) ||
+                    agent.State.CurrentState != AIState.Calm) ||
                 agent.VelocityX * agent.VelocityX +
                     agent.VelocityZ * agent.VelocityZ > 0.0001f)
             {
@@ -1892,7 +1892,7 @@ namespace BrileTec.Simulation.AI.Behaviors
 
             // Only agents outside player squads take skirmish idle slots here.
             if (agent.PlayerSquadId == 0 && agent.Positioning.Count > 1
-                && agent.Positioning.Formation == SquadFormation.Skirmish)
+                && agent.Positioning.Formation == SquadFormation.Open)
             {
                 // Move into the assigned skirmish slot only when it is reachable.
                 var followerPosition = agent.Positioning;
@@ -2150,10 +2150,10 @@ namespace BrileTec.Simulation.AI.Behaviors
         {
             // Units that are attacking, casting, blocked, defending, holding, or under remote
             // control keep their place during spacing and yielding.
-            return actor.AttackPhase.CurrentPhase == AttackPhase.Idle
+            return actor.AttackPhase.CurrentPhase == AttackPhase.Steady
                 && actor.EnemySkills?.Pending == null
                 && !actor.StatusEffects.IsMovementBlocked()
-                && actor.TacticalOrder is not { Order.Kind: TacticalOrderKind.Defend or TacticalOrderKind.Hold }
+                && actor.TacticalOrder is not { Order.Kind: TacticalOrderKind.Hold or TacticalOrderKind.Stop }
                 && (actor.ControlOverride is not AgentControlOverride control
                     || tick >= control.ExpiresAtTick)
                 && (actor.SquadPositionMode != SquadPositionMode.Hold || actor.TacticalOrder != null);
@@ -2177,8 +2177,8 @@ namespace BrileTec.Simulation.AI.Behaviors
             bool otherStalled = other.Positioning.YieldWaitSinceTick >= 0 &&
                 tick - other.Positioning.YieldWaitSinceTick >= 50;
             if (actorStalled != otherStalled) return actorStalled ? 1 : -1;
-            bool actorFacing = actor.Positioning.Role == SquadCombatRole.Frontline && actor.State.TargetEntityId != 0;
-            bool otherFacing = other.Positioning.Role == SquadCombatRole.Frontline && other.State.TargetEntityId != 0;
+            bool actorFacing = actor.Positioning.Role == SquadCombatRole.Melee && actor.State.TargetEntityId != 0;
+            bool otherFacing = other.Positioning.Role == SquadCombatRole.Melee && other.State.TargetEntityId != 0;
             if (actorFacing != otherFacing) return actorFacing ? 1 : -1;
             // Larger footprint first, then survivability, then the lower entity id
             // decide the commutative total order.
@@ -2249,7 +2249,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             // A missing creature entry leaves the profile at its default, and classification uses
             // that.
             Simulation.GameData.Creatures.TryGetValue(actor.CreatureTemplateId, out CreatureDefinition profile);
-            if (SquadRoleClassifier.Classify(profile, Simulation.GameData.Skills, actor.EquippedWeaponType) != SquadCombatRole.Frontline ||
+            if (SquadRoleClassifier.Classify(profile, Simulation.GameData.Skills, actor.EquippedWeaponType) != SquadCombatRole.Melee ||
                 targetId == 0 || actor.EquippedWeaponType == WeaponType.Bow ||
                 !CanAdjustPosition(actor, tick) ||
                 !DiplomacyResolver.CanAgentDamageEntity(Simulation, actor, targetId) ||
@@ -2271,7 +2271,7 @@ namespace BrileTec.Simulation.AI.Behaviors
                 var remembered = new Vector3(plan.ApproachPosition.X, target.Y, plan.ApproachPosition.Y);
                 if (IsPositioningPathClear(actor, actor.Position, remembered))
                 {
-                    destination = remembered; plan.Activity = SquadActivity.ApproachCandidate; return true;
+                    destination = remembered; plan.Activity = SquadActivity.Attacking; return true;
                 }
             }
             // Agents evaluate the same small generated candidate set around the target;
@@ -2317,7 +2317,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             // only while it is unexpired.
             plan.ApproachTargetId = targetId; plan.ApproachSector = selected; plan.ApproachUntilTick = tick + 10;
             plan.ApproachPosition = new Vector2(destination.X, destination.Z);
-            plan.Activity = SquadActivity.ApproachCandidate;
+            plan.Activity = SquadActivity.Attacking;
             plan.ApproachAnchor = new Vector2(target.X, target.Z);
             return true;
         }
@@ -2327,7 +2327,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             var plan = actor.Positioning;
             // March cohesion applies only to multi-member Line or Column formations outside player
             // squads. It runs only while their target is more than 12 units away.
-            if (actor.PlayerSquadId != 0 || plan.Count < 2 || plan.Formation is not SquadFormation.Line and not SquadFormation.Column ||
+            if (actor.PlayerSquadId != 0 || plan.Count < 2 || plan.Formation is not SquadFormation.Column ||
                 !CanAdjustPosition(actor, Simulation.CurrentTick) || actor.State.TargetEntityId == 0 ||
                 !Simulation.TryGetLiveEntityPosition(actor.State.TargetEntityId, out var target, actor.ArenaIndex) ||
                 Vector3.DistanceSquared(actor.Position, target) <= 12f * 12f)
@@ -2353,30 +2353,30 @@ namespace BrileTec.Simulation.AI.Behaviors
             var attack = actor.AttackPhase;
             // Categories are checked in priority order. Attacking masks every other activity.
             if (attack.IsAttacking || actor.EnemySkills?.Pending != null) return SquadActivity.Attacking;
-            if (actor.TacticalOrder?.Status == TacticalOrderStatus.Failed ||
-                actor.TacticalOrder == null && actor.StandingOrderStatus == TacticalOrderStatus.Failed) return SquadActivity.Blocked;
+            if (actor.TacticalOrder?.Status == TacticalOrderStatus.Blocked ||
+                actor.TacticalOrder == null && actor.StandingOrderStatus == TacticalOrderStatus.Blocked) return SquadActivity.Blocked;
             if (actor.Positioning.YieldSpeedScale < 1f && tick < actor.Positioning.YieldUntilTick) return SquadActivity.Yielding;
-            if (actor.Positioning.Activity == SquadActivity.ApproachCandidate && actor.Positioning.ApproachTargetId == actor.State.TargetEntityId && tick < actor.Positioning.ApproachUntilTick)
-                return SquadActivity.ApproachCandidate;
+            if (actor.Positioning.Activity == SquadActivity.Attacking && actor.Positioning.ApproachTargetId == actor.State.TargetEntityId && tick < actor.Positioning.ApproachUntilTick)
+                return SquadActivity.Attacking;
             bool moving = actor.VelocityX * actor.VelocityX + actor.VelocityZ * actor.VelocityZ > 0.01f;
             if (actor.SquadRegroupExpiryTick > tick) return SquadActivity.Regrouping;
-            if (actor.State.CurrentState is AIState.Scouting or AIState.Running || actor.TacticalOrder?.Order.Kind is TacticalOrderKind.Roam)
-                return SquadActivity.Searching;
+            if (actor.State.CurrentState is AIState.Searching or AIState.Flee || actor.TacticalOrder?.Order.Kind is TacticalOrderKind.Move)
+                return SquadActivity.Moving;
             if (moving)
-                return actor.State.TargetEntityId == 0 && actor.Positioning.Formation == SquadFormation.Skirmish
-                    ? SquadActivity.Marching : SquadActivity.Moving;
-            return actor.SquadPositionMode is SquadPositionMode.Hold or SquadPositionMode.Guard or SquadPositionMode.Protect
-                ? SquadActivity.Holding : SquadActivity.Standing;
+                return actor.State.TargetEntityId == 0 && actor.Positioning.Formation == SquadFormation.Open
+                    ? SquadActivity.Forming : SquadActivity.Moving;
+            return actor.SquadPositionMode is SquadPositionMode.Hold or SquadPositionMode.GuardHome or SquadPositionMode.ProtectAlly
+                ? SquadActivity.Defending : SquadActivity.Waiting;
         }
 
         internal void ApplyPersonalSpace(AIAgentState agent, int tick)
         {
             // Personal space only nudges standing, unordered agents. Any motion above 0.1 speed is
             // left to the main steering.
-            if (!CanAdjustPosition(agent, tick) || !agent.IsAlive || !agent.IsSpawned || agent.AttackPhase.CurrentPhase != AttackPhase.Idle ||
+            if (!CanAdjustPosition(agent, tick) || !agent.IsAlive || !agent.IsSpawned || agent.AttackPhase.CurrentPhase != AttackPhase.Steady ||
                 agent.EnemySkills?.Pending != null || agent.StatusEffects.IsMovementBlocked() ||
-                agent.TacticalOrder?.Order.Kind == TacticalOrderKind.Hold ||
-                agent.TacticalOrder?.Status is TacticalOrderStatus.Preempted or TacticalOrderStatus.Failed ||
+                agent.TacticalOrder?.Order.Kind == TacticalOrderKind.Stop ||
+                agent.TacticalOrder?.Status is TacticalOrderStatus.Evading or TacticalOrderStatus.Blocked ||
                 agent.VelocityX * agent.VelocityX + agent.VelocityZ * agent.VelocityZ > 0.01f) return;
             var separation = ComputeSeparation(agent);
             if (separation.LengthSquared() < 0.0025f) return;
@@ -2396,64 +2396,63 @@ namespace BrileTec.Simulation.AI.Behaviors
             // A change of owner or battle invalidates the order at once, before any evade or
             // movement.
             if (state.OwnerId != agent.OwnerPlayerId || state.Order.BattleId != agent.BattleId)
-                return HoldOrder(agent, state, TacticalOrderStatus.Failed, "Control ownership changed");
+                return HoldOrder(agent, state, TacticalOrderStatus.Blocked, "Control ownership changed");
             var controller = Simulation.GetPlayerIfExists(state.OwnerId);
             bool ownerLost = controller == null || !controller.IsAlive || !controller.IsSpawned;
             // An evade runs for 8 ticks. A new one can start 35 ticks after the last began.
             if (tick < state.EvadeUntilTick)
-                return MoveOrder(agent, state, state.EvadeDestination, tick, TacticalOrderStatus.Preempted, "Immediate incoming strike");
+                return MoveOrder(agent, state, state.EvadeDestination, tick, TacticalOrderStatus.Evading, "Immediate incoming strike");
             if (tick >= state.EvadeReadyTick && TryEmergencyEvade(agent, tick, out var evade))
             {
                 state.EvadeDestination = evade; state.EvadeUntilTick = tick + 8; state.EvadeReadyTick = tick + 35;
-                return MoveOrder(agent, state, evade, tick, TacticalOrderStatus.Preempted, "Immediate incoming strike");
+                return MoveOrder(agent, state, evade, tick, TacticalOrderStatus.Evading, "Immediate incoming strike");
             }
             if (ownerLost)
             {
                 // Here 36 is 6 units squared. Beyond that, the agent returns to the last anchor
                 // before fighting for it.
                 if (Vector2.DistanceSquared(new Vector2(agent.X, agent.Z), state.Anchor) > 36f)
-                    return MoveOrder(agent, state, state.Anchor, tick, TacticalOrderStatus.Returning, "Return to last anchor");
+                    return MoveOrder(agent, state, state.Anchor, tick, TacticalOrderStatus.Protecting, "Return to last anchor");
                 // With the commander gone, the agent fights only targets within 6 units of the
                 // anchor.
                 targetId = supportsAttack ? SelectOrderTarget(agent, state.Anchor, 6f, tick) : 0;
-                if (targetId == 0) return MoveOrder(agent, state, state.Anchor, tick, TacticalOrderStatus.Returning, "Defend last anchor");
+                if (targetId == 0) return MoveOrder(agent, state, state.Anchor, tick, TacticalOrderStatus.Protecting, "Defend last anchor");
             }
             else switch (state.Order.Kind)
             {
                 case TacticalOrderKind.Move:
-                case TacticalOrderKind.Roam:
-                    return MoveOrder(agent, state, state.Order.Destination, tick, TacticalOrderStatus.Active, "Player destination");
-                case TacticalOrderKind.Hold:
+                    return MoveOrder(agent, state, state.Order.Destination, tick, TacticalOrderStatus.Moving, "Player destination");
+                case TacticalOrderKind.Stop:
                     return HoldOrder(agent, state, TacticalOrderStatus.Holding, "Stopped by player");
                 case TacticalOrderKind.Focus:
                     if (!supportsAttack || !OrderTargetVisible(agent, state.Order.TargetId))
-                        return HoldOrder(agent, state, TacticalOrderStatus.Failed, "Focus target unavailable or unseen");
+                        return HoldOrder(agent, state, TacticalOrderStatus.Blocked, "Focus target unavailable or unseen");
                     targetId = state.Order.TargetId; break;
                 case TacticalOrderKind.Protect:
                     // Without a live protected ally there is nothing to guard; hold.
                     if (!TryProtectedPosition(agent, state.Order.TargetId, out var protectedPosition))
-                        return HoldOrder(agent, state, TacticalOrderStatus.Failed, "Protected ally unavailable");
+                        return HoldOrder(agent, state, TacticalOrderStatus.Blocked, "Protected ally unavailable");
                     state.Anchor = new Vector2(protectedPosition.X, protectedPosition.Z);
                     if (Vector2.DistanceSquared(new Vector2(agent.X, agent.Z), state.Anchor) > 36f)
-                        return MoveOrder(agent, state, state.Anchor, tick, TacticalOrderStatus.Returning, "Follow protected ally");
+                        return MoveOrder(agent, state, state.Anchor, tick, TacticalOrderStatus.Protecting, "Follow protected ally");
                     targetId = supportsAttack ? SelectOrderTarget(agent, state.Anchor, 6f, tick) : 0;
-                    if (targetId == 0) return MoveOrder(agent, state, state.Anchor, tick, TacticalOrderStatus.Returning, "Guard protected ally");
+                    if (targetId == 0) return MoveOrder(agent, state, state.Anchor, tick, TacticalOrderStatus.Protecting, "Guard protected ally");
                     break;
-                case TacticalOrderKind.Defend:
-                    // Defend keeps the agent within 1 unit of its anchor before it will engage.
+                case TacticalOrderKind.Hold:
+                    // Hold keeps the agent within 1 unit of its anchor before it will engage.
                     if (Vector2.DistanceSquared(new Vector2(agent.X, agent.Z), state.Anchor) > 1f)
                         return MoveOrder(agent, state, state.Anchor, tick, TacticalOrderStatus.Holding, "Return to hold anchor");
-                    // A Defend engages only targets within its own attack range of the anchor, at
+                    // A Hold engages only targets within its own attack range of the anchor, at
                     // least 1 unit.
                     targetId = supportsAttack ? SelectOrderTarget(agent, state.Anchor, MathF.Max(1f, agent.Agent.AttackRange), tick) : 0;
                     if (targetId == 0) return HoldOrder(agent, state, TacticalOrderStatus.Holding, "Hold anchor");
                     break;
-                case TacticalOrderKind.Attack:
+                case TacticalOrderKind.AttackMove:
                     // Attack-move scans 10 units around the agent's current position, not around
                     // the destination.
                     targetId = supportsAttack ? SelectOrderTarget(agent, new Vector2(agent.X, agent.Z), 10f, tick) : 0;
                     if (targetId == 0)
-                        return MoveOrder(agent, state, state.Order.Destination, tick, TacticalOrderStatus.Active, "Attack-move destination");
+                        return MoveOrder(agent, state, state.Order.Destination, tick, TacticalOrderStatus.Moving, "Attack-move destination");
                     break;
             }
 
@@ -2476,12 +2475,12 @@ namespace BrileTec.Simulation.AI.Behaviors
         private ControlDirective MoveOrder(AIAgentState agent, TacticalOrderState state, Vector2 destination, int tick, TacticalOrderStatus status, string reason)
         {
             // Evasive moves skip formation offsets, so the escape cell is used as computed.
-            if (status != TacticalOrderStatus.Preempted && state.Order.Kind is TacticalOrderKind.Move or TacticalOrderKind.Attack
-                or TacticalOrderKind.Protect or TacticalOrderKind.Roam)
+            if (status != TacticalOrderStatus.Evading && state.Order.Kind is TacticalOrderKind.Move or TacticalOrderKind.AttackMove
+                or TacticalOrderKind.Protect)
             {
                 var slot = FormationDestination(agent, new Vector3(destination.X, agent.Position.Y, destination.Y));
                 if (agent.Positioning.SlotBlocked)
-                    return HoldOrder(agent, state, TacticalOrderStatus.Failed, "Formation slot is not reachable");
+                    return HoldOrder(agent, state, TacticalOrderStatus.Blocked, "Formation slot is not reachable");
                 destination = new Vector2(slot.X, slot.Z);
             }
             // This resets the status, target and velocity first. The arrival and path checks below
@@ -2489,23 +2488,24 @@ namespace BrileTec.Simulation.AI.Behaviors
             HoldOrder(agent, state, status, reason);
             if (Vector2.DistanceSquared(new Vector2(agent.X, agent.Z), destination) <= 1f)
             {
-                // Arriving within 1 unit turns an active order into Holding. Preempted and
-                // Returning keep their status.
-                if (status == TacticalOrderStatus.Active) state.Status = TacticalOrderStatus.Holding;
+                // Arriving within 1 unit turns an active order into Holding with the reason
+                // "arrived", which the squad registry scores as a success. Other statuses keep
+                // their own.
+                if (status == TacticalOrderStatus.Moving) { state.Status = TacticalOrderStatus.Holding; state.Reason = "arrived"; }
                 return ControlDirective.Handled;
             }
             var grid = ResolveNavigationGrid(agent.X, agent.Z, agent.ArenaIndex);
             // The destination's Y component holds the world Z.
             if (grid != null && !grid.IsWalkable(destination.X, destination.Y))
             {
-                state.Status = TacticalOrderStatus.Failed; state.Reason = "Destination is not walkable";
+                state.Status = TacticalOrderStatus.Blocked; state.Reason = "Destination is not walkable";
                 return ControlDirective.Handled;
             }
             MoveAlongPath(agent, new Vector3(destination.X, agent.Position.Y, destination.Y), tick);
             // A path attempt that leaves the agent motionless counts as no reachable path.
             if (agent.VelocityX == 0 && agent.VelocityZ == 0)
             {
-                state.Status = TacticalOrderStatus.Failed; state.Reason = "No reachable path";
+                state.Status = TacticalOrderStatus.Blocked; state.Reason = "No reachable path";
             }
             return ControlDirective.Handled;
         }
@@ -2628,11 +2628,11 @@ namespace BrileTec.Simulation.AI.Behaviors
         internal void EnforceOrderMovement(AIAgentState agent)
         {
             var state = agent.TacticalOrder;
-            if (state == null || state.Status == TacticalOrderStatus.Preempted)
+            if (state == null || state.Status == TacticalOrderStatus.Evading)
                 return;
             // Leash radius is 1 for Defend, 0 for Hold and 6 for Protect. Other order kinds are
             // unconstrained.
-            float radius = state.Order.Kind switch { TacticalOrderKind.Defend => 1f, TacticalOrderKind.Hold => 0f, TacticalOrderKind.Protect => 6f, _ => float.PositiveInfinity };
+            float radius = state.Order.Kind switch { TacticalOrderKind.Hold => 1f, TacticalOrderKind.Stop => 0f, TacticalOrderKind.Protect => 6f, _ => float.PositiveInfinity };
             if (!float.IsFinite(radius)) return;
             var offset = new Vector2(agent.X, agent.Z) - state.Anchor;
             // Outside the radius, any velocity not pointing back toward the anchor is cancelled.

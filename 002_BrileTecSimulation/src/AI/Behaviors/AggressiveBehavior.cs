@@ -86,7 +86,7 @@ public sealed class AggressiveBehavior : IAIBehavior
         var attackContract = agent.AttackPhase;
         if (context.TryAbandonWindupOnDeadTarget(agent, currentTick))
             attackContract = agent.AttackPhase;
-        if (attackContract.CurrentPhase != AttackPhase.Ready)
+        if (attackContract.CurrentPhase != AttackPhase.Steady)
         {
             ProcessAttackPhase(agent, context, currentTick);
             return;
@@ -96,14 +96,14 @@ public sealed class AggressiveBehavior : IAIBehavior
         var controlDirective = context.ApplyControlOverride(
             agent,
             currentTick,
-            carryHostileTargetAcrossLeashExit: true,
+            supportsAttack: true,
             out var overrodeTargetId);
         int targetId;
         if (controlDirective == ControlDirective.Handled)
             return;
-        // Only PursueAndStrike enables the priority engagement path; Hold uses the override target
+        // Only PursueAndStrike enables the priority engagement path; Pursue uses the override target
         // with the normal ladder.
-        if (controlDirective is ControlDirective.PursueAndStrike or ControlDirective.Hold)
+        if (controlDirective is ControlDirective.PursueAndStrike or ControlDirective.Pursue)
         {
             targetId = overrodeTargetId;
             hostileEngagement = controlDirective == ControlDirective.PursueAndStrike;
@@ -151,7 +151,7 @@ public sealed class AggressiveBehavior : IAIBehavior
         if (!context.Simulation.TryGetLiveEntityPosition(targetId, out var targetPosition, agent.ArenaIndex))
         {
             agent.State = agent.State with { TargetEntityId = 0 };
-            context.TransitionState(agent, AIState.Patrol, currentTick);
+            context.TransitionState(agent, AIState.Wander, currentTick);
             context.ClearMovement(agent);
             return;
         }
@@ -259,9 +259,9 @@ public sealed class AggressiveBehavior : IAIBehavior
 
             var morale = context.Courage.Advance(
                 agent, context.Simulation,
-                suppressRetreat: planned == CreatureStance.FightingRetreat || moraleRetreat,
-                distanceToTarget: Vector3.Distance(agent.Position, targetPosition),
-                reachForStandoff: reachForStandoff, nowTick: currentTick);
+                wantsDisengage: planned == CreatureStance.FightingRetreat || moraleRetreat,
+                distanceToThreat: Vector3.Distance(agent.Position, targetPosition),
+                attackReach: reachForStandoff, currentTick: currentTick);
 
             // Not scared cancels both retreats: a tactic-driven moraleRetreat is cleared too, and
             // a planned fighting retreat becomes Commit for this tick only.
@@ -560,7 +560,7 @@ public sealed class AggressiveBehavior : IAIBehavior
 
             // Back at Ready, slam timings set in BeginSpecialAbility are reset to defaults;
             // without this every later ordinary attack would use slam timings.
-            if (phase.CurrentPhase == AttackPhase.Ready)
+            if (phase.CurrentPhase == AttackPhase.Steady)
             {
                 if (agent.PendingAbility != SpecialAbilityId.None)
                 {
@@ -676,8 +676,7 @@ public sealed class AggressiveBehavior : IAIBehavior
             agent.Agent.AttackDamage,
             context.ResolveDamageType(agent),
             DamageSourceKind.Creature,
-            applyKnockback: true,
-            AIMeleeAnimationResolver.ResolveImpactProfile(phase.ActiveAttackPreset));
+            impactProfile: AIMeleeAnimationResolver.ResolveImpactProfile(phase.ActiveAttackPreset));
 
         KnockbackUtility.ApplyAIMeleeContactKnockback(context.Simulation, agent, targetId,
             AttackImpulseProfile.AIMelee, currentTick);

@@ -158,7 +158,7 @@ internal static class ArcherBallistics
             release = BowReleaseResolver.ReleaseTick(in phase);
         }
         float launchHeight = ProjectileLaunchMath.ResolveHumanoidLaunchHeight(
-            agent.EntityId, agent.ArchetypeId, 0f, false, true, null, null);
+            agent.EntityId, agent.ArchetypeId, 0f, false);
         var agent_release = BowReleaseResolver.ResolveSalvoLaunch(
             context, agent, heading, launchHeight, release);
         // Range is remeasured from the actual release point, which can differ from the agent's

@@ -108,18 +108,18 @@ public sealed class CreatureBehavior : IAIBehavior
 
         // While a swing or slam is in progress, leash, targeting and stance are all skipped until
         // the attack returns to Idle.
-        if (agent.AttackPhase.CurrentPhase != AttackPhase.Idle)
+        if (agent.AttackPhase.CurrentPhase != AttackPhase.Steady)
         {
             ProcessAttackPhase(agent, context, currentTick);
             return;
         }
 
-        ControlDirective control = context.ApplyControlOverride(agent, currentTick, allowAggro: true, out int overrideTargetId);
+        ControlDirective control = context.ApplyControlOverride(agent, currentTick, supportsAttack: true, out int overrideTargetId);
         if (control == ControlDirective.Handled) return;
 
         bool controlPursuit = control == ControlDirective.PursueAndStrike;
         // An override target replaces the current one and bypasses the leash for this tick.
-        if (control is ControlDirective.AttackOverride or ControlDirective.PursuitTarget)
+        if (control is ControlDirective.PursueAndStrike or ControlDirective.Pursue)
         {
             state = agent.State;
             state.TargetEntityId = overrideTargetId;
@@ -188,8 +188,8 @@ public sealed class CreatureBehavior : IAIBehavior
                 BeginAttackPhase(agent, targetPosition.Value, targetId, context, currentTick);
                 return;
             }
-            if (agent.State.CurrentState != AIState.Combat)
-                context.TransitionState(agent, AIState.Combat, currentTick);
+            if (agent.State.CurrentState != AIState.Attack)
+                context.TransitionState(agent, AIState.Attack, currentTick);
             context.UpdateFacingDirection(agent, targetPosition.Value);
             context.MoveAlongPath(agent, targetPosition.Value, currentTick);
             return;
@@ -284,7 +284,7 @@ public sealed class CreatureBehavior : IAIBehavior
 
             if (stance == CreatureStance.FightingRetreat)
             {
-                context.TransitionState(agent, AIState.Retreating, currentTick);
+                context.TransitionState(agent, AIState.Retreat, currentTick);
                 HandleFightingRetreat(agent, targetPosition.Value, context, currentTick);
                 return;
             }
@@ -312,8 +312,8 @@ public sealed class CreatureBehavior : IAIBehavior
         }
 
         // Combat is kept rather than downgraded to Approaching.
-        if (agent.State.CurrentState != AIState.Combat && agent.State.CurrentState != AIState.Approaching)
-            context.TransitionState(agent, AIState.Approaching, currentTick);
+        if (agent.State.CurrentState != AIState.Attack && agent.State.CurrentState != AIState.Chase)
+            context.TransitionState(agent, AIState.Chase, currentTick);
 
         context.UpdateFacingDirection(agent, targetPosition.Value);
         context.MoveAlongPath(agent, targetPosition.Value, currentTick);
@@ -385,8 +385,8 @@ public sealed class CreatureBehavior : IAIBehavior
             // exactly once.
             goal = PickPatrolWaypoint(agent, context, currentTick);
             _patrolTargets[agent.EntityId] = goal;
-            if (agent.State.CurrentState != AIState.Patrol)
-                context.TransitionState(agent, AIState.Patrol, currentTick);
+            if (agent.State.CurrentState != AIState.Wander)
+                context.TransitionState(agent, AIState.Wander, currentTick);
         }
 
         Vector3 delta = agent.Position - goal;
@@ -569,7 +569,7 @@ public sealed class CreatureBehavior : IAIBehavior
         // Starting a shot ends any committed detour to a firing spot.
         RangedPositioning.ClearFiringSpot(agent);
         context.CombatStats.RecordWindup(CreatureRangedAttack.IsRangedWeapon(agent.EquippedWeaponType), System.Numerics.Vector3.Distance(agent.Position, targetPosition));
-        context.TransitionState(agent, AIState.Attacking, currentTick);
+        context.TransitionState(agent, AIState.Attack, currentTick);
         // The body stops unless the feature flag and the agent both allow moving during the
         // attack.
         if (!context.EnableMoveWhileAttacking || !agent.CanMoveWhileAttacking) context.ClearMovement(agent);
@@ -603,8 +603,8 @@ public sealed class CreatureBehavior : IAIBehavior
         agent.AttackPhase = attackState;
         // This flag makes the strike frame resolve as an area slam instead of ordinary damage.
         agent.PendingAbility = SpecialAbilityId.GroundSlam;
-        if (agent.State.CurrentState != AIState.Attacking)
-            context.TransitionState(agent, AIState.Attacking, currentTick);
+        if (agent.State.CurrentState != AIState.Attack)
+            context.TransitionState(agent, AIState.Attack, currentTick);
         context.ClearMovement(agent);
         context.AttackEvents.Add(new AIAttackEvent(agent.EntityId, targetId, dir, agent.Agent.WeaponTemplateId, currentTick, agent.AttackPhase.TotalAttackDuration));
     }
@@ -636,7 +636,7 @@ public sealed class CreatureBehavior : IAIBehavior
                 }
             }
 
-            if (state.CurrentPhase == AttackPhase.Idle)
+            if (state.CurrentPhase == AttackPhase.Steady)
             {
                 if (agent.PendingAbility != SpecialAbilityId.None)
                 {
@@ -662,7 +662,7 @@ public sealed class CreatureBehavior : IAIBehavior
                     agent.State = cooldownState;
                 }
 
-                context.TransitionState(agent, AIState.Approaching, currentTick);
+                context.TransitionState(agent, AIState.Chase, currentTick);
             }
         }
 
@@ -750,9 +750,9 @@ public sealed class CreatureBehavior : IAIBehavior
         // Being crowded is checked first and overrides firing, even when a shot is ready.
         if (RangedPositioning.IsCrowded(distance, reach))
         {
-            if (agent.State.CurrentState != AIState.Retreating)
+            if (agent.State.CurrentState != AIState.Retreat)
             {
-                context.TransitionState(agent, AIState.Retreating, currentTick);
+                context.TransitionState(agent, AIState.Retreat, currentTick);
                 context.CombatStats.RetreatActivations++;
             }
             Vector3 backOff = RangedPositioning.BackpedalGoal(agent, targetPosition, standoff);
@@ -779,8 +779,8 @@ public sealed class CreatureBehavior : IAIBehavior
             {
                 // Queen 4.1 #8: a wall stood between the shooter and its prey as the cooldown
                 // cleared - it walks around the wall to the firing spot it chose.
-                if (agent.State.CurrentState != AIState.Approaching)
-                    context.TransitionState(agent, AIState.Approaching, currentTick);
+                if (agent.State.CurrentState != AIState.Chase)
+                    context.TransitionState(agent, AIState.Chase, currentTick);
                 context.UpdateFacingDirection(agent, targetPosition);
                 context.MoveAlongPath(agent, cutoff, currentTick);
                 context.CombatStats.RangedRepositions++;
@@ -791,8 +791,8 @@ public sealed class CreatureBehavior : IAIBehavior
         {
             // Queen 4.1 #8: while not ready to fire, keep walking to the firing spot committed
             // after a blocked shot.
-            if (agent.State.CurrentState != AIState.Approaching)
-                context.TransitionState(agent, AIState.Approaching, currentTick);
+            if (agent.State.CurrentState != AIState.Chase)
+                context.TransitionState(agent, AIState.Chase, currentTick);
             context.UpdateFacingDirection(agent, targetPosition);
             context.MoveAlongPath(agent, pending, currentTick);
             return;
@@ -802,8 +802,8 @@ public sealed class CreatureBehavior : IAIBehavior
         // it is inside the band.
         if (RangedPositioning.IsBeyondBand(distance, standoff))
         {
-            if (agent.State.CurrentState != AIState.Combat && agent.State.CurrentState != AIState.Approaching)
-                context.TransitionState(agent, AIState.Approaching, currentTick);
+            if (agent.State.CurrentState != AIState.Attack && agent.State.CurrentState != AIState.Chase)
+                context.TransitionState(agent, AIState.Chase, currentTick);
             context.UpdateFacingDirection(agent, targetPosition);
             context.MoveAlongPath(agent, targetPosition, currentTick);
             return;
@@ -811,8 +811,8 @@ public sealed class CreatureBehavior : IAIBehavior
 
         // Inside the band, the shooter holds position and faces the prey. Each tick here counts as
         // one hold tick.
-        if (agent.State.CurrentState != AIState.Approaching)
-            context.TransitionState(agent, AIState.Approaching, currentTick);
+        if (agent.State.CurrentState != AIState.Chase)
+            context.TransitionState(agent, AIState.Chase, currentTick);
         context.ClearMovement(agent);
         context.UpdateFacingDirection(agent, targetPosition);
         context.CombatStats.StandoffHoldTicks++;

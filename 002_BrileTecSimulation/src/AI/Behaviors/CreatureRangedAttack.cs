@@ -96,8 +96,8 @@ namespace BrileTec.Simulation.AI.Behaviors
             // The aim point is kept only when the salvo is armed.
             agent.BallisticAim = context.Salvo.Arm(
                 agent, context,
-                targetHorizontalDistance: volley ? distance : 0f,
-                bowRange: range,
+                distance: volley ? distance : 0f,
+                rangedRange: range,
                 currentTick)
                 ? targetPosition
                 : (Vector3?)null;
@@ -153,14 +153,14 @@ namespace BrileTec.Simulation.AI.Behaviors
             // division never sees zero.
             flat = planarDistance > 1e-6f ? flat / planarDistance : new Vector2(0f, 1f);
             float launchHeight = ProjectileLaunchMath.ResolveHumanoidLaunchHeight(
-                agent.EntityId, agent.ArchetypeId, heightScale: 0f, applyCarryOffset: false);
+                agent.EntityId, agent.ArchetypeId, jumpHeight: 0f, isCrouching: false);
 
             // Same release the arrow itself would use.
             float launchSpeed = BowReleaseResolver.CreatureLaunchSpeed(agent.AttackPhase.ActiveStyle);
             BowReleaseFrame release = BowReleaseResolver.ResolveDirect(
                 context.Simulation, agent.EntityId, DamageSourceKind.Creature,
                 new Vector2(start.X, start.Z), flat, launchHeight,
-                BowReleaseResolver.ReleaseTick(in agent.AttackPhase),
+                BowReleaseResolver.ReleaseTick(agent.AttackPhase),
                 launchSpeed, agent.State.TargetEntityId, planarDistance,
                 0f);
 
@@ -181,7 +181,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             // checked.
             bool blocked = BallisticFlight.TrySweep(
                 context.Simulation, feet, release.Center,
-                radius: 0.14f, inset: 0f, elapsed: 0f,
+                radius: 0.14f, gravity: 0f, seconds: 0f,
                 out _);
 
             // Gravity 18 and radius 0.14 match the flat shot fired below (Gravity,
@@ -229,7 +229,7 @@ namespace BrileTec.Simulation.AI.Behaviors
                 : new Vector2(0f, 1f);
 
             // Status effects that shake the aim throw the shot off line.
-            if (StatusEffectSystem.ShakesAim(in agent.StatusEffects, in agent.StatusTiers))
+            if (StatusEffectSystem.ShakesAim(agent.StatusEffects, agent.StatusTiers))
             {
                 launchDir = AimTremor.Apply(launchDir, agent.EntityId, currentTick, 6f);
             }
@@ -247,7 +247,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             // flat shot.
             if (shouldVolley
                 && !ArcherBallistics.TryPlan(
-                    agent, context, salvoImpact, arrowIndex: 0, out throwFlight,
+                    agent, context, salvoImpact, fanIndex: 0, out throwFlight,
                     out throwGravity, currentTick))
             {
                 // No usable arc: fall back to a single flat shot.
@@ -272,17 +272,17 @@ namespace BrileTec.Simulation.AI.Behaviors
                     agent.Position.X, agent.Position.Z,
                     shotDir,
                     ProjectileLaunchMath.ResolveHumanoidLaunchHeight(
-                        agent.EntityId, agent.ArchetypeId, 0.0f, applyCarryOffset: false));
+                        agent.EntityId, agent.ArchetypeId, 0.0f, isCrouching: false));
 
                 ProjectileState projectile = ProjectileState.CreateStraightProjectileFromDirection(
                     projectileId: 0,
-                    ownerEntityId: agent.EntityId,
-                    position: orbPos,
-                    flatDirection: new System.Numerics.Vector3(shotDir.X, 0f, shotDir.Y),
+                    sourceEntityId: agent.EntityId,
+                    spawnPosition: orbPos,
+                    direction: new System.Numerics.Vector3(shotDir.X, 0f, shotDir.Y),
                     speed: launchSpeed,
                     damage: wantedDamage,
-                    ownerTeamId: agent.Agent.TeamId,
-                    spawnTick: currentTick);
+                    teamId: agent.Agent.TeamId,
+                    currentTick: currentTick);
                 projectile.SourceKind = DamageSourceKind.Creature;
                 // The target locked at windup is preferred. The current target is used only when
                 // the lock is zero or negative.
@@ -299,7 +299,7 @@ namespace BrileTec.Simulation.AI.Behaviors
                     // All arrows of the volley share one ballistic arc.
                     ArcherBallistics.Configure(
                         projectile, agent, context, salvoImpact,
-                        arrowIndex: i, currentTick);
+                        fanIndex: i, currentTick);
                     projectile.BowFrame = new BowReleaseFrame(
                         projectile.Position
                             + new Vector3(0f, BallisticFlight.Ground(

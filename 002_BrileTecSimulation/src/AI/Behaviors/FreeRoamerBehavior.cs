@@ -69,21 +69,21 @@ namespace BrileTec.Simulation.AI.Behaviors
             // This runs before the phase test, so any change it makes to the attack phase is seen
             // this same tick.
             context.TryAbandonWindupOnDeadTarget(agent, currentTick);
-            if (agent.AttackPhase.CurrentPhase != AttackPhase.Idle)
+            if (agent.AttackPhase.CurrentPhase != AttackPhase.Steady)
             {
                 ProcessAttackPhase(agent, context, currentTick);
                 return;
             }
 
             ControlDirective control = context.ApplyControlOverride(
-                agent, currentTick, allowLockedTarget: true, out int controlledTargetId);
+                agent, currentTick, supportsAttack: true, out int controlledTargetId);
             if (control == ControlDirective.Handled)
             {
                 return;
             }
 
             // An override forces aggression whatever the mood, against the controlled target.
-            if (control is ControlDirective.HoldTarget or ControlDirective.IgnoreLockedTarget)
+            if (control is ControlDirective.Pursue or ControlDirective.PursueAndStrike)
             {
                 AIStateComponent controlled = agent.State;
                 controlled.TargetEntityId = controlledTargetId;
@@ -150,12 +150,12 @@ namespace BrileTec.Simulation.AI.Behaviors
             }
 
             // The state changes only on entry, not every tick.
-            if (agent.State.CurrentState != AIState.MovingToAttack)
+            if (agent.State.CurrentState != AIState.Chase)
             {
-                context.TransitionState(agent, AIState.MovingToAttack, currentTick);
+                context.TransitionState(agent, AIState.Chase, currentTick);
             }
             context.UpdateFacingDirection(agent, targetPosition);
-            context.MoveAlongPath(agent, targetPosition, currentTick, moveScale: 1f);
+            context.MoveAlongPath(agent, targetPosition, currentTick, speedScale: 1f);
         }
 
         /// <summary>
@@ -178,9 +178,9 @@ namespace BrileTec.Simulation.AI.Behaviors
             // Too close: back away while still facing the target.
             if (RangedPositioning.IsCrowded(distance, range))
             {
-                if (agent.State.CurrentState != AIState.Repositioning)
+                if (agent.State.CurrentState != AIState.Orbit)
                 {
-                    context.TransitionState(agent, AIState.Repositioning, currentTick);
+                    context.TransitionState(agent, AIState.Orbit, currentTick);
                     // Counts entries into repositioning, not ticks spent there.
                     ++context.CombatStats.RetreatActivations;
                 }
@@ -213,9 +213,9 @@ namespace BrileTec.Simulation.AI.Behaviors
                     agent, context, targetId, targetPosition, standoff, currentTick,
                     out Vector3 pocketSpot))
                 {
-                    if (agent.State.CurrentState != AIState.MovingToAttack)
+                    if (agent.State.CurrentState != AIState.Chase)
                     {
-                        context.TransitionState(agent, AIState.MovingToAttack, currentTick);
+                        context.TransitionState(agent, AIState.Chase, currentTick);
                     }
                     context.UpdateFacingDirection(agent, targetPosition);
                     context.MoveAlongPath(agent, pocketSpot, currentTick);
@@ -226,9 +226,9 @@ namespace BrileTec.Simulation.AI.Behaviors
             else if (RangedPositioning.HasPendingFiringSpot(agent, targetId, out Vector3 held))
             {
                 // Keep heading to a firing spot already chosen for this target.
-                if (agent.State.CurrentState != AIState.MovingToAttack)
+                if (agent.State.CurrentState != AIState.Chase)
                 {
-                    context.TransitionState(agent, AIState.MovingToAttack, currentTick);
+                    context.TransitionState(agent, AIState.Chase, currentTick);
                 }
                 context.UpdateFacingDirection(agent, targetPosition);
                 context.MoveAlongPath(agent, held, currentTick);
@@ -238,9 +238,9 @@ namespace BrileTec.Simulation.AI.Behaviors
             // Far past the band → close until in it.
             if (RangedPositioning.IsBeyondBand(distance, standoff))
             {
-                if (agent.State.CurrentState != AIState.MovingToAttack)
+                if (agent.State.CurrentState != AIState.Chase)
                 {
-                    context.TransitionState(agent, AIState.MovingToAttack, currentTick);
+                    context.TransitionState(agent, AIState.Chase, currentTick);
                 }
                 context.UpdateFacingDirection(agent, targetPosition);
                 context.MoveAlongPath(agent, targetPosition, currentTick);
@@ -248,9 +248,9 @@ namespace BrileTec.Simulation.AI.Behaviors
             }
 
             // Inside the band → stand and wait to fire.
-            if (agent.State.CurrentState != AIState.HoldingPosition)
+            if (agent.State.CurrentState != AIState.Alert)
             {
-                context.TransitionState(agent, AIState.HoldingPosition, currentTick);
+                context.TransitionState(agent, AIState.Alert, currentTick);
             }
             context.ClearMovement(agent);
             context.UpdateFacingDirection(agent, targetPosition);
@@ -264,9 +264,9 @@ namespace BrileTec.Simulation.AI.Behaviors
         /// </summary>
         private void UpdateFleeing(AIAgentState agent, AIBehaviorContext context, int currentTick)
         {
-            if (agent.State.CurrentState != AIState.Retreating)
+            if (agent.State.CurrentState != AIState.Retreat)
             {
-                context.TransitionState(agent, AIState.Retreating, currentTick);
+                context.TransitionState(agent, AIState.Retreat, currentTick);
             }
 
             Vector3 anchor = ResolveAnchor(agent, context);
@@ -297,9 +297,9 @@ namespace BrileTec.Simulation.AI.Behaviors
         /// </summary>
         private void UpdateCurious(AIAgentState agent, AIBehaviorContext context, int currentTick)
         {
-            if (agent.State.CurrentState != AIState.HoldingPosition)
+            if (agent.State.CurrentState != AIState.Alert)
             {
-                context.TransitionState(agent, AIState.HoldingPosition, currentTick);
+                context.TransitionState(agent, AIState.Alert, currentTick);
             }
 
             int nearest = context.FindNearestHostile(agent);
@@ -318,7 +318,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             float dist = d.Length();
             if (dist > s_curiousStandoff)
             {
-                context.MoveAlongPath(agent, targetPos, currentTick, moveScale: 0.6f);
+                context.MoveAlongPath(agent, targetPos, currentTick, speedScale: 0.6f);
                 return;
             }
 
@@ -341,9 +341,9 @@ namespace BrileTec.Simulation.AI.Behaviors
             // distance rather than teeth.
             if (TryGetPlayerRepulsion(agent, context, out Vector3 repel))
             {
-                if (agent.State.CurrentState != AIState.Roaming)
+                if (agent.State.CurrentState != AIState.Wander)
                 {
-                    context.TransitionState(agent, AIState.Roaming, currentTick);
+                    context.TransitionState(agent, AIState.Wander, currentTick);
                 }
                 // Steps 6 units directly away from the nearest player inside the keep distance.
                 context.MoveAlongPath(agent, agent.Position + repel * 6f, currentTick,
@@ -389,11 +389,11 @@ namespace BrileTec.Simulation.AI.Behaviors
                 return;
             }
 
-            if (agent.State.CurrentState != AIState.Roaming)
+            if (agent.State.CurrentState != AIState.Wander)
             {
-                context.TransitionState(agent, AIState.Roaming, currentTick);
+                context.TransitionState(agent, AIState.Wander, currentTick);
             }
-            context.MoveAlongPath(agent, waypoint, currentTick, moveScale: 0.7f);
+            context.MoveAlongPath(agent, waypoint, currentTick, speedScale: 0.7f);
         }
 
         private static bool TryGetPlayerRepulsion(
@@ -451,7 +451,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             // waypoint.
             DeterministicRandomStream rng = context.Simulation.AuthoritativeRng.CreateScopedStream(
                 4092489729u, currentTick,
-                arenaIndex: agent.ArenaIndex, ownerEntityId: agent.EntityId);
+                scopeA: agent.ArenaIndex, scopeB: agent.EntityId);
             NavigationGrid grid = context.ResolveNavigationGrid(agent.X, agent.Z, agent.ArenaIndex);
             // Up to 10 tries. With no grid the first try is taken. If every try is unwalkable, the
             // anchor is returned.
@@ -500,7 +500,7 @@ namespace BrileTec.Simulation.AI.Behaviors
             context.CombatStats.RecordWindup(
                 CreatureRangedAttack.IsRangedWeapon(agent.EquippedWeaponType),
                 Vector3.Distance(agent.Position, targetPosition));
-            context.TransitionState(agent, AIState.Attacking, currentTick);
+            context.TransitionState(agent, AIState.Attack, currentTick);
             context.ClearMovement(agent);
             context.AttackEvents.Add(new AIAttackEvent(
                 agent.EntityId, targetId, attackDir,
@@ -526,7 +526,7 @@ namespace BrileTec.Simulation.AI.Behaviors
                     ApplyAttackDamage(agent, context, currentTick);
                 }
 
-                if (phase.CurrentPhase == AttackPhase.Idle)
+                if (phase.CurrentPhase == AttackPhase.Steady)
                 {
                     // Rest ticks are set here only for bow creatures under ranged standoff.
                     if (context.EnableRangedStandoff
@@ -538,7 +538,7 @@ namespace BrileTec.Simulation.AI.Behaviors
                         agent.State = exhausted;
                     }
                     // Every finished attack, melee included, ends in HoldingPosition.
-                    context.TransitionState(agent, AIState.HoldingPosition, currentTick);
+                    context.TransitionState(agent, AIState.Alert, currentTick);
                 }
             }
             context.ClearMovement(agent);
@@ -574,20 +574,17 @@ namespace BrileTec.Simulation.AI.Behaviors
 
             if (targetIsValid)
             {
-                // Strike event weighted by the move actually thrown; 0f impact power.
+                // Strike event carrying the move actually thrown, with no impact radius.
                 context.DamageSystem.EmitSimulationEvent(
                     BrileTec.Shared.Networking.SimulationEventPayload.AttackStrike(
-                        agent.EntityId, lockedTargetId, phase.ActiveAttackPreset,
-                        impactPower: 0f, finishingBlow: false, comboOpener: false));
+                        agent.EntityId, lockedTargetId, phase.ActiveAttackPreset));
 
                 context.DamageSystem.QueueDamage(
-                    targetEntityId: lockedTargetId,
-                    sourceEntityId: agent.EntityId,
-                    damageAmount: agent.Agent.AttackDamage,
+                    targetId: lockedTargetId,
+                    sourceId: agent.EntityId,
+                    baseDamage: agent.Agent.AttackDamage,
                     damageType: context.ResolveDamageType(agent),
                     sourceKind: DamageSourceKind.Creature,
-                    // A landed melee hit lets the attacker's lifesteal apply.
-                    applyAttackerLifesteal: true,
                     impactProfile: BrileTec.Simulation.Combat.AIMeleeAnimationResolver
                         .ResolveImpactProfile(phase.ActiveAttackPreset));
 

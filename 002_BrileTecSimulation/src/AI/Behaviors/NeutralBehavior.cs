@@ -71,9 +71,9 @@ namespace BrileTec.Simulation.AI.Behaviors
             }
             else
             {
-                if (agent.State.CurrentState != AIState.Moving)
-                    context.TransitionState(agent, AIState.Moving, currentTick);
-                context.MoveAlongPath(agent, target, currentTick, speedMultiplier: 1.0f);
+                if (agent.State.CurrentState != AIState.Wander)
+                    context.TransitionState(agent, AIState.Wander, currentTick);
+                context.MoveAlongPath(agent, target, currentTick, speedScale: 1.0f);
             }
         }
 

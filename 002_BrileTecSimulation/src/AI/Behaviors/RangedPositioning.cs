@@ -244,12 +244,12 @@ namespace BrileTec.Simulation.AI.Behaviors
                 var tacticalOrder = agent.TacticalOrder;
                 if (tacticalOrder != null)
                 {
-                    // Respond keeps within 1 m of the anchor, Investigate within 6 m; other kinds
+                    // Hold keeps within 1 m of the anchor, Protect within 6 m; other kinds
                     // add no limit.
                     var tacticalRadius = tacticalOrder.Order.Kind switch
                     {
-                        TacticalOrderKind.Respond => 1f,
-                        TacticalOrderKind.Investigate => 6f,
+                        TacticalOrderKind.Hold => 1f,
+                        TacticalOrderKind.Protect => 6f,
                         _ => float.PositiveInfinity,
                     };
                     if (Vector2.DistanceSquared(new Vector2(cx, cz), tacticalOrder.Anchor)

@@ -79,8 +79,8 @@ internal sealed class AgentStore
                 SpawnTick = _context.CurrentTick,
                 AttackPhase = AttackStateComponent.CreateFromCycleTicks(
                     CombatTempoTuning.ScaleAttackCycleTicks(Math.Max(3, agentConfig.AttackCooldownTicks)),
-                    attackWindup.AttackProgress,
-                    attackWindup.AttackWindupProgress),
+                    attackWindup.WindupRatio,
+                    attackWindup.StrikeRatio),
             };
 
             // Without initialHealth, the agent keeps the vitals that AIAgentState starts with.

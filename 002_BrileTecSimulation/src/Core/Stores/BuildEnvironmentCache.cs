@@ -486,7 +486,7 @@ internal sealed class BuildEnvironmentCache
                 return false;
             }
 
-            if (grid.GetCell(cell.Item1, cell.Item2) != CellState.Empty)
+            if (grid.GetCell(cell.Item1, cell.Item2) != CellState.Open)
             {
                 return false;
             }
@@ -523,7 +523,7 @@ internal sealed class BuildEnvironmentCache
         for (int i = 0; i < desired.Cells.Count; i++)
         {
             var cell = desired.Cells[i];
-            grid.SetCell(cell.Item1, cell.Item2, CellState.BlockedBuilding);
+            grid.SetCell(cell.Item1, cell.Item2, CellState.DynamicBlock);
             // The cells are recorded on the gate so RemoveGeneratedGateUnderLock can clear exactly
             // these cells.
             gate.BlockedCells.Add((cell.Item1, cell.Item2));
@@ -677,7 +677,7 @@ internal sealed class BuildEnvironmentCache
         int outer = 0;
         for (int annotation = 0; annotation < layout.WallRoles.Count; annotation++)
         {
-            if (layout.WallRoles[annotation] == ArenaWallRole.StructuralWall)
+            if (layout.WallRoles[annotation] == ArenaWallRole.Structural)
             {
                 structural++;
             }

@@ -29,6 +29,22 @@ internal sealed class PlayerStore
         }
     }
 
+    /// <summary>
+    /// Stores a player built elsewhere (a reserved portable actor); refused when the id is taken.
+    /// </summary>
+    internal bool TryAddPlayer(PlayerState player)
+    {
+        lock (Lock)
+        {
+            if (!Entities.TryAdd(player.PlayerId, player))
+            {
+                return false;
+            }
+            _context.InvalidateDynamicSpatialGrids();
+            return true;
+        }
+    }
+
     internal PlayerState? GetPlayerIfExists(int playerId)
     {
         lock (Lock)

@@ -1,6 +1,7 @@
 using System.Numerics;
 using BrileTec.Shared.Networking;
 using BrileTec.Simulation.Building;
+using BrileTec.Simulation.Components;
 using BrileTec.Simulation.Npcs;
 
 namespace BrileTec.Simulation.Core.Stores;

@@ -55,7 +55,8 @@ internal sealed class WorldObjectStores
         float collectionRadius,
         bool announceOnSpawn,
         int durability,
-        WorldDropLifecycle lifecycle)
+        WorldDropLifecycle lifecycle,
+        bool isHealthOrb)
     {
         // The id is taken and the entry stored under one lock, so two callers never share an id.
         lock (_worldPickupsLock)
@@ -70,7 +71,8 @@ internal sealed class WorldObjectStores
                 collectionRadius,
                 announceOnSpawn,
                 durability,
-                lifecycle);
+                lifecycle,
+                isHealthOrb);
             _worldPickups[pickupId] = pickup;
             return pickup;
         }
@@ -100,7 +102,8 @@ internal sealed class WorldObjectStores
             collectionRadius,
             announceOnSpawn: true,
             item.Durability,
-            lifecycle);
+            lifecycle,
+            isHealthOrb: false);
         return true;
     }
 
@@ -112,6 +115,31 @@ internal sealed class WorldObjectStores
         lock (_worldPickupsLock)
         {
             return _worldPickups.Remove(pickupId);
+        }
+    }
+
+    /// <summary>
+    /// Hands the pickup to <paramref name="grant"/> under the pickup lock and removes it (logged as
+    /// collected by the player) only when the grant accepts, so two claims can never both take it.
+    /// </summary>
+    internal bool TryCommitWorldPickup(int pickupId, int playerId, Func<WorldPickupState, bool> grant)
+    {
+        lock (_worldPickupsLock)
+        {
+            if (!_worldPickups.TryGetValue(pickupId, out var pickup) || !grant(pickup))
+            {
+                return false;
+            }
+
+            _worldPickups.Remove(pickupId);
+            RecordWorldObjectRemoval(
+                WorldRemovableObjectKind.WorldPickup,
+                pickupId,
+                WorldObjectRemovalReason.Collected,
+                playerId,
+                pickup.Position.X,
+                pickup.Position.Z);
+            return true;
         }
     }
 

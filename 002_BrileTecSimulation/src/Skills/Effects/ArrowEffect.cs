@@ -29,10 +29,9 @@ public sealed class ArrowEffect : ISkillEffect
         var projectileRange = MathF.Max(0f, cast.Range - 0.6f);
         var launchHeight = ProjectileLaunchMath.ResolveHumanoidLaunchHeight(
             player.PlayerId,
-            arenaIndex: 0,
+            0,
             player.JumpHeight,
             player.IsCrouching,
-            isAerialRace: false,
             ActorPresentationScale.Player(player.PlayerId, player.Appearance),
             player.CrouchRampFactor);
         // The arrow's start point and aim come from the resolved bow frame. The locked direction
@@ -63,7 +62,7 @@ public sealed class ArrowEffect : ISkillEffect
         projectile.DamageType = skill.DamageType;
         projectile.SourceSkillId = skill.Id;
         // Ranged casts scale by output only; any other form also adds base damage.
-        projectile.DamageScalingMode = cast.Tuning.ExecutionForm == SkillExecutionForm.Ranged
+        projectile.DamageScalingMode = cast.Tuning.ExecutionForm == SkillExecutionForm.Basic
             ? DamageScalingMode.OutputOnly
             : DamageScalingMode.BaseDamageAndOutput;
         projectile.SourceOutputMultiplier = cast.Tuning.DamageOutputMultiplier;

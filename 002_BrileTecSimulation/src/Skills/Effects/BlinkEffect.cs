@@ -102,7 +102,7 @@ public sealed class BlinkEffect : ISkillEffect
                 new Vector3(origin.X, WorldObjectGround.Sample(simulation.MultiArena, player.ArenaIndex, origin.X, origin.Y) + player.JumpHeight, origin.Y),
                 new Vector3(desired.X, WorldObjectGround.Sample(simulation.MultiArena, player.ArenaIndex, desired.X, desired.Y) + player.JumpHeight, desired.Y),
                 player.Radius,
-                moveHeight: 3f,
+                3f,
                 out var objectHit))
         {
             var motion = desired - origin;

@@ -11,8 +11,8 @@ public sealed class ExplosionEffect : ISkillEffect
     {
         // Direct device throws go to the device system and skip both the strike event and the area
         // damage.
-        if (cast.Tuning.ExecutionForm == SkillExecutionForm.Device
-            && skill.BasicForm?.Behavior == SkillBasicBehavior.DirectDeviceThrow)
+        if (cast.Tuning.ExecutionForm == SkillExecutionForm.Basic
+            && skill.BasicForm?.Behavior == SkillBasicBehavior.ThrownDevice)
         {
             ctx.Devices.Throw(player, skill, in cast, currentTick);
             return;

@@ -35,12 +35,12 @@ public sealed class LaserEffect : ISkillEffect
                 player.PlayerId,
                 effectPower,
                 skill.DamageType,
-                cast.Tuning.ExecutionForm == SkillExecutionForm.Ranged
+                cast.Tuning.ExecutionForm == SkillExecutionForm.Basic
                     ? DamageScalingMode.OutputOnly
                     : DamageScalingMode.BaseDamageAndOutput,
-                IsIntentional: true,
-                RecordUntargetedDamage: !isLockedTowerTarget,
-                IsSkillOrigin: !isLockedTowerTarget,
+                true,
+                !isLockedTowerTarget,
+                !isLockedTowerTarget,
                 ImpactProfile: DamageImpactProfile.Projectile,
                 SourceOutputMultiplier: cast.Tuning.DamageOutputMultiplier,
                 SourceSkillId: skill.Id)

@@ -193,10 +193,10 @@ public sealed class SkillEffectContext
     {
         var damageType = skill.DamageType;
         // HighImpact casts deal unscaled damage.
-        var scalingMode = tuning.ExecutionForm == SkillExecutionForm.HighImpact
+        var scalingMode = tuning.ExecutionForm == SkillExecutionForm.Basic
             ? DamageScalingMode.None
             : DamageScalingMode.Scaled;
-        var impactProfile = skill.EffectType == SkillEffectType.ForceField
+        var impactProfile = skill.EffectType == SkillEffectType.RepulsionAura
             ? DamageImpactProfile.EnvironmentalForceField
             : DamageImpactProfile.EnvironmentalEruption;
         // Only debuffs are applied to enemies hit by the area. A buff status on the skill is
@@ -235,8 +235,8 @@ public sealed class SkillEffectContext
                         false,
                         false,
                         false,
-                        attackerActivationEpoch: 0,
-                        targetActivationEpoch: 0,
+                        0,
+                        0,
                         DamageImpactProfile.GroundedImpact,
                         tuning.DamageOutputMultiplier,
                         skill.Id)
@@ -275,8 +275,8 @@ public sealed class SkillEffectContext
                 true,
                 true,
                 true,
-                attackerActivationEpoch: 0,
-                targetActivationEpoch: 0,
+                0,
+                0,
                 impactProfile,
                 tuning.DamageOutputMultiplier,
                 skill.Id)
@@ -325,8 +325,8 @@ public sealed class SkillEffectContext
                 true,
                 true,
                 true,
-                attackerActivationEpoch: 0,
-                targetActivationEpoch: 0,
+                0,
+                0,
                 impactProfile,
                 tuning.DamageOutputMultiplier,
                 skill.Id)
@@ -367,8 +367,8 @@ public sealed class SkillEffectContext
                 true,
                 false,
                 false,
-                attackerActivationEpoch: 0,
-                targetActivationEpoch: 0,
+                0,
+                0,
                 impactProfile,
                 tuning.DamageOutputMultiplier,
                 skill.Id)
@@ -545,7 +545,7 @@ public sealed class SkillEffectContext
         _context.ReadAgents(_agentReadBuffer);
         foreach (var agent in _agentReadBuffer)
         {
-            if (!agent.IsAlive || agent.ArenaIndex != source.ArenaIndex || !DiplomacyResolver.CanPlayerDamageAgent(_context, source, agent, requireLineOfSight: false))
+            if (!agent.IsAlive || agent.ArenaIndex != source.ArenaIndex || !DiplomacyResolver.CanPlayerDamageAgent(_context, source, agent))
             {
                 continue;
             }
@@ -575,7 +575,7 @@ public sealed class SkillEffectContext
             if (!target.IsAlive ||
                 target.PlayerId == source.PlayerId ||
                 target.ArenaIndex != source.ArenaIndex ||
-                !DiplomacyResolver.CanPlayerDamage(_context, source, target.PlayerId, target.Team, requireLineOfSight: false))
+                !DiplomacyResolver.CanPlayerDamage(_context, source, target.PlayerId, target.Team))
             {
                 continue;
             }
@@ -620,7 +620,7 @@ public sealed class SkillEffectContext
         {
             if (!agent.IsAlive ||
                 agent.ArenaIndex != source.ArenaIndex ||
-                !DiplomacyResolver.CanPlayerDamageAgent(_context, source, agent, requireLineOfSight: false))
+                !DiplomacyResolver.CanPlayerDamageAgent(_context, source, agent))
             {
                 return false;
             }
@@ -634,7 +634,7 @@ public sealed class SkillEffectContext
             !target.IsAlive ||
             target.PlayerId == source.PlayerId ||
             target.ArenaIndex != source.ArenaIndex ||
-            !DiplomacyResolver.CanPlayerDamage(_context, source, target.PlayerId, target.Team, requireLineOfSight: false))
+            !DiplomacyResolver.CanPlayerDamage(_context, source, target.PlayerId, target.Team))
         {
             return false;
         }

@@ -30,7 +30,7 @@ internal sealed class StormLinkEffect : ISkillEffect
         // Motor injury misdirects the release.
         if (StatusEffectSystem.ShakesAim(player.StatusEffects, player.StatusTiers))
         {
-            fireDir = AimTremor.Apply(fireDir, player.PlayerId, currentTick);
+            fireDir = AimTremor.Apply(fireDir, player.PlayerId, currentTick, 6f);
         }
 
         // Example: at 30 ticks per second, a range of 12.1 becomes 11.5, and 11.5 / 23 × 30 = 15
@@ -46,11 +46,10 @@ internal sealed class StormLinkEffect : ISkillEffect
 
         var launchHeight = ProjectileLaunchMath.ResolveHumanoidLaunchHeight(
             player.PlayerId,
-            projectileKind: 0,
+            0,
             player.JumpHeight,
             player.IsCrouching,
-            jumpPrimitiveActive: false,
-            visualRadius: ActorPresentationScale.Player(player.PlayerId, player.Appearance));
+            presentationScale: ActorPresentationScale.Player(player.PlayerId, player.Appearance));
         var spawnPosition = ProjectileLaunchMath.ComputeSpawnPosition(player.X, player.Y, fireDir, launchHeight);
         var velocity = ProjectileLaunchMath.ComputeVelocity(
             fireDir,
@@ -62,8 +61,8 @@ internal sealed class StormLinkEffect : ISkillEffect
             sourceEntityId: player.PlayerId,
             spawnPosition: spawnPosition,
             velocity: velocity,
-            damagePerTick: MathF.Max(1f, cast.Power),
-            playerTeam: player.TeamId,
+            damage: MathF.Max(1f, cast.Power),
+            teamId: player.TeamId,
             currentTick: currentTick);
         projectile.SourceKind = DamageSourceKind.Player;
         projectile.DeclaredTargetEntityId = cast.LockedTargetId;
@@ -77,8 +76,8 @@ internal sealed class StormLinkEffect : ISkillEffect
         projectile.CruiseHeightY = 1.15f;
         projectile.MuzzleSettleEndTick = currentTick + ProjectileLaunchMath.ResolveMuzzleSettleTicks(
             launchHeight,
-            maxVerticalPitchDegrees: 50,
-            launchSpeedScale: 1.65f);
+            tickRate: 50,
+            flightSpeedMultiplier: 1.65f);
         // The arrow expires after the same number of ticks that was registered with the link.
         projectile.MaxLifetimeTicks = flightTicks;
         ctx.ProjectileSystem.SpawnProjectile(projectile);

@@ -28,7 +28,7 @@ public sealed class WeaponSwapEffect : ISkillEffect
             return;
         }
 
-        player.WeaponStance = cast.TargetWeaponSlot == EquipmentSlot.OffHand
+        player.WeaponStance = cast.TargetWeaponSlot == EquipmentSlot.Offhand
             ? WeaponStance.OffHand
             : WeaponStance.MainHand;
         // The ready tick counts forward from this tick by half a second converted to ticks.

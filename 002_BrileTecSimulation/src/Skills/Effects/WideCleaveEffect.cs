@@ -1,6 +1,7 @@
 using System;
 using System.Numerics;
 using BrileTec.Shared.Combat;
+using CombatCore.Damage;
 using BrileTec.Shared.GameData;
 using BrileTec.Shared.Networking;
 using BrileTec.Simulation.AI;
@@ -85,10 +86,10 @@ public sealed class WideCleaveEffect : ISkillEffect
         ctx.DamageSystem.QueueDamage(new DamageRequest(
             targetId, sourceId, MathF.Max(1f, cast.Power),
             skill.DamageType, DamageScalingMode.Magical, true,
-            ReactiveCombatEffects: reactiveCombatEffects,
-            ThreatSupportsMovementControl: reactiveCombatEffects,
+            CanReflect: reactiveCombatEffects,
+            CanLifeSteal: reactiveCombatEffects,
             ImpactProfile: DamageImpactProfile.Cleave,
-            OutputMultiplier: cast.Tuning.DamageOutputMultiplier,
-            DamageSourceSkillId: skill.Id) { SourceKind = DamageSourceKind.Player });
+            SourceOutputMultiplier: cast.Tuning.DamageOutputMultiplier,
+            SourceSkillId: skill.Id) { SourceKind = DamageSourceKind.Player });
     }
 }

@@ -32,7 +32,7 @@ public sealed class WorldStartScenarioDefinition
     /// Checks the references the scenario makes into other tables (see GameDataForeignKeys,
     /// "scenarios") and its tuning bounds; each problem is one message.
     /// </summary>
-    public IEnumerable<string> Validate(GameDataCatalog data, ItemTemplateDatabase itemTemplates)
+    public IEnumerable<string> Validate(GameDataCatalog data, IItemTemplateProvider itemTemplates)
     {
         var errors = new List<string>();
         if (!Tuning.IsValid)
