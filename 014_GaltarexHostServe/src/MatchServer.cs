@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using GolgedarEngine;
 using BrileTec.Simulation.Snapshot;
 using Galtarex.Contracts;
 using Galtarex.Match;
@@ -54,7 +53,7 @@ public sealed class MatchServer : IDisposable
     private readonly long _startDelayTicks;
     private readonly MainThreadDispatcher _dispatcher = new();
     private readonly List<RemoteClient> _clients = new();
-    private readonly List<(int SeatId, string Name, string Actor, string Kind)> _humanSeats = new();
+    private readonly List<(int SeatId, string Name, string? Actor, string Kind)> _humanSeats = new();
     private readonly RoomSeatPlan? _plan;
     private readonly int _openSeats;
     private readonly MatchClock _clock = new(50);

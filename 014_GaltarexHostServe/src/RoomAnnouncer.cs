@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using GolgedarEngine;
 using Galtarex.Match;
 using Galtarex.Net;
 

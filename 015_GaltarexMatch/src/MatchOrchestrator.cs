@@ -120,8 +120,8 @@ public sealed class MatchOrchestrator
         Traps.Clear();
         RecordBanner(outcome switch
         {
-            MatchOutcome.Victory => "Challengers cleared the gauntlet.",
-            MatchOutcome.Defeat => "The gauntlet holds.",
+            MatchOutcome.ChallengersWon => "Challengers cleared the gauntlet.",
+            MatchOutcome.MasterWon => "The gauntlet holds.",
             _ => "Match aborted.",
         });
     }

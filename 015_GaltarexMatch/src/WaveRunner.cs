@@ -69,7 +69,7 @@ public sealed class WaveRunner
             // A scenario the validator would reject, but never trust it. An empty scenario is not a
             // match, it is a small win, and it says so rather than spawning nothing forever.
             State = WaveRunnerState.Finished;
-            Outcome = MatchOutcome.ClearedWaves;
+            Outcome = MatchOutcome.ChallengersWon;
             Finished?.Invoke(Outcome);
             return;
         }
@@ -88,7 +88,7 @@ public sealed class WaveRunner
                 if (_world.CountLiveChallengers() <= 0)
                 {
                     // Lost regardless of what else is happening.
-                    End(MatchOutcome.PartyWiped);
+                    End(MatchOutcome.MasterWon);
                     return;
                 }
 
@@ -110,7 +110,7 @@ public sealed class WaveRunner
                 // The last wave cleared is the win.
                 if (_waveCursor + 1 >= _waves.Count)
                 {
-                    End(MatchOutcome.ClearedWaves);
+                    End(MatchOutcome.ChallengersWon);
                     return;
                 }
 
@@ -123,7 +123,7 @@ public sealed class WaveRunner
             case WaveRunnerState.Breather:
                 if (_world.CountLiveChallengers() <= 0)
                 {
-                    End(MatchOutcome.PartyWiped);
+                    End(MatchOutcome.MasterWon);
                     return;
                 }
 
