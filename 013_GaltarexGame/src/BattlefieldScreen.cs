@@ -102,7 +102,7 @@ public sealed class BattlefieldScreen : GameObject
 
         // While any modal (create form, joining overlay or login panel) is up, the list still
         // draws but registers no hits, so a click cannot pick a room behind the overlay.
-        var modalOpen = _director.Mode is not BattlefieldMode.Browsing || _director.LoginOpen;
+        var modalOpen = _director.Mode is not BattlefieldMode.Browse || _director.LoginOpen;
         DrawRoomList(width, height, hitTestable: !modalOpen);
         DrawDetailAndHints(width, height);
         DrawStatusBar(width, height);
@@ -154,7 +154,7 @@ public sealed class BattlefieldScreen : GameObject
                 AccountPhase.SignedIn => (
                     $"{account.Identity.DisplayName}  {VerifiedBadge()}",
                     "golgufus account   [L] sign out"),
-                AccountPhase.Pending => ("signing in" + Dots(), "[Esc] cancel"),
+                AccountPhase.Exchanging => ("signing in" + Dots(), "[Esc] cancel"),
                 AccountPhase.Failed => ("sign-in failed", "[L] retry"),
                 _ when account.FailureMessage is { Length: > 0 } reason => ($"guest: {account.Identity.DisplayName}", $"{reason}   [L] sign in"),
                 _ => ($"guest: {account.Identity.DisplayName}", "[L] sign in   [N] rename   [G] play once"),
@@ -464,7 +464,7 @@ public sealed class BattlefieldScreen : GameObject
         var bodyColor = BodyColor;
         switch (account.Phase)
         {
-            case AccountPhase.Pending:
+            case AccountPhase.Exchanging:
                 body.Add("signing in" + Dots());
                 break;
             case AccountPhase.Failed:
@@ -484,7 +484,7 @@ public sealed class BattlefieldScreen : GameObject
         _modalBody.Position = new Vector2f(x + 24f, y + 60f);
         _modalBody.Draw();
 
-        _hints.Value = account.Phase == AccountPhase.Pending
+        _hints.Value = account.Phase == AccountPhase.Exchanging
             ? "[Esc] cancel"
             : _director.TextEntryActive
                 ? "[Enter] sign in   [Esc] close"

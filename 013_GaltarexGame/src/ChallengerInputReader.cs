@@ -36,28 +36,29 @@ public sealed class ChallengerInputReader : GameObject
         var strafe = (Engine.IsKeyDown(Keyboard.Key.S) ? 1f : 0f) - (Engine.IsKeyDown(Keyboard.Key.W) ? 1f : 0f);
         var flags = ChallengerInputFlags.None;
         if (Engine.IsKeyDown(Keyboard.Key.LShift) || Engine.IsKeyDown(Keyboard.Key.RShift))
-            flags |= ChallengerInputFlags.Jump;
+            flags |= ChallengerInputFlags.Sprint;
         // Space and the skill keys are edge-triggered, so holding them fires once per press while
-        // movement and jump are held states.
+        // movement and sprint are held states.
         if (Engine.IsKeyPressed(Keyboard.Key.Space))
-            flags |= ChallengerInputFlags.FirePrimary;
+            flags |= ChallengerInputFlags.Jump;
         var aimX = 0f;
         var aimY = 0f;
         if (Engine.IsMouseButtonPressed(Mouse.Button.Left))
         {
             var pawn = _director.Snapshot?.Players.FirstOrDefault(p => p.PlayerId == _director.SeatId);
-            if (pawn is not null)
+            // Players are structs: a miss comes back as the default one, whose id is not this seat's.
+            if (pawn is { } found && found.PlayerId == _director.SeatId)
             {
-                var dx = _director.Cursor.wx - pawn.X;
-                var dy = _director.Cursor.wy - pawn.Y;
+                var dx = _director.Cursor.X - found.X;
+                var dy = _director.Cursor.Z - found.Y;
                 var length = MathF.Sqrt((dx * dx) + (dy * dy));
-                // A cursor directly on the pawn gives no direction, so no secondary fire is sent
+                // A cursor directly on the pawn gives no direction, so no attack is sent
                 // rather than dividing by zero.
                 if (length > 0.001f)
                 {
                     aimX = dx / length;
                     aimY = dy / length;
-                    flags |= ChallengerInputFlags.FireSecondary;
+                    flags |= ChallengerInputFlags.AttackCommand;
                 }
             }
         }
@@ -69,7 +70,7 @@ public sealed class ChallengerInputReader : GameObject
             // Num1.
             var key = Keyboard.Key.Num1 + slot;
             if (Engine.IsKeyPressed(key))
-                _director.SendCastSkill(slot, _director.Cursor.wx, _director.Cursor.wy);
+                _director.SendCastSkill(slot, _director.Cursor.X, _director.Cursor.Z);
         }
 
         // Don't spam an unchanged idle state — but always send a change, including a key

@@ -11,7 +11,7 @@ public enum GameMode
     /// <summary>Run a full match in-process and render it (no network).</summary>
     LocalMatch,
 
-    /// <summary>Join an already-running authoritative session over UDP.</summary>
+    /// <summary>Join an already-running authoritative session over TCP.</summary>
     Join,
 
     /// <summary>Print <c>--help</c> text and exit.</summary>

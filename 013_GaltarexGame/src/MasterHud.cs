@@ -225,7 +225,7 @@ public sealed class MasterHud : GameObject
             _outcome.Value = _view.Outcome switch
             {
                 MatchOutcome.ChallengersWon => "CHALLENGERS CLEARED IT",
-                MatchOutcome.MatchFailed => "THE GAUNTLET HOLDS",
+                MatchOutcome.MasterWon => "THE GAUNTLET HOLDS",
                 _ => "MATCH ABORTED"
             };
             _outcome.Draw();

@@ -59,7 +59,7 @@ public sealed class MasterInput : GolgedarEngine.GameObject
                 _ => SFML.Window.Keyboard.Key.Num3,
             };
             if (Engine.IsKeyPressed(key))
-                _verbs.FireTrigger(i, _view.Cursor.CursorX, _view.Cursor.CursorZ);
+                _verbs.FireTrigger(i, _view.Cursor.X, _view.Cursor.Z);
         }
 
         // Possess / release.
@@ -69,8 +69,8 @@ public sealed class MasterInput : GolgedarEngine.GameObject
             // panel never possesses.
             var entityId = NearestAgent(
                 1,
-                _view.Cursor.CursorX,
-                _view.Cursor.CursorZ,
+                _view.Cursor.X,
+                _view.Cursor.Z,
                 maxMetres: PossessPickRadiusMetres);
 
             // Zero means no candidate was found. The rejection is shown only locally and no verb

@@ -80,7 +80,7 @@ public sealed class MatchDirector : GolgedarEngine.GameObject, IMatchView, IMast
 
     public int CurrentTick => _session?.CurrentTick ?? 0;
     public bool IsFinished => _session?.IsFinished ?? false;
-    public MatchOutcome Outcome => _session?.Outcome ?? MatchOutcome.Running;
+    public MatchOutcome Outcome => _session?.Outcome ?? MatchOutcome.None;
     public string? Failure => _failure;
 
     private TransientMessage _lastRejection;
@@ -89,7 +89,7 @@ public sealed class MatchDirector : GolgedarEngine.GameObject, IMatchView, IMast
         get => _lastRejection.Value;
         set => _lastRejection.Set(value);
     }
-    public (float CursorX, float CursorZ) Cursor { get; set; }
+    public (float X, float Z) Cursor { get; set; }
 
     public string ScenarioName => _scenario.Name;
     public int WaveIndex => _session?.Match.Waves.CurrentWaveIndex ?? -1;
@@ -156,7 +156,7 @@ public sealed class MatchDirector : GolgedarEngine.GameObject, IMatchView, IMast
     public void Release() => _session?.Match.Possession.Release(_session.CurrentTick);
 
     public void Steer(float directionX, float directionZ) =>
-        _session?.Match.Possession.Steer(directionX, directionZ, _session.CurrentTick);
+        _session?.Match.Possession.Steer(new System.Numerics.Vector2(directionX, directionZ), false, _session.CurrentTick);
 
     public void AttackNow(int targetEntityId) =>
         _session?.Match.Possession.AttackNow(targetEntityId, _session.CurrentTick);

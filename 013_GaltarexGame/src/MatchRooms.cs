@@ -112,7 +112,7 @@ public sealed class MatchRooms : RoomData
             // Battlefield room; a direct join has no room to return to.
             var remote = plan?.Host is not null
                 ? new RemoteMatchDirector(plan.Host, plan.Port, plan.Role, plan.Name,
-                    plan.ClassId, plan.TalnodorUserId, plan.IdentityKind,
+                    plan.ClassId, plan.GolgufusUserId, plan.IdentityKind,
                     battlefieldLaunched: true)
                 : new RemoteMatchDirector(_join!.Value.Host, _join.Value.Port,
                     _join.Value.Role, _join.Value.DisplayName, _join.Value.ClassId,

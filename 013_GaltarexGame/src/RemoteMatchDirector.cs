@@ -134,11 +134,11 @@ public sealed class RemoteMatchDirector : GameObject, IMatchView, IMasterVerbs
             WireOpcode.FireTrigger,
             WirePayloads.WriteFireTrigger((byte)slotIndex, cursorX, cursorZ)));
     public void Possess(int entityId) =>
-        Send(WireProtocol.EncodeEnvelope(WireOpcode.Possess, WirePayloads.WriteEntityId(entityId)));
-    public void Release() => Send(WireProtocol.EncodeEnvelope(WireOpcode.Release, ReadOnlySpan<byte>.Empty));
+        Send(WireProtocol.EncodeEnvelope(WireOpcode.PossessCreature, WirePayloads.WriteEntityId(entityId)));
+    public void Release() => Send(WireProtocol.EncodeEnvelope(WireOpcode.ReleaseCreature, ReadOnlySpan<byte>.Empty));
     public void Steer(float directionX, float directionZ) =>
-        Send(WireProtocol.EncodeEnvelope(WireOpcode.Steer, WirePayloads.WriteSteer(directionX, directionZ)));
-    public void AttackNow(int targetEntityId) => Send(WireProtocol.EncodeEnvelope(WireOpcode.AttackNow, WirePayloads.WriteEntityId(targetEntityId)));
+        Send(WireProtocol.EncodeEnvelope(WireOpcode.MasterSteer, WirePayloads.WriteSteer(new System.Numerics.Vector2(directionX, directionZ), wantsToRun: false)));
+    public void AttackNow(int targetEntityId) => Send(WireProtocol.EncodeEnvelope(WireOpcode.MasterBasicAttack, WirePayloads.WriteEntityId(targetEntityId)));
 
     /// <summary>Sends the challenger's per-frame input bundle.</summary>
     public void SendChallengerInput(float moveX, float moveZ, ChallengerInputFlags flags, float attackX, float attackZ) =>
@@ -205,7 +205,7 @@ public sealed class RemoteMatchDirector : GameObject, IMatchView, IMasterVerbs
                     SimCoreToken = MatchSimulation.SimCoreToken,
                 },
                 Loadout = role == "challenger" ? new ChallengerLoadout { ClassId = classId } : null,
-                TalnodorUserId = talnodorUserId,
+                GolgufusUserId = talnodorUserId,
                 IdentityKind = identityKind,
             };
             // The connection is stored and its handlers attached before Start, so no early frame
@@ -263,7 +263,7 @@ public sealed class RemoteMatchDirector : GameObject, IMatchView, IMasterVerbs
             Phase = ConnectionPhase.Joining;
             // Without a pending join nothing is sent, and the seat stays in Joining.
             if (_pendingJoin is { } deferredJoin)
-                connection.Send(WireProtocol.EncodeJsonEnvelope(WireOpcode.Join, deferredJoin));
+                connection.Send(WireProtocol.EncodeJsonEnvelope(WireOpcode.JoinRequest, deferredJoin));
             return;
         }
 
@@ -290,7 +290,7 @@ public sealed class RemoteMatchDirector : GameObject, IMatchView, IMasterVerbs
 
                 break;
 
-            case WireOpcode.JoinRefused:
+            case WireOpcode.JoinCompatReport:
                 var refused = WireProtocol.ReadJson<JoinCompatReport>(payload);
                 Phase = ConnectionPhase.Failed;
                 // With no listed issues a generic message is shown; each issue is shown with its
@@ -302,9 +302,9 @@ public sealed class RemoteMatchDirector : GameObject, IMatchView, IMasterVerbs
                     Log.Warn($"Join refused — {issue.Code}: {issue.Message} ({issue.FixHint})");
                 break;
 
-            case WireOpcode.Snapshot:
+            case WireOpcode.SnapshotDelta:
             // Both kinds of snapshot are read the same way; only the latest is kept.
-            case WireOpcode.FullSnapshot:
+            case WireOpcode.SnapshotBaseline:
                 try
                 {
                     // The arena layout rides along with the snapshot when present.
@@ -330,7 +330,7 @@ public sealed class RemoteMatchDirector : GameObject, IMatchView, IMasterVerbs
 
                 break;
 
-            case WireOpcode.Hud:
+            case WireOpcode.HudState:
                 // A HUD frame that fails to parse keeps the last good state instead of blanking
                 // the HUD.
                 _hud = WireProtocol.ReadJson<HudState>(payload) ?? _hud;
@@ -354,7 +354,7 @@ public sealed class RemoteMatchDirector : GameObject, IMatchView, IMasterVerbs
 
                 break;
 
-            case WireOpcode.Notice:
+            case WireOpcode.ServerNotice:
                 var notice = WireProtocol.ReadJson<ServerNotice>(payload);
                 if (notice is not null)
                 {
@@ -372,10 +372,10 @@ public sealed class RemoteMatchDirector : GameObject, IMatchView, IMasterVerbs
             // These codes are only ever sent by the client, so receiving them changes nothing.
             case WireOpcode.Ping:
             case WireOpcode.FireTrigger:
-            case WireOpcode.Possess:
-            case WireOpcode.Release:
-            case WireOpcode.Steer:
-            case WireOpcode.AttackNow:
+            case WireOpcode.PossessCreature:
+            case WireOpcode.ReleaseCreature:
+            case WireOpcode.MasterSteer:
+            case WireOpcode.MasterBasicAttack:
             case WireOpcode.ChallengerInput:
                 // Master-input opcodes the client never receives back; ignored.
                 break;

@@ -128,12 +128,12 @@ public sealed class UnitLayer : GameObject
                     p.CurrentAttackPhase, p.ActiveAttackPreset,
                     p.AttackWindupTicks, p.AttackStrikeTicks, p.AttackRecoveryTicks,
                     50);
-                (float playerFacingX, float playerFacingZ) = p.CurrentAttackPhase != AttackPhase.Idle
+                (float playerFacingX, float playerFacingZ) = p.CurrentAttackPhase != AttackPhase.Steady
                     ? (p.AttackDirX, p.AttackDirY)
                     : (p.VelocityX, p.VelocityY);
                 DrawUnit(p.X, p.Y, 0.8f, ChallengerColor,
                     p.Health, p.MaxHealth, -p.PlayerId, playerClip, deltaSeconds, posed: true, playerFacingX, playerFacingZ);
-                if (p.CurrentAttackPhase != AttackPhase.Idle)
+                if (p.CurrentAttackPhase != AttackPhase.Steady)
                 {
                     DrawTelegraph(p.X, p.Y, p.AttackDirX, p.AttackDirY, p.AttackPhaseStartTick,
                         p.AttackWindupTicks, p.AttackStrikeTicks, p.AttackRecoveryTicks,
@@ -159,7 +159,7 @@ public sealed class UnitLayer : GameObject
             DrawUnit(m.X, m.Z, radius, color, m.Health, m.MaxHealth, m.EntityId, monsterClip, deltaSeconds, posed: true,
                 facingX: m.FacingDirection.X, facingZ: m.FacingDirection.Z);
 
-            if (m.CurrentAttackPhase != AttackPhase.Idle)
+            if (m.CurrentAttackPhase != AttackPhase.Steady)
             {
                 DrawTelegraph(m.X, m.Z, m.AttackDirX, m.AttackDirZ, m.AttackPhaseStartTick,
                     m.AttackWindupTicks, m.AttackStrikeTicks, m.AttackRecoveryTicks, frozenSnapshot.Tick);
@@ -171,7 +171,7 @@ public sealed class UnitLayer : GameObject
             }
 
             // Only hunting agents on team 1 show the facing line.
-            if (m.CurrentState == AIState.Hunting && m.TeamId == 1)
+            if (m.CurrentState == AIState.Chase && m.TeamId == 1)
             {
                 DrawFacing(m.X, m.Z, m.FacingDirection.X, m.FacingDirection.Z, radius);
             }

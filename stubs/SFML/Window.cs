@@ -13,6 +13,7 @@ public static class Keyboard
         Num0, Num1, Num2, Num3, Num4, Num5, Num6, Num7, Num8, Num9,
         Escape, LControl, LShift, LAlt, RControl, RShift, RAlt,
         Space, Enter, Backspace, Tab, Left, Right, Up, Down,
+        LBracket, RBracket, Add, Subtract,
     }
 }
 

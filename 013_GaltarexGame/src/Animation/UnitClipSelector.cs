@@ -38,7 +38,7 @@ public static class UnitClipSelector
     {
         // Any phase other than Idle means an attack is in progress, so it overrides the AI state
         // and the returned fallback name is Attack.
-        if (attackPhase != AttackPhase.Idle)
+        if (attackPhase != AttackPhase.Steady)
         {
             // The sum is clamped to at least one tick so a preset with all-zero phases still
             // reports a positive duration, e.g. 0+0+0 ticks at 30 Hz gives 1/30 s rather than
@@ -54,12 +54,12 @@ public static class UnitClipSelector
         // compile error.
         var clip = state switch
         {
-            AIState.Pursuing => Run,
-            AIState.KingRush => Run,
-            AIState.Channeling => Walk,
-            AIState.Regrouping => Walk,
-            AIState.Disengaging => Walk,
-            _ => Idle, // Idle, Supporting, and any future state
+            AIState.Chase => Run,
+            AIState.Flee => Run,
+            AIState.Attack => Walk,
+            AIState.Orbit => Walk,
+            AIState.Retreat => Walk,
+            _ => Idle, // Idle, Wander, Calm, Alert, Searching, and any future state
         };
         // Locomotion clips carry zero seconds, leaving their playback speed to the view, with Idle
         // as the fallback name.
@@ -81,7 +81,7 @@ public static class UnitClipSelector
         int recoveryTicks,
         int tickRate)
     {
-        if (attackPhase != AttackPhase.Idle)
+        if (attackPhase != AttackPhase.Steady)
         {
             var totalTicks = Math.Max(1, windupTicks + strikeTicks + recoveryTicks);
             var seconds = tickRate > 0 ? totalTicks / (float)tickRate : 0f;
