@@ -100,8 +100,7 @@ internal sealed class SettlementRestoreCommandHandler : ISimulationCommandHandle
                 AnchorGridX = record.AnchorGridX,
                 AnchorGridZ = record.AnchorGridZ,
                 TreasuryBalance = Math.Max(0L, record.TreasuryBalance),
-                UpkeepState = Enum.IsDefined(typeof(BrileTec.Shared.Settlement.SettlementUpkeepState),
-                    (int)record.UpkeepState)
+                UpkeepState = Enum.IsDefined((BrileTec.Shared.Settlement.SettlementUpkeepState)record.UpkeepState)
                         ? (BrileTec.Shared.Settlement.SettlementUpkeepState)record.UpkeepState
                         : BrileTec.Shared.Settlement.SettlementUpkeepState.Funded,
                 UpkeepDebtPeriods = Math.Max(0, record.UpkeepDebtPeriods),
@@ -117,7 +116,7 @@ internal sealed class SettlementRestoreCommandHandler : ISimulationCommandHandle
                     continue;
 
                 BrileTec.Shared.Settlement.SettlementRole role =
-                    Enum.IsDefined(typeof(BrileTec.Shared.Settlement.SettlementRole), (int)member.Role)
+                    Enum.IsDefined((BrileTec.Shared.Settlement.SettlementRole)member.Role)
                         ? (BrileTec.Shared.Settlement.SettlementRole)member.Role
                         : BrileTec.Shared.Settlement.SettlementRole.None;
                 // Unknown role bytes become None and are dropped. Founder is never granted to a
@@ -139,10 +138,8 @@ internal sealed class SettlementRestoreCommandHandler : ISimulationCommandHandle
                     || incident.HostileHits <= 0
                     || incident.FirstHostileWorldTick < 0
                     || incident.LastHostileWorldTick < incident.FirstHostileWorldTick
-                    || !Enum.IsDefined(typeof(BrileTec.Shared.Settlement.SettlementIncidentStatus),
-                        (int)incident.Status)
-                    || !Enum.IsDefined(typeof(BrileTec.Shared.Settlement.SettlementIncidentResolution),
-                        (int)incident.Resolution))
+                    || !Enum.IsDefined((BrileTec.Shared.Settlement.SettlementIncidentStatus)incident.Status)
+                    || !Enum.IsDefined((BrileTec.Shared.Settlement.SettlementIncidentResolution)incident.Resolution))
                     continue;
 
                 var status = (BrileTec.Shared.Settlement.SettlementIncidentStatus)incident.Status;

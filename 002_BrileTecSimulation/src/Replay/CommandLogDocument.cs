@@ -134,16 +134,20 @@ public static class CommandLogReader
             // every iteration.
             using var document = System.Text.Json.JsonDocument.Parse(rawLine);
             var root = document.RootElement;
-            var kind = root.GetProperty("kind").GetString();
+            // CommandLogWriter names the record kind "type" and a command's type "commandType";
+            // older logs used "kind" and "type". A record carrying "kind" is read the older way.
+            var legacy = root.TryGetProperty("kind", out var legacyKind);
+            var kind = legacy ? legacyKind.GetString() : root.GetProperty("type").GetString();
+            var commandTypeName = legacy ? "type" : "commandType";
             switch (kind)
             {
                 case "header":
                     if (header != null || recordCount != 1) throw new InvalidDataException("Duplicate or misplaced replay header.");
                     header = new(
-                        root.GetProperty("version").GetInt32(),
+                        root.GetProperty(legacy ? "version" : "format").GetInt32(),
                         ParseHexULong(root.GetProperty("seed").GetString()),
                         root.GetProperty("tickRate").GetInt32(),
-                        root.TryGetProperty("contentHash", out var contentHash) ? contentHash.GetString() : null)
+                        root.TryGetProperty(legacy ? "contentHash" : "content", out var contentHash) ? contentHash.GetString() : null)
                     {
                         Identity = root.TryGetProperty("identity", out var identity)
                             ? System.Text.Json.JsonSerializer.Deserialize<CommandLogIdentity>(identity) : null,
@@ -158,7 +162,7 @@ public static class CommandLogReader
                     break;
                 case "command":
                     {
-                        var type = root.GetProperty("type").GetString();
+                        var type = root.GetProperty(commandTypeName).GetString();
                         // Both the outer type and any guarded inner type are checked before
                         // decoding. A wrapper must name a known catalog type that is neither
                         // rejected nor another wrapper.
@@ -179,7 +183,7 @@ public static class CommandLogReader
                                 throw new InvalidDataException("portable_private_replay_required");
                         }
                         var decoded = codec.Decode(
-                            root.GetProperty("type").GetString() ?? throw new InvalidOperationException("command line missing type"),
+                            type ?? throw new InvalidOperationException("command line missing type"),
                             root.GetProperty("payload"));
                         commands.Add(decoded);
                         // Only version 2 commands carry an accepted tick and a sequence. The
@@ -192,7 +196,9 @@ public static class CommandLogReader
                     dispatched.Add(new(root.GetProperty("dispatchTick").GetInt32(), root.GetProperty("sequence").GetInt64()));
                     break;
                 case "terminal":
-                    terminal = new(root.GetProperty("finalTick").GetInt32(), ParseHexULong(root.GetProperty("finalHash").GetString()), root.GetProperty("recordCount").GetInt32(), root.GetProperty("acceptedCommands").GetInt32(), root.GetProperty("dispatchedCommands").GetInt32(), root.GetProperty("hashes").GetInt32());
+                    terminal = legacy
+                        ? new(root.GetProperty("finalTick").GetInt32(), ParseHexULong(root.GetProperty("finalHash").GetString()), root.GetProperty("recordCount").GetInt32(), root.GetProperty("acceptedCommands").GetInt32(), root.GetProperty("dispatchedCommands").GetInt32(), root.GetProperty("hashes").GetInt32())
+                        : new(root.GetProperty("finalTick").GetInt32(), ParseHexULong(root.GetProperty("hash").GetString()), root.GetProperty("records").GetInt32(), root.GetProperty("accepted").GetInt32(), root.GetProperty("applied").GetInt32(), root.GetProperty("hashes").GetInt32());
                     break;
                 case "replayGap":
                     // A gap marker rejects the whole log, just like the portable command types

@@ -1,0 +1,55 @@
+using BrileTec.Simulation.AI;
+using BrileTec.Simulation.Headless;
+using BrileTec.Simulation.Input;
+
+namespace BrileTec.Simulation.Tests;
+
+public class AITests
+{
+    private const int HostileTeam = 299;
+
+    private static (HeadlessSimulationCore Core, PlayerState Player) StartWorld()
+    {
+        var core = new HeadlessSimulationCore(3);
+        Assert.True(core.EnsurePlayer(1, "bait"));
+        core.Step();
+        return (core, core.Context.GetPlayerIfExists(1)!);
+    }
+
+    private static float Distance(AIAgentState agent, PlayerState player)
+        => MathF.Sqrt((agent.X - player.X) * (agent.X - player.X) + (agent.Z - player.Y) * (agent.Z - player.Y));
+
+    [Fact]
+    public void AHostileCreatureNearAPlayerChasesAndAttacks()
+    {
+        var (core, player) = StartWorld();
+        using var _core = core;
+        core.EnqueueInput(new SpawnCreatureCommand(core.CurrentTick + 1, player.ArenaIndex, 1, HostileTeam, player.X, player.Y + 7f));
+        core.Step();
+        var creature = Assert.Single(core.Context.GetAllAgents());
+        float start = Distance(creature, player);
+
+        for (int i = 0; i < 300 && Distance(creature, player) > creature.Agent.AttackRange + 1f; i++) core.Step();
+        Assert.True(Distance(creature, player) < start - 3f, $"distance {start} -> {Distance(creature, player)}");
+
+        float health = player.Vitals.Health;
+        for (int i = 0; i < 300 && player.Vitals.Health >= health; i++) core.Step();
+        Assert.True(player.Vitals.Health < health, "the creature never hit the player");
+    }
+
+    [Fact]
+    public void HostileCreaturesSpawnedTogetherFormASquad()
+    {
+        var (core, player) = StartWorld();
+        using var _core = core;
+        for (int i = 0; i < 4; i++)
+            core.EnqueueInput(new SpawnCreatureCommand(core.CurrentTick + 1, player.ArenaIndex, 1, HostileTeam, player.X + 20f + i * 1.5f, player.Y + 20f));
+        core.Step(5);
+
+        var squads = core.Systems.Ai.Squads;
+        Assert.True(squads.SquadCount >= 1);
+        var squad = squads.GetSquadOf(core.Context.GetAllAgents()[0].EntityId);
+        Assert.NotNull(squad);
+        Assert.True(squad!.Members.Count >= 2, $"squad of {squad.Members.Count}");
+    }
+}
