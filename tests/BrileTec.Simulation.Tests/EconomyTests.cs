@@ -15,22 +15,6 @@ public class EconomyTests
     private static int SlotOf(PlayerState player, int templateId) =>
         Array.FindIndex(player.InventoryState.Slots, s => !s.IsEmpty && s.TemplateId == templateId);
 
-    /// <summary>
-    /// The default NPC rows stand "around the origin" of arena 0, while arena 0's centre lies at
-    /// MultiArena.ArenaCenters[0]; the camp is moved onto that centre so the NPCs stand in the
-    /// arena their rows name.
-    /// </summary>
-    internal static void PlaceCampInArenaZero(HeadlessSimulationCore core)
-    {
-        var center = core.Context.MultiArena!.ArenaCenters[0];
-        foreach (var id in new[] { 1, 2, 3 })
-        {
-            var npc = core.Context.GetNpcIfExists(id)!;
-            npc.X += center.X;
-            npc.Z += center.Z;
-        }
-    }
-
     internal static void Interact(HeadlessSimulationCore core, int playerId, int npcId)
     {
         var npc = core.Context.GetNpcIfExists(npcId)!;
@@ -54,7 +38,6 @@ public class EconomyTests
         core.Step(2);
         var p1 = core.Context.GetPlayerIfExists(1)!;
         var p2 = core.Context.GetPlayerIfExists(2)!;
-        PlaceCampInArenaZero(core);
 
         // A cleared wave leaves Kazrin hides on the ground; the buyer gathers them.
         core.EnqueueInput(new StartWaveCommand(core.CurrentTick + 1, 1));

@@ -30,7 +30,6 @@ public class QuestProgressionTests
 
         // NPC interaction and quest 1: quest 2 needs quest 1 first; quest 1 asks for a talk with
         // the quartermaster and a potion in the bag (the Warrior starts with two).
-        EconomyTests.PlaceCampInArenaZero(core);
         EconomyTests.Interact(core, 1, 1);
         Assert.Equal(1, p.ActiveNpcId);
         core.EnqueueInput(new QuestAcceptInputCommand(core.CurrentTick + 1, 1, 1, 2));

@@ -43,12 +43,13 @@ public sealed class NpcSystem
         {
             // Missing shop or crafting ids become 0, which ResolveInteractionKind reads as "none".
             // Every NPC gets the same interaction radius, whatever the 2.2 default in NpcState
-            // says.
+            // says. Rows place an NPC around the centre of its arena, as travel terminals are.
+            var center = _context.MultiArena?.GetArenaCenter(definition.ArenaIndex) ?? default;
             var npc = new NpcState(definition.Id)
             {
                 Name = definition.Name,
-                X = definition.X,
-                Z = definition.Z,
+                X = center.X + definition.X,
+                Z = center.Z + definition.Z,
                 ArenaIndex = definition.ArenaIndex,
                 ShopId = definition.ShopId ?? 0,
                 CraftingStationId = definition.CraftingStationId ?? 0,
