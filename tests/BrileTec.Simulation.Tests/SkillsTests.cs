@@ -11,27 +11,10 @@ public class SkillsTests
     private const int ShadowStep = 2018;
     private const int Cleave = 2011;
 
-    /// <summary>
-    /// Player skills need the device the class selection equips (the starter Data Loom); the
-    /// built-in items hold no such template, so the world gets it.
-    /// </summary>
-    private static ItemTemplateDatabase ItemsWithLoom()
-    {
-        var items = new ItemTemplateDatabase();
-        var rows = ItemTemplateDatabase.ReadDefaults();
-        rows.Add(new ItemTemplateDatabase.ItemTemplateJson
-        {
-            TemplateId = ProgressionSystem.StarterLoomTemplateId, Name = "Data Loom", Category = "Equipment",
-            MaxDurability = 100, EquipSlots = EquipmentSlotMask.Device,
-        });
-        items.Replace(rows);
-        return items;
-    }
-
     [Fact]
     public void AnAssignedSkillCastsAndItsCooldownRefusesASecondCast()
     {
-        using var core = new HeadlessSimulationCore(5, itemTemplates: ItemsWithLoom());
+        using var core = new HeadlessSimulationCore(5);
         var messages = new List<string>();
         core.SnapshotGenerated += snapshot => messages.AddRange(snapshot.GameMessages.Select(m => m.Message));
         Assert.True(core.EnsurePlayer(1, "caster"));
