@@ -133,7 +133,7 @@ public sealed class EntityProcessorCollection : Collection<EntityProcessor>
     }
 }
 
-/// <summary>Holds the scene instance the game runs and the compositor that would draw it.</summary>
+/// <summary>Holds the scene instance the game runs (an empty scene unless one is set) and the compositor that would draw it.</summary>
 public sealed class SceneSystem : GameSystemBase
 {
     public SceneSystem(IServiceRegistry registry)
@@ -143,6 +143,8 @@ public sealed class SceneSystem : GameSystemBase
 
     public SceneInstance? SceneInstance { get; set; }
     public GraphicsCompositor? GraphicsCompositor { get; set; }
+
+    public override void Initialize() => SceneInstance ??= new SceneInstance(Services, new Scene());
 
     public override void Update(GameTime time) => SceneInstance?.Update(time);
 }

@@ -50,6 +50,9 @@ public abstract class GameBase : ComponentBase
     public abstract GraphicsDevice? GraphicsDevice { get; }
     public bool IsExiting => _isExiting;
 
+    /// <summary>The time of the update that ran last.</summary>
+    public GameTime UpdateTime { get; private set; } = new(TimeSpan.Zero, TimeSpan.Zero);
+
     public event EventHandler<EventArgs>? Exiting;
 
     public void Run(GameContext? gameContext = null)
@@ -119,7 +122,7 @@ public abstract class GameBase : ComponentBase
             {
                 _accumulated -= TargetElapsedTime;
                 _total += TargetElapsedTime;
-                Update(new GameTime(_total, TargetElapsedTime));
+                Update(UpdateTime = new GameTime(_total, TargetElapsedTime));
                 updates++;
             }
 
@@ -131,7 +134,7 @@ public abstract class GameBase : ComponentBase
         else
         {
             _total += elapsed;
-            Update(new GameTime(_total, elapsed));
+            Update(UpdateTime = new GameTime(_total, elapsed));
         }
 
         if (!IsExiting)
