@@ -29,6 +29,8 @@ public class ServerStartTests
 
         Assert.False(host.IsRunning);
         Assert.Equal(1, host.WaveSystem.GetSnapshotForArena(host.GetPlayerState(1)!.ArenaIndex).WaveNumber);
+        // Birds are ticked only by SimulationTickStageRunner's Attack stage, which the host now runs.
+        Assert.NotEmpty(host.Context.Birds!.Birds);
         Assert.All(hashTicks, tick => Assert.Equal(0, tick % host.StateHashIntervalTicks));
         Assert.Contains($"tick={host.CurrentTick} tps=50", host.GetSummaryLine());
     }

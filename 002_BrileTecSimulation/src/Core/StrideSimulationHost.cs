@@ -101,19 +101,15 @@ public class StrideSimulationHost : Game, IDisposable
     // Simulation systems
     private readonly IPhysicsBodyDriver? _physicsDriver;
     private SimulationSystems? _systems;
+    private SimulationTickStageRunner? _stageRunner;
     private InputSystem? _inputSystem;
-    private AttackSystem? _attackSystem;
     private AISystem? _aiSystem;
     private PhysicsMovementSystem? _physicsMovementSystem;
     private TowerSystem? _towerSystem;
     private ProjectileSystem? _projectileSystem;
-    private SkillSystem? _skillSystem;
-    private RespawnSystem? _respawnSystem;
-    private StatusEffectSystem? _statusEffectSystem;
     private DamageSystem? _damageSystem;
     private WaveSystem? _waveSystem;
     private StatsSystem? _statsSystem;
-    private ResourceSystem? _resourceSystem;
     private EquipmentSystem? _equipmentSystem;
     private ProgressionSystem? _progressionSystem;
     private NpcSystem? _npcSystem;
@@ -388,25 +384,20 @@ public class StrideSimulationHost : Game, IDisposable
     }
 
     /// <summary>
-    /// Creates the simulation systems through the same factory as the headless core, before LoadContent.
+    /// Creates the simulation systems and their stage runner as the headless core does, before LoadContent.
     /// </summary>
     protected override void Initialize()
     {
         base.Initialize();
         _systems = SimulationSystemsFactory.Create(_context, _physicsDriver!, _tickRate, BuildServerStatsSnapshot, _inventorySystem);
         _inputSystem = _systems.Input;
-        _attackSystem = _systems.Attack;
         _aiSystem = _systems.Ai;
         _physicsMovementSystem = _systems.PhysicsMovement;
         _towerSystem = _systems.Tower;
         _projectileSystem = _systems.Projectile;
-        _skillSystem = _systems.Skill;
-        _respawnSystem = _systems.Respawn;
-        _statusEffectSystem = _systems.StatusEffect;
         _damageSystem = _systems.Damage;
         _waveSystem = _systems.Wave;
         _statsSystem = _systems.Stats;
-        _resourceSystem = _systems.Resource;
         _equipmentSystem = _systems.Equipment;
         _progressionSystem = _systems.Progression;
         _npcSystem = _systems.Npc;
@@ -421,6 +412,7 @@ public class StrideSimulationHost : Game, IDisposable
         _marketSystem = _systems.Market;
         _snapshotSystem = _systems.Snapshot;
         _snapshotSystem.SnapshotGenerated += OnSnapshotGenerated;
+        _stageRunner = new SimulationTickStageRunner(_systems, _context);
         SystemsInitialized?.Invoke();
     }
 
@@ -1289,82 +1281,33 @@ public class StrideSimulationHost : Game, IDisposable
     /// </param>
     private void RunAuthoritativeTickStages(GameTime gameTime, SimulationGameTime simTime)
     {
-        // Stages run in the order given by AuthoritativeStageOrder, not in switch order. EventBus
-        // dispatch comes before Snapshot in the switch, so events raised during the tick can be
-        // applied before the snapshot is built, as long as the schedule keeps that order.
+        // Each stage runs through the same SimulationTickStageRunner as HeadlessSimulationCore, in
+        // the order given by AuthoritativeStageOrder; the host only splits Physics around the
+        // Stride scene update.
         foreach (var stage in SimulationTickSchedule.AuthoritativeStageOrder)
         {
-            switch (stage)
+            if (stage != SimulationTickStage.Physics)
             {
-                case SimulationTickStage.Input:
-                    RunStage(stage, simTime, static (h, t) => h._inputSystem?.Update(t));
-                    break;
-                case SimulationTickStage.Attack:
-                    RunStage(stage, simTime, static (h, t) => h._attackSystem?.Update(t));
-                    break;
-                case SimulationTickStage.Skill:
-                    RunStage(stage, simTime, static (h, t) => h._skillSystem?.Update(t));
-                    break;
-                case SimulationTickStage.AI:
-                    RunStage(stage, simTime, static (h, t) => h._aiSystem?.Update(t));
-                    break;
-                case SimulationTickStage.Physics:
-                    RunStage(stage, simTime, static (h, t) => h._physicsMovementSystem?.PrePhysicsUpdate(t));
-                    // base.Update runs the Stride scene update, which includes the physics step.
-                    // It must sit between PrePhysicsUpdate and PostPhysicsSync, so bodies are
-                    // pushed before the step and read back after it. Exceptions from it are not
-                    // routed through RunStage.
-                    base.Update(gameTime);
-                    // Keep CollisionShapeVisualizer aligned with just-stepped physics.
-                    RunStage(stage, simTime, static (h, _) => h._collisionVisualizer?.Update());
-                    // The positions are read back from the just-stepped bodies. If this moved
-                    // before base.Update, the authoritative state would lag one step behind
-                    // physics.
-                    RunStage(stage, simTime, static (h, _) => h._physicsMovementSystem?.PostPhysicsSync());
-                    break;
-                case SimulationTickStage.Tower:
-                    RunStage(stage, simTime, static (h, _) => h._towerSystem?.Update(h._context, h._context.GetAllTowers()));
-                    break;
-                case SimulationTickStage.Projectile:
-                    RunStage(stage, simTime, static (h, t) => h._projectileSystem?.Update(t));
-                    break;
-                case SimulationTickStage.Respawn:
-                    RunStage(stage, simTime, static (h, t) => h._respawnSystem?.Update(t));
-                    break;
-                case SimulationTickStage.Status:
-                    RunStage(stage, simTime, static (h, t) => h._statusEffectSystem?.Update(t));
-                    break;
-                case SimulationTickStage.Resource:
-                    RunStage(stage, simTime, static (h, t) =>
-                    {
-                        h._resourceSystem?.Update(t, h._context);
-                        h._materialPickupSystem?.Update(t, h._context, h._waveSystem?.GetSnapshot().WaveNumber ?? 1);
-                    });
-                    break;
-                case SimulationTickStage.Damage:
-                    RunStage(stage, simTime, static (h, t) => h._damageSystem?.Update(t));
-                    break;
-                case SimulationTickStage.Wave:
-                    RunStage(stage, simTime, static (h, t) =>
-                    {
-                        h._waveSystem?.Update(t);
-                        h._neutralSpawnSystem?.Update(t, h._context);
-                        h._settlementSystem?.Update(h._context);
-                        h._tradeSystem?.Update(h._context);
-                        h._marketSystem?.Update(h._context);
-                    });
-                    break;
-                case SimulationTickStage.EventBus:
-                    RunStage(stage, simTime, static (h, _) => h._context.EventBus.DispatchAll());
-                    break;
-                case SimulationTickStage.Snapshot:
-                    RunStage(stage, simTime, static (h, t) => h._snapshotSystem?.Update(t));
-                    break;
-                default:
-                    // A stage added to the schedule without a case here throws on every tick. This
-                    // throw is outside RunStage, so it is not contained by the failure ledger.
-                    throw new InvalidOperationException($"Unhandled simulation tick stage: {stage}");
+                RunStage(stage, simTime, (h, t) => h._stageRunner!.ExecuteNonPhysics(stage, t));
+                continue;
             }
+
+            RunStage(stage, simTime, static (h, t) => h._stageRunner!.RunPrePhysics(t));
+            // base.Update runs the Stride scene update, which includes the physics step.
+            // It must sit between PrePhysicsUpdate and PostPhysicsSync, so bodies are
+            // pushed before the step and read back after it. Exceptions from it are not
+            // routed through RunStage.
+            base.Update(gameTime);
+            // Keep CollisionShapeVisualizer aligned with just-stepped physics.
+            RunStage(stage, simTime, static (h, _) => h._collisionVisualizer?.Update());
+            // The positions are read back from the just-stepped bodies. If this moved
+            // before base.Update, the authoritative state would lag one step behind
+            // physics. Edge-walk crossings follow the sync, as in the runner's Execute.
+            RunStage(stage, simTime, static (h, _) =>
+            {
+                h._stageRunner!.RunPostPhysicsSync();
+                h._stageRunner.RunEdgeWalkCrossings();
+            });
         }
     }
 
