@@ -59,7 +59,7 @@ public sealed class MatchDirector : GolgedarEngine.GameObject, IMatchView, IMast
         // The message is kept in Failure for the views.
         try
         {
-            _session = MatchSession.Create(scenario, seedOverride, social);
+            _session = MatchSession.Create(scenario, seedOverride, social, new GaltarexPilotsConfig { Enabled = true });
             _session.Start();
             _monitor = MatchMonitor.For(_session, _telemetry.HeartbeatSeconds);
             Arena = _session.World.Arena;

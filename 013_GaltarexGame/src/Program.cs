@@ -39,6 +39,7 @@ public static class Program
         }
 
         using var accounts = options.Mode == GameMode.Battlefield ? new AccountService(new GaltarexAccountsConfig()) : null;
+        var (telemetry, social) = (GaltarexTelemetryConfig.FromEnvironment(), GaltarexSocialConfig.FromEnvironment());
         MatchRooms rooms;
         string room = MatchRooms.Match;
         switch (options.Mode)
@@ -49,7 +50,7 @@ public static class Program
             case GameMode.LocalMatch:
                 try
                 {
-                    rooms = new MatchRooms(ScenarioLoader.LoadNamed(options.ScenarioName), options.Seed, pot: options.Pot);
+                    rooms = new MatchRooms(ScenarioLoader.LoadNamed(options.ScenarioName), options.Seed, telemetry, options.Pot, social);
                 }
                 catch (ScenarioFormatException exception)
                 {
@@ -62,7 +63,7 @@ public static class Program
                 // Without --directory the browser opens unconnected and still plays locally; a
                 // directory given without a port is asked on the game's default port.
                 rooms = new MatchRooms(options.DirectoryHost ?? string.Empty, options.DirectoryPort ?? options.JoinPort,
-                    accounts!, ScenarioLoader.ListNames());
+                    accounts!, ScenarioLoader.ListNames(), telemetry, social);
                 room = MatchRooms.Battlefield;
                 break;
         }

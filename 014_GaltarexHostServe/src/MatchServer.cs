@@ -89,7 +89,7 @@ public sealed class MatchServer : IDisposable
         }
         _scenario = scenario;
         _openSeats = _plan?.OpenSeatCount ?? scenario.Challengers.Slots;
-        _session = MatchSession.Create(scenario, options.Seed, social);
+        _session = MatchSession.Create(scenario, options.Seed, social, new GaltarexPilotsConfig { Enabled = true });
         _monitor = MatchMonitor.For(_session, options.HeartbeatSeconds, _clock);
         _silenceTimeoutTicks = MatchClock.SecondsToTicks((float)options.SilenceTimeoutSeconds, 50);
         _handshakeTimeoutTicks = MatchClock.SecondsToTicks((float)options.HandshakeTimeoutSeconds, 50);

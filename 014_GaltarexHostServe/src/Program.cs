@@ -36,7 +36,8 @@ public static class Program
         };
         try
         {
-            using var server = new MatchServer(options, ScenarioLoader.LoadNamed(options.ScenarioName));
+            using var server = new MatchServer(options, ScenarioLoader.LoadNamed(options.ScenarioName),
+                GaltarexTelemetryConfig.FromEnvironment(), GaltarexSocialConfig.FromEnvironment());
             return await server.RunAsync(stop.Token);
         }
         catch (ScenarioFormatException exception)

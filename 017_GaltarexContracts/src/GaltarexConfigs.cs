@@ -12,6 +12,9 @@ public sealed record GaltarexTelemetryConfig
     public string? Directory { get; init; }
 
     public string ResolveDirectory() => ConfigPaths.Resolve(Directory, "GALTAREX_TELEMETRY_DIR", "telemetry");
+
+    /// <summary>A program's settings: on when GALTAREX_TELEMETRY is 1, true or on.</summary>
+    public static GaltarexTelemetryConfig FromEnvironment() => new() { Enabled = ConfigPaths.IsOn("GALTAREX_TELEMETRY") };
 }
 
 /// <summary>The relationship worker's settings (morale commands from the social model). Off by default.</summary>
@@ -27,6 +30,9 @@ public sealed record GaltarexSocialConfig
 
     /// <summary>How many ticks pass between two pumps of the worker.</summary>
     public int CadenceTicks { get; init; } = 5;
+
+    /// <summary>A program's settings: on when GALTAREX_SOCIAL is 1, true or on.</summary>
+    public static GaltarexSocialConfig FromEnvironment() => new() { Enabled = ConfigPaths.IsOn("GALTAREX_SOCIAL") };
 }
 
 /// <summary>Bot pilots for the challenger seats a scenario fills with bots. Off by default.</summary>
@@ -55,6 +61,9 @@ public sealed record GaltarexAccountsConfig
 
 internal static class ConfigPaths
 {
+    public static bool IsOn(string variable) =>
+        Environment.GetEnvironmentVariable(variable)?.Trim().ToLowerInvariant() is "1" or "true" or "on";
+
     public static string Resolve(string? configured, string variable, string leaf)
     {
         if (!string.IsNullOrWhiteSpace(configured))

@@ -1,3 +1,4 @@
+using Galtarex.Contracts;
 using GolgedarEngine;
 
 // The tests read the console the program writes to, so they run one at a time.
@@ -56,5 +57,19 @@ public class ProgramTests
         Assert.Equal(0, code);
         Assert.Matches(@"Match ended: (MasterWon|ChallengersWon), \d wave\(s\) cleared", output);
         Assert.Contains("Pot 500: awarded", output);
+    }
+
+    [Fact]
+    public void TheLocalTutorialIsPlayedByItsWarriorPilot()
+    {
+        var rooms = new MatchRooms(ScenarioLoader.LoadNamed("tutorial"), seedOverride: 7);
+        var engine = new Engine(new EngineSettings { RealTime = false });
+        engine.Run(rooms, MatchRooms.Match, until: () => engine.Frame == 100);
+        var session = rooms.Director!.Session!;
+        var (seat, commands) = (Assert.Single(session.World.Seats).DisplayName, session.PilotCommandsIssued);
+        rooms.Director.Shutdown();
+
+        Assert.Equal("Bot-1 (Warrior)", seat);
+        Assert.True(commands > 0);
     }
 }

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using BrileTec.Simulation.Snapshot;
 using Galtarex.Contracts;
 using Galtarex.Host.Serve;
@@ -125,7 +126,17 @@ public class MatchServerTests
         Assert.Equal(2, await Program.Main(["--scenario", "no-such-pack"]));
         // The tutorial has one challenger slot: a two-seat plan cannot be applied.
         Assert.Equal(1, await Program.Main(["--scenario", "tutorial", "--port", "0", "--seats", "open,bot"]));
-        Assert.Equal(0, await Program.Main(["--scenario", "tutorial", "--port", "0", "--bots-only", "--exit-after-ticks", "25"]));
+        // With the telemetry setting on, the run summary holds the run and its seat plan's Mage pilot.
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("GALTAREX_TELEMETRY", "1");
+        Environment.SetEnvironmentVariable("GALTAREX_TELEMETRY_DIR", directory);
+        Assert.Equal(0, await Program.Main(["--scenario", "developer", "--port", "0", "--seats", "open,bot:Mage:easy",
+            "--bots-only", "--exit-after-ticks", "100"]));
+        Environment.SetEnvironmentVariable("GALTAREX_TELEMETRY", null);
+        var summary = JsonDocument.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(directory)))).RootElement;
+        Assert.Equal("developer", summary.GetProperty("scenario").GetProperty("id").GetString());
+        Assert.Equal("Bot-2 (Mage)", summary.GetProperty("seats")[1].GetProperty("name").GetString());
+        Assert.True(summary.GetProperty("counters").GetProperty("pilotCommands").GetDouble() > 0);
     }
 
     [Fact]
