@@ -57,11 +57,19 @@ public class GameDataTests
         Assert.Contains("Shop 1 references missing item 424242.", error);
         Assert.Empty(catalog.Shops);
 
-        File.WriteAllText(shops, """[{ "id": 1, "name": "Night Market", "items": [{ "itemTemplateId": 1005, "stock": 1 }] }]""");
+        // Comments and trailing commas are accepted by the load and by the manifest it reports.
+        File.WriteAllText(shops, """
+            // the night market
+            [{ "id": 1, "name": "Night Market", "items": [{ "itemTemplateId": 1005, "stock": 1 },] }]
+            """);
         Assert.True(catalog.TryLoadFromDirectory(directory, items, out error), error);
         Assert.Equal("Night Market", Assert.Single(catalog.Shops.Values).Name);
         Assert.Contains("classes", catalog.TablesUsingDefaults);
         Assert.True(items.TryGet(1002, out _));
+        Assert.True(GameDataContentManifestBuilder.TryReadOrBuild(directory, out var manifest, out error), error);
+        Assert.Equal(64, manifest.ContentHash.Length);
+        Assert.Equal($"v{GameDataContentContract.SchemaVersion}-{manifest.ContentHash[..12]}", manifest.ContentVersion);
+        Assert.Equal(1, manifest.Counts["shopCount"]);
     }
 
     [Fact]

@@ -26,7 +26,8 @@ public class AITests
         using var _core = core;
         core.EnqueueInput(new SpawnCreatureCommand(core.CurrentTick + 1, player.ArenaIndex, 1, HostileTeam, player.X, player.Y + 7f));
         core.Step();
-        var creature = Assert.Single(core.Context.GetAllAgents());
+        // The world's own gate posts stand elsewhere; the spawned creature is the only creature 1.
+        var creature = Assert.Single(core.Context.GetAllAgents(), a => a.CreatureTemplateId == 1);
         float start = Distance(creature, player);
 
         for (int i = 0; i < 300 && Distance(creature, player) > creature.Agent.AttackRange + 1f; i++) core.Step();
@@ -48,7 +49,7 @@ public class AITests
 
         var squads = core.Systems.Ai.Squads;
         Assert.True(squads.SquadCount >= 1);
-        var squad = squads.GetSquadOf(core.Context.GetAllAgents()[0].EntityId);
+        var squad = squads.GetSquadOf(core.Context.GetAllAgents().First(a => a.CreatureTemplateId == 1).EntityId);
         Assert.NotNull(squad);
         Assert.True(squad!.Members.Count >= 2, $"squad of {squad.Members.Count}");
     }

@@ -50,7 +50,7 @@ public class BuildingTests
         Assert.False(tower.IsUnderConstruction(core.CurrentTick));
         core.EnqueueInput(new SpawnCreatureCommand(core.CurrentTick + 1, player.ArenaIndex, 3, HostileTeam, towerX + 6f, towerZ));
         core.Step();
-        var creature = Assert.Single(core.Context.GetAllAgents());
+        var creature = Assert.Single(core.Context.GetAllAgents(), a => a.CreatureTemplateId == 3);
         float health = creature.Vitals.Health;
         for (int i = 0; i < 300 && creature.Vitals.Health >= health; i++) core.Step();
         Assert.True(creature.Vitals.Health < health, "the tower never hit the creature");

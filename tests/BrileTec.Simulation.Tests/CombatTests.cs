@@ -22,7 +22,7 @@ public class CombatTests
         return (core, core.Context.GetPlayerIfExists(1)!);
     }
 
-    private static AIAgentState Spawn(HeadlessSimulationCore core, PlayerState player, float dx, float dz, int creature = 1)
+    internal static AIAgentState Spawn(HeadlessSimulationCore core, PlayerState player, float dx, float dz, int creature = 1)
     {
         var before = core.Context.GetAllAgents().Select(a => a.EntityId).ToHashSet();
         core.EnqueueInput(new SpawnCreatureCommand(core.CurrentTick + 1, player.ArenaIndex, creature, HostileTeam, player.X + dx, player.Y + dz));

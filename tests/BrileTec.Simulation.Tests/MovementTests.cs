@@ -1,6 +1,7 @@
 using BrileTec.Simulation.Headless;
 using BrileTec.Simulation.Input;
 using BrileTec.Simulation.World;
+using CombatCore.Damage;
 
 namespace BrileTec.Simulation.Tests;
 
@@ -45,6 +46,15 @@ public class MovementTests
         Assert.False(WallCollisionHelper.IntersectsAnyWall(arena, player.X, player.Y, player.X, player.Y, 0.1f));
     }
 
+    /// <summary>Puts the player near an arena's edge and holds the walk input toward it.</summary>
+    private static void PushAt(HeadlessSimulationCore core, float x, float z, float dx, float dz)
+    {
+        core.EnqueueInput(new MoveCommand(core.CurrentTick + 1, 1, 0f, 0f));
+        core.EnqueueInput(new HostRepositionPlayerCommand(core.CurrentTick + 1, 1, x, z));
+        core.EnqueueInput(new MoveCommand(core.CurrentTick + 2, 1, dx, dz));
+        core.Step(60);
+    }
+
     [Fact]
     public void TeleportFromTheWaystoneWorksAndAwayFromItIsRefused()
     {
@@ -52,6 +62,19 @@ public class MovementTests
         using var _core = core;
         var player = core.Context.GetPlayerIfExists(1)!;
         var world = core.Context.MultiArena!;
+
+        // Walking out of arena 0: off the road its east edge is refused, along the road the
+        // player crosses the seam into arena 4.
+        var centre = world.ArenaCenters[0];
+        Assert.Equal(0, player.ArenaIndex);
+        PushAt(core, centre.X + 94f, centre.Z + 30f, 1f, 0f);
+        core.EnqueueInput(new EdgeWalkCrossInputCommand(core.CurrentTick + 1, 1));
+        core.Step(2);
+        Assert.Equal(0, player.ArenaIndex);
+        Assert.Contains("Travel denied: cross where the road passes through the gate.", messages);
+        PushAt(core, centre.X + 94f, centre.Z, 1f, 0f);
+        Assert.Equal(4, player.ArenaIndex);
+
         int home = player.ArenaIndex;
         int mask = core.Systems.Teleport.GetReachableMask(player);
         int target = Enumerable.Range(0, MultiArenaLayout.ArenaCount).First(a => a != home && (mask & (1 << a)) != 0);
@@ -71,5 +94,34 @@ public class MovementTests
         core.EnqueueInput(new TeleportCommand(core.CurrentTick + 1, 1, target));
         core.Step(2);
         Assert.Equal(target, player.ArenaIndex);
+    }
+
+    [Fact]
+    public void TheFirstWatchBarsItsRoadUntilItsCaptainIsSlain()
+    {
+        var (core, messages) = StartWorld();
+        using var _core = core;
+        var player = core.Context.GetPlayerIfExists(1)!;
+
+        // The world start posts the First Watch in arena 4: its Watch Captain and three Gate Sentries.
+        var watch = core.Context.GetAllAgents().Where(a => a.ArenaIndex == 4).ToList();
+        Assert.Equal(new[] { 40, 40, 40, 41 }, watch.Select(a => a.CreatureTemplateId).Order());
+
+        // On the road from arena 4 to Waystone Court (arena 6) the sealed gate holds the player back.
+        var centre = core.Context.MultiArena!.ArenaCenters[4];
+        core.EnqueueInput(new HostSeatPlayerCommand(core.CurrentTick + 1, 1, "walker", 4, 0));
+        PushAt(core, centre.X, centre.Z - 94f, 0f, -1f);
+        core.EnqueueInput(new EdgeWalkCrossInputCommand(core.CurrentTick + 1, 1));
+        core.Step(2);
+        Assert.Equal(4, player.ArenaIndex);
+        Assert.Contains("Travel denied: a sealed gate bars the way. Slay its captain to open the crossing.", messages);
+
+        // Slaying the captain opens the gate, and the same push crosses.
+        var captain = watch.Single(a => a.CreatureTemplateId == 41);
+        core.EnqueueInput(new HostDamageCommand(core.CurrentTick + 1, captain.EntityId, 1, 100_000f, DamageType.True));
+        core.Step(2);
+        Assert.Contains("The First Watch has fallen - the roads to Waystone Court and Forest Lake stand open!", messages);
+        PushAt(core, centre.X, centre.Z - 94f, 0f, -1f);
+        Assert.Equal(6, player.ArenaIndex);
     }
 }

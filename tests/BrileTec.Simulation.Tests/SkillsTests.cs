@@ -8,11 +8,13 @@ namespace BrileTec.Simulation.Tests;
 
 public class SkillsTests
 {
+    private const int QuickSlash = 2016;
+    private const int ThrowingKnife = 2017;
     private const int ShadowStep = 2018;
     private const int Cleave = 2011;
 
     [Fact]
-    public void AnAssignedSkillCastsAndItsCooldownRefusesASecondCast()
+    public void AClassSkillCastsFromTheHotbarAndItsCooldownRefusesASecondCast()
     {
         using var core = new HeadlessSimulationCore(5);
         var messages = new List<string>();
@@ -20,32 +22,34 @@ public class SkillsTests
         Assert.True(core.EnsurePlayer(1, "caster"));
         core.Step();
         var player = core.Context.GetPlayerIfExists(1)!;
-        core.EnqueueInput(new SelectClassInputCommand(core.CurrentTick + 1, 1, "Warrior", characterName: "Aldric"));
+        core.EnqueueInput(new SelectClassInputCommand(core.CurrentTick + 1, 1, "Assassin", characterName: "Vesk"));
         core.Step(2);
-        Assert.True(player.SkillLoadout.SkillStates.ContainsKey(ShadowStep));
+        // The Assassin's own skills reach its hotbar in their starting order.
+        Assert.Equal(new[] { QuickSlash, ThrowingKnife, ShadowStep }, player.SkillLoadout.Slots[..3]);
         Assert.Equal(ProgressionSystem.StarterLoomTemplateId, player.EquipmentState.GetSlot(EquipmentSlot.Device).TemplateId);
 
-        core.EnqueueInput(new AssignSkillSlotInputCommand(core.CurrentTick + 1, 1, 0, ShadowStep));
-        core.Step(2);
-        Assert.Equal(ShadowStep, player.SkillLoadout.Slots[0]);
-        // An enemy-only skill never takes a hotbar slot.
-        core.EnqueueInput(new AssignSkillSlotInputCommand(core.CurrentTick + 1, 1, 2, Cleave));
-        core.Step(2);
-        Assert.NotEqual(Cleave, player.SkillLoadout.Slots[2]);
-        Assert.Contains("Passive skills use passive slots.", messages);
-
-        // Shadow Step dashes along the aimed direction.
-        float startX = player.X;
-        core.EnqueueInput(new CastSkillInputCommand(core.CurrentTick + 1, 1, 0, player.X + 5f, player.Y));
-        // 80 ticks also let the rejection message of the same kind above cool down.
-        core.Step(80);
-        Assert.True(player.X > startX + 0.5f, $"x {startX} -> {player.X}");
-        int cooldownUntil = player.SkillLoadout.SkillStates[ShadowStep].CooldownUntilTick;
+        // Quick Slash cuts the creature in front of the Assassin.
+        var creature = CombatTests.Spawn(core, player, 1.2f, 0f);
+        core.EnqueueInput(new CastSkillInputCommand(core.CurrentTick + 1, 1, 0, creature.X, creature.Z));
+        core.Step(10);
+        Assert.True(creature.Vitals.Health < creature.Vitals.MaxHealth, $"health {creature.Vitals.Health}");
+        int cooldownUntil = player.SkillLoadout.SkillStates[QuickSlash].CooldownUntilTick;
         Assert.True(cooldownUntil > core.CurrentTick, $"cooldown {cooldownUntil} at tick {core.CurrentTick}");
 
-        core.EnqueueInput(new CastSkillInputCommand(core.CurrentTick + 1, 1, 0, player.X, player.Y));
+        core.EnqueueInput(new CastSkillInputCommand(core.CurrentTick + 1, 1, 0, creature.X, creature.Z));
         core.Step(2);
-        Assert.Equal(cooldownUntil, player.SkillLoadout.SkillStates[ShadowStep].CooldownUntilTick);
+        Assert.Equal(cooldownUntil, player.SkillLoadout.SkillStates[QuickSlash].CooldownUntilTick);
         Assert.Contains("That skill is still on cooldown.", messages);
+
+        // Shadow Step dashes along the aimed direction, away from the creature.
+        float startX = player.X;
+        core.EnqueueInput(new CastSkillInputCommand(core.CurrentTick + 1, 1, 2, player.X - 5f, player.Y));
+        core.Step(80);
+        Assert.True(player.X < startX - 0.5f, $"x {startX} -> {player.X}");
+
+        // Another unlocked skill can take a hotbar slot.
+        core.EnqueueInput(new AssignSkillSlotInputCommand(core.CurrentTick + 1, 1, 4, Cleave));
+        core.Step(2);
+        Assert.Equal(Cleave, player.SkillLoadout.Slots[4]);
     }
 }

@@ -1,6 +1,7 @@
 using BrileTec.Shared.GameData.Scenario;
 using BrileTec.Simulation.Headless;
 using BrileTec.Simulation.Input;
+using BrileTec.Simulation.World;
 using BrileTec.Simulation.WorldLab;
 
 namespace BrileTec.Simulation.Tests;
@@ -80,5 +81,62 @@ public class WorldLabTests
         // Refused: the running world cannot be swapped for another scenario.
         Assert.Throws<InvalidOperationException>(() => core.StartWorldScenario(new WorldStartScenarioDefinition { Id = 8, Key = "other" }));
         Assert.Same(world, core.Context.WorldLab);
+    }
+
+    [Fact]
+    public void ATwoCityWorldShipsSurplusAlongTheRoad()
+    {
+        // Valehold (arena 4) holds surplus timber and two guards; Ashford (arena 0) has room and gold.
+        var scenario = Scenario();
+        var valehold = scenario.Cities[0];
+        valehold.InitialStock[0].Quantity = 40;
+        valehold.Residents.Add(new WorldStartResident { Id = 104, Name = "Dara", Role = WorldResidentRole.Guard });
+        valehold.Residents.Add(new WorldStartResident { Id = 105, Name = "Eli", Role = WorldResidentRole.Guard });
+        scenario.Cities.Add(new WorldStartCity
+        {
+            Id = 2, Name = "Ashford", ClanId = 1, ArenaIndex = 0,
+            Residents =
+            {
+                new WorldStartResident { Id = 201, Name = "Finn", Role = WorldResidentRole.Steward },
+                new WorldStartResident { Id = 202, Name = "Gus", Role = WorldResidentRole.Courier },
+            },
+        });
+        using var core = new HeadlessSimulationCore(71);
+        var world = core.StartWorldScenario(scenario);
+
+        // The first shipment window opens at tick 3000, with the courier home at the city.
+        core.Step(2990);
+        var source = world.State.Cities[0];
+        core.EnqueueInput(new HostRepositionPlayerCommand(core.CurrentTick + 1, 103, source.X + 1f, source.Z + 1f));
+        core.Step(11);
+        var shipment = Assert.Single(world.State.Shipments);
+        Assert.Equal((1, 2, 12), (shipment.SourceCityId, shipment.DestinationCityId, shipment.Cargo[1015]));
+        Assert.Equal(28, source.Stock[1015]);
+
+        // Its route follows arena 4's road to the seam with arena 0 and on to Ashford.
+        var crossing = Assert.Single(shipment.Route, w => w.Crossing);
+        var ashford = world.State.Cities[1];
+        Assert.Equal((0, ashford.X, ashford.Z), (shipment.Route[^1].ArenaIndex, shipment.Route[^1].X, shipment.Route[^1].Z));
+        Assert.Equal(0, crossing.ArenaIndex);
+        Assert.Equal(core.Context.MultiArena!.ArenaCenters[4].X - WorldPassage.SeamLocal, crossing.X, 1);
+
+        // Courier and escort walk the road stop by stop (residents are walked by their agent
+        // runtime, here by host repositions), then push across the seam into arena 0.
+        int seam = shipment.Route.IndexOf(crossing);
+        foreach (var stop in shipment.Route.Take(seam))
+        {
+            core.EnqueueInput(new HostRepositionPlayerCommand(core.CurrentTick + 1, 103, stop.X, stop.Z));
+            core.EnqueueInput(new HostRepositionPlayerCommand(core.CurrentTick + 1, shipment.EscortId, stop.X, stop.Z + 1f));
+            core.Step();
+        }
+        Assert.Equal(seam, shipment.RouteIndex);
+        var courier = world.State.Residents.Single(r => r.ActorId == 103);
+        Assert.True(courier.TargetIsCrossing);
+        core.EnqueueInput(new MoveCommand(core.CurrentTick + 1, 103, -1f, 0f));
+        core.EnqueueInput(new MoveCommand(core.CurrentTick + 1, shipment.EscortId, -1f, 0f));
+        core.Step(60);
+        Assert.Equal(0, shipment.ArenaIndex);
+        Assert.True(shipment.RouteIndex > seam, $"route index {shipment.RouteIndex}, seam {seam}");
+        Assert.Equal("Delivering finite cargo along the road", courier.Reason);
     }
 }

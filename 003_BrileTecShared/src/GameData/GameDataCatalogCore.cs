@@ -19,6 +19,12 @@ public sealed class GameDataCatalog
 {
     /// <summary>Row options for every catalog table: camelCase names, any case on read, forgiving enums.</summary>
     internal static readonly JsonSerializerOptions s_jsonSerializerOptions = CreateJsonOptions();
+    /// <summary>Parse options for every content file: comments and trailing commas are accepted.</summary>
+    internal static readonly JsonDocumentOptions s_jsonDocumentOptions = new()
+    {
+        CommentHandling = JsonCommentHandling.Skip,
+        AllowTrailingCommas = true,
+    };
 
     public static GameDataCatalog Shared { get; } = new();
 
@@ -299,11 +305,7 @@ public sealed class GameDataCatalog
             if (path is null || !File.Exists(path)) return null;
             options ??= s_jsonSerializerOptions;
             var contract = GameDataContentContract.Tables.First(t => t.Key == key);
-            using var document = JsonDocument.Parse(File.ReadAllBytes(path), new JsonDocumentOptions
-            {
-                CommentHandling = JsonCommentHandling.Skip,
-                AllowTrailingCommas = true,
-            });
+            using var document = JsonDocument.Parse(File.ReadAllBytes(path), s_jsonDocumentOptions);
             var root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Array)
                 throw new InvalidDataException($"{contract.FileName} must hold a JSON array of rows.");

@@ -71,7 +71,7 @@ public static class GameDataContentManifestBuilder
         {
             var path = Path.Combine(directory, table.FileName.Replace('/', Path.DirectorySeparatorChar));
             if (!File.Exists(path)) continue;
-            using var document = JsonDocument.Parse(File.ReadAllBytes(path));
+            using var document = JsonDocument.Parse(File.ReadAllBytes(path), GameDataCatalog.s_jsonDocumentOptions);
             var root = document.RootElement;
             counts[table.CountField] = root.ValueKind == JsonValueKind.Array ? root.GetArrayLength() : 0;
             sha.AppendData(Encoding.UTF8.GetBytes(table.Key + "\n" + CanonicalizeForHash(root) + "\n"));

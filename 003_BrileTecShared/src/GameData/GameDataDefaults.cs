@@ -222,6 +222,113 @@ internal static class GameDataDefaults
             MaxWave = 13,
             SpawnWeight = 0.6f,
         },
+        new CreatureDefinition
+        {
+            // Creatures 40 to 46 stand only at the progression gates (ProgressionGateCatalog);
+            // spawn weight 0 keeps them out of the waves.
+            Id = 40,
+            Name = "Gate Sentry",
+            Level = 4,
+            MaxHealth = 90f,
+            AttackDamage = 13f,
+            AttackRange = 1.8f,
+            MoveSpeed = 3.2f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.Sword,
+            XpReward = 22,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 41,
+            Name = "Watch Captain",
+            Level = 6,
+            MaxHealth = 160f,
+            AttackDamage = 18f,
+            AttackRange = 2f,
+            MoveSpeed = 3.2f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.LongSword,
+            XpReward = 45,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 42,
+            Name = "Shield Guardian",
+            Level = 8,
+            MaxHealth = 180f,
+            AttackDamage = 16f,
+            AttackRange = 1.8f,
+            MoveSpeed = 2.8f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.Sword,
+            XpReward = 40,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 43,
+            Name = "Bastion Archer",
+            Level = 8,
+            MaxHealth = 110f,
+            AttackDamage = 15f,
+            AttackRange = 10f,
+            MoveSpeed = 3.2f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.Bow,
+            XpReward = 36,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 44,
+            Name = "Bastion Captain",
+            Level = 10,
+            MaxHealth = 260f,
+            AttackDamage = 24f,
+            AttackRange = 2f,
+            MoveSpeed = 3.2f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.LongSword,
+            XpReward = 70,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 45,
+            Name = "Elite Warden",
+            Level = 12,
+            MaxHealth = 320f,
+            AttackDamage = 28f,
+            AttackRange = 2.2f,
+            MoveSpeed = 3.4f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.LongSword,
+            XpReward = 90,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 46,
+            Name = "Crown Warden",
+            Level = 15,
+            MaxHealth = 600f,
+            AttackDamage = 34f,
+            AttackRange = 2.4f,
+            MoveSpeed = 3.0f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.GreatSword,
+            XpReward = 150,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
     };
 
     /// <summary>
@@ -607,7 +714,9 @@ internal static class GameDataDefaults
     /// <summary>
     /// Modifiers scale enemy health, speed, damage and tower range per theme; for example
     /// Frostwatch Redoubt turns a 45 health creature into 54 and a 10 range tower into 8.5. Only
-    /// the Starter Outpost sets a torch colour.
+    /// the Starter Outpost sets a torch colour. Each arena's routes are one Main road from its
+    /// centre to each main passage seam (WorldPassageCatalog: mid-edge, local 102), whose end
+    /// point names the arena beyond.
     /// </summary>
     public static IReadOnlyList<ArenaThemeDefinition> BuildArenaThemes() =>
     [
@@ -630,6 +739,11 @@ internal static class GameDataDefaults
             Accent = "#BACCE0",
             Modifiers = new ArenaThemeModifiers { EnemyHealthMultiplier = 1.00f, EnemySpeedMultiplier = 1.00f, TowerRangeMultiplier = 1.00f, EnemyDamageMultiplier = 1.00f },
             Lighting = new ArenaThemeLighting { TorchColor = "#FFB26B" },
+            Routes =
+            [
+                new() { Id = "main-0-4", ArenaIndex = 0, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 102f, Z = 0f, PassageDestination = 4 }] },
+                new() { Id = "main-0-5", ArenaIndex = 0, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = -102f, PassageDestination = 5 }] },
+            ],
         },
         new ArenaThemeDefinition
         {
@@ -646,6 +760,11 @@ internal static class GameDataDefaults
             Rock = "#969078",
             Accent = "#70DA8A",
             Modifiers = new ArenaThemeModifiers { EnemyHealthMultiplier = 1.40f, EnemySpeedMultiplier = 1.00f, TowerRangeMultiplier = 1.00f, EnemyDamageMultiplier = 1.00f },
+            Routes =
+            [
+                new() { Id = "main-1-4", ArenaIndex = 1, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = -102f, Z = 0f, PassageDestination = 4 }] },
+                new() { Id = "main-1-7", ArenaIndex = 1, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = -102f, PassageDestination = 7 }] },
+            ],
         },
         new ArenaThemeDefinition
         {
@@ -662,6 +781,11 @@ internal static class GameDataDefaults
             Rock = "#B0C4D4",
             Accent = "#80DCFA",
             Modifiers = new ArenaThemeModifiers { EnemyHealthMultiplier = 1.20f, EnemySpeedMultiplier = 1.35f, TowerRangeMultiplier = 0.85f, EnemyDamageMultiplier = 1.00f },
+            Routes =
+            [
+                new() { Id = "main-2-5", ArenaIndex = 2, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = 102f, PassageDestination = 5 }] },
+                new() { Id = "main-2-9", ArenaIndex = 2, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 102f, Z = 0f, PassageDestination = 9 }] },
+            ],
         },
         new ArenaThemeDefinition
         {
@@ -678,6 +802,11 @@ internal static class GameDataDefaults
             Rock = "#403836",
             Accent = "#FA8A42",
             Modifiers = new ArenaThemeModifiers { EnemyHealthMultiplier = 1.30f, EnemySpeedMultiplier = 1.10f, TowerRangeMultiplier = 1.00f, EnemyDamageMultiplier = 1.40f },
+            Routes =
+            [
+                new() { Id = "main-3-7", ArenaIndex = 3, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = 102f, PassageDestination = 7 }] },
+                new() { Id = "main-3-9", ArenaIndex = 3, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = -102f, Z = 0f, PassageDestination = 9 }] },
+            ],
         },
         new ArenaThemeDefinition
         {
@@ -694,6 +823,12 @@ internal static class GameDataDefaults
             Rock = "#9E9680",
             Accent = "#8ED6A2",
             Modifiers = new ArenaThemeModifiers { EnemyHealthMultiplier = 1.18f, EnemySpeedMultiplier = 1.00f, TowerRangeMultiplier = 1.00f, EnemyDamageMultiplier = 1.00f },
+            Routes =
+            [
+                new() { Id = "main-4-0", ArenaIndex = 4, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = -102f, Z = 0f, PassageDestination = 0 }] },
+                new() { Id = "main-4-1", ArenaIndex = 4, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 102f, Z = 0f, PassageDestination = 1 }] },
+                new() { Id = "main-4-6", ArenaIndex = 4, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = -102f, PassageDestination = 6 }] },
+            ],
         },
         new ArenaThemeDefinition
         {
@@ -710,6 +845,12 @@ internal static class GameDataDefaults
             Rock = "#ACB2B8",
             Accent = "#9AD2EE",
             Modifiers = new ArenaThemeModifiers { EnemyHealthMultiplier = 1.10f, EnemySpeedMultiplier = 1.15f, TowerRangeMultiplier = 0.92f, EnemyDamageMultiplier = 1.00f },
+            Routes =
+            [
+                new() { Id = "main-5-0", ArenaIndex = 5, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = 102f, PassageDestination = 0 }] },
+                new() { Id = "main-5-6", ArenaIndex = 5, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 102f, Z = 0f, PassageDestination = 6 }] },
+                new() { Id = "main-5-2", ArenaIndex = 5, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = -102f, PassageDestination = 2 }] },
+            ],
         },
         new ArenaThemeDefinition
         {
@@ -726,6 +867,13 @@ internal static class GameDataDefaults
             Rock = "#9C9884",
             Accent = "#BCD6BC",
             Modifiers = new ArenaThemeModifiers { EnemyHealthMultiplier = 1.08f, EnemySpeedMultiplier = 1.05f, TowerRangeMultiplier = 1.00f, EnemyDamageMultiplier = 1.05f },
+            Routes =
+            [
+                new() { Id = "main-6-5", ArenaIndex = 6, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = -102f, Z = 0f, PassageDestination = 5 }] },
+                new() { Id = "main-6-4", ArenaIndex = 6, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = 102f, PassageDestination = 4 }] },
+                new() { Id = "main-6-7", ArenaIndex = 6, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 102f, Z = 0f, PassageDestination = 7 }] },
+                new() { Id = "main-6-9", ArenaIndex = 6, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = -102f, PassageDestination = 9 }] },
+            ],
         },
         new ArenaThemeDefinition
         {
@@ -742,6 +890,12 @@ internal static class GameDataDefaults
             Rock = "#5C5242",
             Accent = "#DCAC54",
             Modifiers = new ArenaThemeModifiers { EnemyHealthMultiplier = 1.24f, EnemySpeedMultiplier = 1.05f, TowerRangeMultiplier = 1.00f, EnemyDamageMultiplier = 1.18f },
+            Routes =
+            [
+                new() { Id = "main-7-1", ArenaIndex = 7, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = 102f, PassageDestination = 1 }] },
+                new() { Id = "main-7-6", ArenaIndex = 7, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = -102f, Z = 0f, PassageDestination = 6 }] },
+                new() { Id = "main-7-3", ArenaIndex = 7, RoadClass = "Main", Points = [new() { X = 0f, Z = 0f }, new() { X = 0f, Z = -102f, PassageDestination = 3 }] },
+            ],
         },
         new ArenaThemeDefinition
         {
