@@ -16,7 +16,7 @@ public sealed record RuntimeWindowCaptureCapability
     /// place.
     /// </summary>
     [JsonPropertyName("framework")]
-    public string Framework { get; init; } = "other";
+    public string Framework { get; set; } = "other";
 
     [JsonPropertyName("windowHandle")]
     public string? WindowHandle { get; init; }
@@ -63,10 +63,10 @@ public sealed record RuntimeAnnotation
     /// A missing source or importance keeps "other" or "medium".
     /// </summary>
     [JsonPropertyName("source")]
-    public string Source { get; init; } = "other";
+    public string Source { get; set; } = "other";
 
     [JsonPropertyName("importance")]
-    public string Importance { get; init; } = "medium";
+    public string Importance { get; set; } = "medium";
 
     /// <summary>
     /// Either rectangle may be null on its own.
@@ -87,23 +87,23 @@ public sealed record RuntimeArtifactBundle
     /// Omitted paths read back as empty strings, never null.
     /// </summary>
     [JsonPropertyName("rootPath")]
-    public string RootPath { get; init; } = string.Empty;
+    public string RootPath { get; set; } = string.Empty;
 
     [JsonPropertyName("rawImagePath")]
-    public string RawImagePath { get; init; } = string.Empty;
+    public string RawImagePath { get; set; } = string.Empty;
 
     [JsonPropertyName("annotatedImagePath")]
-    public string AnnotatedImagePath { get; init; } = string.Empty;
+    public string AnnotatedImagePath { get; set; } = string.Empty;
 
     [JsonPropertyName("manifestPath")]
-    public string ManifestPath { get; init; } = string.Empty;
+    public string ManifestPath { get; set; } = string.Empty;
 
     [JsonPropertyName("layoutPath")]
-    public string LayoutPath { get; init; } = string.Empty;
+    public string LayoutPath { get; set; } = string.Empty;
 
     [JsonPropertyName("measurementPath")]
-    public string MeasurementPath { get; init; } = string.Empty;
+    public string MeasurementPath { get; set; } = string.Empty;
 
     [JsonPropertyName("thumbnailPath")]
-    public string ThumbnailPath { get; init; } = string.Empty;
+    public string ThumbnailPath { get; set; } = string.Empty;
 }

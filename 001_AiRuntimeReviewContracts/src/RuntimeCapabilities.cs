@@ -17,7 +17,7 @@ public sealed record RuntimeCapabilities
     /// <summary>
     /// Defaults to empty, so a host that lists no kinds here is read as having no mutating kinds.
     /// </summary>
-    public string[] MutatingCommandKinds { get; init; } = [];
+    public string[] MutatingCommandKinds { get; set; } = [];
     public IReadOnlyList<RuntimeCommandDescriptor> CommandDescriptors { get; init; } = [];
     public IReadOnlyList<RuntimeCapturePreset> CapturePresets { get; init; } = [];
     public bool SupportsSnapshot { get; init; }

@@ -10,7 +10,7 @@ public sealed record RuntimeCaptureResult
     /// The initializer runs on every construction, including deserialization. A payload without
     /// capturedAtUtc is therefore stamped with the reader's clock, not the capture time.
     /// </summary>
-    public DateTimeOffset CapturedAtUtc { get; init; } = DateTimeOffset.UtcNow;
+    public DateTimeOffset CapturedAtUtc { get; set; } = DateTimeOffset.UtcNow;
     public string? ScreenshotPounamuRef { get; init; }
     public string? ReportJsonPath { get; init; }
     public string? ReportHtmlPath { get; init; }

@@ -24,7 +24,7 @@ public sealed record RuntimeClientState
     /// the reader's clock, not the host's.
     /// </summary>
     [JsonPropertyName("capturedAtUtc")]
-    public DateTimeOffset CapturedAtUtc { get; init; } = DateTimeOffset.UtcNow;
+    public DateTimeOffset CapturedAtUtc { get; set; } = DateTimeOffset.UtcNow;
 
     [JsonPropertyName("connectionState")]
     public string ConnectionState { get; init; } = string.Empty;

@@ -53,5 +53,5 @@ public sealed record RuntimeCommandResult
     /// Empty rather than null when absent; record equality compares this list by reference.
     /// </summary>
     [JsonPropertyName("artifactPaths")]
-    public IReadOnlyList<string> ArtifactPaths { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> ArtifactPaths { get; set; } = Array.Empty<string>();
 }

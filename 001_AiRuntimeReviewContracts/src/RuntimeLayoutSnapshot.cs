@@ -10,6 +10,6 @@ public sealed record RuntimeLayoutSnapshot
     /// Stays 1.0 when dpiScale is absent from the JSON. A layout 1920 wide at scale 1.5 stands for
     /// 2880 device pixels.
     /// </summary>
-    public double DpiScale { get; init; } = 1.0;
+    public double DpiScale { get; set; } = 1.0;
     public JsonObject? Data { get; init; }
 }

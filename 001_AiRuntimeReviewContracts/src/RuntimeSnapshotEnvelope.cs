@@ -14,7 +14,7 @@ public sealed record RuntimeSnapshotEnvelope
     public required RuntimeMeasurementSnapshot MeasurementSnapshot { get; init; }
     public string? ViewKind { get; init; }
     public RuntimeArtifactBundle? ArtifactBundle { get; init; }
-    public IReadOnlyList<RuntimeEventRecord> RecentEvents { get; init; } = [];
-    public IReadOnlyList<RuntimeCaptureSummary> RecentCaptures { get; init; } = [];
+    public IReadOnlyList<RuntimeEventRecord> RecentEvents { get; set; } = [];
+    public IReadOnlyList<RuntimeCaptureSummary> RecentCaptures { get; set; } = [];
     public JsonObject? Diagnostics { get; init; }
 }

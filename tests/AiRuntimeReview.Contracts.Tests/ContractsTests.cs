@@ -45,6 +45,18 @@ public class ContractsTests
     }
 
     [Fact]
+    public void OmittedFieldsReadBackWithTheirDocumentedDefaults()
+    {
+        T Read<T>(string json) => JsonSerializer.Deserialize<T>(json, AiRuntimeReviewJson.SerializerOptions)!;
+        Assert.Equal(1.0, Read<RuntimeLayoutSnapshot>("{}").DpiScale);
+        var annotation = Read<RuntimeAnnotation>("{\"id\":\"a\"}");
+        Assert.Equal(("other", "medium"), (annotation.Source, annotation.Importance));
+        Assert.Equal("", Read<RuntimeArtifactBundle>("{}").RawImagePath);
+        Assert.Empty(Read<RuntimeCommandResult>("{\"kind\":\"k\"}").ArtifactPaths);
+        Assert.True(Read<RuntimeClientState>("{}").CapturedAtUtc > DateTimeOffset.UtcNow.AddMinutes(-1));
+    }
+
+    [Fact]
     public void ProtocolAcceptsSameMajorOnly()
     {
         Assert.True(RuntimeProtocol.IsCompatible("1.0", out _));
