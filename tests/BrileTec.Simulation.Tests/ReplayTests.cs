@@ -21,6 +21,7 @@ public class ReplayTests
         Assert.True(core.EnsurePlayer(2, "two"));
         core.EnqueueInput(new MoveCommand(1, 1, 1f, 0f));
         core.EnqueueInput(new MoveCommand(1, 2, -1f, 0f));
+        core.EnqueueInput(new CommanderConfigurationInputCommand(1));
         core.Step(20);
         core.EnqueueInput(new MoveCommand(core.CurrentTick + 1, 1, 0f, 1f));
         core.Step(20);

@@ -12,6 +12,7 @@ public class SkillsTests
     private const int ThrowingKnife = 2017;
     private const int ShadowStep = 2018;
     private const int Cleave = 2011;
+    private const int Charge = 2013;
 
     [Fact]
     public void AClassSkillCastsFromTheHotbarAndItsCooldownRefusesASecondCast()
@@ -51,5 +52,49 @@ public class SkillsTests
         core.EnqueueInput(new AssignSkillSlotInputCommand(core.CurrentTick + 1, 1, 4, Cleave));
         core.Step(2);
         Assert.Equal(Cleave, player.SkillLoadout.Slots[4]);
+    }
+
+    [Fact]
+    public void AWarriorsChargeRushesAtTheCreatureAheadAndStrikesIt()
+    {
+        using var core = new HeadlessSimulationCore(7);
+        Assert.True(core.EnsurePlayer(1, "warrior"));
+        core.Step();
+        var player = core.Context.GetPlayerIfExists(1)!;
+        core.EnqueueInput(new SelectClassInputCommand(core.CurrentTick + 1, 1, "Warrior"));
+        core.Step(2);
+        Assert.Equal(Charge, player.SkillLoadout.Slots[2]);
+
+        var creature = CombatTests.Spawn(core, player, 5f, 0f);
+        float startX = player.X;
+        core.EnqueueInput(new CastSkillInputCommand(core.CurrentTick + 1, 1, 2, creature.X, creature.Z));
+        core.Step(10);
+        Assert.True(player.X > startX + 2f, $"x {startX} -> {player.X}");
+        Assert.True(creature.Vitals.Health < creature.Vitals.MaxHealth, $"health {creature.Vitals.Health}");
+    }
+
+    [Fact]
+    public void ABlinkStaysInsideTheArenaAndTooShortALandingIsRefused()
+    {
+        using var core = new HeadlessSimulationCore(9);
+        var messages = new List<string>();
+        core.SnapshotGenerated += snapshot => messages.AddRange(snapshot.GameMessages.Select(m => m.Message));
+        Assert.True(core.EnsurePlayer(1, "mage"));
+        core.Step();
+        var player = core.Context.GetPlayerIfExists(1)!;
+        core.EnqueueInput(new SelectClassInputCommand(core.CurrentTick + 1, 1, "Mage"));
+        var edgeX = core.Context.MultiArena!.ArenaCenters[player.ArenaIndex].X + 97.5f;
+        core.EnqueueInput(new HostRepositionPlayerCommand(core.CurrentTick + 1, 1, edgeX, player.Y));
+        core.Step(2);
+
+        // Blinking out past the arena's edge lands half a unit on, under the minimum: refused.
+        core.EnqueueInput(new CastSkillInputCommand(core.CurrentTick + 1, 1, 2, edgeX + 8f, player.Y));
+        core.Step(10);
+        Assert.Equal(edgeX, player.X, 0.01f);
+        Assert.Contains("There is no room to blink there.", messages);
+
+        core.EnqueueInput(new CastSkillInputCommand(core.CurrentTick + 1, 1, 2, edgeX - 6f, player.Y));
+        core.Step(10);
+        Assert.Equal(edgeX - 6f, player.X, 0.01f);
     }
 }

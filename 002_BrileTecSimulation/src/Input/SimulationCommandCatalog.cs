@@ -31,6 +31,7 @@ internal static class SimulationCommandCatalog
         typeof(CastSkillInputCommand),
         typeof(ChatMessageInputCommand),
         typeof(CompanionControlInputCommand),
+        typeof(CommanderConfigurationInputCommand),
         typeof(CommanderDecisionInputCommand),
         typeof(CommanderIdentityInputCommand),
         typeof(AdminAgentTravelInputCommand),

@@ -148,6 +148,19 @@ public sealed partial class SkillSystem
             }
         }
 
+        // A blink lands within range, inside the arena and short of the first wall; a landing
+        // under the minimum blink distance refuses the cast.
+        if (skill.EffectType == SkillEffectType.Blink)
+        {
+            if (!BlinkEffect.TryResolveDestination(_context, player, new Vector2(targetPoint.X, targetPoint.Z), tuning.Range, out var landing))
+            {
+                error = "There is no room to blink there.";
+                return false;
+            }
+
+            targetPoint = new Vector3(landing.X, 0f, landing.Y);
+        }
+
         var talonDiveTargetId = 0;
         if (skill.EffectType == SkillEffectType.TalonDive && targetSupplied &&
             _effectContext.TryAcquireNearestHostile(

@@ -94,6 +94,7 @@ public sealed partial class SkillSystem
         _effects[SkillEffectType.NextPlungeEmpower] = new NextPlungeEmpowerEffect();
         _effects[SkillEffectType.StormLink] = new StormLinkEffect(_stormLinkSystem);
         _effects[SkillEffectType.Blink] = new BlinkEffect();
+        _effects[SkillEffectType.Charge] = new ChargeEffect();
         _effects[SkillEffectType.Remedy] = new RemedyEffect();
         _effects[SkillEffectType.TalonDive] = new TalonDiveEffect();
         _effects[SkillEffectType.MeteorRain] = new MeteorRainEffect(_meteorRainSystem);

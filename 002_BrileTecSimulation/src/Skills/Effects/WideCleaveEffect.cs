@@ -77,7 +77,7 @@ public sealed class WideCleaveEffect : ISkillEffect
         }
     }
 
-    private static void QueueHit(
+    internal static void QueueHit(
         int targetId, int sourceId, SkillDefinition skill,
         in SkillCastInfo cast, SkillEffectContext ctx,
         bool reactiveCombatEffects = true)
