@@ -15,7 +15,7 @@ namespace Galtarex.Game;
 /// </summary>
 public sealed class BattlefieldDirector : GameObject, IDisposable
 {
-    /// <summary>The create form's seats, keys 1–4.</summary>
+    /// <summary>The create form's seats at most, keys 1–4.</summary>
     public const int SeatChipCount = 4;
 
     private const long PotStep = 100;
@@ -40,6 +40,7 @@ public sealed class BattlefieldDirector : GameObject, IDisposable
     private int _classIndex;
     private int _localScenario;
     private int _createScenario;
+    private (int Scenario, int Slots) _createSlots = (-1, SeatChipCount);
     private TextTarget _text;
 
     /// <summary>The room being joined (by name), the role it is joined in and whether this client
@@ -91,7 +92,11 @@ public sealed class BattlefieldDirector : GameObject, IDisposable
     public long CreatePot { get; private set; } = 1000;
     public string CreateRoomName { get; private set; } = string.Empty;
     public string? CreateError { get; private set; }
-    public IReadOnlyList<SeatPlanChip> Chips => _chips;
+    public IReadOnlyList<SeatPlanChip> Chips => _chips[..CreateSlots];
+
+    /// <summary>The chips the chosen scenario takes: one per challenger slot, at most four.</summary>
+    public int CreateSlots => _createSlots.Scenario == _createScenario ? _createSlots.Slots
+        : (_createSlots = (_createScenario, SlotsOf(CreateScenarioName))).Slots;
     public string ChipClass(int seat) => _chipClasses[seat];
     public string ChipDifficulty(int seat) => _chipDifficulties[seat];
 
@@ -208,7 +213,7 @@ public sealed class BattlefieldDirector : GameObject, IDisposable
         if (_localScenarios.Count > 0 && Pressed(Keyboard.Key.Right))
             _createScenario = (_createScenario + 1) % _localScenarios.Count;
 
-        for (var seat = 0; seat < SeatChipCount; seat++)
+        for (var seat = 0; seat < CreateSlots; seat++)
         {
             if (!Pressed(Keyboard.Key.Num1 + seat))
                 continue;
@@ -437,13 +442,25 @@ public sealed class BattlefieldDirector : GameObject, IDisposable
             TextBuffer += ' ';
     }
 
-    private string[] SeatPlan() => _chips.Select((chip, seat) => chip switch
+    private string[] SeatPlan() => _chips.Take(CreateSlots).Select((chip, seat) => chip switch
     {
         SeatPlanChip.Open => "open",
         SeatPlanChip.Bot => string.Join(':', new[] { "bot", _chipClasses[seat], _chipDifficulties[seat] }.Reverse()
             .SkipWhile(part => part.Length == 0).Reverse()),
         _ => "absent",
     }).ToArray();
+
+    private static int SlotsOf(string scenario)
+    {
+        try
+        {
+            return Math.Min(SeatChipCount, ScenarioLoader.LoadNamed(scenario).Challengers.Slots);
+        }
+        catch (ScenarioFormatException)
+        {
+            return SeatChipCount;
+        }
+    }
 
     private static string Next(string[] values, string current) =>
         values[(Array.IndexOf(values, current) + 1) % values.Length];

@@ -26,6 +26,7 @@ public sealed class MatchDirector : GolgedarEngine.GameObject, IMatchView, IMast
 
     private MatchSession? _session;
     private MatchMonitor? _monitor;
+    private readonly MatchClock _clock = new(MatchSimulation.DefaultTickRate);
     private readonly ScenarioDefinition _scenario;
     private readonly ulong _seed;
     private readonly GaltarexTelemetryConfig _telemetry;
@@ -61,7 +62,7 @@ public sealed class MatchDirector : GolgedarEngine.GameObject, IMatchView, IMast
         {
             _session = MatchSession.Create(scenario, seedOverride, social, new GaltarexPilotsConfig { Enabled = true });
             _session.Start();
-            _monitor = MatchMonitor.For(_session, _telemetry.HeartbeatSeconds);
+            _monitor = MatchMonitor.For(_session, _telemetry.HeartbeatSeconds, _clock);
             Arena = _session.World.Arena;
             // The layout is captured once at start from a fresh snapshot and never refreshed
             // afterwards.
@@ -178,9 +179,10 @@ public sealed class MatchDirector : GolgedarEngine.GameObject, IMatchView, IMast
             return;
 
         // The cursor is pushed into the match before ticking, so placements made during this tick
-        // use the current position.
+        // use the current position. The clock turns the frame time into whole 50 Hz ticks, as the
+        // server's does.
         _session.Match.Cursor = Cursor;
-        _session.Tick();
+        _session.Tick(_clock.Advance(Engine.DeltaSeconds));
         RefreshTraps();
 
         // The null check on Result makes Settle run exactly once, on the first tick the session

@@ -38,14 +38,17 @@ public static class Program
                 return 0;
         }
 
-        using var accounts = options.Mode == GameMode.Battlefield ? new AccountService(new GaltarexAccountsConfig()) : null;
+        using var accounts = options.Mode is GameMode.Battlefield or GameMode.Join ? new AccountService(new GaltarexAccountsConfig()) : null;
         var (telemetry, social) = (GaltarexTelemetryConfig.FromEnvironment(), GaltarexSocialConfig.FromEnvironment());
         MatchRooms rooms;
         string room = MatchRooms.Match;
         switch (options.Mode)
         {
             case GameMode.Join:
-                rooms = new MatchRooms(options.JoinHost!, options.JoinPort, options.Role, options.DisplayName, options.ClassId);
+                // A direct join plays under the saved account, as the browser's does; --name renames it.
+                var identity = accounts!.Snapshot.Identity;
+                rooms = new MatchRooms(options.JoinHost!, options.JoinPort, options.Role,
+                    options.NameGiven ? options.DisplayName : identity.DisplayName, options.ClassId, identity.TalnodorUserId, identity.Kind);
                 break;
             case GameMode.LocalMatch:
                 try

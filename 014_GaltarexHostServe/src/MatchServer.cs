@@ -515,6 +515,8 @@ public sealed class MatchServer : IDisposable
                 _startRequested = false;
                 LoggingBootstrap.Info("the master left before the start; the lobby is waiting again");
             }
+            else if (client.IsMaster)
+                AbortMatch("the master left");
             AnnounceStatus();
         }
         else
@@ -626,8 +628,8 @@ public sealed class MatchServer : IDisposable
         {
             // The Master always takes seat 0; challengers take 1..100 from NextFreeSeatId.
             client.SeatId = 0;
-            // The grace window opens when the Master seats.
-            if (_startDeadlineTick == 0)
+            // The grace window opens when the Master seats; a start delay of 0 leaves it unarmed.
+            if (_startDeadlineTick == 0 && _startDelayTicks > 0)
                 _startDeadlineTick = ServerTick + _startDelayTicks;
         }
         else

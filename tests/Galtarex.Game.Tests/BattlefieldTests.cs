@@ -64,4 +64,27 @@ public class BattlefieldTests
         Assert.True(rooms.BattlefieldLaunched);
         Assert.NotNull(rooms.Remote);
     }
+
+    [Fact]
+    public void TheCreateFormOffersOneSeatPerScenarioSlot()
+    {
+        using var accounts = new AccountService(new GaltarexAccountsConfig { Directory = Directory.CreateTempSubdirectory().FullName });
+        var rooms = new MatchRooms(string.Empty, 0, accounts, ScenarioLoader.ListNames());
+        var engine = new Engine(new EngineSettings { RealTime = false });
+        // [C] opens the form, [Left] cycles from the first scenario (advanced) to the tutorial, [1] makes its seat a bot.
+        Keyboard.Key[] keys = [Keyboard.Key.C, Keyboard.Key.Left, Keyboard.Key.Num1];
+        engine.Run(rooms, MatchRooms.Battlefield, until: () =>
+        {
+            if (engine.Frame > 1)
+                engine.SetKey(keys[engine.Frame - 2], false);
+            if (engine.Frame <= keys.Length)
+                engine.SetKey(keys[engine.Frame - 1], true);
+            return engine.Frame > keys.Length;
+        });
+        var form = rooms.BattlefieldDirector!;
+        form.Dispose();
+
+        // The tutorial has one challenger slot, so the plan names one seat.
+        Assert.Equal(("tutorial", "bot"), (form.CreateScenarioName, form.SeatsPreview));
+    }
 }

@@ -1,3 +1,4 @@
+using Galtarex.Accounts;
 using Galtarex.Contracts;
 using GolgedarEngine;
 
@@ -64,12 +65,28 @@ public class ProgramTests
     {
         var rooms = new MatchRooms(ScenarioLoader.LoadNamed("tutorial"), seedOverride: 7);
         var engine = new Engine(new EngineSettings { RealTime = false });
-        engine.Run(rooms, MatchRooms.Match, until: () => engine.Frame == 100);
+        engine.Run(rooms, MatchRooms.Match, until: () => engine.Frame == 120);
         var session = rooms.Director!.Session!;
-        var (seat, commands) = (Assert.Single(session.World.Seats).DisplayName, session.PilotCommandsIssued);
+        var (seat, commands, ticks) = (Assert.Single(session.World.Seats).DisplayName, session.PilotCommandsIssued, session.CurrentTick);
         rooms.Director.Shutdown();
 
         Assert.Equal("Bot-1 (Warrior)", seat);
         Assert.True(commands > 0);
+        // After the ten-tick seating beat, two seconds of 60 Hz frames run the 50 Hz match for 100 ticks.
+        Assert.Equal(10 + 100, ticks);
+    }
+
+    [Fact]
+    public void ADirectJoinPlaysUnderTheSavedAccount()
+    {
+        Environment.SetEnvironmentVariable("GALTAREX_ACCOUNTS_DIR", Directory.CreateTempSubdirectory().FullName);
+        string guest;
+        using (var accounts = new AccountService(new GaltarexAccountsConfig()))
+            guest = accounts.Snapshot.Identity.DisplayName;
+        var (code, _, printed) = Run("--join", "127.0.0.1:1", "--role", "challenger");
+        Environment.SetEnvironmentVariable("GALTAREX_ACCOUNTS_DIR", null);
+
+        Assert.Equal(1, code);
+        Assert.Contains($"as challenger '{guest}'", printed);
     }
 }

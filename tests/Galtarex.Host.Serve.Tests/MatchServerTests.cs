@@ -87,7 +87,8 @@ public class MatchServerTests
     [Fact]
     public async Task ASeatJoinsMovesAndTheMatchEndsWithItsExitCode()
     {
-        using var server = Serve(Options("--wait-challengers 1 --exit-after-ticks 400"));
+        // A start delay of 0 turns the grace timeout off: the lobby waits for the challenger.
+        using var server = Serve(Options("--wait-challengers 1 --start-delay 0 --exit-after-ticks 400"));
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var run = server.RunAsync(stop.Token);
         using var master = await TestPeer.ConnectAsync(server.BoundPort);
@@ -115,8 +116,11 @@ public class MatchServerTests
             return Me().X > startX + 1;
         });
 
+        // The Master leaving the running match aborts it.
+        master.Dispose();
         challenger.WaitUntil(() => challenger.Received.Any(m => m.Opcode == WireOpcode.MatchEnded));
-        Assert.Equal(0, await run);
+        Assert.Equal("the master left", challenger.Last<ServerNotice>(WireOpcode.ServerNotice)?.Message);
+        Assert.Equal(4, await run);
     }
 
     [Fact]
