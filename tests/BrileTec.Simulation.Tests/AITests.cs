@@ -1,6 +1,7 @@
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Headless;
 using BrileTec.Simulation.Input;
+using BrileTec.Simulation.Systems;
 
 namespace BrileTec.Simulation.Tests;
 
@@ -52,5 +53,18 @@ public class AITests
         var squad = squads.GetSquadOf(core.Context.GetAllAgents().First(a => a.CreatureTemplateId == 1).EntityId);
         Assert.NotNull(squad);
         Assert.True(squad!.Members.Count >= 2, $"squad of {squad.Members.Count}");
+    }
+
+    [Fact]
+    public void TheCatalogsFreeRoamersArriveAfterTheGraceWindow()
+    {
+        var (core, _) = StartWorld();
+        using var _core = core;
+        // The first roamers arrive 90 s (4500 ticks) after the first player, in the roaming arenas.
+        core.Step(4600);
+        var roamers = core.Context.GetAllAgents().Where(a => a.TeamId == FreeRoamerCatalog.RoamerTeamId).ToList();
+        Assert.NotEmpty(roamers);
+        Assert.All(roamers, a => Assert.Contains(FreeRoamerCatalog.Personas, p => p.Name == a.DisplayName && p.CreatureId == a.CreatureTemplateId));
+        Assert.All(roamers, a => Assert.Contains(a.ArenaIndex, FreeRoamerCatalog.AllowedArenas));
     }
 }

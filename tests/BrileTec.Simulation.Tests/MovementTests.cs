@@ -124,4 +124,39 @@ public class MovementTests
         PushAt(core, centre.X, centre.Z - 94f, 0f, -1f);
         Assert.Equal(6, player.ArenaIndex);
     }
+
+    [Fact]
+    public void TheExpeditionQuestOpensTheRoadToTheRedoubtWhoseSortieBegins()
+    {
+        var (core, _) = StartWorld();
+        using var _core = core;
+        var player = core.Context.GetPlayerIfExists(1)!;
+        var village = core.Context.MultiArena!.ArenaCenters[5];
+
+        // Without quest 62 the road south from Frosthold Village stops at Frostwatch Redoubt.
+        core.EnqueueInput(new HostSeatPlayerCommand(core.CurrentTick + 1, 1, "walker", 5, 0));
+        PushAt(core, village.X, village.Z - 94f, 0f, -1f);
+        Assert.Equal(5, player.ArenaIndex);
+
+        // The Camp Guide offers quest 62, the Quartermaster supplies it, the guide signs it off.
+        core.EnqueueInput(new HostSeatPlayerCommand(core.CurrentTick + 1, 1, "walker", 0, 0));
+        core.Step(2);
+        EconomyTests.Interact(core, 1, 1);
+        core.EnqueueInput(new QuestAcceptInputCommand(core.CurrentTick + 1, 1, 1, 62));
+        core.Step(2);
+        EconomyTests.Interact(core, 1, 2);
+        EconomyTests.Interact(core, 1, 1);
+        core.EnqueueInput(new QuestClaimInputCommand(core.CurrentTick + 1, 1, 1, 62));
+        core.Step(2);
+        Assert.Contains(62, player.Quests.Completed);
+
+        // Now the same walk crosses, and the sortie's first wave and two Watch helpers arrive.
+        core.EnqueueInput(new HostSeatPlayerCommand(core.CurrentTick + 1, 1, "walker", 5, 0));
+        PushAt(core, village.X, village.Z - 94f, 0f, -1f);
+        Assert.Equal(2, player.ArenaIndex);
+        core.Step(420);
+        Assert.Equal(0, core.Systems.ChapterOne.ExpeditionPhase);
+        var redoubt = core.Context.GetAllAgents().Where(a => a.ArenaIndex == 2 && a.IsAlive).Select(a => a.CreatureTemplateId).Order();
+        Assert.Equal(new[] { 62, 63, 63, 69, 69 }, redoubt);
+    }
 }

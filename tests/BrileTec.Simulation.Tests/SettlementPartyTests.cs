@@ -33,6 +33,7 @@ public class SettlementPartyTests
         core.Systems.Wallet.Credit(founder, SettlementSystem.FoundingCostGold + 10, WalletTransactionReason.AdminAdjustment, 0, core.CurrentTick);
         var bag = founder.InventoryState;
         new InventorySystem(core.Context.ItemTemplates).AddBagItem(ref bag, 1, Timber, 50, false, core.CurrentTick);
+        new InventorySystem(core.Context.ItemTemplates).AddBagItem(ref bag, 1, 1004, 1, false, core.CurrentTick);
         founder.InventoryState = bag;
 
         // Refused: no walls of the founder's own stand here yet.
@@ -70,6 +71,16 @@ public class SettlementPartyTests
         Assert.True(core.Context.Settlements.TryGetHomeSettlement("key-settler", out var home));
         Assert.Equal(charter.SettlementId, home!.SettlementId);
         Assert.Contains("This settlement is now your Home.", messages);
+
+        // The founder sets a settlement gate just outside the ring and opens it.
+        var (gateX, gateZ) = grid.GridToWorld(gx, gz + r + 2);
+        core.EnqueueInput(new PlaceTowerCommand(core.CurrentTick + 1, 1, BuildPieceTemplateIds.SettlementGate, gateX, gateZ, gx, gz + r + 2, 0, true, useFastBuild: true));
+        core.Step(2);
+        var gate = Assert.Single(core.Context.GetAllTowers(), t => t.BuildTemplateId == BuildPieceTemplateIds.SettlementGate);
+        Assert.Equal(charter.SettlementId, gate.SettlementId);
+        core.EnqueueInput(new SettlementGateSetOpenInputCommand(core.CurrentTick + 1, 1, gate.StructureId, true));
+        core.Step(2);
+        Assert.True(gate.GateOpen);
     }
 
     [Fact]

@@ -329,6 +329,131 @@ internal static class GameDataDefaults
             Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
             SpawnWeight = 0f,
         },
+        new CreatureDefinition
+        {
+            // Creatures 50 to 52 are the free roamers' bodies (FreeRoamerCatalog); spawn weight 0
+            // keeps them out of the waves.
+            Id = 50,
+            Name = "Wandering Swordsman",
+            Level = 3,
+            MaxHealth = 70f,
+            AttackDamage = 11f,
+            AttackRange = 1.8f,
+            MoveSpeed = 3.2f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.Sword,
+            XpReward = 18,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 51,
+            Name = "Wandering Pikeman",
+            Level = 3,
+            MaxHealth = 70f,
+            AttackDamage = 12f,
+            AttackRange = 2.4f,
+            MoveSpeed = 3.0f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.Spear,
+            XpReward = 18,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 52,
+            Name = "Wandering Archer",
+            Level = 3,
+            MaxHealth = 55f,
+            AttackDamage = 10f,
+            AttackRange = 10f,
+            MoveSpeed = 3.2f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.Bow,
+            XpReward = 18,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            // Creatures 62 to 69 fight the Frostwatch Redoubt sortie (ChapterOneSystem): 62 to 64
+            // in its phases, 68 the Marshal of the last phase, 69 in the phases and as the Watch
+            // helpers of a small party. Spawn weight 0 keeps them out of the arena waves.
+            Id = 62,
+            Name = "Kazrin Raider",
+            Level = 3,
+            MaxHealth = 70f,
+            AttackDamage = 12f,
+            AttackRange = 1.8f,
+            MoveSpeed = 3.4f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.Axe,
+            XpReward = 18,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 63,
+            Name = "Kazrin Archer",
+            Level = 3,
+            MaxHealth = 55f,
+            AttackDamage = 11f,
+            AttackRange = 10f,
+            MoveSpeed = 3.2f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.Bow,
+            XpReward = 18,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 64,
+            Name = "Kazrin Pursuer",
+            Level = 4,
+            MaxHealth = 80f,
+            AttackDamage = 13f,
+            AttackRange = 2.4f,
+            MoveSpeed = 3.8f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.Spear,
+            XpReward = 22,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 68,
+            Name = "Kazrin Marshal",
+            Level = 6,
+            MaxHealth = 200f,
+            AttackDamage = 18f,
+            AttackRange = 2f,
+            MoveSpeed = 3.2f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.LongSword,
+            XpReward = 60,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
+        new CreatureDefinition
+        {
+            Id = 69,
+            Name = "Redoubt Spearman",
+            Level = 3,
+            MaxHealth = 70f,
+            AttackDamage = 12f,
+            AttackRange = 2.4f,
+            MoveSpeed = 3.2f,
+            DamageType = CombatCore.Damage.DamageType.Physical,
+            WeaponType = CombatCore.Attacks.WeaponType.Spear,
+            XpReward = 18,
+            Ai = new CreatureAiDefinition { Goal = AIGoal.Kill, VisionRange = 12f, AlertRange = 16f, LeashRange = 30f },
+            SpawnWeight = 0f,
+        },
     };
 
     /// <summary>
@@ -413,6 +538,22 @@ internal static class GameDataDefaults
                 ],
             },
         },
+        new QuestDefinition
+        {
+            // Holding quest 62 admits a player to Frostwatch Redoubt (ArenaAdmissionCatalog), on
+            // the Main road south from Frosthold Village (arena 5). It stands outside the 1-4 chain.
+            Id = 62,
+            Title = "First Watch Expedition",
+            Description = "Draw supplies from the quartermaster for the Redoubt sortie, then take the road south through Frosthold Village to Frostwatch Redoubt.",
+            RequiredLevel = 1,
+            IsAuto = false,
+            IsRepeatable = false,
+            Objectives =
+            [
+                new QuestObjectiveDefinition { Type = QuestObjectiveType.InteractNpc, TargetId = 2, Count = 1 },
+            ],
+            Rewards = new QuestRewardDefinition { Experience = 20, Money = 8 },
+        },
     };
 
     /// <summary>
@@ -423,14 +564,14 @@ internal static class GameDataDefaults
     {
         new NpcDefinition
         {
-            // The Camp Guide hands out quests 1 to 4; NPC ids are matched by InteractNpc
-            // objectives, so id 2 must stay the Quartermaster for quest 1 to work.
+            // The Camp Guide hands out quests 1 to 4 and 62; NPC ids are matched by InteractNpc
+            // objectives, so id 2 must stay the Quartermaster for quests 1 and 62 to work.
             Id = 1,
             Name = "Camp Guide",
             X = 0.0f,
             Z = 0.0f,
             ArenaIndex = 0,
-            QuestIds = [1, 2, 3, 4],
+            QuestIds = [1, 2, 3, 4, 62],
         },
         new NpcDefinition
         {
@@ -527,7 +668,7 @@ internal static class GameDataDefaults
 
     /// <summary>
     /// Pieces that set no BuildTicks, AttackRange or attack cooldown fall back to whatever defaults
-    /// the definition type gives; the floor, door, Spike Trap and castle gates rely on that. The
+    /// the definition type gives; the floor, doors, Spike Trap and castle gates rely on that. The
     /// gates 4101 to 4103 have no materials or per-player cap and are hidden from the menu,
     /// matching their own descriptions of being server-generated.
     /// </summary>
@@ -536,8 +677,8 @@ internal static class GameDataDefaults
         new BuildPieceDefinition
         {
             // Tower ids in the 3000s and other pieces in the 4000s; the order shown in the build
-            // menu comes from BuildMenuOrder (walls 10 to 12, door 20, towers 30 and 31, floor
-            // 40), not from list position.
+            // menu comes from BuildMenuOrder (walls 10 to 12, door 20, settlement gate 21, towers
+            // 30 and 31, floor 40), not from list position.
             Id = 3001,
             Kind = BuildPieceKind.DefensiveTower,
             Name = "Guardian Emitter",
@@ -650,6 +791,25 @@ internal static class GameDataDefaults
             ],
             MaxPerPlayer = 30,
             BuildTicks = 6000,
+        },
+        new BuildPieceDefinition
+        {
+            // The one door a player places by hand: only near the player's Home settlement, by a
+            // role that holds gate rights, up to the settlement's gate limit (InputSystem).
+            Id = 4006,
+            Kind = BuildPieceKind.Door,
+            Name = "Settlement Gate",
+            Description = "A one-cell gate for a settlement wall; its members open and close it.",
+            VisualStyle = "gate",
+            BuildMenuOrder = 21,
+            WidthCells = 1,
+            DepthCells = 1,
+            MaxHealth = 320f,
+            Materials =
+            [
+                new BuildPieceMaterialDefinition { ItemTemplateId = 1015, Quantity = 2 },
+                new BuildPieceMaterialDefinition { ItemTemplateId = 1004, Quantity = 1 },
+            ],
         },
         new BuildPieceDefinition
         {
