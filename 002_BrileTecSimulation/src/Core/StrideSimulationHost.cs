@@ -1035,7 +1035,7 @@ public class StrideSimulationHost : Game, IDisposable
         {
             // The hash is stored before StateHashGenerated fires, so handlers that read
             // LastAuthoritativeStateHash see the value for this same tick.
-            LastAuthoritativeStateHash = _stateHashService.Compute(snapshot);
+            LastAuthoritativeStateHash = _stateHashService.Compute(snapshot, _context, _systems!);
             StateHashGenerated?.Invoke(snapshot.Tick, LastAuthoritativeStateHash);
         }
 
