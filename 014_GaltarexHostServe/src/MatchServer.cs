@@ -500,9 +500,9 @@ public sealed class MatchServer : IDisposable
             // the seat stays in the world and is marked departed instead.
             if (!_started && !client.IsMaster)
                 _humanSeats.RemoveAll(seat => seat.SeatId == client.SeatId);
-            else if (_started && !client.IsMaster)
+            else if (_started && !_session.IsFinished && !client.IsMaster)
             {
-                // The seat stays in the running match, marked as departed.
+                // The seat stays in the running match, marked as departed; after the outcome a leave changes nothing.
                 _session.World.MarkSeatDeparted(client.SeatId);
                 Console.WriteLine($"DEPART seat={client.SeatId} '{client.DisplayName}' "
                                   + "— the run continues without them and their share is forfeit");

@@ -76,10 +76,10 @@ public class MatchServerTests
     private static ServeOptions Options(string commandLine) =>
         ServeOptions.Parse(("--port 0 " + commandLine).Split(' ', StringSplitOptions.RemoveEmptyEntries));
 
-    private static MatchServer Serve(ServeOptions options)
+    private static MatchServer Serve(ServeOptions options, GaltarexTelemetryConfig? telemetry = null)
     {
         Assert.Equal(string.Empty, options.Error);
-        var server = new MatchServer(options, ScenarioLoader.LoadNamed(options.ScenarioName ?? "tutorial"));
+        var server = new MatchServer(options, ScenarioLoader.LoadNamed(options.ScenarioName ?? "tutorial"), telemetry);
         server.Start();
         return server;
     }
@@ -87,17 +87,22 @@ public class MatchServerTests
     [Fact]
     public async Task ASeatJoinsMovesAndTheMatchEndsWithItsExitCode()
     {
-        // A start delay of 0 turns the grace timeout off: the lobby waits for the challenger.
-        using var server = Serve(Options("--wait-challengers 1 --start-delay 0 --exit-after-ticks 400"));
+        // A start delay of 0 turns the grace timeout off: the lobby waits for the challengers.
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        using var server = Serve(Options("--scenario developer --wait-challengers 2 --start-delay 0 --exit-after-ticks 400"),
+            new GaltarexTelemetryConfig { Enabled = true, Directory = directory });
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var run = server.RunAsync(stop.Token);
         using var master = await TestPeer.ConnectAsync(server.BoundPort);
         using var challenger = await TestPeer.ConnectAsync(server.BoundPort);
+        using var leaver = await TestPeer.ConnectAsync(server.BoundPort);
 
         master.Join("master");
         master.WaitUntil(() => master.Received.Any(m => m.Opcode == WireOpcode.HudState));
         challenger.Join("challenger");
         challenger.WaitUntil(() => challenger.Received.Any(m => m.Opcode == WireOpcode.HudState));
+        leaver.Join("challenger");
+        leaver.WaitUntil(() => leaver.Received.Any(m => m.Opcode == WireOpcode.HudState));
         // Accepted, then the baseline, then the HUD right behind it.
         Assert.Equal([WireOpcode.JoinAccepted, WireOpcode.SnapshotBaseline, WireOpcode.HudState],
             challenger.Received.Take(3).Select(m => m.Opcode));
@@ -116,11 +121,17 @@ public class MatchServerTests
             return Me().X > startX + 1;
         });
 
-        // The Master leaving the running match aborts it.
+        // A challenger leaving the running match departs; the Master leaving it aborts it.
+        leaver.Dispose();
+        challenger.WaitUntil(() => server.Clients.Count == 2);
         master.Dispose();
         challenger.WaitUntil(() => challenger.Received.Any(m => m.Opcode == WireOpcode.MatchEnded));
         Assert.Equal("the master left", challenger.Last<ServerNotice>(WireOpcode.ServerNotice)?.Message);
+        // Leaving after the outcome is no departure: the run summary has the seat survive.
+        challenger.Dispose();
         Assert.Equal(4, await run);
+        var seats = JsonDocument.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(directory)))).RootElement.GetProperty("seats");
+        Assert.Equal([(1, true), (2, false)], seats.EnumerateArray().Select(s => (s.GetProperty("id").GetInt32(), s.GetProperty("survived").GetBoolean())));
     }
 
     [Fact]
