@@ -1,7 +1,8 @@
 using BrileTec.Simulation.Core;
 
 // The simulation server: headless by default, --render for the server window and its dashboard (F1),
-// --start-wave to seat an operator player and start a wave once the systems are up. Ctrl+C stops it.
+// --start-wave to start a wave once the systems are up. Either seats an operator player (a wave needs a player
+// in the arena). Ctrl+C stops it.
 var render = args.Contains("--render");
 using var host = new StrideSimulationHost(render: render);
 using var stop = new CancellationTokenSource();
@@ -19,12 +20,13 @@ host.StateHashGenerated += (tick, hash) =>
         Console.WriteLine(host.GetSummaryLine());
     }
 };
-if (args.Contains("--start-wave"))
+if (render || args.Contains("--start-wave"))
 {
     host.SystemsInitialized += () =>
     {
         host.EnsurePlayer(1, "operator");
-        host.StartWave();
+        if (args.Contains("--start-wave"))
+            host.StartWave();
     };
 }
 

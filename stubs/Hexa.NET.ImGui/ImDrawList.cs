@@ -70,6 +70,12 @@ public sealed class ImDrawList
     }
 }
 
+/// <summary>A frame's draw lists, one per window drawn (<see cref="ImGui.GetDrawData"/>).</summary>
+public sealed class ImDrawData
+{
+    public List<ImDrawListPtr> CmdLists { get; } = new();
+}
+
 public readonly struct ImDrawListPtr
 {
     public ImDrawListPtr(ImDrawList handle) => Handle = handle;

@@ -57,6 +57,22 @@ public static class ImGui
 
     public static ImGuiIOPtr GetIO() => new(G.IO);
 
+    /// <summary>
+    /// The draw lists of the windows begun this frame, in the order the windows were first made: what a renderer would
+    /// draw. Dear ImGui builds them in Render; here the frame has no end, so they hold what was laid out so far.
+    /// </summary>
+    public static ImDrawData GetDrawData()
+    {
+        var g = G;
+        var data = new ImDrawData();
+        foreach (var window in g.Windows.Values)
+        {
+            if (window.LastFrameActive == g.FrameCount) data.CmdLists.Add(new ImDrawListPtr(window.DrawList));
+        }
+
+        return data;
+    }
+
     public static ImGuiStylePtr GetStyle() => new(G.Style);
 
     public static ImGuiViewportPtr GetMainViewport() => new(G.MainViewport);

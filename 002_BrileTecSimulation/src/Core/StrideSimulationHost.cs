@@ -1,3 +1,4 @@
+#define SIM_LOG_INFO
 using System;
 using System.Diagnostics;
 using System.Linq;

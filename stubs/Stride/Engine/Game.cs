@@ -20,5 +20,7 @@ public class Game : GameBase
     public InputManager Input { get; }
     public override GraphicsDevice? GraphicsDevice => GraphicsDeviceManager.GraphicsDevice;
 
+    private protected override InputManager WindowInput => Input;
+
     private protected override void CreateDevice() => GraphicsDeviceManager.GraphicsDevice ??= GraphicsDevice.New();
 }

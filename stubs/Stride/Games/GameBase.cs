@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using Stride.Core;
 using Stride.Graphics;
+using Stride.Input;
 
 namespace Stride.Games;
 
@@ -22,7 +23,8 @@ public class GameTime
 /// <summary>
 /// Runs Initialize, LoadContent, then fixed steps of Update and Draw until Exit. With a
 /// user-managed context, Run returns after LoadContent and the caller pumps frames through
-/// <see cref="GameContext.RunCallback"/>.
+/// <see cref="GameContext.RunCallback"/>. A game that runs its own loop opens a <see cref="TerminalWindow"/>: keys and
+/// clicks typed on standard input reach it, and the text its ImGui windows lay out is printed.
 /// </summary>
 public abstract class GameBase : ComponentBase
 {
@@ -35,6 +37,7 @@ public abstract class GameBase : ComponentBase
     private TimeSpan _total;
     private volatile bool _isExiting;
     private int _ended;
+    private TerminalWindow? _terminal;
 
     protected GameBase()
     {
@@ -71,6 +74,7 @@ public abstract class GameBase : ComponentBase
             return;
         }
 
+        _terminal = TerminalWindow.Open();
         try
         {
             while (!IsExiting)
@@ -87,6 +91,9 @@ public abstract class GameBase : ComponentBase
     public void Exit() => _isExiting = true;
 
     private protected abstract void CreateDevice();
+
+    /// <summary>The input manager that keys typed into the terminal window press.</summary>
+    private protected virtual InputManager? WindowInput => null;
 
     protected virtual void Initialize() => GameSystems.Initialize();
 
@@ -114,6 +121,7 @@ public abstract class GameBase : ComponentBase
         }
 
         _lastFrame += elapsed;
+        _terminal?.BeginFrame(WindowInput);
         if (IsFixedTimeStep)
         {
             _accumulated += elapsed;
@@ -140,6 +148,7 @@ public abstract class GameBase : ComponentBase
         if (!IsExiting)
         {
             Draw(new GameTime(_total, elapsed));
+            _terminal?.Present(_total);
         }
     }
 

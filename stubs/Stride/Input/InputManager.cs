@@ -1,5 +1,6 @@
-// Stands in for Stride (Stride.Input): keyboard and mouse-wheel state. No input device is attached, so no key is ever
-// pressed or held and the wheel never turns.
+// Stands in for Stride (Stride.Input): keyboard and mouse-wheel state. No input device is attached: a key is pressed only
+// when the terminal window of a game running its own loop (Stride.Games.TerminalWindow) presses it, for one frame, in
+// which it is both pressed and down; the wheel never turns.
 namespace Stride.Input;
 
 public class InputManager
@@ -8,9 +9,12 @@ public class InputManager
     {
     }
 
-    public bool IsKeyPressed(Keys key) => false;
+    /// <summary>The key pressed this frame, if any.</summary>
+    internal Keys? PressedKey { get; set; }
 
-    public bool IsKeyDown(Keys key) => false;
+    public bool IsKeyPressed(Keys key) => PressedKey == key;
+
+    public bool IsKeyDown(Keys key) => PressedKey == key;
 
     public float MouseWheelDelta => 0f;
 }
