@@ -14,7 +14,7 @@ namespace Galtarex.Game;
 /// </summary>
 public static class Program
 {
-    public static int Main(string[] args) => Run(args, new EngineSettings());
+    public static int Main(string[] args) => Run(args, new EngineSettings { Terminal = true });
 
     public static int Run(string[] args, EngineSettings settings)
     {

@@ -1,7 +1,8 @@
 // Stands in for GolgedarEngine (the host 2D game engine the Galtarex client runs on; not served by any registry):
 // the engine itself. No window and no device: Run loads a room of the game's RoomData and runs its objects frame by
 // frame (Loop, then Draw, then DrawGUI) at a fixed delta time until Stop() or the caller's condition. Keyboard and
-// mouse report what the host feeds through SetKey/SetMouseButton/MousePosition, and nothing when nothing is fed.
+// mouse report what the host feeds through SetKey/SetMouseButton/MousePosition, and nothing when nothing is fed;
+// with EngineSettings.Terminal on, they also report what is typed on standard input (see Terminal.cs).
 using System.Diagnostics;
 using SFML.System;
 using SFML.Window;
@@ -22,6 +23,12 @@ public sealed class EngineSettings
     /// time stays 1 / FrameRate, so a run's simulated time is the same either way).
     /// </summary>
     public bool RealTime { get; init; } = true;
+
+    /// <summary>
+    /// True (a program's own start turns it on) makes Run take keys and clicks typed on standard input and print
+    /// the text each frame lays out to standard output; see Terminal.cs. Off, nothing is read or printed.
+    /// </summary>
+    public bool Terminal { get; init; }
 }
 
 /// <summary>The world view: the centre it looks at and the size of world it shows, in world pixels.</summary>
@@ -53,6 +60,7 @@ public sealed class Engine
     private RoomData? _rooms;
     private string? _pendingRoom;
     private volatile bool _stopRequested;
+    private Terminal? _terminal;
 
     public Engine(EngineSettings? settings = null)
     {
@@ -149,6 +157,8 @@ public sealed class Engine
         _stopRequested = false;
         Frame = 0;
         _running = this;
+        if (Settings.Terminal)
+            _terminal ??= new Terminal(this);
         try
         {
             LoadRoom(room);
@@ -158,6 +168,7 @@ public sealed class Engine
             {
                 RunFrame();
                 Frame++;
+                _terminal?.AfterFrame();
                 if (_pendingRoom is not null)
                     SwitchRoom();
                 if (until?.Invoke() == true)
@@ -180,6 +191,7 @@ public sealed class Engine
     {
         Target.Clear();
         Window.Clear();
+        _terminal?.BeforeFrame();
         // Lowest depth runs first, so a director runs ahead of the views that read it; drawing goes deepest first,
         // so the nearer layers cover it. Equal depths keep the order they were put in.
         foreach (var instance in _instances.OrderBy(o => o.Depth).ToArray()) instance.Loop();
