@@ -42,9 +42,8 @@ public static class UIActionGlyphs
         // The badge is the shortcut text width plus 12 pixels, or zero when there is no shortcut,
         // and it is removed from the space the label may use.
         var badge = shortcut.Length > 0 ? ImGui.CalcTextSize(shortcut).X + 12 : 0f;
-        // Measure adds 18 pixels and the icon, while here 32 pixels plus the badge are reserved,
-        // so a label at its natural width may still be ellipsized.
-        var labelText = UITheme.EllipsizeTextToWidth(label, MathF.Max(1f, width - size - badge - 32f));
+        // Beside the icon, the label keeps the 18 pixels that Measure adds, or 32 and the badge with a shortcut.
+        var labelText = UITheme.EllipsizeTextToWidth(label, MathF.Max(1f, width - size - badge - (badge > 0 ? 32f : 18f)));
         draw.AddText(new(x + size + 7f, (min.Y + max.Y - ImGui.GetTextLineHeight()) * 0.5f), ImGui.GetColorU32(UITheme.Colors.TextHeader), labelText);
         if (badge > 0) UiKeycap.Draw(draw, new(max.X - badge - 7, min.Y + 5), new(max.X - 7, max.Y - 5), shortcut, 4, UITheme.WithAlpha(UITheme.Colors.Ink, 0.35f), null, UITheme.Colors.TextMuted);
         UIText.PopControl();

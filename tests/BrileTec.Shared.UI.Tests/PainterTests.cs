@@ -77,5 +77,7 @@ public sealed class PainterTests : IDisposable
         // Pressed over it but released elsewhere: no click.
         Assert.False(Frame(over, true));
         Assert.False(Frame(new Vector2(1000f, 600f), false));
+        // With room to spare the label is drawn whole.
+        Assert.Contains(ImGui.GetWindowDrawList().Primitives, p => p.Text == "Inventory");
     }
 }
