@@ -409,7 +409,7 @@ public sealed class MatchServer : IDisposable
         // _started is set before Session.Start so this gate opens exactly once, even if Start
         // throws.
         _started = true;
-        _session.Start(_humanSeats);
+        _session.Start(_humanSeats, _plan?.OpenSeatCount ?? 0);
         // Seat the joiners in their picked classes; the Master has no class.
         foreach (var client in _clients)
         {

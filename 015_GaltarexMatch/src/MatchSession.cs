@@ -207,7 +207,8 @@ public sealed class MatchSession : IDisposable
     /// Joins human seats under their GOLGUFUS identity (plan §21, T2300a). The fourth element names
     /// which kind (<c>ChallengerIdentity.Kind*</c>) the user id came from.
     /// </summary>
-    public void Start(IReadOnlyList<(int SeatId, string DisplayName, string? GolgufusUserId, string IdentityKind)> humanSeats)
+    public void Start(IReadOnlyList<(int SeatId, string DisplayName, string? GolgufusUserId, string IdentityKind)> humanSeats,
+        int firstBotOrdinal = 0)
     {
         // A second Start does nothing; seats are joined only once.
         if (_started) return;
@@ -224,8 +225,9 @@ public sealed class MatchSession : IDisposable
 
         if (Scenario.Challengers.FillWithBots)
         {
-            // Bots fill only the remaining slots, starting at the ordinal after the last human.
-            for (int ordinal = joined; ordinal < Scenario.Challengers.Slots; ordinal++)
+            // Bots fill only the remaining slots, starting at the ordinal after the last human, or at
+            // firstBotOrdinal when the seats before it (a seat plan's open seats) stay empty.
+            for (int ordinal = Math.Max(joined, firstBotOrdinal); ordinal < Scenario.Challengers.Slots; ordinal++)
             {
                 if (_pilots != null)
                 {

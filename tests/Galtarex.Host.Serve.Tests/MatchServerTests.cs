@@ -141,7 +141,7 @@ public class MatchServerTests
         Assert.Equal(2, await Program.Main(["--scenario", "no-such-pack"]));
         // The tutorial has one challenger slot: a two-seat plan cannot be applied.
         Assert.Equal(1, await Program.Main(["--scenario", "tutorial", "--port", "0", "--seats", "open,bot"]));
-        // With the telemetry setting on, the run summary holds the run and its seat plan's Mage pilot.
+        // With the telemetry setting on, the run summary holds the run and its seat plan's Mage pilot; the open seat stays empty.
         var directory = Directory.CreateTempSubdirectory().FullName;
         Environment.SetEnvironmentVariable("GALTAREX_TELEMETRY", "1");
         Environment.SetEnvironmentVariable("GALTAREX_TELEMETRY_DIR", directory);
@@ -150,7 +150,7 @@ public class MatchServerTests
         Environment.SetEnvironmentVariable("GALTAREX_TELEMETRY", null);
         var summary = JsonDocument.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(directory)))).RootElement;
         Assert.Equal("developer", summary.GetProperty("scenario").GetProperty("id").GetString());
-        Assert.Equal("Bot-2 (Mage)", summary.GetProperty("seats")[1].GetProperty("name").GetString());
+        Assert.Equal("Bot-2 (Mage)", Assert.Single(summary.GetProperty("seats").EnumerateArray()).GetProperty("name").GetString());
         Assert.True(summary.GetProperty("counters").GetProperty("pilotCommands").GetDouble() > 0);
     }
 
