@@ -70,7 +70,7 @@ internal static class ConfigPaths
             return configured;
         if (Environment.GetEnvironmentVariable(variable) is { Length: > 0 } fromEnvironment)
             return fromEnvironment;
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
         return Path.Combine(local.Length > 0 ? local : AppContext.BaseDirectory, "Galtarex", leaf);
     }
 }
