@@ -766,7 +766,7 @@ public sealed class AggressiveBehavior : IAIBehavior
             agent.Agent.AttackDamage,
             context.ResolveDamageType(agent),
             BrileTec.Simulation.Combat.DamageSourceKind.AI,
-            isAreaHit: true,
+            isAreaHit: false,
             AIMeleeAnimationResolver.ResolveImpactProfile(state.ActiveAttackPreset));
 
         // Knockback, mass-scaled impulse.
