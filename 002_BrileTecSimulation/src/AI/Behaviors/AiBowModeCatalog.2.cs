@@ -13,15 +13,15 @@ internal static class AiBowModeCatalog
 
     public static readonly AiBowMode Volley =
         new(AttackStyleId.BowPrecise,
-            StyleRange: 1.5f, StyleDamage: 1.25f, StyleCooldown: 1.2f,
-            EnterRange: 0.8f, StyleMp: 1.5f);
+            1.5f, 1.25f, 1.2f,
+            0.8f, 1.5f);
 
     /// <summary>
     /// Rapid trades range for a 0.6 cooldown and a 0.6 MP cost.
     /// </summary>
     public static readonly AiBowMode Rapid =
         new(AttackStyleId.BowRapid, 1f, 1f,
-            StyleCooldown: 0.6f, EnterRange: 0.7f, StyleMp: 0.6f);
+            0.6f, 0.7f, 0.6f);
 
     /// <summary>VolleyRange 倍率 (距離>range で Volley に切替)。</summary>
     public const float VolleyRangeScale = 1.5f;
