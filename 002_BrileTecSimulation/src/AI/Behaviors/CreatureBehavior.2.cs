@@ -238,9 +238,9 @@ public sealed class CreatureBehavior : IAIBehavior
                 agent.Agent.AttackRange,
                 targetRadius);
 
-        // Unlike the directed-strike branch, this path does not check the attack cooldown or
-        // attack blocking before starting a swing.
-        if (inAttackRange)
+        // Like the directed-strike branch, this path checks the attack cooldown and attack
+        // blocking before starting a swing.
+        if (inAttackRange && !agent.StatusEffects.IsAttackBlocked() && agent.State.AttackCooldownRemaining <= 0)
         {
             BeginAttackPhase(agent, targetPosition.Value, targetId, context, currentTick);
         }
