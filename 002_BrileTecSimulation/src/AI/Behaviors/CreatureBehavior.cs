@@ -305,7 +305,7 @@ public sealed class CreatureBehavior : IAIBehavior
             ? IsTargetWithinRangedRange(agent, targetPosition.Value, targetRadius)
             : MeleeGeometry.IsTargetInAIMeleeCapsule(new Vector2(agent.Position.X, agent.Position.Z), new Vector2(targetPosition.Value.X - agent.Position.X, targetPosition.Value.Z - agent.Position.Z), new Vector2(targetPosition.Value.X, targetPosition.Value.Z), agent.Agent.AttackRange, targetRadius);
 
-        if (isTargetInRange)
+        if (isTargetInRange && !agent.StatusEffects.IsAttackBlocked() && agent.State.AttackCooldownRemaining <= 0)
         {
             BeginAttackPhase(agent, targetPosition.Value, targetId, context, currentTick);
             return;
