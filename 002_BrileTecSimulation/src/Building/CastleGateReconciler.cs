@@ -145,11 +145,11 @@ public static class CastleGateReconciler
         // from earlier sides.
         if (!ScanHorizontalSide(minX, maxX, maxZ, ownerArena, component, sourceOwnersByCell, generatedGateCells, grid, runs))
             return;
-        // The vertical sides skip minZ and maxZ, because the horizontal scans already covered the
-        // corner cells.
-        if (!ScanVerticalSide(minZ + 1, maxZ - 1, minX, ownerArena, component, sourceOwnersByCell, generatedGateCells, grid, runs))
+        // The vertical sides include minZ and maxZ, so the corner cells already checked by the
+        // horizontal scans act as the source cells at either end.
+        if (!ScanVerticalSide(minZ, maxZ, minX, ownerArena, component, sourceOwnersByCell, generatedGateCells, grid, runs))
             return;
-        if (!ScanVerticalSide(minZ + 1, maxZ - 1, maxX, ownerArena, component, sourceOwnersByCell, generatedGateCells, grid, runs))
+        if (!ScanVerticalSide(minZ, maxZ, maxX, ownerArena, component, sourceOwnersByCell, generatedGateCells, grid, runs))
             return;
 
         foreach (var run in runs)
