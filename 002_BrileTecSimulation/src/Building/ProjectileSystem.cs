@@ -1081,10 +1081,24 @@ namespace BrileTec.Simulation.Building
                 (previousPosition.X + projectile.Position.X) * 0.5f, 0f,
                 (previousPosition.Z + projectile.Position.Z) * 0.5f);
             // The query circle is centred on the XZ midpoint of the segment and reaches half its
-            // length plus the collision radius and margin. A 2 m segment with radius 0.1 queries
-            // radius 1 + 0.1 + 0.05 = 1.15.
+            // length plus the collision radius, the largest cached body radius and margin. A 2 m
+            // segment with radius 0.1 and largest body radius 0.5 queries radius
+            // 1 + 0.1 + 0.5 + 0.05 = 1.65.
+            float maxBodyRadius = 0f;
+            foreach (AI.AIAgentState agent in _agentCollisionCandidates)
+            {
+                maxBodyRadius = MathF.Max(maxBodyRadius, agent.Radius);
+            }
+            foreach (PlayerState player in _playerCollisionCandidates)
+            {
+                maxBodyRadius = MathF.Max(maxBodyRadius, player.Radius);
+            }
+            foreach (TowerState tower in _towerCollisionCandidates)
+            {
+                maxBodyRadius = MathF.Max(maxBodyRadius, tower.Radius);
+            }
             float queryRadius = halfLengthXZ
-                + projectile.CollisionRadius + 0f + SpatialQueryMargin;
+                + projectile.CollisionRadius + maxBodyRadius + SpatialQueryMargin;
 
             _context.QueryAgentsInRadius(
                 segmentMidpoint, queryRadius, _spatialAgentQuery, excludeAgentId: -1);
