@@ -52,14 +52,14 @@ internal static partial class AIMeleeAnimationResolver
             return WeaponAttackArchetypes.Resolve(weaponType).Preset;
         }
 
-        // A weapon id whose type cannot be resolved still gets LightAttack; only an agent with no
-        // weapon at all gets RushAttack.
+        // A weapon id whose type cannot be resolved still gets LightAttack; an agent with no
+        // weapon at all gets LightAttack too.
         if (agent.Agent.WeaponTemplateId != 0)
         {
             return CombatAnimationPreset.LightAttack;
         }
 
-        return CombatAnimationPreset.RushAttack;
+        return CombatAnimationPreset.LightAttack;
     }
 
     /// <summary>
