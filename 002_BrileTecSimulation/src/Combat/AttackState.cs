@@ -113,6 +113,7 @@ public struct AttackStateComponent
         // previous attack cannot leak into this one.
         CapturedSpec = default;
         SuppressMeleeStrike = false;
+        ActiveModifier = default;
         RangedShot = false;
         DrawMoveTicks = 0;
         SubStrikesRemaining = 0;
