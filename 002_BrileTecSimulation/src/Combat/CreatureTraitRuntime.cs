@@ -30,7 +30,8 @@ static class CreatureTraitRuntime
         var toAgent = new Vector2(agent.X - target.X, agent.Z - target.Z);
         if (toAgent.LengthSquared() < .001f) return false;
         toAgent = Vector2.Normalize(toAgent);
-        var targetFacing = player?.AttackPhase.AttackDirection ?? agent.State.FacingDirection;
+        var targetFacing = player?.AttackPhase.AttackDirection ??
+            context.Simulation.GetAgentIfExists(targetId)?.AttackPhase.AttackDirection ?? agent.State.FacingDirection;
         // A negative dot product means the facing points away from this agent, so there is nothing
         // to dodge.
         if (Vector2.Dot(toAgent, new Vector2(targetFacing.X, targetFacing.Z)) < 0) return false;
