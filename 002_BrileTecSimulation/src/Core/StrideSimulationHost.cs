@@ -244,8 +244,8 @@ public class StrideSimulationHost : Game, IDisposable
 
     public ContentReloadResult ReloadContentFromDirectory(string? dataDirectory)
     {
-        // Concurrent reload requests are serialized. This lock does not exclude the tick loop,
-        // which can run a tick while a reload is partway through.
+        // Concurrent reload requests are serialized. The tick stages take the same lock, so a
+        // tick does not run while a reload is partway through.
         lock (_contentReloadLock)
         {
             // On failure the live content and world state are left untouched, and sourcePath
@@ -1176,6 +1176,11 @@ public class StrideSimulationHost : Game, IDisposable
 
         Exiting -= exitingHandler;
         SimLogger.Info("Stride simulation loop exited");
+
+        if (renderTask.IsFaulted)
+        {
+            await renderTask.ConfigureAwait(false);
+        }
     }
 
     private void RunHeadlessNoWindowLoop()
@@ -1285,6 +1290,7 @@ public class StrideSimulationHost : Game, IDisposable
         // Each stage runs through the same SimulationTickStageRunner as HeadlessSimulationCore, in
         // the order given by AuthoritativeStageOrder; the host only splits Physics around the
         // Stride scene update.
+        lock (_contentReloadLock)
         foreach (var stage in SimulationTickSchedule.AuthoritativeStageOrder)
         {
             if (stage != SimulationTickStage.Physics)
