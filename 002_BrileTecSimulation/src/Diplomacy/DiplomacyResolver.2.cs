@@ -230,6 +230,11 @@ public static class DiplomacyResolver
             return false;
         }
 
+        if (relation == DiplomacyRelation.War)
+        {
+            return true;
+        }
+
         if (targetTeam == DiplomacyTeam.None)
         {
             return true;
