@@ -218,7 +218,7 @@ internal sealed class GrantAdminBoundSetInputCommandHandler : ISimulationCommand
         foreach (int templateId in ids)
         {
             int leftover = _inventory.AddBagItem(ref inv, command.PlayerId, templateId, 1, allowPartial: false, now);
-            if (leftover > 0) granted++; else skipped++;
+            if (leftover == 0) granted++; else skipped++;
         }
         // The bag state is a value edited through a ref, so it must be written back to the player
         // before the UI is projected.
