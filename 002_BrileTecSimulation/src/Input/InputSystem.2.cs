@@ -1227,7 +1227,8 @@ public class InputSystem
 
         var config = tower.Config;
         config.TeamId = player.TeamId;
-        if (piece.Kind == BuildPieceKind.Tower)
+        if (piece.Kind == BuildPieceKind.Tower ||
+            (piece.Kind == BuildPieceKind.FieldTower && piece.Id == BuildPieceTemplateIds.BasicTower))
         {
             config.IsActive = buildDurationTicks <= 0;
             config.AttackRange = piece.AttackRange > 0f ? piece.AttackRange : 10f;
