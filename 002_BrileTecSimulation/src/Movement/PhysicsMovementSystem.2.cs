@@ -136,9 +136,8 @@ public sealed class PhysicsMovementSystem
         // structure.
         bool corrected = ResolveEntityCollisions(players, agents);
         corrected |= EnforcePassageSafety();
-        // When nothing was corrected, the walls and towers are skipped. Arena doors then advance
-        // only on ticks that had a correction in physics mode, while on the kinematic path they
-        // advance every tick.
+        // When nothing was corrected, the walls and towers are skipped. Arena doors still advance
+        // every tick regardless, as on the kinematic path.
         if (corrected)
         {
             ResolveTowerCollisions(players, agents);
@@ -146,6 +145,10 @@ public sealed class PhysicsMovementSystem
             // The corrected positions are written back to the physics bodies. Otherwise the next
             // physics step would resume from the uncorrected spots.
             _driver.SyncToPhysics(players, agents);
+        }
+        else
+        {
+            TickArenaGates(_context.ArenaLayout, players, agents);
         }
 
         _context.InvalidateDynamicSpatialGrids();
