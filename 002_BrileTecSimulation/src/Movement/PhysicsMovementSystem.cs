@@ -48,6 +48,7 @@ public sealed class PhysicsMovementSystem
     private int _deepCornerResolutionCount;
     private int _lastCorrectionLogTick;
     private const int PostReleaseLockTicks = 4;
+    internal const int PostArcLockTicks = 6;
 
     /// <summary>
     /// Returns true if any live body was moved out of a structure or tower this call.
@@ -1087,7 +1088,8 @@ public sealed class PhysicsMovementSystem
             }
             else
             {
-                player.JumpHeight = PlayerJumpTuning.HeightAt(elapsed, total, PlayerJumpTuning.ApexHeight);
+                // An ordinary jump runs its arc first and then holds the post-arc lock on the ground.
+                player.JumpHeight = PlayerJumpTuning.HeightAt(Math.Min(total, elapsed + PostArcLockTicks), total, PlayerJumpTuning.ApexHeight);
             }
             if (player.JumpTicksRemaining == 0)
             {
@@ -1114,7 +1116,7 @@ public sealed class PhysicsMovementSystem
         player.JumpTotalTicks = Math.Max(2, PlayerJumpTuning.AirTimeTicks);
         // +6 ticks of post-arc "input lock" so the runner can't sprint out of the
         // jump frame the instant the arc lands (KS-T8).
-        player.JumpTicksRemaining = player.JumpTotalTicks + 6;
+        player.JumpTicksRemaining = player.JumpTotalTicks + PostArcLockTicks;
         player.JumpHeight = 0f;
         // Reset plunge state on each new jump. Dive-to-plunge is a separate input
         // path that re-triggers inside the arc.
