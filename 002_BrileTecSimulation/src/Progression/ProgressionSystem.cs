@@ -31,6 +31,8 @@ public sealed class ProgressionSystem
     /// </summary>
     public const string StarterLoomFlag = "loom.issued";
     public const int StarterLoomTemplateId = 6070;
+    /// <summary>Scenario flag that stops starting money from being credited more than once.</summary>
+    public const string StartingMoneyFlag = "money.issued";
 
     /// <summary>Fires when a player successfully locks or switches class.</summary>
     public event Action<int, string, int>? ClassChosen;
@@ -99,11 +101,8 @@ public sealed class ProgressionSystem
         if (classDef == null)
             return;
 
-        // The slots are cleared first so that ApplyStartingSkills finds nothing slotted and fills
-        // in the class starting skills again.
-        player.SkillLoadout.SkillStates.Clear();
-        Array.Clear(player.SkillLoadout.Slots);
-        Array.Clear(player.SkillLoadout.PassiveSlots);
+        // Existing skill states and slots are kept; ApplyStartingSkills only fills in the class
+        // starting skills when nothing is slotted.
         ApplyStartingSkills(player, classDef);
     }
 
@@ -207,10 +206,15 @@ public sealed class ProgressionSystem
         if (string.IsNullOrWhiteSpace(player.Progression.ClassId))
             player.Progression.ClassId = classDef.Id;
 
-        // Starting money goes only to players with no money, so a rerun does not pay it twice.
-        if (player.Money <= 0 && classDef.StartingMoney > 0)
-            _walletService.Credit(player, classDef.StartingMoney, WalletTransactionReason.ClassStartingGrant,
-                0, currentTick);
+        // Starting money goes only once, and only to players with no money, so a rerun does not
+        // pay it twice.
+        if (!player.Scenario.Flags.Contains(StartingMoneyFlag))
+        {
+            if (player.Money <= 0 && classDef.StartingMoney > 0)
+                _walletService.Credit(player, classDef.StartingMoney, WalletTransactionReason.ClassStartingGrant,
+                    0, currentTick);
+            player.Scenario.Flags.Add(StartingMoneyFlag);
+        }
 
         // Stats are recalculated last so they include the gear and skills just granted.
         ApplyStartingInventory(player, classDef, currentTick);
