@@ -298,7 +298,7 @@ public sealed class DecisionPointSystem
     /// </summary>
     private bool ApplyEffect(ScenarioEffect effect, PlayerState player, int tick, int decisionPointId)
     {
-        // Only a partly delivered item returns true. Gold, quests and fully delivered items fall
+        // Gold and delivered items, whole or in part, return true. Quests, flags and messages fall
         // through and return false.
         switch (effect.Type)
         {
@@ -314,7 +314,7 @@ public sealed class DecisionPointSystem
 
             case ScenarioEffectType.GiveGold:
                 _walletService.Credit(player, effect.Amount, WalletTransactionReason.ScenarioReward, decisionPointId, tick);
-                break;
+                return true;
 
             case ScenarioEffectType.GiveItem:
                 if (_inventorySystem is not null)
@@ -328,8 +328,8 @@ public sealed class DecisionPointSystem
                     if (added < effect.Quantity)
                     {
                         SendTargetedMessage(player, "Your bags are full — part of the gift was left behind.", tick);
-                        return true; // the fact that the gift was offered still counts
                     }
+                    return true; // the fact that the gift was offered still counts
                 }
                 break;
 
