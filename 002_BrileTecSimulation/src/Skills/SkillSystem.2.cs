@@ -201,6 +201,7 @@ public sealed class SkillSystem
                 // whatever the attack phase is doing.
                 if (currentTick >= cast.ExecuteTick + PostExecuteCleanupSeconds * _ticksPerSecond)
                 {
+                    RestoreAttackPhaseTimings(player, cast);
                     _pendingRemoval.Add(pair.Key);
                 }
             }
