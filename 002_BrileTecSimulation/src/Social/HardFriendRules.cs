@@ -44,11 +44,11 @@ public static class HardFriendRules
         // minion owner is resolved through settlements, and failing that the pair is not friends.
         if (string.IsNullOrEmpty(keyA))
         {
-            if (!playerAOnline || !context.Settlements.TryResolveSettlerKey(playerA, out keyA)) return false;
+            if (playerA <= 0 || !context.Settlements.TryResolveSettlerKey(playerA, out keyA)) return false;
         }
         if (string.IsNullOrEmpty(keyB))
         {
-            if (!playerBOnline || !context.Settlements.TryResolveSettlerKey(playerB, out keyB)) return false;
+            if (playerB <= 0 || !context.Settlements.TryResolveSettlerKey(playerB, out keyB)) return false;
         }
         // Friends when both resolve to the same principal, share a recorded clan, or have an
         // active departure truce at the current tick.
