@@ -351,9 +351,10 @@ public class InventorySystem
 
                 int canAdd = Math.Min(remaining, space);
                 slot.Quantity += canAdd;
-                // Unlike AddItemToRange, merging here always overwrites the stack owner with the
-                // new owner.
-                slot.OwnerEntityId = ownerEntityId;
+                // As in AddItemToRange, an existing owner is kept; only ownerless stacks take on
+                // the new owner.
+                if (slot.OwnerEntityId <= 0)
+                    slot.OwnerEntityId = ownerEntityId;
                 remaining -= canAdd;
                 added += canAdd;
             }
