@@ -850,6 +850,12 @@ namespace BrileTec.Simulation.Systems
                 return;
             }
 
+            if (forceArrival)
+            {
+                gate.SpawnBlockedSinceTick = -1;
+                gate.ReinforcementNoticeTick = -1;
+            }
+
             for (var index = 0; index < gate.GuardIdsBySlot.Length; index++)
             {
                 if (gate.GuardIdsBySlot[index] == 0)
