@@ -326,6 +326,7 @@ public sealed class PlayerWorkloadFixture : IDisposable
             foreach (var enemyActor in enemyIds)
             {
                 var victimId = enemyActor.Target.ActorId; var victim = _context.GetPlayerIfExists(victimId);
+                if (victim == null) continue;
                 // Expected one tick later, matching the single-tick delay of the queued strike;
                 // OnDamage checks that exact tick.
                 State.PendingDamage[victim!.PlayerId] = new(enemyActor.Target.EnemyId, _context.CurrentTick + 1, "declared lethal opponent strike");
