@@ -12,7 +12,7 @@ public static class ArenaThemeCatalog
 {
     private static readonly ArenaThemeDescriptor[] s_defaults =
     [
-        new(ArenaTheme.StarterOutpost, "Starter Outpost", "Standard", C(122,112,94), C(94,100,112), C(128,136,148), C(196,232,250), C(120,118,90), C(138,120,98), C(108,106,80), C(148,140,124), C(186,204,224), new(1,1,1,1), ArenaLighting.Standard with { TorchColor = C(255,178,107) }),
+        new(ArenaTheme.Fortress, "Starter Outpost", "Standard", C(122,112,94), C(94,100,112), C(128,136,148), C(196,232,250), C(120,118,90), C(138,120,98), C(108,106,80), C(148,140,124), C(186,204,224), new(1,1,1,1), ArenaLighting.Standard with { TorchColor = C(255,178,107) }),
         new(ArenaTheme.Forest, "Forest Lake", "Verdant", C(102,128,94), C(90,106,92), C(126,140,120), C(132,224,170), C(106,138,88), C(142,122,90), C(106,138,90), C(133,128,108), C(112,218,138), new(1.4f,1,1,1), ArenaLighting.Standard),
         new(ArenaTheme.Ice, "Frostwatch Redoubt", "First Watch expedition", C(138,154,166), C(86,100,114), C(128,142,154), C(160,236,248), C(162,174,182), C(126,132,142), C(152,164,172), C(147,160,170), C(128,220,250), new(1.2f,1.35f,0.85f,1), ArenaLighting.Standard),
         new(ArenaTheme.Lava, "Lava Throne", "Infernal", C(126,84,66), C(106,80,72), C(138,106,88), C(248,168,96), C(94,64,50), C(80,60,52), C(92,62,50), C(64,56,54), C(250,138,66), new(1.3f,1.1f,1,1.4f), ArenaLighting.Standard),
