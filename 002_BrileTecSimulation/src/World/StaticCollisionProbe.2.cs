@@ -78,7 +78,7 @@ public static class StaticCollisionProbe
         }
 
         best = new StaticCollisionProbeResult(kind, lowJumpable, center, size,
-            surfaceGap: gap, penetrationDepth: penetration);
+            SurfaceGap: gap, Penetration: penetration);
         return true;
     }
 }
