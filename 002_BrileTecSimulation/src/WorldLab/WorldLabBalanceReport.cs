@@ -50,7 +50,7 @@ public static class WorldLabBalanceReport
                 }).ToArray();
             // Requires exactly fifteen intervals, so a short run never reports operational.
             bool latterHalf = intervals.Length == 15 && intervals.All(d => d.operational) &&
-                warmup.All(w => w.deliveries + w.receivedDeliveries > 0);
+                warmup.All(w => w.deliveries - w.merchantDeliveries + w.receivedDeliveries > 0);
             // The result of TryGetCharter is ignored, so a city without a charter reports whatever
             // charter holds after the call.
             context.Settlements.TryGetCharter(city.Id, out var charter);
