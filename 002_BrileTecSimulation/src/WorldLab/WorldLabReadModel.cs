@@ -107,17 +107,17 @@ public static class WorldLabReadModel
                 Recovery = new { r.RecoveryItemId, r.NextRecoveryTick, r.RecoveryEffects,
                     HealingEffects=r.RecoveryHealingEffects, Pending=r.PendingRecovery,
                     r.LastRecoveryOutcome, r.LastRecoveryTick, r.LastRecoveryHealthGain,
-                    Potions=player.InventoryState.GetQuantity(1001) + player.InventoryState.GetQuantity(1009),
-                    MaxHealth=BrileTec.Simulation.Combat.LimbInjuryRuntime.HealthLimit(player),
-                    Status = !player.IsAlive ? "awaiting_respawn" :
+                    Potions=(player?.InventoryState.GetQuantity(1001) ?? 0) + (player?.InventoryState.GetQuantity(1009) ?? 0),
+                    MaxHealth=player is null ? default : BrileTec.Simulation.Combat.LimbInjuryRuntime.HealthLimit(player),
+                    Status = player?.IsAlive != true ? "awaiting_respawn" :
                         r.RecoveryItemId <= 0 ? r.LastRecoveryOutcome ?? "not_exercised" : "awaiting_item_receipt",
                     Observation = r.LastRecoveryOutcome == "healing_observed" ? "item decrease and health increase observed on the next owner tick" :
                         "unknown; no completed consumption-plus-health-gain receipt" },
                 r.LastTransitionSequence,
                 LastTransitionKind=r.LastTransitionKind.ToString(),
-                X=player.X, Y=player.Y, Health=player.Vitals.Health, MaxHealth=player.Vitals.MaxHealth,
-                player.IsAlive, player.Money, TargetX=r.TargetX, TargetZ=r.TargetZ,
-                Inventory=player.InventoryState.Slots.Where(s=>!s.IsEmpty).Select(s=>new{TemplateId=s.TemplateId,Quantity=s.Quantity}).ToArray()
+                X=player?.X, Y=player?.Y, Health=player?.Vitals.Health, MaxHealth=player?.Vitals.MaxHealth,
+                IsAlive=player?.IsAlive ?? false, Money=player?.Money, TargetX=r.TargetX, TargetZ=r.TargetZ,
+                Inventory=player?.InventoryState.Slots.Where(s=>!s.IsEmpty).Select(s=>new{TemplateId=s.TemplateId,Quantity=s.Quantity}).ToArray()
             };
         }).ToArray();
         var timeline = world.State.Days.ToArray();
