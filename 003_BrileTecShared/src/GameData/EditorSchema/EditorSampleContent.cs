@@ -716,7 +716,7 @@ Kind = SkillKind.Active,
         new QuestDefinition
         {
             // Each objective points at a row of another table: creature 900230, item 900111,
-            // character 900510, recipe 900810 and build piece 900930.
+            // character 900510, recipe 900810, decision point 901130 and build piece 900930.
             Id = 900430,
             Title = "Sample Grand Tour",
             Description = "One objective of every kind: hunt the alpha, gather hides, meet the merchant, "
@@ -733,7 +733,7 @@ Kind = SkillKind.Active,
                 new QuestObjectiveDefinition { Type = QuestObjectiveType.InteractNpc, TargetId = 900510, Count = 1 },
                 new QuestObjectiveDefinition { Type = QuestObjectiveType.CraftRecipe, TargetId = 900810, Count = 1 },
                 new QuestObjectiveDefinition { Type = QuestObjectiveType.CompleteWave, TargetId = 0, Count = 1 },
-                new QuestObjectiveDefinition { Type = QuestObjectiveType.DecisionPoint, TargetId = 900620, Count = 1 },
+                new QuestObjectiveDefinition { Type = QuestObjectiveType.DecisionPoint, TargetId = 901130, Count = 1 },
                 new QuestObjectiveDefinition { Type = QuestObjectiveType.PlaceBuildPiece, TargetId = 900930, Count = 1 }
             },
             Rewards = new QuestRewardDefinition
