@@ -33,8 +33,8 @@ public static class SkillClassification
         bool directional = skill.TargetMode == SkillTargetMode.Direction;
         // Every directional or point skill is also enemyTargeting, so the extra enemyTargeting
         // checks on Arrow, Laser and StormLink never change their result.
-        bool enemyTargeting = skill.TargetMode is SkillTargetMode.Enemy
-            or SkillTargetMode.Point or SkillTargetMode.Direction or SkillTargetMode.Auto;
+        bool enemyTargeting = skill.TargetMode is SkillTargetMode.Point
+            or SkillTargetMode.Direction;
         bool groundTargeted = skill.TargetMode == SkillTargetMode.Point;
         bool selfTargeted = skill.TargetMode == SkillTargetMode.Self;
 
