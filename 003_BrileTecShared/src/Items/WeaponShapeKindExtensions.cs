@@ -30,7 +30,7 @@ public static class WeaponShapeKindExtensions
 		{
 			WeaponType.Spear => WeaponShapeKind.Spear,
 			WeaponType.Axe => WeaponShapeKind.Axe,
-			WeaponType.Magic => WeaponShapeKind.Dagger,
+			WeaponType.Magic => WeaponShapeKind.MagicStaff,
 			WeaponType.Ranged => WeaponShapeKind.Bow,
 			_ => WeaponShapeKind.Sword,
 		};
