@@ -32,14 +32,15 @@ public static class CombatReadoutSectionSerializer
             || payload[0] != Version)
             throw new InvalidDataException("Unsupported combat readout payload.");
         ActorCombatReadout? readout = System.Text.Json.JsonSerializer
-            .Deserialize<ActorCombatReadout>(payload[1..]);
+            .Deserialize<ActorCombatReadout>(payload[1..])
+            ?? throw new InvalidDataException("Invalid combat readout values.");
         Validate(readout);
         return readout!;
     }
 
     private static void Validate(ActorCombatReadout? r)
     {
-        // A null readout passes validation, so FromBytes can return null for a JSON null body.
+        // A null readout passes validation; FromBytes rejects a JSON null body before calling this.
         if (r == null) return;
         if (r.ActorId <= 0 || r.TicksPerSecond <= 0 || r.RuleRevision < 0
             || !float.IsFinite(r.MoveSpeed) || r.MoveSpeed < 0 || r.Skills.Count > 5
