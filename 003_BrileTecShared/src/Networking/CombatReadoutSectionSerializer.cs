@@ -26,7 +26,8 @@ public static class CombatReadoutSectionSerializer
     {
         if (payload.Length < 2 || payload.Length > MaximumPayloadBytes || payload[0] != Version)
             throw new InvalidDataException("Unsupported combat readout payload.");
-        var readout = JsonSerializer.Deserialize<ActorCombatReadout>(payload[1..]);
+        var readout = JsonSerializer.Deserialize<ActorCombatReadout>(payload[1..])
+            ?? throw new InvalidDataException("Unsupported combat readout payload.");
         Validate(readout);
         return readout!;
     }
