@@ -176,6 +176,8 @@ public static class CraftingStateSectionSerializer
         offset += 4;
         if (recordCount < 0)
             throw new InvalidDataException("CraftingState payload has negative recipe count.");
+        if (recordCount > (data.Length - offset) / (4 + 4 + 4 + 1 + 4 + 5 * 4))
+            throw new InvalidDataException("CraftingState payload recipe count exceeds remaining bytes.");
         var recipes = new CraftingRecipeSnapshot[recordCount];
         for (int i = 0; i < recordCount; i++)
         {
@@ -194,6 +196,8 @@ public static class CraftingStateSectionSerializer
             offset += 4;
             if (ingredientCount < 0)
                 throw new InvalidDataException($"CraftingState contains negative ingredient count at recipe index {i}.");
+            if (ingredientCount > (data.Length - offset) / 8)
+                throw new InvalidDataException($"CraftingState ingredient count exceeds remaining bytes at recipe index {i}.");
             var ingredients = new CraftingIngredientSnapshot[ingredientCount];
             for (int ingredientIndex = 0; ingredientIndex < ingredientCount; ingredientIndex++)
             {
