@@ -352,6 +352,10 @@ public static class PlayerUiStateSectionSerializer
             return PlayerUiStateSnapshot.Empty;
         }
 
+        if (playerCount > data.Length - offset)
+        {
+            throw new System.IO.InvalidDataException("PlayerUiState payload player count exceeds payload size.");
+        }
         var players = new PlayerUiStatePlayerSnapshot[playerCount];
         for (int p = 0; p < playerCount; p++)
         {
