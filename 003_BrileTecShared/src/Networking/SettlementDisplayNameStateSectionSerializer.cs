@@ -177,12 +177,14 @@ namespace BrileTec.Shared.Networking
             // 21 characters, which is 63 bytes, because a 22nd would reach 66.
             int budget = Math.Min(remainingNameBytes, 64);
             int encoded = 0;
+            bool hasNonWhiteSpace = false;
             foreach (var rune in name.EnumerateRunes())
             {
                 if (encoded + rune.Utf8SequenceLength > budget) break;
                 encoded += rune.Utf8SequenceLength;
+                if (!Rune.IsWhiteSpace(rune)) hasNonWhiteSpace = true;
             }
-            return encoded;
+            return hasNonWhiteSpace ? encoded : 0;
         }
 
         private static void WriteName(string name, int byteLength, Span<byte> data, ref int offset)
