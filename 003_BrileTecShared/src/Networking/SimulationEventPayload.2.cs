@@ -127,8 +127,8 @@ public readonly struct SimulationEventPayload
         if (wasKillingBlow) flags |= SimulationEventFlags.WasKillingBlow;
         // The type is masked to 4 bits and the profile to 3 bits; larger values wrap and read back
         // as a different value or the fallback.
-        flags = (SimulationEventFlags)((int)(flags & ~DamageTypeMask) | (((int)damageType & 0xF) << DamageTypeShift));
-        flags = (SimulationEventFlags)((int)(flags & ~DamageImpactProfileMask) | (((int)impactProfile & 0x7) << DamageImpactProfileShift));
+        flags = (SimulationEventFlags)(((int)flags & ~DamageTypeMask) | (((int)damageType & 0xF) << DamageTypeShift));
+        flags = (SimulationEventFlags)(((int)flags & ~DamageImpactProfileMask) | (((int)impactProfile & 0x7) << DamageImpactProfileShift));
 
         return new SimulationEventPayload(
             SimulationEventType.DamageDealt,
