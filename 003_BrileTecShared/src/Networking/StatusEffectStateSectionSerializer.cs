@@ -31,9 +31,9 @@ public static class StatusEffectStateSectionSerializer
         var size = sizeof(int);
         for (var i = 0; i < entries.Count; i++)
         {
-            // Entries and Effects are assumed non-null here, while the write loop below
-            // substitutes empty lists for null Effects; both must agree on the count.
-            var effectCount = Math.Min(entries[i].Effects.Count, MaxEffectsPerEntity);
+            // Entries are assumed non-null here, and null Effects count as empty, as the write
+            // loop below substitutes empty lists for them; both must agree on the count.
+            var effectCount = Math.Min(entries[i].Effects?.Count ?? 0, MaxEffectsPerEntity);
             size += sizeof(int) + 2; // entityId + activeCount + effectCount
             // Each effect is 5 bytes; e.g. an entity with 3 effects takes 6 + 15 = 21 bytes.
             size += effectCount * (sizeof(byte) + sizeof(ushort) + sizeof(byte) + sizeof(byte));
