@@ -117,7 +117,7 @@ public sealed class ApprovalRecord
             root["notes"] = Notes;
         }
 
-        return root.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+        return root.ToJsonString(new JsonSerializerOptions { WriteIndented = false });
     }
 
     /// <summary>Loads one ledger line; <c>false</c> for malformed input or missing required fields.</summary>
