@@ -113,12 +113,12 @@ public sealed partial class ProcessAudioCapture : IAudioSource, IAsyncDisposable
                             // A silent packet (0x2) leaves the zero-filled buffer as it is, so
                             // silence still takes its frames of time in the file.
                             if ((status & 0x2) == 0) Marshal.Copy(data, buffer, 0, bytes);
-                            writer.Write(buffer);
-                            SampleFrames += count;
                             // 1_073_741_759 frames * 4 = 4_294_967_036 bytes, and 36 more for the
                             // header stays under uint.MaxValue, so both RIFF size fields fit.
-                            if (SampleFrames > 1_073_741_759L)
+                            if (SampleFrames + count > 1_073_741_759L)
                                 throw new IOException("Audio WAV exceeds its bounded RIFF size.");
+                            writer.Write(buffer);
+                            SampleFrames += count;
                         }
                         finally
                         {
