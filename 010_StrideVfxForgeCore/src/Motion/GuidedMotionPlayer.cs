@@ -217,7 +217,7 @@ public sealed class GuidedMotionPlayer : IMotionPlayback, IDisposable
                         _contactCount++;
                         Emit(MotionEventKind.Contact, null, contact.OtherBodyId);
                         _recoveryRemaining = _recipe.ContactRecoverySeconds;
-                        _stage = MotionStage.ContactRecovery;
+                        _stage = _recoveryRemaining > 0 ? MotionStage.ContactRecovery : _recipe.ResumeGuidanceAfterContact && !_released ? MotionStage.Guided : MotionStage.FreeFlight;
                     }
                 // If contacts is null, the previous contact set is left unchanged.
                 _contacts.Clear(); _contacts.UnionWith(_nextContacts);
