@@ -73,7 +73,7 @@ public static class VfxPackGraph
             if (m == null || m.Effects == null || m.Dependencies == null || m.Effects.Any(e => e == null)) throw new JsonException("Manifest lists must be present.");
             var errors = new List<string>();
             if (m.SchemaVersion != 1) errors.Add("pack.schema.unsupported");
-            if (string.IsNullOrWhiteSpace(m.Id) || string.IsNullOrWhiteSpace(m.Comment)) errors.Add("pack.identity.required");
+            if (string.IsNullOrWhiteSpace(m.Id)) errors.Add("pack.identity.required");
             if (!Version.TryParse(m.Version, out _)) errors.Add("pack.version.invalid");
             // The pack may not require a library version above 0.1.0.
             if (!Version.TryParse(m.MinimumLibraryVersion, out var min) || min > Version.Parse("0.1.0")) errors.Add("pack.library.incompatible");
