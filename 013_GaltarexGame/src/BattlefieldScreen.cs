@@ -373,9 +373,9 @@ public sealed class BattlefieldScreen : GameObject
         _modalBody.Position = new Vector2f(x + 24f, y + 64f);
         _modalBody.Draw();
 
-        // Chips line up with the blank lines after the "seats" lines: 54 is roughly three lines of
+        // Chips line up with the blank lines after the "seats" lines: 72 is roughly four lines of
         // the 15-point body text below the body's top.
-        DrawSeatChips(x + 150f, y + 64f + 54f);
+        DrawSeatChips(x + 150f, y + 64f + 72f);
 
         _hints.Value = "[Enter] create   [Esc] back";
         _hints.Position = new Vector2f(x + 24f, y + panelH - 36f);
