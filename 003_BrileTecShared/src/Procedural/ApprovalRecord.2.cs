@@ -62,9 +62,8 @@ public sealed class ApprovalRecord
         {
             obj["notes"] = Notes;
         }
-        // Indented output; the member order above, not this formatting, is what keeps the text
-        // stable.
-        return obj.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+        // Unindented, so each record stays on one ledger line.
+        return obj.ToJsonString(new JsonSerializerOptions { WriteIndented = false });
     }
 
     public static bool TryLoad(string json, out ApprovalRecord? record)
