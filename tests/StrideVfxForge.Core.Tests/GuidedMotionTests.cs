@@ -50,6 +50,16 @@ public class GuidedMotionTests
         Assert.False(handle.Signal("late"));
     }
 
+    [Fact]
+    public void AContactWithNoRecoveryTimeHandsBackToTheGuide()
+    {
+        var player = new GuidedMotionPlayer(Recipe(MotionMode.Physical) with { ContactRecoverySeconds = 0 }, MotionBodyState.At(Vector3.Zero));
+        player.AfterPhysicsStep(MotionBodyState.At(Vector3.Zero), [new MotionContact(7, Vector3.Zero, Vector3.UnitY)]);
+
+        Assert.Equal(MotionStage.Guided, player.Stage);
+        Assert.NotEqual(default, player.BeforePhysicsStep(1f / 60f, MotionBodyState.At(Vector3.Zero)));
+    }
+
     /// <summary>A point mass under gravity; impulses change its velocity at once.</summary>
     private sealed class FallingBody : IMotionBodyDriver
     {
