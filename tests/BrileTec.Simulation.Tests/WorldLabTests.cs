@@ -139,4 +139,14 @@ public class WorldLabTests
         Assert.True(shipment.RouteIndex > seam, $"route index {shipment.RouteIndex}, seam {seam}");
         Assert.Equal("Delivering finite cargo along the road", courier.Reason);
     }
+
+    [Fact]
+    public void AReadModelCaptureHoldsAResidentWhosePlayerIsGone()
+    {
+        using var core = new HeadlessSimulationCore(71);
+        core.StartWorldScenario(Scenario());
+        core.Step(2);
+        Assert.True(core.Context.RemovePlayer(102));
+        Assert.NotNull(WorldLabReadModel.Capture(core.Context));
+    }
 }
