@@ -2388,7 +2388,7 @@ public class InputSystem
             return false;
         }
 
-        int elapsed = player.JumpTotalTicks - player.JumpTicksRemaining;
+        int elapsed = player.JumpTotalTicks + PhysicsMovementSystem.PostArcLockTicks - player.JumpTicksRemaining;
         return elapsed <= player.JumpTotalTicks / 2 + PlayerJumpTuning.PlungeApexSlackTicks;
     }
 
