@@ -205,6 +205,7 @@ public sealed partial class SkillSystem
                 if (tick >= cast.ExecuteTick +
                     PostExecuteCleanupSeconds * _ticksPerSecond)
                 {
+                    RestoreAttackPhaseTimings(player, cast);
                     _pendingRemoval.Add(kvp.Key);
                 }
             }
