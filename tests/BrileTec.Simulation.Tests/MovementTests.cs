@@ -159,4 +159,17 @@ public class MovementTests
         var redoubt = core.Context.GetAllAgents().Where(a => a.ArenaIndex == 2 && a.IsAlive).Select(a => a.CreatureTemplateId).Order();
         Assert.Equal(new[] { 62, 63, 63, 69, 69 }, redoubt);
     }
+
+    [Fact]
+    public void AJumpLeavesTheGroundAtOnceAndNeverSinksBelowIt()
+    {
+        var (core, _) = StartWorld();
+        using var _core = core;
+        var player = core.Context.GetPlayerIfExists(1)!;
+        core.EnqueueInput(new MoveCommand(core.CurrentTick + 1, 1, 0f, 0f, jumpPressed: true));
+        var heights = new List<float>();
+        do { core.Step(); heights.Add(player.JumpHeight); } while (player.IsAirborne && heights.Count < 100);
+        Assert.True(heights[0] > 0f, $"first tick height {heights[0]}");
+        Assert.True(heights.Min() >= 0f, $"lowest height {heights.Min()}");
+    }
 }
