@@ -143,7 +143,8 @@ namespace BrileTec.Simulation.AI.Behaviors
                     targetPosition.X - agent.Position.X,
                     targetPosition.Z - agent.Position.Z),
                 new System.Numerics.Vector2(targetPosition.X, targetPosition.Z),
-                agent.Agent.AttackRange, targetRadius))
+                agent.Agent.AttackRange, targetRadius)
+                && !agent.StatusEffects.IsAttackBlocked() && agent.State.AttackCooldownRemaining <= 0)
             {
                 BeginAttackPhase(agent, targetPosition, targetId, context, currentTick);
                 return;
