@@ -130,7 +130,7 @@ public sealed class FreeRoamerBehavior : IAIBehavior
             agent.Agent.AttackRange,
             targetRadius);
 
-        if (inRange)
+        if (inRange && !agent.StatusEffects.IsAttackBlocked() && agent.State.AttackCooldownRemaining <= 0)
         {
             BeginAttackPhase(agent, targetPos, targetId, context, currentTick);
             return;
