@@ -586,14 +586,19 @@ namespace BrileTec.Simulation.Building
             float sweepDx = projectile.Position.X - previousPosition.X;
             float sweepDz = projectile.Position.Z - previousPosition.Z;
             // The query circle is centered on the midpoint of the horizontal sweep and covers half
-            // its length plus the projectile radius and a small margin. A 4 unit move with radius
-            // 0.2 queries 2.25 around the midpoint.
+            // its length plus the projectile radius, the largest cached body radius and a small
+            // margin. A 4 unit move with radius 0.2 and largest body radius 0.5 queries 2.75 around
+            // the midpoint.
             float sweepHalfLength = 0.5f * MathF.Sqrt(sweepDx * sweepDx + sweepDz * sweepDz);
             var center = new Vector3(
                 (previousPosition.X + projectile.Position.X) * 0.5f,
                 0f,
                 (previousPosition.Z + projectile.Position.Z) * 0.5f);
-            float radius = sweepHalfLength + projectile.CollisionRadius + 0f + SpatialQueryMargin;
+            float maxBodyRadius = 0f;
+            foreach (var agent in _agentCollisionCandidates) maxBodyRadius = MathF.Max(maxBodyRadius, agent.Radius);
+            foreach (var player in _playerCollisionCandidates) maxBodyRadius = MathF.Max(maxBodyRadius, player.Radius);
+            foreach (var tower in _towerCollisionCandidates) maxBodyRadius = MathF.Max(maxBodyRadius, tower.Radius);
+            float radius = sweepHalfLength + projectile.CollisionRadius + maxBodyRadius + SpatialQueryMargin;
 
             _context.QueryAgentsInRadius(center, radius, _spatialAgentQuery, -1);
             // Results are sorted by id so hit resolution does not depend on spatial index order;
