@@ -226,6 +226,7 @@ public struct AttackStateComponent
         // wiped.
         CapturedSpec = default;
         SuppressMeleeStrike = false;
+        ActiveModifier = AttackModifierId.None;
         RangedShot = false;
         DrawMoveTicks = 0;
         SubStrikesRemaining = 0;

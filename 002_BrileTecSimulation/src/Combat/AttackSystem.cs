@@ -412,8 +412,8 @@ namespace BrileTec.Simulation.Combat
                 FirePlayerRangedShot(player, currentTick);
             }
 
-            // ActiveModifier is cleared only here. A modifier set for this attack lasts the whole
-            // cycle, including the time spent on sub-strikes.
+            // ActiveModifier is cleared here and by the next BeginAttack. A modifier set for this
+            // attack lasts the whole cycle, including the time spent on sub-strikes.
             if (phase.CurrentPhase == AttackPhase.Steady)
             {
                 // Attack complete: record the finish tick
