@@ -1,7 +1,10 @@
+using BrileTec.Shared.AI;
 using BrileTec.Simulation.AI;
+using BrileTec.Simulation.Combat;
 using BrileTec.Simulation.Headless;
 using BrileTec.Simulation.Input;
 using BrileTec.Simulation.Systems;
+using CombatCore.Status;
 
 namespace BrileTec.Simulation.Tests;
 
@@ -37,6 +40,27 @@ public class AITests
         float health = player.Vitals.Health;
         for (int i = 0; i < 300 && player.Vitals.Health >= health; i++) core.Step();
         Assert.True(player.Vitals.Health < health, "the creature never hit the player");
+    }
+
+    [Fact]
+    public void AStunnedCreatureBesideAPlayerStartsNoSwing()
+    {
+        var (core, player) = StartWorld();
+        using var _core = core;
+        core.EnqueueInput(new SpawnCreatureCommand(core.CurrentTick + 1, player.ArenaIndex, 1, HostileTeam, player.X + 1f, player.Y));
+        core.Step();
+        var creature = Assert.Single(core.Context.GetAllAgents(), a => a.CreatureTemplateId == 1);
+        var agent = creature.Agent;
+        agent.BehaviorType = AIBehaviorType.Creature;
+        creature.Agent = agent;
+        core.EnqueueInput(new HostStatusCommand(core.CurrentTick + 1, creature.EntityId, player.PlayerId, StatusEffectType.Stun, 500, 1f));
+        // A swing begun before the stun runs out; after that none may start.
+        for (int i = 0; i < 200 && creature.AttackPhase.CurrentPhase != AttackPhase.Steady; i++) core.Step();
+        for (int i = 0; i < 100; i++)
+        {
+            core.Step();
+            Assert.Equal(AttackPhase.Steady, creature.AttackPhase.CurrentPhase);
+        }
     }
 
     [Fact]
