@@ -1,4 +1,6 @@
 using BrileTec.Shared.GameData;
+using BrileTec.Shared.Navigation;
+using BrileTec.Simulation.Building;
 using BrileTec.Simulation.Headless;
 using BrileTec.Simulation.Input;
 using BrileTec.Simulation.Systems;
@@ -54,5 +56,26 @@ public class BuildingTests
         float health = creature.Vitals.Health;
         for (int i = 0; i < 300 && creature.Vitals.Health >= health; i++) core.Step();
         Assert.True(creature.Vitals.Health < health, "the tower never hit the creature");
+    }
+
+    [Fact]
+    public void AWallRingWithAGapBesideACornerOnItsSideGetsAGate()
+    {
+        using var core = new HeadlessSimulationCore(13);
+        var grid = core.Context.GetGridForArena(0)!;
+        bool Open(int x, int z) => Enumerable.Range(-3, 7).All(dx => Enumerable.Range(-3, 7).All(dz => grid.GetCell(x + dx, z + dz) == CellState.Open));
+        var (cx, cz) = Enumerable.Range(0, grid.Width).SelectMany(x => Enumerable.Range(0, grid.Height).Select(z => (x, z))).First(c => Open(c.x, c.z));
+        // A 7 x 7 ring of one owner's walls on open ground, open at the cell just above its lower left corner.
+        var walls = new List<TowerState>();
+        for (int x = cx - 3; x <= cx + 3; x++)
+            for (int z = cz - 3; z <= cz + 3; z++)
+                if ((Math.Abs(x - cx) == 3 || Math.Abs(z - cz) == 3) && (x, z) != (cx - 3, cz - 2))
+                    walls.Add(new TowerState(walls.Count + 1, 1, default)
+                    {
+                        BuildPieceKind = BuildPieceKind.Wall, BuildTemplateId = BuildPieceTemplateIds.WoodenWall, GridX = x, GridZ = z,
+                    });
+
+        var gate = Assert.Single(CastleGateReconciler.PlanDesiredGates(walls, core.Context.GetGridForArena!, 1));
+        Assert.Equal((cx - 3, cz - 2), Assert.Single(gate.Cells));
     }
 }
