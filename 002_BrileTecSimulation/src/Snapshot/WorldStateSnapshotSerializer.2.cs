@@ -134,7 +134,7 @@ public static partial class WorldStateSnapshotSerializer
             playerSectionSize += 5 + nameByteCount + PlayerBaseDataSize + attackPhaseSize;
         }
         // The 9-byte header is the flags byte, the 4-byte tick and the 4-byte player count.
-        int size = 9 + playerSectionSize;
+        int size = HeaderSize + playerSectionSize;
 
         // Towers section
         var towers = snapshot.Towers;
@@ -169,12 +169,12 @@ public static partial class WorldStateSnapshotSerializer
 
         // The behaviour section is an 8-byte magic and count, then 6 bytes per agent: a 4-byte id
         // and two 1-byte codes. Five agents take 8 + 30 = 38 bytes.
-        int agentBehaviorSectionSize = agentCount > 0 ? 8 + agentCount * 6 : 0;
+        int agentBehaviorSectionSize = agentCount > 0 ? 8 + agentCount * AgentBehaviorRecordSize : 0;
         size += agentBehaviorSectionSize;
 
         // The reward section is an 8-byte magic and count, then 5 bytes per agent: a 4-byte id and
         // a purse tier byte.
-        int agentRewardSectionSize = agentCount > 0 ? 8 + agentCount * 5 : 0;
+        int agentRewardSectionSize = agentCount > 0 ? 8 + agentCount * AgentRewardRecordSize : 0;
         size += agentRewardSectionSize;
 
         // The trailing presentation sections are sized by helpers and written by their Write
@@ -216,7 +216,7 @@ public static partial class WorldStateSnapshotSerializer
         }
         // Summon rows are 12 bytes each: id, expiry tick and lifetime ticks.
         int summonMetaSize = summonMetaCount > 0
-            ? 8 + summonMetaCount * 12
+            ? 8 + summonMetaCount * SummonMetadataRecordSize
             : 0;
         size += summonMetaSize;
 
@@ -227,7 +227,7 @@ public static partial class WorldStateSnapshotSerializer
         // one flag byte.
         int waveDataSize = wave.HasValue
             ? (wave.Value.HasPresentationExtension
-                ? 13 +
+                ? WavePresentationSectionSize +
                   (wave.Value.HasParticipationExtension ? 9 : 0)
                 : 0)
             : 0;
@@ -362,7 +362,7 @@ public static partial class WorldStateSnapshotSerializer
         {
             // Pickups: 8 bytes of magic and count, then 33 per pickup (three ints, a 12-byte
             // position, spawn tick, radius and a flags byte).
-            size += 8 + worldPickupCount * 33;
+            size += 8 + worldPickupCount * WorldPickupDataSize;
         }
 
         var goldDrops = snapshot.GoldDrops;
@@ -371,15 +371,15 @@ public static partial class WorldStateSnapshotSerializer
         {
             // Gold drops produce two sections written far apart: the main rows of 32 bytes and the
             // impact rows of 14 bytes. Both list the drops in the same order.
-            size += 8 + goldDropCount * 32;
-            size += 8 + goldDropCount * 14;
+            size += 8 + goldDropCount * GoldDropDataSize;
+            size += 8 + goldDropCount * GoldDropImpactDataSize;
         }
 
         int worldObjectRemovalCount = snapshot.WorldObjectRemovals.Count;
         if (worldObjectRemovalCount > 0)
         {
             // Removal rows are 18 bytes: kind byte, id, reason byte, context id, X and Z.
-            size += 8 + worldObjectRemovalCount * 18;
+            size += 8 + worldObjectRemovalCount * WorldObjectRemovalDataSize;
         }
 
         var lootContainers = snapshot.LootContainers;
@@ -390,7 +390,7 @@ public static partial class WorldStateSnapshotSerializer
             // 36 fixed bytes per container, including its 4-byte item count, plus 12 per item. A
             // container with no items still writes a count of 0.
             for (int i = 0; i < lootContainerCount; i++)
-                size += 36 + lootContainers[i].Items.Count * 12;
+                size += LootContainerHeaderSize + lootContainers[i].Items.Count * LootStackDataSize;
         }
 
         var arenaApproval = snapshot.ArenaConfigApproval;
@@ -439,24 +439,24 @@ public static partial class WorldStateSnapshotSerializer
         // Flag bits: 1 arena layout, 2 grid, 4 projectiles, 8 attack-phase fields, 16 agent paths,
         // 32 wave state, 64 game messages, 128 server stats. Sections without a bit here are
         // tagged by a leading magic int instead.
-        if (snapshot.ArenaLayout is not null) flags |= 1;
-        if (snapshot.GridSnapshot is not null) flags |= 2;
-        if (hasWaveExtension) flags |= 32;
+        if (snapshot.ArenaLayout is not null) flags |= FlagHasArena;
+        if (snapshot.GridSnapshot is not null) flags |= FlagHasGrid;
+        if (hasWaveExtension) flags |= FlagHasWave;
         // Always set here, so bit 8 tells the reader that the player attack-phase block and the
         // agent timing block are present. Bit 16 separately marks whether the agent path section
         // exists.
-        if (hasAgentPathsExtension) flags |= 8;
-        if (hasAgentPaths) flags |= 16;
-        if (projectileCount > 0) flags |= 4;
-        if (hasGameMessages) flags |= 64;
-        if (hasServerStats) flags |= 128;
+        if (hasAgentPathsExtension) flags |= FlagHasAttackPhaseData;
+        if (hasAgentPaths) flags |= FlagHasAgentPaths;
+        if (projectileCount > 0) flags |= FlagHasProjectiles;
+        if (hasGameMessages) flags |= FlagHasGameMessages;
+        if (hasServerStats) flags |= FlagHasServerStats;
 
         span[0] = flags;
 
         BinaryPrimitives.WriteInt32LittleEndian(span.Slice(1, 4), snapshot.Tick);
         BinaryPrimitives.WriteInt32LittleEndian(span.Slice(5, 4), playerCount);
 
-        int offset = 9;
+        int offset = HeaderSize;
         for (int i = 0; i < playerCount; i++)
         {
             var playerSnapshot = players[i];

@@ -43,7 +43,7 @@ public static partial class WorldStateSnapshotSerializer
         var count = CountDeviceStates(snapshot);
         // 8 header bytes (marker and count) plus 13 bytes per record: id 4, charge 1, recovery 4,
         // template 4. For example, 3 players with device state take 8 + 39 = 47 bytes.
-        return count == 0 ? 0 : 8 + count * 13;
+        return count == 0 ? 0 : 8 + count * DeviceStateRecordSize;
     }
 
     private static void WriteDeviceState(Span<byte> data, ref int offset, WorldStateSnapshot snapshot)
@@ -87,7 +87,7 @@ public static partial class WorldStateSnapshotSerializer
         // bound also keeps count * 13 below from overflowing.
         if (count < 0 || count > players.Length)
             throw new InvalidDataException($"Invalid device state count: {count}.");
-        if (data.Length - offset < count * 13)
+        if (data.Length - offset < count * DeviceStateRecordSize)
             throw new InvalidDataException("Snapshot payload truncated (device state records).");
 
         var search = 0;

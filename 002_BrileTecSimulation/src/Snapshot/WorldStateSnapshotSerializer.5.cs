@@ -45,7 +45,7 @@ public static partial class WorldStateSnapshotSerializer
         stateReference = null;
         layoutReceipt = null;
         // 9 bytes is the fixed header: 1 flag byte, a 4-byte tick and a 4-byte player count.
-        if (data.Length < 9)
+        if (data.Length < HeaderSize)
             throw new InvalidDataException($"Snapshot payload too short: {data.Length} bytes, need at least 9.");
 
         // Each bit gates one optional section, except bit 3. Bit 3 adds no section; it switches
@@ -53,14 +53,14 @@ public static partial class WorldStateSnapshotSerializer
         // offset. Bits 0–7: arena, nav grid, projectiles, V3, agent paths, wave, messages, server
         // stats.
         byte flags = data[0];
-        bool hasArena = (flags & 0x01) != 0;
-        bool hasNavGrid = (flags & 0x02) != 0;
-        bool hasProjectiles = (flags & 0x04) != 0;
-        bool isV3 = (flags & 0x08) != 0;
-        bool hasAgentPaths = (flags & 0x10) != 0;
-        bool hasWaveState = (flags & 0x20) != 0;
-        bool hasGameMessages = (flags & 0x40) != 0;
-        bool hasServerStats = (flags & 0x80) != 0;
+        bool hasArena = (flags & FlagHasArena) != 0;
+        bool hasNavGrid = (flags & FlagHasGrid) != 0;
+        bool hasProjectiles = (flags & FlagHasProjectiles) != 0;
+        bool isV3 = (flags & FlagHasAttackPhaseData) != 0;
+        bool hasAgentPaths = (flags & FlagHasAgentPaths) != 0;
+        bool hasWaveState = (flags & FlagHasWave) != 0;
+        bool hasGameMessages = (flags & FlagHasGameMessages) != 0;
+        bool hasServerStats = (flags & FlagHasServerStats) != 0;
         int offset = 1;
 
         int tick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
@@ -638,7 +638,7 @@ public static partial class WorldStateSnapshotSerializer
                 throw new InvalidDataException($"Invalid world pickup count: {pickupCount}.");
             // Each pickup is 33 bytes: three ints (12), position (12), quantity (4), age (4) and
             // flags (1). The size is fixed, so this one check covers the whole loop.
-            if ((long)pickupCount * 33 > data.Length - offset)
+            if ((long)pickupCount * WorldPickupDataSize > data.Length - offset)
                 throw new InvalidDataException("Snapshot payload truncated (world pickup data).");
             var pickups = new WorldPickupSnapshot[pickupCount];
             for (int i = 0; i < pickupCount; i++)
@@ -684,7 +684,7 @@ public static partial class WorldStateSnapshotSerializer
             if (goldCount < 0)
                 throw new InvalidDataException($"Invalid gold drop count: {goldCount}.");
             // Each drop is 32 bytes: id 4, position 12, amount 4, age 4, then two ints (8).
-            if ((long)goldCount * 32 > data.Length - offset)
+            if ((long)goldCount * GoldDropDataSize > data.Length - offset)
                 throw new InvalidDataException("Snapshot payload truncated (gold drop data).");
             var drops = new GoldDropSnapshot[goldCount];
             for (int i = 0; i < goldCount; i++)
@@ -721,12 +721,12 @@ public static partial class WorldStateSnapshotSerializer
             // The container header is 36 bytes: id 4, position 12, then five ints. Stacks of
             // varying count follow each header, so the header bound is checked again for every
             // container.
-            if ((long)containerCount * 36 > data.Length - offset)
+            if ((long)containerCount * LootContainerHeaderSize > data.Length - offset)
                 throw new InvalidDataException("Snapshot payload truncated (loot container header).");
             var containers = new LootContainerSnapshot[containerCount];
             for (int i = 0; i < containerCount; i++)
             {
-                if (offset + 36 > data.Length)
+                if (offset + LootContainerHeaderSize > data.Length)
                     throw new InvalidDataException("Snapshot payload truncated (loot container header).");
                 int containerId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
@@ -747,7 +747,7 @@ public static partial class WorldStateSnapshotSerializer
                 if (stackCount < 0)
                     throw new InvalidDataException($"Invalid loot stack count: {stackCount}.");
                 // Each stack is 12 bytes: category, kind and quantity.
-                if ((long)stackCount * 12 > data.Length - offset)
+                if ((long)stackCount * LootStackDataSize > data.Length - offset)
                     throw new InvalidDataException("Snapshot payload truncated (loot stack data).");
                 var stacks = new LootStackSnapshot[stackCount];
                 for (int s = 0; s < stackCount; s++)
@@ -774,7 +774,7 @@ public static partial class WorldStateSnapshotSerializer
             if (removalCount < 0)
                 throw new InvalidDataException($"Invalid world object removal count: {removalCount}.");
             // Each removal is 18 bytes: kind 1, id 4, reason 1, tick 4, then two floats (8).
-            if ((long)removalCount * 18 > data.Length - offset)
+            if ((long)removalCount * WorldObjectRemovalDataSize > data.Length - offset)
                 throw new InvalidDataException("Snapshot payload truncated (world object removal data).");
             var removals = new WorldObjectRemovalSnapshot[removalCount];
             for (int i = 0; i < removalCount; i++)
@@ -824,11 +824,11 @@ public static partial class WorldStateSnapshotSerializer
                 // Structures are 14 bytes (4+1+1+4+4), walls 18 and occlusions 32, against 28 for
                 // newer occlusions.
                 int structureRecordSize = explicitStructureTransparencyPolicy
-                    ? BuildStructureEnvironmentDataSize : 14;
+                    ? BuildStructureEnvironmentDataSize : BuildStructureEnvironmentV2DataSize;
                 int wallRecordSize = explicitStructureTransparencyPolicy
-                    ? StaticWallEnvironmentDataSize : 18;
+                    ? StaticWallEnvironmentDataSize : StaticWallEnvironmentV2DataSize;
                 int occlusionRecordSize = explicitStructureTransparencyPolicy
-                    ? 28 : 32;
+                    ? BuildEnclosedAreaOcclusionDataSize : BuildEnclosedAreaShadowV2DataSize;
                 int structureCount = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
                 if (structureCount < 0)
@@ -957,7 +957,7 @@ public static partial class WorldStateSnapshotSerializer
                     if (blockerCount < 0)
                         throw new InvalidDataException($"Invalid build environment sun shadow blocker count: {blockerCount}.");
                     // Each blocker is 28 bytes: revision, key hash, four bounds and the top.
-                    if ((long)blockerCount * 28 > data.Length - offset)
+                    if ((long)blockerCount * BuildSunShadowBlockerDataSize > data.Length - offset)
                         throw new InvalidDataException($"Snapshot payload truncated (build environment sun shadow blockers, count={blockerCount}, offset={offset}, length={data.Length}).");
                     sunBlockers = new BuildSunShadowBlockerSnapshot[blockerCount];
                     for (int i = 0; i < blockerCount; i++)
