@@ -483,14 +483,14 @@ public static partial class WorldStateSnapshotSerializer
 
             // Bit 0 is alive. Bits 1 to 6 are only set for a living player, so a dead player
             // always reads back with every state bit clear.
-            byte evt = (byte)(playerSnapshot.IsAlive ? 1 : 0);
-            if (playerSnapshot.IsAlive && playerSnapshot.IsRunning) evt |= (byte)(1 << 1);
-            if (playerSnapshot.IsAlive && playerSnapshot.IsInDanger) evt |= (byte)(1 << 2);
-            if (playerSnapshot.IsAlive && playerSnapshot.HasIncomingAttackWarning) evt |= (byte)(1 << 3);
-            if (playerSnapshot.IsAlive && playerSnapshot.IsAirborne) evt |= (byte)(1 << 4);
-            if (playerSnapshot.IsAlive && playerSnapshot.GodModeActive) evt |= (byte)(1 << 5);
-            if (playerSnapshot.IsAlive && playerSnapshot.IsCrouching) evt |= (byte)(1 << 6);
-            span[offset++] = evt;
+            byte stateFlags = (byte)(playerSnapshot.IsAlive ? 1 : 0);
+            if (playerSnapshot.IsAlive && playerSnapshot.IsRunning) stateFlags |= (byte)(1 << 1);
+            if (playerSnapshot.IsAlive && playerSnapshot.IsInDanger) stateFlags |= (byte)(1 << 2);
+            if (playerSnapshot.IsAlive && playerSnapshot.HasIncomingAttackWarning) stateFlags |= (byte)(1 << 3);
+            if (playerSnapshot.IsAlive && playerSnapshot.IsAirborne) stateFlags |= (byte)(1 << 4);
+            if (playerSnapshot.IsAlive && playerSnapshot.GodModeActive) stateFlags |= (byte)(1 << 5);
+            if (playerSnapshot.IsAlive && playerSnapshot.IsCrouching) stateFlags |= (byte)(1 << 6);
+            span[offset++] = stateFlags;
 
             BinaryPrimitives.WriteSingleLittleEndian(span.Slice(offset, 4), playerSnapshot.Health);
             offset += 4;

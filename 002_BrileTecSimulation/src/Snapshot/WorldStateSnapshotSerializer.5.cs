@@ -71,8 +71,8 @@ public static partial class WorldStateSnapshotSerializer
         // Negative counts are rejected first, because a negative product would pass the size test
         // below.
         if (playerCount < 0) throw new InvalidDataException($"Invalid player count: {playerCount} (dataLen={data.Length}).");
-        // Bound the count before allocating. Every player takes at least the 5-byte header (net id
-        // + id length) plus the fixed body, even with an empty id. The long cast stops a huge
+        // Bound the count before allocating. Every player takes at least the 5-byte header (player id
+        // + username length) plus the fixed body, even with an empty username. The long cast stops a huge
         // count from wrapping int and slipping past the test.
         if ((long)playerCount * (5 + PlayerBaseDataSize + (isV3 ? PlayerAttackPhaseDataSize : 0)) > data.Length - offset)
             throw new InvalidDataException("Snapshot payload truncated (player data).");
@@ -80,93 +80,93 @@ public static partial class WorldStateSnapshotSerializer
         var players = new PlayerSnapshot[playerCount];
         for (int i = 0; i < playerCount; i++)
         {
-            // Ids vary in length, so the bound above cannot cover them. Each record is checked
+            // Usernames vary in length, so the bound above cannot cover them. Each record is checked
             // again: first its 5-byte header, then the id plus the fixed body.
             if (offset + 5 > data.Length)
                 throw new InvalidDataException("Snapshot payload truncated (player header).");
-            int netId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int playerId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            // There is one length byte, so an id is 0–255 bytes.
-            int idLen = data[offset];
+            // There is one length byte, so a username is 0–255 bytes.
+            int usernameLength = data[offset];
             offset += 1;
 
             int pSize = PlayerBaseDataSize + (isV3 ? PlayerAttackPhaseDataSize : 0);
-            if (offset + idLen + pSize > data.Length)
+            if (offset + usernameLength + pSize > data.Length)
                 throw new InvalidDataException("Snapshot payload truncated (player data).");
-            string id = NameInterner.GetOrAdd(data.Slice(offset, idLen));
-            offset += idLen;
+            string username = NameInterner.GetOrAdd(data.Slice(offset, usernameLength));
+            offset += usernameLength;
             float x = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
             float y = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float z = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float velocityX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float yaw = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float velocityY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            // Bits 1–6 only count when bit 0 (blocking) is set. With bit 0 clear, ranged, aiming,
-            // charging, cooling down, sprinting and casting all decode false, whatever those bits
-            // hold.
-            byte flags3 = data[offset];
-            bool isBlocking = (flags3 & 0x01) != 0;
-            bool ranged = isBlocking && (flags3 & 0x02) != 0;
-            bool rangedAiming = isBlocking && (flags3 & 0x04) != 0;
-            bool rangedCharging = isBlocking && (flags3 & 0x08) != 0;
-            bool rangedCoolingDown = isBlocking && (flags3 & 0x10) != 0;
-            bool isSprinting = isBlocking && (flags3 & 0x20) != 0;
-            bool isCasting = isBlocking && (flags3 & 0x40) != 0;
+            // Bits 1–6 only count when bit 0 (alive) is set. With bit 0 clear, running, in danger,
+            // incoming-attack warning, airborne, god mode and crouching all decode false, whatever
+            // those bits hold.
+            byte stateFlags = data[offset];
+            bool isAlive = (stateFlags & 0x01) != 0;
+            bool isRunning = isAlive && (stateFlags & 0x02) != 0;
+            bool isInDanger = isAlive && (stateFlags & 0x04) != 0;
+            bool hasIncomingAttackWarning = isAlive && (stateFlags & 0x08) != 0;
+            bool isAirborne = isAlive && (stateFlags & 0x10) != 0;
+            bool godModeActive = isAlive && (stateFlags & 0x20) != 0;
+            bool isCrouching = isAlive && (stateFlags & 0x40) != 0;
             offset++;
-            float bodyYaw = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float health = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float eyePitch = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float maxHealth = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int blockingTime = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int teamId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int momentum = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int lastAttackTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int jumpsRemaining = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int lastAttackCommitTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float aimNormalized = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float attackDirX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float rangeRatio = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float attackDirY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            byte flags2 = data[offset];
+            byte staffRole = data[offset];
             offset += 1;
             DiplomacyTeam diplomacyTeam = (DiplomacyTeam)data[offset]; offset += 1;
             EngagementStance stance = (EngagementStance)data[offset]; offset += 1;
-            byte combatFlags = data[offset]; offset += 1;
+            byte partyColorSlot = data[offset]; offset += 1;
             // Sent as a whole percentage: byte 50 gives 0.5 and 100 gives 1.0. Nothing clamps it,
             // so 255 gives 2.55.
-            float presentationNormalizedTime = data[offset] / 100f; offset += 1;
+            float jumpHeight = data[offset] / 100f; offset += 1;
             // V3 appends the attack-phase block. Without it, the shorter constructor overload is
             // used.
             if (isV3)
             {
-                var phase = (AttackPhase)data[offset]; offset += 1;
-                int phaseTimer = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                float chargeProgress = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4)); offset += 4;
-                float precisionNoise = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4)); offset += 4;
-                int preparedStateTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                int targetEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                int faceTargetEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                int weaponId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                int actionTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                int comboIndex = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                int actionStartTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                var preset = (CombatAnimationPreset)data[offset]; offset += 1;
-                int actionId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                byte meleeActive = data[offset]; offset += 1;
-                byte attackStarted = data[offset]; offset += 1;
+                var attackPhase = (AttackPhase)data[offset]; offset += 1;
+                int attackPhaseStartTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                float attackPhaseDirX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4)); offset += 4;
+                float attackPhaseDirZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4)); offset += 4;
+                int attackWindupTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                int attackStrikeTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                int attackRecoveryTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                int money = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                int respawnTicksRemaining = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                int killerEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                int lockedTargetEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                var activeAttackPreset = (CombatAnimationPreset)data[offset]; offset += 1;
+                int equippedWeaponTemplateId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                byte activeModifier = data[offset]; offset += 1;
+                byte activeStyle = data[offset]; offset += 1;
                 var weaponStance = (WeaponStance)data[offset]; offset += 1;
-                int attackTargetX = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                int attackTargetY = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                int attackTargetZ = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-                int attackTargetEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                int equippedOffhandTemplateId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                int equippedArmorTemplateId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                int equippedHelmetTemplateId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+                int equippedBootsTemplateId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
                 // The final argument is fixed at 0 and is not on the wire.
-                players[i] = new PlayerSnapshot(netId, id, x, y, z, yaw, isBlocking, bodyYaw, eyePitch, blockingTime, momentum, aimNormalized, rangeRatio, phase, phaseTimer, chargeProgress, precisionNoise, preparedStateTick, targetEntityId, faceTargetEntityId, weaponId, actionTicks, comboIndex, jumpsRemaining, actionStartTick, preset, actionId, ranged, meleeActive, attackStarted, flags2, diplomacyTeam, stance, rangedAiming, combatFlags, rangedCharging, weaponStance, rangedCoolingDown, presentationNormalizedTime, isSprinting, attackTargetX, attackTargetY, attackTargetZ, attackTargetEntityId, isCasting, 0);
+                players[i] = new PlayerSnapshot(playerId, username, x, y, velocityX, velocityY, isAlive, health, maxHealth, teamId, lastAttackTick, attackDirX, attackDirY, attackPhase, attackPhaseStartTick, attackPhaseDirX, attackPhaseDirZ, attackWindupTicks, attackStrikeTicks, attackRecoveryTicks, money, respawnTicksRemaining, killerEntityId, lastAttackCommitTick, lockedTargetEntityId, activeAttackPreset, equippedWeaponTemplateId, isRunning, activeModifier, activeStyle, staffRole, diplomacyTeam, stance, isInDanger, partyColorSlot, hasIncomingAttackWarning, weaponStance, isAirborne, jumpHeight, godModeActive, equippedOffhandTemplateId, equippedArmorTemplateId, equippedHelmetTemplateId, equippedBootsTemplateId, isCrouching, 0);
             }
             else
             {
-                players[i] = new PlayerSnapshot(netId, id, x, y, z, yaw, isBlocking, bodyYaw, eyePitch, blockingTime, momentum, aimNormalized, rangeRatio, jumpsRemaining, ranged, flags2, diplomacyTeam, stance, rangedAiming, combatFlags, rangedCharging, rangedCoolingDown, presentationNormalizedTime, isSprinting, isCasting);
+                players[i] = new PlayerSnapshot(playerId, username, x, y, velocityX, velocityY, isAlive, health, maxHealth, teamId, lastAttackTick, attackDirX, attackDirY, lastAttackCommitTick, isRunning, staffRole, diplomacyTeam, stance, isInDanger, partyColorSlot, hasIncomingAttackWarning, isAirborne, jumpHeight, godModeActive, isCrouching);
             }
         }
 
@@ -187,54 +187,54 @@ public static partial class WorldStateSnapshotSerializer
                 throw new InvalidDataException("Snapshot payload truncated (tower data).");
             int towerId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int anchorId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int ownerPlayerId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
             float towerPosX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             float towerPosY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
             float towerPosZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
             offset += 12;
-            float targetX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
-            float targetY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
-            float targetZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
+            float turretDirX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float turretDirY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
+            float turretDirZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
             offset += 12;
-            int tHealth = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int currentTargetId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int tMaxHealth = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int teamId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float tMomentum = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float health = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float towerYaw = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float maxHealth = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float towerPitch = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float attackRange = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            bool tBlocking = data[offset] != 0;
+            bool isAlive = data[offset] != 0;
             offset += 1;
-            var tPhase = (AttackPhase)data[offset];
+            var attackPhase = (AttackPhase)data[offset];
             offset += 1;
-            int tTimer = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int lastAttackCommitTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int tAge = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int attackPhaseStartTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float tDirX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float attackDirX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float tDirY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float attackDirZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int towerTargetEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-            int towerFaceTargetEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-            int towerWeaponId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-            int towerActionTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-            var towerPreset = (CombatAnimationPreset)data[offset]; offset += 1;
-            int towerActionId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            int attackWindupTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            int attackStrikeTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            int attackRecoveryTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            int lockedTargetEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            var activeAttackPreset = (CombatAnimationPreset)data[offset]; offset += 1;
+            int buildTemplateId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
             var buildPieceKind = (BuildPieceKind)data[offset]; offset += 1;
-            int structureId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-            int structureLevel = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-            int structureStability = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-            float structureVitality = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4)); offset += 4;
-            bool towerIsBlocking = data[offset] != 0;
+            int rotation = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            int buildStartedTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            int buildCompleteTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            float buildProgress = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4)); offset += 4;
+            bool isUnderConstruction = data[offset] != 0;
             offset += 1;
             // The trailing 0L, 0 and false are not on the wire. The settlement tower section read
             // later receives this array.
-            towers[i] = new TowerSnapshot(towerId, anchorId, new Vector3(towerPosX, towerPosY, towerPosZ), new Vector3(targetX, targetY, targetZ), tHealth, tMaxHealth, tMomentum, towerYaw, towerPitch, tBlocking, tPhase, tAge, tDirX, tDirY, towerTargetEntityId, towerFaceTargetEntityId, towerWeaponId, tTimer, towerActionTicks, towerPreset, towerActionId, buildPieceKind, structureId, structureLevel, structureStability, structureVitality, towerIsBlocking, 0L, 0, false);
+            towers[i] = new TowerSnapshot(towerId, ownerPlayerId, new Vector3(towerPosX, towerPosY, towerPosZ), new Vector3(turretDirX, turretDirY, turretDirZ), currentTargetId, teamId, health, maxHealth, attackRange, isAlive, attackPhase, attackPhaseStartTick, attackDirX, attackDirZ, attackWindupTicks, attackStrikeTicks, attackRecoveryTicks, lastAttackCommitTick, lockedTargetEntityId, activeAttackPreset, buildTemplateId, buildPieceKind, rotation, buildStartedTick, buildCompleteTick, buildProgress, isUnderConstruction, 0L, 0, false);
         }
         if (offset + 4 > data.Length)
             throw new InvalidDataException("Snapshot payload truncated (agent count).");
@@ -243,8 +243,8 @@ public static partial class WorldStateSnapshotSerializer
         if (agentCount < 0)
             throw new InvalidDataException($"Invalid agent count: {agentCount} (offset={offset}, dataLen={data.Length}).");
         // This is the minimum size per agent: a 5-byte header plus the fixed body, plus 12 in V3
-        // for windup, strike and recovery ticks. These literals repeat the sizes in ASize below,
-        // so change both together.
+        // for windup, strike and recovery ticks. These literals repeat the sizes in
+        // agentRecordSize below, so change both together.
         if ((long)agentCount * (5 + 70 + (isV3 ? 12 : 0)) > data.Length - offset)
             throw new InvalidDataException("Snapshot payload truncated (agent data).");
 
@@ -258,54 +258,54 @@ public static partial class WorldStateSnapshotSerializer
             int nameLen = data[offset];
             offset += 1;
             // Keep this in step with the multiplier in the agent count check above.
-            int ASize = 70 + (isV3 ? 12 : 0);
-            if (offset + nameLen + ASize > data.Length)
+            int agentRecordSize = 70 + (isV3 ? 12 : 0);
+            if (offset + nameLen + agentRecordSize > data.Length)
                 throw new InvalidDataException("Snapshot payload truncated (agent data).");
             string agentName = NameInterner.GetOrAdd(data.Slice(offset, nameLen));
             offset += nameLen;
-            float agentHealth = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float agentX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float agentMaxHealth = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float agentZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
             var agentState = (AIState)data[offset];
             offset += 1;
-            float posX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
-            float posY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
-            float posZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
+            float facingX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float facingY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
+            float facingZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
             offset += 12;
-            int agentTargetPlayerId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int agentTargetEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int agentSpawnerRefId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int agentTeamId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float aYaw = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float aHealth = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float aPitch = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float aMaxHealth = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            bool aBlocking = data[offset] != 0;
+            bool aIsAlive = data[offset] != 0;
             offset += 1;
             var aPhase = (AttackPhase)data[offset];
             offset += 1;
-            int aTimer = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int aLastAttackCommitTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int aAge = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int aPhaseStartTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
             float aDirX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float aDirY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float aDirZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int aActionTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int aLockedTargetEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
             var aPreset = (CombatAnimationPreset)data[offset];
             offset += 1;
             var aWeaponType = (WeaponType)data[offset];
             offset += 1;
-            byte aVariant = data[offset];
+            byte aArchetypeId = data[offset];
             offset += 1;
-            int aWeaponId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int aCreatureTemplateId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int aHandHeldItemId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int aOwnerPlayerId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            bool aSprinting = data[offset] != 0;
+            bool aIsCompanion = data[offset] != 0;
             offset += 1;
             // V3 carries the three attack timing values. Older payloads take them from
             // AttackStateComponent.Default.
@@ -319,11 +319,11 @@ public static partial class WorldStateSnapshotSerializer
                 offset += 4;
                 // Behavior type, special ability and the last three values are fixed here. The
                 // agent behavior, reward and summon sections read later receive this array.
-                agents[i] = new AIAgentSnapshot(agentId, agentName, agentHealth, agentMaxHealth, agentState, new Vector3(posX, posY, posZ), agentTargetPlayerId, agentSpawnerRefId, aYaw, aPitch, aBlocking, aPhase, aAge, aDirX, aDirY, aWindupTicks, aStrikeTicks, aRecoveryTicks, aTimer, aActionTicks, aPreset, aWeaponType, aVariant, aWeaponId, aHandHeldItemId, aSprinting, AIBehaviorType.Aggressive, SpecialAbilityId.None, 0, 0, 0);
+                agents[i] = new AIAgentSnapshot(agentId, agentName, agentX, agentZ, agentState, new Vector3(facingX, facingY, facingZ), agentTargetEntityId, agentTeamId, aHealth, aMaxHealth, aIsAlive, aPhase, aPhaseStartTick, aDirX, aDirZ, aWindupTicks, aStrikeTicks, aRecoveryTicks, aLastAttackCommitTick, aLockedTargetEntityId, aPreset, aWeaponType, aArchetypeId, aCreatureTemplateId, aOwnerPlayerId, aIsCompanion, AIBehaviorType.Aggressive, SpecialAbilityId.None, 0, 0, 0);
             }
             else
             {
-                agents[i] = new AIAgentSnapshot(agentId, agentName, agentHealth, agentMaxHealth, agentState, new Vector3(posX, posY, posZ), agentTargetPlayerId, agentSpawnerRefId, aYaw, aPitch, aBlocking, aPhase, aAge, aDirX, aDirY, AttackStateComponent.Default.WindupTicks, AttackStateComponent.Default.StrikeTicks, AttackStateComponent.Default.RecoveryTicks, aTimer, aActionTicks, aPreset, aWeaponType, aVariant, aWeaponId, aHandHeldItemId, aSprinting, AIBehaviorType.Aggressive, SpecialAbilityId.None, 0, 0, 0);
+                agents[i] = new AIAgentSnapshot(agentId, agentName, agentX, agentZ, agentState, new Vector3(facingX, facingY, facingZ), agentTargetEntityId, agentTeamId, aHealth, aMaxHealth, aIsAlive, aPhase, aPhaseStartTick, aDirX, aDirZ, AttackStateComponent.Default.WindupTicks, AttackStateComponent.Default.StrikeTicks, AttackStateComponent.Default.RecoveryTicks, aLastAttackCommitTick, aLockedTargetEntityId, aPreset, aWeaponType, aArchetypeId, aCreatureTemplateId, aOwnerPlayerId, aIsCompanion, AIBehaviorType.Aggressive, SpecialAbilityId.None, 0, 0, 0);
             }
         }
 
@@ -342,7 +342,7 @@ public static partial class WorldStateSnapshotSerializer
                 throw new InvalidDataException("Snapshot payload truncated (tower debris data).");
             int debrisId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
             int debrisTowerId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-            int debrisAnchorId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            int debrisArenaIndex = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
             var debrisPart = (TowerDebrisPartKind)data[offset]; offset += 1;
             float debrisX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             float debrisY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
@@ -367,9 +367,9 @@ public static partial class WorldStateSnapshotSerializer
             float debrisSY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
             float debrisSZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
             offset += 12;
-            int debrisRemaining = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-            int debrisMaximum = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
-            towerDebris[i] = new TowerDebrisSnapshot(debrisId, debrisTowerId, debrisAnchorId, debrisPart, new Vector3(debrisX, debrisY, debrisZ), new Quaternion(debrisRX, debrisRY, debrisRZ, debrisRW), new Vector3(debrisVX, debrisVY, debrisVZ), new Vector3(debrisAvX, debrisAvY, debrisAvZ), new Vector3(debrisSX, debrisSY, debrisSZ), debrisRemaining, debrisMaximum);
+            int debrisSpawnTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            int debrisExpireTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4)); offset += 4;
+            towerDebris[i] = new TowerDebrisSnapshot(debrisId, debrisTowerId, debrisArenaIndex, debrisPart, new Vector3(debrisX, debrisY, debrisZ), new Quaternion(debrisRX, debrisRY, debrisRZ, debrisRW), new Vector3(debrisVX, debrisVY, debrisVZ), new Vector3(debrisAvX, debrisAvY, debrisAvZ), new Vector3(debrisSX, debrisSY, debrisSZ), debrisSpawnTick, debrisExpireTick);
         }
 
         // Empty with zero capacity when the path flag is clear, so callers never see null.
@@ -437,26 +437,26 @@ public static partial class WorldStateSnapshotSerializer
                         throw new InvalidDataException("Snapshot payload truncated (projectile data).");
                     int projId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    int projEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                    int projSourceEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                     offset += 4;
                     int projTargetId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    float px1 = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
-                    float py1 = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
-                    float pz1 = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
+                    float posX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                    float posY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
+                    float posZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
                     offset += 12;
-                    float px2 = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
-                    float py2 = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
-                    float pz2 = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
+                    float velX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                    float velY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
+                    float velZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
                     offset += 12;
                     var projType = (ProjectileType)data[offset];
                     offset += 1;
-                    int projDamage = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                    int projTeamId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                     offset += 4;
                     var projSourceKind = (DamageSourceKind)data[offset++];
-                    int projSourceEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                    int projSourceSkillId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    int projSourceWeaponId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                    int projReleaseTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                     offset += 4;
                     float projGravity = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                     offset += 4;
@@ -464,7 +464,7 @@ public static partial class WorldStateSnapshotSerializer
                     // value outside that range rejects the whole snapshot.
                     if (!float.IsFinite(projGravity) || projGravity < 0f || projGravity > 100f)
                         throw new InvalidDataException("Invalid projectile gravity.");
-                    projectiles[i] = new ProjectileSnapshot(projId, projEntityId, projTargetId, new Vector3(px1, py1, pz1), new Vector3(px2, py2, pz2), projType, projDamage, projSourceKind, projSourceEntityId, projSourceWeaponId, projGravity);
+                    projectiles[i] = new ProjectileSnapshot(projId, projSourceEntityId, projTargetId, new Vector3(posX, posY, posZ), new Vector3(velX, velY, velZ), projType, projTeamId, projSourceKind, projSourceSkillId, projReleaseTick, projGravity);
                 }
             }
         }
@@ -501,42 +501,41 @@ public static partial class WorldStateSnapshotSerializer
             offset++;
             int waveNumber = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int totalToSpawn = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int enemiesRemaining = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int totalSpawned = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int enemiesToSpawn = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int totalDefeated = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int totalEnemies = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int aliveCount = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int ticksInState = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int tickTimer = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int playerDeathsThisWave = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            // Only the X and Z of the spawn position travel.
-            float spawnPosX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float reinforcementRatio = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float spawnPosZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float reinforcementPenaltyMultiplier = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int maxWaveNumber = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int nextReinforcementTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int spawnerRefId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int reinforcementCycles = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int spawnIntervalLo = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int startVotes = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int spawnIntervalHi = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int startVotesRequired = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int announcedWaveNumber = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int resetVotes = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int announcementLeadInTicks = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int resetVotesRequired = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int pendingAnnouncementToken = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int selfHealCorrections = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int acknowledgedAnnouncementToken = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int alivePlayersInArena = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int waveStartTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int spawnedPlayersInArena = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
             // The trailing arguments are fixed here. When the wave presentation section below is
             // present, it receives this value and its result replaces it.
-            waveState = new WaveSnapshot(waveStateEnum, waveNumber, totalToSpawn, totalSpawned, totalDefeated, aliveCount, tickTimer, spawnPosX, spawnPosZ, maxWaveNumber, spawnerRefId, spawnIntervalLo, spawnIntervalHi, announcedWaveNumber, announcementLeadInTicks, pendingAnnouncementToken, acknowledgedAnnouncementToken, waveStartTick, false, default, 0, -1, false, false, false, false, 0, 0, false, false);
+            waveState = new WaveSnapshot(waveStateEnum, waveNumber, enemiesRemaining, enemiesToSpawn, totalEnemies, ticksInState, playerDeathsThisWave, reinforcementRatio, reinforcementPenaltyMultiplier, nextReinforcementTicks, reinforcementCycles, startVotes, startVotesRequired, resetVotes, resetVotesRequired, selfHealCorrections, alivePlayersInArena, spawnedPlayersInArena, false, default, 0, -1, false, false, false, false, 0, 0, false, false);
         }
 
         var gameMessages = Array.Empty<GameMessageEvent>();
@@ -558,9 +557,9 @@ public static partial class WorldStateSnapshotSerializer
                 if (offset + ActorPresentationRecordSize > data.Length)
                     throw new InvalidDataException("Snapshot payload truncated (game message header).");
                 var gmType = (GameMessageType)data[offset++];
-                var gmX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                var gmDurationSeconds = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                var gmStart = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                var gmTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
                 // One length byte caps the text at 255 bytes.
                 var gmTextLen = data[offset++];
@@ -569,7 +568,7 @@ public static partial class WorldStateSnapshotSerializer
                 // Zero-length text skips decoding and yields string.Empty.
                 string gmText = gmTextLen > 0 ? Utf8.GetString(data.Slice(offset, gmTextLen)) : string.Empty;
                 offset += gmTextLen;
-                gm[i] = new GameMessageEvent(gmType, gmText, gmX, gmStart, 0);
+                gm[i] = new GameMessageEvent(gmType, gmText, gmDurationSeconds, gmTick, 0);
             }
             gameMessages = gm;
         }
@@ -579,33 +578,33 @@ public static partial class WorldStateSnapshotSerializer
         {
             if (offset + ServerStatsDataSize > data.Length)
                 throw new InvalidDataException("Snapshot payload truncated (server stats).");
-            int aiTickMs = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int tickRate = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            // Bit 0 is ready and bit 1 is draining; the other bits are ignored.
-            byte sFlags = data[offset++];
-            bool isReady = (sFlags & 0x01) != 0;
-            bool isDraining = (sFlags & 0x02) != 0;
-            int aiCost = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            // Bit 0 is physics enabled and bit 1 is AI enabled; the other bits are ignored.
+            byte statsFlags = data[offset++];
+            bool physicsEnabled = (statsFlags & 0x01) != 0;
+            bool aiEnabled = (statsFlags & 0x02) != 0;
+            int connectedPlayers = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int aiBudget = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int alivePlayers = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int acceptedInputs = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int totalAgents = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int processedInputs = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int aliveAgents = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int pendingInputCount = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int totalTowers = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int staleInputsDropped = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int aliveTowers = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int oldestPendingInputAgeMs = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int activeProjectiles = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int lastInputIntervalMs = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int commandsProcessed = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            int maxPendingInputCount = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+            int snapshotsSent = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            float inputRatePerSec = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+            float uptimeSeconds = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
             offset += 4;
-            serverStats = new ServerStatsSnapshot(aiTickMs, isReady, isDraining, aiCost, aiBudget, acceptedInputs, processedInputs, pendingInputCount, staleInputsDropped, oldestPendingInputAgeMs, lastInputIntervalMs, maxPendingInputCount, inputRatePerSec);
+            serverStats = new ServerStatsSnapshot(tickRate, physicsEnabled, aiEnabled, connectedPlayers, alivePlayers, totalAgents, aliveAgents, totalTowers, aliveTowers, activeProjectiles, commandsProcessed, snapshotsSent, uptimeSeconds);
         }
         MultiArenaLayout? multiLayout = null;
         int remainingSnapshotBytes = data.Length - offset;
@@ -636,8 +635,8 @@ public static partial class WorldStateSnapshotSerializer
             offset += 4;
             if (pickupCount < 0)
                 throw new InvalidDataException($"Invalid world pickup count: {pickupCount}.");
-            // Each pickup is 33 bytes: three ints (12), position (12), quantity (4), age (4) and
-            // flags (1). The size is fixed, so this one check covers the whole loop.
+            // Each pickup is 33 bytes: three ints (12), position (12), spawn tick (4), collection
+            // radius (4) and flags (1). The size is fixed, so this one check covers the whole loop.
             if ((long)pickupCount * WorldPickupDataSize > data.Length - offset)
                 throw new InvalidDataException("Snapshot payload truncated (world pickup data).");
             var pickups = new WorldPickupSnapshot[pickupCount];
@@ -645,25 +644,25 @@ public static partial class WorldStateSnapshotSerializer
             {
                 int pickupId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                int pickupCategory = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int pickupTemplateId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                int pickupKind = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int pickupQuantity = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
                 float pickupX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                 float pickupY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
                 float pickupZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
                 offset += 12;
-                int pickupQuantity = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int pickupSpawnTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                float pickupAge = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                float pickupCollectionRadius = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                 offset += 4;
                 var presentationFlags = (WorldPickupPresentationFlags)data[offset];
                 offset += 1;
-                // A health orb must be category 0 and kind 1, and must also carry the CreatureLoot
+                // A health orb must be template 0 with quantity 1, and must also carry the CreatureLoot
                 // flag. Any other combination rejects the whole snapshot.
-                if ((presentationFlags & WorldPickupPresentationFlags.HealthOrb) != 0 && (pickupCategory != 0 || pickupKind != 1 || (presentationFlags & WorldPickupPresentationFlags.CreatureLoot) == 0))
+                if ((presentationFlags & WorldPickupPresentationFlags.HealthOrb) != 0 && (pickupTemplateId != 0 || pickupQuantity != 1 || (presentationFlags & WorldPickupPresentationFlags.CreatureLoot) == 0))
                     throw new InvalidDataException("Invalid health orb identity.");
-                pickups[i] = new WorldPickupSnapshot(pickupId, pickupCategory, pickupKind, new Vector3(pickupX, pickupY, pickupZ), pickupQuantity, pickupAge, (presentationFlags & WorldPickupPresentationFlags.AnnounceOnSpawn) != 0, (presentationFlags & WorldPickupPresentationFlags.CreatureLoot) != 0)
+                pickups[i] = new WorldPickupSnapshot(pickupId, pickupTemplateId, pickupQuantity, new Vector3(pickupX, pickupY, pickupZ), pickupSpawnTick, pickupCollectionRadius, (presentationFlags & WorldPickupPresentationFlags.AnnounceOnSpawn) != 0, (presentationFlags & WorldPickupPresentationFlags.CreatureLoot) != 0)
                 {
                     IsHealthOrb = (presentationFlags & WorldPickupPresentationFlags.HealthOrb) != 0
                 };
@@ -683,7 +682,7 @@ public static partial class WorldStateSnapshotSerializer
             offset += 4;
             if (goldCount < 0)
                 throw new InvalidDataException($"Invalid gold drop count: {goldCount}.");
-            // Each drop is 32 bytes: id 4, position 12, amount 4, age 4, then two ints (8).
+            // Each drop is 32 bytes: id 4, position 12, amount 4, spawn tick 4, then two ints (8).
             if ((long)goldCount * GoldDropDataSize > data.Length - offset)
                 throw new InvalidDataException("Snapshot payload truncated (gold drop data).");
             var drops = new GoldDropSnapshot[goldCount];
@@ -697,13 +696,13 @@ public static partial class WorldStateSnapshotSerializer
                 offset += 12;
                 int goldAmount = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                int goldAge = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int goldSpawnTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                int x0y0 = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int goldOwnerPlayerId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                int x1z0 = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int goldProtectedUntilTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                drops[i] = new GoldDropSnapshot(goldId, new Vector3(goldX, goldY, goldZ), goldAmount, goldAge, x0y0, x1z0, default, 0f, 0f, true, 0);
+                drops[i] = new GoldDropSnapshot(goldId, new Vector3(goldX, goldY, goldZ), goldAmount, goldSpawnTick, goldOwnerPlayerId, goldProtectedUntilTick, default, 0f, 0f, true, 0);
             }
             goldDropSnapshots = drops;
             goldDrops = drops;
@@ -734,33 +733,33 @@ public static partial class WorldStateSnapshotSerializer
                 float containerY = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 4, 4));
                 float containerZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset + 8, 4));
                 offset += 12;
-                int containerKind = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int containerSpawnTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                int containerState = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int containerExpireTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                int containerAge = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int containerOwnerPlayerId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                int containerSeed = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int containerProtectedUntilTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
                 int stackCount = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
                 if (stackCount < 0)
                     throw new InvalidDataException($"Invalid loot stack count: {stackCount}.");
-                // Each stack is 12 bytes: category, kind and quantity.
+                // Each stack is 12 bytes: template id, quantity and durability.
                 if ((long)stackCount * LootStackDataSize > data.Length - offset)
                     throw new InvalidDataException("Snapshot payload truncated (loot stack data).");
                 var stacks = new LootStackSnapshot[stackCount];
                 for (int s = 0; s < stackCount; s++)
                 {
-                    int category = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
-                    offset += 4;
-                    int kind = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                    int templateId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                     offset += 4;
                     int quantity = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    stacks[s] = new LootStackSnapshot(category, kind, quantity);
+                    int durability = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                    offset += 4;
+                    stacks[s] = new LootStackSnapshot(templateId, quantity, durability);
                 }
-                containers[i] = new LootContainerSnapshot(containerId, new Vector3(containerX, containerY, containerZ), containerKind, containerState, containerAge, containerSeed, stacks);
+                containers[i] = new LootContainerSnapshot(containerId, new Vector3(containerX, containerY, containerZ), containerSpawnTick, containerExpireTick, containerOwnerPlayerId, containerProtectedUntilTick, stacks);
             }
             lootContainers = containers;
         }
@@ -773,7 +772,7 @@ public static partial class WorldStateSnapshotSerializer
             offset += 4;
             if (removalCount < 0)
                 throw new InvalidDataException($"Invalid world object removal count: {removalCount}.");
-            // Each removal is 18 bytes: kind 1, id 4, reason 1, tick 4, then two floats (8).
+            // Each removal is 18 bytes: kind 1, id 4, reason 1, context id 4, then two floats (8).
             if ((long)removalCount * WorldObjectRemovalDataSize > data.Length - offset)
                 throw new InvalidDataException("Snapshot payload truncated (world object removal data).");
             var removals = new WorldObjectRemovalSnapshot[removalCount];
@@ -785,13 +784,13 @@ public static partial class WorldStateSnapshotSerializer
                 offset += 4;
                 var reason = (WorldObjectRemovalReason)data[offset];
                 offset++;
-                int removalTick = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                int contextEntityId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                 offset += 4;
                 float x = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                float y = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                float z = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                 offset += 4;
-                removals[i] = new WorldObjectRemovalSnapshot(kind, id, reason, removalTick, x, y);
+                removals[i] = new WorldObjectRemovalSnapshot(kind, id, reason, contextEntityId, x, z);
             }
             worldObjectRemovals = removals;
         }
@@ -816,10 +815,10 @@ public static partial class WorldStateSnapshotSerializer
                 // Section versions: V1 has structures and occlusions in legacy records. V2 adds
                 // static walls. V3 switches to an explicit one-byte LOS mode and shorter records.
                 // V4 adds sun shadow blockers. V5 keeps V4's layout and adds built wall segments.
-                bool assetsKnownOnly = buildEnvironmentMagic == BuildEnvironmentSectionV5Magic;
+                bool hasBuiltWallSegments = buildEnvironmentMagic == BuildEnvironmentSectionV5Magic;
                 bool explicitStructureTransparencyPolicy = buildEnvironmentMagic == BuildEnvironmentSectionV3Magic
-                    || buildEnvironmentMagic == BuildEnvironmentSectionV4Magic || assetsKnownOnly;
-                bool explicitWallTransparencyPolicy = buildEnvironmentMagic == BuildEnvironmentSectionV4Magic || assetsKnownOnly;
+                    || buildEnvironmentMagic == BuildEnvironmentSectionV4Magic || hasBuiltWallSegments;
+                bool explicitWallTransparencyPolicy = buildEnvironmentMagic == BuildEnvironmentSectionV4Magic || hasBuiltWallSegments;
                 // Legacy records end in a 4-byte float where newer ones have a 1-byte mode.
                 // Structures are 14 bytes (4+1+1+4+4), walls 18 and occlusions 32, against 28 for
                 // newer occlusions.
@@ -846,10 +845,10 @@ public static partial class WorldStateSnapshotSerializer
                     offset++;
                     float structureHeight = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    BuildEnvironmentLosMode legacyMode;
+                    BuildEnvironmentLosMode losMode;
                     if (explicitStructureTransparencyPolicy)
                     {
-                        legacyMode = (BuildEnvironmentLosMode)data[offset];
+                        losMode = (BuildEnvironmentLosMode)data[offset];
                         offset++;
                     }
                     else
@@ -858,12 +857,12 @@ public static partial class WorldStateSnapshotSerializer
                         // from the kind.
                         _ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        legacyMode = ResolveLegacyLosMode(kind);
+                        losMode = ResolveLegacyLosMode(kind);
                     }
                     // Only bit 0 of the flags byte is used.
                     structures[i] = new BuildStructureEnvironmentSnapshot(
                         structureId, kind, (structureFlags & 1) != 0,
-                        structureHeight, legacyMode);
+                        structureHeight, losMode);
                 }
 
                 var staticWalls = Array.Empty<StaticWallEnvironmentSnapshot>();
@@ -882,9 +881,9 @@ public static partial class WorldStateSnapshotSerializer
                     staticWalls = new StaticWallEnvironmentSnapshot[wallCount];
                     for (int i = 0; i < wallCount; i++)
                     {
-                        int chunkId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                        int arenaIndex = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        int encodedWall = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                        int wallIndex = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                         offset += 4;
                         var kind = (BuildStructureEnvironmentKind)data[offset];
                         offset++;
@@ -892,22 +891,22 @@ public static partial class WorldStateSnapshotSerializer
                         offset++;
                         float wallHeight = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        BuildEnvironmentLosMode legacyMode;
+                        BuildEnvironmentLosMode losMode;
                         if (explicitStructureTransparencyPolicy)
                         {
-                            legacyMode = (BuildEnvironmentLosMode)data[offset];
+                            losMode = (BuildEnvironmentLosMode)data[offset];
                             offset++;
                         }
                         else
                         {
                             _ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                             offset += 4;
-                            legacyMode = ResolveLegacyLosMode(kind);
+                            losMode = ResolveLegacyLosMode(kind);
                         }
                         staticWalls[i] = new StaticWallEnvironmentSnapshot(
-                            chunkId, encodedWall, kind,
+                            arenaIndex, wallIndex, kind,
                             (wallFlags & 1) != 0,
-                            wallHeight, legacyMode);
+                            wallHeight, losMode);
                     }
                 }
 
@@ -922,19 +921,19 @@ public static partial class WorldStateSnapshotSerializer
                 var areas = new BuildEnclosedAreaOcclusionSnapshot[areaCount];
                 for (int i = 0; i < areaCount; i++)
                 {
-                    int revision = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                    int areaId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    int keyHash = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                    int arenaIndex = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    float minX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                    float centerX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    float minZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                    float centerZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    float maxX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                    float sizeX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    float maxZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                    float sizeZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                     offset += 4;
-                    float areaBlend = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                    float strength = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                     offset += 4;
                     // Legacy occlusion records carry one extra float after the blend, which is
                     // discarded.
@@ -944,7 +943,7 @@ public static partial class WorldStateSnapshotSerializer
                         offset += 4;
                     }
                     areas[i] = new BuildEnclosedAreaOcclusionSnapshot(
-                        revision, keyHash, new Vector2(minX, minZ), new Vector2(maxX, maxZ), areaBlend);
+                        areaId, arenaIndex, new Vector2(centerX, centerZ), new Vector2(sizeX, sizeZ), strength);
                 }
 
                 var sunBlockers = Array.Empty<BuildSunShadowBlockerSnapshot>();
@@ -956,33 +955,33 @@ public static partial class WorldStateSnapshotSerializer
                     offset += 4;
                     if (blockerCount < 0)
                         throw new InvalidDataException($"Invalid build environment sun shadow blocker count: {blockerCount}.");
-                    // Each blocker is 28 bytes: revision, key hash, four bounds and the top.
+                    // Each blocker is 28 bytes: area id, arena index, centre, size and strength.
                     if ((long)blockerCount * BuildSunShadowBlockerDataSize > data.Length - offset)
                         throw new InvalidDataException($"Snapshot payload truncated (build environment sun shadow blockers, count={blockerCount}, offset={offset}, length={data.Length}).");
                     sunBlockers = new BuildSunShadowBlockerSnapshot[blockerCount];
                     for (int i = 0; i < blockerCount; i++)
                     {
-                        int revision = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                        int areaId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        int keyHash = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                        int arenaIndex = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        float minX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                        float centerX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        float minZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                        float centerZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        float maxX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                        float sizeX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        float maxZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                        float sizeZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        float top = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                        float strength = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
                         sunBlockers[i] = new BuildSunShadowBlockerSnapshot(
-                            revision, keyHash, new Vector2(minX, minZ), new Vector2(maxX, maxZ), top);
+                            areaId, arenaIndex, new Vector2(centerX, centerZ), new Vector2(sizeX, sizeZ), strength);
                     }
                 }
 
                 var wallSegments = Array.Empty<BuiltWallSegmentSnapshot>();
-                if (assetsKnownOnly)
+                if (hasBuiltWallSegments)
                 {
                     if (offset + 4 > data.Length)
                         throw new InvalidDataException("Snapshot payload truncated (built wall segment count).");
@@ -995,24 +994,24 @@ public static partial class WorldStateSnapshotSerializer
                     wallSegments = new BuiltWallSegmentSnapshot[segmentCount];
                     for (int i = 0; i < segmentCount; i++)
                     {
-                        int revision = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                        int arenaIndex = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        int keyHash = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
+                        int segmentId = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        float minX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                        float centerX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        float minZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                        float centerZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        float maxX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                        float sizeX = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        float maxZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                        float sizeZ = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
-                        byte accessFlags = data[offset];
+                        byte styleTier = data[offset];
                         offset++;
-                        float bottom = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
+                        float heightScale = BinaryPrimitives.ReadSingleLittleEndian(data.Slice(offset, 4));
                         offset += 4;
                         wallSegments[i] = new BuiltWallSegmentSnapshot(
-                            revision, keyHash, new Vector2(minX, minZ), new Vector2(maxX, maxZ), accessFlags, bottom);
+                            arenaIndex, segmentId, new Vector2(centerX, centerZ), new Vector2(sizeX, sizeZ), styleTier, heightScale);
                     }
                 }
 
