@@ -434,7 +434,7 @@ public static class BowReleaseResolver
                     ballisticDirection, tick);
             }
         }
-        var frame = ResolveDirect(
+        return ResolveDirect(
             context, agent.EntityId, DamageSourceKind.Creature,
             new Vector2(agent.X, agent.Z),
             new Vector2(
@@ -446,7 +446,6 @@ public static class BowReleaseResolver
             agent.AttackPhase.LockedTargetId,
             agent.Agent.AttackRange,
             0.3f * (1f - draw));
-        return frame;
     }
 
     private static float CreatureError(SimulationContext context, int id, int tick)

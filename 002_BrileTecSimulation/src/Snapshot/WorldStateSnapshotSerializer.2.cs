@@ -1195,7 +1195,7 @@ public static partial class WorldStateSnapshotSerializer
                 offset += 4;
                 // The tier is capped at 3 here as well, matching the 2-bit field in the gold
                 // impact byte.
-                span[offset++] = (byte)Math.Min(agent.GoldPurseTier, (byte)3);
+                span[offset++] = Math.Min(agent.GoldPurseTier, (byte)3);
             }
         }
 

@@ -219,7 +219,7 @@ public sealed class NeutralSpawnSystem
     {
         // The stream is seeded from tick, arena, area hash and ordinal, so the same inputs always
         // give the same creature, variant and position.
-        var rng = context.AuthoritativeRng.CreateScopedStream((uint)0x4E535041u, currentTick, area.ArenaIndex, StableHash(areaId), ordinal);
+        var rng = context.AuthoritativeRng.CreateScopedStream(0x4E535041u, currentTick, area.ArenaIndex, StableHash(areaId), ordinal);
         CreatureDefinition? creature;
         if (area.Roster.Length > 0)
         {

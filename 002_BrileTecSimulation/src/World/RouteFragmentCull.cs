@@ -30,7 +30,7 @@ public static class RouteFragmentCull
 
         // A run of kept planes is culled only when both of its ends are
         // detached and it is shorter than the run thresholds.
-        var arenaCount = ((IReadOnlyCollection<ArenaTerrainFeature>)features).Count;
+        var arenaCount = features.Count;
         // Indexed by position in features, not by position within a chain.
         var remove = new bool[arenaCount];
         var chains = BuildChains(features);
@@ -125,7 +125,7 @@ public static class RouteFragmentCull
         var chains = new List<List<int>>();
         List<int>? current = null;
         ArenaTerrainFeature previous = default;
-        for (var index = 0; index < ((IReadOnlyCollection<ArenaTerrainFeature>)features).Count; index++)
+        for (var index = 0; index < features.Count; index++)
         {
             var feature = features[index];
             if (!ArenaTerrainFeaturePlanner.IsPathKind(feature.Kind)

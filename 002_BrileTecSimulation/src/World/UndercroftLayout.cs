@@ -51,10 +51,9 @@ public static class UndercroftLayout
             shadows.Add(new BuildSunShadowBlockerSnapshot(
                 810000 + i, ArenaIndex, center, size, 1f));
         }
-        var merged = new BuildEnvironmentSnapshot(snapshot.Structures, walls,
+        return new BuildEnvironmentSnapshot(snapshot.Structures, walls,
             areas, shadows, snapshot.BuiltWallSegments,
             snapshot.RemovedEnclosedAreas, snapshot.RoofRegions);
-        return merged;
     }
 
     /// <summary>Rooms, as cell origins and sizes.</summary>

@@ -32,7 +32,7 @@ public static class WorldLabBalanceReport
             // records give fifteen intervals.
             var intervals = days.Zip(days.Skip(1), (a, b) => new
             {
-                day = (int)(b.Tick / dayTicks), b.Treasury, b.Shortages, b.UnpaidUpkeepPeriods,
+                day = b.Tick / dayTicks, b.Treasury, b.Shortages, b.UnpaidUpkeepPeriods,
                 productiveDelta = b.ProductiveWork - a.ProductiveWork,
                 deliveries = b.Deliveries - a.Deliveries,
                 receivedDeliveries = b.ReceivedDeliveries - a.ReceivedDeliveries, merchantDeliveries = b.MerchantDeliveries - a.MerchantDeliveries, losses = b.Losses - a.Losses, deaths = b.Deaths - a.Deaths, blockedWork = b.BlockedWork - a.BlockedWork,
