@@ -358,8 +358,8 @@ internal sealed partial class ArenaConfigApprovalCoordinator
 
     /// <summary>
     /// A bonus needs a player vote that strictly beats the previous record and is at least double a
-    /// nonzero record. From 2, 4 votes give multipliers of 1.5 and stat 3, while 3 votes give stat
-    /// 1 and no bonus. The first approval only sets the record.
+    /// nonzero record. From 2, 4 votes give multipliers of 1.5 and reputation award 3, while 3 votes
+    /// give reputation award 1 and no bonus. The first approval only sets the record.
     /// </summary>
     private void ApplyApproval(ArenaConfigArenaState state, int arenaIndex, int proposalId,
         ArenaWaveConfig config, int voteCount, IReadOnlyList<int> approverIds,
@@ -370,7 +370,7 @@ internal sealed partial class ArenaConfigApprovalCoordinator
         var overBalanceApproved = votesIncreased
             && previousVotes > 0
             && voteCount >= previousVotes * 2;
-        var stat = votesIncreased ? (overBalanceApproved ? 3 : 1) : 0;
+        var reputationAward = votesIncreased ? (overBalanceApproved ? 3 : 1) : 0;
         state.ActiveConfig = new ArenaApprovedWaveConfig(
             ArenaWaveConfig.Clamp(config),
             overBalanceApproved ? 1.5f : 1f,
@@ -396,7 +396,7 @@ internal sealed partial class ArenaConfigApprovalCoordinator
             previousVotes,
             staffOverride,
             overBalanceApproved,
-            stat,
+            reputationAward,
             approverIds));
     }
 

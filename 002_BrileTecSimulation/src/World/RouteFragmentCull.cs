@@ -30,9 +30,9 @@ public static class RouteFragmentCull
 
         // A run of kept planes is culled only when both of its ends are
         // detached and it is shorter than the run thresholds.
-        var arenaCount = features.Count;
+        var featureCount = features.Count;
         // Indexed by position in features, not by position within a chain.
-        var remove = new bool[arenaCount];
+        var remove = new bool[featureCount];
         var chains = BuildChains(features);
         foreach (var chain in chains)
         {
@@ -102,8 +102,8 @@ public static class RouteFragmentCull
         }
 
         // Survivors keep their original order.
-        var survivors = new List<ArenaTerrainFeature>(arenaCount);
-        for (var index = 0; index < arenaCount; index++)
+        var survivors = new List<ArenaTerrainFeature>(featureCount);
+        for (var index = 0; index < featureCount; index++)
         {
             if (!remove[index])
             {
