@@ -383,7 +383,7 @@ public sealed class EquipmentSystem
         if (PlayerMeleeLoadout.TryResolveActiveWeapon(player, itemDb, out var template, out _)
             && template.WeaponType == WeaponType.Ranged)
         {
-            return WeaponStance.DualWield;
+            return WeaponStance.Ranged;
         }
 
         return WeaponStance.Primary;
