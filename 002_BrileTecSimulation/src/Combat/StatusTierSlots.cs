@@ -4,7 +4,7 @@ using CombatCore.Status;
 namespace BrileTec.Simulation.Combat;
 
 /// <summary>
-/// Skill Effect v2 Phase 2: 효과 타입별 강화 tier를 슬롯 고정 배열로 표현한다.
+/// 효과 타입별 강화 tier를 슬롯 고정 배열로 표현한다.
 ///
 /// 용도: TakeDamageInput의 DebuffTiers/BuffTiers/DebuffPottableOwnerIds를
 /// 힙 할당 Dictionary<StatusEffectType, T> 대신 스택에 두는 고정 슬롯 묶음.
@@ -12,7 +12,7 @@ namespace BrileTec.Simulation.Combat;
 /// </summary>
 public struct StatusTierSlots : IEquatable<StatusTierSlots>
 {
-    // Skill Effect v2 Phase 2: 슬롯 인덱스 = StatusEffectComponent.AddEffect가 쓰는 슬롯과 1:1 대응.
+    // 슬롯 인덱스 = StatusEffectComponent.AddEffect가 쓰는 슬롯과 1:1 대응.
     // 8 * byte = 8바이트. 배열 할당 없음.
     private byte _tier0, _tier1, _tier2, _tier3, _tier4, _tier5, _tier6, _tier7;
 

@@ -5,7 +5,7 @@ using BrileTec.Simulation.Building;
 namespace BrileTec.Simulation.Components;
 
 /// <summary>
-/// PD-1 final-four: immutable snapshot of a single debris gameobject at a specific tick.
+/// Immutable snapshot of a single debris gameobject at a specific tick.
 /// Sent to ALL connected peers (server-wide within the same dungeon instance).
 /// </summary>
 public readonly struct TowerDebrisSnapshot
@@ -46,7 +46,7 @@ public readonly struct TowerDebrisSnapshot
 }
 
 /// <summary>
-/// PD-1 final-four: mutable, server-authoritative physics twin of one visible debris part.
+/// Mutable, server-authoritative physics twin of one visible debris part.
 /// Owned exclusively by WaveDungeonTowerDebrisController. Snapshots are produced via ToSnapshot()
 /// and submitted for broadcast.
 /// </summary>

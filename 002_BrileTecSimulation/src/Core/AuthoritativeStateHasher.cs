@@ -92,8 +92,8 @@ public sealed class AuthoritativeStateHasher
         }
         AppendPveParticipation(ref hash, agents);
 
-        // Loot plan (§17.1 os3-2a-loot-diff-pre-hash-1) and the NPC-conversation
-        // ledger (§3.3.4 os3-2c-npc-conversation-impl-1) appear in hashes only
+        // The loot plan and the NPC-conversation
+        // ledger appear in hashes only
         // when they carry information beyond the fresh-agent baseline (no
         // planned drops / LootEmitted false, empty generation, empty receipt),
         // so every pre-existing golden snapshot stays byte-for-byte identical.
@@ -141,7 +141,7 @@ public sealed class AuthoritativeStateHasher
             }
         }
 
-        // Neutral spawn-area bookkeeping (§9.1.1 os3-2f-neutral-spawn-area-runtime-1):
+        // Neutral spawn-area bookkeeping:
         // appears in hashes only for agents captured into a spawn area, so every
         // pre-existing golden snapshot stays byte-for-byte identical.
         var spawnAreaAgents = agents?.Where(a => !string.IsNullOrEmpty(a.NeutralSpawnAreaId))
@@ -199,7 +199,7 @@ public sealed class AuthoritativeStateHasher
             }
         }
 
-        // os3-3-4a-inspector-focus-execution-ops: only player squad members
+        // Player squads: only player squad members
         // contribute bytes, so agents outside a player squad keep their existing
         // hash shape.
         var playerSquadAgents = agents?.Where(a => a.PlayerSquadId != 0)

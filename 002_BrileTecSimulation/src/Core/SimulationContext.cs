@@ -113,7 +113,7 @@ namespace BrileTec.Simulation.Core
         public RegionSimulationContext RegionContext { get; }
         public IAuthoritativeRng AuthoritativeRng { get; }
 
-        // Event bus for decoupled system communication (Phase 0: P3)
+        // Event bus for decoupled system communication
         public EventBus EventBus { get; }
 
         // Arena layout (generated during server setup, used for wall collision)
@@ -969,7 +969,7 @@ namespace BrileTec.Simulation.Core
 
         public void InitializeArena(float size, float wallThickness, float wallHeight = 6f, float navCellSize = 0f)
         {
-            // Create WorldGrid for ArenaGenerator (Phase 6.7: A* pathfinding).
+            // Create WorldGrid for ArenaGenerator (A* pathfinding).
             var worldGrid = new WorldGrid(wallThickness);
             var arenaGen = new ArenaGenerator(worldGrid);
 
@@ -1566,7 +1566,7 @@ namespace BrileTec.Simulation.Core
             return _worldObjects.GetWorldPickupSnapshots();
         }
 
-        // ========== Gold Drop Management (Phase 2) ==========
+        // ========== Gold Drop Management ==========
 
         public WorldGoldDropState CreateGoldDrop(
             Vector3 position,

@@ -8,7 +8,7 @@ using BrileTec.Simulation.Social;
 namespace BrileTec.Simulation.Diplomacy
 {
     /// <summary>
-    /// Epic 15 override layer over the hardcoded alliance block. A 36-byte
+    /// Override layer over the hardcoded alliance block. A 36-byte
     /// symmetric table — slot value 0 = unset (fall through to the block),
     /// otherwise the relation + 1; ordinal 5 covers the Monster team.
     /// Pairs involving Monster are never overridable.
@@ -45,7 +45,7 @@ namespace BrileTec.Simulation.Diplomacy
         }
 
         /// <summary>
-        /// Epic 17 — applies a stance to a pair: both directions are written
+        /// Applies a stance to a pair: both directions are written
         /// atomically (a one-way relation is not a thing in this symmetric
         /// table) and obey every normal override rule (Monster rows unreachable).
         /// </summary>

@@ -47,7 +47,7 @@ namespace BrileTec.Simulation.Diplomacy
             {
                 return false;
             }
-            // Epic 14 — a hard friend's minion is never your target.
+            // A hard friend's minion is never your target.
             PlayerState ownerExclusion;
             if (TryResolveMinionOwner(context, agent, out ownerExclusion)
                 && HardFriendRules.ArePlayers(context, attacker.PlayerId, ownerExclusion.PlayerId))
@@ -116,7 +116,7 @@ namespace BrileTec.Simulation.Diplomacy
             {
                 return false;
             }
-            // Epic 14 — minions of a hard-friend pair never strike each other.
+            // Minions of a hard-friend pair never strike each other.
             PlayerState ownerA, ownerB;
             if (TryResolveMinionOwner(context, a, out ownerA)
                 && TryResolveMinionOwner(context, b, out ownerB)
@@ -151,7 +151,7 @@ namespace BrileTec.Simulation.Diplomacy
             // Applied only after AreAgentsOpposed, so this rule can only narrow hostility.
             if (a.IsCompanion && b.TeamId == (int)DiplomacyTeam.Neutral)
             {
-                return false; // Epic 24 — companions do not chase fellow Friendlies
+                return false; // Companions do not chase fellow Friendlies
             }
             // Outside army mode, two agents that are not player minions never target each other,
             // even on opposing teams.
@@ -327,9 +327,9 @@ namespace BrileTec.Simulation.Diplomacy
             int bridgedOwnerId = ownerEntityId != 0 ? ownerEntityId : targetEntityId;
             if (HardFriendRules.ArePlayers(context, attacker.PlayerId, bridgedOwnerId))
             {
-                return false; // Hard Friend (Epic 14)
+                return false; // Hard Friend
             }
-            // Epic 19: an active god-mode attacker against an active god-mode
+            // An active god-mode attacker against an active god-mode
             // target bypasses every other gate.
             if (GodModeBypass.IsActive(attacker) && GodModeBypass.IsActive(context.GetPlayerIfExists(ownerEntityId != 0 ? ownerEntityId : targetEntityId)))
             {

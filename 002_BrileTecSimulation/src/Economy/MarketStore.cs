@@ -1,7 +1,7 @@
 namespace BrileTec.Simulation.Economy;
 
 /// <summary>
-/// Single world-global loose-item listing store (§ G.02 / G.06, M2.7).
+/// Single world-global loose-item listing store.
 /// Deterministic id allocator + dictionary.
 /// </summary>
 public sealed class MarketStore
@@ -69,7 +69,7 @@ public sealed class MarketStore
         return _listings.Values.Count(l => l.State == MarketListingState.Active);
     }
 
-    /// <summary>§G.06: Active-only.</summary>
+    /// <summary>Counts Active listings only.</summary>
     public int CountActiveForSeller(string sellerKey)
     {
         return _listings.Values.Count(l =>

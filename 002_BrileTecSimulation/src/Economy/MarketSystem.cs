@@ -15,7 +15,7 @@ using BrileTec.Simulation.World;
 namespace BrileTec.Simulation.Economy
 {
     /// <summary>
-    /// Tick-owned fixed-price market authority (Epic 25). The only
+    /// Tick-owned fixed-price market authority. The only
     /// market object permitted to mutate listings / seller–buyer inventory /
     /// purse escrow. Gold moves through <see cref="IWalletService"/>
     /// (one ledger row per leg); item legs go through
@@ -328,7 +328,7 @@ namespace BrileTec.Simulation.Economy
                 listing.ProceedsAmount = listing.TotalPrice;
             }
 
-            // Cross-settlement (Epic 30): the sales tax goes to the SELLER'S
+            // Cross-settlement: the sales tax goes to the SELLER'S
             // home settlement treasury when one resolves; otherwise it is
             // debited to the void.
             if (tax > 0)
@@ -601,7 +601,7 @@ namespace BrileTec.Simulation.Economy
             }
             player.InventoryState = inventory;
             player.ProjectInventoryToUiSlots();
-            // Epic 26: what full bag + loot cannot hold becomes a ground drop at
+            // What full bag + loot cannot hold becomes a ground drop at
             // the player's feet (10 s pickup-own, 2-min despawn) rather than
             // being destroyed.
             int remainder = quantity - added;

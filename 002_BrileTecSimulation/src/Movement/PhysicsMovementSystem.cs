@@ -1115,7 +1115,7 @@ public sealed class PhysicsMovementSystem
         // At least two ticks of arc, whatever the tuning value.
         player.JumpTotalTicks = Math.Max(2, PlayerJumpTuning.AirTimeTicks);
         // +6 ticks of post-arc "input lock" so the runner can't sprint out of the
-        // jump frame the instant the arc lands (KS-T8).
+        // jump frame the instant the arc lands.
         player.JumpTicksRemaining = player.JumpTotalTicks + PostArcLockTicks;
         player.JumpHeight = 0f;
         // Reset plunge state on each new jump. Dive-to-plunge is a separate input

@@ -198,7 +198,7 @@ public sealed class DecisionPointSystem
         };
 
     /// <summary>
-    /// OQ-3 fire gates: once-per-player and cooldown read
+    /// Fire gates: once-per-player and cooldown read
     /// <c>ScenarioProgressComponent.LastFiredTick</c>, which the requirement DSL (a pure
     /// condition language) cannot express; everything else is the point's own conditions.
     /// </summary>
@@ -567,7 +567,7 @@ public sealed class DecisionPointSystem
         return true;
     }
 
-    /// <summary>Outcome to Phase 1 mapping: every decision-point resolution emits exactly one
+    /// <summary>Every decision-point resolution emits exactly one
     /// terminal. Best-effort telemetry; the server has already applied or refused authority.</summary>
     private void EmitChoiceResolved(
         PlayerState player,
@@ -591,7 +591,7 @@ public sealed class DecisionPointSystem
 
     /// <summary>
     /// Projects <paramref name="player"/>'s currently open decision point into the read-only
-    /// wire form (OQ-2), or null when the player isn't in dialog. Option <c>enabled</c> and
+    /// wire form, or null when the player isn't in dialog. Option <c>enabled</c> and
     /// <c>disabledReasonKey</c> are precomputed server-side so the client never re-evaluates
     /// requirements - it only renders what this method decided. This is a pure read off
     /// committed state, safe to call repeatedly. Content text is static-lower-layer
@@ -649,7 +649,7 @@ public sealed class DecisionPointSystem
     /// <summary>
     /// Every journal entry today's definitions unlock for <paramref name="player"/>, evaluated
     /// server-side (the client only sees the already-filtered set - never a hidden-flag leak).
-    /// Unlocked means "has the flag", never "clock reached the step" (OQ-7): rendered in the
+    /// Unlocked means "has the flag", never "clock reached the step": rendered in the
     /// existing <see cref="DialogStateSnapshot"/> sync pass.
     /// </summary>
     public PlayerStoryJournal BuildStoryForPlayer(PlayerState player)
@@ -670,7 +670,7 @@ public sealed class DecisionPointSystem
     /// <summary>
     /// Captures the once-per-sync dialog + story snapshot over <b>every</b> connected
     /// player, through the same per-player builders the reply and fanout paths already
-    /// use (OQ-6) - one server-authored scenario truth, no client-owned copy that could
+    /// use - one server-authored scenario truth, no client-owned copy that could
     /// diverge. A dialog entry is listed for each player with an open dialog; a journal is
     /// emitted for every spawned player, even when empty.
     /// </summary>

@@ -1,8 +1,7 @@
 namespace BrileTec.Simulation.Scenario;
 
 /// <summary>
-/// Per-character scenario state the decision-point gates read (docs/quest-and-scenario-system.md
-/// §OQ-3/§OQ-7). <see cref="Flags"/> mirrors the same string-keyed contract
+/// Per-character scenario state the decision-point gates read. <see cref="Flags"/> mirrors the same string-keyed contract
 /// <c>QuestResetPlanner</c> already resets per-quest and owner-wide, so a decision point's
 /// <c>oncePerRun</c> flag and the quest-first-accepted single-fire persistence share one space.
 /// </summary>
@@ -14,7 +13,7 @@ public sealed class ScenarioProgressComponent
     public HashSet<string> Flags { get; } = new(StringComparer.Ordinal);
 
     /// <summary>Server-only per-(point) last-open tick, for cooldown/once-per-player gates and
-    /// server-time first-encounter journal flags (OQ-7) - never loaded from or written to a
+    /// server-time first-encounter journal flags - never loaded from or written to a
     /// completed-step clock value, so an offline browser replay stays impossible by construction.</summary>
     public Dictionary<int, int> LastFiredTick { get; } = new();
 

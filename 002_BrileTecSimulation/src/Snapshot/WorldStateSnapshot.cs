@@ -296,7 +296,7 @@ public sealed class WorldStateSnapshot
         // Only the private constructor replaces this, so snapshots built through any public
         // constructor always start with an empty squad view.
         PlayerSquads = PlayerSquadView.Empty;
-        // G7.2.4: default to false. SettlementStates == null is NOT receipt;
+        // Default to false. SettlementStates == null is NOT receipt;
         // only the explicit settlement_membership_state constructor flips this.
         HasSettlementMembershipStatePayload = false;
     }

@@ -192,7 +192,7 @@ public sealed class AggressiveBehavior : IAIBehavior
 
         context.UpdateFacingDirection(agent, targetPosition);
 
-        // Phase 3: check boss phase transition
+        // Check boss phase transition
         if (context.EnableCreatureAbilities && agent.Ability != SpecialAbilityId.None)
             context.TryEnterBossPhase(agent, currentTick);
 
@@ -217,7 +217,7 @@ public sealed class AggressiveBehavior : IAIBehavior
             return;
         }
 
-        // Phase 3: special ability (ground slam) when in range and off cooldown
+        // Special ability (ground slam) when in range and off cooldown
         if (context.EnableCreatureAbilities && agent.Ability != SpecialAbilityId.None
             && agent.State.AttackCooldownRemaining <= 0)
         {

@@ -17,7 +17,7 @@ using BrileTec.Simulation.World;
 namespace BrileTec.Simulation.AI.Behaviors;
 
 /// <summary>
-/// Queen 4.1 creature brain for quadrupeds, beasts and bosses.
+/// Creature brain for quadrupeds, beasts and bosses.
 ///
 /// Responsibilities of this class:
 /// - leash back to the guard point and, for world-anchored sentries, patrol around it;
@@ -41,11 +41,11 @@ public sealed class CreatureBehavior : IAIBehavior
     /// A missing entry reads as Commit.
     /// </summary>
     private readonly Dictionary<int, CreatureStance> _stance = new();
-    // Queen 4.1 P3: agents marked true are walking back to their guard point and must not
+    // Agents marked true are walking back to their guard point and must not
     // re-acquire the player until they arrive (prevents a leash/aggro ping-pong).
     private readonly HashSet<int> _returningHome = new();
 
-    // Queen 4.1 P4 — Carapace statue patrol around the guard position.
+    // Carapace statue patrol around the guard position.
     private readonly Dictionary<int, Vector3> _patrolTargets = new();
     private readonly Dictionary<int, int> _patrolPauseUntil = new();
     private readonly Dictionary<int, int> _patrolLegCounter = new();
@@ -102,7 +102,7 @@ public sealed class CreatureBehavior : IAIBehavior
         // Vector3.Zero doubles as "not set", so the first position seen here becomes home.
         EnsureGuardPosition(agent);
 
-        // Queen 4.1 P1: a beast locked on a corpse must notice inside one tick so a long
+        // A beast locked on a corpse must notice inside one tick so a long
         // strike/recovery window cannot delay hand-off until the leash pass.
         context.TryAbandonWindupOnDeadTarget(agent, currentTick);
 
@@ -127,7 +127,7 @@ public sealed class CreatureBehavior : IAIBehavior
         }
         else if (HandleLeash(agent, context, currentTick))
         {
-            // Queen 4.1 P3: HandleLeash consumes the tick while the creature walks home;
+            // HandleLeash consumes the tick while the creature walks home;
             // normal acquisition resumes only once it has arrived.
             return;
         }
@@ -160,7 +160,7 @@ public sealed class CreatureBehavior : IAIBehavior
         if (targetId == 0)
             targetPosition = null;
 
-        // BEGIN Queen 4.1 P4 — patrol statues between legs instead of idling at the guard point.
+        // Patrol statues between legs instead of idling at the guard point.
         if (!targetPosition.HasValue)
         {
             // Only world-anchored creatures patrol. During a patrol pause the call returns false
@@ -173,7 +173,6 @@ public sealed class CreatureBehavior : IAIBehavior
             context.ClearMovement(agent);
             return;
         }
-        // END Queen 4.1 P4 patrol-or-idle
 
         if (controlPursuit)
         {
@@ -229,7 +228,7 @@ public sealed class CreatureBehavior : IAIBehavior
 
         float targetRadius = context.Simulation.GetEntityRadius(targetId);
 
-        // Queen 4.1 #4: a boss may advance into its next phase before choosing an attack.
+        // A boss may advance into its next phase before choosing an attack.
         if (context.EnableCreatureAbilities && agent.Ability != SpecialAbilityId.None)
             context.TryEnterBossPhase(agent, currentTick);
 
@@ -239,7 +238,7 @@ public sealed class CreatureBehavior : IAIBehavior
             currentTick >= agent.AbilityCooldownEndTick &&
             !agent.StatusEffects.IsAttackBlocked())
         {
-            // Queen 4.1 #4: boss specials run through the same attack phases as a melee
+            // Boss specials run through the same attack phases as a melee
             // swing once the target is close enough.
             Vector3 toTarget = targetPosition.Value - agent.Position;
             toTarget.Y = 0f;
@@ -258,7 +257,7 @@ public sealed class CreatureBehavior : IAIBehavior
             return;
         }
 
-        // Queen 4.1: after skills (#4) - a combat skill declares intent first, then
+        // After skills: a combat skill declares intent first, then
         // the stance plan may close in.
         if (context.EnableEngagementStance)
         {
@@ -290,9 +289,8 @@ public sealed class CreatureBehavior : IAIBehavior
             }
 
             // Commit and Disengage both fall through: holding the fight is a legitimate
-            // choice, and ranged obligation (#8) outranks a beast's wish to circle.
+            // choice, and ranged obligation outranks a beast's wish to circle.
         }
-        // END Queen 4.1 closing phase
 
         if (context.EnableRangedStandoff && CreatureRangedAttack.IsRangedWeapon(agent.EquippedWeaponType))
         {
@@ -320,7 +318,7 @@ public sealed class CreatureBehavior : IAIBehavior
     }
 
     /// <summary>
-    /// Queen 4.1 P3: enforce <see cref="AIAgent.LeashRange"/>. Returns true when this tick
+    /// Enforce <see cref="AIAgent.LeashRange"/>. Returns true when this tick
     /// is consumed by leash handling (returning home, or fresh leash cleanup). Falls back
     /// to false when the leash is disabled or the agent may re-acquire.
     /// </summary>
@@ -369,7 +367,7 @@ public sealed class CreatureBehavior : IAIBehavior
     }
 
     /// <summary>
-    /// Queen 4.1 P4 — walk a short deterministic loop inside <see cref="SentryPatrolMaxRadius"/>
+    /// Walk a short deterministic loop inside <see cref="SentryPatrolMaxRadius"/>
     /// (capped by the leash) around the Carapace's guard position. Short pauses between legs
     /// make the statue read as a sentry instead of robotic back-and-forth.
     /// </summary>
@@ -548,7 +546,7 @@ public sealed class CreatureBehavior : IAIBehavior
 
     private static void BeginAttackPhase(AIAgentState agent, Vector3 targetPosition, int targetId, AIBehaviorContext context, int currentTick)
     {
-        // Queen 4.1 #17: the swing only begins once the locomotion brake for the attack is applied.
+        // The swing only begins once the locomotion brake for the attack is applied.
         if (!ActorLocomotionPolicy.BrakeForAttack(agent))
         {
             return;
@@ -578,7 +576,7 @@ public sealed class CreatureBehavior : IAIBehavior
 
     private static void BeginSpecialAbility(AIAgentState agent, Vector3 targetPosition, int targetId, AIBehaviorContext context, int currentTick)
     {
-        // Queen 4.1 #17 (F4): boss slams apply the same locomotion brake as every other swing
+        // Boss slams apply the same locomotion brake as every other swing
         // before the strike frame lands.
         if (!ActorLocomotionPolicy.BrakeForAttack(agent))
         {
@@ -623,7 +621,7 @@ public sealed class CreatureBehavior : IAIBehavior
             // Damage lands as the Strike phase ends, not when it begins.
             if (previousPhase == AttackPhase.Strike)
             {
-                // Queen 4.1 #4: boss specials resolve their area slam on the strike frame.
+                // Boss specials resolve their area slam on the strike frame.
                 if (agent.PendingAbility == SpecialAbilityId.GroundSlam)
                 {
                     // The slam uses a 4-unit radius and deals 1.5 times attack damage, so 20
@@ -654,7 +652,7 @@ public sealed class CreatureBehavior : IAIBehavior
                 }
                 else if (context.EnableRangedStandoff && CreatureRangedAttack.IsRangedWeapon(agent.EquippedWeaponType))
                 {
-                    // Queen 4.1 #8: a ranged creature rests before loading its next shot.
+                    // A ranged creature rests before loading its next shot.
                     AIStateComponent cooldownState = agent.State;
                     // Only ranged creatures get a rest here. Melee swings set no cooldown in this
                     // method.
@@ -666,7 +664,7 @@ public sealed class CreatureBehavior : IAIBehavior
             }
         }
 
-        // Queen 4.1 #4: an agent allowed to move while attacking keeps walking toward its
+        // An agent allowed to move while attacking keeps walking toward its
         // locked target outside the strike frame.
         if (context.EnableMoveWhileAttacking &&
             agent.CanMoveWhileAttacking &&
@@ -700,7 +698,7 @@ public sealed class CreatureBehavior : IAIBehavior
         }
 
         float targetRadius = context.Simulation.GetEntityRadius(targetId);
-        // Queen 4.1 #8 + beast parity: the strike resolves against the authored cone/reach
+        // As for beasts, the strike resolves against the authored cone/reach
         // along the attack direction committed at begin - no plain distance check.
         bool isTargetInRange = MeleeGeometry.IsTargetInAIMeleeCapsule(
             new Vector2(agent.Position.X, agent.Position.Z),
@@ -733,7 +731,7 @@ public sealed class CreatureBehavior : IAIBehavior
     private static bool IsTargetWithinRangedRange(AIAgentState agent, Vector3 targetPos, float targetRadius)
         => CreatureRangedAttack.IsTargetWithinRange(agent, targetPos, targetRadius, agent.Agent.AttackRange);
 
-    // Queen 4.1 #8: a ranged creature lives on a ring around its prey. Too close it
+    // A ranged creature lives on a ring around its prey. Too close it
     // backpedals; inside its legal reach it holds and loads; outside it closes to the
     // edge of the band instead of tracking to point-blank range.
     private static void UpdateRangedCombat(AIAgentState agent, AIBehaviorContext context, int targetId, Vector3 targetPosition, float targetRadius, int currentTick)
@@ -777,7 +775,7 @@ public sealed class CreatureBehavior : IAIBehavior
             context.CombatStats.RangedWindupsBlockedByWall++;
             if (RangedPositioning.TryResolveFiringSpot(agent, context, targetId, targetPosition, standoff, currentTick, out Vector3 cutoff))
             {
-                // Queen 4.1 #8: a wall stood between the shooter and its prey as the cooldown
+                // A wall stood between the shooter and its prey as the cooldown
                 // cleared - it walks around the wall to the firing spot it chose.
                 if (agent.State.CurrentState != AIState.Chase)
                     context.TransitionState(agent, AIState.Chase, currentTick);
@@ -789,7 +787,7 @@ public sealed class CreatureBehavior : IAIBehavior
         }
         else if (RangedPositioning.HasPendingFiringSpot(agent, targetId, out Vector3 pending))
         {
-            // Queen 4.1 #8: while not ready to fire, keep walking to the firing spot committed
+            // While not ready to fire, keep walking to the firing spot committed
             // after a blocked shot.
             if (agent.State.CurrentState != AIState.Chase)
                 context.TransitionState(agent, AIState.Chase, currentTick);
