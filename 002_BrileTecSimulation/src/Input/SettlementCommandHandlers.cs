@@ -470,14 +470,14 @@ internal sealed class SettlementMembershipInputCommandHandler
                 return;
             case SettlementMembershipAction.Accept:
                 if (!service.TryAcceptInvitation(command.SettlementId, actorKey, command.PlayerId, context.CurrentTick,
-                    out var settlementName, out var acceptedRole, out var acceptError, actorPlayer!.DisplayName))
+                    out var inviterKey, out var acceptedRole, out var acceptError, actorPlayer!.DisplayName))
                 {
                     SettlementCommandSupport.Reject(context, command.PlayerId,
                         acceptError ?? "Settlement invitation acceptance failed.");
                     return;
                 }
                 SettlementCommandSupport.RaiseAudit(context, command.SettlementId, SettlementAuditAction.RoleChanged,
-                    settlementName, actorKey, $"accepted {acceptedRole} invitation");
+                    inviterKey, actorKey, $"accepted {acceptedRole} invitation");
                 context.NotifyPlayer(command.PlayerId, acceptedRole == SettlementRole.Resident
                     ? "This settlement is now your Home."
                     : "You joined this settlement as a Guest.", default(GameMessageType));
