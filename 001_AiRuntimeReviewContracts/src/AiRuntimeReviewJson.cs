@@ -23,14 +23,12 @@ public static class AiRuntimeReviewJson
     {
         // Copying the context's options keeps camelCase, null-skipping and indentation. Combine
         // tries the generated context first, so reflection only handles types it doesn't know.
-        var options = new JsonSerializerOptions(AiRuntimeReviewJsonContext.Default.Options)
+        return new JsonSerializerOptions(AiRuntimeReviewJsonContext.Default.Options)
         {
             TypeInfoResolver = JsonTypeInfoResolver.Combine(
                 AiRuntimeReviewJsonContext.Default,
                 new DefaultJsonTypeInfoResolver()
             )
         };
-
-        return options;
     }
 }

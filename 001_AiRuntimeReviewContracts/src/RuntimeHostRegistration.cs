@@ -66,7 +66,6 @@ public static class RuntimeHostRegistration
     {
         // JsonEncodedText.Encode escapes quotes, backslashes and control characters, so a URL
         // containing a double quote cannot end the JSON string early.
-        var encoded = System.Text.Json.JsonEncodedText.Encode(s);
-        return encoded.ToString();
+        return System.Text.Json.JsonEncodedText.Encode(s).ToString();
     }
 }
