@@ -20,7 +20,7 @@ public readonly record struct BuildPlacementRequest(
     bool HasBuilderPosition = false,
     float BuilderWorldX = 0f,
     float BuilderWorldZ = 0f,
-    float MaxBuildRange = 14f);
+    float MaxBuildRange = BuildPlacementEvaluator.DefaultMaxBuildRange);
 
 public readonly record struct BuildPlacementResult(
     bool IsValid,

@@ -86,7 +86,7 @@ public sealed class BoundedObjectChunkAssembler
             throw new InvalidDataException("Conflicting static layout chunk metadata.");
 
         Span<byte> destination = _buffer.AsSpan(
-            header.ChunkIndex * 32768, payload.Length);
+            header.ChunkIndex * ObjectPlanChunkProtocol.ChunkDataBytes, payload.Length);
         // Duplicates before completion must match byte for byte and report no progress.
         if (_seen[header.ChunkIndex])
         {

@@ -12,16 +12,16 @@ public static class LastCartInteractionPolicy
         // two or more neither.
         var stockpileRecovery = scene is null
             || (scene.DefensePhase != LastCartDefensePhase.None && scene.EndpointsPlaced < 2 &&
-                npcId == (scene.EndpointsPlaced == 0 ? 990008 : 990009));
+                npcId == (scene.EndpointsPlaced == 0 ? LastCartDefense.EndpointAId : LastCartDefense.EndpointBId));
         // A null scene returns true before the switch. Target kinds not listed allow no NPC.
         return stockpileRecovery || scene?.TargetKind switch
         {
-            LastCartTargetKind.Look => npcId == 990001,
+            LastCartTargetKind.Look => npcId == LastCartRoute.PellId,
             LastCartTargetKind.FetchWedge => npcId == 990004,
             LastCartTargetKind.ReturnWedge => npcId == 990007,
             LastCartTargetKind.Quiver => npcId == 990005,
-            LastCartTargetKind.Gate => npcId == 990006,
-            LastCartTargetKind.PrepareDefense => npcId == 990001,
+            LastCartTargetKind.Gate => npcId == LastCartRoute.MarenId,
+            LastCartTargetKind.PrepareDefense => npcId == LastCartRoute.PellId,
             _ => false
         };
     }

@@ -34,7 +34,7 @@ namespace BrileTec.Shared.Networking
         /// <summary>
         /// Ids 990008 and 990009 get 2, Maren gets 2.4, and every other id gets 3.5.
         /// </summary>
-        public static float InteractionRadiusFor(int id) => id is 990008 or 990009 ? 2f : id == MarenId ? GateInteractionRadius : InteractionRadius;
+        public static float InteractionRadiusFor(int id) => id is LastCartDefense.EndpointAId or LastCartDefense.EndpointBId ? 2f : id == MarenId ? GateInteractionRadius : InteractionRadius;
         public const float CarryPitch = -0.55f;
         public static Vector3 CartScale => new(1f, 2f, 2f);
         public static Vector3 CartAxle => new(0f, .778931f, -.474976f);

@@ -129,7 +129,7 @@ public static class SettlementMembershipStateSectionSerializer
         {
             ProtocolBinaryIO.EnsureRemaining(data, offset, sizeof(int), "settlement Home id");
             int settlementId = ReadInt32(data, ref offset);
-            string settlementName = ReadCappedString(data, ref offset, 24, "Home settlement name");
+            string settlementName = ReadCappedString(data, ref offset, SettlementTuning.MaxSettlementNameLength, "Home settlement name");
             ProtocolBinaryIO.EnsureRemaining(data, offset, sizeof(int) + sizeof(float) + sizeof(float) + 1 + 1, "settlement Home context");
             int arena = ReadInt32(data, ref offset);
             float anchorX = ReadSingle(data, ref offset);
@@ -149,7 +149,7 @@ public static class SettlementMembershipStateSectionSerializer
         {
             ProtocolBinaryIO.EnsureRemaining(data, offset, sizeof(int), $"incoming settlement invitation[{index}] id");
             int settlementId = ReadInt32(data, ref offset);
-            string settlementName = ReadCappedString(data, ref offset, 24, $"incoming invitation[{index}] settlement name");
+            string settlementName = ReadCappedString(data, ref offset, SettlementTuning.MaxSettlementNameLength, $"incoming invitation[{index}] settlement name");
             string inviter = ReadCappedPlayerName(data, ref offset, $"incoming invitation[{index}] inviter name");
             ProtocolBinaryIO.EnsureRemaining(data, offset, 1 + sizeof(int), $"incoming settlement invitation[{index}] tail");
             byte entryRole = data[offset++];
@@ -200,7 +200,7 @@ public static class SettlementMembershipStateSectionSerializer
     {
         int count = ReadInt32(data, ref offset);
         // This is the same cap of 16 that ValidateView enforces on write.
-        if (count is < 0 or > 16)
+        if (count is < 0 or > SettlementTuning.MaxPendingInvitationsPerView)
             throw new InvalidDataException($"SettlementMembershipState payload has an invalid {label} invitation count.");
 
         return count;
@@ -219,7 +219,7 @@ public static class SettlementMembershipStateSectionSerializer
 
     private static string ReadCappedPlayerName(ReadOnlySpan<byte> data, ref int offset, string label)
     {
-        string value = ReadStrictUtf8String(data, ref offset, 64, label);
+        string value = ReadStrictUtf8String(data, ref offset, SettlementTuning.MaxInvitationDisplayNameUtf8Bytes, label);
         if (!IsValidPlayerName(value))
             throw new InvalidDataException($"SettlementMembershipState payload has an invalid {label}.");
 
@@ -265,8 +265,8 @@ public static class SettlementMembershipStateSectionSerializer
         {
             throw new InvalidDataException("SettlementMembershipState has an inconsistent Home resolution.");
         }
-        if (view.IncomingInvitations.Count > 16 ||
-            view.OutgoingInvitations.Count > 16)
+        if (view.IncomingInvitations.Count > SettlementTuning.MaxPendingInvitationsPerView ||
+            view.OutgoingInvitations.Count > SettlementTuning.MaxPendingInvitationsPerView)
         {
             throw new InvalidDataException("SettlementMembershipState exceeds the invitation cap.");
         }
@@ -354,13 +354,13 @@ public static class SettlementMembershipStateSectionSerializer
 
     private static bool IsValidSettlementName(string value)
     {
-        return IsValidStrictString(value, 24, MaxSettlementNameUtf8Bytes);
+        return IsValidStrictString(value, SettlementTuning.MaxSettlementNameLength, MaxSettlementNameUtf8Bytes);
     }
 
     private static bool IsValidPlayerName(string value)
     {
         // Player names have no char cap, only the 64-byte UTF-8 limit.
-        return IsValidStrictString(value, int.MaxValue, 64);
+        return IsValidStrictString(value, int.MaxValue, SettlementTuning.MaxInvitationDisplayNameUtf8Bytes);
     }
 
     private static bool IsValidStrictString(string value, int maxChars, int maxUtf8Bytes)

@@ -183,7 +183,7 @@ public static class SettlementStateSectionSerializer
         for (int index = 0; index < memberCount; index++)
         {
             string memberKey = ReadStrictString(data, ref offset, MaxSettlerKeyUtf8Bytes,
-                64, allowEmpty: false, $"settlement member[{index}] key");
+                SettlementTuning.MaxSettlerKeyLength, allowEmpty: false, $"settlement member[{index}] key");
             ProtocolBinaryIO.EnsureRemaining(data, offset, 2, $"settlement member[{index}] tail");
             byte memberRole = data[offset++];
             byte online = data[offset++];
@@ -303,7 +303,7 @@ public static class SettlementStateSectionSerializer
         foreach (var member in view.Members)
         {
             ValidateString(member.MemberKey, MaxSettlerKeyUtf8Bytes,
-                64, allowEmpty: false, "member key");
+                SettlementTuning.MaxSettlerKeyLength, allowEmpty: false, "member key");
             if (!Enum.IsDefined((SettlementRole)member.Role) || member.Role == (byte)SettlementRole.None)
                 throw new InvalidDataException("SettlementState has an invalid member role.");
             if (!members.Add(member.MemberKey))

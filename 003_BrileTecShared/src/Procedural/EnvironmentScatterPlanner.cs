@@ -257,7 +257,7 @@ public static class EnvironmentScatterPlanner
             var scale = kind switch
             {
                 ScatterKind.Tree => rng.NextRange(TreeMinScale, TreeMaxScale),
-                ScatterKind.Rock => rng.NextRange(RockMinScale, 3f),
+                ScatterKind.Rock => rng.NextRange(RockMinScale, RockMaxScale),
                 _ => rng.NextRange(BushMinScale, BushMaxScale),
             };
             var rockYaw = rng.NextRange(0f, MathF.PI * 2f);

@@ -17,13 +17,13 @@ public static class QuestClaimFixtureReadback
             return false;
 
         // An open window for any NPC other than 1 reads as closed.
-        var cityGateOpen = state.IsOpen && state.NpcId == 1;
+        var cityGateOpen = state.IsOpen && state.NpcId == QuestClaimFixtureAdmission.NpcId;
         if (cityGateOpen != giverOpen.Value)
             return false;
 
         var matches = state.Quests
-            .Where(quest => quest.QuestId == 60 &&
-                            quest.NpcId == 1)
+            .Where(quest => quest.QuestId == QuestClaimFixtureAdmission.QuestId &&
+                            quest.NpcId == QuestClaimFixtureAdmission.NpcId)
             .ToArray();
         // Zero entries or duplicate entries both fail.
         if (matches.Length != 1)

@@ -14,9 +14,9 @@ public sealed partial record RuntimePoseTraceOptions(
 /// All timing fields are milliseconds.
 /// </summary>
 public sealed record RuntimeTestRunDefaults(
-    int StepDelayMs = 1_500,
-    int StepTimeoutMs = 15_000,
-    int ObservationLeaseMs = 8_000,
+    int StepDelayMs = RuntimeTestConstants.DefaultStepDelayMs,
+    int StepTimeoutMs = RuntimeTestConstants.DefaultStepTimeoutMs,
+    int ObservationLeaseMs = RuntimeTestConstants.DefaultObservationLeaseMs,
     bool AllowDegradedCapture = false)
 {
     /// <summary>

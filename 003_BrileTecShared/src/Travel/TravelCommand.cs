@@ -69,7 +69,7 @@ public struct TravelCommand : IGameCommand, IDeterministicSerializable
         int count = DeterministicSerializer.ReadByte(buffer, ref offset);
         // The cap is a security bound, not a formatting one: an unchecked count
         // would let a peer hang an allocation off every command it sends.
-        if (count > 7)
+        if (count > GroupTravelLimits.MaxInvitees)
             throw new InvalidDataException($"Travel command carries {count} invitees (max 7).");
         var invitees = new int[count];
         for (int i = 0; i < count; i++)
@@ -107,7 +107,7 @@ public static class TravelCommandRules
                 return true;
             case TravelAction.Propose:
                 if (!dest) { reason = "invalid destination"; return false; }
-                if (invitees.Length is < 1 or > 7)
+                if (invitees.Length is < 1 or > GroupTravelLimits.MaxInvitees)
                 { reason = "invite 1 to 7 players"; return false; }
                 for (int i = 0; i < invitees.Length; i++)
                 {

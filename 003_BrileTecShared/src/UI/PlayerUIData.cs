@@ -18,7 +18,7 @@ public sealed class PlayerUIData
     /// <summary>Number of bag containers.</summary>
     public const int BagCount = 2;
     /// <summary>First slot index of the bag containers.</summary>
-    public const int BagRangeStart = 20;
+    public const int BagRangeStart = RecentLootSlots;
     /// <summary>
     /// Must equal RecentLootSlots + BagSlots * BagCount = 20 + 20 * 2 = 60.
     /// </summary>

@@ -136,7 +136,7 @@ public sealed class ExploredGrid
         long byteCount = (cellCount + 7) / 8;
         // Passing this check does not mean the entries fill the array. Bytes past the last run
         // stay 0 and read as unexplored.
-        long maxEncodedBytes = (long)((data.Length - offset) / 3) * 65535;
+        long maxEncodedBytes = (long)((data.Length - offset) / 3) * ushort.MaxValue;
         if (byteCount > maxEncodedBytes)
             throw new InvalidDataException("ExploredGrid data does not cover its dimensions.");
 
@@ -155,7 +155,7 @@ public sealed class ExploredGrid
             int run = 1;
             // Runs stop at 65535 so the length fits the ushort field; longer stretches of equal
             // bytes emit several entries.
-            while (i + run < data.Length && data[i + run] == current && run < 65535)
+            while (i + run < data.Length && data[i + run] == current && run < ushort.MaxValue)
                 run++;
 
             entry[0] = current;

@@ -140,8 +140,8 @@ public static class WeatherTimeline
         Consider(FloorDiv(worldAgeTicks, SlotLengthTicks) * SlotLengthTicks, NaturalBlendTicks);
         // Hours 21 and 5 are the night start and dawn start, where Natural switches between forced
         // clear and the slot roll.
-        Consider(LastBoundaryAtHour(worldAgeTicks, 21, length), NaturalBlendTicks);
-        Consider(LastBoundaryAtHour(worldAgeTicks, 5, length), NaturalBlendTicks);
+        Consider(LastBoundaryAtHour(worldAgeTicks, WorldEnvironmentClock.NightStartHour, length), NaturalBlendTicks);
+        Consider(LastBoundaryAtHour(worldAgeTicks, WorldEnvironmentClock.DawnStartHour, length), NaturalBlendTicks);
         if (active.IsActive)
         {
             // Override boundaries use the shorter window, yet the age cutoff in Consider is still
