@@ -162,7 +162,7 @@ public static class SettlementStateSectionSerializer
         offset += 4;
         // The name may be empty only when settlementId is 0. Validate later requires it to be
         // empty in that case.
-        string name = ReadStrictString(data, ref offset, MaxSettlementNameUtf8Bytes, 24,
+        string name = ReadStrictString(data, ref offset, MaxSettlementNameUtf8Bytes, SettlementTuning.MaxSettlementNameLength,
             allowEmpty: settlementId == 0, "settlement name");
         // Bounds-checks role, treasury, upkeep, debt and member count together before reading any
         // of them.
@@ -219,7 +219,7 @@ public static class SettlementStateSectionSerializer
             ProtocolBinaryIO.EnsureRemaining(data, offset, 4, $"nearby settlement[{index}]");
             int id = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(data.Slice(offset, 4));
             offset += 4;
-            string nearbyName = ReadStrictString(data, ref offset, MaxSettlementNameUtf8Bytes, 24,
+            string nearbyName = ReadStrictString(data, ref offset, MaxSettlementNameUtf8Bytes, SettlementTuning.MaxSettlementNameLength,
                 allowEmpty: false, $"nearby settlement[{index}] name");
             ProtocolBinaryIO.EnsureRemaining(data, offset, 1, $"nearby settlement[{index}] state");
             // The nearby upkeep byte is range-checked later by Validate.
@@ -282,7 +282,7 @@ public static class SettlementStateSectionSerializer
             throw new InvalidDataException("SettlementState exceeds a bounded row count.");
         if (!Enum.IsDefined((SettlementUpkeepState)view.UpkeepState))
             throw new InvalidDataException("SettlementState has an invalid upkeep state.");
-        ValidateString(view.Name, MaxSettlementNameUtf8Bytes, 24,
+        ValidateString(view.Name, MaxSettlementNameUtf8Bytes, SettlementTuning.MaxSettlementNameLength,
             allowEmpty: view.SettlementId == 0, "settlement name");
         // A nearby-only view must carry no own-settlement fields. A view with its own settlement
         // must give the viewer a defined role other than None.
@@ -326,7 +326,7 @@ public static class SettlementStateSectionSerializer
             {
                 throw new InvalidDataException("SettlementState has an invalid nearby settlement row.");
             }
-            ValidateString(nearby.Name, MaxSettlementNameUtf8Bytes, 24, allowEmpty: false, "nearby settlement name");
+            ValidateString(nearby.Name, MaxSettlementNameUtf8Bytes, SettlementTuning.MaxSettlementNameLength, allowEmpty: false, "nearby settlement name");
         }
     }
 
