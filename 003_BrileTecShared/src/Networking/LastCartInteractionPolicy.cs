@@ -10,11 +10,11 @@ public static class LastCartInteractionPolicy
     {
         // With zero endpoints placed only 990008 qualifies here, with one only 990009, and with
         // two or more neither.
-        var stockpileRecovery = scene is null
+        var allowedWithoutTarget = scene is null
             || (scene.DefensePhase != LastCartDefensePhase.None && scene.EndpointsPlaced < 2 &&
                 npcId == (scene.EndpointsPlaced == 0 ? LastCartDefense.EndpointAId : LastCartDefense.EndpointBId));
         // A null scene returns true before the switch. Target kinds not listed allow no NPC.
-        return stockpileRecovery || scene?.TargetKind switch
+        return allowedWithoutTarget || scene?.TargetKind switch
         {
             LastCartTargetKind.Look => npcId == LastCartRoute.PellId,
             LastCartTargetKind.FetchWedge => npcId == 990004,

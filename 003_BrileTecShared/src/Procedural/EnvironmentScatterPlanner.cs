@@ -76,7 +76,7 @@ public static class EnvironmentScatterPlanner
     /// every call. Scale is first reduced by 0.9 and the half-height is capped at 0.55. The third
     /// value is a half extent like the first.
     /// </summary>
-    public static (float HalfWidth, float HalfHeight, float Depth) ResolveRockHalfExtents(
+    public static (float HalfWidth, float HalfHeight, float HalfDepth) ResolveRockHalfExtents(
         float x,
         float z,
         float scale)
@@ -84,9 +84,9 @@ public static class EnvironmentScatterPlanner
         scale *= ScatterSpacingSafety;
         var rng = new DeterministicRng(PositionSeed(x, z, RockShapeSeedSalt));
         var w = scale * rng.NextRange(RockHalfWidthMin, RockHalfWidthMax);
-        var dz = scale * rng.NextRange(RockHalfWidthMin, RockHalfWidthMax);
+        var halfDepth = scale * rng.NextRange(RockHalfWidthMin, RockHalfWidthMax);
         var h = MathF.Min(scale * rng.NextRange(RockHalfHeightMin, RockHalfHeightMax), 0.55f);
-        return (w, h, dz);
+        return (w, h, halfDepth);
     }
 
     public static ScatterRockCollisionBox ResolveRockCollisionBox(
@@ -96,14 +96,14 @@ public static class EnvironmentScatterPlanner
     {
         // Box centre Y equals the half-height, so the box rests on the ground. Example: w 0.5, h
         // 0.3 gives a box 0.88 wide and 0.6 tall.
-        var (w, h, dz) = ResolveRockHalfExtents(x, z, scale);
+        var (w, h, halfDepth) = ResolveRockHalfExtents(x, z, scale);
         return new ScatterRockCollisionBox(
             x,
             h,
             z,
             w * 2f * RockCollisionXZInset,
             h * 2f,
-            dz * 2f * RockCollisionXZInset);
+            halfDepth * 2f * RockCollisionXZInset);
     }
 
     public static float RockCollisionFootprint(float scale) => 1.04f * scale;

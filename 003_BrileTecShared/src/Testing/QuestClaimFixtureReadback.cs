@@ -17,8 +17,8 @@ public static class QuestClaimFixtureReadback
             return false;
 
         // An open window for any NPC other than 1 reads as closed.
-        var cityGateOpen = state.IsOpen && state.NpcId == QuestClaimFixtureAdmission.NpcId;
-        if (cityGateOpen != giverOpen.Value)
+        var giverWindowOpen = state.IsOpen && state.NpcId == QuestClaimFixtureAdmission.NpcId;
+        if (giverWindowOpen != giverOpen.Value)
             return false;
 
         var matches = state.Quests

@@ -96,17 +96,17 @@ public static class TravelCommandRules
         int[] invitees = command.Invitees ?? Array.Empty<int>();
         // Every command validates the destination it carries - a decoder knows
         // shape (8 bits is 0..255) but never which numbers are real rooms.
-        bool dest = WorldArenaIndices.IsValid(command.TargetArena);
+        bool validDestination = WorldArenaIndices.IsValid(command.TargetArena);
 
         switch (command.Action)
         {
             case TravelAction.Solo:
-                if (!dest) { reason = "invalid destination"; return false; }
+                if (!validDestination) { reason = "invalid destination"; return false; }
                 if (invitees.Length != 0 || command.SubjectPlayerId != 0)
                 { reason = "solo travel names nobody else"; return false; }
                 return true;
             case TravelAction.Propose:
-                if (!dest) { reason = "invalid destination"; return false; }
+                if (!validDestination) { reason = "invalid destination"; return false; }
                 if (invitees.Length is < 1 or > GroupTravelLimits.MaxInvitees)
                 { reason = "invite 1 to 7 players"; return false; }
                 for (int i = 0; i < invitees.Length; i++)
