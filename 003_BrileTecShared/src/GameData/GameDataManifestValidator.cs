@@ -22,7 +22,7 @@ public static class GameDataManifestValidator
     /// <summary>
     /// Bounds every arena index in this file: valid indices are 0..9.
     /// </summary>
-    private const int Phase1ArenaCount = 10;
+    private const int ArenaCount = 10;
 
     /// <summary>
     /// Drops the structured findings and keeps only the readable messages.
@@ -196,8 +196,8 @@ public static class GameDataManifestValidator
                             errors.Add($"Quest {quest.Id} references missing recipe {objective.TargetId}.");
                         break;
                     case QuestObjectiveType.CompleteWave:
-                        // The target is an arena index, 0..Phase1ArenaCount-1.
-                        if (objective.TargetId < 0 || objective.TargetId >= Phase1ArenaCount)
+                        // The target is an arena index, 0..ArenaCount-1.
+                        if (objective.TargetId < 0 || objective.TargetId >= ArenaCount)
                             errors.Add($"Quest {quest.Id} references invalid wave arena target {objective.TargetId}.");
                         break;
                     case QuestObjectiveType.CompleteEncounter:
@@ -415,7 +415,7 @@ public static class GameDataManifestValidator
             // appears as a blank in those messages.
             if (string.IsNullOrWhiteSpace(area.Id))
                 errors.Add("Neutral spawn area must have an id.");
-            if (area.ArenaIndex < 0 || area.ArenaIndex >= Phase1ArenaCount)
+            if (area.ArenaIndex < 0 || area.ArenaIndex >= ArenaCount)
                 errors.Add($"Neutral spawn area {area.Id} has invalid arena index {area.ArenaIndex}.");
             if (area.Radius <= 0f)
                 errors.Add($"Neutral spawn area {area.Id} must have a positive radius.");
@@ -471,7 +471,7 @@ public static class GameDataManifestValidator
         }
         foreach (var area in data.SettlementAreas.Values)
         {
-            if (area.ArenaIndex < 0 || area.ArenaIndex >= Phase1ArenaCount)
+            if (area.ArenaIndex < 0 || area.ArenaIndex >= ArenaCount)
                 errors.Add($"Settlement area {area.Id} has invalid arena index {area.ArenaIndex}.");
             // The raw byte is printed because an undefined value has no name.
             if (!Enum.IsDefined(area.Zone))
@@ -612,7 +612,7 @@ public static class GameDataManifestValidator
                 if (string.IsNullOrWhiteSpace(route.Id) || !routeIds.Add(route.Id))
                     errors.Add("arenaThemes: route IDs must be nonempty and globally unique.");
                 // A route must name the same arena as the theme row that holds it.
-                if (route.ArenaIndex is < 0 or >= Phase1ArenaCount || route.ArenaIndex != theme.Id)
+                if (route.ArenaIndex is < 0 or >= ArenaCount || route.ArenaIndex != theme.Id)
                     errors.Add($"arenaThemes: route {route.Id} must belong to its arena row.");
                 // Surface and road class values are matched exactly, with case.
                 if (route.Surface is not ("TroddenPath" or "CobbledRoad"))
@@ -664,9 +664,9 @@ public static class GameDataManifestValidator
                         ValidHandle(point.OutgoingX) && ValidHandle(point.OutgoingZ);
                     if (!handlesAreComplete)
                         errors.Add($"arenaThemes: route {route.Id} has invalid curve handles.");
-                    // The destination must be a different arena within 0..Phase1ArenaCount-1.
+                    // The destination must be a different arena within 0..ArenaCount-1.
                     if (point.PassageDestination is { } destination &&
-                        (destination is < 0 or >= Phase1ArenaCount || destination == route.ArenaIndex))
+                        (destination is < 0 or >= ArenaCount || destination == route.ArenaIndex))
                         errors.Add($"arenaThemes: route {route.Id} has an invalid passage destination.");
                     // Passages may sit only on the first or last point.
                     if (point.PassageDestination is not null && pointIndex != 0 && pointIndex != route.Points.Count - 1)
@@ -675,8 +675,8 @@ public static class GameDataManifestValidator
             }
             // Checked after the routes, so routes in an out-of-range theme have already failed the
             // arena match above.
-            if (theme.Id is < 0 or >= Phase1ArenaCount)
-                errors.Add($"arenaThemes: id {theme.Id} is outside the ArenaTheme enum range 0..{Phase1ArenaCount - 1} (themes are code-assigned per arena).");
+            if (theme.Id is < 0 or >= ArenaCount)
+                errors.Add($"arenaThemes: id {theme.Id} is outside the ArenaTheme enum range 0..{ArenaCount - 1} (themes are code-assigned per arena).");
             if (string.IsNullOrWhiteSpace(theme.Name)) errors.Add($"arenaThemes: theme {theme.Id} requires a name.");
             // A null color fails IsHexColor.
             foreach (var (field, color) in new (string Field, string Value)[]
