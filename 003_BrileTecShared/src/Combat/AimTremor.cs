@@ -51,7 +51,7 @@ public static class AimTremor
         {
             // Multiplicative hash, reduced to 1024 phase steps across one full turn.
             uint mixed = (uint)entityId * 0x9E3779B1u;
-            return (float)(mixed % 1024u) / 1024f * (2f * MathF.PI);
+            return (mixed % 1024u) / 1024f * (2f * MathF.PI);
         }
     }
 }

@@ -76,7 +76,7 @@ public static class PlayerSquadSectionSerializer
                 writer.Write(u.ProtectTargetId);
                 // 255 stands for "no order", and ReadDecoded maps 255 back to null. No
                 // TacticalOrderKind value may use 255.
-                writer.Write((byte)(u.Order.HasValue ? (byte)u.Order.Value : (byte)255));
+                writer.Write(u.Order.HasValue ? (byte)u.Order.Value : (byte)255);
                 writer.Write((byte)u.Status);
                 writer.Write(u.HomeX);
                 writer.Write(u.HomeZ);

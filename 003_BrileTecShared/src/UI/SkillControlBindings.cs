@@ -23,7 +23,7 @@ public sealed class SkillControlBindings
     public SkillShortcut JumpGesture => FindSlot(SkillShortcut.Space) >= 0
         ? (FindSlot(SkillShortcut.DoubleSpace) >= 0 ? SkillShortcut.None : SkillShortcut.DoubleSpace)
         : SkillShortcut.Space;
-    public bool HasDoubleSpace { get { SkillShortcut g = JumpGesture; return g == SkillShortcut.DoubleSpace || FindSlot(SkillShortcut.DoubleSpace) >= 0; } }
+    public bool HasDoubleSpace { get { return JumpGesture == SkillShortcut.DoubleSpace || FindSlot(SkillShortcut.DoubleSpace) >= 0; } }
     public bool InteractAssigned => FindSlot(SkillShortcut.F) < 0;
 
     public bool Assign(int slot, SkillShortcut shortcut)

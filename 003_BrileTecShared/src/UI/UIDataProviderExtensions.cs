@@ -28,17 +28,15 @@ namespace BrileTec.Shared.UI
 
         public static float GetHealthRatio(this IUIDataProvider provider, int playerId)
         {
-            var data = provider.GetPlayerUIData(playerId);
             // An unknown player reads as 0, whereas PlayerUIData.HealthRatio reads as 1 when
             // MaxHealth is 0.
-            return data?.HealthRatio ?? 0f;
+            return provider.GetPlayerUIData(playerId)?.HealthRatio ?? 0f;
         }
 
         public static bool IsPlayerAlive(this IUIDataProvider provider, int playerId)
         {
-            var data = provider.GetPlayerUIData(playerId);
             // An unknown player counts as not alive.
-            return data?.IsAlive ?? false;
+            return provider.GetPlayerUIData(playerId)?.IsAlive ?? false;
         }
 
         public static IEnumerable<InventorySlot> GetNonEmptyInventory(this IUIDataProvider provider, int playerId)
