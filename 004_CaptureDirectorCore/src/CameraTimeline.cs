@@ -50,7 +50,7 @@ public static class CameraTimeline
             {
                 // Orthographic shots turn about Z, others about Y; the angle grows with eased shot
                 // progress, so a 90 degree orbit at half time with linear easing turns 45 degrees.
-                Quaternion yaw = Quaternion.CreateFromAxisAngle(pose.Projection == Projection.Orthographic ? Vector3.UnitZ : Vector3.UnitY, track.OrbitDegrees * 3.1415927f / 180f * Ease((float)(time / shot.DurationSeconds), track.Interpolation));
+                Quaternion yaw = Quaternion.CreateFromAxisAngle(pose.Projection == Projection.Orthographic ? Vector3.UnitZ : Vector3.UnitY, track.OrbitDegrees * MathF.PI / 180f * Ease((float)(time / shot.DurationSeconds), track.Interpolation));
                 offset = Vector3.Transform(offset, yaw);
                 // Normalizing keeps repeated quaternion products at unit length.
                 pose = pose with { Rotation = Quaternion.Normalize(yaw * pose.Rotation) };
