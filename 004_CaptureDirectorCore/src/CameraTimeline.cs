@@ -44,7 +44,7 @@ public static class CameraTimeline
         // the sampled rotation, field of view and height.
         if (track.Move is CameraMove.Follow or CameraMove.Orbit)
         {
-            if (subject is not { } keyframeSubject || !ShotDefinition.Finite(keyframeSubject)) throw new InvalidOperationException("Camera subject is unavailable.");
+            if (subject is not { } subjectPosition || !ShotDefinition.Finite(subjectPosition)) throw new InvalidOperationException("Camera subject is unavailable.");
             Vector3 offset = track.Offset;
             if (track.Move == CameraMove.Orbit)
             {
@@ -55,7 +55,7 @@ public static class CameraTimeline
                 // Normalizing keeps repeated quaternion products at unit length.
                 pose = pose with { Rotation = Quaternion.Normalize(yaw * pose.Rotation) };
             }
-            pose = pose with { Position = keyframeSubject + offset };
+            pose = pose with { Position = subjectPosition + offset };
         }
         return pose;
     }
