@@ -119,11 +119,11 @@ public static class UISurfacePainter
         // A non-finite phase falls back to 0 so NaN never spreads into the colour.
         float phase = float.IsFinite(lighting.Phase) ? lighting.Phase : 0;
         float drift = 0.5f + (0.5f * MathF.Sin(phase + verticalPhase * 1.2f));
-        var monview = Vector4.Lerp(UITheme.PaintColor(0.220f, 0.160f, 0.100f, 1f),
+        var driftTint = Vector4.Lerp(UITheme.PaintColor(0.220f, 0.160f, 0.100f, 1f),
             UITheme.PaintColor(0.100f, 0.190f, 0.250f, 1f), drift);
-        result.X += monview.X * 0.015f;
-        result.Y += monview.Y * 0.015f;
-        result.Z += monview.Z * 0.015f;
+        result.X += driftTint.X * 0.015f;
+        result.Y += driftTint.Y * 0.015f;
+        result.Z += driftTint.Z * 0.015f;
         if (float.IsFinite(lighting.Reflection.X) && float.IsFinite(lighting.Reflection.Y) &&
             float.IsFinite(lighting.ReflectionStrength))
         {

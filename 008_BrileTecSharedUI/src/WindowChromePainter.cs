@@ -104,14 +104,14 @@ public static class WindowChromePainter
             // Decorative chrome that lives in front of content (keyboard focus only).
             if (focused && ImGui.GetIO().NavVisible)
             {
-                var acFocus = UITheme.WithAlpha(UITheme.Colors.FocusRing, 0.88f);
+                var focusRingColor = UITheme.WithAlpha(UITheme.Colors.FocusRing, 0.88f);
                 // Inset by the ring thickness so the stroke stays inside the window, and the
                 // rounding is reduced by the same amount to stay concentric, never below 0.
                 const float inset = FocusRingThickness;
                 drawList.AddRect(
                     wmin + new Vector2(inset),
                     wmax - new Vector2(inset),
-                    ImGui.GetColorU32(acFocus),
+                    ImGui.GetColorU32(focusRingColor),
                     MathF.Max(0f, rounding - inset),
                     ImDrawFlags.None,
                     FocusRingThickness);
