@@ -163,7 +163,7 @@ public static class UISurfacePainter
         {
             float y = ring <= arcSteps ? min.Y + radius * ring / arcSteps
                 : ring >= arcSteps * 3 ? max.Y - radius * (samples - ring) / arcSteps
-                : min.Y + radius + (max.Y - min.Y - radius * 2) * (ring - arcSteps) / (float)(arcSteps * 2);
+                : min.Y + radius + (max.Y - min.Y - radius * 2) * (ring - arcSteps) / (arcSteps * 2);
             // The overhang is how far the row lies inside a corner band. The inset is the
             // horizontal pull-in from the circle, e.g. radius 10 and overhang 6 give 10 − √64 = 2.
             float overhang = MathF.Max(0, radius - MathF.Min(y - min.Y, max.Y - y));
@@ -179,7 +179,7 @@ public static class UISurfacePainter
                 if (ring == 0 || column == 0) continue;
                 uint current = first + (uint)(ring * (columns + 1) + column);
                 uint left = current - 1;
-                uint above = current - (uint)(columns + 1);
+                uint above = current - (columns + 1);
                 uint aboveLeft = above - 1;
                 draw.PrimWriteIdx((ushort)aboveLeft);
                 draw.PrimWriteIdx((ushort)above);
@@ -225,8 +225,8 @@ public static class UISurfacePainter
                 }
                 else
                 {
-                    uint inner = current - (uint)segments;
-                    uint innerNext = next - (uint)segments;
+                    uint inner = current - segments;
+                    uint innerNext = next - segments;
                     draw.PrimWriteIdx((ushort)inner);
                     draw.PrimWriteIdx((ushort)current);
                     draw.PrimWriteIdx((ushort)next);
