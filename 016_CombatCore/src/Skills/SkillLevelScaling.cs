@@ -48,5 +48,5 @@ public static class SkillLevelScaling
         _ => 1f
     };
 
-    private static float At(float[] values, int rank) => values[Math.Clamp(rank, 1, 4) - 1];
+    private static float At(float[] values, int rank) => values[Math.Clamp(rank, 1, SkillProgressionCurve.MaximumRank) - 1];
 }
