@@ -184,7 +184,7 @@ public static partial class AldetoEffectCatalog
             PeakSeconds = 0.08f,
             RequiresHitboxParity = true
         },
-        Parameters = { VfxCatalogBuilders.RadiusParam(2.5f, 0.5f, 9.0f), VfxCatalogBuilders.PowerParam() },
+        Parameters = { VfxCatalogBuilders.RadiusParam(2.5f, 0.5f, EarthRuptureMaxRadius), VfxCatalogBuilders.PowerParam() },
         Levels = GeometryLockedLevels(),
         Optimization = new VfxOptimizationProfile(0.45f, 0.72f, 1.0f, 1.3f, BlinkMaxLength, 45f, 0.35f),
         Proxies =
@@ -214,11 +214,11 @@ public static partial class AldetoEffectCatalog
             VfxCatalogBuilders.WithControls(VfxCatalogBuilders.GroundDecalLayer("rupture.scar", new VfxTimeline(0f, 1.9f, 0.03f, 0.9f),
                 new VfxColor(0.14f,0.11f,0.08f,0.20f), new VfxColor(0.34f,0.27f,0.19f,0.05f), VfxBlendMode.Multiply,
                 VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader","ground-sigil","Assets/Shaders/ForgeGroundSigilSdfShader.sdsl",("shape","fracturedEarth")),("radius",0.86f),("edgeWidth",0.04f),("crackAmount",1f),("noiseAmount",0.42f)),
-                new VfxVec3(0f,0.04f,0f), new VfxVec3(1f,0.03f,1f), growthEase:VfxGrowthEase.EaseOutExpo) with { Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Core }, VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.5f, 9.0f)),
+                new VfxVec3(0f,0.04f,0f), new VfxVec3(1f,0.03f,1f), growthEase:VfxGrowthEase.EaseOutExpo) with { Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Core }, VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.5f, EarthRuptureMaxRadius)),
             VfxCatalogBuilders.WithControls(VfxCatalogBuilders.GroundDecalLayer("rupture.rim", new VfxTimeline(0f,0.70f,0.02f,0.42f),
                 new VfxColor(0.10f,0.08f,0.06f,0.34f), VfxColor.Transparent, VfxBlendMode.Multiply,
                 VfxCatalogBuilders.WithParams(VfxCatalogBuilders.Shader("ForgeGroundSigilSdfShader","ground-sigil","Assets/Shaders/ForgeGroundSigilSdfShader.sdsl",("shape","ring")),("radius",0.88f),("innerRadius",0.78f),("edgeWidth",0.05f),("noiseAmount",0.30f)),
-                new VfxVec3(0f,0.045f,0f), new VfxVec3(1f,0.03f,1f), growthEase:VfxGrowthEase.EaseOutExpo) with { Beat = VfxBeatKind.Contact }, VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.5f, 9.0f)),
+                new VfxVec3(0f,0.045f,0f), new VfxVec3(1f,0.03f,1f), growthEase:VfxGrowthEase.EaseOutExpo) with { Beat = VfxBeatKind.Contact }, VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.5f, EarthRuptureMaxRadius)),
             VfxCatalogBuilders.WithControls(VfxCatalogBuilders.ParticleLayer("rupture.slabs", ParticleEmitterPresets.Shard("rupture.slabs", 18) with
             {
                 BlendMode = VfxBlendMode.AlphaPremultiplied, AlphaAdditive = 0f,

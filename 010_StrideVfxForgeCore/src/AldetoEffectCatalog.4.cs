@@ -41,7 +41,7 @@ public static partial class AldetoEffectCatalog
         // controls clamp to the same 0.3–9 range, so these ground marks follow the full parameter
         // range. The dome (0.4–4), distortion (0.5–2.2) and particle controls clamp tighter, which
         // means they stop growing before the ground marks at large radii.
-        spec.Parameters.Add(VfxCatalogBuilders.RadiusParam(3.0f, 0.3f, 9.0f));
+        spec.Parameters.Add(VfxCatalogBuilders.RadiusParam(3.0f, 0.3f, NovaMaxRadius));
         // The nova's power range is 0.3–2.5. The per-layer power controls clamp further: flash
         // scale 0.5–1.8, burst 0.35–2.4, light 0.4–2.2. Near the top of the range, only the burst
         // still responds.
@@ -101,7 +101,7 @@ public static partial class AldetoEffectCatalog
                 quality: VfxQualityTier.Performance,
                 fadeStyle: VfxMeshFadeStyle.Alpha,
                 groundConform: true),
-            VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.3f, 9f)));
+            VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.3f, NovaMaxRadius)));
 
         // Boundary rim ring on the contact beat.
         spec.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer(
@@ -115,7 +115,7 @@ public static partial class AldetoEffectCatalog
             {
                 Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Important, ThemeSlot = VfxThemeSlot.Primary,
             },
-            VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, minValue: 0.3f, maxValue: 9f)));
+            VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, minValue: 0.3f, maxValue: NovaMaxRadius)));
 
         // Plasma-lobe burst with a three-band color curve; responds to radius + power.
         spec.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.ParticleLayer(
@@ -278,7 +278,7 @@ public static partial class AldetoEffectCatalog
             {
                 Beat = VfxBeatKind.Residue, MinLevel = 4,
             },
-            VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.3f, 9f)));
+            VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.3f, NovaMaxRadius)));
 
         // Expensive effect (distortion): admitted at level 4+ only.
         spec.Layers.Add(VfxCatalogBuilders.WithControls(VfxCatalogBuilders.FullscreenLayer(
@@ -332,7 +332,7 @@ public static partial class AldetoEffectCatalog
         spec.Parameters.Add(ThemeParam(VfxTheme.Fire));
         // The charge's radius parameter matches the nova's (3, 0.3–9). Only the sigil follows it
         // across that full range; the indraft and streak jitter controls clamp to 0.5–4.
-        spec.Parameters.Add(VfxCatalogBuilders.RadiusParam(3.0f, 0.3f, 9f));
+        spec.Parameters.Add(VfxCatalogBuilders.RadiusParam(3.0f, 0.3f, NovaMaxRadius));
         // The charge's power range (0.1–3) is wider than the nova's (0.3–2.5). A caller that
         // passes the same power to both effects gets values clamped differently at the extremes.
         // No layer in the charge has a power control, so power currently changes nothing in this
@@ -417,7 +417,7 @@ public static partial class AldetoEffectCatalog
             {
                 Beat = VfxBeatKind.Anticipation, ThemeSlot = VfxThemeSlot.Primary, AngularVelocityDegrees = new VfxVec3(0, 45, 0),
             },
-            VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.3f, 9f)));
+            VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1.0f, 0.3f, NovaMaxRadius)));
 
         // Rising glow light (intensity 2.5, radius 6), eased in.
         spec.Layers.Add(VfxCatalogBuilders.LightLayer(

@@ -37,7 +37,7 @@ public static partial class AldetoEffectCatalog
         // length than others and the ends will split apart.
         spec.Parameters.Add(VfxCatalogBuilders.FloatParam("length", 6f, 0.5f, StormLinkMaxLength));
         // The 0.1 to 3 range matches the radius Controls on the two capsule ground layers.
-        spec.Parameters.Add(VfxCatalogBuilders.RadiusParam(1f, 0.1f, 3f));
+        spec.Parameters.Add(VfxCatalogBuilders.RadiusParam(1f, 0.1f, StormLinkMaxRadius));
         spec.Parameters.Add(VfxCatalogBuilders.PowerParam(1f, 0.3f, 2.5f));
         // Levels are geometry-locked, and the corridor has RequiresHitboxParity set. Quality
         // levels may add or drop the accent layers gated by MinLevel below, but they should not
@@ -78,7 +78,7 @@ public static partial class AldetoEffectCatalog
                 with { Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Important, ThemeSlot = VfxThemeSlot.Primary },
                 VfxCatalogBuilders.Control("length", VfxControlTarget.ScaleY, 1f, 0.5f, StormLinkMaxLength),
                 VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 0.5f, StormLinkMaxLength),
-                VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.1f, 3f)));
+                VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.1f, StormLinkMaxRadius)));
         // The glow beam is laid out like the corridor: unit length, centred at 0.5, and driven by
         // length on both scale and position. It has no radius or power Control, so its width stays
         // fixed.
@@ -359,7 +359,7 @@ public static partial class AldetoEffectCatalog
                 with { Beat = VfxBeatKind.Residue, ThemeSlot = VfxThemeSlot.Secondary, MinLevel = 4 },
                 VfxCatalogBuilders.Control("length", VfxControlTarget.ScaleY, 1f, 0.5f, StormLinkMaxLength),
                 VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 0.5f, StormLinkMaxLength),
-                VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.1f, 3f)));
+                VfxCatalogBuilders.Control("radius", VfxControlTarget.ScaleXz, 1f, 0.1f, StormLinkMaxRadius)));
 
         return spec;
     }

@@ -64,7 +64,7 @@ public static partial class AldetoEffectCatalog
 	{
 		// Theme is stored as an int clamped to 0..11. Any new VfxTheme value past 11 will not pass
 		// this range until the upper bound is raised.
-		return VfxCatalogBuilders.IntParam("theme", (int)defaultTheme, 0, 11);
+		return VfxCatalogBuilders.IntParam("theme", (int)defaultTheme, 0, VfxThemeRecolor.MaxThemeValue);
 	}
 
 	/// <summary>

@@ -41,7 +41,7 @@ internal static class BotanicalEffectAuthoring
             },
             Parameters =
             {
-                VfxCatalogBuilders.IntParam("theme", 0, 0, 11),
+                VfxCatalogBuilders.IntParam("theme", 0, 0, VfxThemeRecolor.MaxThemeValue),
                 VfxCatalogBuilders.FloatParam("vitality", 1f, 0.3f, 1.5f),
                 VfxCatalogBuilders.FloatParam("intensity", 1f, 0.2f, 2f),
                 VfxCatalogBuilders.FloatParam("scale", 1f, 0.5f, 2f)

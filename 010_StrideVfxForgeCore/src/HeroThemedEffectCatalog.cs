@@ -40,7 +40,7 @@ public static class HeroThemedEffectCatalog
     /// </summary>
     private static VfxParameterDefinition ThemeParam(VfxTheme defaultTheme)
     {
-        return VfxCatalogBuilders.IntParam("theme", (int)defaultTheme, 0, 11);
+        return VfxCatalogBuilders.IntParam("theme", (int)defaultTheme, 0, VfxThemeRecolor.MaxThemeValue);
     }
 
     /// <summary>

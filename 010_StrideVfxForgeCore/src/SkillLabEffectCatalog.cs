@@ -470,7 +470,7 @@ public static class SkillLabEffectCatalog
             Id = "aldeto.status.contagion",
             Category = "status.poison",
             DurationSeconds = 0.5f,
-            Parameters = [VfxCatalogBuilders.IntParam("theme", 4, 0, 11)],
+            Parameters = [VfxCatalogBuilders.IntParam("theme", 4, 0, VfxThemeRecolor.MaxThemeValue)],
             Levels = VfxCatalogBuilders.EscalatingLevels(),
             Budget = VfxBudgetSpec.CombatFeedback,
             Layers =

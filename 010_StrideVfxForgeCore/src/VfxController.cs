@@ -156,7 +156,7 @@ public sealed class VfxController
     /// <see cref="Play(string, VfxPlayOptions?)"/> with
     /// <see cref="VfxPlayOptions.Position"/> and the level set.
     /// </summary>
-    public VfxHandle Play(string effectId, VfxVec3 position, int level = 2)
+    public VfxHandle Play(string effectId, VfxVec3 position, int level = VfxLevelGenerator.DefaultLevel)
     {
         // These checks repeat what the options-based Play does, so that a bad level throws with
         // the level parameter's name instead of options.

@@ -15,7 +15,7 @@ public sealed record VfxPlayOptions
     /// <summary>
     /// Resolve spec LOD by this integer. Default level is 2.
     /// </summary>
-    public int Level { get; init; } = 2;
+    public int Level { get; init; } = VfxLevelGenerator.DefaultLevel;
 
     /// <summary>
     /// Per-spawn budget override passed to the spawn context.

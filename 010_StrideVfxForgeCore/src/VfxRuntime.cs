@@ -329,7 +329,7 @@ public sealed class VfxRuntime
         {
             // The value is clamped to 0..11 before the cast, so an out-of-range integer maps to
             // the last theme and not to an undefined enum value.
-            theme = (VfxTheme)Math.Clamp(themeOverride.IntValue, 0, 11);
+            theme = (VfxTheme)Math.Clamp(themeOverride.IntValue, 0, VfxThemeRecolor.MaxThemeValue);
         }
 
         var key = new VfxRecipeKey(registered.Id, level, theme);

@@ -132,7 +132,7 @@ public static class VfxSequenceScorer
         // metric at 1.0, e.g. 3 reversals give 2 / 3 ≈ 0.67 and flag multiple axes.
         int secondary = System.Math.Max(0, reversals - 1);
         double reversalCount = System.Math.Clamp(secondary / 3.0, 0.0, 1.0);
-        bool multiAxis = secondary >= 2;
+        bool multiAxis = secondary >= StrobeExtraReversals;
 
         double coherence = ResolveMotionCoherence(ordered);
 

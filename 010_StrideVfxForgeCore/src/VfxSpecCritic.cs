@@ -56,7 +56,7 @@ public static class VfxSpecCritic
     private static (double score, string verdict) ResolvePalette(VfxEffectSpec spec)
     {
         // 36 bins; VfxHueHarmony.BinOf maps each hue into them.
-        double[] hueWeights = new double[36];
+        double[] hueWeights = new double[VfxHueHarmony.HueBins];
         AddColor(hueWeights, spec.PrimaryColor);
         AddColor(hueWeights, spec.SecondaryColor);
         foreach (VfxLayerSpec layer in spec.Layers)

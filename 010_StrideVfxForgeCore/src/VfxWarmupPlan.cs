@@ -6,7 +6,7 @@ public static class VfxWarmupPlan
     public static IReadOnlyList<VfxWarmupSample> Create(
         IEnumerable<VfxEffectSpec> catalog,
         IEnumerable<string> selected,
-        int level = 2,
+        int level = VfxLevelGenerator.DefaultLevel,
         VfxQualityTier quality = VfxQualityTier.Balanced)
     {
         // The nameof is level even when the quality tier is the undefined value; both checks raise
