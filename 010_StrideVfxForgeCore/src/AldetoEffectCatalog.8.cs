@@ -79,11 +79,10 @@ public static partial class AldetoEffectCatalog
     /// </summary>
     static VfxEffectSpec SkillBlink()
     {
-        // Every length control takes this same constant as its last argument, and the "length"
+        // Every length control takes BlinkMaxLength as its last argument, and the "length"
         // parameter is capped by it too. If the two drift apart, a parameter value could reach
         // past what the controls were authored for. So change BlinkMaxLength itself rather than
         // any single control.
-        const float length = BlinkMaxLength;
         // The effect lasts 0.36 s and every layer timeline is kept short enough to finish inside
         // that window. If you add a longer layer, raise DurationSeconds as well.
         return new VfxEffectSpec
@@ -125,14 +124,14 @@ public static partial class AldetoEffectCatalog
                     new VfxVec3(0f, 0.95f, 0.5f), new VfxVec3(90f, 0f, 0f), new VfxVec3(0.18f, 1f, 0.18f), VfxQualityTier.Performance,
                     VfxGrowthEase.Linear, 0.012f) with
                 { Beat = VfxBeatKind.DirectionalBurst, Priority = VfxLayerPriority.Core, ThemeSlot = VfxThemeSlot.Primary },
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.ScaleY, 1f, 1f, length),
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, length)),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.ScaleY, 1f, 1f, BlinkMaxLength),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, BlinkMaxLength)),
                 VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("blink.path-glow", VfxMeshKind.Beam, new VfxTimeline(0f, 0.16f, 0.006f, 0.13f),
                     new VfxColor(0.42f, 0.12f, 0.86f, 0.48f), VfxColor.Transparent, VfxBlendMode.Additive, null,
                     new VfxVec3(0f, 0.95f, 0.5f), new VfxVec3(90f, 0f, 0f), new VfxVec3(0.32f, 1f, 0.32f), VfxQualityTier.Performance, VfxGrowthEase.Linear,
                     0.012f) with { Beat = VfxBeatKind.DirectionalBurst, ThemeSlot = VfxThemeSlot.Secondary },
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.ScaleY, 1f, 1f, length),
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, length)),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.ScaleY, 1f, 1f, BlinkMaxLength),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, BlinkMaxLength)),
                 VfxCatalogBuilders.WithControls(VfxCatalogBuilders.ParticleLayer("blink.path-streak", new ParticleEmitterSpec
                 {
                     Id = "blink.path-streak", MaskShape = VfxParticleMaskShape.GlowOrb, Shader = ParticleShaderPresets.ForMask(VfxParticleMaskShape.GlowOrb),
@@ -144,8 +143,8 @@ public static partial class AldetoEffectCatalog
                 }, VfxLayerPriority.Important) with
                 { Beat = VfxBeatKind.DirectionalBurst, ThemeSlot = VfxThemeSlot.Secondary,
                   Transform = new VfxTransformSpec(new VfxVec3(0f, 0.95f, 0.5f)) },
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, length),
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.ParticleJitter, 1f, 1f, length),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, BlinkMaxLength),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.ParticleJitter, 1f, 1f, BlinkMaxLength),
                     VfxCatalogBuilders.Control("power", VfxControlTarget.ParticleCount | VfxControlTarget.ParticleEmissionGain, 0.45f, 0.6f, 1.8f)),
                 // Destination materialization on the final path anchor.
                 VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("blink.arrival-shell", VfxMeshKind.Sphere, new VfxTimeline(0f, 0.3f, 0.008f, 0.24f),
@@ -153,7 +152,7 @@ public static partial class AldetoEffectCatalog
                     new VfxVec3(0f, 0.9f, 1f), null, new VfxVec3(0.18f, 0.28f, 0.18f), VfxQualityTier.Performance,
                     VfxGrowthEase.EaseOutExpo, 0.045f) with
                 { Beat = VfxBeatKind.Contact, Priority = VfxLayerPriority.Core, ThemeSlot = VfxThemeSlot.Primary },
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, length),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, BlinkMaxLength),
                     VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz, 0.2f, 0.7f, 1.5f)),
                 VfxCatalogBuilders.WithControls(VfxCatalogBuilders.ParticleLayer("blink.arrival", new ParticleEmitterSpec
                 {
@@ -166,19 +165,19 @@ public static partial class AldetoEffectCatalog
                 }, VfxLayerPriority.Core) with
                 { Beat = VfxBeatKind.Contact, ThemeSlot = VfxThemeSlot.Primary,
                   Transform = new VfxTransformSpec(new VfxVec3(0f, 0.85f, 1f)) },
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, length),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, BlinkMaxLength),
                     VfxCatalogBuilders.Control("power", VfxControlTarget.ParticleCount | VfxControlTarget.ParticleSize, 0.45f, 0.6f, 1.8f)),
                 VfxCatalogBuilders.WithControls(VfxCatalogBuilders.LightLayer("blink.arrival-light", new VfxTimeline(0f, 0.3f, 0.008f, 0.24f),
                     new VfxColor(0.72f, 0.46f, 1f, 1f), 2.6f, 2.8f, new VfxVec3(0f, 0.95f, 1f)) with { Beat = VfxBeatKind.Contact, ThemeSlot = VfxThemeSlot.Primary,
                     Light = new LightLayerSpec { Color = new VfxColor(0.72f, 0.46f, 1f, 1f), PeakIntensity = 2.6f, Radius = 2.8f } },
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, length),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, BlinkMaxLength),
                     VfxCatalogBuilders.Control("power", VfxControlTarget.LightIntensity, 0.4f, 0.6f, 1.7f)),
                 VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("blink.path-echo", VfxMeshKind.Beam, new VfxTimeline(0.025f, 0.15f, 0.008f, 0.12f),
                     new VfxColor(0.42f, 0.2f, 0.74f, 0.28f), VfxColor.Transparent, VfxBlendMode.Additive, null,
                     new VfxVec3(-0.07f, 1.01f, 0.5f), new VfxVec3(90f, 0f, -2f), new VfxVec3(0.075f, 1f, 0.075f), VfxQualityTier.Balanced,
                     VfxGrowthEase.Linear, 0.012f) with { Beat = VfxBeatKind.DirectionalBurst, ThemeSlot = VfxThemeSlot.Secondary, MinLevel = 2 },
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.ScaleY, 1f, 1f, length),
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, length)),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.ScaleY, 1f, 1f, BlinkMaxLength),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, BlinkMaxLength)),
                 VfxCatalogBuilders.WithControls(VfxCatalogBuilders.ParticleLayer("blink.filaments", ParticleEmitterPresets.Spark("blink.filaments", 10) with
                 {
                     EmitShape = VfxParticleEmitShape.Line, EmitAxis = new VfxVec3(0f, 0f, 1f), EmitRadius = 0.5f, LifetimeMinSeconds = 0.12f, LifetimeMaxSeconds = 0.25f,
@@ -186,13 +185,13 @@ public static partial class AldetoEffectCatalog
                     ColorStops = new List<VfxColorStop> { new VfxColorStop(0f, new VfxColor(0.74f, 0.5f, 1f, 0.64f)), new VfxColorStop(1f, VfxColor.Transparent) }
                 }, VfxLayerPriority.Accent, VfxQualityTier.Balanced) with { Beat = VfxBeatKind.Residue, ThemeSlot = VfxThemeSlot.Secondary, MinLevel = 3,
                   Transform = new VfxTransformSpec(new VfxVec3(0f, 0.95f, 0.5f)) },
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, length),
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.ParticleJitter, 1f, 1f, length)),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, BlinkMaxLength),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.ParticleJitter, 1f, 1f, BlinkMaxLength)),
                 VfxCatalogBuilders.WithControls(VfxCatalogBuilders.MeshLayer("blink.arrival-echo", VfxMeshKind.Ring, new VfxTimeline(0.05f, 0.3f, 0.02f, 0.24f),
                     new VfxColor(0.54f, 0.3f, 0.86f, 0.32f), VfxColor.Transparent, VfxBlendMode.Additive, null,
                     new VfxVec3(0f, 0.055f, 1f), null, new VfxVec3(0.9f, 0.025f, 0.9f), VfxQualityTier.Quality,
                     VfxGrowthEase.EaseOutExpo, 0.08f) with { Beat = VfxBeatKind.Residue, ThemeSlot = VfxThemeSlot.Primary, MinLevel = 4 },
-                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, length),
+                    VfxCatalogBuilders.Control("length", VfxControlTarget.PositionZ, 1f, 1f, BlinkMaxLength),
                     VfxCatalogBuilders.Control("power", VfxControlTarget.ScaleXz, 0.25f, 0.7f, 1.5f))
             }
         };
