@@ -32,7 +32,7 @@ public static class VfxFrameQualityAnalyzer
         double[] saturationMass = new double[HueBins];
         long sum = 0; double sumSq = 0;
         int clipped = 0, content = 0;
-        double sumOpp = 0, sumOppSq = 0, sumLum = 0, sumLumSq = 0;
+        double sumRg = 0, sumRgSq = 0, sumYb = 0, sumYbSq = 0;
         double sumColored = 0;
         double saturationWeightedSum = 0, saturationSquaredSum = 0;
         double focalWeight = 0, centroidX = 0, centroidY = 0;
@@ -57,13 +57,13 @@ public static class VfxFrameQualityAnalyzer
                 if (red >= ClipChannelMin || green >= ClipChannelMin || blue >= ClipChannelMin) clipped++;
                 double r = red / 255.0, g = green / 255.0, b = blue / 255.0;
                 double opponentRg = red - green;
-                // The opponent channels stay in 0..255 byte units. sumLum and sumLumSq accumulate
+                // The opponent channels stay in 0..255 byte units. sumYb and sumYbSq accumulate
                 // this yellow-blue channel.
                 double opponentYb = 0.5 * (red + green) - blue;
-                sumOpp += opponentRg;
-                sumOppSq += opponentRg * opponentRg;
-                sumLum += opponentYb;
-                sumLumSq += opponentYb * opponentYb;
+                sumRg += opponentRg;
+                sumRgSq += opponentRg * opponentRg;
+                sumYb += opponentYb;
+                sumYbSq += opponentYb * opponentYb;
                 VfxColorMath.RgbToHsv((float)r, (float)g, (float)b, out float hue, out float hueSaturation, out float hueValue);
                 // Pixels with saturation*value of 0.02 or less are kept out of the hue bins, so
                 // greys and near-blacks cast no hue vote.
@@ -89,11 +89,11 @@ public static class VfxFrameQualityAnalyzer
         // Population variance is taken as E[x²] minus mean². Max absorbs small negative rounding.
         double rms = Math.Sqrt(Math.Max(0, sumSq / count - mean * mean)) / 255.0;
         double contrast = ResolveMichelson(histogram, count);
-        double opponentMean = sumOpp / count, luminanceMean = sumLum / count;
-        double opponentVariance = Math.Max(0, sumOppSq / count - opponentMean * opponentMean);
-        double luminanceVariance = Math.Max(0, sumLumSq / count - luminanceMean * luminanceMean);
-        double dispersion = Math.Sqrt(opponentVariance + luminanceVariance);
-        double chromaJoint = Math.Sqrt(opponentMean * opponentMean + luminanceMean * luminanceMean);
+        double rgMean = sumRg / count, ybMean = sumYb / count;
+        double rgVariance = Math.Max(0, sumRgSq / count - rgMean * rgMean);
+        double ybVariance = Math.Max(0, sumYbSq / count - ybMean * ybMean);
+        double dispersion = Math.Sqrt(rgVariance + ybVariance);
+        double chromaJoint = Math.Sqrt(rgMean * rgMean + ybMean * ybMean);
         double colorfulness = dispersion + 0.3 * chromaJoint;
         double satMean = sumColored > 1e-6 ? saturationWeightedSum / sumColored : 0;
         double satVar = sumColored > 1e-6

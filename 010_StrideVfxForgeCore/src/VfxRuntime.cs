@@ -674,7 +674,7 @@ public sealed class VfxRuntime
 
     public VfxDiagnostics GetDiagnostics()
     {
-        var totalParticles = 0;
+        var particleLayers = 0;
         var meshLayers = 0;
         var fullscreen = 0;
         var layerCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -683,11 +683,11 @@ public sealed class VfxRuntime
             int qualityFilteredLayerCount = 0;
             foreach (var layer in instance.Effect.Layers)
             {
-                // Layers above the spawn's quality tier are excluded. totalParticles counts
+                // Layers above the spawn's quality tier are excluded. particleLayers counts
                 // particle layers, not individual particles.
                 if (layer.MinQualityTier > instance.SpawnContext.QualityTier) continue;
                 qualityFilteredLayerCount++;
-                if (layer.Kind == VfxLayerKind.Particle) totalParticles++;
+                if (layer.Kind == VfxLayerKind.Particle) particleLayers++;
                 else if (layer.Kind == VfxLayerKind.Mesh) meshLayers++;
                 else if (layer.Kind == VfxLayerKind.Fullscreen) fullscreen++;
             }
@@ -702,7 +702,7 @@ public sealed class VfxRuntime
         return new VfxDiagnostics(
             _effects.Count,
             _active.Count,
-            totalParticles,
+            particleLayers,
             meshLayers,
             _rejectedByBudget,
             _rejectedByDistance,

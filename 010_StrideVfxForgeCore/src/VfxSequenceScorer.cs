@@ -131,8 +131,8 @@ public static class VfxSequenceScorer
         // The first reversal is expected, so only further ones count; three extra saturate the
         // metric at 1.0, e.g. 3 reversals give 2 / 3 ≈ 0.67 and flag multiple axes.
         int secondary = System.Math.Max(0, reversals - 1);
-        double reversalCount = System.Math.Clamp(secondary / 3.0, 0.0, 1.0);
-        bool multiAxis = secondary >= StrobeExtraReversals;
+        double flickerIndex = System.Math.Clamp(secondary / 3.0, 0.0, 1.0);
+        bool strobeSuspected = secondary >= StrobeExtraReversals;
 
         double coherence = ResolveMotionCoherence(ordered);
 
@@ -142,8 +142,8 @@ public static class VfxSequenceScorer
             PeakAtNormalized: System.Math.Clamp(flashPlacement, 0.0, 1.0),
             BuildSlope: entranceRampMetric,
             DecayMonotonicity: persistenceFraction,
-            FlickerIndex: reversalCount,
-            StrobeSuspected: multiAxis,
+            FlickerIndex: flickerIndex,
+            StrobeSuspected: strobeSuspected,
             SettleRatio: System.Math.Clamp(terminalFade, 0.0, 1.0),
             MotionCoherence: coherence
         );

@@ -33,7 +33,7 @@ public static class VfxSpecCritic
         ArgumentNullException.ThrowIfNull(spec);
         (double hueHarmony, string hueHarmonyVerdict) = ResolvePalette(spec);
         double valueStructure = ResolveValueStructure(spec);
-        (double temporalShape, float envelopePeakFraction, bool envelopeFlat, bool envelopeMultiPeak) = ResolveTiming(spec);
+        (double temporalShape, float envelopePeakFraction, bool timingUnimodal, bool ambientLoop) = ResolveTiming(spec);
         double centricSpawn = ResolveCentricSpawn(spec);
         double crowding = ResolveCrowding(spec);
         return new VfxSpecCritique(
@@ -42,8 +42,8 @@ public static class VfxSpecCritic
             valueStructure,
             temporalShape,
             envelopePeakFraction,
-            envelopeFlat,
-            envelopeMultiPeak,
+            timingUnimodal,
+            ambientLoop,
             centricSpawn,
             crowding);
     }
@@ -155,7 +155,7 @@ public static class VfxSpecCritic
         return Math.Clamp(VfxScoreMath.ScoreRampUp(max - min, 0.1, 0.6) / 100.0, 0.0, 1.0);
     }
 
-    private static (double score, float peakFraction, bool flat, bool multiPeak) ResolveTiming(VfxEffectSpec spec)
+    private static (double score, float peakFraction, bool unimodal, bool ambientLoop) ResolveTiming(VfxEffectSpec spec)
     {
         double[] envelope = ReconstructEnvelope(spec, EnvelopeSteps);
         double maxValue = 0.0;
@@ -188,13 +188,13 @@ public static class VfxSpecCritic
             && spec.Layers.Any(l => l.Particle?.Looping ?? false);
         if (dynamicRange < AmbientContrastFloor || allParticleEffect)
         {
-            // Sustained effects get a fixed 0.72 and are reported as both flat and multi-peak.
+            // Sustained effects get a fixed 0.72 and are reported as both unimodal and an ambient loop.
             return (0.72, 0.50f, true, true);
         }
 
         int peaks = CountProminentPeaks(envelope, maxValue);
-        // "Flat" here means at most one prominent peak, a single clean climax.
-        bool flat = peaks <= 1;
+        // "Unimodal" here means at most one prominent peak, a single clean climax.
+        bool unimodal = peaks <= 1;
         double multiPeakPenalty = peaks switch
         {
             <= 1 => 1.0,
@@ -203,7 +203,7 @@ public static class VfxSpecCritic
             _ => 0.65
         };
         double score = Math.Clamp(VfxScoreMath.ScoreBand(peakFraction, PeakTimingBand) / 100.0 * multiPeakPenalty, 0.0, 1.0);
-        return (score, peakFraction, flat, false);
+        return (score, peakFraction, unimodal, false);
     }
 
     internal static double[] ReconstructEnvelope(VfxEffectSpec spec, int steps)
