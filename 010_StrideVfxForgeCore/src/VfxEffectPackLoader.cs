@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace StrideVfxForge.Core;
 
 /// <summary>
-/// M38 — reads a curated effect pack: one saved <see cref="VfxEffectSpec"/> JSON per file in a
+/// Reads a curated effect pack: one saved <see cref="VfxEffectSpec"/> JSON per file in a
 /// directory (top level only, .json). Nothing is trimmed, invented or omitted: every file is
 /// decoded through the same JSON contract as the CLI, and it is only loaded when it passes
 /// <see cref="VfxSpecValidator"/> — header-only for the unsupported-effect-type diagnostic, so a

@@ -1,10 +1,10 @@
 namespace StrideVfxForge.Core;
 
 /// <summary>
-/// M89 — deterministic pixel statistics for one composed RGBA8 frame: no sampling, no timestamps,
+/// Deterministic pixel statistics for one composed RGBA8 frame: no sampling, no timestamps,
 /// no environment — the same bytes in always produce the same measurement out. This is the single
 /// source the VFX intelligence reports on, the headless playback probe records as its actual quality
-/// sidecar, and the in-repo qualification 12 cert re-measures independently of the export encoder.
+/// sidecar, and an in-repo check re-measures independently of the export encoder.
 /// </summary>
 public static class VfxFrameQualityAnalyzer
 {

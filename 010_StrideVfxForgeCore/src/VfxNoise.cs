@@ -1,8 +1,8 @@
 namespace StrideVfxForge.Core;
 
 /// <summary>
-/// Deterministic value-noise primitives used by both the Light (r93) and
-/// Test-A Orb (r136) breath programs, and the Ring (r134) turbulence path.
+/// Deterministic value-noise primitives used by both the Light and
+/// Test-A Orb breath programs, and the Ring turbulence path.
 ///
 /// The game ships no Perlin/simplex noise. There is no <c>rand_f</c> opcode;
 /// <c>srand_half/srand_once</c> are the only RNG. This implements a simple

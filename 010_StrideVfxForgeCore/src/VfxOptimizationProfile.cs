@@ -2,7 +2,7 @@ namespace StrideVfxForge.Core;
 
 /// <summary>
 /// Cross-effect LOD / quality settings for the <c>Vfx*</c> utility layer
-/// (r63 light, r134 ring, r136 orb). Drive one instance per project — most
+/// (light, ring, orb). Drive one instance per project — most
 /// games keep a Performance/Balanced/Cinematic preset and hand it to every
 /// effect via <see cref="VfxLevelMultipliers"/> + a global quality scalar.
 ///
