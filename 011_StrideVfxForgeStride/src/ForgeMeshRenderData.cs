@@ -108,7 +108,7 @@ public sealed partial class ForgeLightningStripFactory(GraphicsDevice device) : 
     private static int[] BuildIndices()
     {
         // 4 paths * 47 segments * 2 quads * 6 indices = 2256 entries.
-        int[] indices = new int[4 * (PointsPerPath - 1) * 2 * 6];
+        int[] indices = new int[Paths * (PointsPerPath - 1) * 2 * 6];
         int value = 0;
         for (int path = 0; path < Paths; path++)
         {
