@@ -79,7 +79,7 @@ public sealed class BattlefieldScreen : GameObject
         _status = Label(13, BodyColor);
         _modalTitle = Label(20, TitleColor);
         _modalBody = Label(15, BodyColor);
-        _chipLabels = new TextLabel[4];
+        _chipLabels = new TextLabel[BattlefieldDirector.SeatChipCount];
         for (var i = 0; i < _chipLabels.Length; i++) _chipLabels[i] = Label(13, TitleColor);
     }
 
@@ -294,7 +294,7 @@ public sealed class BattlefieldScreen : GameObject
             lines.Add(string.Empty);
             var players = room.Players.Count == 0 ? "nobody yet" : string.Join(", ", room.Players);
             // Uses DetailWrapColumns' width so the player list wraps inside the 520-wide column.
-            foreach (var wrapped in HudText.Wrap("players   " + players, 56))
+            foreach (var wrapped in HudText.Wrap("players   " + players, DetailWrapColumns))
                 lines.Add(wrapped);
         }
 
@@ -322,7 +322,7 @@ public sealed class BattlefieldScreen : GameObject
 
         if (_director.BrowseError is { } localError)
         {
-            _error.Value = string.Join('\n', HudText.Wrap(localError, 56));
+            _error.Value = string.Join('\n', HudText.Wrap(localError, DetailWrapColumns));
             // The error is anchored to the bottom of the hints panel, one status bar height up, so
             // it sits below the key list.
             _error.Position = new Vector2f(columnX + 16f, hintsY + hintsH - StatusBarHeight);
@@ -361,11 +361,11 @@ public sealed class BattlefieldScreen : GameObject
         // Local form errors come first, then every refusal the server returned with its fix hint,
         // all wrapped to the modal width.
         if (_director.CreateError is { } formError)
-            lines.AddRange(HudText.Wrap(formError, 76));
+            lines.AddRange(HudText.Wrap(formError, ModalWrapColumns));
         foreach (var refusal in _director.Client.LastRefusal)
         {
-            lines.AddRange(HudText.Wrap($"refused — {refusal.Message}", 76));
-            lines.AddRange(HudText.Wrap($"   fix: {refusal.FixHint}", 76));
+            lines.AddRange(HudText.Wrap($"refused — {refusal.Message}", ModalWrapColumns));
+            lines.AddRange(HudText.Wrap($"   fix: {refusal.FixHint}", ModalWrapColumns));
         }
 
         _modalBody.Value = string.Join('\n', lines);
@@ -452,7 +452,7 @@ public sealed class BattlefieldScreen : GameObject
 
         var account = _director.Account;
         var body = new List<string>();
-        body.AddRange(HudText.Wrap($"1. open {_director.DeviceCodeUrl} and generate a pairing code", 76));
+        body.AddRange(HudText.Wrap($"1. open {_director.DeviceCodeUrl} and generate a pairing code", ModalWrapColumns));
         body.Add("2. type the code here:");
         body.Add(string.Empty);
         // Without active text entry the previous code is not shown; the user must press [L] to
@@ -472,7 +472,7 @@ public sealed class BattlefieldScreen : GameObject
                 // colour.
                 if (account.FailureMessage is { } failure)
                 {
-                    body.AddRange(HudText.Wrap(failure, 76));
+                    body.AddRange(HudText.Wrap(failure, ModalWrapColumns));
                     bodyColor = ErrorColor;
                 }
 

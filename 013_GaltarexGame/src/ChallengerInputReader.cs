@@ -64,7 +64,7 @@ public sealed class ChallengerInputReader : GameObject
         }
 
         // Number keys 1-4 cast the skill in that slot at the cursor.
-        for (var slot = 0; slot < 4; slot++)
+        for (var slot = 0; slot < WirePayloads.SkillSlots; slot++)
         {
             // This relies on Num1 to Num4 being consecutive in the key enum, so slot 0 maps to
             // Num1.

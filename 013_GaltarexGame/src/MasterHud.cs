@@ -3,6 +3,7 @@ using SFML.Graphics;
 using SFML.System;
 using Galtarex.Contracts;
 using Galtarex.Net;
+using Galtarex.Match;
 
 namespace Galtarex.Game;
 
@@ -352,7 +353,7 @@ public sealed class MasterHud : GameObject
         // Integer division then +1 never shows 0s: 1–49 ticks read 1s, and 50–99 read 2s.
         return cooldown <= 0
             ? "possession ready"
-            : $"possession ready in {(cooldown / 50) + 1}s";
+            : $"possession ready in {(cooldown / MatchSimulation.DefaultTickRate) + 1}s";
     }
 
     /// <summary>

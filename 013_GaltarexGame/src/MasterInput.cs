@@ -1,3 +1,5 @@
+using Galtarex.Match;
+
 namespace Galtarex.Game;
 
 /// <summary>
@@ -68,7 +70,7 @@ public sealed class MasterInput : GolgedarEngine.GameObject
             // Only team 1 agents within 4 m of the cursor can be picked. A click over the HUD
             // panel never possesses.
             var entityId = NearestAgent(
-                1,
+                SimMatchWorld.MasterTeam,
                 _view.Cursor.X,
                 _view.Cursor.Z,
                 maxMetres: PossessPickRadiusMetres);
@@ -135,7 +137,7 @@ public sealed class MasterInput : GolgedarEngine.GameObject
             if (agent.EntityId != _view.PossessedEntityId)
                 continue;
             // Looks for team 0 agents from the possessed unit's position, with no radius limit.
-            return NearestAgent(0, agent.X, agent.Z);
+            return NearestAgent(SimMatchWorld.ChallengerTeam, agent.X, agent.Z);
         }
 
         // If the possessed unit is missing from the snapshot, Space does nothing.

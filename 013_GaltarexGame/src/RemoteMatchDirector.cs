@@ -246,7 +246,7 @@ public sealed class RemoteMatchDirector : GameObject, IMatchView, IMasterVerbs
     {
         // The hello arrives as a plain object frame, not a match envelope, so it is read before
         // envelope decoding.
-        if (frame.Code == 'h')
+        if (frame.Code == WireProtocol.ServerHelloCode)
         {
             // The server's hello tells us whether our build talks to this server.
             var hello = WireProtocol.ReadObjectFrame<ServerHello>(ref frame);

@@ -127,7 +127,7 @@ public sealed class UnitLayer : GameObject
                     p.VelocityX, p.VelocityY,
                     p.CurrentAttackPhase, p.ActiveAttackPreset,
                     p.AttackWindupTicks, p.AttackStrikeTicks, p.AttackRecoveryTicks,
-                    50);
+                    MatchSimulation.DefaultTickRate);
                 (float playerFacingX, float playerFacingZ) = p.CurrentAttackPhase != AttackPhase.Steady
                     ? (p.AttackDirX, p.AttackDirY)
                     : (p.VelocityX, p.VelocityY);
@@ -146,16 +146,16 @@ public sealed class UnitLayer : GameObject
             _seen.Add(m.EntityId);
             // A boss is recognised only while a live boss id is set, since 0 means none and would
             // otherwise match any template id of 0.
-            SFML.Graphics.Color color = m.TeamId == 0
+            SFML.Graphics.Color color = m.TeamId == SimMatchWorld.ChallengerTeam
                 ? ChallengerColor
                 : liveBossCreatureId != 0 && m.CreatureTemplateId == liveBossCreatureId
                     ? BossColor
                     : MasterColor;
-            float radius = m.TeamId == 0 ? 0.75f : 0.6f;
+            float radius = m.TeamId == SimMatchWorld.ChallengerTeam ? 0.75f : 0.6f;
             Animation.ClipChoice monsterClip = Animation.UnitClipSelector.Select(
                 m.CurrentState, m.CurrentAttackPhase, m.ActiveAttackPreset,
                 m.AttackWindupTicks, m.AttackStrikeTicks, m.AttackRecoveryTicks,
-                50);
+                MatchSimulation.DefaultTickRate);
             DrawUnit(m.X, m.Z, radius, color, m.Health, m.MaxHealth, m.EntityId, monsterClip, deltaSeconds, posed: true,
                 facingX: m.FacingDirection.X, facingZ: m.FacingDirection.Z);
 
@@ -171,7 +171,7 @@ public sealed class UnitLayer : GameObject
             }
 
             // Only hunting agents on team 1 show the facing line.
-            if (m.CurrentState == AIState.Chase && m.TeamId == 1)
+            if (m.CurrentState == AIState.Chase && m.TeamId == SimMatchWorld.MasterTeam)
             {
                 DrawFacing(m.X, m.Z, m.FacingDirection.X, m.FacingDirection.Z, radius);
             }
