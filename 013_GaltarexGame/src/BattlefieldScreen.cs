@@ -253,11 +253,10 @@ public sealed class BattlefieldScreen : GameObject
                 Engine.Window.Draw(_rect);
             }
 
-            var takenBySeats = room.HumansSeated;
             // Labels are reused modulo the pool of 16; since visibleRows rows are drawn per frame,
             // rows beyond 16 share a label that is set and drawn immediately before reuse.
             var label = _rows[row % _rows.Length];
-            label.Value = $"{room.RoomName}   [{room.State}]\n{room.ScenarioName} · {room.OpenSeats} open / {room.BotSeats} bot / {takenBySeats} taken · pot {room.Pot}";
+            label.Value = $"{room.RoomName}   [{room.State}]\n{room.ScenarioName} · {room.OpenSeats} open / {room.BotSeats} bot / {room.HumansSeated} taken · pot {room.Pot}";
             label.Position = new Vector2f(panelX + 14f, y + 3f);
             label.Draw();
 
