@@ -72,8 +72,8 @@ public sealed class TrapLayer : GameObject
         // radius of zero or less).
         if (!_view.IsFinished && _view.TrapGhostRadius > 0f)
         {
-            var (t, z) = _view.Cursor;
-            DrawRing(t, z, _view.TrapGhostRadius, GhostColor, filled: false);
+            var (x, z) = _view.Cursor;
+            DrawRing(x, z, _view.TrapGhostRadius, GhostColor, filled: false);
         }
     }
 
