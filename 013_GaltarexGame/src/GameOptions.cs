@@ -5,8 +5,8 @@ namespace Galtarex.Game;
 
 /// <summary>
 /// The command line, read once. Options are case-sensitive and spelled out — no abbreviations —
-/// because this is how repeatable runs are recorded (ROADMAP M7's fixed-seed scripts; the M8
-/// screenshot command extends this rather than replacing it).
+/// because this is how repeatable runs are recorded (fixed-seed scripts; the screenshot command
+/// extends this rather than replacing it).
 /// </summary>
 public sealed record GameOptions
 {
@@ -17,7 +17,7 @@ public sealed record GameOptions
     public string Error { get; init; } = string.Empty;
 
     /// <summary>
-    /// Which content pack to load — its name, case-insensitively (ROADMAP M9 §9.2). Null keeps
+    /// Which content pack to load — its name, case-insensitively. Null keeps
     /// the production tree; the names are the folders under
     /// <c>Content/Definitions/Scenarios/</c>: <c>developer</c>, <c>tutorial</c> and
     /// <c>advanced</c> in the shipped tree.
@@ -26,20 +26,20 @@ public sealed record GameOptions
 
     /// <summary>
     /// The seed the match's RNG streams are split from; null draws one at random from the
-    /// operating system. A seed fixes the match only together with scripted input (ROADMAP M7).
+    /// operating system. A seed fixes the match only together with scripted input.
     /// </summary>
     public ulong? Seed { get; init; }
 
-    /// <summary>The pot to play for (ROADMAP M8 §8.3): 1000 unless asked otherwise.</summary>
+    /// <summary>The pot to play for: 1000 unless asked otherwise.</summary>
     public long Pot { get; init; } = 1000;
 
     /// <summary>
     /// The server to join, when <see cref="Mode"/> is <see cref="GameMode.Join"/> — the host from
-    /// a full <c>host[:port]</c> target (ROADMAP M9 §9.3).
+    /// a full <c>host[:port]</c> target.
     /// </summary>
     public string? JoinHost { get; init; }
 
-    /// <summary>The TCP port that host listens on (ROADMAP M9 §9.3).</summary>
+    /// <summary>The TCP port that host listens on.</summary>
     public int JoinPort { get; init; } = 47777;
 
     /// <summary>The Battlefield the game process contacts for identity, catalogues and room listings.</summary>
@@ -51,20 +51,20 @@ public sealed record GameOptions
     /// <summary>Whether a join connects as the Master or a challenger.</summary>
     public string Role { get; init; } = "master";
 
-    /// <summary>The player's in-world name (ROADMAP M10 §10.5).</summary>
+    /// <summary>The player's in-world name.</summary>
     public string DisplayName { get; init; } = string.Empty;
 
     /// <summary>Whether <c>--name</c> was given at all.</summary>
     public bool NameGiven { get; init; }
 
-    /// <summary>The class the player wants (ROADMAP M10 §10.5); empty lists the server's roster.</summary>
+    /// <summary>The class the player wants; empty lists the server's roster.</summary>
     public string ClassId { get; init; } = string.Empty;
 
-    /// <summary>Run for this many simulated seconds, then exit — the smoke-test hook (§9.3/§9.4).</summary>
+    /// <summary>Run for this many simulated seconds, then exit — the smoke-test hook.</summary>
     public float? SmokeSeconds { get; init; }
 
     /// <summary>
-    /// Where to write a screenshot chosen by content — never a timed screenshot (ROADMAP M8 §8.4).
+    /// Where to write a screenshot chosen by content — never a timed screenshot.
     /// </summary>
     public string? Screenshot { get; init; }
 

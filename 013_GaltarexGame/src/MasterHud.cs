@@ -215,7 +215,7 @@ public sealed class MasterHud : GameObject
             _banner.Draw();
         }
 
-        // The payout report (ROADMAP M8 §8.2) takes the place of the bare outcome line.
+        // The payout report takes the place of the bare outcome line.
         if (_view.Result is { } result)
         {
             DrawResults(result);
