@@ -56,7 +56,7 @@ public sealed class MatchServer : IDisposable
     private readonly List<(int SeatId, string Name, string? Actor, string Kind)> _humanSeats = new();
     private readonly RoomSeatPlan? _plan;
     private readonly int _openSeats;
-    private readonly MatchClock _clock = new(50);
+    private readonly MatchClock _clock = new(MatchSimulation.DefaultTickRate);
     private RoomAnnouncer? _announcer;
     private TcpListener? _listener;
     private PrizeBreakdown? _settlement;
@@ -91,9 +91,9 @@ public sealed class MatchServer : IDisposable
         _openSeats = _plan?.OpenSeatCount ?? scenario.Challengers.Slots;
         _session = MatchSession.Create(scenario, options.Seed, social, new GaltarexPilotsConfig { Enabled = true });
         _monitor = MatchMonitor.For(_session, options.HeartbeatSeconds, _clock);
-        _silenceTimeoutTicks = MatchClock.SecondsToTicks((float)options.SilenceTimeoutSeconds, 50);
-        _handshakeTimeoutTicks = MatchClock.SecondsToTicks((float)options.HandshakeTimeoutSeconds, 50);
-        _startDelayTicks = MatchClock.SecondsToTicks((float)options.StartDelaySeconds, 50);
+        _silenceTimeoutTicks = MatchClock.SecondsToTicks((float)options.SilenceTimeoutSeconds, MatchSimulation.DefaultTickRate);
+        _handshakeTimeoutTicks = MatchClock.SecondsToTicks((float)options.HandshakeTimeoutSeconds, MatchSimulation.DefaultTickRate);
+        _startDelayTicks = MatchClock.SecondsToTicks((float)options.StartDelaySeconds, MatchSimulation.DefaultTickRate);
     }
 
     /// <summary>
@@ -564,10 +564,10 @@ public sealed class MatchServer : IDisposable
     {
         // The hello is read only from an 'H' object frame. Any other frame in this phase drops the
         // peer.
-        var hello = frame.Code == 'H' ? WireProtocol.ReadObjectFrame<ClientHello>(frame) : null;
+        var hello = frame.Code == WireProtocol.ClientHelloCode ? WireProtocol.ReadObjectFrame<ClientHello>(frame) : null;
         if (hello == null)
         {
-            Drop(client, $"expected a '{'H'}' ClientHello object frame, "
+            Drop(client, $"expected a '{WireProtocol.ClientHelloCode}' ClientHello object frame, "
                          + $"got a '{frame.Code}' {frame.Type} frame");
             return;
         }
@@ -647,7 +647,7 @@ public sealed class MatchServer : IDisposable
         {
             SeatId = client.SeatId,
             Role = client.Role,
-            TickRate = 50,
+            TickRate = MatchSimulation.DefaultTickRate,
             SnapshotEveryTicks = _options.SnapshotIntervalTicks,
             ScenarioId = _scenario.Id,
             ScenarioRevision = _scenario.Revision,
@@ -913,7 +913,7 @@ public sealed class MatchServer : IDisposable
     {
         if (WireProtocol.TryEncodeEnvelope(opcode, body, out frame))
             return true;
-        LoggingBootstrap.Error($"{opcode} body is {body.Length} bytes, over the 65536-byte "
+        LoggingBootstrap.Error($"{opcode} body is {body.Length} bytes, over the {WireProtocol.MaxBodyBytes}-byte "
                                + "wire cap — frame skipped");
         return false;
     }
@@ -923,7 +923,7 @@ public sealed class MatchServer : IDisposable
     {
         if (WireProtocol.TryEncodeJsonEnvelope(opcode, message, out frame, out var bodyLength))
             return true;
-        LoggingBootstrap.Error($"{opcode} body is {bodyLength} bytes, over the 65536-byte "
+        LoggingBootstrap.Error($"{opcode} body is {bodyLength} bytes, over the {WireProtocol.MaxBodyBytes}-byte "
                                + "wire cap — frame skipped");
         return false;
     }

@@ -70,7 +70,7 @@ public sealed class RoomAnnouncer : IDisposable
                 out var bodyBytes))
         {
             LoggingBootstrap.Error(
-                $"room announce body is {bodyBytes} bytes, over the {65536}-byte wire cap — announce skipped");
+                $"room announce body is {bodyBytes} bytes, over the {WireProtocol.MaxBodyBytes}-byte wire cap — announce skipped");
             return;
         }
 
@@ -135,7 +135,7 @@ public sealed class RoomAnnouncer : IDisposable
     {
         // Frames other than 'h', and any hello reply after the link is live, are ignored, so only
         // the first accepted reply flips the link to live.
-        if (frame.Code != 'h' || _live)
+        if (frame.Code != WireProtocol.ServerHelloCode || _live)
         {
             return;
         }
