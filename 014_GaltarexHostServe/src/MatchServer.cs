@@ -600,7 +600,6 @@ public sealed class MatchServer : IDisposable
         }
         // ServerIdentity is passed by ref, so JoinGate.Evaluate may change it. Everything after
         // this reads only the request.
-        var locked = request;
         var identity = new ServerIdentity(
             1,
             MatchSimulation.SimCoreToken,
@@ -610,7 +609,7 @@ public sealed class MatchServer : IDisposable
             _started,
             _openSeats - _humanSeats.Count,
             _session.Simulation.AvailableClasses);
-        var report = JoinGate.Evaluate(locked, ref identity);
+        var report = JoinGate.Evaluate(request, ref identity);
         if (report.Issues.Count > 0)
         {
             // No negotiation: send the report and hang up.
@@ -621,9 +620,9 @@ public sealed class MatchServer : IDisposable
         }
 
         client.Phase = ClientPhase.Joined;
-        client.Role = locked.Role;
-        client.DisplayName = SeatIdentity.NormalizeDisplayName(locked.DisplayName, locked.Role);
-        client.Identity = SeatIdentity.Normalize(locked);
+        client.Role = request.Role;
+        client.DisplayName = SeatIdentity.NormalizeDisplayName(request.DisplayName, request.Role);
+        client.Identity = SeatIdentity.Normalize(request);
         if (client.IsMaster)
         {
             // The Master always takes seat 0; challengers take 1..100 from NextFreeSeatId.
@@ -635,7 +634,7 @@ public sealed class MatchServer : IDisposable
         else
         {
             client.SeatId = NextFreeSeatId();
-            client.ClassId = ResolveClass(locked.Loadout?.ClassId);
+            client.ClassId = ResolveClass(request.Loadout?.ClassId);
             _humanSeats.Add((client.SeatId, client.DisplayName, client.Identity.GolgufusUserId, client.Identity.Kind));
         }
 
@@ -773,7 +772,7 @@ public sealed class MatchServer : IDisposable
                     return;
                 }
                 client.InputsThisTick++;
-                _session.World.IssueCastSkill(client.SeatId, (int)slot, aimX, aimZ);
+                _session.World.IssueCastSkill(client.SeatId, slot, aimX, aimZ);
                 break;
 
             default:
