@@ -53,7 +53,7 @@ public sealed class MatchServer : IDisposable
     private readonly long _startDelayTicks;
     private readonly MainThreadDispatcher _dispatcher = new();
     private readonly List<RemoteClient> _clients = new();
-    private readonly List<(int SeatId, string Name, string? Actor, string Kind)> _humanSeats = new();
+    private readonly List<(int SeatId, string Name, string? GolgufusUserId, string Kind)> _humanSeats = new();
     private readonly RoomSeatPlan? _plan;
     private readonly int _openSeats;
     private readonly MatchClock _clock = new(MatchSimulation.DefaultTickRate);
