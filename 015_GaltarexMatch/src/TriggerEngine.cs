@@ -146,7 +146,7 @@ public sealed class TriggerEngine
             {
                 var pos = SpawnPointResolver.ResolveMember(at, _world.Arena, member, spawn.Count, cursor);
                 // Creator spawns join team 1, the side the authored waves use.
-                _world.SpawnCreature(unit.CreatureId, pos.X, pos.Y, teamId: 1, tick);
+                _world.SpawnCreature(unit.CreatureId, pos.X, pos.Y, teamId: SimMatchWorld.MasterTeam, tick);
             }
 
             Charge(cost);

@@ -171,7 +171,7 @@ public sealed class WaveRunner
                 // The boss always appears at the arena centre, whatever the wave's own spawn
                 // points.
                 var at = SpawnPointResolver.ResolveAnchor(ResolvePlacement("region:center"), _world.Arena, cursor: null);
-                _world.SpawnCreature(boss.CreatureId, at.X, at.Y, teamId: 1, tick);
+                _world.SpawnCreature(boss.CreatureId, at.X, at.Y, teamId: SimMatchWorld.MasterTeam, tick);
             }
         }
 
@@ -192,7 +192,7 @@ public sealed class WaveRunner
         for (var member = 0; member < spawn.Count; member++)
         {
             var pos = SpawnPointResolver.ResolveMember(at, _world.Arena, member, spawn.Count, cursor: null);
-            _world.SpawnCreature(unit.CreatureId, pos.X, pos.Y, teamId: 1, tick);
+            _world.SpawnCreature(unit.CreatureId, pos.X, pos.Y, teamId: SimMatchWorld.MasterTeam, tick);
         }
     }
 

@@ -66,7 +66,7 @@ public sealed class MatchSocialBinding : IDisposable
                 // again from scratch.
                 if (_known.Add(p.PlayerId))
                 {
-                    _worker.ObserveSpawn(p.PlayerId, teamId: 0, isPlayer: true);
+                    _worker.ObserveSpawn(p.PlayerId, teamId: SimMatchWorld.ChallengerTeam, isPlayer: true);
                 }
             }
         }
@@ -104,7 +104,7 @@ public sealed class MatchSocialBinding : IDisposable
         }
     }
 
-    private static bool IsMatchTeam(int teamId) => teamId is 0 or 1;
+    private static bool IsMatchTeam(int teamId) => teamId is SimMatchWorld.ChallengerTeam or SimMatchWorld.MasterTeam;
 
     private void OnDamageDealt(int targetId, int sourceId, float amount, bool wasCritical)
     {
