@@ -12,7 +12,7 @@ using Galtarex.Contracts;
 namespace Galtarex.Match;
 
 /// <summary>
-/// Observes a <see cref="MatchSession"/> without steering it (plan §16.4): the tick rate, cost
+/// Observes a <see cref="MatchSession"/> without steering it: the tick rate, cost
 /// per tick, population, and how the match ended.
 ///
 /// Two outputs, because an operator and a build both read one. The heartbeat is a log line the
@@ -145,7 +145,7 @@ public sealed class MatchMonitor : IDisposable
 
     /// <summary>
     /// Writes the run summary JSON under <paramref name="directory"/>, named by the moment it
-    /// was taken (plan §16.4 — never a counter a restart resets). Returns the path, or null if
+    /// was taken (never a counter a restart resets). Returns the path, or null if
     /// it could not be written; a failed write is logged, not raised — the match result is real
     /// either way, and a monitoring file must never cost a player their prize.
     /// </summary>

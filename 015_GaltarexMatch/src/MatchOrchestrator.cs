@@ -73,11 +73,11 @@ public sealed class MatchOrchestrator
         Possession.Update(tick);
     }
 
-    /// <summary>The master's own hand (plan §10.4). Rejected once the match has finished.</summary>
+    /// <summary>The master's own hand. Rejected once the match has finished.</summary>
     public TriggerRejection FireCreatorTrigger(string slot, int tick) =>
         IsFinished ? TriggerRejection.MatchFinished : Triggers.FireCreator(slot, tick, Cursor);
 
-    /// <summary>Possessing the live Guardian is allowed and is the point of the exception (plan §14).</summary>
+    /// <summary>Possessing the live Guardian is allowed and is the point of the exception.</summary>
     public PossessionRejection TryPossess(int agentEntityId, int tick) =>
         IsFinished
             ? PossessionRejection.NoSuchUnit
@@ -93,13 +93,13 @@ public sealed class MatchOrchestrator
         Waves.Abort();
     }
 
-    /// <summary>Settles the prize once the outcome is known (plan §13). Pure arithmetic.</summary>
+    /// <summary>Settles the prize once the outcome is known. Pure arithmetic.</summary>
     public PrizeBreakdown Settle(long pot) =>
         PrizeCalculator.Compute(pot, Outcome, Scenario.PrizePolicy, _world.BuildChallengerResults());
 
     private void OnWaveStarted(int waveIndex)
     {
-        // A fresh wave is a fresh budget — the two have the same shape (plan §10.3).
+        // A fresh wave is a fresh budget — the two have the same shape.
         Triggers.RefillLiveBudget();
         // waveIndex is zero-based, so index 0 is shown as "Wave 1".
         RecordBanner($"Wave {waveIndex + 1} of {Waves.WaveCount}");

@@ -10,18 +10,18 @@ namespace Galtarex.Match;
 
 /// <summary>
 /// One session owns one <see cref="MatchSimulation"/>, and EVERY seat is joined into that one
-/// simulation (plan §20.8) — so combat, projectiles, AI and the snapshot digest are processed by
+/// simulation — so combat, projectiles, AI and the snapshot digest are processed by
 /// one server world, and every watcher's camera sees the actual entities.
 ///
 /// This class is the deterministic SIMULATION half. The renderer, the HUD, the drag deploy and the
 /// possession POSSESS_UP overlay live in <c>GaltarexMatchGame</c>, which reads this session's
-/// public state. Splitting the two lets CI exercise the match without Stride (plan §20.12).
+/// public state. Splitting the two lets CI exercise the match without Stride.
 /// </summary>
 public sealed class MatchSession : IDisposable
 {
     /// <summary>
     /// The port's "Arcturus calibration" step, shared with the mod's tick 0: before the clock
-    /// starts, a beat of authority runs no waves and no softlock timer (plan §11.5 step 2).
+    /// starts, a beat of authority runs no waves and no softlock timer.
     /// </summary>
     public const int SeatingTicks = 10;
 
@@ -44,14 +44,14 @@ public sealed class MatchSession : IDisposable
 
         // Ambient fairy waves would inject a third faction into a match; the mod disabled them
         // (arcturus-galtarex-gauntlet.js spawnTrappedInvasion returns immediately) and so must
-        // we (plan §11.3).
+        // we.
         Simulation.SuppressAmbientWaves();
 
         World = new SimMatchWorld(Simulation, scenario.Arena.ArenaIndex);
         Match = new MatchOrchestrator(scenario, World, masterSessionId: "master");
 
         // The social worker attaches before the first tick, so its first observation is the
-        // world's arrivals (EarapSocialCommandBridge's roster-gap rule; plan §11.9). Off by
+        // world's arrivals (EarapSocialCommandBridge's roster-gap rule). Off by
         // default: the harness owns the simulation's clock and an extra entity in every roster
         // would change every existing golden.
         if (social.Enabled)
@@ -62,7 +62,7 @@ public sealed class MatchSession : IDisposable
             _social = new MatchSocialBinding(Simulation, World.Arena, worker, social.CadenceTicks);
         }
 
-        // Bot pilots INPUT B (plan §20.17). Off by default so no existing golden moves.
+        // Bot pilots. Off by default so no existing golden moves.
         if (pilots.Enabled)
         {
             var spec = scenario.Challengers.BotPilots;
@@ -76,7 +76,7 @@ public sealed class MatchSession : IDisposable
         }
     }
 
-    /// <summary>Builds a session over a fresh simulation and matching (plan §11.3–§11.4).</summary>
+    /// <summary>Builds a session over a fresh simulation and matching.</summary>
     public static MatchSession Create(
         ScenarioDefinition scenario,
         ulong? seedOverride = null,
@@ -93,7 +93,7 @@ public sealed class MatchSession : IDisposable
                 $"Aldeto Phase1 content failed to load: {simulation.ContentMessage}");
         }
 
-        // A creature id unknown to this session's loaded data spawns nothing at all (plan §29);
+        // A creature id unknown to this session's loaded data spawns nothing at all;
         // catching it here turns a silently empty match into an immediate, legible error.
         var unknown = FindUnknownCreatures(scenario, simulation);
         // The helper never returns null; the pattern only checks for a non-empty list.
@@ -194,7 +194,7 @@ public sealed class MatchSession : IDisposable
 
     /// <summary>
     /// Starts the simulation clock and joins every human seat. Bot seats are created automatically
-    /// when the scenario asks for it and fewer humans arrived (plan §11.4).
+    /// when the scenario asks for it and fewer humans arrived.
     /// </summary>
     public void Start(IReadOnlyList<(int SeatId, string DisplayName)>? humanSeats = null)
     {
@@ -204,7 +204,7 @@ public sealed class MatchSession : IDisposable
     }
 
     /// <summary>
-    /// Joins human seats under their GOLGUFUS identity (plan §21, T2300a). The fourth element names
+    /// Joins human seats under their GOLGUFUS identity. The fourth element names
     /// which kind (<c>ChallengerIdentity.Kind*</c>) the user id came from.
     /// </summary>
     public void Start(IReadOnlyList<(int SeatId, string DisplayName, string? GolgufusUserId, string IdentityKind)> humanSeats,
@@ -240,7 +240,7 @@ public sealed class MatchSession : IDisposable
             }
         }
 
-        // The seating beat (plan §11.5 step 2): ten ticks of authority before any wave exists.
+        // The seating beat: ten ticks of authority before any wave exists.
         // Foreign creatures are swept inside the beat because a slot the mod "displaces" before
         // the clock starts has no victim to roll against.
         for (int i = 0; i < SeatingTicks; i++)
@@ -282,8 +282,8 @@ public sealed class MatchSession : IDisposable
     public event Action<int, long>? TickCompleted;
 
     /// <summary>
-    /// Advances the match by one tick (or several for catch-up, plan §16.7a). Admission and
-    /// de-spawn sweep foreign creatures first — referee duties outside the mod's claim (plan §11.1).
+    /// Advances the match by one tick (or several for catch-up). Admission and
+    /// de-spawn sweep foreign creatures first — referee duties outside the mod's claim.
     /// </summary>
     public void Tick(int ticks = 1)
     {
@@ -329,7 +329,7 @@ public sealed class MatchSession : IDisposable
     /// <summary>Line commands the bot pilots have issued so far.</summary>
     public int PilotCommandsIssued => _pilots?.CommandsIssued ?? 0;
 
-    /// <summary>How many bot pilots the session is running, or zero when INPUT B is off.</summary>
+    /// <summary>How many bot pilots the session is running, or zero when pilots are off.</summary>
     public int PilotSeatCount => _pilots?.SeatCount ?? 0;
 
     public MatchPilotBinding? Pilots => _pilots;

@@ -12,7 +12,7 @@ namespace Galtarex.Match;
 /// The match's simulation: the program's own <see cref="HeadlessSimulationCore"/> (the same
 /// systems every host builds through <c>SimulationSystemsFactory.Create</c>) under the arena
 /// runtime profile, at the match's 50 Hz, with the game data of the simulation's catalog. Every
-/// seat, wave and trap of a match lives in this one world (plan §20.8); the match layer reaches it
+/// seat, wave and trap of a match lives in this one world; the match layer reaches it
 /// through <see cref="SimMatchWorld"/> and through commands, never by editing it mid-tick.
 /// </summary>
 public sealed class MatchSimulation : IDisposable
@@ -136,7 +136,7 @@ public sealed class MatchSimulation : IDisposable
 
     /// <summary>
     /// Keeps the simulation's own waves out of the match: a third faction would break the two-team
-    /// rules (plan §11.3). The arena profile never runs them; this also stops a started one.
+    /// rules. The arena profile never runs them; this also stops a started one.
     /// </summary>
     public void SuppressAmbientWaves() => _core.Systems.Wave.IsActive = false;
 

@@ -16,7 +16,7 @@ public enum PossessionRejection
 }
 
 /// <summary>
-/// The Master's hand on one unit (plan §14): possessing puts the unit under the Master's override,
+/// The Master's hand on one unit: possessing puts the unit under the Master's override,
 /// steering and striking drive it, and letting go (or the unit dying) hands it back to its own AI
 /// and starts the cooldown before the next possession. Taking another unit while holding one hands
 /// the first back directly.

@@ -3,7 +3,7 @@ using Galtarex.Contracts;
 namespace Galtarex.Match;
 
 /// <summary>
-/// Settles a match's pot (plan §13), pure arithmetic. When the challengers win, the policy's burn
+/// Settles a match's pot, pure arithmetic. When the challengers win, the policy's burn
 /// percentage comes off the pot and the rest is split evenly between the human seats that
 /// survived; a bot's share, a dead or departed seat's share and the split's remainder go back to
 /// the Master. A Master win or an abandoned match returns the whole pot. Every unit of the pot is

@@ -3,7 +3,7 @@ using Galtarex.Match.Social;
 namespace Galtarex.Match.Pilots;
 
 /// <summary>
-/// Bot pilots, INPUT B (plan §20.17): each registered seat is a player that a pilot drives with the
+/// Bot pilots: each registered seat is a player that a pilot drives with the
 /// same verbs a human's input sends (move, run, basic attack, cast). On its difficulty's cadence a
 /// pilot reads the last snapshot, picks the nearest live unit of the Master's (one the social model
 /// says to fight counts as half as far), closes in and strikes it, and casts a ready skill that
