@@ -52,13 +52,7 @@ internal static partial class AIMeleeAnimationResolver
             return WeaponAttackArchetypes.Resolve(weaponType).Preset;
         }
 
-        // A weapon id whose type cannot be resolved still gets LightAttack; an agent with no
-        // weapon at all gets LightAttack too.
-        if (agent.Agent.WeaponTemplateId != 0)
-        {
-            return CombatAnimationPreset.LightAttack;
-        }
-
+        // A weapon id whose type cannot be resolved, or no weapon at all, gets LightAttack.
         return CombatAnimationPreset.LightAttack;
     }
 
