@@ -43,6 +43,7 @@ namespace BrileTec.Simulation.Building
         private readonly List<AI.AIAgentState> _agentCollisionCandidates = new();
         private readonly List<PlayerState> _playerCollisionCandidates = new();
         private readonly List<TowerState> _towerCollisionCandidates = new();
+        private float _maxCandidateBodyRadius;
         private int _nextProjectileId = 1;
         private readonly StatusEffectSystem _statusEffectSystem;
         /// <summary>
@@ -1084,21 +1085,8 @@ namespace BrileTec.Simulation.Building
             // length plus the collision radius, the largest cached body radius and margin. A 2 m
             // segment with radius 0.1 and largest body radius 0.5 queries radius
             // 1 + 0.1 + 0.5 + 0.05 = 1.65.
-            float maxBodyRadius = 0f;
-            foreach (AI.AIAgentState agent in _agentCollisionCandidates)
-            {
-                maxBodyRadius = MathF.Max(maxBodyRadius, agent.Radius);
-            }
-            foreach (PlayerState player in _playerCollisionCandidates)
-            {
-                maxBodyRadius = MathF.Max(maxBodyRadius, player.Radius);
-            }
-            foreach (TowerState tower in _towerCollisionCandidates)
-            {
-                maxBodyRadius = MathF.Max(maxBodyRadius, tower.Radius);
-            }
             float queryRadius = halfLengthXZ
-                + projectile.CollisionRadius + maxBodyRadius + SpatialQueryMargin;
+                + projectile.CollisionRadius + _maxCandidateBodyRadius + SpatialQueryMargin;
 
             _context.QueryAgentsInRadius(
                 segmentMidpoint, queryRadius, _spatialAgentQuery, excludeAgentId: -1);
@@ -1160,6 +1148,20 @@ namespace BrileTec.Simulation.Building
             // Only towers are sorted here; agents and players keep the order the context reads
             // them in.
             _towerCollisionCandidates.Sort(static (left, right) => left.TowerId.CompareTo(right.TowerId));
+            // The spatial query reaches the largest body radius among the candidates.
+            _maxCandidateBodyRadius = 0f;
+            foreach (AI.AIAgentState agent in _agentCollisionCandidates)
+            {
+                _maxCandidateBodyRadius = MathF.Max(_maxCandidateBodyRadius, agent.Radius);
+            }
+            foreach (PlayerState player in _playerCollisionCandidates)
+            {
+                _maxCandidateBodyRadius = MathF.Max(_maxCandidateBodyRadius, player.Radius);
+            }
+            foreach (TowerState tower in _towerCollisionCandidates)
+            {
+                _maxCandidateBodyRadius = MathF.Max(_maxCandidateBodyRadius, tower.Radius);
+            }
             _collisionCandidatesLoadedThisUpdate = true;
         }
 
