@@ -104,4 +104,20 @@ public class QuestProgressionTests
             DecisionPointCatalog.Shared.Replace(Array.Empty<DecisionPointDefinition>(), string.Empty);
         }
     }
+
+    [Fact]
+    public void StartingItemsAreGrantedOnceEvenAfterTheBagIsEmptied()
+    {
+        using var core = new HeadlessSimulationCore(43);
+        Assert.True(core.EnsurePlayer(1, "hero"));
+        var p = core.Context.GetPlayerIfExists(1)!;
+        core.EnqueueInput(new SelectClassInputCommand(1, 1, "Warrior"));
+        core.Step(2);
+        Assert.Contains(p.InventoryState.Slots, item => !item.IsEmpty);
+
+        // Everything sold or dropped: initializing the character again brings nothing back.
+        Array.Clear(p.InventoryState.Slots);
+        core.Systems.Progression.InitializePlayer(p, core.CurrentTick);
+        Assert.All(p.InventoryState.Slots, item => Assert.True(item.IsEmpty));
+    }
 }

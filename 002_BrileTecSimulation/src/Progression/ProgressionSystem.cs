@@ -33,6 +33,8 @@ public sealed class ProgressionSystem
     public const int StarterLoomTemplateId = 6070;
     /// <summary>Scenario flag that stops starting money from being credited more than once.</summary>
     public const string StartingMoneyFlag = "money.issued";
+    /// <summary>Scenario flag that stops starting items from being granted more than once.</summary>
+    public const string StartingItemsFlag = "items.issued";
 
     /// <summary>Fires when a player successfully locks or switches class.</summary>
     public event Action<int, string, int>? ClassChosen;
@@ -239,9 +241,9 @@ public sealed class ProgressionSystem
                 break;
             }
         }
-        // Starting items go only into a completely empty bag. Any existing item means the
-        // character was already provisioned.
-        if (hasExistingItems || classDef.StartingItems.Length == 0)
+        // Starting items go only once, and only into a completely empty bag. Any existing item
+        // means the character was already provisioned.
+        if (!player.Scenario.Flags.Add(StartingItemsFlag) || hasExistingItems || classDef.StartingItems.Length == 0)
             return;
 
         var inventory = player.InventoryState;
