@@ -68,7 +68,8 @@ internal sealed class SpatialGridIndex
     internal void RebuildSpatialGrids()
     {
         // Dirty flags are copied first so each grid is rebuilt only when its own flag was set;
-        // both flags are cleared together at the end.
+        // each flag is cleared as its grid starts rebuilding, so an invalidation made meanwhile
+        // is kept for the next query.
         var dynamicDirty = _dynamicGridsDirty;
         var towerDirty = _towerGridDirty;
         if (!dynamicDirty && !towerDirty)
@@ -80,6 +81,7 @@ internal sealed class SpatialGridIndex
 
         if (dynamicDirty)
         {
+            _dynamicGridsDirty = false;
             _playerGrid.Clear();
             _agentGrid.Clear();
 
@@ -114,6 +116,7 @@ internal sealed class SpatialGridIndex
 
         if (towerDirty)
         {
+            _towerGridDirty = false;
             _towerGrid.Clear();
             lock (_towers.Lock)
             {
@@ -130,9 +133,6 @@ internal sealed class SpatialGridIndex
             }
             _towerRebuilds++;
         }
-
-        _dynamicGridsDirty = false;
-        _towerGridDirty = false;
     }
 
     // Radius queries filter out excludePlayerId while querying when one is provided: sparse
