@@ -183,7 +183,7 @@ public sealed class StatusEffectSystem
                         true,
                         0L,
                         0L,
-                        DamageImpactProfile.LifeSucker,
+                        DamageImpactProfile.StatusTick,
                         inst.SourceOutputMultiplier,
                         inst.SourceSkillId));
                     _tickEvents.Add(new StatusEffectTickEvent(

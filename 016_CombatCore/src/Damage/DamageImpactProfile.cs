@@ -41,7 +41,6 @@ public enum DamageImpactProfile : byte
     Area = Detonation,
     AreaOfEffect = Detonation,
     EnvironmentalEruption = Detonation,
-    LifeSucker = StatusTick,
     Chronostorm = MagicHit,
     EnvironmentalForceField = MagicHit,
 }
