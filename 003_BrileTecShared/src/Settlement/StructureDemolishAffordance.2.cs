@@ -44,8 +44,8 @@ public static class StructureDemolishAffordance
                 "Cannot demolish: settlement authority is unavailable.");
         }
 
-        // Both grace period and abandonment lock demolition, with the same abandoned message.
-        if (upkeepState is SettlementUpkeepState.GracePeriod or SettlementUpkeepState.Abandoned)
+        // Both abandonment and release lock demolition, with the same abandoned message.
+        if (upkeepState is SettlementUpkeepState.Abandoned or SettlementUpkeepState.Released)
         {
             return Denied(
                 StructureDemolishDenialReason.OperationsLocked,
