@@ -3,6 +3,7 @@ using BrileTec.Shared.UI;
 using BrileTec.Simulation.Headless;
 using BrileTec.Simulation.Input;
 using BrileTec.Simulation.Progression;
+using BrileTec.Simulation.Skills;
 
 namespace BrileTec.Simulation.Tests;
 
@@ -36,6 +37,8 @@ public class SkillsTests
         Assert.True(creature.Vitals.Health < creature.Vitals.MaxHealth, $"health {creature.Vitals.Health}");
         int cooldownUntil = player.SkillLoadout.SkillStates[QuickSlash].CooldownUntilTick;
         Assert.True(cooldownUntil > core.CurrentTick, $"cooldown {cooldownUntil} at tick {core.CurrentTick}");
+        // The woven cast took one of the loom's charges.
+        Assert.Equal(DeviceChargePolicy.MaximumCharge - 1, player.DeviceCharge);
 
         core.EnqueueInput(new CastSkillInputCommand(core.CurrentTick + 1, 1, 0, creature.X, creature.Z));
         core.Step(2);

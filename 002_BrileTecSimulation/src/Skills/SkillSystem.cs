@@ -866,8 +866,8 @@ public sealed partial class SkillSystem
                 AllocateCastId(),
                 currentTick,
                 ResolveTargetDirection(player, skill, targetX, targetY));
-            // Channels spend a device charge only in Basic form.
-            if (tuning.ExecutionForm == SkillExecutionForm.Basic)
+            // Channels spend a device charge only in Woven form.
+            if (tuning.ExecutionForm == SkillExecutionForm.Woven)
                 SpendDeviceCharge(player, currentTick);
             return true;
         }
@@ -968,8 +968,8 @@ public sealed partial class SkillSystem
             TargetWeaponSlot = targetWeaponSlot,
             AnimationPreset = animationPreset
         };
-        // Basic-form casts spend a charge only when the policy requests it for this skill state.
-        if (tuning.ExecutionForm == SkillExecutionForm.Basic &&
+        // Woven-form casts spend a charge only when the policy requests it for this skill state.
+        if (tuning.ExecutionForm == SkillExecutionForm.Woven &&
             DeviceChargePolicy.ShouldSpend(skill, state))
             SpendDeviceCharge(player, currentTick);
 
