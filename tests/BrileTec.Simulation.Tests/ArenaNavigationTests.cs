@@ -39,6 +39,12 @@ public class ArenaNavigationTests
         }
         Assert.Contains(world.TeleportPads, pad => pad.ArenaIndex == 0);
         Assert.Contains(world.TeleportPads, pad => pad.ArenaIndex == 6);
+        // A point on a seam finds its passage, in every arena that a passage leaves.
+        foreach (var passage in WorldPassageCatalog.All)
+        {
+            var seam = passage.SeamPoint(world.ArenaCenters[passage.Source]);
+            Assert.NotNull(WorldPassageCatalog.At(world, passage.Source, seam.X, seam.Z));
+        }
     }
 
     [Fact]

@@ -125,9 +125,9 @@ public static class WorldPassageCatalog
     /// </summary>
     public static WorldPassage? At(MultiArenaLayout world, int arena, float x, float z, float radius = 7.5f)
     {
-        // The unsigned cast rejects negative arenas as well as those at 9 or above, before
+        // The unsigned cast rejects negative arenas as well as those at 10 or above, before
         // ArenaCenters is indexed.
-        if ((uint)arena >= 9u) return null;
+        if ((uint)arena >= 10u) return null;
         WorldPassage? found = null; float best = radius * radius;
         foreach (var passage in All) if (passage.Source == arena)
         {
