@@ -24,19 +24,22 @@ public static class BuildLinePlacementEvaluator
         if (piece is null || piece.Id <= 0)
         {
             return BuildLinePlacementResult.Failure(
-                BuildPlacementFailureReason.InvalidTemplate);
+                BuildPlacementFailureReason.InvalidTemplate,
+                0);
         }
 
         if (grid is null)
         {
             return BuildLinePlacementResult.Failure(
-                BuildPlacementFailureReason.GridUnavailable);
+                BuildPlacementFailureReason.GridUnavailable,
+                0);
         }
 
         if (cells is null || cells.Count == 0)
         {
             return BuildLinePlacementResult.Failure(
-                BuildPlacementFailureReason.InvalidGridCell);
+                BuildPlacementFailureReason.InvalidGridCell,
+                0);
         }
 
         // Reported failing index is the last cell, cells.Count - 1.
