@@ -105,7 +105,7 @@ public static class WorldPassageCatalog
     {
         neighbor = -1;
         // Neighbour stays -1 on any failure. Unknown layout or arena index fails without throwing.
-        if (world is null || (uint)arena >= 10 || !world.TryGetEdgeNeighbor(arena, edge, out var adjacent))
+        if (world is null || (uint)arena >= MultiArenaLayout.ArenaCount || !world.TryGetEdgeNeighbor(arena, edge, out var adjacent))
             return false;
         foreach (var passage in All)
         {
@@ -125,9 +125,9 @@ public static class WorldPassageCatalog
     /// </summary>
     public static WorldPassage? At(MultiArenaLayout world, int arena, float x, float z, float radius = 7.5f)
     {
-        // The unsigned cast rejects negative arenas as well as those at 10 or above, before
+        // The unsigned cast rejects negative arenas as well as those past the layout's arenas, before
         // ArenaCenters is indexed.
-        if ((uint)arena >= 10u) return null;
+        if ((uint)arena >= MultiArenaLayout.ArenaCount) return null;
         WorldPassage? found = null; float best = radius * radius;
         foreach (var passage in All) if (passage.Source == arena)
         {
